@@ -1,0 +1,70 @@
+using System.Windows.Forms;
+using Infragistics.Win.UltraWinTree;
+using VALSANO.Web.SmartBudget.Forms;
+using VALSANO.Web.SmartBudget.KSBase;
+using VALSANO.Web.SmartBudget.KSPrimary;
+
+namespace VALSANO.Web.SmartBudget.Plugins
+{
+	/// <summary>
+	/// Runs a tree editing command named by ARGS[0] on the current UltraTree; other controls are
+	/// ignored silently.
+	/// </summary>
+	[CallParameters("CUR_CONTROL, ARGS")]
+	public class EditControl: IPluginInterface
+	{
+		#region IPluginInterface Members
+
+		public object Execute(object[] callParameters)
+		{
+			PluginUtils.CheckCallParameters(callParameters, 2);
+
+			UltraTree ctrl = callParameters[0] as UltraTree;
+			if (ctrl == null)
+			{
+				return null;
+			}
+
+			// ARGS must be a non-empty string array, otherwise this line throws.
+			string argument = (callParameters[1] as string[])[0];
+			
+			switch (argument)
+			{
+				case "cut":
+					ctrl.CutSelectedNodes();
+					break;
+				case "copy":
+					ctrl.CopySelectedNodes();
+					break;
+				case "paste":
+					ctrl.PasteNodes();
+					break;
+				case "delete":
+					ctrl.PerformAction(UltraTreeAction.DeleteNodes, false, false);
+					break;
+				case "new":
+					// New nodes are only created when the tree allows pasting.
+					if(ctrl.Override.AllowPaste != Infragistics.Win.DefaultableBoolean.True)
+						break;
+					UltraTreeNode nnode;
+					// With a selection the new node becomes a child of the first selected node,
+					// otherwise a root node.
+					if (ctrl.SelectedNodes != null && ctrl.SelectedNodes.Count > 0)
+						nnode = ctrl.SelectedNodes[0].Nodes.Add("NewNode", "");
+					else
+						nnode = ctrl.Nodes.Add("NewNode", "");
+					// Selecting before BeginEdit puts the new node straight into label editing.
+					nnode.Selected = true;
+					nnode.BeginEdit();
+					break;
+				case "edit":
+					ctrl.PerformAction(UltraTreeAction.EditNode, false, false);
+					break;
+			}
+
+			return null;
+		}
+
+		#endregion 
+	}
+}

@@ -1,0 +1,21 @@
+using System.Windows.Forms;
+using VALSANO.Web.SmartBudget.Forms;
+using VALSANO.Web.SmartBudget.KSBase;
+
+namespace VALSANO.Web.SmartBudget.Plugins
+{
+	[CallParameters("")]
+	public class Info : IPluginInterface
+	{
+		#region IPluginInterface Members
+
+		public object Execute(object[] callParameters)
+		{
+			FormInfo inf = new FormInfo();
+			inf.ShowDialog();
+			return null;
+		}
+
+		#endregion 
+	}
+}

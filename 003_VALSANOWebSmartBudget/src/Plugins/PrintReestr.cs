@@ -1,0 +1,70 @@
+using System;
+using System.Windows.Forms;
+using VALSANO.Web.SmartBudget.Classes;
+using VALSANO.Web.SmartBudget.Forms;
+using VALSANO.Web.SmartBudget.KSBase;
+using VALSANO.Web.SmartBudget.KSCommon;
+using VALSANO.Web.SmartBudget.KSPrimary;
+
+namespace VALSANO.Web.SmartBudget.Plugins
+{
+	/// <summary>
+	/// Opens the register print form for the chosen server documents. Order: 0 LINK, 1 LINKS, 2
+	/// DOC_SCHEMA.
+	/// </summary>
+	[CallParameters("LINK, LINKS, DOC_SCHEMA")]
+	public class PrintReestr: IPluginInterface
+	{
+		#region IPluginInterface Members
+
+		public object Execute(object[] callParameters)
+		{
+			PluginUtils.CheckCallParameters(callParameters, 3);
+
+			string link = callParameters[0] as string;
+
+			string links = callParameters[1] as string;
+
+			string[] lnks = null;
+			// Only null is tested here, not emptiness as in the sibling plugins.
+			if (links != null)
+				lnks = links.Split(',');
+
+			string [] printDocsLinks = Utils.EvalLinks(lnks, link);
+			if (printDocsLinks == null || printDocsLinks.Length == 0)
+			{
+				MessageBox.Show("Выберите документы для печати.", "Внимание", MessageBoxButtons.OK, MessageBoxIcon.Information);
+				return null;
+			}
+
+			// Negative links are local documents; they are dropped from the set rather than
+			// blocking the print, and an empty remainder stops it.
+			printDocsLinks = Utils.FilterNegativeLinks(printDocsLinks);
+			if (printDocsLinks == null || printDocsLinks.Length == 0)
+			{
+				MessageBox.Show("Предварительно сохраните документы на сервер.", "Внимание", MessageBoxButtons.OK, MessageBoxIcon.Information);
+				return null;
+			}
+
+			DocumentSchema docSchema = callParameters[2] as DocumentSchema;
+
+			// The user may cancel when local documents are present; with Yes only the filtered
+			// server links are printed.
+			if(CommonUtils.HasLocalDocuments(docSchema, printDocsLinks))
+			{
+				System.Windows.Forms.DialogResult dr = System.Windows.Forms.MessageBox.Show("Документы не сохраненные на сервер напечатаны не будут.\r\n"+
+					"Продолжить?", "Внимание", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Warning);
+
+				if(dr != System.Windows.Forms.DialogResult.Yes)
+					return null;
+			}
+			
+			FormPrint frm = new FormPrint(printDocsLinks);
+			frm.Show();
+
+			return null;
+		}
+
+		#endregion 
+	}
+}

@@ -1,0 +1,485 @@
+namespace VALSANO.Web.SmartBudget.Classes
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Data;
+    using System.Text.RegularExpressions;
+    using Infragistics.Win.UltraWinGrid;
+    using VALSANO.Web.SmartBudget.KSBase;
+    using VALSANO.Web.SmartBudget.Interfaces;
+    using VALSANO.Web.SmartBudget.KSPrimary;
+
+    /// <summary>
+    /// Parses a calculation string of operands joined by one operator and re-evaluates when any
+    /// referenced control or grid changes.
+    /// </summary>
+    public class AutoCalculationBase
+    {
+        #region Variables
+        protected const string ROSPIS_FUNC = "evalRospis";
+
+        protected string m_operation = "";
+        protected readonly string m_calculationString = "";
+        protected Dictionary<string, string[]> m_cachedExpressions = new Dictionary<string, string[]>();
+        protected Dictionary<string, IControl> m_cachedControls = new Dictionary<string, IControl>();
+        protected List<string> m_formula = new List<string>();
+
+        protected string m_lastCalculated = "";
+        protected bool m_enabled = true;
+
+        protected bool m_resultEvaluating;
+
+        protected Document m_document;
+        protected readonly ControlTemplate m_control;
+        #endregion
+
+        #region Properties
+        public ControlTemplate Control { get { return m_control; } }
+        public string LastCalculated { get { return m_lastCalculated; } }
+        public bool Enabled
+        {
+            get { return m_enabled; }
+            set { m_enabled = value; }
+        }
+        #endregion
+
+        #region Function
+
+        public AutoCalculationBase(Document doc, ControlTemplate control, string calculationString)
+        {
+            if (Misc.IsStringEmpty(calculationString))
+            {
+                throw new ArgumentNullException("calculationString", "Передана не инициализированная строка автовычислений");
+            }
+            this.m_document = doc;
+            this.m_control = control;
+            this.m_calculationString = calculationString;
+            ParseCalculationString();
+        }
+
+        protected void ParseCalculationString()
+        {
+            // Only one operator is supported; if both appear, '+' wins and '*' pieces stay inside
+            // operands.
+            if (m_calculationString.Contains("*"))
+            {
+                m_operation = "*";
+            }
+            if (m_calculationString.Contains("+"))
+            {
+                m_operation = "+";
+            }
+            string[] operands;
+            if (Misc.IsStringEmpty(m_operation))
+            {
+                operands = new[] {m_calculationString};
+            }
+            else
+            {
+                operands = m_calculationString.Split(m_operation.ToCharArray());
+            }
+            bool gridSuscribed = false;
+            foreach (string item in operands)
+            {
+                // Quoted operands are literal constants and are not added to the expression cache,
+                // so IsConstant treats them as text.
+                if (item.Trim().StartsWith("'") && item.Trim().EndsWith("'"))
+                {
+                    m_formula.Add(item.Trim('\''));
+                }
+                else
+                {
+                    string formulaNode = item.Trim();
+
+                    m_formula.Add(formulaNode);
+                    bool handled;
+                    var ed = ParseEvaluationParametr(formulaNode, out handled);
+                    // Dictionary.Add throws if the same operand appears twice in one formula.
+                    m_cachedExpressions.Add(formulaNode, ed);
+
+                    // Only the first unresolved grid reference subscribes a named grid; an empty
+                    // grid alias subscribes the owner's grid each time.
+                    if (!gridSuscribed && !handled)
+                    {
+                        if (Misc.IsStringEmpty(ed[2]))
+                        {
+                            if (m_control is WGridColumn)
+                            {
+                                (m_control as WGridColumn).Grid.Changed += GridChangingHandler;
+                            }
+                        }
+                        else
+                        {
+                            foreach (WGrid grid in m_control.DocumentControls.DocumentGridsList)
+                            {
+                                if (grid.Alias.Equals(ed[2], StringComparison.InvariantCultureIgnoreCase))
+                                {
+                                    gridSuscribed = true;
+                                    grid.Changed += GridChangingHandler;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        private void GridChangingHandler(IControl sender, ControlHandlerArgs e)
+        {
+            ControlChangedHandler(null, null);
+        }
+
+        protected ControlTemplate GetControl(string funcType, string alias, string field)
+        {
+            foreach (ControlTemplate template in m_control.DocumentControls)
+            {
+                // The alias argument is ignored; the first control whose FieldData or FieldKey
+                // matches wins.
+                if (template.FieldData.Equals(field, StringComparison.InvariantCultureIgnoreCase) ||
+                    template.FieldKey.Equals(field, StringComparison.InvariantCultureIgnoreCase))
+                {
+                    // For "column" lookups grid columns are skipped so a form control is returned
+                    // instead.
+                    if (funcType != "column" || !(template is WGridColumn))
+                    {
+                        return template;
+                    }
+                }
+            }
+            return null;
+        }
+
+        protected string GetEvalValue(string funcType, string alias, string field)
+        {
+            ControlTemplate control = GetControl("", alias, field);
+            string s = "";
+            if (control != null)
+            {
+                // A FieldKey match reads the stored value; a FieldData match reads the displayed
+                // text.
+                if (control.FieldKey.Equals(field, StringComparison.InvariantCultureIgnoreCase))
+                {
+                    if (control is WGridColumn)
+                    {
+                        var objCode = (control as WGridColumn).Grid.ObjCode;
+                        s = control.DocumentControls.GetValueFromGrid(objCode, control.FieldKey);
+
+                    }
+                    else if (control.Value != null)
+                    {
+                        s = control.Value.ToString();
+                    }
+                }
+                else //по полю FieldData
+                {
+                    s = control.Text;
+                }
+            }
+            else
+            {
+                var o = m_control.DocumentControls.Document.Data.GetValueAsObject(field, alias);
+                if (o != null)
+                {
+                    s = o.ToString();
+                }
+            }
+            return s;
+        }
+
+        
+        protected virtual string[] ParseEvaluationParametr(string parametr, out bool handled)
+        {
+            handled = false;
+            if (Misc.IsStringEmpty(parametr))
+            {
+                return null;
+            }
+            // Matches "func(args)"; the first two comma-separated arguments become name and alias
+            // slots. The trailing comma guarantees at least two elements, so "f(x)" gives
+            // {"f","x",""}.
+            var regEval = new Regex("^(\\w+)\\((.*)\\)$");
+            string[] EvalOperationData;
+            if (regEval.IsMatch(parametr))
+            {
+                var evalOperationMatches = regEval.Match(parametr);
+                string funcName = evalOperationMatches.Groups[1].Value.ToLower();
+                string[] funcParameters = (evalOperationMatches.Groups[2].Value + ",").Split(',');
+                char[] charTrim = new char[] { '\'' };
+                for (int i = 0; i < funcParameters.Length; i++)
+                {
+                    if (!Misc.IsStringEmpty(funcParameters[i]))
+                    {
+                        funcParameters[i] = funcParameters[i].Trim().Trim(charTrim);
+                    }
+                }
+                EvalOperationData = new[] { funcName, funcParameters[0], funcParameters[1] };
+            }
+            else
+            {
+                // A bare name is treated as a grid-row field with no grid alias.
+                EvalOperationData = new[] { "gridrow", parametr, "" };
+            }
+            IControl currentControl = m_control.DocumentControls[EvalOperationData[1]];
+
+            //ищем контрол по имени изолированно расположенный в форме
+            if (currentControl != null)
+            {
+                // A control found by name is subscribed directly and reported as handled, so no
+                // grid subscription is made for it.
+                m_cachedControls.Add(parametr, currentControl);
+                EvalOperationData[2] = currentControl.Alias;
+                currentControl.Changed += ControlChangedHandler;
+                handled = true;
+                return EvalOperationData;
+            }
+            //если не нашли, то начинаем активно усложнять
+            if (EvalOperationData[1].Contains("."))
+            {
+                string[] fA = EvalOperationData[1].Split('.');
+
+                //#256464 - учим обходить по номеру отношения
+                int relationNumber;
+                // A numeric prefix selects a table: 0 is this control's alias, n is the child
+                // table of relation n-1; for example "2.SUM" reads SUM from relation 1's child
+                // table.
+                if (int.TryParse(fA[0], out relationNumber))
+                {
+                    if (relationNumber == 0) // главная таблица
+                    {
+                        fA[0] = m_control.Alias;
+                    }
+                    else
+                    {
+                        fA[0] = m_document.Data.Relations[relationNumber - 1].ChildTable;
+                    }
+                }
+
+                EvalOperationData[2] = fA[0];
+                EvalOperationData[1] = fA[1];
+            }
+            IControl control = GetControl(EvalOperationData[0], EvalOperationData[2], EvalOperationData[1]);
+
+            if (control != null)
+            {
+                m_cachedControls.Add(parametr, control);
+                EvalOperationData[2] = control.Alias;
+                control.Changed += ControlChangedHandler;
+                handled = true;
+            }
+            return EvalOperationData;
+        }
+
+        protected bool IsConstant(string parameter)
+        {
+            // Anything not cached at parse time, such as quoted literals, is returned unchanged.
+            return m_cachedExpressions == null || !m_cachedExpressions.ContainsKey(parameter);
+        }
+
+        protected string EvaluateParameter(string parameter)
+        {
+            if (IsConstant(parameter))
+            {
+                return parameter;
+            }
+            string[] parsedData = m_cachedExpressions[parameter];
+            string o = "";
+            switch (parsedData[0])
+            {
+                case "column":
+                case "gridrow": //Приганяем к полю || Выбранная сетка
+                    if (m_cachedControls.ContainsKey(parameter))
+                    {
+                        o = m_cachedControls[parameter].Text;
+                    }
+                    else if (Misc.IsStringEmpty(parsedData[2])) //Первая в коллекции сетка
+                    {
+                        // With no grid alias the first document grid is used.
+                        if (m_control.DocumentControls.DocumentGridsList.Count > 0)
+                        {
+                            string alias = m_control.DocumentControls.DocumentGridsList[0].Alias;
+                            object txt = m_control.DocumentControls.Document.GetCurrentValue(alias, parsedData[1]);
+                            if (txt != null)
+                                o = txt.ToString();
+                        }
+                    }
+                    else
+                    {
+                        o = m_control.DocumentControls.GetValueFromGrid(parsedData[2], parsedData[1]);
+                    }
+                    break;
+
+                case "gridallrow": //Приганяем к полю || Все сетки
+                    if (m_cachedControls.ContainsKey(parameter))
+                    {
+                        UltraGrid grid = m_cachedControls[parameter].ThisControl as UltraGrid;
+                        if (grid != null)
+                        {
+                            try
+                            {
+                                double res = 0;
+                                foreach (UltraGridRow row in grid.Rows)
+                                {
+                                    double val;
+                                    // Cells that do not parse as numbers are skipped rather than
+                                    // failing the sum.
+                                    if (double.TryParse(row.Cells[parsedData[1]].Text, out val))
+                                        res += val;
+                                }
+                                o = res.ToString();
+                            }
+                            catch (Exception e)
+                            {
+                                ClientLogger.Error(string.Format("Ошибка вычисления суммы {0}", parameter), e);
+                            }
+                        }
+                    }
+                    break;
+                case ROSPIS_FUNC:
+                    o = CountRospisRest(parsedData);
+                    break;
+                default:
+                    // Unrecognised functions yield their first argument as a literal.
+                    o = parsedData[1];
+                    break;
+            }
+            return o;
+        }
+
+        /// <summary>
+        /// Returns every sibling row, including the example row, whose text matches it in all
+        /// search fields.
+        /// </summary>
+        protected static UltraGridRow[] GetRepeatingRows(UltraGridRow exampleRow, string[] searchFields)
+        {
+            List<UltraGridRow> result = new List<UltraGridRow>();
+            bool found;
+            foreach (UltraGridRow row in exampleRow.ParentCollection)
+            {
+                found = true;
+                foreach (string field in searchFields)
+                {
+                    if (exampleRow.Cells[field].Text != row.Cells[field].Text)
+                    {
+                        found = false;
+                        break;
+                    }
+                }
+                if (found)
+                {
+                    result.Add(row);
+                }
+            }
+            return result.ToArray();
+        }
+
+        /// <summary>
+        /// Expects at least eleven arguments: 1 to 7 are match fields, 8 the total column, 9 the
+        /// column summed over matching rows, 10 the column receiving the remainder.
+        /// </summary>
+        protected string CountRospisRest(string[] evalData)
+        {
+            // Writing cells below raises grid change events that re-enter this method; the flag
+            // stops that recursion.
+            if (m_resultEvaluating)
+            {
+                return "";
+            }
+            string[] searchFilters = new string[7];
+            Array.Copy(evalData, 1, searchFilters, 0, searchFilters.Length);
+            WGrid grid = m_control as WGrid;
+            if (grid == null)
+            {
+                return "";
+            }
+            UltraGridRow exampleRow = grid.GetActiveRow();
+            if (exampleRow == null)
+            {
+                return "";
+            }
+            UltraGridRow[] repeatingRows = GetRepeatingRows(exampleRow, searchFilters);
+
+            double totalRospisValue = 0;
+            double val;
+            foreach (UltraGridRow row in repeatingRows)
+            {
+                if (!Misc.IsStringEmpty(row.Cells[evalData[9]].Text) && double.TryParse(row.Cells[evalData[9]].Text, out val))
+                {
+                    totalRospisValue += val;
+                }
+            }
+
+            double totalValue;
+            if (!double.TryParse(exampleRow.Cells[evalData[8]].Text, out totalValue))
+            {
+                return "";
+            }
+            // For example a total of 1000 with matching rows summing 600 writes 400 into every
+            // matching row.
+            totalValue -= totalRospisValue;
+            m_resultEvaluating = true;
+            foreach (UltraGridRow row in repeatingRows)
+            {
+                row.Cells[evalData[10]].Value = totalValue;
+            }
+            // If a cell assignment throws the flag stays set and later calls return an empty
+            // result.
+            m_resultEvaluating = false;
+            return totalValue.ToString();
+        }
+
+        public virtual void Evaluate()
+        {
+
+        }
+
+        protected void ControlChangedHandler(IControl sender, ControlHandlerArgs args)
+        {
+            try
+            {
+                Evaluate();
+            }
+            catch (Exception ex)
+            {
+                ClientLogger.Error("Ошибка автовычисления параметров", ex);
+            }
+        }
+        #endregion
+
+        /// <summary>
+        /// Проверяет есть ли в этом автовычислении ссылка на указанный столбец таблицы
+        /// </summary>
+        /// <param name="column">Столбец для проверки</param>
+        /// <returns>true - есть</returns>
+        public bool Contains(DataColumn column)
+        {
+            foreach (KeyValuePair<string, string[]> ed in m_cachedExpressions)
+            {
+                //автовычисления, котрое не найдено в коллекции не будет обновлено
+                if (!m_cachedControls.ContainsKey(ed.Key))
+                {
+                    string[] curED = ed.Value;
+                    if (curED.Length == 3)
+                    {
+                        if ((curED[1].Equals(column.ColumnName, StringComparison.InvariantCultureIgnoreCase) &&
+                                Misc.IsStringEmpty(curED[2])) ||
+                            curED[2].Equals(column.Table.TableName, StringComparison.InvariantCultureIgnoreCase))
+                        {
+                            return true;
+                        }
+                    }
+                    else
+                    {
+                        for (int i = 1; i < curED.Length; i++)
+                        {
+                            if (curED[i].Equals(column.ColumnName, StringComparison.InvariantCultureIgnoreCase))
+                            {
+                                return true;
+                            }
+                        }
+                    }
+                }
+            }
+            return false;
+        }
+    }
+}
