@@ -1,0 +1,27 @@
+// Stand-in for Infragistics WinForms (UltraWinEditors): a text editor with buttons at its right edge.
+namespace Infragistics.Win.UltraWinEditors
+{
+    /// <summary>
+    /// Текстовый редактор с кнопками справа
+    /// </summary>
+    public class UltraTextEditor : TextEditorControlBase
+    {
+        private readonly EditorButtonsCollection m_buttonsRight;
+
+        public UltraTextEditor()
+        {
+            m_buttonsRight = new EditorButtonsCollection(this);
+        }
+
+        public EditorButtonsCollection ButtonsRight
+        {
+            get { return m_buttonsRight; }
+        }
+
+        public Appearance Appearance { get; set; }
+
+        public EmbeddableElementDisplayStyle DisplayStyle { get; set; }
+
+        public bool ShowOverflowIndicator { get; set; }
+    }
+}

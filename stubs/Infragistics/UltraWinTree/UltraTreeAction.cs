@@ -1,0 +1,5 @@
+// Stand-in for Infragistics WinForms (UltraWinTree): actions of PerformAction.
+namespace Infragistics.Win.UltraWinTree
+{
+    public enum UltraTreeAction { DeleteNodes, EditNode }
+}
