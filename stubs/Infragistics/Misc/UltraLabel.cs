@@ -4,13 +4,17 @@ using System.Windows.Forms;
 namespace Infragistics.Win.Misc
 {
     /// <summary>
-    /// Подпись
+    /// Подпись; цвета и шрифт оформления переносятся на неё
     /// </summary>
     public class UltraLabel : Label
     {
         private readonly Appearance m_appearance = new Appearance();
 
-        /// <summary>Оформление (хранится)</summary>
+        public UltraLabel()
+        {
+            m_appearance.Changed += delegate { m_appearance.ApplyTo(this); };
+        }
+
         public Appearance Appearance
         {
             get { return m_appearance; }

@@ -18,7 +18,19 @@ namespace Infragistics.Win.UltraWinEditors
             get { return m_buttonsRight; }
         }
 
-        public Appearance Appearance { get; set; }
+        private Appearance m_appearance;
+
+        /// <summary>Оформление: цвета и шрифт переносятся на редактор</summary>
+        public Appearance Appearance
+        {
+            get { return m_appearance; }
+            set
+            {
+                m_appearance = value;
+                if (value != null)
+                    value.ApplyTo(this);
+            }
+        }
 
         public EmbeddableElementDisplayStyle DisplayStyle { get; set; }
 

@@ -12,8 +12,8 @@ namespace Infragistics.Win.UltraWinToolbars
     {
         #region Fields
         private readonly List<ToolStripItem> m_items = new List<ToolStripItem>();
-        private readonly AppearancesHolder m_appearancesSmall = new AppearancesHolder();
-        private readonly AppearancesHolder m_appearancesLarge = new AppearancesHolder();
+        private readonly AppearancesHolder m_appearancesSmall;
+        private readonly AppearancesHolder m_appearancesLarge;
         private string m_caption;
         private bool m_enabled = true;
         private Shortcut m_shortcut = Shortcut.None;
@@ -22,6 +22,12 @@ namespace Infragistics.Win.UltraWinToolbars
         /// <summary>Состояние кнопки-переключателя</summary>
         internal bool m_checked;
         #endregion
+
+        internal SharedProps()
+        {
+            m_appearancesSmall = new AppearancesHolder(delegate { Refresh(); });
+            m_appearancesLarge = new AppearancesHolder(delegate { Refresh(); });
+        }
 
         #region Properties
         public string Caption

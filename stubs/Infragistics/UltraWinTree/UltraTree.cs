@@ -91,7 +91,7 @@ namespace Infragistics.Win.UltraWinTree
 
         private string ImageKey(Appearance appearance)
         {
-            Image image = appearance.Image as Image;
+            Image image = appearance.GetImage();
             if (image == null)
                 return null;
             string key = RuntimeHelpers.GetHashCode(image).ToString();
