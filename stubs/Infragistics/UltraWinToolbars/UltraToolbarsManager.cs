@@ -74,7 +74,10 @@ namespace Infragistics.Win.UltraWinToolbars
                 m_container = value;
                 Form form = value as Form;
                 if (form != null)
+                {
                     form.MdiChildActivate += delegate { MergeActiveChild(); };
+                    form.FormClosed += delegate { Unmerge(); };
+                }
             }
         }
 
@@ -208,6 +211,11 @@ namespace Infragistics.Win.UltraWinToolbars
             if (m_mergedChild != null)
                 toolbars.AddRange(m_mergedChild.m_toolbars.m_list);
             top.SuspendLayout();
+            foreach (Control strip in new List<Control>(ControlsOf(top)))
+            {
+                if (!toolbars.Exists(toolbar => toolbar.Strip == strip))
+                    top.Controls.Remove(strip);
+            }
             foreach (UltraToolbar toolbar in toolbars)
             {
                 if (toolbar.Strip.Parent != top)
@@ -225,14 +233,30 @@ namespace Infragistics.Win.UltraWinToolbars
             if (child != null && !child.MdiMergeable)
                 child = null;
             if (m_mergedChild != null && m_mergedChild != child)
-            {
-                m_mergedChild.m_mergedInto = null;
-                m_mergedChild.PlaceStrips();
-            }
+                m_mergedChild.Unmerge();
             m_mergedChild = child;
             if (child != null)
                 child.m_mergedInto = this;
             PlaceStrips();
+        }
+
+        /// <summary>Возвращает слитые панели из менеджера родителя</summary>
+        private void Unmerge()
+        {
+            UltraToolbarsManager parent = m_mergedInto;
+            if (parent == null)
+                return;
+            m_mergedInto = null;
+            if (parent.m_mergedChild == this)
+                parent.m_mergedChild = null;
+            parent.PlaceStrips();
+            PlaceStrips();
+        }
+
+        private static IEnumerable<Control> ControlsOf(Control control)
+        {
+            foreach (Control child in control.Controls)
+                yield return child;
         }
 
         private static UltraToolbarsManager Find(Control container)
@@ -303,8 +327,7 @@ namespace Infragistics.Win.UltraWinToolbars
             {
                 Application.RemoveMessageFilter(this);
                 s_managers.Remove(this);
-                if (m_mergedInto != null && m_mergedInto.m_mergedChild == this)
-                    m_mergedInto.m_mergedChild = null;
+                Unmerge();
                 foreach (UltraToolbar toolbar in m_toolbars.m_list)
                     toolbar.Strip.Dispose();
             }
