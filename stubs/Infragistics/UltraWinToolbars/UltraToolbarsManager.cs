@@ -124,7 +124,12 @@ namespace Infragistics.Win.UltraWinToolbars
             ContextMenuStrip menu = new ContextMenuStrip();
             m_contextMenus.Add(new KeyValuePair<ContextMenuStrip, string>(menu, popupKey));
             control.ContextMenuStrip = menu;
-            control.Disposed += delegate { menu.Dispose(); };
+            // Меню и менеджер живут, пока жив контрол
+            control.Disposed += delegate
+            {
+                menu.Dispose();
+                Dispose();
+            };
             Rebuild();
         }
 
