@@ -1,4 +1,4 @@
-// Stand-in for Infragistics WinForms (UltraWinEditors): an editor button, shown as a Button inside the editor.
+// Stand-in for Infragistics WinForms (UltraWinEditors): an editor button, shown as a clickable box inside the editor.
 using System.Windows.Forms;
 
 namespace Infragistics.Win.UltraWinEditors
@@ -9,7 +9,7 @@ namespace Infragistics.Win.UltraWinEditors
     public class EditorButton
     {
         private readonly string m_key;
-        private readonly Button m_button = new Button();
+        private readonly Label m_button = new Label();
 
         public EditorButton(string key)
         {
@@ -17,6 +17,9 @@ namespace Infragistics.Win.UltraWinEditors
             m_button.Dock = DockStyle.Right;
             m_button.Width = 22;
             m_button.Cursor = Cursors.Default;
+            m_button.BorderStyle = BorderStyle.FixedSingle;
+            m_button.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
+            m_button.BackColor = System.Drawing.SystemColors.Control;
             m_button.Click += delegate
             {
                 if (Click != null)
@@ -38,7 +41,7 @@ namespace Infragistics.Win.UltraWinEditors
         public event EditorButtonEventHandler Click;
 
         /// <summary>Кнопка на экране</summary>
-        internal Button Control
+        internal Label Control
         {
             get { return m_button; }
         }
