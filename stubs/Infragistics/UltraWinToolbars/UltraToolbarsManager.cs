@@ -185,7 +185,7 @@ namespace Infragistics.Win.UltraWinToolbars
         private void Rebuild()
         {
             m_rebuildPending = false;
-            if (m_initializing)
+            if (m_initializing || (m_container != null && m_container.IsDisposed))
                 return;
             foreach (UltraToolbar toolbar in m_toolbars.m_list)
                 toolbar.Rebuild();
