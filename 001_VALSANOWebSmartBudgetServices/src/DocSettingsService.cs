@@ -532,6 +532,8 @@ namespace VALSANO.Web.SmartBudget.Services
         {
             string link = SaveNode(connectionString, null, docCode, automatName, parentLink, node["ITEM_TYPE"].ToString(),
                                    Text(node, "CODE"), Text(node, "NAME"), Text(node, "OPERATOR"), Text(node, "VALUE"), Text(node, "CHECKS"));
+            if (!imported.Columns.Contains("PARENT_LINK"))
+                return;
             foreach (DataRow child in imported.Select(string.Format("PARENT_LINK = '{0}'", Quote(node["LINK"]))))
                 ImportBranch(connectionString, docCode, automatName, imported, child, link);
         }

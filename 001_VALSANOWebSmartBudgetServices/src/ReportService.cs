@@ -245,9 +245,9 @@ namespace VALSANO.Web.SmartBudget.Services
                     ServiceQuery.Param("@cGroup", GetGroupCodes(currGroup)),
                     ServiceQuery.Param("@nGateLink", ServiceQuery.IntValue(gateLink)),
                     ServiceQuery.Param("@cVariant", ServiceQuery.Value(variant)));
-                if (data.Tables.Count == 0)
+                if (data.Tables.Count < 2)
                 {
-                    return new ServerQueryResult(null, false, "Не удалось получить данные отчета", "Запрос не вернул ни одной таблицы");
+                    return new ServerQueryResult(null, false, "Не удалось получить данные отчета", "Запрос не вернул таблиц данных и настроек");
                 }
                 int last = data.Tables.Count - 1;
                 for (int i = 0; i < last; i++)
