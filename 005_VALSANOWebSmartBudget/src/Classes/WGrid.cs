@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using Infragistics.Shared;
 using Infragistics.Win;
 using Infragistics.Win.UltraWinGrid;
+using ColumnStyle = Infragistics.Win.UltraWinGrid.ColumnStyle;
 using Infragistics.Win.UltraWinToolTip;
 using VALSANO.Web.SmartBudget.Classes.Data;
 using VALSANO.Web.SmartBudget.Interfaces;
