@@ -55,6 +55,7 @@ namespace Infragistics.Win.UltraWinGrid
                 {
                     box = new TextBox();
                     box.BorderStyle = BorderStyle.FixedSingle;
+                    box.Tag = column;
                     box.TextChanged += delegate { m_grid.SetFilter(column, box.Text); };
                     m_boxes.Add(column, box);
                     Controls.Add(box);

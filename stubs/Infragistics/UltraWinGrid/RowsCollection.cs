@@ -91,10 +91,10 @@ namespace Infragistics.Win.UltraWinGrid
             foreach (KeyValuePair<DataRow, UltraGridRow> pair in alive) m_cache.Add(pair.Key, pair.Value);
             m_rows = rows;
             Sort();
-            added.Sort((a, b) => m_rows.IndexOf(a).CompareTo(m_rows.IndexOf(b)));
-            foreach (UltraGridRow row in added)
+            HashSet<UltraGridRow> isNew = new HashSet<UltraGridRow>(added);
+            foreach (UltraGridRow row in m_rows.ToArray())
             {
-                m_grid.FireInitializeRow(row, false);
+                if (isNew.Contains(row)) m_grid.FireInitializeRow(row, false);
             }
         }
 

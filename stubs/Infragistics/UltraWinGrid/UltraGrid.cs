@@ -62,7 +62,7 @@ namespace Infragistics.Win.UltraWinGrid
             m_view.CellPainting += View_CellPainting;
             m_view.CellBeginEdit += View_CellBeginEdit;
             m_view.EditingControlShowing += View_EditingControlShowing;
-            m_view.CurrentCellDirtyStateChanged += View_CurrentCellDirtyStateChanged;
+            m_view.CellMouseClick += View_CellMouseClick;
             m_view.CellDoubleClick += View_CellDoubleClick;
             m_view.CellMouseDown += View_CellMouseDown;
             m_view.ColumnHeaderMouseClick += View_ColumnHeaderMouseClick;
@@ -489,10 +489,11 @@ namespace Infragistics.Win.UltraWinGrid
             Point current = m_view.CurrentCellAddress;
             UltraGridRow row = current.Y >= 0 && current.Y < m_display.Count ? m_display[current.Y] : null;
             UltraGridColumn column = current.X >= 0 && current.X < m_view.Columns.Count ? (UltraGridColumn)m_view.Columns[current.X].Tag : null;
-            m_activeCell = row != null && column != null ? CellOf(row, column) : null;
+            // Таблица сама сбрасывает текущую ячейку (-1) при перестройке; активная строка при этом остаётся.
+            if (row == null) return;
+            m_activeCell = column != null ? CellOf(row, column) : null;
             if (row == m_activeRow) return;
             m_activeRow = row;
-            if (row == null) return;
             if (column != null && ClickAction(column) == CellClickAction.RowSelect && (ModifierKeys & (Keys.Control | Keys.Shift)) == 0)
             {
                 SelectOnly(row);
@@ -638,14 +639,28 @@ namespace Infragistics.Win.UltraWinGrid
                 m_refreshPending = true;
                 return;
             }
-            m_refreshPending = false;
             bool filter = FilterActive;
-            m_display.Clear();
-            if (m_rows != null)
+            // Создание дочерних строк вызывает InitializeRow, обработчик может снова запросить
+            // пересчёт; тогда список строится заново (не более трёх раз).
+            for (int pass = 0; pass == 0 || (m_refreshPending && pass < 3); pass++)
             {
-                foreach (UltraGridRow row in m_rows) row.FilteredOut = filter && !PassesFilter(row);
-                AddDisplayRows(m_rows);
+                m_refreshPending = false;
+                m_suspend++;
+                try
+                {
+                    m_display.Clear();
+                    if (m_rows != null)
+                    {
+                        foreach (UltraGridRow row in m_rows) row.FilteredOut = filter && !PassesFilter(row);
+                        AddDisplayRows(m_rows);
+                    }
+                }
+                finally
+                {
+                    m_suspend--;
+                }
             }
+            m_refreshPending = false;
             if (m_activeRow != null && m_activeRow.ParentCollection.IndexOf(m_activeRow) < 0)
             {
                 m_activeRow = null;
@@ -708,7 +723,7 @@ namespace Infragistics.Win.UltraWinGrid
             if (rows.Band == band) rows.Sort();
             foreach (UltraGridRow row in rows)
             {
-                foreach (UltraGridChildBand child in row.CreatedChildBands) SortRows(child.Rows, band);
+                foreach (UltraGridChildBand child in row.CreatedChildBands) SortRows(child.RowsIfCreated, band);
             }
         }
 
@@ -726,11 +741,13 @@ namespace Infragistics.Win.UltraWinGrid
             DataGridViewCellStyle cellStyle = new DataGridViewCellStyle();
             cellStyle.BackColor = m_backColorSet ? BackColor : SystemColors.Window;
             cellStyle.ForeColor = SystemColors.WindowText;
+            cellStyle.Font = Font;
             if (settings.RowAppearance != null) settings.RowAppearance.ApplyTo(cellStyle, Font);
             if (settings.CellAppearance != null) settings.CellAppearance.ApplyTo(cellStyle, Font);
             m_view.DefaultCellStyle = cellStyle;
 
             DataGridViewCellStyle headerStyle = new DataGridViewCellStyle(m_view.ColumnHeadersDefaultCellStyle);
+            headerStyle.Font = Font;
             if (settings.HeaderAppearance != null)
             {
                 m_view.EnableHeadersVisualStyles = false;
@@ -738,6 +755,7 @@ namespace Infragistics.Win.UltraWinGrid
             }
             m_view.ColumnHeadersDefaultCellStyle = headerStyle;
             DataGridViewCellStyle selectorStyle = new DataGridViewCellStyle(m_view.RowHeadersDefaultCellStyle);
+            selectorStyle.Font = Font;
             if (settings.RowSelectorAppearance != null) settings.RowSelectorAppearance.ApplyTo(selectorStyle, Font);
             m_view.RowHeadersDefaultCellStyle = selectorStyle;
 
@@ -788,6 +806,8 @@ namespace Infragistics.Win.UltraWinGrid
                     viewColumn.DisplayIndex = i;
                     viewColumn.HeaderText = column.Header.Caption;
                     viewColumn.Visible = !column.Hidden;
+                    // Флажки переключает сам грид (ToggleCheck), таблица их не правит.
+                    viewColumn.ReadOnly = viewColumn is DataGridViewCheckBoxColumn;
                     viewColumn.MinimumWidth = Math.Max(2, column.MinWidth);
                     viewColumn.Resizable = column.MaxWidth > 0 && column.MaxWidth == column.MinWidth ? DataGridViewTriState.False : DataGridViewTriState.True;
                     if (fill) viewColumn.FillWeight = Math.Max(1, column.Width);
@@ -925,9 +945,11 @@ namespace Infragistics.Win.UltraWinGrid
             }
             e.CellStyle.SelectionBackColor = e.CellStyle.BackColor;
             e.CellStyle.SelectionForeColor = e.CellStyle.ForeColor;
-            if (row.Level > 0 && m_view.Columns.GetFirstColumn(DataGridViewElementStates.Visible) == m_view.Columns[e.ColumnIndex])
+            if (row.Level > 0 && e.Value is string && m_view.Columns.GetFirstColumn(DataGridViewElementStates.Visible) == m_view.Columns[e.ColumnIndex])
             {
-                e.CellStyle.Padding = new Padding(row.Level * 16, 0, 0, 0);
+                // Дочерние строки показываются с отступом в первой видимой колонке.
+                e.Value = new string(' ', row.Level * 4) + e.Value;
+                e.FormattingApplied = true;
             }
         }
 
@@ -985,11 +1007,18 @@ namespace Infragistics.Win.UltraWinGrid
             else AfterEnterEditMode?.Invoke(this, EventArgs.Empty);
         }
 
-        private void View_CurrentCellDirtyStateChanged(object sender, EventArgs e)
+        private void View_CellMouseClick(object sender, DataGridViewCellMouseEventArgs e)
         {
-            if (!m_view.IsCurrentCellDirty || !(m_view.CurrentCell is DataGridViewCheckBoxCell)) return;
-            if (m_activeCell != null) CellChange?.Invoke(this, new CellEventArgs(m_activeCell));
-            m_view.CommitEdit(DataGridViewDataErrorContexts.Commit);
+            if (e.Button == MouseButtons.Left) ToggleCheck(CellAt(e.RowIndex, e.ColumnIndex));
+        }
+
+        /// <summary>Переключает флажок ячейки-флажка (щелчок или пробел): CellChange, затем запись значения.</summary>
+        private bool ToggleCheck(UltraGridCell cell)
+        {
+            if (cell == null || cell.Column.Style != ColumnStyle.CheckBox || !CanEdit(cell)) return false;
+            CellChange?.Invoke(this, new CellEventArgs(cell));
+            cell.Value = !ToBool(cell.Value);
+            return true;
         }
 
         private void View_CellDoubleClick(object sender, DataGridViewCellEventArgs e)
@@ -1076,6 +1105,8 @@ namespace Infragistics.Win.UltraWinGrid
             {
                 case Keys.Enter:
                     return true;
+                case Keys.Space:
+                    return m_activeCell != null && ToggleCheck(m_activeCell);
                 case Keys.Delete:
                     if (row == null || m_view.IsCurrentCellInEditMode) return false;
                     UltraGridBand band = row.Band;
@@ -1094,6 +1125,12 @@ namespace Infragistics.Win.UltraWinGrid
         internal void RaiseKeyPress(char key)
         {
             OnKeyPress(new KeyPressEventArgs(key));
+        }
+
+        protected override void OnFontChanged(EventArgs e)
+        {
+            base.OnFontChanged(e);
+            ApplySettings();
         }
 
         protected override void OnGotFocus(EventArgs e)

@@ -44,6 +44,9 @@ namespace Infragistics.Win.UltraWinGrid
             }
         }
 
+        /// <summary>Дочерние строки, если они уже созданы, иначе null.</summary>
+        internal RowsCollection RowsIfCreated { get { return m_rows; } }
+
         internal void Detach()
         {
             if (m_rows != null) m_rows.Detach();

@@ -188,7 +188,8 @@ namespace Infragistics.Win.UltraWinGrid
             m_expanded = false;
             foreach (UltraGridChildBand child in CreatedChildBands)
             {
-                foreach (UltraGridRow row in child.Rows) row.CollapseTree();
+                if (child.RowsIfCreated == null) continue;
+                foreach (UltraGridRow row in child.RowsIfCreated) row.CollapseTree();
             }
         }
 
