@@ -149,7 +149,7 @@ namespace Infragistics.Win.UltraWinGrid
                     if (row != null)
                     {
                         m_grid.FireInitializeRow(row, true);
-                        m_grid.RefreshView();
+                        m_grid.InvalidateView();
                         return;
                     }
                     break;
