@@ -1127,6 +1127,19 @@ namespace Infragistics.Win.UltraWinGrid
             OnKeyPress(new KeyPressEventArgs(key));
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            // Источник данных переживает грид: отписываемся от его изменений.
+            if (disposing)
+            {
+                if (m_rows != null) m_rows.Detach();
+                if (m_boundSet != null) m_boundSet.Relations.CollectionChanged -= OnRelationsChanged;
+                m_rows = null;
+                m_boundSet = null;
+            }
+            base.Dispose(disposing);
+        }
+
         protected override void OnFontChanged(EventArgs e)
         {
             base.OnFontChanged(e);
