@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="VALSANO.Web.SmartBudget.Services.KSSmartService" %>
