@@ -26,7 +26,7 @@ namespace SqlServerStandIn
         /// </summary>
         public object Get(string name, int position)
         {
-            for (int i = 0; i < Names.Count; i++)
+            for (int i = 0; name != null && i < Names.Count; i++)
             {
                 if (string.Equals(Names[i], name, StringComparison.OrdinalIgnoreCase)) return Values[i];
             }
