@@ -1,6 +1,7 @@
 // Stand-in for Microsoft SQL Server: the product's database, held in memory from a DataSet XML file.
 using System;
 using System.Data;
+using System.IO;
 
 namespace SqlServerStandIn
 {
@@ -21,6 +22,14 @@ namespace SqlServerStandIn
         {
             Data = new DataSet();
             Data.ReadXml(file, XmlReadMode.ReadSchema);
+            // Дополнительные файлы данных database_*.xml рядом с основным читаются в тот же набор
+            string folder = Path.GetDirectoryName(Path.GetFullPath(file));
+            foreach (string extra in Directory.GetFiles(folder, "database_*.xml"))
+            {
+                DataSet part = new DataSet();
+                part.ReadXml(extra, XmlReadMode.ReadSchema);
+                Data.Merge(part, false, MissingSchemaAction.Add);
+            }
             Data.AcceptChanges();
         }
 
