@@ -840,7 +840,8 @@ namespace SqlServerStandIn
         {
             string name = e.Name.ToLowerInvariant();
             if (s_aggregates.Contains(name)) return Aggregate(name, e, env);
-            List<object> a = e.Args.Select(x => Eval(x, env)).ToList();
+            bool datePart = (name == "dateadd" || name == "datediff" || name == "datepart") && e.Args.Count > 0 && e.Args[0].Kind == "col";
+            List<object> a = e.Args.Select((x, i) => datePart && i == 0 ? x.Name : Eval(x, env)).ToList();
             switch (name)
             {
                 case "isnull": return a[0] ?? a[1];
@@ -902,13 +903,21 @@ namespace SqlServerStandIn
                 case "getdate":
                 case "current_timestamp":
                 case "sysdatetime": return DateTime.Now;
+                case "datepart":
+                {
+                    if (a[1] == null) return null;
+                    DateTime d = Date(a[1]);
+                    string part = SqlType.ToText(a[0]).ToLowerInvariant();
+                    return part.StartsWith("y") ? d.Year : part.StartsWith("q") ? (d.Month + 2) / 3 : part == "mi" || part == "n" || part == "minute" ? d.Minute
+                        : part.StartsWith("m") ? d.Month : part.StartsWith("h") ? d.Hour : part.StartsWith("s") ? d.Second : part == "dw" || part == "weekday" ? (int)d.DayOfWeek + 1 : d.Day;
+                }
                 case "year": return a[0] == null ? null : (object)Date(a[0]).Year;
                 case "month": return a[0] == null ? null : (object)Date(a[0]).Month;
                 case "day": return a[0] == null ? null : (object)Date(a[0]).Day;
                 case "dateadd":
                 {
                     if (a[2] == null) return null;
-                    string part = e.Args[0].Name ?? SqlType.ToText(a[0]);
+                    string part = SqlType.ToText(a[0]);
                     DateTime d = Date(a[2]);
                     int n = Int(a[1]);
                     switch (part.ToLowerInvariant())
@@ -924,7 +933,7 @@ namespace SqlServerStandIn
                 case "datediff":
                 {
                     if (a[1] == null || a[2] == null) return null;
-                    string part = (e.Args[0].Name ?? SqlType.ToText(a[0])).ToLowerInvariant();
+                    string part = SqlType.ToText(a[0]).ToLowerInvariant();
                     DateTime d1 = Date(a[1]), d2 = Date(a[2]);
                     if (part.StartsWith("y")) return d2.Year - d1.Year;
                     if (part.StartsWith("m") && part != "mi") return (d2.Year - d1.Year) * 12 + d2.Month - d1.Month;
