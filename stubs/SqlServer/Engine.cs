@@ -856,6 +856,10 @@ namespace SqlServerStandIn
                 case "upper": return a[0] == null ? null : SqlType.ToText(a[0]).ToUpperInvariant();
                 case "lower": return a[0] == null ? null : SqlType.ToText(a[0]).ToLowerInvariant();
                 case "reverse": return a[0] == null ? null : new string(SqlType.ToText(a[0]).Reverse().ToArray());
+                case "char":
+                case "nchar": return a[0] == null ? null : ((char)Int(a[0])).ToString();
+                case "ascii":
+                case "unicode": return a[0] == null || SqlType.ToText(a[0]).Length == 0 ? null : (object)(int)SqlType.ToText(a[0])[0];
                 case "space": return new string(' ', Int(a[0]));
                 case "replicate": return a[0] == null ? null : string.Concat(Enumerable.Repeat(SqlType.ToText(a[0]), Int(a[1])));
                 case "substring":
