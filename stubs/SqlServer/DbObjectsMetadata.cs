@@ -44,13 +44,6 @@ namespace SqlServerStandIn
                                      (string.IsNullOrWhiteSpace(column) ? "" : ", " + column) + " from s_corr c" +
                                      (string.IsNullOrWhiteSpace(types) ? "" : " where c.CORR_TYPE in (" + types + ")") + " order by c.CORR_NAME"));
             };
-            Procedures["get_user_setting"] = (e, a) => e.Output.Add(e.Query(
-                "select VALUE as value from user_settings where login = @u and CODE = @c", "@u", e.UserName, "@c", a.Str("@cCode", 0)));
-            Procedures["set_user_setting"] = (e, a) =>
-            {
-                e.Execute("delete from user_settings where login = @u and CODE = @c insert into user_settings (login, CODE, VALUE) values (@u, @c, @v)",
-                    "@u", e.UserName, "@c", a.Str("@cCode", 0), "@v", a.Str("@cValue", 1));
-            };
         }
 
         /// <summary>
