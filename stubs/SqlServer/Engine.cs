@@ -282,7 +282,18 @@ namespace SqlServerStandIn
         {
             if (s.Name == null)
             {
-                Execute(SqlType.ToText(Eval(s.Exprs[0], null)));
+                // EXEC (@sql): динамический запрос в своей области переменных, его наборы строк уходят клиенту
+                string text = SqlType.ToText(Eval(s.Exprs[0], null));
+                m_scopes.Push(new Dictionary<string, object[]>(StringComparer.OrdinalIgnoreCase));
+                try
+                {
+                    Run(Parser.ParseBatch(text ?? ""));
+                }
+                finally
+                {
+                    m_scopes.Pop();
+                    m_return = false;
+                }
                 return;
             }
             ProcArgs args = new ProcArgs();
