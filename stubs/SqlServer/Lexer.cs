@@ -43,6 +43,13 @@ namespace SqlServerStandIn
                     tokens.Add(new Token { Kind = TokenKind.Name, Text = ReadQuoted(sql, ref i, c == '[' ? ']' : '"') });
                     continue;
                 }
+                if (c == '0' && i + 1 < n && (sql[i + 1] == 'x' || sql[i + 1] == 'X'))
+                {
+                    i += 2;
+                    while (i < n && System.Uri.IsHexDigit(sql[i])) i++;
+                    tokens.Add(new Token { Kind = TokenKind.Number, Text = sql.Substring(start, i - start) });
+                    continue;
+                }
                 if (char.IsDigit(c) || (c == '.' && i + 1 < n && char.IsDigit(sql[i + 1])))
                 {
                     while (i < n && (char.IsDigit(sql[i]) || sql[i] == '.')) i++;

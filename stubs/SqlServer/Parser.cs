@@ -673,6 +673,13 @@ namespace SqlServerStandIn
 
         private static object NumberValue(string text)
         {
+            if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+            {
+                string hex = text.Substring(2);
+                byte[] bytes = new byte[hex.Length / 2];
+                for (int i = 0; i < bytes.Length; i++) bytes[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
+                return bytes;
+            }
             if (text.IndexOfAny(new[] { 'e', 'E' }) >= 0) return double.Parse(text, CultureInfo.InvariantCulture);
             if (text.Contains(".")) return decimal.Parse(text, CultureInfo.InvariantCulture);
             long l;
