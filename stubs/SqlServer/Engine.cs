@@ -575,6 +575,22 @@ namespace SqlServerStandIn
             // Присваивание переменным
             if (items.Count > 0 && items.All(i => i.Kind == "assign"))
             {
+                if (q.OrderBy.Count > 0)
+                {
+                    List<object[]> k = envs.Select(e => q.OrderBy.Select(o => Eval(o, e)).ToArray()).ToList();
+                    List<int> idx = Enumerable.Range(0, envs.Count).ToList();
+                    idx.Sort((x, y) =>
+                    {
+                        for (int j = 0; j < q.OrderBy.Count; j++)
+                        {
+                            int c = CompareForSort(k[x][j], k[y][j]);
+                            if (c != 0) return q.OrderDesc[j] ? -c : c;
+                        }
+                        return x.CompareTo(y);
+                    });
+                    envs = idx.Select(j => envs[j]).ToList();
+                }
+                if (q.Top != null) envs = envs.Take((int)SqlType.ToClr(Eval(q.Top, null), typeof(int))).ToList();
                 foreach (Env e in envs)
                 {
                     foreach (Node i in items) SetVariable((string)i.Value, Eval(i.Args[0], e));
