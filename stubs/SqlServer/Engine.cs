@@ -578,17 +578,7 @@ namespace SqlServerStandIn
                 if (q.OrderBy.Count > 0)
                 {
                     List<object[]> k = envs.Select(e => q.OrderBy.Select(o => Eval(o, e)).ToArray()).ToList();
-                    List<int> idx = Enumerable.Range(0, envs.Count).ToList();
-                    idx.Sort((x, y) =>
-                    {
-                        for (int j = 0; j < q.OrderBy.Count; j++)
-                        {
-                            int c = CompareForSort(k[x][j], k[y][j]);
-                            if (c != 0) return q.OrderDesc[j] ? -c : c;
-                        }
-                        return x.CompareTo(y);
-                    });
-                    envs = idx.Select(j => envs[j]).ToList();
+                    envs = SortOrder(k, q.OrderDesc).Select(j => envs[j]).ToList();
                 }
                 if (q.Top != null) envs = envs.Take((int)SqlType.ToClr(Eval(q.Top, null), typeof(int))).ToList();
                 foreach (Env e in envs)
@@ -610,17 +600,7 @@ namespace SqlServerStandIn
             }
             if (q.OrderBy.Count > 0)
             {
-                List<int> idx = Enumerable.Range(0, rs.Rows.Count).ToList();
-                idx.Sort((a, b) =>
-                {
-                    for (int k = 0; k < q.OrderBy.Count; k++)
-                    {
-                        int c = CompareForSort(keys[a][k], keys[b][k]);
-                        if (c != 0) return q.OrderDesc[k] ? -c : c;
-                    }
-                    return a.CompareTo(b);
-                });
-                rs.Rows = idx.Select(k => rs.Rows[k]).ToList();
+                rs.Rows = SortOrder(keys, q.OrderDesc).Select(k => rs.Rows[k]).ToList();
             }
             if (q.Distinct)
             {
@@ -645,6 +625,24 @@ namespace SqlServerStandIn
             }
             m_rowCount = rs.Rows.Count;
             return rs;
+        }
+
+        /// <summary>
+        /// Порядок строк по ключам сортировки (устойчивый)
+        /// </summary>
+        private static List<int> SortOrder(List<object[]> keys, List<bool> desc)
+        {
+            List<int> idx = Enumerable.Range(0, keys.Count).ToList();
+            idx.Sort((a, b) =>
+            {
+                for (int k = 0; k < desc.Count; k++)
+                {
+                    int c = CompareForSort(keys[a][k], keys[b][k]);
+                    if (c != 0) return desc[k] ? -c : c;
+                }
+                return a.CompareTo(b);
+            });
+            return idx;
         }
 
         private object OrderKey(Node o, Env e, ResultSet rs, object[] row)
