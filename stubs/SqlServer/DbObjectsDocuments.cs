@@ -55,7 +55,12 @@ namespace SqlServerStandIn
         {
             ResultSet tables = e.Query("select CHILD_TABLE, PARENT_TABLE, PARENT_FIELD, CHILD_FIELD, KEY_FIELD, TABLE_TYPE, SOURCE_TABLE " +
                                        "from doc_tables where OBJ_CODE = @c order by ORDER_NUMBER", "@c", objCode);
-            if (tables.Rows.Count == 0) throw Fail(string.Format("Объект {0} не найден или не имеет таблиц значений", objCode));
+            if (tables.Rows.Count > 0) return tables;
+            // Справочник без описания таблиц: одна таблица hdr - источник списка, ключ - CLOSE_CODE
+            string source = Prop(e, objCode, "LIST_SOURCE");
+            if (source == null) throw Fail(string.Format("Объект {0} не найден или не имеет таблиц значений", objCode));
+            string key = Prop(e, objCode, "CLOSE_CODE") ?? "LINK";
+            tables.Rows.Add(new object[] { "hdr", null, null, key, key, 0, source });
             return tables;
         }
 
@@ -66,8 +71,9 @@ namespace SqlServerStandIn
         {
             string code = a.Str("@cObjCode", 0);
             ResultSet tables = DocTables(e, code);
-            ResultSet alias = e.Query("select CHILD_TABLE, PARENT_TABLE, PARENT_FIELD, CHILD_FIELD, KEY_FIELD, TABLE_TYPE from doc_tables " +
-                                      "where OBJ_CODE = @c order by ORDER_NUMBER", "@c", code);
+            ResultSet alias = new ResultSet();
+            for (int i = 0; i < 6; i++) alias.AddColumn(tables.Names[i], tables.Types[i]);
+            alias.Rows.AddRange(tables.Rows.Select(r => r.Take(6).ToArray()));
             e.Output.Add(alias);
             bool initial = (a.Int("@nInitial", 2) ?? 0) == 1;
             string filter = initial ? " in " + InList(a.Links("@cLinks", 3)) : " = @l";
@@ -87,6 +93,7 @@ namespace SqlServerStandIn
             ResultSet hdr = TempRows(e, "#" + hdrDef[0]);
             if (hdr == null) throw Fail(string.Format("Нет данных документа: временная таблица #{0} не создана", hdrDef[0]));
             DataTable target = e.Store.Table((string)hdrDef[6]);
+            if (target == null) throw Fail(string.Format("Записи объекта {0} только для чтения", code));
             string key = (string)hdrDef[4];
             object objectId = ObjectId(e, code);
             object lastLink = null;
