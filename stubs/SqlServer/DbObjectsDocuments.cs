@@ -17,7 +17,7 @@ namespace SqlServerStandIn
             Procedures["save_document"] = (e, a) =>
             {
                 object[] r = SaveDocument(e, a.Str("@cObjCode", 0), (a.Int("@nPassSoftControl", 1) ?? 0) == 1, (a.Int("@nSkipControl", 2) ?? 0) == 1);
-                e.Output.Add(e.Query("select @link as link, @state as state, @error as error_message, @html as html",
+                e.Output.Add(e.Query("select convert(int, @link) as link, @state as state, convert(varchar(8000), @error) as error_message, convert(varchar(max), @html) as html",
                     "@link", r[0], "@state", r[1], "@error", r[2], "@html", r[3]));
             };
             Procedures["save_exec_doc"] = SaveExecDoc;
@@ -152,6 +152,7 @@ namespace SqlServerStandIn
                     if (target.Columns.Contains(n) && !n.Equals(key, StringComparison.OrdinalIgnoreCase) && !n.Equals("object", StringComparison.OrdinalIgnoreCase)) SetValue(target_row, n, row[i]);
                 }
                 if (target.Columns.Contains("upd")) target_row["upd"] = DateTime.Now;
+                if (target.Columns.Contains("stamp")) target_row["stamp"] = NextStamp(e);
                 if (target.Columns.Contains("number") && target_row["number"] is DBNull)
                 {
                     int next = RowsWhere(target, "object", objectId).Select(r => { int n; return int.TryParse(r["number"].ToString(), out n) ? n : 0; }).DefaultIfEmpty(0).Max() + 1;
@@ -188,6 +189,20 @@ namespace SqlServerStandIn
             string html = remarks.Count == 0 ? null
                 : "<html><body><h3>Результаты контроля документа</h3><ul>" + string.Concat(remarks.Select(r => "<li>" + Html(r) + "</li>")) + "</ul></body></html>";
             return new[] { state == 2 ? null : lastLink, state, message, html };
+        }
+
+        /// <summary>
+        /// Следующая версия справочных данных: больше всех версий записей и удалений
+        /// </summary>
+        private static long NextStamp(Engine e)
+        {
+            long max = 0;
+            foreach (DataTable t in e.Store.Data.Tables)
+            {
+                if (!t.Columns.Contains("stamp")) continue;
+                foreach (DataRow r in t.Rows) if (!(r["stamp"] is DBNull)) max = Math.Max(max, Convert.ToInt64(r["stamp"]));
+            }
+            return max + 1;
         }
 
         /// <summary>
@@ -242,7 +257,12 @@ namespace SqlServerStandIn
                 DataTable detail = e.Store.Table((string)t[6]);
                 foreach (DataRow d in RowsWhere(detail, (string)t[3], link)) detail.Rows.Remove(d);
             }
+            long stamp = NextStamp(e);
             hdr.Rows.Remove(row);
+            if (hdr.Columns.Contains("stamp"))
+            {
+                e.Execute("insert into sys_deleted (DICT_CODE, record, stamp) values (@c, @l, @s)", "@c", code, "@l", link, "@s", stamp);
+            }
             e.Execute("delete from doc_signs where link = @l delete from doc_signatures where link = @l", "@l", link);
             if (hdr.TableName != "doc_primary") e.Execute("delete from doc_primary where doc_link = @l", "@l", link);
         }
