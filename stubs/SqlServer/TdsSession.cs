@@ -73,6 +73,11 @@ namespace SqlServerStandIn
             catch (ObjectDisposedException)
             {
             }
+            catch (Exception e)
+            {
+                // Нарушение протокола клиентом закрывает только его соединение
+                Console.Error.WriteLine(e);
+            }
             finally
             {
                 m_client.Close();
