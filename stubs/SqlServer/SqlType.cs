@@ -134,6 +134,7 @@ namespace SqlServerStandIn
                     if (type == typeof(byte[])) return System.Text.Encoding.GetEncoding(1251).GetBytes(s);
                     if (type == typeof(int) || type == typeof(long) || type == typeof(short) || type == typeof(byte))
                     {
+                        if (s.Length == 0) return Convert.ChangeType(0, type);
                         return Convert.ChangeType(long.Parse(s, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture), type);
                     }
                     return Convert.ChangeType(decimal.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture), type, CultureInfo.InvariantCulture);
