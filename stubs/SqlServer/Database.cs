@@ -1,6 +1,7 @@
 // Stand-in for Microsoft SQL Server: the product's database, held in memory from a DataSet XML file.
 using System;
 using System.Data;
+using System.IO;
 
 namespace SqlServerStandIn
 {
@@ -21,6 +22,10 @@ namespace SqlServerStandIn
         {
             Data = new DataSet();
             Data.ReadXml(file, XmlReadMode.ReadSchema);
+            // Дополнительные файлы данных database_*.xml рядом с основным дополняют тот же набор
+            string[] extra = Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(file)), "database_*.xml");
+            Array.Sort(extra, StringComparer.Ordinal);
+            foreach (string part in extra) Data.ReadXml(part, XmlReadMode.ReadSchema);
             Data.AcceptChanges();
         }
 

@@ -20,6 +20,7 @@ namespace SqlServerStandIn
             RegisterMetadata();
             RegisterDocuments();
             RegisterServices();
+            RegisterReports();
         }
 
         #region Общие помощники
