@@ -338,6 +338,11 @@ namespace SqlServerStandIn
                 {
                     doc = RowsWhere(target, "link", existing).First();
                     message = "заменён";
+                    if (target.Columns.Contains("STATE") && s_lockedStates.Contains(doc["STATE"].ToString()))
+                    {
+                        message = string.Format("не заменён: документ в состоянии «{0}»", doc["STATE"]);
+                        doc = null;
+                    }
                 }
                 else if (state == 1) message += ", не загружен";
                 if (doc != null)

@@ -130,8 +130,10 @@ namespace SqlServerStandIn
                 }
                 else if (Convert.ToInt32(r[5]) == 4)
                 {
-                    ResultSet fmt = e.Query("select TEMPLATE from set_fmt where DOC_CODE = @d and PROP_CODE = @p and (USER_ID is null or USER_ID = @u) order by USER_ID desc", key);
+                    ResultSet fmt = e.Query("select TEMPLATE, USER_ID from set_fmt where DOC_CODE = @d and PROP_CODE = @p and (USER_ID is null or USER_ID = @u) order by USER_ID desc", key);
                     r[2] = fmt.Rows.Count == 0 ? null : fmt.Rows[0][0];
+                    r[3] = fmt.Rows.Count > 0 && fmt.Rows[0][1] != null;
+                    r[4] = e.Query("select count(*) from set_fmt where DOC_CODE = @d and PROP_CODE = @p and USER_ID in " + InList(users), key).Rows[0][0];
                 }
             }
             rs.Names.RemoveAt(5);
