@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.IO;
 using VALSANO.Web.SmartBudget.KSPrimary;
-using VALSANO.Web.SmartBudget.InterResources;
 using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;

@@ -1,0 +1,240 @@
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.IO;
+using System.Windows.Forms;
+using KSCommon.Services;
+using VALSANO.Web.SmartBudget.Interfaces;
+using VALSANO.Web.SmartBudget.KSBase;
+using VALSANO.Web.SmartBudget.KSPrimary;
+
+namespace VALSANO.Web.SmartBudget.KSCommon
+{
+    /// <summary>
+    /// Загрузчик управляемых объектов: из файлового кэша, если загрузка не принудительная,
+    /// иначе с веб-сервиса с записью в кэш; без связи с сервером - только из кэша
+    /// </summary>
+    public class ObjectManager
+    {
+        #region Fields
+
+        /// <summary>
+        /// Клиент работает с сервером (иначе - только с кэшем)
+        /// </summary>
+        public static bool IsOnline = true;
+
+        /// <summary>
+        /// Состояние менеджера
+        /// </summary>
+        public static ObjectManagerState State;
+
+        private readonly IManagableObject m_managedObject;
+
+        #endregion
+
+        #region Events
+
+        /// <summary>
+        /// Объект загружен (GetManagedAsync)
+        /// </summary>
+        public event ObjectLoadedHandler ObjectRecieved;
+
+        #endregion
+
+        #region Constructors
+
+        private ObjectManager(IManagableObject managedObject)
+        {
+            m_managedObject = managedObject;
+        }
+
+        #endregion
+
+        #region Properties
+
+        /// <summary>
+        /// Загружаемый объект
+        /// </summary>
+        public IManagableObject ManagedObject
+        {
+            get { return m_managedObject; }
+        }
+
+        #endregion
+
+        #region Public
+
+        /// <summary>
+        /// Менеджер для объекта; null - объект загрузить нельзя
+        /// (нет параметров, либо нет связи с сервером и нет кэша)
+        /// </summary>
+        public static ObjectManager PrepareManager(IManagableObject managable)
+        {
+            if (managable == null || managable.ManagerParams == null)
+            {
+                ClientLogger.Error("Менеджер объектов: не задан объект или параметры его загрузки");
+                return null;
+            }
+            if (!IsOnline && !IsCached(managable.ManagerParams))
+            {
+                ClientLogger.Warn(string.Format("Автономный режим: объект отсутствует в кэше [{0}]", managable.ManagerParams.fileName));
+                managable.ManagerParams.Result = ServiceWrapper.GetResultObject(null, false,
+                    "Данные отсутствуют в локальном кэше, а связи с сервером нет.", string.Empty);
+                return null;
+            }
+            return new ObjectManager(managable);
+        }
+
+        /// <summary>
+        /// Синхронная загрузка объекта; null - объект не получен (причина в ManagerParams.Result)
+        /// </summary>
+        public object GetManagedObject()
+        {
+            ObjectManagerParams managerParams = m_managedObject.ManagerParams;
+            managerParams.Result = null;
+
+            bool fromCache = IsCached(managerParams) && (!managerParams.isDownloadForced || !IsOnline);
+            if (fromCache)
+            {
+                object cached = null;
+                try
+                {
+                    cached = m_managedObject.GetFromFileCache();
+                }
+                catch (Exception e)
+                {
+                    ClientLogger.Error(string.Format("Ошибка загрузки объекта из кэша [{0}]", managerParams.fileName), e);
+                    managerParams.Result = ServiceWrapper.GetResultObject(null, e);
+                }
+                if (cached != null || !IsOnline)
+                {
+                    return cached;
+                }
+            }
+
+            return GetFromService(managerParams);
+        }
+
+        /// <summary>
+        /// Асинхронная загрузка; по окончании - событие ObjectRecieved
+        /// в потоке, запустившем загрузку
+        /// </summary>
+        public void GetManagedAsync()
+        {
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.DoWork += delegate(object sender, DoWorkEventArgs e) { e.Result = GetManagedObject(); };
+            worker.RunWorkerCompleted += delegate(object sender, RunWorkerCompletedEventArgs e)
+            {
+                object data = null;
+                if (e.Error != null)
+                {
+                    ClientLogger.Error("Ошибка асинхронной загрузки объекта", e.Error);
+                    m_managedObject.ManagerParams.Result = ServiceWrapper.GetResultObject(null, e.Error);
+                }
+                else
+                {
+                    data = e.Result;
+                }
+                if (ObjectRecieved != null)
+                {
+                    ObjectRecieved(m_managedObject, data);
+                }
+            };
+            worker.RunWorkerAsync();
+        }
+
+        /// <summary>
+        /// Загрузка с модальным окном ожидания (текст - ManagerParams.ProgressMessage)
+        /// </summary>
+        public void GetManagedWithProgress()
+        {
+            using (Form progress = CreateProgressForm(m_managedObject.ManagerParams.ProgressMessage))
+            {
+                BackgroundWorker worker = new BackgroundWorker();
+                worker.DoWork += delegate(object sender, DoWorkEventArgs e) { e.Result = GetManagedObject(); };
+                worker.RunWorkerCompleted += delegate(object sender, RunWorkerCompletedEventArgs e)
+                {
+                    if (e.Error != null)
+                    {
+                        ClientLogger.Error("Ошибка загрузки объекта", e.Error);
+                        m_managedObject.ManagerParams.Result = ServiceWrapper.GetResultObject(null, e.Error);
+                    }
+                    progress.Close();
+                };
+                progress.Shown += delegate { worker.RunWorkerAsync(); };
+                progress.ShowDialog();
+            }
+        }
+
+        #endregion
+
+        #region Private
+
+        private static bool IsCached(ObjectManagerParams managerParams)
+        {
+            return !string.IsNullOrEmpty(managerParams.fileName) && File.Exists(managerParams.fileName);
+        }
+
+        /// <summary>
+        /// Загрузка с веб-сервиса и запись полученного объекта в кэш
+        /// </summary>
+        private object GetFromService(ObjectManagerParams managerParams)
+        {
+            ServerGetResult serviceResult = ServiceWrapper.GetService(managerParams.connectionString);
+            if (!serviceResult.Success)
+            {
+                managerParams.Result = serviceResult;
+                return null;
+            }
+
+            object data;
+            try
+            {
+                data = m_managedObject.GetFromWebService(serviceResult.Service);
+            }
+            catch (Exception e)
+            {
+                ClientLogger.Error("Ошибка загрузки объекта с веб-сервиса", e);
+                managerParams.Result = ServiceWrapper.GetResultObject(null, e);
+                return null;
+            }
+
+            if (data != null && managerParams.isCacheable && !string.IsNullOrEmpty(managerParams.fileName))
+            {
+                try
+                {
+                    ObjectSerializer.Serialize(managerParams.fileName, data);
+                }
+                catch (Exception e)
+                {
+                    ClientLogger.Error(string.Format("Ошибка записи объекта в кэш [{0}]", managerParams.fileName), e);
+                }
+            }
+            return data;
+        }
+
+        private static Form CreateProgressForm(string message)
+        {
+            Form form = new Form();
+            form.Text = "Загрузка";
+            form.FormBorderStyle = FormBorderStyle.FixedDialog;
+            form.StartPosition = FormStartPosition.CenterScreen;
+            form.ControlBox = false;
+            form.ShowInTaskbar = false;
+            form.ClientSize = new Size(320, 70);
+
+            Label label = new Label();
+            label.Text = string.IsNullOrEmpty(message) ? "Получение данных..." : message;
+            label.SetBounds(10, 10, 300, 20);
+            form.Controls.Add(label);
+
+            ProgressBar bar = new ProgressBar();
+            bar.Style = ProgressBarStyle.Marquee;
+            bar.SetBounds(10, 38, 300, 20);
+            form.Controls.Add(bar);
+            return form;
+        }
+
+        #endregion
+    }
+}

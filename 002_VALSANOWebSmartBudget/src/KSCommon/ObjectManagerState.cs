@@ -1,0 +1,11 @@
+namespace VALSANO.Web.SmartBudget.KSCommon
+{
+    /// <summary>
+    /// Состояние менеджера объектов
+    /// </summary>
+    public enum ObjectManagerState
+    {
+        IDLE,
+        WORK
+    }
+}
