@@ -867,7 +867,7 @@ namespace VALSANO.Web.SmartBudget.Forms
         fe.Show();
       }
       else
-        if (result == OperationResult.Failure)
+        if (result == OperationResult.Error)
           MessageBox.Show("Ошибка копирования документа с сервера", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
     }
 
@@ -931,7 +931,7 @@ namespace VALSANO.Web.SmartBudget.Forms
     {
       if (result != OperationResult.Success)
       {
-        if (result == OperationResult.Cancelled)
+        if (result == OperationResult.Canceled)
           ClientLogger.Debug("Документ в черновики скопирован не был. Отменено пользователем");
         else
         {

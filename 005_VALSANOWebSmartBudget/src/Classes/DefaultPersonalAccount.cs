@@ -251,11 +251,11 @@ namespace VALSANO.Web.SmartBudget.Classes
 
             if (result)
             {
-                OnSaved(OperationResult.SUCCESS);
+                OnSaved(OperationResult.Success);
             }
             else
             {
-                OnSaved(OperationResult.FAILED);
+                OnSaved(OperationResult.Error);
             }
         }
 

@@ -429,7 +429,7 @@ namespace VALSANO.Web.SmartBudget.Classes
         /// <summary>
         /// Информация о том откуда был получен словарь
         /// </summary>
-        private LoadedFrom m_loadedFrom = LoadedFrom.NONE;
+        private LoadedFrom m_loadedFrom = LoadedFrom.None;
         public string[] SelectFormat
         {
             get { return m_selectFormat; }
@@ -1487,7 +1487,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             var manager = ObjectManager.PrepareManager(this);
             if (manager == null)
             {
-                OnUpdated(OperationResult.EXCEPTION);
+                OnUpdated(OperationResult.Error);
                 return;
             }
             ObjectManager.State = ObjectManagerState.WORK;
@@ -1501,8 +1501,8 @@ namespace VALSANO.Web.SmartBudget.Classes
             m_managerParams.isDownloadForced = false;
             // Success requires data that actually came from the server. A fallback to the cache
             // counts as failure.
-            var result = (sender != null && RecievedFrom == LoadedFrom.Server) ? OperationResult.OK : OperationResult.ERROR;
-            if (result != OperationResult.OK)
+            var result = (sender != null && RecievedFrom == LoadedFrom.Server) ? OperationResult.Success : OperationResult.Error;
+            if (result != OperationResult.Success)
             {
                 m_dictionaryStatus = DictionaryStatus.NotInitialized;
                 ClientLogger.Error(string.Format("Не удалось обновить справочник [{0}] с сервера", m_dictionaryCode));
@@ -1519,13 +1519,13 @@ namespace VALSANO.Web.SmartBudget.Classes
                 if (schema == null)
                 {
                     ClientLogger.Error("Не удалось подготовить схему документа");
-                    OnUpdated(OperationResult.ERROR);
+                    OnUpdated(OperationResult.Error);
                     return;
                 }
                 var manager = ObjectManager.PrepareManager(schema);
                 if (manager == null)
                 {
-                    OnUpdated(OperationResult.EXCEPTION);
+                    OnUpdated(OperationResult.Error);
                     return;
                 }
                 manager.ObjectRecieved += DocumentSchemaUpdated;
@@ -1534,7 +1534,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             else
             {
                 EndUpdate();
-                OnUpdated(OperationResult.OK);
+                OnUpdated(OperationResult.Success);
             }
 
         }
@@ -1549,13 +1549,13 @@ namespace VALSANO.Web.SmartBudget.Classes
             if (data == null || schema == null)
             {
                 ClientLogger.Error(String.Format("Ошибка обновления справочника [{0}] с сервера. Не удалось обновить схему документа {1}", m_dictionaryCode, m_control.DocumentControls.Document.Schema.ObjectProperties.Code));
-                OnUpdated(OperationResult.ERROR);
+                OnUpdated(OperationResult.Error);
                 return;
             }
             // Settings are refreshed before EndUpdate, so the refilter uses the new values.
             m_control.DocumentControls.Document.Schema.SettingsCollection.Refresh(schema.SettingsCollection);
             EndUpdate();
-            OnUpdated(OperationResult.OK);
+            OnUpdated(OperationResult.Success);
         }
 
         private void EndUpdate()

@@ -1373,7 +1373,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             if (loader == null)
             {
                 ClientLogger.Debug("Загрузка документа отменена пользователем");
-                OnLoaded(OperationResult.Cancel);       //отменяем загрузку, т.к. пользователь не дал разрешения загружать документ
+                OnLoaded(OperationResult.Canceled);       //отменяем загрузку, т.к. пользователь не дал разрешения загружать документ
                 return;
             }
             loader.ObjectRecieved += BwLoadFromServer_RunWorkerCompleted;

@@ -461,7 +461,7 @@ namespace VALSANO.Web.SmartBudget.Forms
                 {
                     // No manager means the stage is treated as canceled, so the dialog closes
                     // without an error message.
-                    m_operationResult = OperationResult.OPERATION_CANCELED;
+                    m_operationResult = OperationResult.Canceled;
                     e.Result = null;
                     return;
                 }
@@ -496,7 +496,7 @@ namespace VALSANO.Web.SmartBudget.Forms
             // these close the dialog.
             if (e.Result == null || e.Error != null)
             {
-                if (m_operationResult != OperationResult.OPERATION_CANCELED)
+                if (m_operationResult != OperationResult.Canceled)
                 {
                     ClientLogger.Error("Невозможно отобразить форму счета бюджета e.Result == null");
                     MessageBox.Show("Ошибка получения данных счета бюджета", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);

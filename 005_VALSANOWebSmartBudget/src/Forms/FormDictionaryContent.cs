@@ -1456,12 +1456,12 @@ namespace VALSANO.Web.SmartBudget.Forms
 			SetEditButtonsEnabled(m_dictionary.LocalDictionarySupported);
 			// Only success reloads the grid. Failure shows a warning, and any other result changes
 			// nothing.
-			if(result==OperationResult.Succeess)
+			if(result==OperationResult.Success)
 			{
 				ShowData();
 				return;
 			}
-			if(result==OperationResult.Failed)
+			if(result==OperationResult.Error)
 			{
 				MessageBox.Show("Не удалось обновить справочник с сервера", "Внимание", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 			}

@@ -338,7 +338,7 @@ namespace VALSANO.Web.SmartBudget.KSCommon {
             global::KSCommon.Services.ServerResult result = e.Result as global::KSCommon.Services.ServerResult;
 
             if( CommonUtils.ShowErrMsg( result, "Ошибка сохранение лицевого счета по умолчанию. " ) ) {
-                OnSaved( OperationResult.Fail );
+                OnSaved( OperationResult.Error );
             }
             else {
                 OnSaved( OperationResult.Success );
