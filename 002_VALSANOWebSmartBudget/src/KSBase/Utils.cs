@@ -97,6 +97,8 @@ namespace VALSANO.Web.SmartBudget.KSBase
                 }
                 else if (c == '\'' || c == '"')
                 {
+                    if (!quoted && current.ToString().Trim().Length == 0)
+                        current.Length = 0;
                     quote = c;
                     quoted = true;
                 }
