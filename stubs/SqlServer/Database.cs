@@ -22,10 +22,14 @@ namespace SqlServerStandIn
         {
             Data = new DataSet();
             Data.ReadXml(file, XmlReadMode.ReadSchema);
-            // Дополнительные файлы данных database_*.xml рядом с основным дополняют тот же набор
-            string[] extra = Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(file)), "database_*.xml");
-            Array.Sort(extra, StringComparer.Ordinal);
-            foreach (string part in extra) Data.ReadXml(part, XmlReadMode.ReadSchema);
+            // Дополнительные файлы данных database_*.xml рядом с основным читаются в тот же набор
+            string folder = Path.GetDirectoryName(Path.GetFullPath(file));
+            foreach (string extra in Directory.GetFiles(folder, "database_*.xml"))
+            {
+                DataSet part = new DataSet();
+                part.ReadXml(extra, XmlReadMode.ReadSchema);
+                Data.Merge(part, false, MissingSchemaAction.Add);
+            }
             Data.AcceptChanges();
         }
 
