@@ -39,8 +39,7 @@ namespace SqlServerStandIn
             };
             Procedures["get_report_group"] = (e, a) =>
             {
-                string code = a.Str("@cRepNum", 1);
-                if (string.IsNullOrWhiteSpace(code)) code = (string)Report(e, a.Int("@nLink", 0), null)[1];
+                string code = a.Int("@nLink", 0) == null ? a.Str("@cRepNum", 1) : (string)Report(e, a.Int("@nLink", 0), a.Str("@cRepNum", 1))[1];
                 int? parent = a.Int("@nParent", 2);
                 e.Output.Add(e.Query("select link, code, name, parent from rep_groups where rep_code = @r and " +
                                      (parent == null ? "parent is null" : "parent = @p") + " order by link", "@r", code, "@p", parent));
