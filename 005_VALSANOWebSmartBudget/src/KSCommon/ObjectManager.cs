@@ -1,9 +1,8 @@
 using System;
 using System.ComponentModel;
-using System.Drawing;
 using System.IO;
-using System.Windows.Forms;
 using KSCommon.Services;
+using VALSANO.Web.SmartBudget.Forms;
 using VALSANO.Web.SmartBudget.Interfaces;
 using VALSANO.Web.SmartBudget.KSBase;
 using VALSANO.Web.SmartBudget.KSPrimary;
@@ -148,7 +147,7 @@ namespace VALSANO.Web.SmartBudget.KSCommon
         /// </summary>
         public void GetManagedWithProgress()
         {
-            using (Form progress = CreateProgressForm(m_managedObject.ManagerParams.ProgressMessage))
+            using (FormMessage progress = new FormMessage("Загрузка", m_managedObject.ManagerParams.ProgressMessage ?? "Получение данных..."))
             {
                 BackgroundWorker worker = new BackgroundWorker();
                 worker.DoWork += delegate(object sender, DoWorkEventArgs e) { e.Result = GetManagedObject(); };
@@ -211,28 +210,6 @@ namespace VALSANO.Web.SmartBudget.KSCommon
                 }
             }
             return data;
-        }
-
-        private static Form CreateProgressForm(string message)
-        {
-            Form form = new Form();
-            form.Text = "Загрузка";
-            form.FormBorderStyle = FormBorderStyle.FixedDialog;
-            form.StartPosition = FormStartPosition.CenterScreen;
-            form.ControlBox = false;
-            form.ShowInTaskbar = false;
-            form.ClientSize = new Size(320, 70);
-
-            Label label = new Label();
-            label.Text = string.IsNullOrEmpty(message) ? "Получение данных..." : message;
-            label.SetBounds(10, 10, 300, 20);
-            form.Controls.Add(label);
-
-            ProgressBar bar = new ProgressBar();
-            bar.Style = ProgressBarStyle.Marquee;
-            bar.SetBounds(10, 38, 300, 20);
-            form.Controls.Add(bar);
-            return form;
         }
 
         #endregion
