@@ -174,6 +174,11 @@ namespace VALSANO.Web.SmartBudget.KSCommon
             return !string.IsNullOrEmpty(managerParams.fileName) && File.Exists(managerParams.fileName);
         }
 
+        private static DateTime CacheTime(ObjectManagerParams managerParams)
+        {
+            return IsCached(managerParams) ? File.GetLastWriteTimeUtc(managerParams.fileName) : DateTime.MinValue;
+        }
+
         /// <summary>
         /// Загрузка с веб-сервиса и запись полученного объекта в кэш
         /// </summary>
@@ -186,6 +191,7 @@ namespace VALSANO.Web.SmartBudget.KSCommon
                 return null;
             }
 
+            DateTime cacheTime = CacheTime(managerParams);
             object data;
             try
             {
@@ -198,7 +204,9 @@ namespace VALSANO.Web.SmartBudget.KSCommon
                 return null;
             }
 
-            if (data != null && managerParams.isCacheable && !string.IsNullOrEmpty(managerParams.fileName))
+            // объект, сам записавший свой кэш (справочник), кэш не перезаписывает
+            if (data != null && managerParams.isCacheable && !string.IsNullOrEmpty(managerParams.fileName)
+                && CacheTime(managerParams) == cacheTime)
             {
                 try
                 {
