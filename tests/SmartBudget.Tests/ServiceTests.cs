@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Linq;
 using System.Data.SqlClient;
+using System.Text;
+using VALSANO.Web.SmartBudget.KSBase;
 using KSCommon.EntityClasses;
 using KSCommon.Services;
 using Xunit;
@@ -39,6 +43,12 @@ namespace SmartBudget.Tests
         private string ConnectionString()
         {
             return ConnectionString("budget", m_servers.SqlPort);
+        }
+
+        private static T Unpack<T>(ServerQueryResult result)
+        {
+            Assert.True(result.Success, result.UserMessage + " / " + result.LogMessage);
+            return Utils.UnPackData<T>((byte[])result.Data);
         }
 
         #region Соединение
@@ -89,6 +99,66 @@ namespace SmartBudget.Tests
                 Assert.False(result.Success, call.Key);
                 Assert.True((result.UserMessage + result.LogMessage).Contains("Login failed"), call.Key + ": " + result.UserMessage + " / " + result.LogMessage);
             }
+        }
+
+        #endregion
+
+        #region SQL, состояние, навигатор, панели, даты, версия, счёт
+
+        [Fact]
+        public void ClientSqlIsRunAsItComesAndStateIsReadBack()
+        {
+            KSSmartService service = Service();
+
+            Assert.True(service.ExecuteNonQuery(ConnectionString(), "insert into s_note (LINK, NOTE, stamp) values (901, N'Возврат займа', 901)").Success);
+            DataSet notes = Unpack<DataSet>(service.ExecutePackedDataSet(ConnectionString(), "select NOTE from s_note where LINK = 901"));
+            DataSet state = Unpack<DataSet>(service.GetState(ConnectionString(), "select BANK_SNAME from s_bank where CBANK = '044525187'"));
+
+            Assert.Equal("Возврат займа", notes.Tables[0].Rows[0]["NOTE"]);
+            Assert.Equal("ВТБ", state.Tables[0].Rows[0]["BANK_SNAME"]);
+        }
+
+        [Fact]
+        public void NavigatorDatesVersionAndDefaultAccountComeFromData()
+        {
+            KSSmartService service = Service();
+            const string period = "current_20261215$begin_20261201$end_20261231$cded_1$list_0#За месяц#За период";
+
+            DataTable navigator = Unpack<DataTable>(service.GetNavigatorTree(ConnectionString()));
+            Assert.True(service.SetDateTime(ConnectionString(), period).Success);
+            ServerQueryResult dates = service.GetDates(ConnectionString());
+            ServerQueryResult version = service.GetBksVersion(ConnectionString());
+            ServerQueryResult account = service.GetDefaultAccount(ConnectionString());
+
+            Assert.Equal(12, navigator.Rows.Count);
+            Assert.Equal("Платёжные поручения", navigator.Select("LINK = 101")[0]["NAME"]);
+            Assert.Equal(period, Encoding.Unicode.GetString(Zipper.Decompress((byte[])dates.Data)).TrimEnd('\0'));
+            Assert.Equal("2.4.1", version.Data);
+            Assert.Equal(new[] { "1", "03123001001" }, ((string[])account.Data).Take(2));
+        }
+
+        [Fact]
+        public void ToolbarWithNavigatorLinkAddsButtonsOfThatVariant()
+        {
+            KSSmartService service = Service();
+
+            DataSet plain = Unpack<DataSet>(service.GetToolbar(ConnectionString(), "DOCUMENTS_0401002", "1", "16", null));
+            DataSet linked = Unpack<DataSet>(service.GetToolbar(ConnectionString(), "DOCUMENTS_0401002", "1", "16", "101"));
+
+            Assert.Contains("Создать", Titles(plain));
+            Assert.DoesNotContain("Передать на сервер", Titles(plain));
+            Assert.Contains("Передать на сервер", Titles(linked));
+            Assert.True(linked.Tables[0].Rows.Count > plain.Tables[0].Rows.Count);
+        }
+
+        private static List<string> Titles(DataSet toolbar)
+        {
+            List<string> titles = new List<string>();
+            foreach (DataRow row in toolbar.Tables[0].Rows)
+            {
+                titles.Add(row["title"].ToString());
+            }
+            return titles;
         }
 
         #endregion
