@@ -162,5 +162,64 @@ namespace SmartBudget.Tests
         }
 
         #endregion
+
+        #region Документы
+
+        private const string PaymentOrder = "DOCUMENTS_0401002";
+
+        /// <summary>
+        /// Скрипт сохранения в том виде, что пишет клиент: временные таблицы документа, значения параметрами.
+        /// </summary>
+        private static string SaveScript(decimal summa, decimal linesSumma)
+        {
+            return "create table #hdr ([link] int, [DATE] datetime, [ACCOUNT] int, [CORR_NAME] varchar(160), [SUMMA] money, [NOTE1] varchar(210)) " +
+                   "exec sp_executesql N'insert into #hdr ([link], [DATE], [ACCOUNT], [CORR_NAME], [SUMMA], [NOTE1]) values (@p0, @p1, @p2, @p3, @p4, @p5)', " +
+                   "N'@p0 int, @p1 datetime, @p2 int, @p3 varchar(160), @p4 money, @p5 varchar(210)', " +
+                   "@p0 = 0, @p1 = '20261210', @p2 = 1, @p3 = N'ООО \"Ремстрой\"', @p4 = " + summa + ", @p5 = N'Оплата по счёту № 77' " +
+                   "create table #bk ([link] int, [dep] varchar(3), [div] varchar(4), [tgt] varchar(10), [exp] varchar(3), [item] varchar(3), [SUMMA] money) " +
+                   "exec sp_executesql N'insert into #bk ([link], [dep], [div], [tgt], [exp], [item], [SUMMA]) values (@p0, @p1, @p2, @p3, @p4, @p5, @p6)', " +
+                   "N'@p0 int, @p1 varchar(3), @p2 varchar(4), @p3 varchar(10), @p4 varchar(3), @p5 varchar(3), @p6 money', " +
+                   "@p0 = 0, @p1 = '901', @p2 = '0113', @p3 = '9900000000', @p4 = '244', @p5 = '225', @p6 = " + linesSumma;
+        }
+
+        [Fact]
+        public void SavedDocumentIsReadBackListedAndDeleted()
+        {
+            KSSmartService service = Service();
+            string list = "select h.link, h.NOTE1 from doc_hdr h where h.object = dbo.obj_id('DOCUMENTS_0401002')";
+
+            SaveDocumentResult saved = service.SaveDocument(ConnectionString(), PaymentOrder, SaveScript(2500, 2500), false, false);
+            Assert.Null(saved.ErrorText);
+            Assert.Equal(0, saved.ControlDocumentResult.State);
+            DataSet values = Unpack<DataSet>(service.GetDocumentValues(ConnectionString(), PaymentOrder, saved.Link, false, null));
+            DataSet listed = Unpack<DataSet>(service.GetDocumentsList(ConnectionString(), list));
+            ServerQueryResult deleted = service.DeleteDocument(ConnectionString(), "10", saved.Link, "exec DELETE_DOCUMENT @nObject, @nLink");
+            DataSet after = Unpack<DataSet>(service.GetDocumentsList(ConnectionString(), list));
+
+            DataTable header = values.Tables.Cast<DataTable>().First(t => t.Columns.Contains("NOTE1"));
+            DataTable lines = values.Tables.Cast<DataTable>().First(t => t.Columns.Contains("row_id"));
+            Assert.Equal("Оплата по счёту № 77", header.Rows[0]["NOTE1"]);
+            Assert.Equal(2500m, Convert.ToDecimal(lines.Rows[0]["SUMMA"]));
+            Assert.Equal("Оплата по счёту № 77", listed.Tables[0].Select("link = " + saved.Link)[0]["NOTE1"]);
+            Assert.True(deleted.Success, deleted.LogMessage);
+            Assert.Empty(after.Tables[0].Select("link = " + saved.Link));
+        }
+
+        [Fact]
+        public void SaveDocumentAnswersControlResultWhenLinesDisagreeWithTotal()
+        {
+            KSSmartService service = Service();
+
+            SaveDocumentResult refused = service.SaveDocument(ConnectionString(), PaymentOrder, SaveScript(2500, 2000), false, false);
+            SaveDocumentResult passed = service.SaveDocument(ConnectionString(), PaymentOrder, SaveScript(2500, 2000), true, false);
+
+            Assert.Null(refused.Link);
+            Assert.Contains("не совпадает", refused.ControlDocumentResult.ErrorMessage);
+            Assert.Equal(1, passed.ControlDocumentResult.State);
+            Assert.NotNull(passed.Link);
+            Assert.True(service.DeleteDocument(ConnectionString(), "10", passed.Link, "exec DELETE_DOCUMENT @nObject, @nLink").Success);
+        }
+
+        #endregion
     }
 }
