@@ -3,8 +3,12 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Data.SqlClient;
+using System.Globalization;
+using System.IO;
+using System.Net;
 using System.Text;
 using VALSANO.Web.SmartBudget.KSBase;
+using VALSANO.Web.SmartBudget.KSPrimary;
 using KSCommon.EntityClasses;
 using KSCommon.Services;
 using Xunit;
@@ -218,6 +222,57 @@ namespace SmartBudget.Tests
             Assert.Equal(1, passed.ControlDocumentResult.State);
             Assert.NotNull(passed.Link);
             Assert.True(service.DeleteDocument(ConnectionString(), "10", passed.Link, "exec DELETE_DOCUMENT @nObject, @nLink").Success);
+        }
+
+        #endregion
+
+        #region Справочники, роспись
+
+        [Fact]
+        public void PreparedDictionaryDownloadsOverHttpAsTheClientReadsIt()
+        {
+            KSSmartService service = Service();
+            string folder = Path.Combine(Path.GetTempPath(), "sbdict_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                ServerQueryResult prepared = service.PrepareDictionary(ConnectionString(), "DICTIONARY_BANK", "", "", "", "");
+                string zip = Path.Combine(folder, "DICTIONARY_BANK_view.zip");
+                new WebClient().DownloadFile("http://127.0.0.1:" + m_servers.WebPort + "/temp/dicts/budget/DICTIONARY_BANK_view.zip", zip);
+                KSZipHandler.UnZip(zip, Path.Combine(folder, "view.xml"));
+                DataSet banks = (DataSet)ObjectSerializer.Deserialize(Path.Combine(folder, "view.xml"), typeof(DataSet));
+
+                Assert.True(prepared.Success, prepared.LogMessage);
+                Assert.Equal("ВТБ", banks.Tables[0].Select("CBANK = '044525187'")[0]["BANK_SNAME"]);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void DictionaryListAndUpdatesNameTheSynchronisedDictionaries()
+        {
+            KSSmartService service = Service();
+
+            DataTable list = Unpack<DataTable>(service.GetDictionaryList(ConnectionString()));
+            DataSet updates = Unpack<DataSet>(service.CheckDictionaryUpdates(ConnectionString(), "0"));
+
+            Assert.NotEmpty(list.Select("CODE = 'DICTIONARY_BANK'"));
+            Assert.NotEmpty(updates.Tables[0].Select("DICT_CODE = 'DICTIONARY_BANK'"));
+        }
+
+        [Fact]
+        public void RospisSumsPlanDocumentsAndTakesEmptyClassificationValuesAsNull()
+        {
+            KSSmartService service = Service();
+
+            ServerQueryResult partly = service.GetRospis(ConnectionString(), "1", "", new[] { "901", "0113", "9900000000", "244", "225", "" });
+            ServerQueryResult empty = service.GetRospis(ConnectionString(), "1", "", new[] { "", "", "", "", "", "" });
+
+            Assert.Equal(325000m, decimal.Parse((string)partly.Data, CultureInfo.InvariantCulture));
+            Assert.Equal("0", empty.Data);
         }
 
         #endregion
