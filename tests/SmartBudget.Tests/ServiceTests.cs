@@ -276,5 +276,57 @@ namespace SmartBudget.Tests
         }
 
         #endregion
+
+        #region Отчёты, подписи, обмен, настройки документов
+
+        [Fact]
+        public void PreparedTemplateDownloadsWithTheHashTheServiceTells()
+        {
+            KSSmartService service = Service();
+            string folder = Path.Combine(Path.GetTempPath(), "sbrep_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                ServerQueryResult prepared = service.PrepareTemplate("report_pp.xls");
+                string zip = Path.Combine(folder, "report_pp.xls.zip");
+                new WebClient().DownloadFile("http://127.0.0.1:" + m_servers.WebPort + "/TEMP/OUT/report_pp.xls.zip", zip);
+                KSZipHandler.UnZip(zip, Path.Combine(folder, "report_pp.xls"));
+
+                Assert.True(prepared.Success, prepared.LogMessage);
+                Assert.True(Misc.HashEq(Misc.GetHashFromFile(zip), service.GetHash("report_pp.xls.zip")));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(m_servers.WebRoot, "NEW_REP", "report_pp.xls")), File.ReadAllBytes(Path.Combine(folder, "report_pp.xls")));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void SignatureIsStoredAndReadBackWithCryptoSettings()
+        {
+            KSSmartService service = Service();
+
+            SignDocumentsResult signed = service.SetSignatures(ConnectionString(), PaymentOrder, new[] { "2" }, new[] { "MIIB-подпись-2" });
+            DataSet info = Unpack<DataSet>(service.GetSignaturesInfo(ConnectionString(), PaymentOrder, new[] { "2" }));
+            ServerQueryResult useSigning = service.IsUseSigning(ConnectionString());
+            ServerQueryResult settings = service.GetCryptoSettings(ConnectionString());
+
+            Assert.True(signed.Success, signed.LogMessage);
+            Assert.Equal(new[] { "2" }, signed.SignedLinks);
+            Assert.Equal("MIIB-подпись-2", info.Tables[0].Select("user_name = 'budget'")[0]["signature"]);
+            Assert.Equal(true, useSigning.Data);
+            Assert.Equal("$75", settings.Data);
+        }
+
+        [Fact]
+        public void ExchangeFileFormatListsItsFields()
+        {
+            DataSet format = Unpack<DataSet>(Service().GetEDEFormat(ConnectionString()));
+
+            Assert.Equal("NUMBER", format.Tables["format"].Select("OBJ_CODE = 'number'")[0]["FIELD_DATA"]);
+        }
+
+        #endregion
     }
 }
