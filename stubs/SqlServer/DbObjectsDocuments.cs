@@ -17,7 +17,7 @@ namespace SqlServerStandIn
             Procedures["save_document"] = (e, a) =>
             {
                 object[] r = SaveDocument(e, a.Str("@cObjCode", 0), (a.Int("@nPassSoftControl", 1) ?? 0) == 1, (a.Int("@nSkipControl", 2) ?? 0) == 1);
-                e.Output.Add(e.Query("select @link as link, @state as state, @error as error_message, @html as html",
+                e.Output.Add(e.Query("select convert(int, @link) as link, @state as state, convert(varchar(8000), @error) as error_message, convert(varchar(max), @html) as html",
                     "@link", r[0], "@state", r[1], "@error", r[2], "@html", r[3]));
             };
             Procedures["save_exec_doc"] = SaveExecDoc;
@@ -30,23 +30,9 @@ namespace SqlServerStandIn
                 e.Output.Add(e.Query("select path" + filter, "@d", a.Int("@nDocLink", 0)));
                 e.Execute("delete" + filter, "@d", a.Int("@nDocLink", 0));
             };
-            Procedures["docs_signs"] = DocsSigns;
             Procedures["get_corr_add_attr"] = (e, a) => e.Output.Add(e.Query(
                 "select top 1 c.CORR_NAME, c.CINN, c.CKPP, a.CACCOUNT as CORR_ACCOUNT, b.CBANK from s_corr c left join s_corr_account a on a.CORR = c.LINK " +
                 "left join s_bank b on b.LINK = a.BANK where c.LINK = @l", "@l", a.Int("@nCorrLink", 0)));
-            Procedures["get_doc_signatures"] = (e, a) => e.Output.Add(e.Query(
-                "select link, signature, user_name, sign_date from doc_signatures where link in " + InList(a.Links("@cLinks", 1)) + " order by link"));
-            Procedures["set_doc_signature"] = (e, a) =>
-            {
-                int? link = a.Int("@nLink", 1);
-                if (e.Query("select link from doc_hdr where link = @l and object = dbo.obj_id(@c)", "@l", link, "@c", a.Str("@cDocCode", 0)).Rows.Count == 0)
-                {
-                    throw Fail(string.Format("Документ {0} не найден, подпись не сохранена", link));
-                }
-                e.Execute("delete from doc_signatures where link = @l and user_name = @u " +
-                          "insert into doc_signatures (link, signature, user_name, sign_date) values (@l, @s, @u, getdate())",
-                    "@l", link, "@u", e.UserName, "@s", a.Str("@cSignature", 2));
-            };
             Procedures["web_temp_collection"] = BreakReasons;
             Procedures["execute_service_modes"] = ExecuteServiceModes;
             Procedures["execute_service_doc_modes"] = (e, a) =>
@@ -69,7 +55,12 @@ namespace SqlServerStandIn
         {
             ResultSet tables = e.Query("select CHILD_TABLE, PARENT_TABLE, PARENT_FIELD, CHILD_FIELD, KEY_FIELD, TABLE_TYPE, SOURCE_TABLE " +
                                        "from doc_tables where OBJ_CODE = @c order by ORDER_NUMBER", "@c", objCode);
-            if (tables.Rows.Count == 0) throw Fail(string.Format("Объект {0} не найден или не имеет таблиц значений", objCode));
+            if (tables.Rows.Count > 0) return tables;
+            // Справочник без описания таблиц: одна таблица hdr - источник списка, ключ - CLOSE_CODE
+            string source = Prop(e, objCode, "LIST_SOURCE");
+            if (source == null) throw Fail(string.Format("Объект {0} не найден или не имеет таблиц значений", objCode));
+            string key = Prop(e, objCode, "CLOSE_CODE") ?? "LINK";
+            tables.Rows.Add(new object[] { "hdr", null, null, key, key, 0, source });
             return tables;
         }
 
@@ -80,8 +71,9 @@ namespace SqlServerStandIn
         {
             string code = a.Str("@cObjCode", 0);
             ResultSet tables = DocTables(e, code);
-            ResultSet alias = e.Query("select CHILD_TABLE, PARENT_TABLE, PARENT_FIELD, CHILD_FIELD, KEY_FIELD, TABLE_TYPE from doc_tables " +
-                                      "where OBJ_CODE = @c order by ORDER_NUMBER", "@c", code);
+            ResultSet alias = new ResultSet();
+            for (int i = 0; i < 6; i++) alias.AddColumn(tables.Names[i], tables.Types[i]);
+            alias.Rows.AddRange(tables.Rows.Select(r => r.Take(6).ToArray()));
             e.Output.Add(alias);
             bool initial = (a.Int("@nInitial", 2) ?? 0) == 1;
             string filter = initial ? " in " + InList(a.Links("@cLinks", 3)) : " = @l";
@@ -101,6 +93,7 @@ namespace SqlServerStandIn
             ResultSet hdr = TempRows(e, "#" + hdrDef[0]);
             if (hdr == null) throw Fail(string.Format("Нет данных документа: временная таблица #{0} не создана", hdrDef[0]));
             DataTable target = e.Store.Table((string)hdrDef[6]);
+            if (target == null) throw Fail(string.Format("Записи объекта {0} только для чтения", code));
             string key = (string)hdrDef[4];
             object objectId = ObjectId(e, code);
             object lastLink = null;
@@ -159,6 +152,7 @@ namespace SqlServerStandIn
                     if (target.Columns.Contains(n) && !n.Equals(key, StringComparison.OrdinalIgnoreCase) && !n.Equals("object", StringComparison.OrdinalIgnoreCase)) SetValue(target_row, n, row[i]);
                 }
                 if (target.Columns.Contains("upd")) target_row["upd"] = DateTime.Now;
+                if (target.Columns.Contains("stamp")) target_row["stamp"] = NextStamp(e);
                 if (target.Columns.Contains("number") && target_row["number"] is DBNull)
                 {
                     int next = RowsWhere(target, "object", objectId).Select(r => { int n; return int.TryParse(r["number"].ToString(), out n) ? n : 0; }).DefaultIfEmpty(0).Max() + 1;
@@ -195,6 +189,20 @@ namespace SqlServerStandIn
             string html = remarks.Count == 0 ? null
                 : "<html><body><h3>Результаты контроля документа</h3><ul>" + string.Concat(remarks.Select(r => "<li>" + Html(r) + "</li>")) + "</ul></body></html>";
             return new[] { state == 2 ? null : lastLink, state, message, html };
+        }
+
+        /// <summary>
+        /// Следующая версия справочных данных: больше всех версий записей и удалений
+        /// </summary>
+        private static long NextStamp(Engine e)
+        {
+            long max = 0;
+            foreach (DataTable t in e.Store.Data.Tables)
+            {
+                if (!t.Columns.Contains("stamp")) continue;
+                foreach (DataRow r in t.Rows) if (!(r["stamp"] is DBNull)) max = Math.Max(max, Convert.ToInt64(r["stamp"]));
+            }
+            return max + 1;
         }
 
         /// <summary>
@@ -249,43 +257,14 @@ namespace SqlServerStandIn
                 DataTable detail = e.Store.Table((string)t[6]);
                 foreach (DataRow d in RowsWhere(detail, (string)t[3], link)) detail.Rows.Remove(d);
             }
+            long stamp = NextStamp(e);
             hdr.Rows.Remove(row);
+            if (hdr.Columns.Contains("stamp"))
+            {
+                e.Execute("insert into sys_deleted (DICT_CODE, record, stamp) values (@c, @l, @s)", "@c", code, "@l", link, "@s", stamp);
+            }
             e.Execute("delete from doc_signs where link = @l delete from doc_signatures where link = @l", "@l", link);
             if (hdr.TableName != "doc_primary") e.Execute("delete from doc_primary where doc_link = @l", "@l", link);
-        }
-
-        /// <summary>
-        /// DOCS_SIGNS: 0 - чтение, 1 - установка, 2 - автоматически, 3 - отмена автоматических, 4 - сброс
-        /// </summary>
-        private static void DocsSigns(Engine e, ProcArgs a)
-        {
-            string links = InList(a.Links("@cLinks", 2));
-            string code = a.Str("@cDocCode", 1), sign = a.Str("@cSign", 3), value = a.Str("@cValue", 4);
-            switch (a.Int("@nMode", 0) ?? 0)
-            {
-                case 0:
-                    e.Output.Add(e.Query("select link, sign_code, value from doc_signs where link in " + links + " order by link, sign_code"));
-                    e.Output.Add(e.Query("select sign_code, name from sign_types where OBJ_CODE = @c order by sign_code", "@c", code));
-                    break;
-                case 1:
-                    e.Execute("delete from doc_signs where link in " + links + " and sign_code = @s", "@s", sign);
-                    if (!string.IsNullOrEmpty(value))
-                    {
-                        e.Execute("insert into doc_signs (link, sign_code, value, auto) select link, @s, @v, 0 from doc_hdr where link in " + links, "@s", sign, "@v", value);
-                    }
-                    break;
-                case 2:
-                    e.Execute("insert into doc_signs (link, sign_code, value, auto) select h.link, t.sign_code, t.auto_value, 1 from doc_hdr h " +
-                              "join objects o on o.LINK = h.object join sign_types t on t.OBJ_CODE = o.CODE where h.link in " + links +
-                              " and t.auto_value is not null and not exists(select 1 from doc_signs s where s.link = h.link and s.sign_code = t.sign_code)");
-                    break;
-                case 3:
-                    e.Execute("delete from doc_signs where link in " + links + " and auto = 1");
-                    break;
-                case 4:
-                    e.Execute("delete from doc_signs where link in " + links);
-                    break;
-            }
         }
 
         /// <summary>

@@ -282,7 +282,18 @@ namespace SqlServerStandIn
         {
             if (s.Name == null)
             {
-                Execute(SqlType.ToText(Eval(s.Exprs[0], null)));
+                // EXEC (@sql): динамический запрос в своей области переменных, его наборы строк уходят клиенту
+                string text = SqlType.ToText(Eval(s.Exprs[0], null));
+                m_scopes.Push(new Dictionary<string, object[]>(StringComparer.OrdinalIgnoreCase));
+                try
+                {
+                    Run(Parser.ParseBatch(text ?? ""));
+                }
+                finally
+                {
+                    m_scopes.Pop();
+                    m_return = false;
+                }
                 return;
             }
             ProcArgs args = new ProcArgs();
@@ -564,6 +575,12 @@ namespace SqlServerStandIn
             // Присваивание переменным
             if (items.Count > 0 && items.All(i => i.Kind == "assign"))
             {
+                if (q.OrderBy.Count > 0)
+                {
+                    List<object[]> k = envs.Select(e => q.OrderBy.Select(o => Eval(o, e)).ToArray()).ToList();
+                    envs = SortOrder(k, q.OrderDesc).Select(j => envs[j]).ToList();
+                }
+                if (q.Top != null) envs = envs.Take((int)SqlType.ToClr(Eval(q.Top, null), typeof(int))).ToList();
                 foreach (Env e in envs)
                 {
                     foreach (Node i in items) SetVariable((string)i.Value, Eval(i.Args[0], e));
@@ -583,17 +600,7 @@ namespace SqlServerStandIn
             }
             if (q.OrderBy.Count > 0)
             {
-                List<int> idx = Enumerable.Range(0, rs.Rows.Count).ToList();
-                idx.Sort((a, b) =>
-                {
-                    for (int k = 0; k < q.OrderBy.Count; k++)
-                    {
-                        int c = CompareForSort(keys[a][k], keys[b][k]);
-                        if (c != 0) return q.OrderDesc[k] ? -c : c;
-                    }
-                    return a.CompareTo(b);
-                });
-                rs.Rows = idx.Select(k => rs.Rows[k]).ToList();
+                rs.Rows = SortOrder(keys, q.OrderDesc).Select(k => rs.Rows[k]).ToList();
             }
             if (q.Distinct)
             {
@@ -618,6 +625,24 @@ namespace SqlServerStandIn
             }
             m_rowCount = rs.Rows.Count;
             return rs;
+        }
+
+        /// <summary>
+        /// Порядок строк по ключам сортировки (устойчивый)
+        /// </summary>
+        private static List<int> SortOrder(List<object[]> keys, List<bool> desc)
+        {
+            List<int> idx = Enumerable.Range(0, keys.Count).ToList();
+            idx.Sort((a, b) =>
+            {
+                for (int k = 0; k < desc.Count; k++)
+                {
+                    int c = CompareForSort(keys[a][k], keys[b][k]);
+                    if (c != 0) return desc[k] ? -c : c;
+                }
+                return a.CompareTo(b);
+            });
+            return idx;
         }
 
         private object OrderKey(Node o, Env e, ResultSet rs, object[] row)
@@ -856,6 +881,10 @@ namespace SqlServerStandIn
                 case "upper": return a[0] == null ? null : SqlType.ToText(a[0]).ToUpperInvariant();
                 case "lower": return a[0] == null ? null : SqlType.ToText(a[0]).ToLowerInvariant();
                 case "reverse": return a[0] == null ? null : new string(SqlType.ToText(a[0]).Reverse().ToArray());
+                case "char":
+                case "nchar": return a[0] == null ? null : ((char)Int(a[0])).ToString();
+                case "ascii":
+                case "unicode": return a[0] == null || SqlType.ToText(a[0]).Length == 0 ? null : (object)(int)SqlType.ToText(a[0])[0];
                 case "space": return new string(' ', Int(a[0]));
                 case "replicate": return a[0] == null ? null : string.Concat(Enumerable.Repeat(SqlType.ToText(a[0]), Int(a[1])));
                 case "substring":
