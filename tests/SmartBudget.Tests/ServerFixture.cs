@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -31,10 +32,17 @@ namespace SmartBudget.Tests
             }
             WebRoot = Path.Combine(Path.GetTempPath(), "sbweb_" + Guid.NewGuid().ToString("N"));
             CopyFolder(Path.Combine(repository, "001_VALSANOWebSmartBudgetServices", "bin"), WebRoot);
+            string sqlFolder = Path.Combine(repository, "stubs", "SqlServer", "bin", "Debug", "net48");
+            foreach (string file in Directory.GetFiles(sqlFolder, "database*.xml"))
+            {
+                DataSet part = new DataSet();
+                part.ReadXml(file, XmlReadMode.ReadSchema);
+                SqlData.Merge(part);
+            }
             try
             {
                 SqlPort = FreePort();
-                m_sqlServer = Start(Path.Combine(repository, "stubs", "SqlServer", "bin", "Debug", "net48", "SqlServerStandIn.exe"), SqlPort.ToString(), SqlPort);
+                m_sqlServer = Start(Path.Combine(sqlFolder, "SqlServerStandIn.exe"), SqlPort.ToString(), SqlPort);
                 WebPort = FreePort();
                 m_webHost = Start(Path.Combine(repository, "stubs", "WebHost", "bin", "Debug", "net48", "WebHost.exe"), WebPort + " \"" + WebRoot + "\"", WebPort);
             }
@@ -52,6 +60,9 @@ namespace SmartBudget.Tests
 
         /// <summary>Порт веб-сервера.</summary>
         public int WebPort { get; private set; }
+
+        /// <summary>Данные заместителя SQL Server в том виде, в каком он их загружает (до изменений тестами).</summary>
+        public DataSet SqlData { get; } = new DataSet();
 
         /// <summary>Папка веб-приложения, которую обслуживает веб-сервер.</summary>
         public string WebRoot { get; private set; }

@@ -134,7 +134,7 @@ namespace SmartBudget.Tests
             ServerQueryResult version = service.GetBksVersion(ConnectionString());
             ServerQueryResult account = service.GetDefaultAccount(ConnectionString());
 
-            Assert.Equal(12, navigator.Rows.Count);
+            Assert.Equal(m_servers.SqlData.Tables["navigator"].Rows.Count, navigator.Rows.Count);
             Assert.Equal("Платёжные поручения", navigator.Select("LINK = 101")[0]["NAME"]);
             Assert.Equal(period, Encoding.Unicode.GetString(Zipper.Decompress((byte[])dates.Data)).TrimEnd('\0'));
             Assert.Equal("2.4.1", version.Data);
@@ -271,7 +271,18 @@ namespace SmartBudget.Tests
             ServerQueryResult partly = service.GetRospis(ConnectionString(), "1", "", new[] { "901", "0113", "9900000000", "244", "225", "" });
             ServerQueryResult empty = service.GetRospis(ConnectionString(), "1", "", new[] { "", "", "", "", "", "" });
 
-            Assert.Equal(325000m, decimal.Parse((string)partly.Data, CultureInfo.InvariantCulture));
+            DataSet data = m_servers.SqlData;
+            string[] plans = { "DOCUMENTS_7700248", "DOCUMENTS_0520714", "DOCUMENTS_7700022", "DOCUMENTS_7700023", "DOCUMENTS_0520713" };
+            decimal expected = data.Tables["doc_bk"]
+                .Select("dep = '901' and div = '0113' and tgt = '9900000000' and exp = '244' and item = '225' and add_bk is null")
+                .Where(b =>
+                {
+                    DataRow h = data.Tables["doc_hdr"].Select("link = " + b["link"]).Single();
+                    return h["ACCOUNT"].ToString() == "1" && plans.Contains(data.Tables["objects"].Select("LINK = " + h["object"]).Single()["CODE"]);
+                })
+                .Sum(b => Convert.ToDecimal(b["SUMMA"], CultureInfo.InvariantCulture));
+            Assert.NotEqual(0m, expected);
+            Assert.Equal(expected, decimal.Parse((string)partly.Data, CultureInfo.InvariantCulture));
             Assert.Equal("0", empty.Data);
         }
 
