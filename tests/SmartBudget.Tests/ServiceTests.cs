@@ -224,6 +224,21 @@ namespace SmartBudget.Tests
             Assert.True(service.DeleteDocument(ConnectionString(), "10", passed.Link, "exec DELETE_DOCUMENT @nObject, @nLink").Success);
         }
 
+        [Fact]
+        public void PrimaryDocumentUploadedIsServedFromUploads()
+        {
+            KSSmartService service = Service();
+            byte[] scan = Encoding.UTF8.GetBytes("%PDF-1.4 платёжное поручение № 77");
+
+            ServerQueryResult added = service.AddPrimaryDocument(ConnectionString(), Zipper.Compress(scan), "scan77.pdf", true);
+            byte[] downloaded = new WebClient().DownloadData("http://127.0.0.1:" + m_servers.WebPort + "/uploads/" + added.Data);
+            ServerQueryResult read = service.GetPrimaryDocument(ConnectionString(), (string)added.Data, false);
+
+            Assert.True(added.Success, added.LogMessage);
+            Assert.Equal(scan, downloaded);
+            Assert.Equal(scan, read.Data);
+        }
+
         #endregion
 
         #region Справочники, роспись
