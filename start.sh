@@ -7,7 +7,7 @@
 # after the comma in SqlServer); SQL_PORT and WEB_PORT override them; 1433 and 8080 when neither is given.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build SmartBudget.sln -c Debug -nologo -v q -clp:"ErrorsOnly;NoSummary"
+if ! build=$(dotnet build SmartBudget.sln -c Debug -nologo -v q 2>&1); then echo "$build"; exit 1; fi
 client=003_VALSANOWebSmartBudget/bin/Debug/net48/SmartBudget.exe
 setting() { sed -n "s/.*key=\"$1\" *value=\"\([^\"]*\)\".*/\1/p" "$client.config" 2>/dev/null | head -1; }
 web_port=${WEB_PORT:-$(setting AppServer | sed -n 's#^[a-z]*://[^/:]*:\([0-9]*\).*#\1#p')}
