@@ -353,6 +353,30 @@ namespace SmartBudget.Tests
             Assert.Equal("NUMBER", format.Tables["format"].Select("OBJ_CODE = 'number'")[0]["FIELD_DATA"]);
         }
 
+        [Fact]
+        public void ExchangeFileHoldsTheChosenDocuments()
+        {
+            string text = Unpack<string>(Service().GetEodFileTxt(ConnectionString(), PaymentOrder, "1,2"));
+
+            string[] lines = text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(2, lines.Length);
+            Assert.Contains("Оплата по договору № 12 за ремонт кровли", lines[0]);
+        }
+
+        [Fact]
+        public void DocumentSettingValueIsSavedAndReadBack()
+        {
+            KSSmartService service = Service();
+            string[] property = { PaymentOrder, "DEFAULT_NOTE", "1" };
+
+            DataSet tree = Unpack<DataSet>(service.GetDocumentSettings(ConnectionString(), PaymentOrder));
+            Assert.True(service.SaveSimpleParamValue(ConnectionString(), property, "Оплата услуг связи").Success);
+            ServerQueryResult display = service.GetPropertyDisplayValue(ConnectionString(), property);
+
+            Assert.Equal(m_servers.SqlData.Tables["set_props"].Select("DOC_CODE = 'DOCUMENTS_0401002'").Length, tree.Tables["settings"].Rows.Count);
+            Assert.Equal("Оплата услуг связи", display.Data);
+        }
+
         #endregion
     }
 }
