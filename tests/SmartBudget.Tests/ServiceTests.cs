@@ -358,7 +358,7 @@ namespace SmartBudget.Tests
         {
             string text = Unpack<string>(Service().GetEodFileTxt(ConnectionString(), PaymentOrder, "1,2"));
 
-            string[] lines = text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = text.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(2, lines.Length);
             Assert.Contains("Оплата по договору № 12 за ремонт кровли", lines[0]);
         }

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Text;
+using System.Xml;
 using System.Xml.Serialization;
 
 namespace VALSANO.Web.SmartBudget.KSPrimary
@@ -19,7 +21,7 @@ namespace VALSANO.Web.SmartBudget.KSPrimary
                 Directory.CreateDirectory(directory);
             using (FileStream stream = new FileStream(fileName, FileMode.Create, FileAccess.Write))
             {
-                new XmlSerializer(value.GetType()).Serialize(stream, value);
+                Write(stream, value);
             }
         }
 
@@ -29,9 +31,21 @@ namespace VALSANO.Web.SmartBudget.KSPrimary
         public static MemoryStream Serialize(object value)
         {
             MemoryStream stream = new MemoryStream();
-            new XmlSerializer(value.GetType()).Serialize(stream, value);
+            Write(stream, value);
             stream.Position = 0;
             return stream;
+        }
+
+        /// <summary>
+        /// Пишет XML объекта в поток; переводы строк в значениях сохраняются (\r пишется как &amp;#xD;)
+        /// </summary>
+        private static void Write(Stream stream, object value)
+        {
+            XmlWriterSettings settings = new XmlWriterSettings { Encoding = new UTF8Encoding(false), NewLineHandling = NewLineHandling.Entitize };
+            using (XmlWriter writer = XmlWriter.Create(stream, settings))
+            {
+                new XmlSerializer(value.GetType()).Serialize(writer, value);
+            }
         }
 
         /// <summary>
