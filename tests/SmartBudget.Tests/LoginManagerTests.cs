@@ -1,53 +1,72 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using VALSANO.Web.SmartBudget.KSCommon;
 using Xunit;
 
 namespace SmartBudget.Tests
 {
     /// <summary>
-    /// Проверка соединения при входе (LoginManager.TestConnection)
+    /// Проверка соединения при входе (LoginManager.TestConnection) через веб-службу
+    /// и заместитель SQL Server
     /// </summary>
+    [Collection("Servers")]
     public class LoginManagerTests : IDisposable
     {
+        private readonly ServerFixture m_servers;
         private readonly string m_dataPath = Path.Combine(Path.GetTempPath(), "sblogin_" + Guid.NewGuid().ToString("N"));
         private readonly string m_oldDataPath = SmartClientSettings.DataPath;
         private readonly string m_oldAppServer = SmartClientSettings.AppServer;
-        private readonly string m_oldUser = SmartClientSettings.UserName;
-        private readonly string m_oldPassword = SmartClientSettings.Password;
+        private readonly string m_oldSqlServer = SmartClientSettings.SqlServer;
 
-        public LoginManagerTests()
+        public LoginManagerTests(ServerFixture servers)
         {
+            m_servers = servers;
             SmartClientSettings.DataPath = m_dataPath;
+            SmartClientSettings.AppServer = servers.ServiceUrl;
+            SmartClientSettings.SqlServer = "127.0.0.1," + servers.SqlPort;
+            SmartClientSettings.DataBase = "SmartBudget";
+            SmartClientSettings.UserName = "budget";
         }
 
         public void Dispose()
         {
             SmartClientSettings.DataPath = m_oldDataPath;
             SmartClientSettings.AppServer = m_oldAppServer;
-            SmartClientSettings.UserName = m_oldUser;
-            SmartClientSettings.Password = m_oldPassword;
+            SmartClientSettings.SqlServer = m_oldSqlServer;
             if (Directory.Exists(m_dataPath))
                 Directory.Delete(m_dataPath, true);
         }
 
-        private static int FreePort()
+        [Fact]
+        public void RightPasswordConnects()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            SmartClientSettings.Password = "budget";
+
+            LoginResult result = LoginManager.TestConnection();
+
+            Assert.True(result.WebServiceAccessible);
+            Assert.Equal(SqlConnectResult.Success, result.SqlConnectResult);
         }
 
         [Fact]
-        public void UnreachableServiceFailsAndAllowsOfflineOnlyWithStoredProfile()
+        public void WrongPasswordFailsLoginWithoutOfflineWork()
         {
-            SmartClientSettings.AppServer = string.Format("http://127.0.0.1:{0}/KSSmartService.asmx", FreePort());
-            SmartClientSettings.UserName = "budget";
-            SmartClientSettings.Password = "secret";
+            SmartClientSettings.Password = "wrong";
+            SmartClientSettings.SaveConnectionString();
+
+            LoginResult result = LoginManager.TestConnection();
+
+            Assert.True(result.WebServiceAccessible);
+            Assert.Equal(SqlConnectResult.LoginFailed, result.SqlConnectResult);
+            Assert.Contains("budget", result.SqlConnectErrorMessage);
+            Assert.False(result.AllowOffline);
+        }
+
+        [Fact]
+        public void NothingListeningFailsAndAllowsOfflineOnlyWithStoredProfile()
+        {
+            SmartClientSettings.AppServer = string.Format("http://127.0.0.1:{0}/KSSmartService.asmx", ServerFixture.FreePort());
+            SmartClientSettings.Password = "budget";
 
             LoginResult result = LoginManager.TestConnection();
 

@@ -1,8 +1,6 @@
 using System;
 using System.Data;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using VALSANO.Web.SmartBudget.Classes;
 using VALSANO.Web.SmartBudget.KSCommon;
 using VALSANO.Web.SmartBudget.KSPrimary;
@@ -11,19 +9,28 @@ using Xunit;
 namespace SmartBudget.Tests
 {
     /// <summary>
-    /// Загрузка управляемого объекта (схема БК) менеджером объектов: кэш, сервис, автономная работа.
-    /// Сервер не запущен: адрес сервиса указывает на свободный порт.
+    /// Загрузка навигатора (TreeManager) менеджером объектов: из кэша, с веб-службы при
+    /// принудительной загрузке или без кэша (с записью кэша), без связи - только из кэша.
     /// </summary>
+    [Collection("Servers")]
     public class ObjectManagerTests : IDisposable
     {
+        private readonly ServerFixture m_servers;
         private readonly string m_dataPath = Path.Combine(Path.GetTempPath(), "sbom_" + Guid.NewGuid().ToString("N"));
         private readonly string m_oldDataPath = SmartClientSettings.DataPath;
         private readonly string m_oldAppServer = SmartClientSettings.AppServer;
+        private readonly string m_oldSqlServer = SmartClientSettings.SqlServer;
 
-        public ObjectManagerTests()
+        public ObjectManagerTests(ServerFixture servers)
         {
+            m_servers = servers;
             SmartClientSettings.DataPath = m_dataPath;
-            SmartClientSettings.AppServer = string.Format("http://127.0.0.1:{0}/KSSmartService.asmx", FreePort());
+            SmartClientSettings.AppServer = servers.ServiceUrl;
+            SmartClientSettings.SqlServer = "127.0.0.1," + servers.SqlPort;
+            SmartClientSettings.DataBase = "SmartBudget";
+            SmartClientSettings.UserName = "budget";
+            SmartClientSettings.Password = "budget";
+            SmartClientSettings.ForceNavigator = false;
             ObjectManager.IsOnline = true;
         }
 
@@ -32,72 +39,79 @@ namespace SmartBudget.Tests
             ObjectManager.IsOnline = true;
             SmartClientSettings.DataPath = m_oldDataPath;
             SmartClientSettings.AppServer = m_oldAppServer;
+            SmartClientSettings.SqlServer = m_oldSqlServer;
             if (Directory.Exists(m_dataPath))
                 Directory.Delete(m_dataPath, true);
         }
 
-        private static int FreePort()
+        /// <summary>
+        /// Узел навигатора в данных заместителя SQL Server
+        /// </summary>
+        private const string PaymentOrders = "Платёжные поручения";
+
+        private static string CacheFile
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            get { return Mapper.FilePath("navigator.xml"); }
         }
 
-        private static BudgetClassificationSchema CachedSchema()
+        /// <summary>
+        /// Кэш навигатора с одним узлом
+        /// </summary>
+        private static void WriteCache()
         {
-            DataSet cached = new DataSet("BK");
-            DataTable level = cached.Tables.Add("Table");
-            level.Columns.Add("OBJ_CODE", typeof(string));
-            level.Rows.Add("KBK");
-            BudgetClassificationSchema schema = new BudgetClassificationSchema();
-            ObjectSerializer.Serialize(schema.ManagerParams.fileName, cached);
-            return schema;
+            DataTable cached = new DataTable("navigator");
+            cached.Columns.Add("LINK", typeof(int));
+            cached.Columns.Add("NAME", typeof(string));
+            cached.Rows.Add(1, "Из кэша");
+            ObjectSerializer.Serialize(CacheFile, cached);
         }
 
-        [Fact]
-        public void CachedObjectIsLoadedFromCacheWithoutTheService()
+        private static DataTable Load(bool forced)
         {
-            BudgetClassificationSchema schema = CachedSchema();
-
-            DataSet loaded = ObjectManager.PrepareManager(schema).GetManagedObject() as DataSet;
-
-            Assert.NotNull(loaded);
-            Assert.Equal("KBK", loaded.Tables[0].Rows[0]["OBJ_CODE"]);
-            Assert.Same(loaded, schema.Fields);
-            Assert.Null(schema.ManagerParams.Result);
+            TreeManager tree = TreeManager.GetTreeManager();
+            tree.ManagerParams.isDownloadForced = forced;
+            ObjectManager manager = ObjectManager.PrepareManager(tree);
+            return manager == null ? null : manager.GetManagedObject() as DataTable;
         }
 
         [Fact]
-        public void ForcedDownloadOrMissingCacheGoesToTheService()
+        public void CacheFirstServiceWhenForcedOrCacheMissing()
         {
-            BudgetClassificationSchema forced = CachedSchema();
-            forced.ManagerParams.isDownloadForced = true;
-            BudgetClassificationSchema uncached = new BudgetClassificationSchema();
-            File.Delete(uncached.ManagerParams.fileName);
+            WriteCache();
+            Assert.Equal("Из кэша", Load(false).Rows[0]["NAME"]);
 
-            foreach (BudgetClassificationSchema schema in new[] { forced, uncached })
-            {
-                Assert.Null(ObjectManager.PrepareManager(schema).GetManagedObject());
-                Assert.False(schema.ManagerParams.Result.Success);
-                Assert.Contains("Нет связи с сервером приложений", schema.ManagerParams.Result.UserMessage);
-            }
+            DataTable forced = Load(true);
+            Assert.Equal(PaymentOrders, forced.Select("LINK = 101")[0]["NAME"]);
+            Assert.Equal(forced.Rows.Count, ((DataTable)ObjectSerializer.Deserialize(CacheFile, typeof(DataTable))).Rows.Count);
+
+            File.Delete(CacheFile);
+            Assert.Equal(PaymentOrders, Load(false).Select("LINK = 101")[0]["NAME"]);
+            Assert.True(File.Exists(CacheFile));
         }
 
         [Fact]
         public void OfflineLoadsOnlyFromTheCache()
         {
-            BudgetClassificationSchema forced = CachedSchema();
-            forced.ManagerParams.isDownloadForced = true;
+            WriteCache();
             ObjectManager.IsOnline = false;
 
-            Assert.NotNull(ObjectManager.PrepareManager(forced).GetManagedObject() as DataSet);
-            Assert.Null(forced.ManagerParams.Result);
+            Assert.Equal("Из кэша", Load(true).Rows[0]["NAME"]);
 
-            File.Delete(forced.ManagerParams.fileName);
-            Assert.Null(ObjectManager.PrepareManager(forced));
-            Assert.False(forced.ManagerParams.Result.Success);
+            File.Delete(CacheFile);
+            TreeManager tree = TreeManager.GetTreeManager();
+            Assert.Null(ObjectManager.PrepareManager(tree));
+            Assert.False(tree.ManagerParams.Result.Success);
+        }
+
+        [Fact]
+        public void UnreachableServiceLeavesFailureForTheUser()
+        {
+            SmartClientSettings.AppServer = string.Format("http://127.0.0.1:{0}/KSSmartService.asmx", ServerFixture.FreePort());
+            TreeManager tree = TreeManager.GetTreeManager();
+
+            Assert.Null(ObjectManager.PrepareManager(tree).GetManagedObject());
+            Assert.False(tree.ManagerParams.Result.Success);
+            Assert.Contains("Нет связи с сервером приложений", tree.ManagerParams.Result.UserMessage);
         }
     }
 }
