@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using VALSANO.Web.SmartBudget.KSCommon;
 using Xunit;
 
@@ -12,29 +11,16 @@ namespace SmartBudget.Tests
     [Collection("Servers")]
     public class LoginManagerTests : IDisposable
     {
-        private readonly ServerFixture m_servers;
-        private readonly string m_dataPath = Path.Combine(Path.GetTempPath(), "sblogin_" + Guid.NewGuid().ToString("N"));
-        private readonly string m_oldDataPath = SmartClientSettings.DataPath;
-        private readonly string m_oldAppServer = SmartClientSettings.AppServer;
-        private readonly string m_oldSqlServer = SmartClientSettings.SqlServer;
+        private readonly ClientSettingsScope m_settings;
 
         public LoginManagerTests(ServerFixture servers)
         {
-            m_servers = servers;
-            SmartClientSettings.DataPath = m_dataPath;
-            SmartClientSettings.AppServer = servers.ServiceUrl;
-            SmartClientSettings.SqlServer = "127.0.0.1," + servers.SqlPort;
-            SmartClientSettings.DataBase = "SmartBudget";
-            SmartClientSettings.UserName = "budget";
+            m_settings = new ClientSettingsScope(servers);
         }
 
         public void Dispose()
         {
-            SmartClientSettings.DataPath = m_oldDataPath;
-            SmartClientSettings.AppServer = m_oldAppServer;
-            SmartClientSettings.SqlServer = m_oldSqlServer;
-            if (Directory.Exists(m_dataPath))
-                Directory.Delete(m_dataPath, true);
+            m_settings.Dispose();
         }
 
         [Fact]

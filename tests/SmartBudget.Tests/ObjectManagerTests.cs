@@ -15,20 +15,11 @@ namespace SmartBudget.Tests
     [Collection("Servers")]
     public class ObjectManagerTests : IDisposable
     {
-        private readonly ServerFixture m_servers;
-        private readonly string m_dataPath = Path.Combine(Path.GetTempPath(), "sbom_" + Guid.NewGuid().ToString("N"));
-        private readonly string m_oldDataPath = SmartClientSettings.DataPath;
-        private readonly string m_oldAppServer = SmartClientSettings.AppServer;
-        private readonly string m_oldSqlServer = SmartClientSettings.SqlServer;
+        private readonly ClientSettingsScope m_settings;
 
         public ObjectManagerTests(ServerFixture servers)
         {
-            m_servers = servers;
-            SmartClientSettings.DataPath = m_dataPath;
-            SmartClientSettings.AppServer = servers.ServiceUrl;
-            SmartClientSettings.SqlServer = "127.0.0.1," + servers.SqlPort;
-            SmartClientSettings.DataBase = "SmartBudget";
-            SmartClientSettings.UserName = "budget";
+            m_settings = new ClientSettingsScope(servers);
             SmartClientSettings.Password = "budget";
             SmartClientSettings.ForceNavigator = false;
             ObjectManager.IsOnline = true;
@@ -37,11 +28,7 @@ namespace SmartBudget.Tests
         public void Dispose()
         {
             ObjectManager.IsOnline = true;
-            SmartClientSettings.DataPath = m_oldDataPath;
-            SmartClientSettings.AppServer = m_oldAppServer;
-            SmartClientSettings.SqlServer = m_oldSqlServer;
-            if (Directory.Exists(m_dataPath))
-                Directory.Delete(m_dataPath, true);
+            m_settings.Dispose();
         }
 
         /// <summary>
