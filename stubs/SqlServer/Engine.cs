@@ -361,42 +361,45 @@ namespace SqlServerStandIn
         private void RunUpdate(Stmt s)
         {
             DataTable table = WritableTable(s.Name);
-            ResultSet rel = ResultSet.FromTable(table);
-            List<DataRow> live = table.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted).ToList();
-            int count = 0;
-            for (int i = 0; i < live.Count; i++)
+            List<KeyValuePair<DataRow, Env>> matched = MatchingRows(s, table);
+            foreach (KeyValuePair<DataRow, Env> m in matched)
             {
-                Env env = new Env(null).With(s.Name, s.Name, rel, rel.Rows[i]);
-                if (s.Where != null && !Truth(Eval(s.Where, env))) continue;
-                List<object> values = s.Exprs.Select(e => Eval(e, env)).ToList();
+                List<object> values = s.Exprs.Select(e => Eval(e, m.Value)).ToList();
                 for (int k = 0; k < s.Names.Count; k++)
                 {
                     if (s.Names[k].StartsWith("@")) SetVariable(s.Names[k], values[k]);
                     else
                     {
                         DataColumn c = Column(table, s.Names[k]);
-                        live[i][c] = ToDb(SqlType.Of(c).Coerce(values[k]));
+                        m.Key[c] = ToDb(SqlType.Of(c).Coerce(values[k]));
                     }
                 }
-                count++;
             }
-            Output.Add(m_rowCount = count);
+            Output.Add(m_rowCount = matched.Count);
         }
 
         private void RunDelete(Stmt s)
         {
             DataTable table = WritableTable(s.Name);
+            List<KeyValuePair<DataRow, Env>> matched = MatchingRows(s, table);
+            foreach (KeyValuePair<DataRow, Env> m in matched) table.Rows.Remove(m.Key);
+            Output.Add(m_rowCount = matched.Count);
+        }
+
+        /// <summary>
+        /// Живые строки таблицы, удовлетворяющие WHERE оператора, с окружением каждой (по снимку до изменений)
+        /// </summary>
+        private List<KeyValuePair<DataRow, Env>> MatchingRows(Stmt s, DataTable table)
+        {
             ResultSet rel = ResultSet.FromTable(table);
             List<DataRow> live = table.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted).ToList();
-            int count = 0;
+            List<KeyValuePair<DataRow, Env>> matched = new List<KeyValuePair<DataRow, Env>>();
             for (int i = 0; i < live.Count; i++)
             {
                 Env env = new Env(null).With(s.Name, s.Name, rel, rel.Rows[i]);
-                if (s.Where != null && !Truth(Eval(s.Where, env))) continue;
-                table.Rows.Remove(live[i]);
-                count++;
+                if (s.Where == null || Truth(Eval(s.Where, env))) matched.Add(new KeyValuePair<DataRow, Env>(live[i], env));
             }
-            Output.Add(m_rowCount = count);
+            return matched;
         }
 
         private DataTable CreateTable(string name, List<string> names, List<SqlType> types)
