@@ -1,7 +1,6 @@
 using System;
 using Infragistics.Win.UltraWinGrid;
 using VALSANO.Web.SmartBudget.KSBase;
-using VALSANO.Web.SmartBudget.KSCommon.Controls;
 using VALSANO.Web.SmartBudget.KSPrimary;
 using Misc=VALSANO.Web.SmartBudget.KSPrimary.Misc;
 

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Data;
 using Infragistics.Win.UltraWinGrid;
 using VALSANO.Web.SmartBudget.KSBase;
-using VALSANO.Web.SmartBudget.Font;
 using VALSANO.Web.SmartBudget.Interfaces;
 using VALSANO.Web.SmartBudget.KSPrimary;
 using System.Windows.Forms;

@@ -7,7 +7,6 @@ namespace VALSANO.Web.SmartBudget.Classes
     using System.Globalization;
     using System.Windows.Forms;
     using System.Xml;
-    using global::KSBase;
     using global::KSCommon;
     using global::KSCommon.Services;
     using Infragistics.Win.UltraWinGrid;
