@@ -537,7 +537,7 @@ namespace VALSANO.Web.SmartBudget.Forms
 		{
 			// With no dictionary or no data, the rest of Load is skipped: there is no status
 			// manager, no layout and no filter row.
-			if(m_dictionary==null||m_dictionary.Status==Dictionary.ResultStatus.NoData) 
+			if(m_dictionary==null||m_dictionary.Status==DictionaryStatus.NotInitialized) 
 				return;
             m_statusmanager = new StatusBarManager(statusBar, null);
 			m_statusmanager.SetStatusBarInfo(statusBar,true,false);
