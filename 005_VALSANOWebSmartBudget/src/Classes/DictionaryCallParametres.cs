@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using VALSANO.Web.SmartBudget.Interfaces;
 using VALSANO.Web.SmartBudget.KSBase;
 
 namespace VALSANO.Web.SmartBudget.Classes {
@@ -34,7 +35,7 @@ namespace VALSANO.Web.SmartBudget.Classes {
         /// <summary>
         /// Документ, из которого вызван справочник
         /// </summary>
-        public Document Doc { get; set; }
+        public IDocument Doc { get; set; }
         /// <summary>
         /// Условие отбора на клиенте
         /// </summary>
