@@ -22,11 +22,6 @@ namespace VALSANO.Web.SmartBudget.Classes
         #region Constants
 
         /// <summary>
-        /// Колонка отметки строк списка
-        /// </summary>
-        public const string CHECK_COLUMN = "checked";
-
-        /// <summary>
         /// Папка кэша списков документов
         /// </summary>
         private const string LISTS_DIR = "DOCLISTS";
@@ -175,7 +170,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 list.Columns.Add(m_schema.CloseCode, typeof(string));
 
             // колонка отметки - первая
-            DataColumn checkColumn = list.Columns.Add(CHECK_COLUMN, typeof(bool));
+            DataColumn checkColumn = list.Columns.Add(GridUtilities.CheckColumn, typeof(bool));
             checkColumn.SetOrdinal(0);
             foreach (DataRow row in list.Rows)
                 row[checkColumn] = false;
@@ -327,7 +322,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 if (row == null)
                     continue;
                 row[m_schema.CloseCode] = pair[1];
-                row[CHECK_COLUMN] = false;
+                row[GridUtilities.CheckColumn] = false;
             }
             list.AcceptChanges();
             OnDocumentListChanged();
@@ -428,7 +423,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             if (isNew)
             {
                 row = list.NewRow();
-                row[CHECK_COLUMN] = false;
+                row[GridUtilities.CheckColumn] = false;
             }
 
             foreach (KeyValuePair<string, object> value in document.GetDocumentListValues())
