@@ -140,18 +140,18 @@ namespace VALSANO.Web.SmartBudget.Classes
 					// name.
 					int t; 
 					if (int.TryParse(control.Alias, out t))
-						((control as WGrid).DataSource = documentValues.Tables[t]);
+						(control as WGrid).DataSource = documentValues.Tables[t];
 					else
-						((control as WGrid).DataSource = documentValues.Tables[control.Alias]);
+						(control as WGrid).DataSource = documentValues.Tables[control.Alias];
 					m_documentGridsList.Add((WGrid) control);
 				}
 				if (control is WTree)
 				{
 					int t; 
 					if (int.TryParse(control.Alias, out t))
-						((control as WTree).DataSource = documentValues.Tables[t]);
+						(control as WTree).DataSource = documentValues.Tables[t];
 					else
-						((control as WTree).DataSource = documentValues.Tables[control.Alias]);
+						(control as WTree).DataSource = documentValues.Tables[control.Alias];
 					m_documentTreeList.Add((WTree)control);
 				}
 				if (control is WTab)
