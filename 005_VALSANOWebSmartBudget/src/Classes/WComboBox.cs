@@ -164,9 +164,16 @@ namespace VALSANO.Web.SmartBudget.Classes
                 Select(content.Text, false);
         }
 
+        /// <summary>
+        /// Содержимое для документа: поле без ключа хранит само значение выбранной строки,
+        /// поле с ключом - значение в ключе и текст в поле
+        /// </summary>
         public override ControlContent GetContent()
         {
-            return new ControlContent(GetText(), GetValue());
+            object value = GetValue();
+            if (Misc.IsStringEmpty(FieldKey))
+                return new ControlContent(value == null ? string.Empty : value.ToString(), value);
+            return new ControlContent(GetText(), value);
         }
 
         #endregion
