@@ -7,7 +7,10 @@ runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.
 export MONO_IOMAP=all
 out=$(mktemp)
 set +e
-xvfb-run -a mono "$runner" tests/SmartBudget.Tests/bin/Debug/net48/SmartBudget.Tests.dll -noshadow -parallel none 2>&1 | tee "$out"
+# the runner runs from the tests' folder: plug-ins load from the start folder (SmartBudget.exe beside it)
+bin=tests/SmartBudget.Tests/bin/Debug/net48
+cp "$(dirname "$runner")"/* "$bin"/
+xvfb-run -a mono "$bin/xunit.console.exe" "$bin/SmartBudget.Tests.dll" -noshadow -parallel none 2>&1 | tee "$out"
 rc=${PIPESTATUS[0]}
 set -e
 summary=$(grep -E '=== TEST EXECUTION SUMMARY ===' -A 3 "$out" | grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' | tail -1)
