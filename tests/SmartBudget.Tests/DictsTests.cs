@@ -1,0 +1,143 @@
+using System;
+using System.ComponentModel;
+using System.Data;
+using System.Reflection;
+using System.Windows.Forms;
+using Infragistics.Win.UltraWinGrid;
+using Infragistics.Win.UltraWinToolTip;
+using VALSANO.Web.SmartBudget.Classes;
+using VALSANO.Web.SmartBudget.Forms;
+using VALSANO.Web.SmartBudget.KSCommon;
+using Xunit;
+
+namespace SmartBudget.Tests
+{
+    /// <summary>
+    /// Справочники и автовычисления: выбор записи в окне справочника, загруженного с серверов;
+    /// локальные записи справочника банков сохраняются и читаются снова; сумма платежного
+    /// поручения считается по строкам бюджетной классификации.
+    /// </summary>
+    [Collection("Servers")]
+    public class DictsTests : IDisposable
+    {
+        private readonly ClientSettingsScope m_settings;
+
+        public DictsTests(ServerFixture servers)
+        {
+            m_settings = new ClientSettingsScope(servers);
+            SmartClientSettings.Password = "budget";
+            ObjectManager.IsOnline = true;
+        }
+
+        public void Dispose()
+        {
+            m_settings.Dispose();
+        }
+
+        /// <summary>
+        /// Когда откроется окно типа T, выполняет над ним действие (модальные окна программы)
+        /// </summary>
+        private static void WhenShown<T>(Action<T> action) where T : Form
+        {
+            EventHandler idle = null;
+            idle = (s, e) =>
+            {
+                foreach (Form form in Application.OpenForms)
+                {
+                    if (form is T && form.Visible)
+                    {
+                        Application.Idle -= idle;
+                        action((T)form);
+                        return;
+                    }
+                }
+            };
+            Application.Idle += idle;
+        }
+
+        private static object Field(object owner, string name)
+        {
+            return owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        private static void Press(Control control, Keys key)
+        {
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { new KeyEventArgs(key) });
+        }
+
+        private static UltraGridRow FindRow(UltraGrid grid, string column, string value)
+        {
+            foreach (UltraGridRow row in grid.Rows)
+                if (Convert.ToString(row.Cells[column].Value) == value) return row;
+            return null;
+        }
+
+        [Fact]
+        public void PickerLoadsDictionaryFromServerAndHandsBackChosenRowFields()
+        {
+            DictionaryCallParametres call = new DictionaryCallParametres { DictionaryCode = "DICTIONARY_BANK", DictionaryFields = "CBANK,BANK_NAME" };
+            Dictionary dictionary = new Dictionary(null, call);
+            Assert.True(dictionary.GetDictionary());
+            Assert.Equal(LoadedFrom.Server, dictionary.RecievedFrom);
+
+            WhenShown<FormDictionaryContent>(form =>
+            {
+                UltraGrid grid = (UltraGrid)Field(form, "ultraGrid");
+                grid.ActiveRow = FindRow(grid, "CBANK", "044525187");
+                Press(form, Keys.Return);
+            });
+            Assert.True(dictionary.Show());
+            Assert.Equal(new[] { "044525187", "Банк ВТБ (ПАО)" }, dictionary.Values);
+        }
+
+        [Fact]
+        public void BankAddedInPickerIsSavedLocallyAndReadBack()
+        {
+            Dictionary dictionary = new Dictionary("DICTIONARY_BANK");
+            Assert.True(dictionary.GetDictionary());
+            WhenShown<FormDictionaryContent>(form =>
+            {
+                WhenShown<FormAddBank>(bank =>
+                {
+                    ((Control)Field(bank, "bicText")).Text = "049999999";
+                    ((Control)Field(bank, "bankText")).Text = "Местный банк";
+                    ((Button)Field(bank, "ubOK")).PerformClick();
+                });
+                typeof(FormDictionaryContent).GetMethod("AddRecord", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
+                Press(form, Keys.Return);
+            });
+            Assert.True(dictionary.Show());
+
+            Dictionary again = new Dictionary("DICTIONARY_BANK");
+            Assert.True(again.GetDictionary());
+            Assert.Equal(LoadedFrom.Cache, again.RecievedFrom);
+            DataRow[] local = again.DictionaryViewData.Tables[0].Select("CBANK = '049999999'");
+            Assert.Single(local);
+            Assert.Equal("Местный банк", local[0]["BANK_NAME"]);
+            Assert.Equal(DataRowState.Added, local[0].RowState);
+        }
+    
+        [Fact]
+        public void PaymentOrderSumFollowsItsBudgetLines()
+        {
+            ObjectManager manager = ObjectManager.PrepareManager(DocumentSchema.PrepareSchema("DOCUMENTS_0401002"));
+            Assert.NotNull(manager.GetManagedObject());
+            Document document = new Document((DocumentSchema)manager.ManagedObject, "0", null);
+            using (Form form = new Form())
+            {
+                Panel panel = new Panel { Dock = DockStyle.Fill };
+                form.Controls.Add(panel);
+                form.Show();
+                document.Draw(panel, new UltraToolTipManager(new Container()), false);
+
+                UltraGrid grid = (UltraGrid)document.Controls["grid_bk"].ThisControl;
+                DataTable lines = document.Data.Values.Tables["bk"];
+                lines.Rows.Add(lines.NewRow());
+                lines.Rows.Add(lines.NewRow());
+                grid.Rows[0].Cells["SUMMA"].Value = 100m;
+                grid.Rows[1].Cells["SUMMA"].Value = 50.5m;
+                Assert.Equal(150.5, double.Parse(document.Controls["doc_summa"].Text));
+            }
+        }
+    }
+}
