@@ -260,6 +260,14 @@ namespace VALSANO.Web.SmartBudget.Classes
             m_layout = new Layout(this);
         }
 
+        /// <summary>
+        /// Документ, не входящий в список документов
+        /// </summary>
+        public Document(DocumentSchema documentSchema, string link)
+            : this(documentSchema, link, null)
+        {
+        }
+
         private void InitNewDocument()
         {
             InitManagerParams();
