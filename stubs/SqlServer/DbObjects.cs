@@ -21,6 +21,7 @@ namespace SqlServerStandIn
             RegisterDocuments();
             RegisterServices();
             RegisterReports();
+            RegisterDialogs();
         }
 
         #region Общие помощники
