@@ -1,0 +1,326 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Windows.Forms;
+using Infragistics.Win.UltraWinStatusBar;
+using Infragistics.Win.UltraWinToolbars;
+using KSCommon.Services;
+using VALSANO.Web.SmartBudget.Classes;
+using VALSANO.Web.SmartBudget.Client;
+using VALSANO.Web.SmartBudget.KSBase;
+using VALSANO.Web.SmartBudget.KSCommon;
+
+namespace VALSANO.Web.SmartBudget.Forms
+{
+    /// <summary>
+    /// Главное окно: MDI-контейнер "FormMain" с главным меню, панелью инструментов, в которую
+    /// сливаются панели дочерних окон, навигатором слева и строкой состояния
+    /// </summary>
+    public partial class FormMain : Form
+    {
+        #region Fields
+
+        /// <summary>
+        /// Код главного меню в базе данных (GetToolbar)
+        /// </summary>
+        private const string MAIN_MENU_CODE = "MAIN_MENU";
+
+        private UltraToolbarsManager m_utm;
+        private UltraStatusBar m_statusBar;
+        private TabControl m_mdiTabs;
+        private FormNavigator m_navigator;
+
+        /// <summary>
+        /// Строки вызова плагинов по ключам инструментов меню
+        /// </summary>
+        private readonly Dictionary<string, string> m_callStrings = new Dictionary<string, string>();
+
+        /// <summary>
+        /// Дочерние окна показываются вкладками
+        /// </summary>
+        private bool m_tabbed;
+
+        #endregion
+
+        #region Constructors
+
+        public FormMain()
+        {
+            InitializeComponent();
+            BuildMenu(LoadMenuDefinition());
+            Load += FormMainLoad;
+        }
+
+        #endregion
+
+        #region Public
+
+        /// <summary>
+        /// Дочерние окна вкладками (true) или обычными MDI-окнами (false)
+        /// </summary>
+        public void ShowMDITabbed(bool tabbed)
+        {
+            m_tabbed = tabbed;
+            m_mdiTabs.Visible = tabbed;
+            foreach (Form child in MdiChildren)
+            {
+                child.WindowState = tabbed ? FormWindowState.Maximized : FormWindowState.Normal;
+            }
+            RefreshMdiTabs();
+        }
+
+        #endregion
+
+        #region Private
+
+        private void InitializeComponent()
+        {
+            Name = "FormMain";
+            Text = "Бюджет";
+            IsMdiContainer = true;
+            WindowState = FormWindowState.Maximized;
+            Width = 1024;
+            Height = 700;
+
+            m_mdiTabs = new TabControl();
+            m_mdiTabs.Dock = DockStyle.Top;
+            m_mdiTabs.Height = 24;
+            m_mdiTabs.Visible = false;
+            m_mdiTabs.SelectedIndexChanged += MdiTabSelected;
+            Controls.Add(m_mdiTabs);
+
+            m_navigator = new FormNavigator();
+            m_navigator.TopLevel = false;
+            m_navigator.FormBorderStyle = FormBorderStyle.None;
+            m_navigator.Dock = DockStyle.Left;
+            m_navigator.Width = 260;
+            Controls.Add(m_navigator);
+            Splitter splitter = new Splitter();
+            splitter.Dock = DockStyle.Left;
+            Controls.Add(splitter);
+            splitter.BringToFront();
+            m_navigator.Show();
+
+            // панели, которые требует StatusBarManager: status, progress (полоса прогресса), period
+            m_statusBar = new UltraStatusBar();
+            UltraStatusPanel status = m_statusBar.Panels.Add("status");
+            status.SizingMode = PanelSizingMode.Spring;
+            UltraStatusPanel progress = m_statusBar.Panels.Add("progress");
+            progress.Style = PanelStyle.ProgressBar;
+            progress.Width = 200;
+            m_statusBar.Panels.Add("period").SizingMode = PanelSizingMode.Automatic;
+            Controls.Add(m_statusBar);
+
+            m_utm = new UltraToolbarsManager();
+            m_utm.DockWithinContainer = this;
+            m_utm.ToolClick += ToolClick;
+            UltraToolbarsDockArea top = new UltraToolbarsDockArea();
+            top.DockedPosition = DockedPosition.Top;
+            top.ToolbarsManager = m_utm;
+            Controls.Add(top);
+
+            MdiChildActivate += delegate { RefreshMdiTabs(); };
+        }
+
+        private void FormMainLoad(object sender, EventArgs e)
+        {
+            StartSession();
+            string title = string.IsNullOrEmpty(SmartClientSettings.ComplexName) ? Text : SmartClientSettings.ComplexName;
+            Text = string.Format("{0} - {1}{2}", title, SmartClientSettings.UserName,
+                                 ObjectManager.IsOnline ? string.Empty : " (автономная работа)");
+        }
+
+        /// <summary>
+        /// Начало сеанса: данные комплекса, расчетный период, версия, настройки подписи
+        /// (FormMain.Session.cs)
+        /// </summary>
+        partial void StartSession();
+
+        /// <summary>
+        /// Описание меню: из базы данных (код MAIN_MENU), а если база его не задает или
+        /// связи с сервером нет - постоянное
+        /// </summary>
+        private DataTable LoadMenuDefinition()
+        {
+            DataTable menu = CreateMenuTable();
+            if (ObjectManager.IsOnline)
+            {
+                try
+                {
+                    ServerGetResult service = ServiceWrapper.GetService(SmartClientSettings.ConnectionString);
+                    ServerQueryResult result = service.Success
+                        ? service.Service.GetToolbar(SmartClientSettings.ConnectionString, MAIN_MENU_CODE, "1", "16", null)
+                        : null;
+                    DataSet data = result != null && result.Success ? Utils.UnPackData<DataSet>(result.Data as byte[]) : null;
+                    if (data != null && data.Tables.Count > 1 && data.Tables[0].Rows.Count > 0)
+                    {
+                        foreach (DataRow row in data.Tables[0].Rows)
+                        {
+                            bool popup = row["style"].ToString() == "5";
+                            AddMenuRow(menu, row["button"].ToString(), null, row["title"].ToString(), row["execute_smart"].ToString(),
+                                       popup ? UToolbarType.MainMenu : UToolbarType.ToolBar, popup ? UToolsType.MenuPopup : UToolsType.Button);
+                        }
+                        foreach (DataRow row in data.Tables[1].Rows)
+                        {
+                            AddMenuRow(menu, row["button"].ToString(), row["parent_button"].ToString(), row["title"].ToString(),
+                                       row["execute_smart"].ToString(), UToolbarType.MainMenu, UToolsType.Button);
+                        }
+                        return menu;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ClientLogger.Error("Ошибка получения главного меню с сервера, используется постоянное", ex);
+                }
+            }
+
+            AddMenuRow(menu, "m_file", null, "Файл", null, UToolbarType.MainMenu, UToolsType.MenuPopup);
+            AddMenuRow(menu, "settings", "m_file", "Настройки", "SmartBudget.Settings()", UToolbarType.MainMenu, UToolsType.Button);
+            AddMenuRow(menu, "acc_state", "m_file", "Состояние счетов", "SmartBudget.ExecLS()", UToolbarType.MainMenu, UToolsType.Button);
+            AddMenuRow(menu, "print_list", "m_file", "Печать списка", "SmartBudget.PrintList()", UToolbarType.MainMenu, UToolsType.Button);
+            AddMenuRow(menu, "m_view", null, "Вид", null, UToolbarType.MainMenu, UToolsType.MenuPopup);
+            AddMenuRow(menu, "v_navigator", "m_view", "Навигатор", "SmartBudget.FormMenuCommand()", UToolbarType.MainMenu, UToolsType.Button);
+            AddMenuRow(menu, "mds_tabbed", "m_view", "Окна вкладками", "SmartBudget.FormMenuCommand()", UToolbarType.MainMenu, UToolsType.Button);
+            AddMenuRow(menu, "mds_default", "m_view", "Обычные окна", "SmartBudget.FormMenuCommand()", UToolbarType.MainMenu, UToolsType.Button);
+            AddMenuRow(menu, "m_help", null, "Справка", null, UToolbarType.MainMenu, UToolsType.MenuPopup);
+            AddMenuRow(menu, "info", "m_help", "О программе", "SmartBudget.Info()", UToolbarType.MainMenu, UToolsType.Button);
+            return menu;
+        }
+
+        private static DataTable CreateMenuTable()
+        {
+            DataTable menu = new DataTable("menu");
+            menu.Columns.Add("KEY", typeof(string));
+            menu.Columns.Add("PARENT", typeof(string));
+            menu.Columns.Add("TITLE", typeof(string));
+            menu.Columns.Add("EXECUTE", typeof(string));
+            menu.Columns.Add("TOOLBAR", typeof(UToolbarType));
+            menu.Columns.Add("TYPE", typeof(UToolsType));
+            return menu;
+        }
+
+        private static void AddMenuRow(DataTable menu, string key, string parent, string title, string execute, UToolbarType toolbar, UToolsType type)
+        {
+            menu.Rows.Add(key, parent, title, execute, toolbar, type);
+        }
+
+        /// <summary>
+        /// Строит главное меню и панель инструментов по описанию
+        /// </summary>
+        private void BuildMenu(DataTable menu)
+        {
+            UltraToolbar mainMenu = new UltraToolbar(UToolbarType.MainMenu.ToString());
+            UltraToolbar toolBar = new UltraToolbar(UToolbarType.ToolBar.ToString());
+            m_utm.Toolbars.AddRange(new UltraToolbar[] { mainMenu, toolBar });
+
+            Dictionary<string, PopupMenuTool> popups = new Dictionary<string, PopupMenuTool>();
+            bool firstInGroup = false;
+            foreach (DataRow row in menu.Rows)
+            {
+                string key = row["KEY"].ToString();
+                string title = row["TITLE"].ToString();
+                if (title == "-")
+                {
+                    firstInGroup = true;
+                    continue;
+                }
+                ToolBase tool;
+                switch ((UToolsType)row["TYPE"])
+                {
+                    case UToolsType.Button:
+                        tool = new ButtonTool(key);
+                        break;
+                    case UToolsType.StateButton:
+                        tool = new StateButtonTool(key, string.Empty);
+                        break;
+                    default:
+                        tool = popups[key] = new PopupMenuTool(key);
+                        break;
+                }
+                tool.SharedProps.Caption = title;
+                m_utm.Tools.Add(tool);
+                m_callStrings[key] = row["EXECUTE"] as string;
+
+                string parent = row["PARENT"] as string;
+                PopupMenuTool parentMenu;
+                ToolsCollection tools = !string.IsNullOrEmpty(parent) && popups.TryGetValue(parent, out parentMenu)
+                    ? parentMenu.Tools
+                    : (UToolbarType)row["TOOLBAR"] == UToolbarType.MainMenu ? mainMenu.Tools : toolBar.Tools;
+                tools.AddTool(key).InstanceProps.IsFirstInGroup = firstInGroup;
+                firstInGroup = false;
+            }
+        }
+
+        /// <summary>
+        /// Нажатие пункта меню: вызов плагина пункта
+        /// </summary>
+        private void ToolClick(object sender, ToolClickEventArgs e)
+        {
+            string callString;
+            if (!m_callStrings.TryGetValue(e.Tool.Key, out callString) || string.IsNullOrEmpty(callString))
+            {
+                return;
+            }
+            Utils.ExecutePlugin(callString, ResolveArgument, e.Tool.Key);
+        }
+
+        /// <summary>
+        /// Параметры вызова плагинов главного меню
+        /// </summary>
+        private object ResolveArgument(string arg, string pressedToolKey, string[] args)
+        {
+            switch (arg)
+            {
+                case "FORM":
+                    return Name;
+                case "KEY":
+                    return pressedToolKey;
+                case "ARGS":
+                    return args;
+                case "CONN_PARAMS":
+                    return SmartClientSettings.ConnectionString;
+                default:
+                    return null;
+            }
+        }
+
+        /// <summary>
+        /// Вкладки по открытым дочерним окнам, активное выбрано
+        /// </summary>
+        private void RefreshMdiTabs()
+        {
+            if (!m_tabbed)
+            {
+                return;
+            }
+            m_mdiTabs.SelectedIndexChanged -= MdiTabSelected;
+            m_mdiTabs.TabPages.Clear();
+            foreach (Form child in MdiChildren)
+            {
+                if (child.WindowState != FormWindowState.Maximized)
+                {
+                    child.WindowState = FormWindowState.Maximized;
+                }
+                TabPage page = new TabPage(child.Text);
+                page.Tag = child;
+                m_mdiTabs.TabPages.Add(page);
+                if (child == ActiveMdiChild)
+                {
+                    m_mdiTabs.SelectedTab = page;
+                }
+            }
+            m_mdiTabs.SelectedIndexChanged += MdiTabSelected;
+        }
+
+        private void MdiTabSelected(object sender, EventArgs e)
+        {
+            Form child = m_mdiTabs.SelectedTab == null ? null : m_mdiTabs.SelectedTab.Tag as Form;
+            if (child != null && child != ActiveMdiChild)
+            {
+                child.Activate();
+            }
+        }
+
+        #endregion
+    }
+}
