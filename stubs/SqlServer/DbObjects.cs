@@ -21,6 +21,7 @@ namespace SqlServerStandIn
             RegisterDocuments();
             RegisterServices();
             RegisterReports();
+            RegisterStart();
         }
 
         #region Общие помощники

@@ -71,7 +71,7 @@ namespace SmartBudget.Tests
         }
 
         [Fact]
-        public void ViewMenuSwitchesTabbedAndNormalWindowsAndHelpMenuOpensInfo()
+        public void ViewMenuSwitchesTabbedAndNormalWindowsAboutAndAccountStateOpen()
         {
             SmartClientSettings.Password = "budget";
             using (FormMain main = new FormMain())
@@ -105,6 +105,10 @@ namespace SmartBudget.Tests
                 ClickTool(main, "info");
                 closer.Stop();
                 Assert.True(infoShown);
+
+                ClickTool(main, "acc_state");
+                DataGridView state = Application.OpenForms["FormState"].Controls.OfType<DataGridView>().Single();
+                Assert.Contains(state.Rows.Cast<DataGridViewRow>(), r => "03123001002".Equals(r.Cells[0].Value) && "Отказан".Equals(r.Cells[1].Value));
             }
         }
 

@@ -35,6 +35,7 @@ namespace VALSANO.Web.SmartBudget.Client
             m_sqlServer.Text = SmartClientSettings.SqlServer;
             m_dataBase.Text = SmartClientSettings.DataBase;
             m_userName.Text = SmartClientSettings.UserName;
+            ActiveControl = m_userName;
         }
 
         #endregion

@@ -44,6 +44,8 @@ namespace VALSANO.Web.SmartBudget.Forms
             }
             m_statusBarManager = new StatusBarManager(m_statusBar, null);
             m_statusBarManager.SetStatusBarInfo(m_statusBar, true, true);
+            // период, измененный в настройках, виден по возвращении в главное окно
+            Activated += delegate { m_statusBarManager.SetStatusBarInfo(m_statusBar, true, true); };
 
             if (ObjectManager.IsOnline)
             {

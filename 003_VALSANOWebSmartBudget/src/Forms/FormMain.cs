@@ -211,7 +211,13 @@ namespace VALSANO.Web.SmartBudget.Forms
         {
             UltraToolbar mainMenu = new UltraToolbar(UToolbarType.MainMenu.ToString());
             UltraToolbar toolBar = new UltraToolbar(UToolbarType.ToolBar.ToString());
-            m_utm.Toolbars.AddRange(new UltraToolbar[] { mainMenu, toolBar });
+            // панель инструментов - только если описание меню ее задает
+            bool hasToolBar = false;
+            foreach (DataRow row in menu.Rows)
+            {
+                hasToolBar |= (UToolbarType)row["TOOLBAR"] == UToolbarType.ToolBar;
+            }
+            m_utm.Toolbars.AddRange(hasToolBar ? new UltraToolbar[] { mainMenu, toolBar } : new UltraToolbar[] { mainMenu });
 
             Dictionary<string, PopupMenuTool> popups = new Dictionary<string, PopupMenuTool>();
             bool firstInGroup = false;
