@@ -22,6 +22,7 @@ namespace SqlServerStandIn
             RegisterServices();
             RegisterReports();
             RegisterDialogs();
+            RegisterStart();
         }
 
         #region Общие помощники
