@@ -6,7 +6,6 @@ using VALSANO.Web.SmartBudget.KSBase;
 using VALSANO.Web.SmartBudget.KSPrimary;
 using KSCommon.Services;
 using Allabex.Reports;
-using ErrorHandlers;
 using Infragistics.Win.Misc;
 using Infragistics.Win.UltraWinStatusBar;
 using Infragistics.Shared;
