@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using VALSANO.Web.SmartBudget.Classes;
 using VALSANO.Web.SmartBudget.KSBase;
 using VALSANO.Web.SmartBudget.KSCommon;
+using VALSANO.Web.SmartBudget.KSPrimary;
 
 namespace VALSANO.Web.SmartBudget.Forms
 {

@@ -5,18 +5,14 @@ using System.Data;
 using System.IO;
 using System.Net;
 using System.ComponentModel;
-using Microsoft.Office.Interop;
 
 using VALSANO.Web.SmartBudget.KSPrimary;
 using VALSANO.Web.SmartBudget.KSCommon;
 
-using Excel = Microsoft.Office.Interop.Excel;
 using Infragistics.Win.UltraWinGrid.ExcelExport;
 using Infragistics.Win.UltraWinGrid;
-using KSBase;
 using ICSharpCode.SharpZipLib.Zip;
 using Allabex.Reports;
-using ToolBarHandlers;
 using Infragistics.Win.UltraWinToolbars;
 using System.Runtime.InteropServices; 
 
