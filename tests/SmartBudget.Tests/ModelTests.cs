@@ -1,0 +1,123 @@
+using System;
+using System.Data;
+using System.Threading;
+using VALSANO.Web.SmartBudget.Classes;
+using VALSANO.Web.SmartBudget.KSBase;
+using VALSANO.Web.SmartBudget.KSCommon;
+using KSCommon.Services;
+using Xunit;
+
+namespace SmartBudget.Tests
+{
+    /// <summary>
+    /// Модель документа: схема и значения с веб-службы (заместители), сохранение на сервер
+    /// скриптом временных таблиц и локальное сохранение в кэш.
+    /// </summary>
+    [Collection("Servers")]
+    public class ModelTests : IDisposable
+    {
+        private const string PaymentOrder = "DOCUMENTS_0401002";
+
+        private readonly ClientSettingsScope m_settings;
+
+        public ModelTests(ServerFixture servers)
+        {
+            m_settings = new ClientSettingsScope(servers);
+            SmartClientSettings.Password = "budget";
+            ObjectManager.IsOnline = true;
+        }
+
+        public void Dispose()
+        {
+            m_settings.Dispose();
+        }
+
+        private static DocumentSchema LoadSchema()
+        {
+            DocumentSchema schema = DocumentSchema.PrepareSchema(PaymentOrder);
+            Assert.NotNull(ObjectManager.PrepareManager(schema).GetManagedObject());
+            return schema;
+        }
+
+        /// <summary>
+        /// Документ с сервера, как его открывает форма: асинхронная загрузка и событие Loaded
+        /// </summary>
+        private static Document LoadDocument(DocumentSchema schema, string link)
+        {
+            Document document = new Document(schema, link, null);
+            OperationResult loaded = OperationResult.None;
+            using (ManualResetEvent done = new ManualResetEvent(false))
+            {
+                document.Loaded += delegate(object sender, OperationResult result) { loaded = result; done.Set(); };
+                document.LoadFromServerAsync();
+                Assert.True(done.WaitOne(60000));
+            }
+            Assert.Equal(OperationResult.Success, loaded);
+            return document;
+        }
+
+        /// <summary>
+        /// Новый документ с заголовком и строкой (строка - с отрицательным ключом)
+        /// </summary>
+        private static Document NewDocument(DocumentSchema schema, string note, decimal summa)
+        {
+            Document document = new Document(schema, "0", null);
+            Assert.True(document.IsNewDocument);
+            document.SetValueToHdrTable("SUMMA", summa);
+            document.SetValueToHdrTable("NOTE1", note);
+            document.Data.SetRelationHandlers();
+            DataTable lines = document.Data.Values.Tables["bk"];
+            DataRow line = lines.NewRow();
+            line["SUMMA"] = summa;
+            lines.Rows.Add(line);
+            Assert.Equal(-1, line["row_id"]);
+            return document;
+        }
+
+        [Fact]
+        public void NewDocumentIsSavedLocallyAndLoadedFromCache()
+        {
+            DocumentSchema schema = LoadSchema();
+            Document document = NewDocument(schema, "Новый документ", 700m);
+
+            Assert.True(document.SaveToLocal(false));
+            Assert.True(document.IsCached);
+            Document cached = new Document(schema, document.Link, null);
+            cached.LoadFromCache();
+
+            Assert.Equal("Новый документ", cached.Data.GetValueAsObject("NOTE1", "hdr"));
+            Assert.Equal(700m, cached.Data.Values.Tables["bk"].Rows[0]["SUMMA"]);
+            Assert.Equal(TableType.BudgetClassification, cached.Data.Relations["bk"].TableType);
+        }
+
+        [Fact]
+        public void DocumentIsSavedToServerChangedAndDeleted()
+        {
+            DocumentSchema schema = LoadSchema();
+            SaveDocumentResult created = NewDocument(schema, "Оплата услуг связи", 300m).SaveToServer();
+            Assert.True(created.ErrorText == null, created.ErrorText);
+            Assert.Equal(0, created.ControlDocumentResult.State);
+
+            Document document = LoadDocument(schema, created.Link);
+            Assert.Equal("Оплата услуг связи", document.Data.GetValueAsObject("NOTE1", "hdr"));
+            document.SetValueToHdrTable("SUMMA", 1000m);
+            document.SetValueToHdrTable("NOTE1", "Оплата услуг связи ('уточнено')");
+            DataTable lines = document.Data.Values.Tables["bk"];
+            lines.Rows[0]["SUMMA"] = 400m;
+            DataRow added = lines.NewRow();
+            added["SUMMA"] = 600m;
+            lines.Rows.Add(added);
+            SaveDocumentResult changed = document.SaveToServer();
+            Assert.True(changed.ErrorText == null, changed.ErrorText);
+            Assert.Equal(created.Link, changed.Link);
+
+            // открытый документ остался в кэше; заново - с сервера
+            document.DeleteFromCache();
+            Document reloaded = LoadDocument(schema, created.Link);
+            Assert.Equal("Оплата услуг связи ('уточнено')", reloaded.Data.GetValueAsObject("NOTE1", "hdr"));
+            Assert.Equal(new[] { 600m, 400m }, Array.ConvertAll(reloaded.Data.Values.Tables["bk"].Select("", "SUMMA desc"), r => (decimal)r["SUMMA"]));
+
+            Assert.True(reloaded.DeleteFromServer().Success);
+        }
+    }
+}
