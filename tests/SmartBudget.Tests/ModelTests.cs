@@ -119,5 +119,35 @@ namespace SmartBudget.Tests
 
             Assert.True(reloaded.DeleteFromServer().Success);
         }
+
+        [Fact]
+        public void CopyOfServerDocumentIsSavedAsNewDocument()
+        {
+            DocumentSchema schema = LoadSchema();
+            SaveDocumentResult created = NewDocument(schema, "Оплата аренды", 900m).SaveToServer();
+            Assert.Equal(0, created.ControlDocumentResult.State);
+
+            Document copy = new Document(schema, created.Link, null);
+            OperationResult copied = OperationResult.None;
+            using (ManualResetEvent done = new ManualResetEvent(false))
+            {
+                copy.Copied += delegate(object sender, OperationResult result) { copied = result; done.Set(); };
+                copy.CopyAsync(false);
+                Assert.True(done.WaitOne(60000));
+            }
+            Assert.Equal(OperationResult.Success, copied);
+            Assert.True(copy.IsNewDocument);
+
+            SaveDocumentResult saved = copy.SaveToServer();
+            Assert.True(saved.ErrorText == null, saved.ErrorText);
+            Assert.NotEqual(created.Link, saved.Link);
+            Document reloaded = LoadDocument(schema, saved.Link);
+            Assert.Equal("Оплата аренды", reloaded.Data.GetValueAsObject("NOTE1", "hdr"));
+            Assert.Equal(900m, reloaded.Data.Values.Tables["bk"].Rows[0]["SUMMA"]);
+            Assert.Single(LoadDocument(schema, created.Link).Data.Values.Tables["bk"].Rows);
+
+            Assert.True(reloaded.DeleteFromServer().Success);
+            Assert.True(new Document(schema, created.Link, null).DeleteFromServer().Success);
+        }
     }
 }
