@@ -1,0 +1,172 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Infragistics.Win.UltraWinGrid;
+using Infragistics.Win.UltraWinToolbars;
+using KSCommon.Services;
+using VALSANO.Web.SmartBudget.Classes;
+using VALSANO.Web.SmartBudget.Forms;
+using VALSANO.Web.SmartBudget.KSCommon;
+using Xunit;
+
+namespace SmartBudget.Tests
+{
+    /// <summary>
+    /// Форма списка документов над запущенными заместителями: загрузка схемы, панели инструментов и
+    /// строк; плагины списка через обработчик аргументов самой формы (отметка строк, удаление
+    /// локальных копий, передача локального документа на сервер)
+    /// </summary>
+    [Collection("Servers")]
+    public class ListTests : IDisposable
+    {
+        private const string PaymentOrders = "DOCUMENTS_0401002";
+
+        private readonly ClientSettingsScope m_settings;
+        private FormDocumentList m_form;
+
+        public ListTests(ServerFixture servers)
+        {
+            m_settings = new ClientSettingsScope(servers);
+            SmartClientSettings.Password = "budget";
+            SmartClientSettings.RefreshDocumentList = false;
+            ObjectManager.IsOnline = true;
+        }
+
+        public void Dispose()
+        {
+            if (m_form != null)
+                m_form.Dispose();
+            m_settings.Dispose();
+        }
+
+        #region Помощники
+
+        private static void PumpUntil(Func<bool> done)
+        {
+            DateTime deadline = DateTime.Now.AddSeconds(60);
+            while (!done())
+            {
+                Assert.True(DateTime.Now < deadline, "Истекло время ожидания формы списка");
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>
+        /// Открывает список платежных поручений и ждет привязки строк
+        /// </summary>
+        private void OpenList()
+        {
+            m_form = new FormDocumentList(PaymentOrders, "101");
+            m_form.Show();
+            PumpUntil(() => m_form.DocList != null && m_form.DocList.Grid.DataSource != null);
+        }
+
+        private DataTable Rows
+        {
+            get { return ((DataSet)m_form.DocList.Grid.DataSource).Tables[0]; }
+        }
+
+        /// <summary>
+        /// Вызывает плагин так же, как кнопка панели инструментов формы
+        /// </summary>
+        private void Run(string callString)
+        {
+            typeof(FormDocumentList).GetMethod("ExecutePlugin", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(m_form, new object[] { callString, "" });
+        }
+
+        private void Check(string link)
+        {
+            foreach (UltraGridRow row in m_form.DocList.Grid.Rows)
+                row.Cells[GridUtilities.CheckColumn].Value = row.Cells["link"].Value.ToString() == link;
+        }
+
+        /// <summary>
+        /// Новый локальный документ, добавленный в список
+        /// </summary>
+        private Document SaveLocal(string note)
+        {
+            Document document = new Document(m_form.DocList.Schema, "0", m_form.DocList);
+            document.SetValueToHdrTable("DATE", new DateTime(2026, 12, 11));
+            document.SetValueToHdrTable("ACCOUNT", 1);
+            document.SetValueToHdrTable("SUMMA", 100m);
+            document.SetValueToHdrTable("NOTE1", note);
+            Assert.True(document.SaveToLocal(false));
+            document.AddDocumentToList();
+            return document;
+        }
+
+        #endregion
+
+        [Fact]
+        public void ListFormLoadsSchemaToolbarAndRows()
+        {
+            OpenList();
+
+            UltraToolbarsManager toolbars = (UltraToolbarsManager)typeof(FormDocumentList)
+                .GetField("utm", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_form);
+            Assert.Equal("Платёжное поручение", m_form.Text);
+            Assert.Equal("SmartBudget.GetServerDocumentsList()", toolbars.Tools["btRefresh"].Tag);
+            Assert.Equal("Оплата электроэнергии за ноябрь 2026 г.", Rows.Select("link = '2'")[0]["NOTE1"]);
+            Assert.Empty(Rows.Select("link = '4'"));
+            Assert.True(m_form.DocList.IsCached);
+        }
+
+        [Fact]
+        public void GridToolsCheckRowsAndLocalCopiesAreDeleted()
+        {
+            OpenList();
+            Run("SmartBudget.GridSelectAll()");
+            Assert.All(Rows.Rows.Cast<DataRow>(), row => Assert.True((bool)row[GridUtilities.CheckColumn]));
+            Run("SmartBudget.GridUnSelectAll()");
+            Assert.All(Rows.Rows.Cast<DataRow>(), row => Assert.False((bool)row[GridUtilities.CheckColumn]));
+
+            Document local = SaveLocal("Локальное поручение");
+            Assert.Equal("Локальное поручение", Rows.Select(string.Format("link = '{0}'", local.Link))[0]["NOTE1"]);
+
+            Check(local.Link);
+            Run("SmartBudget.DeleteLocalDocuments()");
+            PumpUntil(() => m_form.DocList.Grid.DataSource != null && Rows.Select(string.Format("link = '{0}'", local.Link)).Length == 0);
+
+            Assert.False(local.IsCached);
+            Assert.Equal(1, Rows.Select("link = '1'").Length);
+        }
+
+        [Fact]
+        public void TransferSendsLocalDocumentAndReplacesItsLink()
+        {
+            OpenList();
+            Document local = SaveLocal("Передаваемое поручение");
+            Check(local.Link);
+
+            // диалог передачи: нажать "Передать на сервер" и закрыть
+            System.Windows.Forms.Timer dialogDriver = new System.Windows.Forms.Timer { Interval = 100 };
+            dialogDriver.Tick += delegate
+            {
+                FormTransferDocumets dialog = Application.OpenForms.OfType<FormTransferDocumets>().FirstOrDefault();
+                if (dialog == null)
+                    return;
+                dialogDriver.Stop();
+                ((Button)typeof(FormTransferDocumets).GetField("btnTransfer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).PerformClick();
+                dialog.Close();
+            };
+            dialogDriver.Start();
+            Run("SmartBudget.TransferToServer()");
+            dialogDriver.Dispose();
+
+            DataRow[] sent = Rows.Select("NOTE1 = 'Передаваемое поручение'");
+            Assert.False(local.IsCached);
+            Assert.Single(sent);
+            int serverLink = int.Parse(sent[0]["link"].ToString());
+            Assert.True(serverLink > 0);
+
+            KSSmartService service = new KSSmartService { Url = SmartClientSettings.AppServer };
+            Assert.True(service.DeleteDocument(SmartClientSettings.ConnectionString, "10", serverLink.ToString(), "exec DELETE_DOCUMENT @nObject, @nLink").Success);
+        }
+    }
+}
