@@ -18,7 +18,7 @@ namespace SmartBudget.Tests
     /// <summary>
     /// Форма списка документов над запущенными заместителями: загрузка схемы, панели инструментов и
     /// строк; плагины списка через обработчик аргументов самой формы (отметка строк, удаление
-    /// локальных копий, передача локального документа на сервер)
+    /// локальных копий, передача локального документа на сервер, удаление документов)
     /// </summary>
     [Collection("Servers")]
     public class ListTests : IDisposable
@@ -80,10 +80,43 @@ namespace SmartBudget.Tests
                 .Invoke(m_form, new object[] { callString, "" });
         }
 
-        private void Check(string link)
+        private void Check(params string[] links)
         {
             foreach (UltraGridRow row in m_form.DocList.Grid.Rows)
-                row.Cells[GridUtilities.CheckColumn].Value = row.Cells["link"].Value.ToString() == link;
+                row.Cells[GridUtilities.CheckColumn].Value = links.Contains(row.Cells["link"].Value.ToString());
+        }
+
+        private static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        /// <summary>
+        /// Вызывает плагин, отвечая на его модальные окна: answer получает каждое открытое окно
+        /// (подтверждения MessageBox получают "Да")
+        /// </summary>
+        private void RunAnswering(string callString, Action<Form> answer)
+        {
+            System.Windows.Forms.Timer driver = new System.Windows.Forms.Timer { Interval = 100 };
+            driver.Tick += delegate
+            {
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToArray())
+                {
+                    if (dialog.GetType().Name == "MessageBoxForm")
+                        dialog.DialogResult = DialogResult.Yes;
+                    else
+                        answer(dialog);
+                }
+            };
+            driver.Start();
+            try
+            {
+                Run(callString);
+            }
+            finally
+            {
+                driver.Dispose();
+            }
         }
 
         /// <summary>
@@ -108,8 +141,7 @@ namespace SmartBudget.Tests
         {
             OpenList();
 
-            UltraToolbarsManager toolbars = (UltraToolbarsManager)typeof(FormDocumentList)
-                .GetField("utm", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_form);
+            UltraToolbarsManager toolbars = Field<UltraToolbarsManager>(m_form, "utm");
             Assert.Equal("Платёжное поручение", m_form.Text);
             Assert.Equal("SmartBudget.GetServerDocumentsList()", toolbars.Tools["btRefresh"].Tag);
             Assert.Equal("Оплата электроэнергии за ноябрь 2026 г.", Rows.Select("link = '2'")[0]["NOTE1"]);
@@ -127,6 +159,10 @@ namespace SmartBudget.Tests
             Assert.All(Rows.Rows.Cast<DataRow>(), row => Assert.False((bool)row[GridUtilities.CheckColumn]));
 
             Document local = SaveLocal("Локальное поручение");
+            // локальный документ входит и в список, заново собранный из кэша
+            object bound = m_form.DocList.Grid.DataSource;
+            m_form.LoadDocumentListFromCache();
+            PumpUntil(() => m_form.DocList.Grid.DataSource != bound);
             Assert.Equal("Локальное поручение", Rows.Select(string.Format("link = '{0}'", local.Link))[0]["NOTE1"]);
 
             Check(local.Link);
@@ -134,7 +170,7 @@ namespace SmartBudget.Tests
             PumpUntil(() => m_form.DocList.Grid.DataSource != null && Rows.Select(string.Format("link = '{0}'", local.Link)).Length == 0);
 
             Assert.False(local.IsCached);
-            Assert.Equal(1, Rows.Select("link = '1'").Length);
+            Assert.Single(Rows.Select("link = '1'"));
         }
 
         [Fact]
@@ -144,20 +180,11 @@ namespace SmartBudget.Tests
             Document local = SaveLocal("Передаваемое поручение");
             Check(local.Link);
 
-            // диалог передачи: нажать "Передать на сервер" и закрыть
-            System.Windows.Forms.Timer dialogDriver = new System.Windows.Forms.Timer { Interval = 100 };
-            dialogDriver.Tick += delegate
+            RunAnswering("SmartBudget.TransferToServer()", dialog =>
             {
-                FormTransferDocumets dialog = Application.OpenForms.OfType<FormTransferDocumets>().FirstOrDefault();
-                if (dialog == null)
-                    return;
-                dialogDriver.Stop();
-                ((Button)typeof(FormTransferDocumets).GetField("btnTransfer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).PerformClick();
+                Field<Button>(dialog, "btnTransfer").PerformClick();
                 dialog.Close();
-            };
-            dialogDriver.Start();
-            Run("SmartBudget.TransferToServer()");
-            dialogDriver.Dispose();
+            });
 
             DataRow[] sent = Rows.Select("NOTE1 = 'Передаваемое поручение'");
             Assert.False(local.IsCached);
@@ -167,6 +194,30 @@ namespace SmartBudget.Tests
 
             KSSmartService service = new KSSmartService { Url = SmartClientSettings.AppServer };
             Assert.True(service.DeleteDocument(SmartClientSettings.ConnectionString, "10", serverLink.ToString(), "exec DELETE_DOCUMENT @nObject, @nLink").Success);
+        }
+
+        [Fact]
+        public void DeleteRemovesLocalAndServerDocumentsChosenInTheDialog()
+        {
+            KSSmartService service = new KSSmartService { Url = SmartClientSettings.AppServer };
+            string serverLink = service.SaveDocument(SmartClientSettings.ConnectionString, PaymentOrders,
+                "create table #hdr ([link] int, [DATE] datetime, [ACCOUNT] int, [SUMMA] money, [NOTE1] varchar(210)) " +
+                "insert into #hdr ([link], [DATE], [ACCOUNT], [SUMMA], [NOTE1]) values (0, '20261211', 1, 100, 'Удаляемое')",
+                true, false).Link;
+            OpenList();
+            Document other = SaveLocal("Второе локальное");
+
+            Check(serverLink, other.Link);
+            RunAnswering("SmartBudget.DeleteDocuments()", dialog =>
+            {
+                Field<RadioButton>(dialog, "rbAll").Checked = true;
+                Field<Button>(dialog, "btnOK").PerformClick();
+            });
+            PumpUntil(() => m_form.DocList.Grid.DataSource != null && Rows.Select("link = " + serverLink).Length == 0);
+
+            Assert.False(other.IsCached);
+            Assert.Empty(Rows.Select(string.Format("link = '{0}'", other.Link)));
+            Assert.Empty(m_form.DocList.ServerDocList.Select("link = " + serverLink));
         }
     }
 }
