@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Infragistics.Win.UltraWinGrid;
 using VALSANO.Web.SmartBudget.Classes;
+using VALSANO.Web.SmartBudget.KSBase;
 using VALSANO.Web.SmartBudget.KSCommon;
 using Xunit;
 
@@ -34,6 +35,14 @@ namespace SmartBudget.Tests
             return table.Rows.Cast<DataRow>().Select(r => (bool)r["CHECKED"]).ToArray();
         }
 
+        /// <summary>
+        /// Вызов плагина, как его делает панель инструментов списка: GRID - грид списка, CODE - код объекта
+        /// </summary>
+        private static void RunListTool(string callString, UltraGrid grid, string code)
+        {
+            Utils.ExecutePlugin(callString, (name, tool, args) => name == "GRID" ? (object)grid : name == "CODE" ? code : null, "");
+        }
+
         [Fact]
         public void CheckToolsMarkRowsOfTheBoundTable()
         {
@@ -44,21 +53,21 @@ namespace SmartBudget.Tests
                 form.Controls.Add(grid);
                 grid.DataSource = table;
 
-                GridUtilities.SetAllChecks(grid, true);
+                RunListTool("SmartBudget.GridSelectAll()", grid, null);
                 Assert.Equal(new[] { true, true, true, true, true }, Checks(table));
 
-                GridUtilities.SetAllChecks(grid, false);
+                RunListTool("SmartBudget.GridUnSelectAll()", grid, null);
                 grid.Rows[1].Cells["CHECKED"].Value = true;
-                GridUtilities.InverseSelection(grid);
+                RunListTool("SmartBudget.GridSelectInverse()", grid, null);
                 Assert.Equal(new[] { true, false, true, true, true }, Checks(table));
 
                 GridUtilities.SetAllChecks(grid, false);
                 grid.ActiveRow = grid.Rows[2];
-                GridUtilities.CheckFromStartTillCurrent(grid);
+                RunListTool("SmartBudget.GridCheckFromStartTillCurrent()", grid, null);
                 Assert.Equal(new[] { true, true, true, false, false }, Checks(table));
 
                 GridUtilities.SetAllChecks(grid, false);
-                GridUtilities.CheckFromCurrenttTillEnd(grid);
+                RunListTool("SmartBudget.GridCheckFromCurrenttTillEnd()", grid, null);
                 Assert.Equal(new[] { false, false, true, true, true }, Checks(table));
             }
         }
@@ -75,7 +84,7 @@ namespace SmartBudget.Tests
                 grid.Rows[1].Cells["CHECKED"].Value = true;
                 grid.Rows[3].Cells["CHECKED"].Value = true;
 
-                GridUtilities.CheckBeetweenSelected(grid);
+                RunListTool("SmartBudget.GridCheckBeetwenSelected()", grid, null);
                 Assert.Equal(new[] { false, true, true, true, false }, Checks(table));
 
                 UltraGridRow[] rows = GridUtilities.GetRowsByLinks(grid, "LINK", new[] { "14", "10", "99" });
@@ -99,7 +108,7 @@ namespace SmartBudget.Tests
                     form.Controls.Add(grid);
                     grid.DataSource = DocumentRows(1, 2);
                     grid.DisplayLayout.Bands[0].Columns["NUMBER"].Hidden = true;
-                    GridSettings.SaveGridSettings(grid, "DOCUMENTS_TEST");
+                    RunListTool("SmartBudget.SaveGridSettings()", grid, "DOCUMENTS_TEST");
 
                     UltraGrid next = new UltraGrid();
                     form.Controls.Add(next);
