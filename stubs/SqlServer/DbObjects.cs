@@ -21,6 +21,8 @@ namespace SqlServerStandIn
             RegisterDocuments();
             RegisterServices();
             RegisterReports();
+            RegisterDialogs();
+            RegisterStart();
         }
 
         #region Общие помощники
