@@ -150,7 +150,7 @@ namespace SmartBudget.Tests
         }
 
         [Fact]
-        public void GridToolsCheckRowsAndLocalCopiesAreDeleted()
+        public void GridToolsCheckRowsSaveLayoutAndLocalCopiesAreDeleted()
         {
             OpenList();
             Run("SmartBudget.GridSelectAll()");
@@ -158,11 +158,15 @@ namespace SmartBudget.Tests
             Run("SmartBudget.GridUnSelectAll()");
             Assert.All(Rows.Rows.Cast<DataRow>(), row => Assert.False((bool)row[GridUtilities.CheckColumn]));
 
+            m_form.DocList.Grid.DisplayLayout.Bands[0].Columns["NOTE1"].Hidden = true;
+            Run("SmartBudget.SaveGridSettings()");
+
             Document local = SaveLocal("Локальное поручение");
-            // локальный документ входит и в список, заново собранный из кэша
+            // список, заново собранный из кэша: с локальным документом и в сохраненном виде
             object bound = m_form.DocList.Grid.DataSource;
             m_form.LoadDocumentListFromCache();
             PumpUntil(() => m_form.DocList.Grid.DataSource != bound);
+            Assert.True(m_form.DocList.Grid.DisplayLayout.Bands[0].Columns["NOTE1"].Hidden);
             Assert.Equal("Локальное поручение", Rows.Select(string.Format("link = '{0}'", local.Link))[0]["NOTE1"]);
 
             Check(local.Link);

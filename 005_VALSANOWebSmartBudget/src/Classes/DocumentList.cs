@@ -183,6 +183,9 @@ namespace VALSANO.Web.SmartBudget.Classes
             m_grid.DataSource = dataSet;
 
             GridUtilities.SetColumnSettings(this, m_grid);
+            // раскладка, сохраненная пользователем (или заданная схемой)
+            if (m_schema.GridSettings != null)
+                m_schema.GridSettings.LoadGridSettings(m_grid, m_schema.ObjectProperties.Code);
             m_grid.DisplayLayout.Override.RowSelectorHeaderStyle = RowSelectorHeaderStyle.ColumnChooserButtonFixedSize;
             // Фильтрация
             m_grid.DisplayLayout.Override.AllowRowFiltering = DefaultableBoolean.True;
