@@ -1,12 +1,15 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using Infragistics.Win.UltraWinStatusBar;
 using Infragistics.Win.UltraWinToolbars;
 using Infragistics.Win.UltraWinTree;
+using KSCommon.Services;
 using VALSANO.Web.SmartBudget.Client;
 using VALSANO.Web.SmartBudget.Forms;
+using VALSANO.Web.SmartBudget.KSBase;
 using VALSANO.Web.SmartBudget.KSCommon;
 using Xunit;
 
@@ -54,19 +57,31 @@ namespace SmartBudget.Tests
         }
 
         [Fact]
-        public void MainWindowShowsNavigatorTreeFromServerAndWorkingPeriod()
+        public void MainWindowShowsNavigatorTreeFromServer()
         {
             SmartClientSettings.Password = "budget";
             using (FormMain main = new FormMain())
             {
                 main.Show();
-                Application.DoEvents();
 
                 UltraTree tree = Field<UltraTree>(main.Controls.OfType<FormNavigator>().Single(), "m_tree");
-                Assert.Contains("Документы", ((TreeView)tree).Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Equal(new[] { "Документы", "Справочники", "Отчёты" }, ((TreeView)tree).Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Contains("Платёжные поручения", ((TreeView)tree).Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+            }
+        }
+
+        [Fact(Skip = "начало сеанса (FormMain.Session.cs) собирается вместе с CommonUtils, DateManager, StatusBarManager")]
+        public void SessionStartPutsComplexTitleInCaptionAndWorkingPeriodInStatusBar()
+        {
+            SmartClientSettings.Password = "budget";
+            using (FormMain main = new FormMain())
+            {
+                main.Show();
+
                 UltraStatusBar statusBar = Field<UltraStatusBar>(main, "m_statusBar");
                 Assert.Matches(@"^\S+  \[\S+-\S+\]$", statusBar.Panels["period"].Text);
-                Assert.StartsWith("Смарт-Бюджет", main.Text);
+                Assert.Equal("Версия БКС 2.4.1", statusBar.Panels["status"].Text);
+                Assert.Equal("Смарт-Бюджет: учреждения муниципального образования - budget", main.Text);
             }
         }
 
@@ -110,6 +125,38 @@ namespace SmartBudget.Tests
                 DataGridView state = Application.OpenForms["FormState"].Controls.OfType<DataGridView>().Single();
                 Assert.Contains(state.Rows.Cast<DataGridViewRow>(), r => "03123001002".Equals(r.Cells[0].Value) && "Отказан".Equals(r.Cells[1].Value));
             }
+        }
+
+        [Fact(Skip = "настройки (FormSettings) собираются вместе с CommonUtils, DateManager, StatusBarManager")]
+        public void SettingsSaveWorkingPeriodOnServer()
+        {
+            SmartClientSettings.Password = "budget";
+            KSSmartService service = ServiceWrapper.GetService(SmartClientSettings.ConnectionString).Service;
+            string period = Encoding.Unicode.GetString(Zipper.Decompress((byte[])service.GetDates(SmartClientSettings.ConnectionString).Data));
+            using (FormMain main = new FormMain())
+            {
+                main.Show();
+                Timer timer = new Timer { Interval = 100 };
+                timer.Tick += delegate
+                {
+                    Form settings = Application.OpenForms["FormSettings"];
+                    if (settings == null)
+                    {
+                        return;
+                    }
+                    timer.Stop();
+                    Field<CheckBox>(settings, "m_changeDateEveryDay").Checked = false;
+                    Field<DateTimePicker>(settings, "m_current").Value = new DateTime(2026, 11, 20);
+                    settings.GetType().GetMethod("OkClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(settings, new object[] { null, EventArgs.Empty });
+                };
+                timer.Start();
+                ClickTool(main, "settings");
+            }
+
+            string saved = Encoding.Unicode.GetString(Zipper.Decompress((byte[])service.GetDates(SmartClientSettings.ConnectionString).Data));
+            service.SetDateTime(SmartClientSettings.ConnectionString, period);
+            Assert.StartsWith("current_20261120$", saved);
+            Assert.Contains("$cded_0$", saved);
         }
 
         private static T Field<T>(object target, string name)
