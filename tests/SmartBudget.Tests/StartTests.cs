@@ -57,16 +57,30 @@ namespace SmartBudget.Tests
         }
 
         [Fact]
-        public void MainWindowShowsNavigatorTreeFromServer()
+        public void MainWindowShowsNavigatorTreeFromServerAndRefreshesIt()
         {
             SmartClientSettings.Password = "budget";
+            KSSmartService service = ServiceWrapper.GetService(SmartClientSettings.ConnectionString).Service;
             using (FormMain main = new FormMain())
             {
                 main.Show();
 
-                UltraTree tree = Field<UltraTree>(main.Controls.OfType<FormNavigator>().Single(), "m_tree");
-                Assert.Equal(new[] { "Документы", "Справочники", "Отчёты" }, ((TreeView)tree).Nodes.Cast<TreeNode>().Select(n => n.Text));
-                Assert.Contains("Платёжные поручения", ((TreeView)tree).Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+                FormNavigator navigator = main.Controls.OfType<FormNavigator>().Single();
+                TreeView tree = Field<UltraTree>(navigator, "m_tree");
+                Assert.Equal(new[] { "Документы", "Справочники", "Отчёты" }, tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Contains("Платёжные поручения", tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+
+                Assert.True(service.ExecuteNonQuery(SmartClientSettings.ConnectionString,
+                    "insert into navigator (LINK, NAME, IMAGE_ID, SORT) values (130, 'Администрирование', 1, 30)").Success);
+                try
+                {
+                    navigator.UpdateFromServer();
+                    Assert.Equal(new[] { "Документы", "Справочники", "Отчёты", "Администрирование" }, tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
+                }
+                finally
+                {
+                    service.ExecuteNonQuery(SmartClientSettings.ConnectionString, "delete from navigator where LINK = 130");
+                }
             }
         }
 
