@@ -33,9 +33,12 @@ namespace SqlServerStandIn
             Procedures["get_report_variant"] = (e, a) =>
             {
                 object[] rep = Report(e, a.Int("@nLink", 0), null);
+                // Клиент передаёт пользователя его линком (таблица user настроек отчёта)
+                string user = a.Str("@cUser", 2) ?? e.UserName;
+                object[] byLink = IntOrNull(user) == null ? null : e.Query("select login from sys_users where user_id = @i", "@i", IntOrNull(user)).Rows.FirstOrDefault();
                 e.Output.Add(e.Query("select v.code, v.value from rep_variant_values v join rep_variants r on r.link = v.variant " +
                                      "where v.variant = @v and r.rep_code = @r and (r.login is null or r.login = @u)",
-                    "@v", IntOrNull(a.Str("@cVariant", 1)), "@r", rep[1], "@u", a.Str("@cUser", 2) ?? e.UserName));
+                    "@v", IntOrNull(a.Str("@cVariant", 1)), "@r", rep[1], "@u", byLink == null ? user : byLink[0]));
             };
             Procedures["get_report_group"] = (e, a) =>
             {

@@ -43,6 +43,7 @@ namespace VALSANO.Web.SmartBudget.Forms
         private const string DATE_FORMAT = "dd.MM.yyyy";
 
         private UltraToolbarsManager utm;
+        private UltraToolbarsDockArea Toolbars_Dock_Area_Top;
         private TableLayoutPanel m_panel;
         private readonly Dictionary<object, Control> m_editors = new Dictionary<object, Control>();
 
@@ -57,11 +58,14 @@ namespace VALSANO.Web.SmartBudget.Forms
         {
             utm = new UltraToolbarsManager();
             m_panel = new TableLayoutPanel();
+            Toolbars_Dock_Area_Top = new UltraToolbarsDockArea();
             SuspendLayout();
 
             utm.DockWithinContainer = this;
             utm.Toolbars.AddRange(new UltraToolbar[] { new UltraToolbar("reportToolbar") });
             utm.ToolClick += utm_ToolClick;
+            Toolbars_Dock_Area_Top.DockedPosition = DockedPosition.Top;
+            Toolbars_Dock_Area_Top.ToolbarsManager = utm;
 
             m_panel.Dock = DockStyle.Fill;
             m_panel.AutoScroll = true;
@@ -72,6 +76,7 @@ namespace VALSANO.Web.SmartBudget.Forms
 
             ClientSize = new Size(460, 320);
             Controls.Add(m_panel);
+            Controls.Add(Toolbars_Dock_Area_Top);
             KeyPreview = true;
             MinimizeBox = false;
             Name = "FormNewReport";

@@ -662,7 +662,7 @@ namespace VALSANO.Web.SmartBudget.Forms
         }
         private static bool IsInsideRepPath(string name)
         {
-            string basePath = Path.GetFullPath(Mapper.RepPath() + "\\").TrimEnd('\\') + "\\";
+            string basePath = Path.GetFullPath(Mapper.RepPath() + "\\").TrimEnd('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string fullPath = Path.GetFullPath(Mapper.RepPath() + "\\" + name);
             return fullPath.Length > basePath.Length
                 && fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
