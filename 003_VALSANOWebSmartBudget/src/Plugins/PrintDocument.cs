@@ -6,8 +6,6 @@ using VALSANO.Web.SmartBudget.Classes;
 using VALSANO.Web.SmartBudget.KSPrimary;
 using Infragistics.Win.UltraWinGrid;
 using VALSANO.Web.SmartBudget.KSCommon;
-using VALSANO.Web.SmartBudget.KSCommon.DataClasses;
-using VALSANO.Web.SmartBudget.Controls;
 using KSCommon.Services;
 
 namespace VALSANO.Web.SmartBudget.Plugins
