@@ -1,7 +1,9 @@
 using System;
 using System.Data;
 using System.Threading;
+using System.Windows.Forms;
 using VALSANO.Web.SmartBudget.Classes;
+using VALSANO.Web.SmartBudget.Forms;
 using VALSANO.Web.SmartBudget.KSBase;
 using VALSANO.Web.SmartBudget.KSCommon;
 using KSCommon.Services;
@@ -19,6 +21,7 @@ namespace SmartBudget.Tests
         private const string PaymentOrder = "DOCUMENTS_0401002";
 
         private readonly ClientSettingsScope m_settings;
+        private readonly bool m_lan = SmartClientSettings.Lan;
 
         public ModelTests(ServerFixture servers)
         {
@@ -29,6 +32,7 @@ namespace SmartBudget.Tests
 
         public void Dispose()
         {
+            SmartClientSettings.Lan = m_lan;
             m_settings.Dispose();
         }
 
@@ -148,6 +152,35 @@ namespace SmartBudget.Tests
 
             Assert.True(reloaded.DeleteFromServer().Success);
             Assert.True(new Document(schema, created.Link, null).DeleteFromServer().Success);
+        }
+
+        private static bool Shown(Document document)
+        {
+            return document.Controls != null && document.Controls.GetControl("hdr", "NOTE1") != null
+                   && document.Controls.GetControl("hdr", "NOTE1").Text.Length > 0;
+        }
+
+        [Fact]
+        public void FormShowsDocumentValuesAndLocalSaveTakesEditedField()
+        {
+            SmartClientSettings.Lan = true;
+            Document document = new Document(LoadSchema(), "2", null);
+            using (FormEdit form = new FormEdit(document))
+            {
+                form.Show();
+                for (DateTime until = DateTime.Now.AddSeconds(60); DateTime.Now < until && !Shown(document); Thread.Sleep(50))
+                {
+                    Application.DoEvents();
+                }
+                Assert.Equal("8420.50", document.Controls.GetControl("hdr", "SUMMA").Text);
+                Assert.Equal("2", document.Controls.GetControl("hdr", "CORR_NAME").Value.ToString());
+
+                document.Controls.GetControl("hdr", "NOTE1").Text = "Изменено в форме";
+                Assert.True(form.SaveToLocal());
+                form.Close();
+            }
+            Assert.Equal("Изменено в форме", document.Data.GetValueAsObject("NOTE1", "hdr"));
+            Assert.Equal(8420.5m, document.Data.GetValueAsObject("SUMMA", "hdr"));
         }
     }
 }
