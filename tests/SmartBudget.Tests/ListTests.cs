@@ -223,5 +223,25 @@ namespace SmartBudget.Tests
             Assert.Empty(Rows.Select(string.Format("link = '{0}'", other.Link)));
             Assert.Empty(m_form.DocList.ServerDocList.Select("link = " + serverLink));
         }
+
+        [Fact]
+        public void InitialFormOpensTheChosenDocumentsAndClearsChecks()
+        {
+            OpenList();
+            Check("1", "3");
+            DataTable shown = null;
+            RunAnswering("SmartBudget.EditInitialForm()", dialog =>
+            {
+                FormEdit edit = dialog as FormEdit;
+                if (edit == null || edit.Document.Data == null || !edit.Document.Data.Values.Tables.Contains("hdr")
+                    || edit.Document.Data.Values.Tables["hdr"].Rows.Count == 0)
+                    return;
+                shown = edit.Document.Data.Values.Tables["hdr"].Copy();
+                edit.Close();
+            });
+
+            Assert.Equal(new[] { "1", "3" }, shown.Rows.Cast<DataRow>().Select(row => row["link"].ToString()).OrderBy(link => link));
+            Assert.All(Rows.Rows.Cast<DataRow>(), row => Assert.False((bool)row[GridUtilities.CheckColumn]));
+        }
     }
 }
