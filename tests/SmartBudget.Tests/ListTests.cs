@@ -61,7 +61,14 @@ namespace SmartBudget.Tests
         /// </summary>
         private void OpenList()
         {
-            m_form = new FormDocumentList(PaymentOrders, "101");
+            OpenList(PaymentOrders, "101");
+        }
+
+        private void OpenList(string objectCode, string navigatorLink)
+        {
+            if (m_form != null)
+                m_form.Dispose();
+            m_form = new FormDocumentList(objectCode, navigatorLink);
             m_form.Show();
             PumpUntil(() => m_form.DocList != null && m_form.DocList.Grid.DataSource != null);
         }
@@ -137,7 +144,7 @@ namespace SmartBudget.Tests
         #endregion
 
         [Fact]
-        public void ListFormLoadsSchemaToolbarAndRows()
+        public void ListFormLoadsSchemaToolbarAndRowsOfDocumentsAndDictionaries()
         {
             OpenList();
 
@@ -147,6 +154,11 @@ namespace SmartBudget.Tests
             Assert.Equal("Оплата электроэнергии за ноябрь 2026 г.", Rows.Select("link = '2'")[0]["NOTE1"]);
             Assert.Empty(Rows.Select("link = '4'"));
             Assert.True(m_form.DocList.IsCached);
+
+            // справочник открывается той же формой списка
+            OpenList("DICTIONARY_BANK", "111");
+            Assert.Equal("Банки", m_form.Text);
+            Assert.Equal("ПАО Сбербанк", Rows.Select("CBANK = '044525225'")[0]["BANK_NAME"]);
         }
 
         [Fact]
