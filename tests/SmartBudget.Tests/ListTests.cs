@@ -126,6 +126,27 @@ namespace SmartBudget.Tests
             }
         }
 
+        private static KSSmartService Service()
+        {
+            return new KSSmartService { Url = SmartClientSettings.AppServer };
+        }
+
+        /// <summary>
+        /// Платежное поручение, сохраненное на сервере мимо клиента; возвращает его линк
+        /// </summary>
+        private static string SaveOnServer(string note)
+        {
+            return Service().SaveDocument(SmartClientSettings.ConnectionString, PaymentOrders,
+                "create table #hdr ([link] int, [DATE] datetime, [ACCOUNT] int, [SUMMA] money, [NOTE1] varchar(210)) " +
+                "insert into #hdr ([link], [DATE], [ACCOUNT], [SUMMA], [NOTE1]) values (0, '20261211', 1, 100, '" + note + "')",
+                true, false).Link;
+        }
+
+        private static void DeleteOnServer(string link)
+        {
+            Assert.True(Service().DeleteDocument(SmartClientSettings.ConnectionString, "10", link, "exec DELETE_DOCUMENT @nObject, @nLink").Success);
+        }
+
         /// <summary>
         /// Новый локальный документ, добавленный в список
         /// </summary>
@@ -144,7 +165,7 @@ namespace SmartBudget.Tests
         #endregion
 
         [Fact]
-        public void ListFormLoadsSchemaToolbarAndRowsOfDocumentsAndDictionaries()
+        public void ListFormLoadsRefreshesAndOpensDictionaries()
         {
             OpenList();
 
@@ -154,6 +175,12 @@ namespace SmartBudget.Tests
             Assert.Equal("Оплата электроэнергии за ноябрь 2026 г.", Rows.Select("link = '2'")[0]["NOTE1"]);
             Assert.Empty(Rows.Select("link = '4'"));
             Assert.True(m_form.DocList.IsCached);
+
+            // обновление с сервера показывает документ, появившийся на сервере
+            string added = SaveOnServer("Появилось на сервере");
+            Run("SmartBudget.GetServerDocumentsList()");
+            PumpUntil(() => m_form.DocList.Grid.DataSource != null && Rows.Select("link = " + added).Length == 1);
+            DeleteOnServer(added);
 
             // справочник открывается той же формой списка
             OpenList("DICTIONARY_BANK", "111");
@@ -208,18 +235,13 @@ namespace SmartBudget.Tests
             int serverLink = int.Parse(sent[0]["link"].ToString());
             Assert.True(serverLink > 0);
 
-            KSSmartService service = new KSSmartService { Url = SmartClientSettings.AppServer };
-            Assert.True(service.DeleteDocument(SmartClientSettings.ConnectionString, "10", serverLink.ToString(), "exec DELETE_DOCUMENT @nObject, @nLink").Success);
+            DeleteOnServer(serverLink.ToString());
         }
 
         [Fact]
         public void DeleteRemovesLocalAndServerDocumentsChosenInTheDialog()
         {
-            KSSmartService service = new KSSmartService { Url = SmartClientSettings.AppServer };
-            string serverLink = service.SaveDocument(SmartClientSettings.ConnectionString, PaymentOrders,
-                "create table #hdr ([link] int, [DATE] datetime, [ACCOUNT] int, [SUMMA] money, [NOTE1] varchar(210)) " +
-                "insert into #hdr ([link], [DATE], [ACCOUNT], [SUMMA], [NOTE1]) values (0, '20261211', 1, 100, 'Удаляемое')",
-                true, false).Link;
+            string serverLink = SaveOnServer("Удаляемое");
             OpenList();
             Document other = SaveLocal("Второе локальное");
 
