@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -17,8 +16,9 @@ namespace SmartBudget.Tests
 {
     /// <summary>
     /// Форма списка документов над запущенными заместителями: загрузка схемы, панели инструментов и
-    /// строк; плагины списка через обработчик аргументов самой формы (отметка строк, удаление
-    /// локальных копий, передача локального документа на сервер, удаление документов)
+    /// строк (документы и справочник), обновление с сервера; плагины списка через обработчик
+    /// аргументов самой формы (отметка строк, вид списка, удаление локальных копий, передача на
+    /// сервер, удаление документов, примечания выбранных документов)
     /// </summary>
     [Collection("Servers")]
     public class ListTests : IDisposable
@@ -61,7 +61,14 @@ namespace SmartBudget.Tests
         /// </summary>
         private void OpenList()
         {
-            m_form = new FormDocumentList(PaymentOrders, "101");
+            OpenList(PaymentOrders, "101");
+        }
+
+        private void OpenList(string objectCode, string navigatorLink)
+        {
+            if (m_form != null)
+                m_form.Dispose();
+            m_form = new FormDocumentList(objectCode, navigatorLink);
             m_form.Show();
             PumpUntil(() => m_form.DocList != null && m_form.DocList.Grid.DataSource != null);
         }
@@ -119,6 +126,27 @@ namespace SmartBudget.Tests
             }
         }
 
+        private static KSSmartService Service()
+        {
+            return new KSSmartService { Url = SmartClientSettings.AppServer };
+        }
+
+        /// <summary>
+        /// Платежное поручение, сохраненное на сервере мимо клиента; возвращает его линк
+        /// </summary>
+        private static string SaveOnServer(string note)
+        {
+            return Service().SaveDocument(SmartClientSettings.ConnectionString, PaymentOrders,
+                "create table #hdr ([link] int, [DATE] datetime, [ACCOUNT] int, [SUMMA] money, [NOTE1] varchar(210)) " +
+                "insert into #hdr ([link], [DATE], [ACCOUNT], [SUMMA], [NOTE1]) values (0, '20261211', 1, 100, '" + note + "')",
+                true, false).Link;
+        }
+
+        private static void DeleteOnServer(string link)
+        {
+            Assert.True(Service().DeleteDocument(SmartClientSettings.ConnectionString, "10", link, "exec DELETE_DOCUMENT @nObject, @nLink").Success);
+        }
+
         /// <summary>
         /// Новый локальный документ, добавленный в список
         /// </summary>
@@ -137,7 +165,7 @@ namespace SmartBudget.Tests
         #endregion
 
         [Fact]
-        public void ListFormLoadsSchemaToolbarAndRows()
+        public void ListFormLoadsRefreshesAndOpensDictionaries()
         {
             OpenList();
 
@@ -147,6 +175,17 @@ namespace SmartBudget.Tests
             Assert.Equal("Оплата электроэнергии за ноябрь 2026 г.", Rows.Select("link = '2'")[0]["NOTE1"]);
             Assert.Empty(Rows.Select("link = '4'"));
             Assert.True(m_form.DocList.IsCached);
+
+            // обновление с сервера показывает документ, появившийся на сервере
+            string added = SaveOnServer("Появилось на сервере");
+            Run("SmartBudget.GetServerDocumentsList()");
+            PumpUntil(() => m_form.DocList.Grid.DataSource != null && Rows.Select("link = " + added).Length == 1);
+            DeleteOnServer(added);
+
+            // справочник открывается той же формой списка
+            OpenList("DICTIONARY_BANK", "111");
+            Assert.Equal("Банки", m_form.Text);
+            Assert.Equal("ПАО Сбербанк", Rows.Select("CBANK = '044525225'")[0]["BANK_NAME"]);
         }
 
         [Fact]
@@ -196,18 +235,13 @@ namespace SmartBudget.Tests
             int serverLink = int.Parse(sent[0]["link"].ToString());
             Assert.True(serverLink > 0);
 
-            KSSmartService service = new KSSmartService { Url = SmartClientSettings.AppServer };
-            Assert.True(service.DeleteDocument(SmartClientSettings.ConnectionString, "10", serverLink.ToString(), "exec DELETE_DOCUMENT @nObject, @nLink").Success);
+            DeleteOnServer(serverLink.ToString());
         }
 
         [Fact]
         public void DeleteRemovesLocalAndServerDocumentsChosenInTheDialog()
         {
-            KSSmartService service = new KSSmartService { Url = SmartClientSettings.AppServer };
-            string serverLink = service.SaveDocument(SmartClientSettings.ConnectionString, PaymentOrders,
-                "create table #hdr ([link] int, [DATE] datetime, [ACCOUNT] int, [SUMMA] money, [NOTE1] varchar(210)) " +
-                "insert into #hdr ([link], [DATE], [ACCOUNT], [SUMMA], [NOTE1]) values (0, '20261211', 1, 100, 'Удаляемое')",
-                true, false).Link;
+            string serverLink = SaveOnServer("Удаляемое");
             OpenList();
             Document other = SaveLocal("Второе локальное");
 
@@ -222,6 +256,26 @@ namespace SmartBudget.Tests
             Assert.False(other.IsCached);
             Assert.Empty(Rows.Select(string.Format("link = '{0}'", other.Link)));
             Assert.Empty(m_form.DocList.ServerDocList.Select("link = " + serverLink));
+        }
+
+        [Fact]
+        public void InitialFormOpensTheChosenDocumentsAndClearsChecks()
+        {
+            OpenList();
+            Check("1", "3");
+            DataTable shown = null;
+            RunAnswering("SmartBudget.EditInitialForm()", dialog =>
+            {
+                FormEdit edit = dialog as FormEdit;
+                if (edit == null || edit.Document.Data == null || !edit.Document.Data.Values.Tables.Contains("hdr")
+                    || edit.Document.Data.Values.Tables["hdr"].Rows.Count == 0)
+                    return;
+                shown = edit.Document.Data.Values.Tables["hdr"].Copy();
+                edit.Close();
+            });
+
+            Assert.Equal(new[] { "1", "3" }, shown.Rows.Cast<DataRow>().Select(row => row["link"].ToString()).OrderBy(link => link));
+            Assert.All(Rows.Rows.Cast<DataRow>(), row => Assert.False((bool)row[GridUtilities.CheckColumn]));
         }
     }
 }
