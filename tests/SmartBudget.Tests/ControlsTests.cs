@@ -1,9 +1,12 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using Infragistics.Win.Misc;
 using Infragistics.Win.UltraWinGrid;
+using Infragistics.Win.UltraWinToolTip;
 using VALSANO.Web.SmartBudget.Classes;
 using VALSANO.Web.SmartBudget.KSBase;
 using VALSANO.Web.SmartBudget.KSCommon;
@@ -129,6 +132,126 @@ namespace SmartBudget.Tests
                 if (Directory.Exists(SmartClientSettings.DataPath))
                     Directory.Delete(SmartClientSettings.DataPath, true);
                 SmartClientSettings.DataPath = oldDataPath;
+            }
+        }
+
+        /// <summary>
+        /// Строки полей редактирования схемы (как их отдает GET_OBJECT_FIELDS @nVisible = 1, RS1)
+        /// </summary>
+        private static DataTable EditFields()
+        {
+            DataTable t = new DataTable("EDIT_FIELDS");
+            foreach (string c in new[] { "visible", "OBJ_CODE", "FIELD_DATA", "FIELD_ALIAS", "FIELD_KEY", "ASPTYPE", "CLASS_NAME",
+                "ATTRIBUTES", "TITLE", "DICTIONARY", "DICTIONARY_ADD_PARAMETERS", "DICTIONARY_FIELDS_LIST", "DICTIONARY_COLUMNS_LIST", "LABEL_ATTRIBUTES" })
+                t.Columns.Add(c, typeof(string));
+            Action<string, string, string, string, string, string, string, string, string> add =
+                (code, field, alias, asp, cls, attrs, title, dict, labelAttrs) =>
+                    t.Rows.Add("1", code, field, alias, "", asp, cls, attrs, title, dict, "", "", "", labelAttrs);
+            add("grp", "", "", "groupbox", "", "style=\"left:5px;top:5px;width:400px;height:120px\"", "Реквизиты", "", "");
+            add("number", "number", "hdr", "webtextbox", "", "style=\"left:110px;top:20px;width:100px;height:20px\"\nAllowEmpty=false\nparentControl=grp", "Номер", "", "style=\"left:10px;top:20px;width:90px;height:20px\"");
+            add("summa", "summa", "hdr", "webnumericedit", "", "style=\"left:110px;top:50px;width:100px;height:20px\"\nparentControl=grp", "Сумма", "", "");
+            add("kind", "kind", "hdr", "dropdownlist", "", "style=\"left:110px;top:80px;width:100px;height:20px\"\nparentControl=grp", "Вид", "Приход#1@Расход#0", "");
+            add("urgent", "urgent", "hdr", "checkbox", "", "style=\"left:5px;top:140px;width:100px;height:20px\"", "Срочно", "", "");
+            add("nodes", "name", "tree", "", "treeview_class", "style=\"left:5px;top:170px;width:200px;height:100px\"\nEventTable=events", "Дерево", "", "");
+            add("unknown", "", "", "hyperlink", "", "", "", "", "");
+            return t;
+        }
+
+        private static DataSet Values()
+        {
+            DataSet ds = new DataSet();
+            DataTable hdr = ds.Tables.Add("hdr");
+            hdr.Columns.Add("link", typeof(int)); hdr.Columns.Add("number"); hdr.Columns.Add("summa", typeof(decimal));
+            hdr.Columns.Add("kind"); hdr.Columns.Add("urgent");
+            hdr.Rows.Add(1, "", 0m, "1", "0");
+            DataTable tree = ds.Tables.Add("tree");
+            tree.Columns.Add("row_id", typeof(int)); tree.Columns.Add("parent_id", typeof(int)); tree.Columns.Add("name");
+            tree.Rows.Add(1, DBNull.Value, "Корень"); tree.Rows.Add(2, 1, "Ветвь"); tree.Rows.Add(3, 2, "Лист");
+            DataTable events = ds.Tables.Add("events");
+            events.Columns.Add("node_id", typeof(int));
+            events.Rows.Add(2);
+            return ds;
+        }
+
+        [Fact]
+        public void ControlsBuiltFromEditFieldsAreDrawnAndKeepTheirValues()
+        {
+            DataSet values = Values();
+            ControlsCollection controls = new ControlsCollection(EditFields(), values);
+            var changed = new System.Collections.Generic.HashSet<string>();
+            controls.ControlChanged += (sender, args) => changed.Add(sender.ObjCode);
+            using (Form form = new Form())
+            {
+                controls.Draw(form, new UltraToolTipManager(new System.ComponentModel.Container()));
+                form.Show();
+
+                // рамка содержит элементы, у которых parentControl - ее код
+                UltraGroupBox box = (UltraGroupBox)controls["grp"].ThisControl;
+                Assert.Same(form, box.Parent);
+                Assert.Equal("Реквизиты", box.Text);
+                Assert.Same(box, controls["summa"].ThisControl.Parent);
+                Assert.Same(form, controls["urgent"].ThisControl.Parent);
+                Assert.Null(controls["unknown"]);
+
+                controls["number"].Text = "15";
+                controls["summa"].Value = 1234.5m;
+                controls["kind"].Value = "0";
+                controls["urgent"].Text = "1";
+                Assert.Equal(new[] { "kind", "number", "summa", "urgent" }, changed.OrderBy(c => c));
+
+                Assert.Equal("15", controls.GetControlValueByObjCode("number"));
+                Assert.Equal(1234.5m, controls["summa"].Value);
+                Assert.Equal(1234.5m.ToString(CultureInfo.CurrentCulture), controls["summa"].Text);
+                Assert.Equal("Расход", controls.GetControlValueByObjCode("kind"));
+                Assert.Equal("0", controls.GetControlValueByObjCode("kind_h"));
+                Assert.Equal("1", controls["urgent"].Value);
+
+                // содержимое, которое документ читает из элементов
+                ControlContent summa = ((ControlTemplate)controls["summa"]).GetContent();
+                Assert.Equal(1234.5m, summa.Value);
+                // поле списка без ключа хранит значение выбранной строки
+                Assert.Equal("0", ((ControlTemplate)controls["kind"]).GetContent().Text);
+                ((ControlTemplate)controls["kind"]).SetContent(new ControlContent("1", "1"));
+                Assert.Equal("Приход", controls["kind"].Text);
+            }
+        }
+
+        [Fact]
+        public void RequiredEmptyFieldIsReported()
+        {
+            ControlsCollection controls = new ControlsCollection(EditFields(), Values());
+            using (Form form = new Form())
+            {
+                controls.Draw(form, null);
+                string message;
+                Assert.False(controls.CheckRequiredValues(out message));
+                Assert.Contains("1. Номер", message);
+                controls["number"].Text = "7";
+                Assert.True(controls.CheckRequiredValues(out message));
+            }
+        }
+
+        [Fact]
+        public void TreeNodesFollowTheParentLinksAndEventsPaintThem()
+        {
+            DataSet values = Values();
+            ControlsCollection controls = new ControlsCollection(EditFields(), values);
+            WTree tree = (WTree)controls.DocumentTreeList.Single();
+            Assert.Same(values.Tables["tree"], tree.DataSource);
+            tree.FieldSort = "row_id";
+            tree.FieldLinkSelf = "parent_id";
+            tree.EventsFieldSort = "node_id";
+            tree.Events = values.Tables[tree.EventTable];
+            using (Form form = new Form())
+            {
+                controls.Draw(form, null);
+                tree.DataBind();
+                TreeView view = (TreeView)tree.ThisControl;
+                TreeNode root = view.Nodes.Cast<TreeNode>().Single();
+                Assert.Equal("Корень", root.Text);
+                TreeNode branch = root.Nodes.Cast<TreeNode>().Single();
+                Assert.Equal("Лист", branch.Nodes.Cast<TreeNode>().Single().Text);
+                Assert.NotEqual(root.ForeColor, branch.ForeColor);
             }
         }
     }
