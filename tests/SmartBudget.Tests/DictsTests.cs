@@ -13,9 +13,10 @@ using Xunit;
 namespace SmartBudget.Tests
 {
     /// <summary>
-    /// Справочники и автовычисления: выбор записи в окне справочника, загруженного с серверов;
-    /// локальные записи справочника банков сохраняются и читаются снова; сумма платежного
-    /// поручения считается по строкам бюджетной классификации.
+    /// Справочники и автовычисления: поле документа заполняется из справочника, загруженного с
+    /// серверов (запись выбрана в окне или единственная подходящая); локальные записи справочника
+    /// банков сохраняются и читаются снова; сумма платежного поручения считается по строкам
+    /// бюджетной классификации.
     /// </summary>
     [Collection("Servers")]
     public class DictsTests : IDisposable
@@ -72,22 +73,46 @@ namespace SmartBudget.Tests
             return null;
         }
 
-        [Fact]
-        public void PickerLoadsDictionaryFromServerAndHandsBackChosenRowFields()
+        /// <summary>
+        /// Новое платежное поручение, нарисованное на форме
+        /// </summary>
+        private static Document DrawPaymentOrder(Form form)
         {
-            DictionaryCallParametres call = new DictionaryCallParametres { DictionaryCode = "DICTIONARY_BANK", DictionaryFields = "CBANK,BANK_NAME" };
-            Dictionary dictionary = new Dictionary(null, call);
-            Assert.True(dictionary.GetDictionary());
-            Assert.Equal(LoadedFrom.Server, dictionary.RecievedFrom);
+            ObjectManager manager = ObjectManager.PrepareManager(DocumentSchema.PrepareSchema("DOCUMENTS_0401002"));
+            Assert.NotNull(manager.GetManagedObject());
+            Document document = new Document((DocumentSchema)manager.ManagedObject, "0", null);
+            Panel panel = new Panel { Dock = DockStyle.Fill };
+            form.Controls.Add(panel);
+            form.Show();
+            document.Draw(panel, new UltraToolTipManager(new Container()), false);
+            return document;
+        }
 
-            WhenShown<FormDictionaryContent>(form =>
+        [Fact]
+        public void AccountFieldTakesTheRecordChosenInPickerOrTheOnlyMatchingOne()
+        {
+            using (Form form = new Form())
             {
-                UltraGrid grid = (UltraGrid)Field(form, "ultraGrid");
-                grid.ActiveRow = FindRow(grid, "CBANK", "044525187");
-                Press(form, Keys.Return);
-            });
-            Assert.True(dictionary.Show());
-            Assert.Equal(new[] { "044525187", "Банк ВТБ (ПАО)" }, dictionary.Values);
+                ControlTemplate account = (ControlTemplate)DrawPaymentOrder(form).Controls["caccount"];
+
+                // два счета пользователя подходят: выбор в окне справочника
+                WhenShown<FormDictionaryContent>(picker =>
+                {
+                    UltraGrid grid = (UltraGrid)Field(picker, "ultraGrid");
+                    grid.ActiveRow = FindRow(grid, "CACCOUNT", "03123001002");
+                    Press(picker, Keys.Return);
+                });
+                account.Text = "0312300100";
+                Assert.True(account.Validate(true));
+                Assert.Equal("03123001002", account.Text);
+                Assert.Equal("2", account.Value);
+
+                // подходит один счет: берется без окна
+                account.Text = "1001";
+                Assert.True(account.Validate(true));
+                Assert.Equal("03123001001", account.Text);
+                Assert.Equal("1", account.Value);
+            }
         }
 
         [Fact]
@@ -120,16 +145,9 @@ namespace SmartBudget.Tests
         [Fact]
         public void PaymentOrderSumFollowsItsBudgetLines()
         {
-            ObjectManager manager = ObjectManager.PrepareManager(DocumentSchema.PrepareSchema("DOCUMENTS_0401002"));
-            Assert.NotNull(manager.GetManagedObject());
-            Document document = new Document((DocumentSchema)manager.ManagedObject, "0", null);
             using (Form form = new Form())
             {
-                Panel panel = new Panel { Dock = DockStyle.Fill };
-                form.Controls.Add(panel);
-                form.Show();
-                document.Draw(panel, new UltraToolTipManager(new Container()), false);
-
+                Document document = DrawPaymentOrder(form);
                 UltraGrid grid = (UltraGrid)document.Controls["grid_bk"].ThisControl;
                 DataTable lines = document.Data.Values.Tables["bk"];
                 lines.Rows.Add(lines.NewRow());

@@ -865,10 +865,11 @@ namespace VALSANO.Web.SmartBudget.Classes
         /// <returns>Результат выполнения</returns>
         public bool Prepare()
         {
-            // Requires call parameters. It succeeds only when the filtered view holds exactly one
-            // row, and the values follow the order of DictionaryFields. A missing or empty column
-            // yields an empty string. "###" marks a field whose read threw.
-            var arrNewFiels = m_callParams.DictionaryFields.Split(',');
+            // Without call parameters the bound control's field list is used. It succeeds only when
+            // the filtered view holds exactly one row, and the values follow the order of
+            // DictionaryFields. A missing or empty column yields an empty string. "###" marks a
+            // field whose read threw.
+            var arrNewFiels = (m_callParams != null ? m_callParams.DictionaryFields : m_control.DictionaryFieldsList).Split(',');
             if (BindableView.Count == 0)
             {
                 ClientLogger.Debug(String.Format("Не возможно получить значения из справочника {0} т.к. он не содержит записей.", DictionaryCode));
