@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using VALSANO.Web.SmartBudget.Classes;
+using VALSANO.Web.SmartBudget.Forms;
+using VALSANO.Web.SmartBudget.KSCommon;
+using VALSANO.Web.SmartBudget.KSPrimary;
+using Xunit;
+using ToolBase = Infragistics.Win.UltraWinToolbars.ToolBase;
+
+namespace SmartBudget.Tests
+{
+    /// <summary>
+    /// Окно документа из списка платёжных поручений: создание и сохранение, открытие с сервера,
+    /// строки расшифровки, отладочный просмотр, закрытие. Кнопки панелей инструментов (из данных заместителя SQL Server)
+    /// нажимаются как пользователем; неожиданное модальное окно закрывается и валит тест.
+    /// </summary>
+    [Collection("Servers")]
+    public class EditTests : IDisposable
+    {
+        private const string PaymentOrders = "DOCUMENTS_0401002";
+
+        private readonly ClientSettingsScope m_settings;
+        private readonly bool m_lan = SmartClientSettings.Lan;
+        private readonly List<string> m_dialogs = new List<string>();
+        private readonly System.Windows.Forms.Timer m_guard = new System.Windows.Forms.Timer { Interval = 500 };
+        private readonly FormDocumentList m_list;
+
+        public EditTests(ServerFixture servers)
+        {
+            m_settings = new ClientSettingsScope(servers);
+            SmartClientSettings.Password = "budget";
+            // В сети документ с сервера открывается без вопроса
+            SmartClientSettings.Lan = true;
+            ObjectManager.IsOnline = true;
+            m_guard.Tick += delegate
+            {
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !(f is FormMessage)).ToArray())
+                {
+                    // текст окна сообщения Mono - в его закрытом строковом поле
+                    m_dialogs.Add(dialog.Text + ": " + string.Join(" ", dialog.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(dialog))));
+                    dialog.Close();
+                }
+            };
+            m_guard.Start();
+            m_list = new FormDocumentList(PaymentOrders, "101");
+            m_list.Show();
+            WaitFor(() => m_list.DocList != null && m_list.DocList.Grid.Rows.Any() && FindTool(m_list, "btNew") != null, "список документов");
+        }
+
+        public void Dispose()
+        {
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+            {
+                form.Dispose();
+            }
+            m_guard.Dispose();
+            SmartClientSettings.Lan = m_lan;
+            m_settings.Dispose();
+        }
+
+        [Fact]
+        public void NewDocumentFromListIsEditedSavedIntoListAndClosed()
+        {
+            FormEdit edit = OpenEdit(() => Click(m_list, "btNew"));
+            Assert.StartsWith("-", edit.Document.Link);
+
+            edit.Document.Controls["note1"].ThisControl.Text = "Оплата услуг связи";
+            Click(edit, "btSave");
+
+            Assert.Empty(m_dialogs);
+            DataSet saved = ((DocumentData)ObjectSerializer.Deserialize(edit.Document.DocPath, typeof(DocumentData))).Values;
+            Assert.Equal("Оплата услуг связи", saved.Tables["hdr"].Rows[0]["NOTE1"]);
+            Assert.Single(m_list.DocList.Grid.Rows, r => Convert.ToString(r.Cells["link"].Value) == edit.Document.Link);
+
+            // Сохранённый документ закрывается по Esc без вопроса
+            Press(edit, (char)27);
+            WaitFor(() => edit.IsDisposed, "закрытие документа");
+            Assert.Empty(m_dialogs);
+        }
+
+        [Fact]
+        public void EditDocumentOpensServerDocumentAndLinesAreAddedAndDeleted()
+        {
+            m_list.DocList.Grid.ActiveRow = m_list.DocList.Grid.Rows.First(r => Convert.ToString(r.Cells["link"].Value) == "1");
+            FormEdit edit = OpenEdit(() => Click(m_list, "btEdit"));
+            WaitFor(() => edit.Document.Controls["note1"].ThisControl.Text != string.Empty, "значения документа с сервера");
+
+            Assert.Equal("1", edit.Document.Link);
+            Assert.Equal("Оплата по договору № 12 за ремонт кровли", edit.Document.Controls["note1"].ThisControl.Text);
+            DataTable lines = edit.Document.Data.Values.Tables["bk"];
+            Assert.Equal(1, lines.Rows.Count);
+
+            // Ctrl+D - отладочный просмотр данных документа
+            Press(edit, (char)4);
+            Assert.Same(edit.Document.Data.Values, ((DataGrid)Application.OpenForms.OfType<FormDebug>().Single().Controls[0]).DataSource);
+
+            Click(edit, "btAddLine");
+            Assert.Equal(2, lines.Rows.Count);
+            Click(edit, "btDelLine");
+            Assert.Equal(1, lines.Rows.Count);
+            Assert.Empty(m_dialogs);
+
+            // Изменённый документ при закрытии спрашивает о сохранении; отказ (Cancel) оставляет его открытым
+            Press(edit, (char)27);
+            Assert.Contains("Сохранить измененные данные?", Assert.Single(m_dialogs));
+            Assert.False(edit.IsDisposed);
+            m_dialogs.Clear();
+        }
+
+        #region Helpers
+
+        /// <summary>
+        /// Ждёт условие, обрабатывая сообщения окон
+        /// </summary>
+        private void WaitFor(Func<bool> condition, string what)
+        {
+            for (DateTime until = DateTime.Now.AddSeconds(60); !condition(); Thread.Sleep(20))
+            {
+                Assert.True(m_dialogs.Count == 0, what + ": " + string.Join("; ", m_dialogs));
+                Assert.True(DateTime.Now < until, "Не дождались: " + what);
+                Application.DoEvents();
+            }
+        }
+
+        /// <summary>
+        /// Окно документа, открытое действием, с построенной панелью и заполненное
+        /// </summary>
+        private FormEdit OpenEdit(Action open)
+        {
+            open();
+            FormEdit edit = null;
+            WaitFor(() => (edit = Application.OpenForms.OfType<FormEdit>().FirstOrDefault()) != null && FindTool(edit, "btClose") != null, "окно документа");
+            return edit;
+        }
+
+        private static ToolStripItem FindTool(Control control, string key)
+        {
+            foreach (Control child in control.Controls)
+            {
+                ToolStrip strip = child as ToolStrip;
+                ToolStripItem item = strip == null ? null : FindTool(strip.Items, key);
+                if ((item ?? (item = FindTool(child, key))) != null)
+                    return item;
+            }
+            return null;
+        }
+
+        private static ToolStripItem FindTool(ToolStripItemCollection items, string key)
+        {
+            foreach (ToolStripItem item in items)
+            {
+                ToolStripDropDownItem popup = item as ToolStripDropDownItem;
+                ToolStripItem found = item.Tag is ToolBase && ((ToolBase)item.Tag).Key == key ? item
+                    : popup == null ? null : FindTool(popup.DropDownItems, key);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Нажатие кнопки панели инструментов формы
+        /// </summary>
+        private void Click(Form form, string key)
+        {
+            FindTool(form, key).PerformClick();
+            Application.DoEvents();
+        }
+
+        /// <summary>
+        /// Нажатие клавиши в форме (форма видит клавиши раньше контролов)
+        /// </summary>
+        private static void Press(Form form, char key)
+        {
+            typeof(Control).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { new KeyPressEventArgs(key) });
+            Application.DoEvents();
+        }
+
+        #endregion
+    }
+}
