@@ -1,0 +1,195 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using Infragistics.Win.UltraWinStatusBar;
+using Infragistics.Win.UltraWinToolbars;
+using Infragistics.Win.UltraWinTree;
+using KSCommon.Services;
+using VALSANO.Web.SmartBudget.Client;
+using VALSANO.Web.SmartBudget.Forms;
+using VALSANO.Web.SmartBudget.KSBase;
+using VALSANO.Web.SmartBudget.KSCommon;
+using Xunit;
+
+namespace SmartBudget.Tests
+{
+    /// <summary>
+    /// Старт клиента: вход, главное окно с навигатором и строкой состояния, главное меню
+    /// </summary>
+    [Collection("Servers")]
+    public class StartTests : IDisposable
+    {
+        private readonly ClientSettingsScope m_settings;
+
+        public StartTests(ServerFixture servers)
+        {
+            m_settings = new ClientSettingsScope(servers);
+        }
+
+        public void Dispose()
+        {
+            ObjectManager.IsOnline = true;
+            m_settings.Dispose();
+        }
+
+        [Fact]
+        public void LoginOkWorksOnlineWithRightPasswordAndAsksAgainForWrongOne()
+        {
+            using (FormLogin login = new FormLogin())
+            {
+                TextBox password = Field<TextBox>(login, "m_password");
+                password.Text = "wrong";
+                Field<TextBox>(login, "m_userName").Text = "budget";
+                ClickOk(login);
+                Assert.Equal(DialogResult.None, login.DialogResult);
+                Assert.Equal(string.Empty, password.Text);
+                Assert.Contains("Неверное имя пользователя или пароль", Field<Label>(login, "m_message").Text);
+
+                ObjectManager.IsOnline = false;
+                password.Text = "budget";
+                ClickOk(login);
+                Assert.Equal(DialogResult.OK, login.DialogResult);
+                Assert.True(ObjectManager.IsOnline);
+                Assert.True(SmartClientSettings.HasConnectionString("budget", "budget", SmartClientSettings.SqlServer, "SmartBudget"));
+            }
+        }
+
+        [Fact]
+        public void MainWindowShowsNavigatorTreeFromServerAndRefreshesIt()
+        {
+            SmartClientSettings.Password = "budget";
+            KSSmartService service = ServiceWrapper.GetService(SmartClientSettings.ConnectionString).Service;
+            using (FormMain main = new FormMain())
+            {
+                main.Show();
+
+                FormNavigator navigator = main.Controls.OfType<FormNavigator>().Single();
+                TreeView tree = Field<UltraTree>(navigator, "m_tree");
+                Assert.Equal(new[] { "Документы", "Справочники", "Отчёты" }, tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Contains("Платёжные поручения", tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+
+                Assert.True(service.ExecuteNonQuery(SmartClientSettings.ConnectionString,
+                    "insert into navigator (LINK, NAME, IMAGE_ID, SORT) values (130, 'Администрирование', 1, 30)").Success);
+                try
+                {
+                    navigator.UpdateFromServer();
+                    Assert.Equal(new[] { "Документы", "Справочники", "Отчёты", "Администрирование" }, tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
+                }
+                finally
+                {
+                    service.ExecuteNonQuery(SmartClientSettings.ConnectionString, "delete from navigator where LINK = 130");
+                }
+            }
+        }
+
+        [Fact(Skip = "начало сеанса (FormMain.Session.cs) собирается вместе с CommonUtils, DateManager, StatusBarManager")]
+        public void SessionStartPutsComplexTitleInCaptionAndWorkingPeriodInStatusBar()
+        {
+            SmartClientSettings.Password = "budget";
+            using (FormMain main = new FormMain())
+            {
+                main.Show();
+
+                UltraStatusBar statusBar = Field<UltraStatusBar>(main, "m_statusBar");
+                Assert.Matches(@"^\S+  \[\S+-\S+\]$", statusBar.Panels["period"].Text);
+                Assert.Equal("Версия БКС 2.4.1", statusBar.Panels["status"].Text);
+                Assert.Equal("Смарт-Бюджет: учреждения муниципального образования - budget", main.Text);
+            }
+        }
+
+        [Fact]
+        public void ViewMenuSwitchesTabbedAndNormalWindowsAboutAndAccountStateOpen()
+        {
+            SmartClientSettings.Password = "budget";
+            using (FormMain main = new FormMain())
+            {
+                main.Show();
+                Form child = new Form { MdiParent = main, Text = "Окно" };
+                child.Show();
+                TabControl tabs = main.Controls.OfType<TabControl>().Single();
+
+                ClickTool(main, "mds_tabbed");
+                Assert.True(tabs.Visible);
+                Assert.Equal(FormWindowState.Maximized, child.WindowState);
+                Assert.Equal("Окно", tabs.TabPages[0].Text);
+
+                ClickTool(main, "mds_default");
+                Assert.False(tabs.Visible);
+                Assert.Equal(FormWindowState.Normal, child.WindowState);
+
+                bool infoShown = false;
+                Timer closer = new Timer { Interval = 100 };
+                closer.Tick += delegate
+                {
+                    Form info = Application.OpenForms["FormInfo"];
+                    if (info != null)
+                    {
+                        infoShown = info.Controls.OfType<Label>().Any(l => l.Text.Contains("Версия БКС: 2.4.1"));
+                        info.Close();
+                    }
+                };
+                closer.Start();
+                ClickTool(main, "info");
+                closer.Stop();
+                Assert.True(infoShown);
+
+                ClickTool(main, "acc_state");
+                DataGridView state = Application.OpenForms["FormState"].Controls.OfType<DataGridView>().Single();
+                Assert.Contains(state.Rows.Cast<DataGridViewRow>(), r => "03123001002".Equals(r.Cells[0].Value) && "Отказан".Equals(r.Cells[1].Value));
+            }
+        }
+
+        [Fact(Skip = "настройки (FormSettings) собираются вместе с CommonUtils, DateManager, StatusBarManager")]
+        public void SettingsSaveWorkingPeriodOnServer()
+        {
+            SmartClientSettings.Password = "budget";
+            KSSmartService service = ServiceWrapper.GetService(SmartClientSettings.ConnectionString).Service;
+            string period = Encoding.Unicode.GetString(Zipper.Decompress((byte[])service.GetDates(SmartClientSettings.ConnectionString).Data));
+            using (FormMain main = new FormMain())
+            {
+                main.Show();
+                Timer timer = new Timer { Interval = 100 };
+                timer.Tick += delegate
+                {
+                    Form settings = Application.OpenForms["FormSettings"];
+                    if (settings == null)
+                    {
+                        return;
+                    }
+                    timer.Stop();
+                    Field<CheckBox>(settings, "m_changeDateEveryDay").Checked = false;
+                    Field<DateTimePicker>(settings, "m_current").Value = new DateTime(2026, 11, 20);
+                    settings.GetType().GetMethod("OkClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(settings, new object[] { null, EventArgs.Empty });
+                };
+                timer.Start();
+                ClickTool(main, "settings");
+            }
+
+            string saved = Encoding.Unicode.GetString(Zipper.Decompress((byte[])service.GetDates(SmartClientSettings.ConnectionString).Data));
+            service.SetDateTime(SmartClientSettings.ConnectionString, period);
+            Assert.StartsWith("current_20261120$", saved);
+            Assert.Contains("$cded_0$", saved);
+        }
+
+        private static T Field<T>(object target, string name)
+        {
+            return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
+        }
+
+        private static void ClickOk(FormLogin login)
+        {
+            typeof(FormLogin).GetMethod("OkClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(login, new object[] { null, EventArgs.Empty });
+        }
+
+        /// <summary>
+        /// Нажатие пункта главного меню через обработчик окна
+        /// </summary>
+        private static void ClickTool(FormMain main, string key)
+        {
+            ToolBase tool = Field<UltraToolbarsManager>(main, "m_utm").Tools[key];
+            typeof(FormMain).GetMethod("ToolClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(main, new object[] { null, new ToolClickEventArgs(tool) });
+        }
+    }
+}
