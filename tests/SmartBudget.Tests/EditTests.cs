@@ -105,6 +105,19 @@ namespace SmartBudget.Tests
             Assert.Equal(2, lines.Rows.Count);
             Click(edit, "btDelLine");
             Assert.Equal(1, lines.Rows.Count);
+
+            // Строка по своей форме (alias): новая форма строки пишет в грид, повторно открывается та же строка
+            FormEdit line = OpenEdit(() => Click(edit, "btAddAlias"));
+            line.Document.Controls["dep"].ThisControl.Text = "902";
+            Click(line, "btSaveClose");
+            WaitFor(() => line.IsDisposed, "закрытие формы строки");
+            Assert.Equal(2, lines.Rows.Count);
+            Assert.Equal("902", lines.Rows[1]["dep"]);
+            line = OpenEdit(() => Click(edit, "btEditAlias"));
+            Assert.Equal("902", line.Document.Controls["dep"].ThisControl.Text);
+            Press(line, (char)27);
+            Click(edit, "btDelAlias");
+            Assert.Equal(1, lines.Rows.Count);
             Assert.Empty(m_dialogs);
 
             // Изменённый документ при закрытии спрашивает о сохранении; отказ (Cancel) оставляет его открытым
@@ -134,9 +147,10 @@ namespace SmartBudget.Tests
         /// </summary>
         private FormEdit OpenEdit(Action open)
         {
+            FormEdit[] opened = Application.OpenForms.OfType<FormEdit>().ToArray();
             open();
             FormEdit edit = null;
-            WaitFor(() => (edit = Application.OpenForms.OfType<FormEdit>().FirstOrDefault()) != null && FindTool(edit, "btClose") != null, "окно документа");
+            WaitFor(() => (edit = Application.OpenForms.OfType<FormEdit>().Except(opened).FirstOrDefault()) != null && FindTool(edit, "btClose") != null, "окно документа");
             return edit;
         }
 
