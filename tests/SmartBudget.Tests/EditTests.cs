@@ -40,12 +40,9 @@ namespace SmartBudget.Tests
             ObjectManager.IsOnline = true;
             m_guard.Tick += delegate
             {
-                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !(f is FormMessage)).ToArray())
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !(f is FormMessage) && !(f is FormEdit)).ToArray())
                 {
-                    // текст окна сообщения Mono - в его закрытом строковом поле
-                    m_dialogs.Add(dialog.Text + ": " + string.Join(" ", dialog.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
-                        .Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(dialog))));
-                    dialog.Close();
+                    Dismiss(dialog);
                 }
             };
             m_guard.Start();
@@ -127,7 +124,48 @@ namespace SmartBudget.Tests
             m_dialogs.Clear();
         }
 
+        [Fact]
+        public void QuickPaymentIsControlledOnServerAndItsFormCloses()
+        {
+            // Форма быстрого платежа модальна: пользователь действует в её цикле сообщений
+            FormEdit quick = null;
+            int ticks = 0;
+            System.Windows.Forms.Timer user = new System.Windows.Forms.Timer { Interval = 300 };
+            user.Tick += delegate
+            {
+                FormEdit form = Application.OpenForms.OfType<FormEdit>().FirstOrDefault();
+                ToolStripItem save = form == null ? null : FindTool(form, "saveButton");
+                if (++ticks > 200 && form != null)
+                    form.Close();
+                else if (quick == null && save != null)
+                {
+                    quick = form;
+                    form.Document.Controls["note1"].ThisControl.Text = "Быстрый платёж";
+                    save.PerformClick();
+                }
+            };
+            user.Start();
+            Click(m_list, "btQuick");
+            user.Dispose();
+
+            // Сумма платёжного поручения - сумма строк расшифровки, которых в быстрой форме нет:
+            // сервер отказывает, форма закрывается после сообщения
+            Assert.Contains("Сумма документа должна быть больше нуля", Assert.Single(m_dialogs));
+            Assert.False(quick.Visible);
+            m_dialogs.Clear();
+        }
+
         #region Helpers
+
+        /// <summary>
+        /// Закрывает окно сообщения, запоминая его заголовок и текст (у окна сообщения Mono - в закрытом поле)
+        /// </summary>
+        private void Dismiss(Form dialog)
+        {
+            m_dialogs.Add(dialog.Text + ": " + string.Join(" ", dialog.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+                .Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(dialog))));
+            dialog.Close();
+        }
 
         /// <summary>
         /// Ждёт условие, обрабатывая сообщения окон
