@@ -68,7 +68,12 @@ namespace SmartBudget.Tests
                 FormNavigator navigator = main.Controls.OfType<FormNavigator>().Single();
                 TreeView tree = Field<UltraTree>(navigator, "m_tree");
                 Assert.Equal(new[] { "Документы", "Справочники", "Отчёты" }, tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
-                Assert.Contains("Платёжные поручения", tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+
+                tree.SelectedNode = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "Платёжные поручения");
+                typeof(FormNavigator).GetMethod("TreeDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(navigator, new object[] { tree, EventArgs.Empty });
+                FormDocumentList list = Assert.IsType<FormDocumentList>(Assert.Single(main.MdiChildren));
+                Assert.Equal("DOCUMENTS_0401002", Field<string>(list, "m_objectCode"));
+                Assert.Equal("101", Field<string>(list, "m_link"));
 
                 Assert.True(service.ExecuteNonQuery(SmartClientSettings.ConnectionString,
                     "insert into navigator (LINK, NAME, IMAGE_ID, SORT) values (130, 'Администрирование', 1, 30)").Success);
@@ -84,7 +89,7 @@ namespace SmartBudget.Tests
             }
         }
 
-        [Fact(Skip = "начало сеанса (FormMain.Session.cs) собирается вместе с CommonUtils, DateManager, StatusBarManager")]
+        [Fact]
         public void SessionStartPutsComplexTitleInCaptionAndWorkingPeriodInStatusBar()
         {
             SmartClientSettings.Password = "budget";
@@ -141,7 +146,7 @@ namespace SmartBudget.Tests
             }
         }
 
-        [Fact(Skip = "настройки (FormSettings) собираются вместе с CommonUtils, DateManager, StatusBarManager")]
+        [Fact]
         public void SettingsSaveWorkingPeriodOnServer()
         {
             SmartClientSettings.Password = "budget";

@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using Infragistics.Win.UltraWinToolbars;
 using Infragistics.Win.UltraWinTree;
 using VALSANO.Web.SmartBudget.Classes;
+using VALSANO.Web.SmartBudget.Forms;
 using VALSANO.Web.SmartBudget.KSBase;
 using VALSANO.Web.SmartBudget.KSCommon;
 
@@ -12,7 +13,7 @@ namespace VALSANO.Web.SmartBudget.Client
     /// Навигатор: дерево объектов комплекса (документы, справочники, отчеты);
     /// двойной щелчок по объекту открывает его список
     /// </summary>
-    public partial class FormNavigator : Form
+    public class FormNavigator : Form
     {
         #region Fields
 
@@ -116,13 +117,9 @@ namespace VALSANO.Web.SmartBudget.Client
                 return;
             }
             ClientLogger.Debug(string.Format("Открытие объекта навигатора [{0}] узла [{1}]", leaf, node.Key));
-            OpenDocumentList(leaf.ToString(), node.Key);
+            new FormDocumentList(leaf.ToString(), node.Key).Show();
         }
 
-        /// <summary>
-        /// Открывает список объекта (FormNavigator.Open.cs)
-        /// </summary>
-        partial void OpenDocumentList(string objectCode, string link);
 
         /// <summary>
         /// Параметры вызова плагинов навигатора

@@ -1,9 +1,6 @@
-using System;
 using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
-using KSCommon.Services;
-using VALSANO.Web.SmartBudget.KSBase;
 using VALSANO.Web.SmartBudget.KSCommon;
 
 namespace VALSANO.Web.SmartBudget.Forms
@@ -58,23 +55,8 @@ namespace VALSANO.Web.SmartBudget.Forms
         /// </summary>
         private static string GetBksVersion()
         {
-            if (ObjectManager.IsOnline)
-            {
-                try
-                {
-                    ServerGetResult service = ServiceWrapper.GetService(SmartClientSettings.ConnectionString);
-                    ServerQueryResult result = service.Success ? service.Service.GetBksVersion(SmartClientSettings.ConnectionString) : null;
-                    if (result != null && result.Success && result.Data is string)
-                    {
-                        return (string)result.Data;
-                    }
-                }
-                catch (Exception e)
-                {
-                    ClientLogger.Error("Не удалось получить версию БКС", e);
-                }
-            }
-            return "нет данных";
+            string version = ObjectManager.IsOnline ? CommonUtils.GetBksVersion() : null;
+            return string.IsNullOrEmpty(version) ? "нет данных" : version;
         }
 
         #endregion

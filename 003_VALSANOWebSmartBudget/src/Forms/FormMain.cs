@@ -16,7 +16,7 @@ namespace VALSANO.Web.SmartBudget.Forms
     /// Главное окно: MDI-контейнер "FormMain" с главным меню, панелью инструментов, в которую
     /// сливаются панели дочерних окон, навигатором слева и строкой состояния
     /// </summary>
-    public partial class FormMain : Form
+    public class FormMain : Form
     {
         #region Fields
 
@@ -27,6 +27,7 @@ namespace VALSANO.Web.SmartBudget.Forms
 
         private UltraToolbarsManager m_utm;
         private UltraStatusBar m_statusBar;
+        private StatusBarManager m_statusBarManager;
         private TabControl m_mdiTabs;
         private FormNavigator m_navigator;
 
@@ -101,14 +102,13 @@ namespace VALSANO.Web.SmartBudget.Forms
             splitter.BringToFront();
             m_navigator.Show();
 
-            // панели, которые требует StatusBarManager: status, progress (полоса прогресса), period
             m_statusBar = new UltraStatusBar();
-            UltraStatusPanel status = m_statusBar.Panels.Add("status");
+            UltraStatusPanel status = m_statusBar.Panels.Add(StatusBarManager.STATUS_KEY);
             status.SizingMode = PanelSizingMode.Spring;
-            UltraStatusPanel progress = m_statusBar.Panels.Add("progress");
+            UltraStatusPanel progress = m_statusBar.Panels.Add(StatusBarManager.PROGRESS_KEY);
             progress.Style = PanelStyle.ProgressBar;
             progress.Width = 200;
-            m_statusBar.Panels.Add("period").SizingMode = PanelSizingMode.Automatic;
+            m_statusBar.Panels.Add(StatusBarManager.PERIOD_KEY).SizingMode = PanelSizingMode.Automatic;
             Controls.Add(m_statusBar);
 
             m_utm = new UltraToolbarsManager();
@@ -131,10 +131,52 @@ namespace VALSANO.Web.SmartBudget.Forms
         }
 
         /// <summary>
-        /// Начало сеанса: данные комплекса, расчетный период, версия, настройки подписи
-        /// (FormMain.Session.cs)
+        /// Данные комплекса (заголовок окна), расчетный период в строке состояния,
+        /// версия БКС и настройки подписи
         /// </summary>
-        partial void StartSession();
+        private void StartSession()
+        {
+            ComplexData complexData = new ComplexData();
+            ObjectManager manager = ObjectManager.PrepareManager(complexData);
+            object data = manager == null ? null : manager.GetManagedObject();
+            if (data == null)
+            {
+                ClientLogger.Warn("Данные о комплексе не получены");
+            }
+            else if (!ComplexData.Loaded || string.IsNullOrEmpty(ComplexData.Title))
+            {
+                // данные с сервиса разбираются при чтении из кэша, куда их записал менеджер
+                complexData.GetFromFileCache();
+            }
+
+            if (ObjectManager.IsOnline)
+            {
+                DateManager.UpdateCountPeriod();
+            }
+            m_statusBarManager = new StatusBarManager(m_statusBar, null);
+            m_statusBarManager.SetStatusBarInfo(m_statusBar, true, true);
+            // период, измененный в настройках, виден по возвращении в главное окно
+            Activated += delegate { m_statusBarManager.SetStatusBarInfo(m_statusBar, true, true); };
+
+            if (ObjectManager.IsOnline)
+            {
+                string version = CommonUtils.GetBksVersion();
+                m_statusBar.Panels[StatusBarManager.STATUS_KEY].Text = string.IsNullOrEmpty(version)
+                    ? string.Empty
+                    : string.Format("Версия БКС {0}", version);
+
+                ServerResult crypto = CryptoSettings.GetCryptoSettings();
+                CryptoSettings settings = crypto.Success ? ((ServerQueryResult)crypto).Data as CryptoSettings : null;
+                if (settings != null)
+                {
+                    ClientLogger.Debug(string.Format("Настройки подписи: сертификат [{0}], провайдер [{1}]", settings.CertID, settings.Provider));
+                }
+                else
+                {
+                    ClientLogger.Warn(string.Format("Настройки подписи не получены. {0}", crypto.UserMessage));
+                }
+            }
+        }
 
         /// <summary>
         /// Описание меню: из базы данных (код MAIN_MENU), а если база его не задает или
