@@ -75,6 +75,23 @@ namespace SmartBudget.Tests
                 Assert.Equal("DOCUMENTS_0401002", Field<string>(list, "m_objectCode"));
                 Assert.Equal("101", Field<string>(list, "m_link"));
 
+                string reportTitle = null;
+                Timer closer = new Timer { Interval = 100 };
+                closer.Tick += delegate
+                {
+                    Form report = Application.OpenForms["FormNewReport"];
+                    if (report != null && report.Visible)
+                    {
+                        reportTitle = report.Text;
+                        report.Close();
+                    }
+                };
+                closer.Start();
+                tree.SelectedNode = tree.Nodes[2].Nodes[0];
+                typeof(FormNavigator).GetMethod("TreeDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(navigator, new object[] { tree, EventArgs.Empty });
+                closer.Stop();
+                Assert.Equal("Платёжные поручения", reportTitle);
+
                 Assert.True(service.ExecuteNonQuery(SmartClientSettings.ConnectionString,
                     "insert into navigator (LINK, NAME, IMAGE_ID, SORT) values (130, 'Администрирование', 1, 30)").Success);
                 try

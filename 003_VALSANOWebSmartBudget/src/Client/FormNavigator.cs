@@ -11,7 +11,7 @@ namespace VALSANO.Web.SmartBudget.Client
 {
     /// <summary>
     /// Навигатор: дерево объектов комплекса (документы, справочники, отчеты);
-    /// двойной щелчок по объекту открывает его список
+    /// двойной щелчок по объекту открывает его список, по отчету - окно отчета
     /// </summary>
     public class FormNavigator : Form
     {
@@ -21,6 +21,11 @@ namespace VALSANO.Web.SmartBudget.Client
         /// Ключ кнопки обновления навигатора с сервера
         /// </summary>
         private const string REFRESH_KEY = "refresh";
+
+        /// <summary>
+        /// Начало кода отчета (запроса, squeryCode)
+        /// </summary>
+        private const string REPORT_PREFIX = "SQUERY";
 
         private UltraTree m_tree;
         private UltraToolbarsManager m_utm;
@@ -117,6 +122,14 @@ namespace VALSANO.Web.SmartBudget.Client
                 return;
             }
             ClientLogger.Debug(string.Format("Открытие объекта навигатора [{0}] узла [{1}]", leaf, node.Key));
+            if (leaf.ToString().StartsWith(REPORT_PREFIX))
+            {
+                ReportClass report = new ReportClass(new FormNewReport(), "null", node.Key, leaf.ToString(), "excel");
+                report.getToolBar();
+                report.getReportControls();
+                report.Draw();
+                return;
+            }
             new FormDocumentList(leaf.ToString(), node.Key).Show();
         }
 
