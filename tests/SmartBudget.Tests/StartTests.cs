@@ -96,7 +96,9 @@ namespace SmartBudget.Tests
                     "insert into navigator (LINK, NAME, IMAGE_ID, SORT) values (130, 'Администрирование', 1, 30)").Success);
                 try
                 {
-                    navigator.UpdateFromServer();
+                    // кнопка "Обновить" навигатора: плагин с параметром FORM = навигатор
+                    Utils.ExecutePlugin("SmartBudget.GetServerDocumentsList()",
+                        (ArgumentResolverHandler)Delegate.CreateDelegate(typeof(ArgumentResolverHandler), navigator, "ResolveArgument"), "refresh");
                     Assert.Equal(new[] { "Документы", "Справочники", "Отчёты", "Администрирование" }, tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
                 }
                 finally
