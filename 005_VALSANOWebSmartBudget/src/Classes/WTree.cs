@@ -30,6 +30,11 @@ namespace VALSANO.Web.SmartBudget.Classes
         private string m_eventsFieldSort;
 
         /// <summary>
+        /// Строки таблицы, показанные узлами дерева
+        /// </summary>
+        private readonly List<DataRow> m_nodeRows = new List<DataRow>();
+
+        /// <summary>
         /// Цвет узлов, имеющих события
         /// </summary>
         private static readonly Color EventNodeColor = Color.Blue;
@@ -136,16 +141,25 @@ namespace VALSANO.Web.SmartBudget.Classes
             {
                 m_tree.AfterSelect += Tree_AfterSelect;
                 m_tree.AfterLabelEdit += Tree_AfterLabelEdit;
+                m_tree.AfterCut += Tree_NodesChanged;
+                m_tree.AfterPaste += Tree_NodesChanged;
+                m_tree.AfterDelete += Tree_NodesChanged;
             }
             else
             {
                 m_tree.AfterSelect -= Tree_AfterSelect;
                 m_tree.AfterLabelEdit -= Tree_AfterLabelEdit;
+                m_tree.AfterCut -= Tree_NodesChanged;
+                m_tree.AfterPaste -= Tree_NodesChanged;
+                m_tree.AfterDelete -= Tree_NodesChanged;
             }
         }
 
         private void Tree_AfterSelect(object sender, TreeViewEventArgs e)
         {
+            // Новый узел (EditControl "new") выделяется сразу после добавления и получает здесь свою строку
+            if (e.Node != null && !(e.Node.Tag is DataRow))
+                SaveNodes();
             OnChanged(this, e.Node == null ? null : e.Node.Tag);
         }
 
@@ -159,6 +173,15 @@ namespace VALSANO.Web.SmartBudget.Classes
                 return;
             row[FieldData] = e.Label;
             OnChanged(this, row);
+        }
+
+        /// <summary>
+        /// Узлы вырезаны, вставлены или удалены: таблица приводится к дереву
+        /// </summary>
+        private void Tree_NodesChanged(object sender, EventArgs e)
+        {
+            SaveNodes();
+            OnChanged(this, null);
         }
 
         #endregion
@@ -193,6 +216,8 @@ namespace VALSANO.Web.SmartBudget.Classes
                     nodes.Add(key, node);
                     rows.Add(row);
                 }
+                m_nodeRows.Clear();
+                m_nodeRows.AddRange(rows);
 
                 bool hasParentField = !Misc.IsStringEmpty(m_fieldLinkSelf) && m_dataSource.Columns.Contains(m_fieldLinkSelf);
                 foreach (DataRow row in rows)
@@ -229,6 +254,86 @@ namespace VALSANO.Web.SmartBudget.Classes
                 if (nodes.TryGetValue(row[m_eventsFieldSort].ToString().Trim(), out node))
                     node.ForeColor = EventNodeColor;
             }
+        }
+
+        #endregion
+
+        #region Запись узлов в таблицу
+
+        /// <summary>
+        /// Перенести узлы дерева в таблицу узлов: у каждого узла своя строка (новому или вставленному узлу
+        /// создается новая), поле родителя - ключ строки родительского узла; строки узлов, которых в дереве
+        /// больше нет, удаляются
+        /// </summary>
+        private void SaveNodes()
+        {
+            if (m_dataSource == null || Misc.IsStringEmpty(m_fieldSort) || !m_dataSource.Columns.Contains(m_fieldSort))
+                return;
+            List<DataRow> live = new List<DataRow>();
+            SaveNodes(((TreeView)m_tree).Nodes, null, live);
+            foreach (DataRow row in m_nodeRows)
+            {
+                if (!live.Contains(row) && row.RowState != DataRowState.Deleted && row.RowState != DataRowState.Detached)
+                    row.Delete();
+            }
+            m_nodeRows.Clear();
+            m_nodeRows.AddRange(live);
+        }
+
+        private void SaveNodes(TreeNodeCollection nodes, DataRow parentRow, List<DataRow> live)
+        {
+            foreach (TreeNode treeNode in nodes)
+            {
+                DataRow row = treeNode.Tag as DataRow;
+                // узел без строки, узел удаленной строки или вторая копия узла получает новую строку
+                if (row == null || row.RowState == DataRowState.Deleted || row.RowState == DataRowState.Detached || live.Contains(row))
+                {
+                    row = NewNodeRow(treeNode, row);
+                    treeNode.Tag = row;
+                    treeNode.Name = row[m_fieldSort].ToString().Trim();
+                }
+                if (!Misc.IsStringEmpty(m_fieldLinkSelf) && m_dataSource.Columns.Contains(m_fieldLinkSelf))
+                {
+                    object parentKey = parentRow == null ? DBNull.Value : parentRow[m_fieldSort];
+                    if (!Equals(row[m_fieldLinkSelf], parentKey))
+                        row[m_fieldLinkSelf] = parentKey;
+                }
+                live.Add(row);
+                SaveNodes(treeNode.Nodes, row, live);
+            }
+        }
+
+        /// <summary>
+        /// Новая строка узла: значения строки-образца (кроме ключа), подпись узла, отрицательный ключ,
+        /// если таблица документа не дала ключа сама
+        /// </summary>
+        private DataRow NewNodeRow(TreeNode node, DataRow source)
+        {
+            DataRow row = m_dataSource.NewRow();
+            DataRowVersion version = source != null && source.RowState == DataRowState.Deleted ? DataRowVersion.Original : DataRowVersion.Current;
+            if (source != null && source.HasVersion(version))
+            {
+                foreach (DataColumn column in m_dataSource.Columns)
+                {
+                    if (column.ColumnName != m_fieldSort && !column.ReadOnly)
+                        row[column] = source[column, version];
+                }
+            }
+            if (row.IsNull(m_fieldSort))
+            {
+                long key = 0;
+                foreach (DataRow other in m_dataSource.Rows)
+                {
+                    long value;
+                    if (other.RowState != DataRowState.Deleted && Int64.TryParse(other[m_fieldSort].ToString(), out value) && value < key)
+                        key = value;
+                }
+                row[m_fieldSort] = key - 1;
+            }
+            if (m_dataSource.Columns.Contains(FieldData))
+                row[FieldData] = node.Text;
+            m_dataSource.Rows.Add(row);
+            return row;
         }
 
         #endregion

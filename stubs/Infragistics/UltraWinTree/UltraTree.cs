@@ -1,4 +1,5 @@
 // Stand-in for Infragistics WinForms (UltraWinTree): the tree, on TreeView (one selected node, own clipboard).
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Runtime.CompilerServices;
@@ -36,6 +37,13 @@ namespace Infragistics.Win.UltraWinTree
         }
 
         #region Editing
+        /// <summary>Выделенные узлы вырезаны</summary>
+        public event AfterCutEventHandler AfterCut;
+        /// <summary>Узлы буфера вставлены</summary>
+        public event AfterPasteEventHandler AfterPaste;
+        /// <summary>Узлы удалены</summary>
+        public event EventHandler AfterDelete;
+
         public void CopySelectedNodes()
         {
             m_clipboard.Clear();
@@ -47,8 +55,11 @@ namespace Infragistics.Win.UltraWinTree
         public void CutSelectedNodes()
         {
             CopySelectedNodes();
-            if (SelectedNode != null)
-                SelectedNode.Remove();
+            if (SelectedNode == null)
+                return;
+            SelectedNode.Remove();
+            if (AfterCut != null)
+                AfterCut(this, new AfterCutEventArgs());
         }
 
         /// <summary>Вставляет копии узлов буфера в выделенный узел (или в корень), если вставка разрешена</summary>
@@ -60,6 +71,8 @@ namespace Infragistics.Win.UltraWinTree
             TreeNodesCollection target = parent == null ? Nodes : parent.Nodes;
             foreach (UltraTreeNode node in m_clipboard)
                 target.Add(node.Copy());
+            if (m_clipboard.Count > 0 && AfterPaste != null)
+                AfterPaste(this, new AfterPasteEventArgs());
         }
 
         public bool PerformAction(UltraTreeAction action, bool shift, bool control)
@@ -68,7 +81,11 @@ namespace Infragistics.Win.UltraWinTree
             if (node == null)
                 return false;
             if (action == UltraTreeAction.DeleteNodes)
+            {
                 node.Remove();
+                if (AfterDelete != null)
+                    AfterDelete(this, EventArgs.Empty);
+            }
             else
                 node.BeginEdit();
             return true;
