@@ -79,7 +79,7 @@ namespace SqlServerStandIn
             string filter = initial ? " in " + InList(a.Links("@cLinks", 3)) : " = @l";
             foreach (object[] t in tables.Rows)
             {
-                e.Output.Add(e.Query("select * from " + t[6] + " where " + t[3] + filter + " order by " + t[4], "@l", a.Int("@nLink", 1)));
+                e.Output.Add(e.Query("select * from " + t[6] + " where " + DocField(tables, t) + filter + " order by " + t[4], "@l", a.Int("@nLink", 1)));
             }
         }
 
@@ -161,14 +161,16 @@ namespace SqlServerStandIn
                 object newLink = target_row[key];
 
                 // Строки: заменяются строками временных таблиц
+                Dictionary<string, object> keys = new Dictionary<string, object>();
                 foreach (object[] t in tables.Rows.Skip(1))
                 {
                     ResultSet lines = TempRows(e, "#" + t[0]);
                     if (lines == null) continue;
                     DataTable detail = e.Store.Table((string)t[6]);
-                    string parentField = (string)t[3], lineKey = (string)t[4];
+                    string parentField = DocField(tables, t), lineKey = (string)t[4];
                     foreach (DataRow old in RowsWhere(detail, parentField, newLink)) detail.Rows.Remove(old);
                     int li = lines.IndexOf(parentField);
+                    if (IsTreeTable(t)) { SaveTreeRows(lines, t, detail, parentField, link, newLink, hdr.Rows.Count > 1, keys); continue; }
                     foreach (object[] line in lines.Rows)
                     {
                         if (hdr.Rows.Count > 1 && li >= 0 && Engine.Compare(line[li], link) != 0) continue;
@@ -255,7 +257,7 @@ namespace SqlServerStandIn
             foreach (object[] t in tables.Rows.Skip(1))
             {
                 DataTable detail = e.Store.Table((string)t[6]);
-                foreach (DataRow d in RowsWhere(detail, (string)t[3], link)) detail.Rows.Remove(d);
+                foreach (DataRow d in RowsWhere(detail, DocField(tables, t), link)) detail.Rows.Remove(d);
             }
             long stamp = NextStamp(e);
             hdr.Rows.Remove(row);
