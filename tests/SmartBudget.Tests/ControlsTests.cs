@@ -3,14 +3,17 @@ using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Infragistics.Win.Misc;
 using Infragistics.Win.UltraWinGrid;
 using Infragistics.Win.UltraWinToolTip;
 using VALSANO.Web.SmartBudget.Classes;
+using VALSANO.Web.SmartBudget.Forms;
 using VALSANO.Web.SmartBudget.KSBase;
 using VALSANO.Web.SmartBudget.KSCommon;
 using Xunit;
+using ToolBase = Infragistics.Win.UltraWinToolbars.ToolBase;
 
 namespace SmartBudget.Tests
 {
@@ -254,5 +257,146 @@ namespace SmartBudget.Tests
                 Assert.NotEqual(root.ForeColor, branch.ForeColor);
             }
         }
+    }
+
+    /// <summary>
+    /// Дерево в окне документа (смета из списка смет заместителя SQL Server): узлы правятся контекстным меню дерева
+    /// </summary>
+    [Collection("Servers")]
+    public class ControlsTreeDocumentTests : IDisposable
+    {
+        private readonly ClientSettingsScope m_settings;
+        private readonly bool m_lan = SmartClientSettings.Lan;
+        private readonly System.Collections.Generic.List<string> m_dialogs = new System.Collections.Generic.List<string>();
+        private readonly System.Windows.Forms.Timer m_guard = new System.Windows.Forms.Timer { Interval = 500 };
+
+        public ControlsTreeDocumentTests(ServerFixture servers)
+        {
+            m_settings = new ClientSettingsScope(servers);
+            SmartClientSettings.Password = "budget";
+            SmartClientSettings.Lan = true;
+            ObjectManager.IsOnline = true;
+            // неожиданное модальное окно запоминается, закрывается и валит тест
+            m_guard.Tick += delegate
+            {
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !(f is FormEdit)).ToArray())
+                {
+                    m_dialogs.Add(dialog.Text);
+                    dialog.Close();
+                }
+            };
+            m_guard.Start();
+        }
+
+        public void Dispose()
+        {
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+                form.Dispose();
+            m_guard.Dispose();
+            SmartClientSettings.Lan = m_lan;
+            m_settings.Dispose();
+        }
+
+        [Fact]
+        public void TreeNodesAddedAndDeletedThroughItsMenuAreSavedWithTheDocument()
+        {
+            FormDocumentList list = new FormDocumentList("DOCUMENTS_SMETA", "104");
+            list.Show();
+            WaitFor(() => list.DocList != null && list.DocList.Grid.Rows.Any() && FindTool(list, "btEdit") != null, "список смет");
+
+            FormEdit edit = OpenEstimate(list);
+            TreeView view = (TreeView)edit.Document.Controls.DocumentTreeList.Single().ThisControl;
+            TreeNode labour = view.Nodes[0].Nodes[0];
+            Assert.Equal("Оплата труда", labour.Text);
+            // узел с замечанием (таблица EventTable) выделен цветом
+            Assert.NotEqual(labour.ForeColor, view.Nodes[0].Nodes[1].ForeColor);
+
+            // новая статья в «Оплате труда»: подпись вводится в поле правки узла
+            view.SelectedNode = labour;
+            edit.ActiveControl = view;
+            Click(view.ContextMenuStrip.Items, "btNodeNew");
+            TreeNode added = view.SelectedNode;
+            Assert.Same(labour, added.Parent);
+            view.Controls.OfType<TextBox>().Single().Text = "Прочие выплаты";
+            added.EndEdit(false);
+            Application.DoEvents();
+
+            view.SelectedNode = view.Nodes[0].Nodes[1];
+            Click(view.ContextMenuStrip.Items, "btNodeDelete");
+            Click(FindTool(edit, "btSave"));
+            Assert.Empty(m_dialogs);
+            edit.Close();
+            WaitFor(() => edit.IsDisposed, "закрытие сметы");
+
+            view = (TreeView)OpenEstimate(list).Document.Controls.DocumentTreeList.Single().ThisControl;
+            TreeNode root = view.Nodes.Cast<TreeNode>().Single();
+            Assert.Equal(new[] { "Оплата труда" }, root.Nodes.Cast<TreeNode>().Select(n => n.Text));
+            Assert.Equal(new[] { "Заработная плата", "Начисления на выплаты по оплате труда", "Прочие выплаты" },
+                root.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text).OrderBy(t => t));
+            Assert.Empty(m_dialogs);
+        }
+
+        #region Helpers
+
+        private FormEdit OpenEstimate(FormDocumentList list)
+        {
+            FormEdit[] opened = Application.OpenForms.OfType<FormEdit>().ToArray();
+            list.DocList.Grid.ActiveRow = list.DocList.Grid.Rows.First(r => Convert.ToString(r.Cells["link"].Value) == "50");
+            Click(FindTool(list, "btEdit"));
+            FormEdit edit = null;
+            WaitFor(() => (edit = Application.OpenForms.OfType<FormEdit>().Except(opened).FirstOrDefault()) != null
+                          && ((TreeView)edit.Document.Controls.DocumentTreeList.Single().ThisControl).Nodes.Count > 0
+                          && ((TreeView)edit.Document.Controls.DocumentTreeList.Single().ThisControl).ContextMenuStrip != null
+                          && FindTool(edit, "btSave") != null, "смета с деревом и его меню");
+            return edit;
+        }
+
+        private void WaitFor(Func<bool> condition, string what)
+        {
+            for (DateTime until = DateTime.Now.AddSeconds(60); !condition(); Thread.Sleep(20))
+            {
+                Assert.True(m_dialogs.Count == 0, what + ": " + string.Join("; ", m_dialogs));
+                Assert.True(DateTime.Now < until, "Не дождались: " + what);
+                Application.DoEvents();
+            }
+        }
+
+        private static void Click(ToolStripItemCollection items, string key)
+        {
+            Click(FindTool(items, key));
+        }
+
+        private static void Click(ToolStripItem item)
+        {
+            item.PerformClick();
+            Application.DoEvents();
+        }
+
+        private static ToolStripItem FindTool(Control control, string key)
+        {
+            foreach (Control child in control.Controls)
+            {
+                ToolStrip strip = child as ToolStrip;
+                ToolStripItem item = strip == null ? null : FindTool(strip.Items, key);
+                if ((item ?? (item = FindTool(child, key))) != null)
+                    return item;
+            }
+            return null;
+        }
+
+        private static ToolStripItem FindTool(ToolStripItemCollection items, string key)
+        {
+            foreach (ToolStripItem item in items)
+            {
+                ToolStripDropDownItem popup = item as ToolStripDropDownItem;
+                ToolStripItem found = item.Tag is ToolBase && ((ToolBase)item.Tag).Key == key ? item
+                    : popup == null ? null : FindTool(popup.DropDownItems, key);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
+        #endregion
     }
 }
