@@ -12,6 +12,7 @@ using VALSANO.Web.SmartBudget.Classes;
 using VALSANO.Web.SmartBudget.Forms;
 using VALSANO.Web.SmartBudget.KSBase;
 using VALSANO.Web.SmartBudget.KSCommon;
+using KSCommon.Services;
 using Xunit;
 using ToolBase = Infragistics.Win.UltraWinToolbars.ToolBase;
 
@@ -328,12 +329,25 @@ namespace SmartBudget.Tests
             edit.Close();
             WaitFor(() => edit.IsDisposed, "закрытие сметы");
 
-            view = (TreeView)OpenEstimate(list).Document.Controls.DocumentTreeList.Single().ThisControl;
+            FormEdit reopened = OpenEstimate(list);
+            AssertEditedTree(reopened);
+
+            // передача на сервер (Document.SaveToServer, как TransferToServer); без локальной копии смета открывается с сервера
+            SaveDocumentResult saved = reopened.Document.SaveToServer();
+            Assert.True(saved.ErrorText == null, saved.ErrorText);
+            reopened.Document.DeleteFromCache();
+            reopened.Close();
+            AssertEditedTree(OpenEstimate(list));
+            Assert.Empty(m_dialogs);
+        }
+
+        private static void AssertEditedTree(FormEdit edit)
+        {
+            TreeView view = (TreeView)edit.Document.Controls.DocumentTreeList.Single().ThisControl;
             TreeNode root = view.Nodes.Cast<TreeNode>().Single();
             Assert.Equal(new[] { "Оплата труда" }, root.Nodes.Cast<TreeNode>().Select(n => n.Text));
             Assert.Equal(new[] { "Заработная плата", "Начисления на выплаты по оплате труда", "Прочие выплаты" },
                 root.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text).OrderBy(t => t));
-            Assert.Empty(m_dialogs);
         }
 
         #region Helpers
