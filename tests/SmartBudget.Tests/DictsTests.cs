@@ -13,10 +13,10 @@ using Xunit;
 namespace SmartBudget.Tests
 {
     /// <summary>
-    /// Справочники и автовычисления: поле документа заполняется из справочника, загруженного с
-    /// серверов (запись выбрана в окне или единственная подходящая); локальные записи справочника
-    /// банков сохраняются и читаются снова; сумма платежного поручения считается по строкам
-    /// бюджетной классификации.
+    /// Справочники, макросы и автовычисления: поле документа заполняется из справочника,
+    /// загруженного с серверов (запись выбрана в окне или единственная подходящая), и макросом
+    /// вызова справочника по кнопке поля; локальные записи справочника банков сохраняются и
+    /// читаются снова; сумма платежного поручения считается по строкам бюджетной классификации.
     /// </summary>
     [Collection("Servers")]
     public class DictsTests : IDisposable
@@ -112,6 +112,23 @@ namespace SmartBudget.Tests
                 Assert.True(account.Validate(true));
                 Assert.Equal("03123001001", account.Text);
                 Assert.Equal("1", account.Value);
+            }
+        }
+
+        [Fact]
+        public void NoteButtonRunsItsDictionaryMacroAndFillsTheField()
+        {
+            using (Form form = new Form())
+            {
+                ControlTemplate note = (ControlTemplate)DrawPaymentOrder(form).Controls["note1"];
+                WhenShown<FormDictionaryContent>(picker =>
+                {
+                    UltraGrid grid = (UltraGrid)Field(picker, "ultraGrid");
+                    grid.ActiveRow = FindRow(grid, "NOTE", "Оплата коммунальных услуг");
+                    Press(picker, Keys.Return);
+                });
+                typeof(WWebTextBox).GetMethod("button_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(note, new object[] { null, null });
+                Assert.Equal("Оплата коммунальных услуг", note.Text);
             }
         }
 
