@@ -85,7 +85,7 @@ namespace SmartBudget.Tests
         [Fact]
         public void EditDocumentOpensServerDocumentAndLinesAreAddedAndDeleted()
         {
-            m_list.DocList.Grid.ActiveRow = m_list.DocList.Grid.Rows.First(r => Convert.ToString(r.Cells["link"].Value) == "1");
+            ActivateRow("1");
             FormEdit edit = OpenEdit(() => Click(m_list, "btEdit"));
             WaitFor(() => edit.Document.Controls["note1"].ThisControl.Text != string.Empty, "значения документа с сервера");
 
@@ -122,6 +122,25 @@ namespace SmartBudget.Tests
             Assert.Contains("Сохранить измененные данные?", Assert.Single(m_dialogs));
             Assert.False(edit.IsDisposed);
             m_dialogs.Clear();
+        }
+
+        [Fact]
+        public void ServerDocumentIsCopiedBasedOnItAndToDrafts()
+        {
+            const string note = "Оплата электроэнергии за ноябрь 2026 г.";
+            ActivateRow("2");
+            FormEdit copy = OpenEdit(() => Click(m_list, "btLinkedbtCopyMenu"));
+            WaitFor(() => copy.Document.Controls["note1"].ThisControl.Text != string.Empty, "значения копии");
+            Assert.StartsWith("-", copy.Document.Link);
+            Assert.Equal(note, copy.Document.Controls["note1"].ThisControl.Text);
+
+            // Черновик (схема DOCUMENTS_T0401002) сохраняется локально, без окна
+            Click(m_list, "btToDraftbtCopyMenu");
+            string draft = null;
+            WaitFor(() => (draft = Directory.GetFiles(SmartClientSettings.DataPath, "*DOCUMENTS_T0401002#*.xml", SearchOption.AllDirectories).FirstOrDefault()) != null, "черновик");
+            DataSet values = ((DocumentData)ObjectSerializer.Deserialize(draft, typeof(DocumentData))).Values;
+            Assert.Equal(note, values.Tables["hdr"].Rows[0]["NOTE1"]);
+            Assert.Empty(m_dialogs);
         }
 
         [Fact]
@@ -215,6 +234,11 @@ namespace SmartBudget.Tests
                     return found;
             }
             return null;
+        }
+
+        private void ActivateRow(string link)
+        {
+            m_list.DocList.Grid.ActiveRow = m_list.DocList.Grid.Rows.First(r => Convert.ToString(r.Cells["link"].Value) == link);
         }
 
         /// <summary>
