@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using Infragistics.Win.UltraWinToolbars;
 using Infragistics.Win.UltraWinTree;
 using VALSANO.Web.SmartBudget.Classes;
+using VALSANO.Web.SmartBudget.Forms;
 using VALSANO.Web.SmartBudget.KSBase;
 using VALSANO.Web.SmartBudget.KSCommon;
 
@@ -10,9 +11,9 @@ namespace VALSANO.Web.SmartBudget.Client
 {
     /// <summary>
     /// Навигатор: дерево объектов комплекса (документы, справочники, отчеты);
-    /// двойной щелчок по объекту открывает его список
+    /// двойной щелчок по объекту открывает его список, по отчету - окно отчета
     /// </summary>
-    public partial class FormNavigator : Form
+    public class FormNavigator : Form
     {
         #region Fields
 
@@ -20,6 +21,11 @@ namespace VALSANO.Web.SmartBudget.Client
         /// Ключ кнопки обновления навигатора с сервера
         /// </summary>
         private const string REFRESH_KEY = "refresh";
+
+        /// <summary>
+        /// Начало кода отчета (запроса, squeryCode)
+        /// </summary>
+        private const string REPORT_PREFIX = "SQUERY";
 
         private UltraTree m_tree;
         private UltraToolbarsManager m_utm;
@@ -116,13 +122,17 @@ namespace VALSANO.Web.SmartBudget.Client
                 return;
             }
             ClientLogger.Debug(string.Format("Открытие объекта навигатора [{0}] узла [{1}]", leaf, node.Key));
-            OpenDocumentList(leaf.ToString(), node.Key);
+            if (leaf.ToString().StartsWith(REPORT_PREFIX))
+            {
+                ReportClass report = new ReportClass(new FormNewReport(), "null", node.Key, leaf.ToString(), "excel");
+                report.getToolBar();
+                report.getReportControls();
+                report.Draw();
+                return;
+            }
+            new FormDocumentList(leaf.ToString(), node.Key).Show();
         }
 
-        /// <summary>
-        /// Открывает список объекта (FormNavigator.Open.cs)
-        /// </summary>
-        partial void OpenDocumentList(string objectCode, string link);
 
         /// <summary>
         /// Параметры вызова плагинов навигатора
