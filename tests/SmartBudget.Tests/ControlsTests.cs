@@ -258,6 +258,42 @@ namespace SmartBudget.Tests
                 Assert.NotEqual(root.ForeColor, branch.ForeColor);
             }
         }
+
+        [Fact]
+        public void CutPasteMovesTheNodeRowAndCopyPasteAddsRowsUnderTheNewParent()
+        {
+            DataSet values = Values();
+            ControlsCollection controls = new ControlsCollection(EditFields(), values);
+            WTree tree = (WTree)controls.DocumentTreeList.Single();
+            tree.FieldSort = "row_id";
+            tree.FieldLinkSelf = "parent_id";
+            DataTable rows = values.Tables["tree"];
+            using (Form form = new Form())
+            {
+                controls.Draw(form, null);
+                form.Show();
+                tree.DataBind();
+                TreeView view = (TreeView)tree.ThisControl;
+                TreeNode root = view.Nodes[0];
+                Action<TreeNode, string> run = (node, action) =>
+                {
+                    view.SelectedNode = node;
+                    Utils.ExecutePlugin("SmartBudget.EditControl(" + action + ")", (name, tool, args) => name == "CUR_CONTROL" ? (object)view : name == "ARGS" ? args : null, "");
+                };
+                // строка каждого узла ссылается на строку родительского узла
+                Func<string> shape = () => string.Join("; ", rows.Select().Select(r => r["name"] + " < " +
+                    string.Join("", rows.Select().Where(p => Equals(p["row_id"], r["parent_id"])).Select(p => p["name"]))).OrderBy(t => t));
+
+                run(root.Nodes[0].Nodes[0], "cut");
+                run(root, "paste");
+                Assert.Equal("Ветвь < Корень; Корень < ; Лист < Корень", shape());
+
+                // копия получает свою строку, оригинал остается на месте
+                run(root.Nodes[0], "copy");
+                run(root.Nodes[1], "paste");
+                Assert.Equal("Ветвь < Корень; Ветвь < Лист; Корень < ; Лист < Корень", shape());
+            }
+        }
     }
 
     /// <summary>
