@@ -174,5 +174,35 @@ namespace SmartBudget.Tests
                 Assert.Equal(150.5, double.Parse(document.Controls["doc_summa"].Text));
             }
         }
+
+        [Fact]
+        public void ChosenBudgetLineGetsItsAllocationAndRemainderFromTheServer()
+        {
+            using (Form form = new Form())
+            {
+                Document document = DrawPaymentOrder(form);
+                ControlTemplate account = (ControlTemplate)document.Controls["caccount"];
+                account.Text = "1001";
+                Assert.True(account.Validate(true));
+                WGrid lines = (WGrid)document.Controls["grid_bk"];
+                UltraGridRow row = lines.AddRow();
+                row.Cells["SUMMA"].Value = 1000m;
+
+                // строка бюджетной классификации выбрана в справочнике двойным щелчком по ячейке
+                WhenShown<FormDictionaryContent>(picker =>
+                {
+                    UltraGrid grid = (UltraGrid)Field(picker, "ultraGrid");
+                    grid.ActiveRow = FindRow(grid, "NAME", "Ремонт зданий");
+                    Press(picker, Keys.Return);
+                });
+                lines.ThisGrid.ActiveCell = row.Cells["dep"];
+                typeof(WGrid).GetMethod("grid_DoubleClickCell", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(lines, new object[] { lines.ThisGrid, new DoubleClickCellEventArgs(row.Cells["dep"]) });
+
+                // роспись счета 1 по 901 0113 9900000000 244 225: 300000 + изменение 25000
+                Assert.Equal("225", row.Cells["item"].Text);
+                Assert.Equal(325000m, Convert.ToDecimal(row.Cells["ROSPIS"].Value));
+                Assert.Equal(324000m, Convert.ToDecimal(row.Cells["OSTATOK"].Value));
+            }
+        }
     }
 }
