@@ -151,7 +151,7 @@ namespace SqlServerStandIn
                     string n = hdr.Names[i];
                     if (target.Columns.Contains(n) && !n.Equals(key, StringComparison.OrdinalIgnoreCase) && !n.Equals("object", StringComparison.OrdinalIgnoreCase)) SetValue(target_row, n, row[i]);
                 }
-                if (target.Columns.Contains("upd")) target_row["upd"] = DateTime.Now;
+                if (target.Columns.Contains("upd")) target_row["upd"] = 1;
                 if (target.Columns.Contains("stamp")) target_row["stamp"] = NextStamp(e);
                 if (target.Columns.Contains("number") && target_row["number"] is DBNull)
                 {
@@ -303,7 +303,7 @@ namespace SqlServerStandIn
                 string result;
                 if (Engine.Compare(d[2], m.Rows[0][1]) == 0)
                 {
-                    e.Execute("update doc_hdr set STATE = @s, upd = getdate() where link = @l", "@s", m.Rows[0][2], "@l", d[0]);
+                    e.Execute("update doc_hdr set STATE = @s, upd = 1 where link = @l", "@s", m.Rows[0][2], "@l", d[0]);
                     result = "выполнено: " + m.Rows[0][2];
                     done++;
                 }

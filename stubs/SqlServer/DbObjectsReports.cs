@@ -364,7 +364,7 @@ namespace SqlServerStandIn
                         "@a", target.Columns.Contains("CORR_ACCOUNT") ? doc["CORR_ACCOUNT"] : null);
                     if (corr.Rows.Count > 0 && target.Columns.Contains("CORR")) SetValue(doc, "CORR", corr.Rows[0][0]);
                     if (corr.Rows.Count > 0 && target.Columns.Contains("CINN") && doc["CINN"] is DBNull) SetValue(doc, "CINN", corr.Rows[0][1]);
-                    if (target.Columns.Contains("upd")) doc["upd"] = DateTime.Now;
+                    if (target.Columns.Contains("upd")) doc["upd"] = 1;
                     saved++;
                 }
                 Func<string, string> field = n => docs.IndexOf(n) < 0 ? "" : SqlType.ToText(row[docs.IndexOf(n)]);
