@@ -17,8 +17,9 @@ namespace SmartBudget.Tests
 {
     /// <summary>
     /// Окно документа из списка платёжных поручений: создание и сохранение, открытие с сервера,
-    /// строки расшифровки, отладочный просмотр, закрытие. Кнопки панелей инструментов (из данных заместителя SQL Server)
-    /// нажимаются как пользователем; неожиданное модальное окно закрывается и валит тест.
+    /// строки расшифровки (и строка в своей форме), отладочный просмотр, закрытие, копии, быстрый платёж.
+    /// Кнопки панелей инструментов (из данных заместителя SQL Server) нажимаются как пользователем;
+    /// неожиданное окно сообщения закрывается и валит тест.
     /// </summary>
     [Collection("Servers")]
     public class EditTests : IDisposable
@@ -85,7 +86,7 @@ namespace SmartBudget.Tests
         [Fact]
         public void EditDocumentOpensServerDocumentAndLinesAreAddedAndDeleted()
         {
-            m_list.DocList.Grid.ActiveRow = m_list.DocList.Grid.Rows.First(r => Convert.ToString(r.Cells["link"].Value) == "1");
+            ActivateRow("1");
             FormEdit edit = OpenEdit(() => Click(m_list, "btEdit"));
             WaitFor(() => edit.Document.Controls["note1"].ThisControl.Text != string.Empty, "значения документа с сервера");
 
@@ -122,6 +123,25 @@ namespace SmartBudget.Tests
             Assert.Contains("Сохранить измененные данные?", Assert.Single(m_dialogs));
             Assert.False(edit.IsDisposed);
             m_dialogs.Clear();
+        }
+
+        [Fact]
+        public void ServerDocumentIsCopiedBasedOnItAndToDrafts()
+        {
+            const string note = "Оплата электроэнергии за ноябрь 2026 г.";
+            ActivateRow("2");
+            FormEdit copy = OpenEdit(() => Click(m_list, "btLinkedbtCopyMenu"));
+            WaitFor(() => copy.Document.Controls["note1"].ThisControl.Text != string.Empty, "значения копии");
+            Assert.StartsWith("-", copy.Document.Link);
+            Assert.Equal(note, copy.Document.Controls["note1"].ThisControl.Text);
+
+            // Черновик (схема DOCUMENTS_T0401002) сохраняется локально, без окна
+            Click(m_list, "btToDraftbtCopyMenu");
+            string draft = null;
+            WaitFor(() => (draft = Directory.GetFiles(SmartClientSettings.DataPath, "*DOCUMENTS_T0401002#*.xml", SearchOption.AllDirectories).FirstOrDefault()) != null, "черновик");
+            DataSet values = ((DocumentData)ObjectSerializer.Deserialize(draft, typeof(DocumentData))).Values;
+            Assert.Equal(note, values.Tables["hdr"].Rows[0]["NOTE1"]);
+            Assert.Empty(m_dialogs);
         }
 
         [Fact]
@@ -215,6 +235,11 @@ namespace SmartBudget.Tests
                     return found;
             }
             return null;
+        }
+
+        private void ActivateRow(string link)
+        {
+            m_list.DocList.Grid.ActiveRow = m_list.DocList.Grid.Rows.First(r => Convert.ToString(r.Cells["link"].Value) == link);
         }
 
         /// <summary>
