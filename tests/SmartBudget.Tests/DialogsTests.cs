@@ -1,0 +1,364 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Infragistics.Win.UltraWinGrid;
+using KSCommon.Services;
+using VALSANO.Web.SmartBudget.Classes;
+using VALSANO.Web.SmartBudget.Forms;
+using VALSANO.Web.SmartBudget.KSCommon;
+using VALSANO.Web.SmartBudget.KSBase;
+using Xunit;
+
+namespace SmartBudget.Tests
+{
+    /// <summary>
+    /// Диалоги плагинов списка и документа: плагин вызывается как программа его вызывает,
+    /// открывающиеся окна (диалоги, сообщения, выбор файла) проходятся по шагам
+    /// </summary>
+    [Collection("Servers")]
+    public class DialogsTests : IDisposable
+    {
+        private const string PaymentOrders = "DOCUMENTS_0401002";
+        private readonly ClientSettingsScope m_settings;
+
+        public DialogsTests(ServerFixture servers)
+        {
+            m_settings = new ClientSettingsScope(servers);
+            SmartClientSettings.Password = "budget";
+            ObjectManager.IsOnline = true;
+        }
+
+        public void Dispose()
+        {
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+                form.Close();
+            m_settings.Dispose();
+        }
+
+        [Fact]
+        public void AnalyticMarksAreSetByHandRunUndoneAndReset()
+        {
+            FormDocumentList list = OpenList(PaymentOrders, "101");
+            CheckRows(list, 1, 3);
+            UiSteps.Run(() => ClickTool(list, "Проставить признаки"),
+                UiSteps.On<FormAnalitics>(f =>
+                {
+                    f.Grid.Rows.Single(r => (string)r.Cells["sign_code"].Value == "URGENT").Cells["value"].Value = "1";
+                    Click(f, "Сохранить");
+                }));
+            Assert.Equal(new[] { "1 URGENT 1", "3 URGENT 1" }, Marks(1, 3));
+
+            CheckRows(list, 1, 3);
+            UiSteps.Run(() => ClickTool(list, "Автоматически"), UiSteps.Message(DialogResult.Yes), UiSteps.Message(DialogResult.OK));
+            Assert.Equal(new[] { "1 CHECKED 1", "1 URGENT 1", "3 CHECKED 1", "3 URGENT 1" }, Marks(1, 3));
+
+            CheckRows(list, 1, 3);
+            UiSteps.Run(() => ClickTool(list, "Отменить автоматические"), UiSteps.Message(DialogResult.Yes), UiSteps.Message(DialogResult.OK));
+            Assert.Equal(new[] { "1 URGENT 1", "3 URGENT 1" }, Marks(1, 3));
+
+            CheckRows(list, 1, 3);
+            UiSteps.Run(() => ClickTool(list, "Сбросить"), UiSteps.Message(DialogResult.Yes), UiSteps.Message(DialogResult.OK));
+            Assert.Empty(Marks(1, 3));
+        }
+
+        [Fact]
+        public void ServiceModeSendsChosenDocumentsAndRejectionReasonsAreShown()
+        {
+            FormDocumentList list = OpenList(PaymentOrders, "101");
+            string before = Select("select STATE from doc_hdr where link = 3").Rows[0][0].ToString();
+            CheckRows(list, 1, 3);
+            UiSteps.Run(() => ClickTool(list, "Отправить на исполнение"),
+                UiSteps.Message(DialogResult.Yes),
+                UiSteps.PrintForm());
+            Assert.Equal(new[] { "Отправлен", before }, Select("select STATE from doc_hdr where link in (1, 3) order by link").Rows.Cast<DataRow>().Select(r => r[0].ToString()));
+
+            CheckRows(list, 3);
+            UiSteps.Run(() => ClickTool(list, "Причины отказа"), UiSteps.PrintForm());
+        }
+
+        #region Помощники
+
+        /// <summary>
+        /// Список документов, открытый как из навигатора, после загрузки схемы, панели и строк
+        /// </summary>
+        private static FormDocumentList OpenList(string code, string navigatorLink)
+        {
+            UiSteps.UseFormsContext();
+            FormDocumentList list = new FormDocumentList(code, navigatorLink);
+            list.Show();
+            WaitLoaded(list);
+            return list;
+        }
+
+        private static UltraGrid ListGrid(FormDocumentList list)
+        {
+            return UiSteps.Find<UltraGrid>(list, g => true);
+        }
+
+        private static void WaitLoaded(FormDocumentList list)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            Assert.False(list.IsDisposed, "Список закрыт; сообщения: " + string.Join(" | ", UiSteps.Messages));
+            while (!(ListGrid(list).DataSource != null && ListGrid(list).Rows.Count > 0 && FindTool(list, "Обновить") != null))
+            {
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "Список не загрузился; сообщения: " + string.Join(" | ", UiSteps.Messages));
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>
+        /// Отмечает строки документов links (после перезагрузки списка)
+        /// </summary>
+        private static void CheckRows(FormDocumentList list, params int[] links)
+        {
+            WaitLoaded(list);
+            UltraGrid grid = ListGrid(list);
+            GridUtilities.SetAllChecks(grid, false);
+            foreach (UltraGridRow row in grid.Rows)
+            {
+                if (links.Contains(Convert.ToInt32(row.Cells["LINK"].Value)))
+                    row.Cells[GridUtilities.CheckColumn].Value = true;
+            }
+        }
+
+        private static ToolStripItem FindTool(Control form, string title)
+        {
+            foreach (ToolStrip strip in AllControls(form).OfType<ToolStrip>())
+            {
+                ToolStripItem item = FindItem(strip.Items, title);
+                if (item != null)
+                    return item;
+            }
+            return null;
+        }
+
+        private static ToolStripItem FindItem(ToolStripItemCollection items, string title)
+        {
+            foreach (ToolStripItem item in items)
+            {
+                if (item.Text == title)
+                    return item;
+                ToolStripDropDownItem dropDown = item as ToolStripDropDownItem;
+                ToolStripItem found = dropDown == null ? null : FindItem(dropDown.DropDownItems, title);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
+        private static IEnumerable<Control> AllControls(Control parent)
+        {
+            foreach (Control control in parent.Controls)
+            {
+                yield return control;
+                foreach (Control child in AllControls(control))
+                    yield return child;
+            }
+        }
+
+        /// <summary>
+        /// Нажатие кнопки панели инструментов, как пользователем
+        /// </summary>
+        private static void ClickTool(Control form, string title)
+        {
+            ToolStripItem tool = FindTool(form, title);
+            Assert.True(tool != null, "Нет кнопки " + title);
+            tool.PerformClick();
+        }
+
+        private static void Click(Control parent, string text)
+        {
+            UiSteps.Find<Button>(parent, b => b.Text == text).PerformClick();
+        }
+
+        /// <summary>
+        /// Выборка из базы через сервис
+        /// </summary>
+        private static DataTable Select(string sql)
+        {
+            ServerResult result = CommonUtils.GetDataSet(SmartClientSettings.ConnectionString, sql);
+            Assert.True(result.Success, result.LogMessage);
+            return ((result as ServerQueryResult).Data as DataSet).Tables[0];
+        }
+
+        /// <summary>
+        /// Аналитические признаки документов: "линк код значение"
+        /// </summary>
+        private static string[] Marks(params int[] links)
+        {
+            return Select("select link, sign_code, value from doc_signs where link in (" + string.Join(",", links) + ") order by link, sign_code")
+                .Rows.Cast<DataRow>().Select(r => string.Format("{0} {1} {2}", r[0], r[1], r[2])).ToArray();
+        }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// Проходит окна, которые открывает действие: шаг ждет своего окна наверху (видимое, последнее
+    /// открытое) и выполняется через очередь окна, так что открытые им модальные окна тоже проходятся
+    /// </summary>
+    internal static class UiSteps
+    {
+        /// <summary>Тексты показанных сообщений</summary>
+        public static readonly List<string> Messages = new List<string>();
+
+        public sealed class Step
+        {
+            public Func<Form, bool> Match;
+            public Action<Form> Act;
+
+            /// <summary>Окно, которым шаг завершается (null - первое подошедшее)</summary>
+            public Func<Form, bool> Final;
+        }
+
+        public static void Run(Action action, params Step[] steps)
+        {
+            UseFormsContext();
+            Messages.Clear();
+            Queue<Step> queue = new Queue<Step>(steps);
+            Stopwatch watch = Stopwatch.StartNew();
+            bool done = false;
+            // окна проверяет отдельный поток: модальные циклы, открытые из завершения фоновых операций, таймеры окон не обслуживают
+            HashSet<Form> passed = new HashSet<Form>();
+            Thread watcher = new Thread(() =>
+            {
+                while (!Volatile.Read(ref done))
+                {
+                    Thread.Sleep(50);
+                    Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.IsHandleCreated && !passed.Contains(f));
+                    lock (queue)
+                    {
+                        if (top == null || queue.Count == 0)
+                            continue;
+                        Step step = queue.Peek();
+                        if (step.Match(top))
+                        {
+                            passed.Add(top);
+                            if (step.Final == null || step.Final(top))
+                                queue.Dequeue();
+                            top.BeginInvoke(step.Act, top);
+                        }
+                        else if (watch.Elapsed > TimeSpan.FromSeconds(60))
+                        {
+                            top.BeginInvoke((Action)top.Close);
+                        }
+                    }
+                }
+            });
+            watcher.IsBackground = true;
+            watcher.Start();
+            try
+            {
+                action();
+                while (QueueCount(queue) > 0 && watch.Elapsed < TimeSpan.FromSeconds(60))
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(10);
+                }
+                Application.DoEvents();
+            }
+            finally
+            {
+                Volatile.Write(ref done, true);
+                watcher.Join();
+            }
+            Assert.True(QueueCount(queue) == 0, string.Format("Не пройдено шагов: {0}; сообщения: {1}; окна: {2}", QueueCount(queue), string.Join(" | ", Messages),
+                string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + (f.Visible ? "+" : "-")))));
+        }
+
+        private static int QueueCount(Queue<Step> queue)
+        {
+            lock (queue)
+                return queue.Count;
+        }
+
+        /// <summary>
+        /// Фоновые операции завершаются в потоке окон, как в программе (Application.Run)
+        /// </summary>
+        public static void UseFormsContext()
+        {
+            if (!(SynchronizationContext.Current is WindowsFormsSynchronizationContext))
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        }
+
+        /// <summary>Шаг: окно типа T</summary>
+        public static Step On<T>(Action<T> act) where T : Form
+        {
+            return new Step { Match = f => f is T, Act = f => act((T)f) };
+        }
+
+        /// <summary>Шаг: сообщение; запоминает текст и отвечает кнопкой answer (OK, Yes, No)</summary>
+        public static Step Message(DialogResult answer)
+        {
+            return new Step
+            {
+                Match = f => f.GetType().Name == "MessageBoxForm",
+                Act = f =>
+                {
+                    Messages.Add(MessageText(f));
+                    f.DialogResult = answer;
+                }
+            };
+        }
+
+        /// <summary>
+        /// Шаг: окно печати (HTML); закрывается. Сообщение окна о том, что браузер не показал страницу
+        /// (под Mono у WebBrowser нет движка), закрывается по пути
+        /// </summary>
+        public static Step PrintForm()
+        {
+            return new Step
+            {
+                Match = f => f is FormPrint || (f.GetType().Name == "MessageBoxForm" && MessageText(f) == "Ошибка просмотра документа"),
+                Act = f =>
+                {
+                    if (f is FormPrint)
+                        f.Close();
+                    else
+                        f.DialogResult = DialogResult.OK;
+                },
+                Final = f => f is FormPrint
+            };
+        }
+
+        private static string MessageText(Form messageBox)
+        {
+            return messageBox.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(messageBox) as string;
+        }
+
+        /// <summary>Шаг: диалог выбора файла; вводит имя файла и подтверждает</summary>
+        public static Step ChooseFile(string fileName)
+        {
+            return new Step
+            {
+                Match = f => f.GetType().Name == "DialogForm",
+                Act = f =>
+                {
+                    Find<ComboBox>(f, c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = fileName;
+                    f.AcceptButton.PerformClick();
+                }
+            };
+        }
+
+        public static T Find<T>(Control parent, Func<T, bool> match) where T : Control
+        {
+            foreach (Control control in parent.Controls)
+            {
+                T found = control as T;
+                if (found != null && match(found))
+                    return found;
+                found = Find(control, match);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+    }
+}
