@@ -79,7 +79,7 @@ namespace SqlServerStandIn
             string filter = initial ? " in " + InList(a.Links("@cLinks", 3)) : " = @l";
             foreach (object[] t in tables.Rows)
             {
-                e.Output.Add(e.Query("select * from " + t[6] + " where " + t[3] + filter + " order by " + t[4], "@l", a.Int("@nLink", 1)));
+                e.Output.Add(e.Query("select * from " + t[6] + " where " + DocField(tables, t) + filter + " order by " + t[4], "@l", a.Int("@nLink", 1)));
             }
         }
 
@@ -151,7 +151,7 @@ namespace SqlServerStandIn
                     string n = hdr.Names[i];
                     if (target.Columns.Contains(n) && !n.Equals(key, StringComparison.OrdinalIgnoreCase) && !n.Equals("object", StringComparison.OrdinalIgnoreCase)) SetValue(target_row, n, row[i]);
                 }
-                if (target.Columns.Contains("upd")) target_row["upd"] = DateTime.Now;
+                if (target.Columns.Contains("upd")) target_row["upd"] = 1;
                 if (target.Columns.Contains("stamp")) target_row["stamp"] = NextStamp(e);
                 if (target.Columns.Contains("number") && target_row["number"] is DBNull)
                 {
@@ -161,14 +161,16 @@ namespace SqlServerStandIn
                 object newLink = target_row[key];
 
                 // Строки: заменяются строками временных таблиц
+                Dictionary<string, object> keys = new Dictionary<string, object>();
                 foreach (object[] t in tables.Rows.Skip(1))
                 {
                     ResultSet lines = TempRows(e, "#" + t[0]);
                     if (lines == null) continue;
                     DataTable detail = e.Store.Table((string)t[6]);
-                    string parentField = (string)t[3], lineKey = (string)t[4];
+                    string parentField = DocField(tables, t), lineKey = (string)t[4];
                     foreach (DataRow old in RowsWhere(detail, parentField, newLink)) detail.Rows.Remove(old);
                     int li = lines.IndexOf(parentField);
+                    if (IsTreeTable(t)) { SaveTreeRows(lines, t, detail, parentField, link, newLink, hdr.Rows.Count > 1, keys); continue; }
                     foreach (object[] line in lines.Rows)
                     {
                         if (hdr.Rows.Count > 1 && li >= 0 && Engine.Compare(line[li], link) != 0) continue;
@@ -255,7 +257,7 @@ namespace SqlServerStandIn
             foreach (object[] t in tables.Rows.Skip(1))
             {
                 DataTable detail = e.Store.Table((string)t[6]);
-                foreach (DataRow d in RowsWhere(detail, (string)t[3], link)) detail.Rows.Remove(d);
+                foreach (DataRow d in RowsWhere(detail, DocField(tables, t), link)) detail.Rows.Remove(d);
             }
             long stamp = NextStamp(e);
             hdr.Rows.Remove(row);
@@ -303,7 +305,7 @@ namespace SqlServerStandIn
                 string result;
                 if (Engine.Compare(d[2], m.Rows[0][1]) == 0)
                 {
-                    e.Execute("update doc_hdr set STATE = @s, upd = getdate() where link = @l", "@s", m.Rows[0][2], "@l", d[0]);
+                    e.Execute("update doc_hdr set STATE = @s, upd = 1 where link = @l", "@s", m.Rows[0][2], "@l", d[0]);
                     result = "выполнено: " + m.Rows[0][2];
                     done++;
                 }

@@ -1,0 +1,208 @@
+using System;
+using System.ComponentModel;
+using System.Data;
+using System.Reflection;
+using System.Windows.Forms;
+using Infragistics.Win.UltraWinGrid;
+using Infragistics.Win.UltraWinToolTip;
+using VALSANO.Web.SmartBudget.Classes;
+using VALSANO.Web.SmartBudget.Forms;
+using VALSANO.Web.SmartBudget.KSCommon;
+using Xunit;
+
+namespace SmartBudget.Tests
+{
+    /// <summary>
+    /// Справочники, макросы и автовычисления: поле документа заполняется из справочника,
+    /// загруженного с серверов (запись выбрана в окне или единственная подходящая), и макросом
+    /// вызова справочника по кнопке поля; локальные записи справочника банков сохраняются и
+    /// читаются снова; сумма платежного поручения считается по строкам бюджетной классификации.
+    /// </summary>
+    [Collection("Servers")]
+    public class DictsTests : IDisposable
+    {
+        private readonly ClientSettingsScope m_settings;
+
+        public DictsTests(ServerFixture servers)
+        {
+            m_settings = new ClientSettingsScope(servers);
+            SmartClientSettings.Password = "budget";
+            ObjectManager.IsOnline = true;
+        }
+
+        public void Dispose()
+        {
+            m_settings.Dispose();
+        }
+
+        /// <summary>
+        /// Когда откроется окно типа T, выполняет над ним действие (модальные окна программы)
+        /// </summary>
+        private static void WhenShown<T>(Action<T> action) where T : Form
+        {
+            EventHandler idle = null;
+            idle = (s, e) =>
+            {
+                foreach (Form form in Application.OpenForms)
+                {
+                    if (form is T && form.Visible)
+                    {
+                        Application.Idle -= idle;
+                        action((T)form);
+                        return;
+                    }
+                }
+            };
+            Application.Idle += idle;
+        }
+
+        private static object Field(object owner, string name)
+        {
+            return owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        private static void Press(Control control, Keys key)
+        {
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { new KeyEventArgs(key) });
+        }
+
+        private static UltraGridRow FindRow(UltraGrid grid, string column, string value)
+        {
+            foreach (UltraGridRow row in grid.Rows)
+                if (Convert.ToString(row.Cells[column].Value) == value) return row;
+            return null;
+        }
+
+        /// <summary>
+        /// Новое платежное поручение, нарисованное на форме
+        /// </summary>
+        private static Document DrawPaymentOrder(Form form)
+        {
+            ObjectManager manager = ObjectManager.PrepareManager(DocumentSchema.PrepareSchema("DOCUMENTS_0401002"));
+            Assert.NotNull(manager.GetManagedObject());
+            Document document = new Document((DocumentSchema)manager.ManagedObject, "0", null);
+            Panel panel = new Panel { Dock = DockStyle.Fill };
+            form.Controls.Add(panel);
+            form.Show();
+            document.Draw(panel, new UltraToolTipManager(new Container()), false);
+            return document;
+        }
+
+        [Fact]
+        public void AccountFieldTakesTheRecordChosenInPickerOrTheOnlyMatchingOne()
+        {
+            using (Form form = new Form())
+            {
+                ControlTemplate account = (ControlTemplate)DrawPaymentOrder(form).Controls["caccount"];
+
+                // два счета пользователя подходят: выбор в окне справочника
+                WhenShown<FormDictionaryContent>(picker =>
+                {
+                    UltraGrid grid = (UltraGrid)Field(picker, "ultraGrid");
+                    grid.ActiveRow = FindRow(grid, "CACCOUNT", "03123001002");
+                    Press(picker, Keys.Return);
+                });
+                account.Text = "0312300100";
+                Assert.True(account.Validate(true));
+                Assert.Equal("03123001002", account.Text);
+                Assert.Equal("2", account.Value);
+
+                // подходит один счет: берется без окна
+                account.Text = "1001";
+                Assert.True(account.Validate(true));
+                Assert.Equal("03123001001", account.Text);
+                Assert.Equal("1", account.Value);
+            }
+        }
+
+        [Fact]
+        public void NoteButtonRunsItsDictionaryMacroAndFillsTheField()
+        {
+            using (Form form = new Form())
+            {
+                ControlTemplate note = (ControlTemplate)DrawPaymentOrder(form).Controls["note1"];
+                WhenShown<FormDictionaryContent>(picker =>
+                {
+                    UltraGrid grid = (UltraGrid)Field(picker, "ultraGrid");
+                    grid.ActiveRow = FindRow(grid, "NOTE", "Оплата коммунальных услуг");
+                    Press(picker, Keys.Return);
+                });
+                typeof(WWebTextBox).GetMethod("button_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(note, new object[] { null, null });
+                Assert.Equal("Оплата коммунальных услуг", note.Text);
+            }
+        }
+
+        [Fact]
+        public void BankAddedInPickerIsSavedLocallyAndReadBack()
+        {
+            Dictionary dictionary = new Dictionary("DICTIONARY_BANK");
+            Assert.True(dictionary.GetDictionary());
+            WhenShown<FormDictionaryContent>(form =>
+            {
+                WhenShown<FormAddBank>(bank =>
+                {
+                    ((Control)Field(bank, "bicText")).Text = "049999999";
+                    ((Control)Field(bank, "bankText")).Text = "Местный банк";
+                    ((Button)Field(bank, "ubOK")).PerformClick();
+                });
+                typeof(FormDictionaryContent).GetMethod("AddRecord", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
+                Press(form, Keys.Return);
+            });
+            Assert.True(dictionary.Show());
+
+            Dictionary again = new Dictionary("DICTIONARY_BANK");
+            Assert.True(again.GetDictionary());
+            Assert.Equal(LoadedFrom.Cache, again.RecievedFrom);
+            DataRow[] local = again.DictionaryViewData.Tables[0].Select("CBANK = '049999999'");
+            Assert.Single(local);
+            Assert.Equal("Местный банк", local[0]["BANK_NAME"]);
+            Assert.Equal(DataRowState.Added, local[0].RowState);
+        }
+    
+        [Fact]
+        public void PaymentOrderSumFollowsItsBudgetLines()
+        {
+            using (Form form = new Form())
+            {
+                Document document = DrawPaymentOrder(form);
+                UltraGrid grid = (UltraGrid)document.Controls["grid_bk"].ThisControl;
+                DataTable lines = document.Data.Values.Tables["bk"];
+                lines.Rows.Add(lines.NewRow());
+                lines.Rows.Add(lines.NewRow());
+                grid.Rows[0].Cells["SUMMA"].Value = 100m;
+                grid.Rows[1].Cells["SUMMA"].Value = 50.5m;
+                Assert.Equal(150.5, double.Parse(document.Controls["doc_summa"].Text));
+            }
+        }
+
+        [Fact]
+        public void ChosenBudgetLineGetsItsAllocationAndRemainderFromTheServer()
+        {
+            using (Form form = new Form())
+            {
+                Document document = DrawPaymentOrder(form);
+                ControlTemplate account = (ControlTemplate)document.Controls["caccount"];
+                account.Text = "1001";
+                Assert.True(account.Validate(true));
+                WGrid lines = (WGrid)document.Controls["grid_bk"];
+                UltraGridRow row = lines.AddRow();
+                row.Cells["SUMMA"].Value = 1000m;
+
+                // строка бюджетной классификации выбрана в справочнике двойным щелчком по ячейке
+                WhenShown<FormDictionaryContent>(picker =>
+                {
+                    UltraGrid grid = (UltraGrid)Field(picker, "ultraGrid");
+                    grid.ActiveRow = FindRow(grid, "NAME", "Ремонт зданий");
+                    Press(picker, Keys.Return);
+                });
+                lines.ThisGrid.ActiveCell = row.Cells["dep"];
+                typeof(WGrid).GetMethod("grid_DoubleClickCell", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(lines, new object[] { lines.ThisGrid, new DoubleClickCellEventArgs(row.Cells["dep"]) });
+
+                // роспись счета 1 по 901 0113 9900000000 244 225: 300000 + изменение 25000
+                Assert.Equal("225", row.Cells["item"].Text);
+                Assert.Equal(325000m, Convert.ToDecimal(row.Cells["ROSPIS"].Value));
+                Assert.Equal(324000m, Convert.ToDecimal(row.Cells["OSTATOK"].Value));
+            }
+        }
+    }
+}
