@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Windows.Forms;
 using Allabex.Reports;
 using Infragistics.Win.UltraWinToolbars;
+using VALSANO.Web.SmartBudget.Classes;
 using VALSANO.Web.SmartBudget.KSBase;
 using VALSANO.Web.SmartBudget.KSCommon;
 using VALSANO.Web.SmartBudget.KSPrimary;
@@ -110,19 +111,40 @@ namespace VALSANO.Web.SmartBudget.Forms
             foreach (ReportCommonControl control in controls.CommonControls())
                 AddRow(control.Title(), control, CreateEditor(control));
             foreach (ReportOtbor otbor in controls.Otbors())
-                AddRow(otbor.Title() + " (линки через запятую)", otbor, new TextBox { Text = otbor.SelectedLinks });
+                AddRow(otbor.Title(), otbor, CreatePicker(otbor.DictCode(), otbor.SelectedLinks, false));
             foreach (ReportTree tree in controls.Trees())
-                AddRow(tree.Name() + " (линк узла)", tree,
-                       new TextBox { Text = tree.SelectedName == tree.Name() ? "" : tree.SelectedLink });
+                AddRow(tree.Name(), tree, CreatePicker(tree.DictCode(), tree.SelectedName == tree.Name() ? "" : tree.SelectedLink, true));
             m_panel.ResumeLayout(true);
         }
 
         private void AddRow(string title, object item, Control editor)
         {
-            editor.Dock = DockStyle.Fill;
+            Control host = editor.Parent ?? editor;
+            host.Dock = DockStyle.Fill;
             m_panel.Controls.Add(new Label { Text = title, AutoSize = true, Anchor = AnchorStyles.Left });
-            m_panel.Controls.Add(editor);
+            m_panel.Controls.Add(host);
             m_editors[item] = editor;
+        }
+
+        /// <summary>
+        /// Поле линков через запятую с кнопкой выбора записей справочника
+        /// (для дерева - один линк узла)
+        /// </summary>
+        private static TextBox CreatePicker(string dictionaryCode, string links, bool single)
+        {
+            Panel host = new Panel { Height = 22 };
+            TextBox text = new TextBox { Text = links, Dock = DockStyle.Fill };
+            Button button = new Button { Text = "...", Width = 24, Dock = DockStyle.Right };
+            button.Click += delegate
+            {
+                Dictionary dictionary = new Dictionary(dictionaryCode, text.Text.Trim());
+                if (!dictionary.GetDictionaryWithProgress() || !dictionary.Show() || dictionary.SelectedLinks == null)
+                    return;
+                text.Text = single ? dictionary.SelectedLinks[0] : string.Join(",", dictionary.SelectedLinks);
+            };
+            host.Controls.Add(text);
+            host.Controls.Add(button);
+            return text;
         }
 
         private static Control CreateEditor(ReportCommonControl control)
