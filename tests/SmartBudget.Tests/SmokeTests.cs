@@ -71,12 +71,14 @@ namespace SmartBudget.Tests
                 }
                 FormEdit form = Application.OpenForms.OfType<FormEdit>().FirstOrDefault();
                 ToolStripItem save = form == null ? null : FindTool(form, "btSave");
+                UltraGrid grid = save == null ? null : (UltraGrid)form.Document.Controls["grid_hdr"].ThisControl;
+                UltraGridRow chosen = grid == null ? null : grid.Rows.FirstOrDefault(r => Convert.ToString(r.Cells["link"].Value) == "3");
                 if (++ticks > 300 && form != null)
                     form.Close();
-                else if (!saved && save != null)
+                else if (!saved && chosen != null)
                 {
-                    UltraGrid grid = (UltraGrid)form.Document.Controls["grid_hdr"].ThisControl;
-                    grid.ActiveRow = grid.Rows.First(r => r.Cells["link"].Value.ToString() == "3");
+                    // Документы формы загружаются в фоне: пользователь выбирает строку, когда она появилась
+                    grid.ActiveRow = chosen;
                     Control noteBox = form.Document.Controls["note1"].ThisControl;
                     editable = noteBox.Enabled;
                     noteBox.Text = note;
