@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Infragistics.Win.UltraWinGrid;
@@ -75,11 +77,46 @@ namespace SmartBudget.Tests
             CheckRows(list, 1, 3);
             UiSteps.Run(() => ClickTool(list, "Отправить на исполнение"),
                 UiSteps.Message(DialogResult.Yes),
-                UiSteps.PrintForm());
+                UiSteps.Close<FormPrint>());
             Assert.Equal(new[] { "Отправлен", before }, Select("select STATE from doc_hdr where link in (1, 3) order by link").Rows.Cast<DataRow>().Select(r => r[0].ToString()));
 
             CheckRows(list, 3);
-            UiSteps.Run(() => ClickTool(list, "Причины отказа"), UiSteps.PrintForm());
+            UiSteps.Run(() => ClickTool(list, "Причины отказа"), UiSteps.Close<FormPrint>());
+        }
+
+        [Fact]
+        public void ExchangeFileExportedFromTheListIsImportedBackAsNewDocuments()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "eod_" + Guid.NewGuid().ToString("N") + ".txt");
+            try
+            {
+                FormDocumentList list = OpenList(PaymentOrders, "101");
+                CheckRows(list, 1, 2);
+                UiSteps.Run(() => ClickTool(list, "Экспорт в файл обмена"), UiSteps.ChooseFile(file), UiSteps.Message(DialogResult.OK));
+                string[] lines = File.ReadAllLines(file, Encoding.GetEncoding(1251));
+                Assert.Equal(new[] { "1", "2" }, lines.Select(l => l.Split('|')[0]));
+                Assert.Equal("Оплата по договору № 12 за ремонт кровли", lines[0].Split('|')[7]);
+
+                // те же документы под новыми номерами
+                File.WriteAllLines(file, lines.Select(l => "90" + l), Encoding.GetEncoding(1251));
+                int[] states = null;
+                UiSteps.Run(() => ClickTool(list, "Загрузить из файла обмена"),
+                    UiSteps.ChooseFile(file),
+                    UiSteps.On<FormEDE>(f =>
+                    {
+                        states = f.Grid.Rows.Select(r => Convert.ToInt32(r.Cells["STATE"].Value)).ToArray();
+                        Click(f, "Загрузить");
+                    }),
+                    UiSteps.Close<FormPrint>());
+                Assert.Equal(new[] { 0, 0 }, states);
+                DataTable saved = Select("select number, SUMMA, NOTE1 from doc_hdr where number in ('901', '902') order by number");
+                Assert.Equal(new[] { "901 15000.00 Оплата по договору № 12 за ремонт кровли", "902 8420.50 Оплата электроэнергии за ноябрь 2026 г." },
+                    saved.Rows.Cast<DataRow>().Select(r => string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", r[0], r[1], r[2])));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         #region Помощники
@@ -213,9 +250,6 @@ namespace SmartBudget.Tests
         {
             public Func<Form, bool> Match;
             public Action<Form> Act;
-
-            /// <summary>Окно, которым шаг завершается (null - первое подошедшее)</summary>
-            public Func<Form, bool> Final;
         }
 
         public static void Run(Action action, params Step[] steps)
@@ -233,16 +267,20 @@ namespace SmartBudget.Tests
                 {
                     Thread.Sleep(50);
                     Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.IsHandleCreated && !passed.Contains(f));
+                    if (top == null)
+                        continue;
                     lock (queue)
                     {
-                        if (top == null || queue.Count == 0)
-                            continue;
-                        Step step = queue.Peek();
-                        if (step.Match(top))
+                        Step step = queue.Count > 0 ? queue.Peek() : null;
+                        if (IsBrowserError(top))
                         {
                             passed.Add(top);
-                            if (step.Final == null || step.Final(top))
-                                queue.Dequeue();
+                            top.BeginInvoke((Action)(() => top.DialogResult = DialogResult.OK));
+                        }
+                        else if (step != null && step.Match(top))
+                        {
+                            passed.Add(top);
+                            queue.Dequeue();
                             top.BeginInvoke(step.Act, top);
                         }
                         else if (watch.Elapsed > TimeSpan.FromSeconds(60))
@@ -288,6 +326,26 @@ namespace SmartBudget.Tests
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         }
 
+        /// <summary>
+        /// Шаг: окно типа T закрывается; закрытие повторяется, пока окно открыто (закрытие во время
+        /// его загрузки окно не закрывает)
+        /// </summary>
+        public static Step Close<T>() where T : Form
+        {
+            return On<T>(CloseSurely);
+        }
+
+        private static void CloseSurely(Form form)
+        {
+            form.Close();
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                Thread.Sleep(200);
+                if (!form.IsDisposed && form.Visible)
+                    form.BeginInvoke((Action<Form>)CloseSurely, form);
+            });
+        }
+
         /// <summary>Шаг: окно типа T</summary>
         public static Step On<T>(Action<T> act) where T : Form
         {
@@ -309,23 +367,12 @@ namespace SmartBudget.Tests
         }
 
         /// <summary>
-        /// Шаг: окно печати (HTML); закрывается. Сообщение окна о том, что браузер не показал страницу
-        /// (под Mono у WebBrowser нет движка), закрывается по пути
+        /// Сообщение окна печати о том, что браузер не показал страницу: под Mono у WebBrowser нет
+        /// движка; такие сообщения закрываются на любом шаге
         /// </summary>
-        public static Step PrintForm()
+        private static bool IsBrowserError(Form form)
         {
-            return new Step
-            {
-                Match = f => f is FormPrint || (f.GetType().Name == "MessageBoxForm" && MessageText(f) == "Ошибка просмотра документа"),
-                Act = f =>
-                {
-                    if (f is FormPrint)
-                        f.Close();
-                    else
-                        f.DialogResult = DialogResult.OK;
-                },
-                Final = f => f is FormPrint
-            };
+            return form.GetType().Name == "MessageBoxForm" && MessageText(form) == "Ошибка просмотра документа";
         }
 
         private static string MessageText(Form messageBox)
