@@ -15,6 +15,8 @@ sql_port=${SQL_PORT:-$(setting SqlServer | sed -n 's/.*,[ ]*\([0-9]*\)$/\1/p')}
 web_port=${web_port:-8080}
 sql_port=${sql_port:-1433}
 export MONO_IOMAP=all
+# the Windows temp folder (%temp%): the list's Excel export writes its workbook there
+export temp="${temp:-${TMPDIR:-/tmp}}"
 
 pids=()
 stop() { for pid in "${pids[@]}"; do kill "$pid" 2>/dev/null || true; done; wait || true; }

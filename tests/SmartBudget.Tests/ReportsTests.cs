@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using Infragistics.Win.UltraWinGrid;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
+using VALSANO.Web.SmartBudget.Classes;
 using VALSANO.Web.SmartBudget.Forms;
 using VALSANO.Web.SmartBudget.KSCommon;
 using VALSANO.Web.SmartBudget.Plugins;
@@ -14,7 +15,8 @@ namespace SmartBudget.Tests
 {
     /// <summary>
     /// Печать документа через отчет: PrintDocument находит отчет типа документа и открывает форму
-    /// его параметров (ReportClass), кнопка формы (плагин PrintReport) строит книгу Excel
+    /// его параметров (ReportClass), кнопка формы (плагин PrintReport) строит книгу Excel;
+    /// кнопка "Печать" списка справочника выводит отмеченные записи в книгу Excel
     /// </summary>
     [Collection("Servers")]
     public class ReportsTests : IDisposable
@@ -31,6 +33,72 @@ namespace SmartBudget.Tests
         public void Dispose()
         {
             m_settings.Dispose();
+        }
+
+        private static void PumpUntil(Func<bool> done)
+        {
+            DateTime deadline = DateTime.Now.AddSeconds(60);
+            while (!done())
+            {
+                Assert.True(DateTime.Now < deadline, "Истекло время ожидания формы");
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>
+        /// Нажатие кнопки панели инструментов формы, как пользователем
+        /// </summary>
+        private static void ClickTool(Control form, string title)
+        {
+            form.Controls.OfType<Control>().SelectMany(c => c.Controls.OfType<ToolStrip>()).Concat(form.Controls.OfType<ToolStrip>())
+                .SelectMany(s => s.Items.Cast<ToolStripItem>()).First(i => i.Text == title).PerformClick();
+        }
+
+        private static string[] Texts(ISheet sheet, int row)
+        {
+            return sheet.GetRow(row).Cells.Select(c => c.StringCellValue).ToArray();
+        }
+
+        /// <summary>
+        /// Список банков: две отмеченные записи по кнопке "Печать" (PrintDocument, ветвь справочника)
+        /// выводятся в книгу Excel во временной папке: заголовок - имя справочника, затем шапка из
+        /// видимых колонок списка и строки отмеченных записей; отметки снимаются
+        /// </summary>
+        [Fact]
+        public void DictionaryListPrintWritesCheckedRowsToWorkbook()
+        {
+            string temp = Path.Combine(Path.GetTempPath(), "sbxls_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(temp);
+            // папка временных файлов Windows (%temp%), куда список пишет книгу
+            string savedTemp = Environment.GetEnvironmentVariable("temp");
+            Environment.SetEnvironmentVariable("temp", temp);
+            try
+            {
+                using (FormDocumentList form = new FormDocumentList("DICTIONARY_BANK", "111"))
+                {
+                    form.Show();
+                    PumpUntil(() => form.DocList != null && form.DocList.Grid.DataSource != null);
+                    foreach (UltraGridRow row in form.DocList.Grid.Rows)
+                        row.Cells[GridUtilities.CheckColumn].Value = row.Cells["CBANK"].Value.ToString() != "044030653";
+                    ClickTool(form, "Печать");
+
+                    ISheet sheet;
+                    using (FileStream stream = File.OpenRead(Path.Combine(temp, "temp.xls")))
+                        sheet = new HSSFWorkbook(stream).GetSheetAt(0);
+                    Assert.Equal("Банки", sheet.GetRow(0).GetCell(0).StringCellValue);
+                    Assert.Equal(new[] { "БИК", "Наименование", "Краткое наименование", "Корр. счёт", "Город" }, Texts(sheet, 3));
+                    Assert.Equal(new[] { "044525225", "ПАО Сбербанк", "Сбербанк", "30101810400000000225", "Москва" }, Texts(sheet, 4));
+                    Assert.Equal("Банк ВТБ (ПАО)", sheet.GetRow(5).GetCell(1).StringCellValue);
+                    Assert.Null(sheet.GetRow(6));
+                    Assert.All(form.DocList.Grid.Rows, row => Assert.False((bool)row.Cells[GridUtilities.CheckColumn].Value));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("temp", savedTemp);
+                Directory.Delete(temp, true);
+            }
         }
 
         /// <summary>

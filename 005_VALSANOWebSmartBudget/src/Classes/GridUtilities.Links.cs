@@ -50,7 +50,7 @@ namespace VALSANO.Web.SmartBudget.Classes
 
         /// <summary>
         /// Заголовки и видимость колонок всех полос грида по полям списка схемы:
-        /// колонки без поля списка скрываются, колонка отметки остается
+        /// колонки без поля списка скрываются, колонка отметки остается флажком
         /// </summary>
         public static void SetColumnSettings(DocumentList documentList, UltraGrid grid)
         {
@@ -65,6 +65,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                     {
                         column.Header.Caption = "";
                         column.Hidden = false;
+                        column.Style = ColumnStyle.CheckBox;
                         continue;
                     }
                     DataRow[] viewRows = viewFields == null
