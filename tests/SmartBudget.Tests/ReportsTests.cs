@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -8,7 +9,6 @@ using NPOI.SS.UserModel;
 using VALSANO.Web.SmartBudget.Classes;
 using VALSANO.Web.SmartBudget.Forms;
 using VALSANO.Web.SmartBudget.KSCommon;
-using VALSANO.Web.SmartBudget.Plugins;
 using Xunit;
 
 namespace SmartBudget.Tests
@@ -51,8 +51,13 @@ namespace SmartBudget.Tests
         /// </summary>
         private static void ClickTool(Control form, string title)
         {
-            form.Controls.OfType<Control>().SelectMany(c => c.Controls.OfType<ToolStrip>()).Concat(form.Controls.OfType<ToolStrip>())
-                .SelectMany(s => s.Items.Cast<ToolStripItem>()).First(i => i.Text == title).PerformClick();
+            Tools(form).First(i => i.Text == title).PerformClick();
+        }
+
+        private static IEnumerable<ToolStripItem> Tools(Control form)
+        {
+            return form.Controls.OfType<Control>().SelectMany(c => c.Controls.OfType<ToolStrip>()).Concat(form.Controls.OfType<ToolStrip>())
+                       .SelectMany(s => s.Items.Cast<ToolStripItem>());
         }
 
         private static string[] Texts(ISheet sheet, int row)
@@ -102,8 +107,9 @@ namespace SmartBudget.Tests
         }
 
         /// <summary>
-        /// Платежное поручение печатается отчетом "Платёжные поручения" по активному варианту
-        /// пользователя "Исполненные за декабрь": в книге одна строка - исполненное поручение № 2
+        /// Платежное поручение, выбранное в списке, печатается кнопкой "Печать" отчетом "Платёжные
+        /// поручения" по активному варианту пользователя "Исполненные за декабрь": кнопка
+        /// "Сформировать" формы отчета строит книгу с одной строкой - исполненным поручением № 2
         /// </summary>
         [Fact]
         public void PrintedDocumentReportBuildsWorkbookFromActiveVariant()
@@ -120,12 +126,11 @@ namespace SmartBudget.Tests
                     form = Application.OpenForms.OfType<FormNewReport>().FirstOrDefault();
                     if (form == null)
                         return;
-                    // Кнопка панели отчета вызывает плагин PrintReport с параметром FORM = форма
-                    // (загрузчик плагинов ищет SmartBudget.exe в папке запуска - здесь это папка
-                    // программы тестов, поэтому плагин вызывается напрямую)
-                    hasButton = form.Controls.OfType<Control>().SelectMany(c => c.Controls.OfType<ToolStrip>())
-                                    .SelectMany(s => s.Items.Cast<ToolStripItem>()).Any(i => i.Text == "Сформировать");
-                    new PrintReport().Execute(form);
+                    // кнопка панели отчета вызывает плагин PrintReport с параметром FORM = форма
+                    ToolStripItem build = Tools(form).FirstOrDefault(i => i.Text == "Сформировать");
+                    hasButton = build != null;
+                    if (hasButton)
+                        build.PerformClick();
                     return;
                 }
                 result = Directory.GetFiles(ExportDBF.pathDbf, "report_pp_*.xls").FirstOrDefault();
@@ -133,12 +138,18 @@ namespace SmartBudget.Tests
                 if (finished || DateTime.Now > deadline)
                 {
                     timer.Stop();
-                    foreach (Form open in Application.OpenForms.Cast<Form>().ToArray())
+                    foreach (Form open in Application.OpenForms.OfType<Form>().Where(f => f.Modal).ToArray())
                         open.Close();
                 }
             };
-            timer.Start();
-            new PrintDocument().Execute("DOCUMENTS_0401002", "2", new UltraGrid(), null, "");
+            using (FormDocumentList list = new FormDocumentList("DOCUMENTS_0401002", "101"))
+            {
+                list.Show();
+                PumpUntil(() => list.DocList != null && list.DocList.Grid.DataSource != null);
+                list.DocList.Grid.ActiveRow = list.DocList.Grid.Rows.First(r => Convert.ToString(r.Cells["link"].Value) == "2");
+                timer.Start();
+                ClickTool(list, "Печать");
+            }
 
             Assert.True(hasButton);
             Assert.NotNull(result);
