@@ -13,9 +13,10 @@ using Xunit;
 namespace SmartBudget.Tests
 {
     /// <summary>
-    /// Справочники и автовычисления: выбор записи в окне справочника, загруженного с серверов;
-    /// локальные записи справочника банков сохраняются и читаются снова; сумма платежного
-    /// поручения считается по строкам бюджетной классификации.
+    /// Справочники, макросы и автовычисления: поле документа заполняется из справочника,
+    /// загруженного с серверов (запись выбрана в окне или единственная подходящая), и макросом
+    /// вызова справочника по кнопке поля; локальные записи справочника банков сохраняются и
+    /// читаются снова; сумма платежного поручения считается по строкам бюджетной классификации.
     /// </summary>
     [Collection("Servers")]
     public class DictsTests : IDisposable
@@ -72,22 +73,63 @@ namespace SmartBudget.Tests
             return null;
         }
 
-        [Fact]
-        public void PickerLoadsDictionaryFromServerAndHandsBackChosenRowFields()
+        /// <summary>
+        /// Новое платежное поручение, нарисованное на форме
+        /// </summary>
+        private static Document DrawPaymentOrder(Form form)
         {
-            DictionaryCallParametres call = new DictionaryCallParametres { DictionaryCode = "DICTIONARY_BANK", DictionaryFields = "CBANK,BANK_NAME" };
-            Dictionary dictionary = new Dictionary(null, call);
-            Assert.True(dictionary.GetDictionary());
-            Assert.Equal(LoadedFrom.Server, dictionary.RecievedFrom);
+            ObjectManager manager = ObjectManager.PrepareManager(DocumentSchema.PrepareSchema("DOCUMENTS_0401002"));
+            Assert.NotNull(manager.GetManagedObject());
+            Document document = new Document((DocumentSchema)manager.ManagedObject, "0", null);
+            Panel panel = new Panel { Dock = DockStyle.Fill };
+            form.Controls.Add(panel);
+            form.Show();
+            document.Draw(panel, new UltraToolTipManager(new Container()), false);
+            return document;
+        }
 
-            WhenShown<FormDictionaryContent>(form =>
+        [Fact]
+        public void AccountFieldTakesTheRecordChosenInPickerOrTheOnlyMatchingOne()
+        {
+            using (Form form = new Form())
             {
-                UltraGrid grid = (UltraGrid)Field(form, "ultraGrid");
-                grid.ActiveRow = FindRow(grid, "CBANK", "044525187");
-                Press(form, Keys.Return);
-            });
-            Assert.True(dictionary.Show());
-            Assert.Equal(new[] { "044525187", "Банк ВТБ (ПАО)" }, dictionary.Values);
+                ControlTemplate account = (ControlTemplate)DrawPaymentOrder(form).Controls["caccount"];
+
+                // два счета пользователя подходят: выбор в окне справочника
+                WhenShown<FormDictionaryContent>(picker =>
+                {
+                    UltraGrid grid = (UltraGrid)Field(picker, "ultraGrid");
+                    grid.ActiveRow = FindRow(grid, "CACCOUNT", "03123001002");
+                    Press(picker, Keys.Return);
+                });
+                account.Text = "0312300100";
+                Assert.True(account.Validate(true));
+                Assert.Equal("03123001002", account.Text);
+                Assert.Equal("2", account.Value);
+
+                // подходит один счет: берется без окна
+                account.Text = "1001";
+                Assert.True(account.Validate(true));
+                Assert.Equal("03123001001", account.Text);
+                Assert.Equal("1", account.Value);
+            }
+        }
+
+        [Fact]
+        public void NoteButtonRunsItsDictionaryMacroAndFillsTheField()
+        {
+            using (Form form = new Form())
+            {
+                ControlTemplate note = (ControlTemplate)DrawPaymentOrder(form).Controls["note1"];
+                WhenShown<FormDictionaryContent>(picker =>
+                {
+                    UltraGrid grid = (UltraGrid)Field(picker, "ultraGrid");
+                    grid.ActiveRow = FindRow(grid, "NOTE", "Оплата коммунальных услуг");
+                    Press(picker, Keys.Return);
+                });
+                typeof(WWebTextBox).GetMethod("button_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(note, new object[] { null, null });
+                Assert.Equal("Оплата коммунальных услуг", note.Text);
+            }
         }
 
         [Fact]
@@ -120,16 +162,9 @@ namespace SmartBudget.Tests
         [Fact]
         public void PaymentOrderSumFollowsItsBudgetLines()
         {
-            ObjectManager manager = ObjectManager.PrepareManager(DocumentSchema.PrepareSchema("DOCUMENTS_0401002"));
-            Assert.NotNull(manager.GetManagedObject());
-            Document document = new Document((DocumentSchema)manager.ManagedObject, "0", null);
             using (Form form = new Form())
             {
-                Panel panel = new Panel { Dock = DockStyle.Fill };
-                form.Controls.Add(panel);
-                form.Show();
-                document.Draw(panel, new UltraToolTipManager(new Container()), false);
-
+                Document document = DrawPaymentOrder(form);
                 UltraGrid grid = (UltraGrid)document.Controls["grid_bk"].ThisControl;
                 DataTable lines = document.Data.Values.Tables["bk"];
                 lines.Rows.Add(lines.NewRow());
@@ -137,6 +172,36 @@ namespace SmartBudget.Tests
                 grid.Rows[0].Cells["SUMMA"].Value = 100m;
                 grid.Rows[1].Cells["SUMMA"].Value = 50.5m;
                 Assert.Equal(150.5, double.Parse(document.Controls["doc_summa"].Text));
+            }
+        }
+
+        [Fact]
+        public void ChosenBudgetLineGetsItsAllocationAndRemainderFromTheServer()
+        {
+            using (Form form = new Form())
+            {
+                Document document = DrawPaymentOrder(form);
+                ControlTemplate account = (ControlTemplate)document.Controls["caccount"];
+                account.Text = "1001";
+                Assert.True(account.Validate(true));
+                WGrid lines = (WGrid)document.Controls["grid_bk"];
+                UltraGridRow row = lines.AddRow();
+                row.Cells["SUMMA"].Value = 1000m;
+
+                // строка бюджетной классификации выбрана в справочнике двойным щелчком по ячейке
+                WhenShown<FormDictionaryContent>(picker =>
+                {
+                    UltraGrid grid = (UltraGrid)Field(picker, "ultraGrid");
+                    grid.ActiveRow = FindRow(grid, "NAME", "Ремонт зданий");
+                    Press(picker, Keys.Return);
+                });
+                lines.ThisGrid.ActiveCell = row.Cells["dep"];
+                typeof(WGrid).GetMethod("grid_DoubleClickCell", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(lines, new object[] { lines.ThisGrid, new DoubleClickCellEventArgs(row.Cells["dep"]) });
+
+                // роспись счета 1 по 901 0113 9900000000 244 225: 300000 + изменение 25000
+                Assert.Equal("225", row.Cells["item"].Text);
+                Assert.Equal(325000m, Convert.ToDecimal(row.Cells["ROSPIS"].Value));
+                Assert.Equal(324000m, Convert.ToDecimal(row.Cells["OSTATOK"].Value));
             }
         }
     }

@@ -1,0 +1,265 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using VALSANO.Web.SmartBudget.Classes;
+using VALSANO.Web.SmartBudget.Forms;
+using VALSANO.Web.SmartBudget.KSCommon;
+using VALSANO.Web.SmartBudget.KSPrimary;
+using Xunit;
+using ToolBase = Infragistics.Win.UltraWinToolbars.ToolBase;
+
+namespace SmartBudget.Tests
+{
+    /// <summary>
+    /// Окно документа из списка платёжных поручений: создание и сохранение, открытие с сервера,
+    /// строки расшифровки (и строка в своей форме), отладочный просмотр, закрытие, копии, быстрый платёж.
+    /// Кнопки панелей инструментов (из данных заместителя SQL Server) нажимаются как пользователем;
+    /// неожиданное окно сообщения закрывается и валит тест.
+    /// </summary>
+    [Collection("Servers")]
+    public class EditTests : IDisposable
+    {
+        private const string PaymentOrders = "DOCUMENTS_0401002";
+
+        private readonly ClientSettingsScope m_settings;
+        private readonly bool m_lan = SmartClientSettings.Lan;
+        private readonly List<string> m_dialogs = new List<string>();
+        private readonly System.Windows.Forms.Timer m_guard = new System.Windows.Forms.Timer { Interval = 500 };
+        private readonly FormDocumentList m_list;
+
+        public EditTests(ServerFixture servers)
+        {
+            m_settings = new ClientSettingsScope(servers);
+            SmartClientSettings.Password = "budget";
+            // В сети документ с сервера открывается без вопроса
+            SmartClientSettings.Lan = true;
+            ObjectManager.IsOnline = true;
+            m_guard.Tick += delegate
+            {
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !(f is FormMessage) && !(f is FormEdit)).ToArray())
+                {
+                    Dismiss(dialog);
+                }
+            };
+            m_guard.Start();
+            m_list = new FormDocumentList(PaymentOrders, "101");
+            m_list.Show();
+            WaitFor(() => m_list.DocList != null && m_list.DocList.Grid.Rows.Any() && FindTool(m_list, "btNew") != null, "список документов");
+        }
+
+        public void Dispose()
+        {
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+            {
+                form.Dispose();
+            }
+            m_guard.Dispose();
+            SmartClientSettings.Lan = m_lan;
+            m_settings.Dispose();
+        }
+
+        [Fact]
+        public void NewDocumentFromListIsEditedSavedIntoListAndClosed()
+        {
+            FormEdit edit = OpenEdit(() => Click(m_list, "btNew"));
+            Assert.StartsWith("-", edit.Document.Link);
+
+            edit.Document.Controls["note1"].ThisControl.Text = "Оплата услуг связи";
+            Click(edit, "btSave");
+
+            Assert.Empty(m_dialogs);
+            DataSet saved = ((DocumentData)ObjectSerializer.Deserialize(edit.Document.DocPath, typeof(DocumentData))).Values;
+            Assert.Equal("Оплата услуг связи", saved.Tables["hdr"].Rows[0]["NOTE1"]);
+            Assert.Single(m_list.DocList.Grid.Rows, r => Convert.ToString(r.Cells["link"].Value) == edit.Document.Link);
+
+            // Сохранённый документ закрывается по Esc без вопроса
+            Press(edit, (char)27);
+            WaitFor(() => edit.IsDisposed, "закрытие документа");
+            Assert.Empty(m_dialogs);
+        }
+
+        [Fact]
+        public void EditDocumentOpensServerDocumentAndLinesAreAddedAndDeleted()
+        {
+            ActivateRow("1");
+            FormEdit edit = OpenEdit(() => Click(m_list, "btEdit"));
+            WaitFor(() => edit.Document.Controls["note1"].ThisControl.Text != string.Empty, "значения документа с сервера");
+
+            Assert.Equal("1", edit.Document.Link);
+            Assert.Equal("Оплата по договору № 12 за ремонт кровли", edit.Document.Controls["note1"].ThisControl.Text);
+            DataTable lines = edit.Document.Data.Values.Tables["bk"];
+            Assert.Equal(1, lines.Rows.Count);
+
+            // Ctrl+D - отладочный просмотр данных документа
+            Press(edit, (char)4);
+            Assert.Same(edit.Document.Data.Values, ((DataGrid)Application.OpenForms.OfType<FormDebug>().Single().Controls[0]).DataSource);
+
+            Click(edit, "btAddLine");
+            Assert.Equal(2, lines.Rows.Count);
+            Click(edit, "btDelLine");
+            Assert.Equal(1, lines.Rows.Count);
+
+            // Строка по своей форме (alias): новая форма строки пишет в грид, повторно открывается та же строка
+            FormEdit line = OpenEdit(() => Click(edit, "btAddAlias"));
+            line.Document.Controls["dep"].ThisControl.Text = "902";
+            Click(line, "btSaveClose");
+            WaitFor(() => line.IsDisposed, "закрытие формы строки");
+            Assert.Equal(2, lines.Rows.Count);
+            Assert.Equal("902", lines.Rows[1]["dep"]);
+            line = OpenEdit(() => Click(edit, "btEditAlias"));
+            Assert.Equal("902", line.Document.Controls["dep"].ThisControl.Text);
+            Press(line, (char)27);
+            Click(edit, "btDelAlias");
+            Assert.Equal(1, lines.Rows.Count);
+            Assert.Empty(m_dialogs);
+
+            // Изменённый документ при закрытии спрашивает о сохранении; отказ (Cancel) оставляет его открытым
+            Press(edit, (char)27);
+            Assert.Contains("Сохранить измененные данные?", Assert.Single(m_dialogs));
+            Assert.False(edit.IsDisposed);
+            m_dialogs.Clear();
+        }
+
+        [Fact]
+        public void ServerDocumentIsCopiedBasedOnItAndToDrafts()
+        {
+            const string note = "Оплата электроэнергии за ноябрь 2026 г.";
+            ActivateRow("2");
+            FormEdit copy = OpenEdit(() => Click(m_list, "btLinkedbtCopyMenu"));
+            WaitFor(() => copy.Document.Controls["note1"].ThisControl.Text != string.Empty, "значения копии");
+            Assert.StartsWith("-", copy.Document.Link);
+            Assert.Equal(note, copy.Document.Controls["note1"].ThisControl.Text);
+
+            // Черновик (схема DOCUMENTS_T0401002) сохраняется локально, без окна
+            Click(m_list, "btToDraftbtCopyMenu");
+            string draft = null;
+            WaitFor(() => (draft = Directory.GetFiles(SmartClientSettings.DataPath, "*DOCUMENTS_T0401002#*.xml", SearchOption.AllDirectories).FirstOrDefault()) != null, "черновик");
+            DataSet values = ((DocumentData)ObjectSerializer.Deserialize(draft, typeof(DocumentData))).Values;
+            Assert.Equal(note, values.Tables["hdr"].Rows[0]["NOTE1"]);
+            Assert.Empty(m_dialogs);
+        }
+
+        [Fact]
+        public void QuickPaymentIsControlledOnServerAndItsFormCloses()
+        {
+            // Форма быстрого платежа модальна: пользователь действует в её цикле сообщений
+            FormEdit quick = null;
+            int ticks = 0;
+            System.Windows.Forms.Timer user = new System.Windows.Forms.Timer { Interval = 300 };
+            user.Tick += delegate
+            {
+                FormEdit form = Application.OpenForms.OfType<FormEdit>().FirstOrDefault();
+                ToolStripItem save = form == null ? null : FindTool(form, "saveButton");
+                if (++ticks > 200 && form != null)
+                    form.Close();
+                else if (quick == null && save != null)
+                {
+                    quick = form;
+                    form.Document.Controls["note1"].ThisControl.Text = "Быстрый платёж";
+                    save.PerformClick();
+                }
+            };
+            user.Start();
+            Click(m_list, "btQuick");
+            user.Dispose();
+
+            // Сумма платёжного поручения - сумма строк расшифровки, которых в быстрой форме нет:
+            // сервер отказывает, форма закрывается после сообщения
+            Assert.Contains("Сумма документа должна быть больше нуля", Assert.Single(m_dialogs));
+            Assert.False(quick.Visible);
+            m_dialogs.Clear();
+        }
+
+        #region Helpers
+
+        /// <summary>
+        /// Закрывает окно сообщения, запоминая его заголовок и текст (у окна сообщения Mono - в закрытом поле)
+        /// </summary>
+        private void Dismiss(Form dialog)
+        {
+            m_dialogs.Add(dialog.Text + ": " + string.Join(" ", dialog.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+                .Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(dialog))));
+            dialog.Close();
+        }
+
+        /// <summary>
+        /// Ждёт условие, обрабатывая сообщения окон
+        /// </summary>
+        private void WaitFor(Func<bool> condition, string what)
+        {
+            for (DateTime until = DateTime.Now.AddSeconds(60); !condition(); Thread.Sleep(20))
+            {
+                Assert.True(m_dialogs.Count == 0, what + ": " + string.Join("; ", m_dialogs));
+                Assert.True(DateTime.Now < until, "Не дождались: " + what);
+                Application.DoEvents();
+            }
+        }
+
+        /// <summary>
+        /// Окно документа, открытое действием, с построенной панелью и заполненное
+        /// </summary>
+        private FormEdit OpenEdit(Action open)
+        {
+            FormEdit[] opened = Application.OpenForms.OfType<FormEdit>().ToArray();
+            open();
+            FormEdit edit = null;
+            WaitFor(() => (edit = Application.OpenForms.OfType<FormEdit>().Except(opened).FirstOrDefault()) != null && FindTool(edit, "btClose") != null, "окно документа");
+            return edit;
+        }
+
+        private static ToolStripItem FindTool(Control control, string key)
+        {
+            foreach (Control child in control.Controls)
+            {
+                ToolStrip strip = child as ToolStrip;
+                ToolStripItem item = strip == null ? null : FindTool(strip.Items, key);
+                if ((item ?? (item = FindTool(child, key))) != null)
+                    return item;
+            }
+            return null;
+        }
+
+        private static ToolStripItem FindTool(ToolStripItemCollection items, string key)
+        {
+            foreach (ToolStripItem item in items)
+            {
+                ToolStripDropDownItem popup = item as ToolStripDropDownItem;
+                ToolStripItem found = item.Tag is ToolBase && ((ToolBase)item.Tag).Key == key ? item
+                    : popup == null ? null : FindTool(popup.DropDownItems, key);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
+        private void ActivateRow(string link)
+        {
+            m_list.DocList.Grid.ActiveRow = m_list.DocList.Grid.Rows.First(r => Convert.ToString(r.Cells["link"].Value) == link);
+        }
+
+        /// <summary>
+        /// Нажатие кнопки панели инструментов формы
+        /// </summary>
+        private void Click(Form form, string key)
+        {
+            FindTool(form, key).PerformClick();
+            Application.DoEvents();
+        }
+
+        /// <summary>
+        /// Нажатие клавиши в форме (форма видит клавиши раньше контролов)
+        /// </summary>
+        private static void Press(Form form, char key)
+        {
+            typeof(Control).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { new KeyPressEventArgs(key) });
+            Application.DoEvents();
+        }
+
+        #endregion
+    }
+}
