@@ -119,6 +119,32 @@ namespace SmartBudget.Tests
             }
         }
 
+        [Fact]
+        public void DocumentSettingValueIsSavedForAllAndOwnValuesAreReset()
+        {
+            FormDocumentList list = OpenList(PaymentOrders, "101");
+            string[] shown = new string[2];
+            UiSteps.Run(() => ClickTool(list, "Настройки документа"),
+                UiSteps.On<FormDocumentSettings>(f =>
+                {
+                    f.Tree.SelectedNode = ((TreeView)f.Tree).Nodes.Find("DEFAULT_NOTE", true).Single();
+                    f.ValueBox.Text = "Оплата по счёту";
+                    Click(f, "Сохранить");
+                    f.UserCombo.SelectedIndex = f.UserCombo.Items.IndexOf("budget");
+                    shown[0] = f.ValueBox.Text;
+                    Click(f, "Сбросить для всех");
+                }),
+                UiSteps.Message(DialogResult.Yes),
+                UiSteps.On<FormDocumentSettings>(f =>
+                {
+                    shown[1] = f.ValueBox.Text;
+                    f.Close();
+                }));
+            Assert.Equal(new[] { "Оплата коммунальных услуг", "Оплата по счёту" }, shown);
+            Assert.Equal(new[] { "Оплата по счёту" }, Select("select VALUE from set_values where DOC_CODE = 'DOCUMENTS_0401002' and PROP_CODE = 'DEFAULT_NOTE'")
+                .Rows.Cast<DataRow>().Select(r => r[0].ToString()));
+        }
+
         #region Помощники
 
         /// <summary>
@@ -279,7 +305,9 @@ namespace SmartBudget.Tests
                         }
                         else if (step != null && step.Match(top))
                         {
-                            passed.Add(top);
+                            // сообщения и диалоги выбора файла Mono оставляет в списке окон и после ответа
+                            if (top.GetType().Assembly == typeof(Form).Assembly)
+                                passed.Add(top);
                             queue.Dequeue();
                             top.BeginInvoke(step.Act, top);
                         }
