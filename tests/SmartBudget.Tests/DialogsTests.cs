@@ -28,6 +28,7 @@ namespace SmartBudget.Tests
     {
         private const string PaymentOrders = "DOCUMENTS_0401002";
         private readonly ClientSettingsScope m_settings;
+        private readonly bool m_lan = SmartClientSettings.Lan;
 
         public DialogsTests(ServerFixture servers)
         {
@@ -39,7 +40,8 @@ namespace SmartBudget.Tests
         public void Dispose()
         {
             foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
-                form.Close();
+                form.Dispose();
+            SmartClientSettings.Lan = m_lan;
             m_settings.Dispose();
         }
 
@@ -145,7 +147,54 @@ namespace SmartBudget.Tests
                 .Rows.Cast<DataRow>().Select(r => r[0].ToString()));
         }
 
+        [Fact]
+        public void OperationOfTheLineIsChosenFromTheDictionaryShownInItsTreeAndReset()
+        {
+            FormEdit edit = OpenDocument("1");
+            DataRow line = edit.Document.Data.Values.Tables["bk"].Rows[0];
+            UiSteps.Run(() => ClickTool(edit, "Изменить операцию"),
+                UiSteps.On<FormDictionaryContent>(f =>
+                {
+                    UltraGrid grid = UiSteps.Find<UltraGrid>(f, g => true);
+                    grid.ActiveRow = grid.Rows.Single(r => (string)r.Cells["OPER"].Value == "103");
+                    typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, new object[] { new KeyEventArgs(Keys.Return) });
+                }));
+            Assert.Equal("103", line["OPER"]);
+
+            string[] tree = null;
+            UiSteps.Run(() => ClickTool(edit, "Дерево операции"), UiSteps.On<FormOperationTree>(f =>
+            {
+                tree = ((TreeView)f.Tree).Nodes.Cast<TreeNode>().Select(n => n.Text + ": " + n.Nodes[0].Text).ToArray();
+                f.Close();
+            }));
+            Assert.Equal(new[] { "101: 103 Принятие обязательства (Дт 501.13, Кт 502.11)" }, tree);
+
+            UiSteps.Run(() => ClickTool(edit, "Сбросить операцию"));
+            Assert.Equal(DBNull.Value, line["OPER"]);
+        }
+
         #region Помощники
+
+        /// <summary>
+        /// Документ, открытый из списка кнопкой "Открыть" (в сети - без вопроса), со значениями с сервера
+        /// </summary>
+        private static FormEdit OpenDocument(string link)
+        {
+            FormDocumentList list = OpenList(PaymentOrders, "101");
+            SmartClientSettings.Lan = true;
+            ListGrid(list).ActiveRow = ListGrid(list).Rows.First(r => Convert.ToString(r.Cells["LINK"].Value) == link);
+            ClickTool(list, "Открыть");
+            FormEdit edit = null;
+            Stopwatch watch = Stopwatch.StartNew();
+            while ((edit = Application.OpenForms.OfType<FormEdit>().FirstOrDefault()) == null || FindTool(edit, "Закрыть") == null
+                || edit.Document.Data.Values.Tables["bk"].Rows.Count == 0)
+            {
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "Документ не открылся");
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return edit;
+        }
 
         /// <summary>
         /// Список документов, открытый как из навигатора, после загрузки схемы, панели и строк
