@@ -173,6 +173,24 @@ namespace SmartBudget.Tests
             Assert.Equal(DBNull.Value, line["OPER"]);
         }
 
+        [Fact]
+        public void BudgetClassificationOfTheLineIsEditedInItsDialog()
+        {
+            FormEdit edit = OpenDocument("1");
+            UltraGrid lines = ((WGrid)edit.Document.Controls.DocumentGridsList[0]).ThisGrid;
+            lines.ActiveRow = lines.Rows[0];
+            string shown = null;
+            UiSteps.Run(() => ClickTool(edit, "Бюджетная классификация"), UiSteps.On<FormBC>(f =>
+            {
+                UltraGridRow row = f.Grid.Rows.Single();
+                shown = string.Join(" ", f.Grid.DisplayLayout.Bands[0].Columns.Cast<UltraGridColumn>().Where(c => !c.Hidden).Select(c => c.Key + "=" + row.Cells[c.Key].Value));
+                row.Cells["item"].Value = "226";
+                Click(f, "ОК");
+            }));
+            Assert.Equal("dep=901 div=0113 tgt=9900000000 exp=244 item=225 add_bk=", shown);
+            Assert.Equal("226", edit.Document.Data.Values.Tables["bk"].Rows[0]["item"]);
+        }
+
         #region Помощники
 
         /// <summary>
