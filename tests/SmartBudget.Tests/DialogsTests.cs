@@ -191,6 +191,36 @@ namespace SmartBudget.Tests
             Assert.Equal("226", edit.Document.Data.Values.Tables["bk"].Rows[0]["item"]);
         }
 
+        [Fact]
+        public void PrimaryDocumentFilesAreAttachedToTheList()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "primary_" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(file, "счёт");
+            try
+            {
+                UiSteps.UseFormsContext();
+                FormDocumentList list = new FormDocumentList("DOCUMENT_MODE_PRIMARY_IMAGE", "103");
+                list.Show();
+                for (Stopwatch watch = Stopwatch.StartNew(); ListGrid(list).DataSource == null || FindTool(list, "Добавить файлы") == null; Thread.Sleep(20))
+                {
+                    Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "Список не загрузился");
+                    Application.DoEvents();
+                }
+                UiSteps.Run(() => ClickTool(list, "Добавить файлы"), UiSteps.On<FormMultiPrimary>(f =>
+                {
+                    f.AddFiles(new[] { file });
+                    f.Comment = "Счёт поставщика";
+                    Click(f, "ОК");
+                }));
+                UltraGridRow row = ListGrid(list).Rows.Single();
+                Assert.Equal(file + " Счёт поставщика", row.Cells["filename"].Value + " " + row.Cells["note"].Value);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
         #region Помощники
 
         /// <summary>
