@@ -221,6 +221,21 @@ namespace SmartBudget.Tests
             }
         }
 
+        [Fact]
+        public void SigningFormOpensForChosenDocumentsWithoutCertificate()
+        {
+            FormDocumentList list = OpenList(PaymentOrders, "101");
+            CheckRows(list, 1, 3);
+            string shown = null;
+            UiSteps.Run(() => ClickTool(list, "Подписать"), UiSteps.On<FormCrypto>(f =>
+            {
+                shown = UiSteps.Find<Label>(f, l => true).Text + (UiSteps.Find<Button>(f, b => b.Text == "Подписать").Enabled ? "" : ", подпись недоступна");
+                f.Close();
+            }));
+            // у пользователя нет сертификата (настройка CRYPTO_CERT_ID пуста): подписать нечем
+            Assert.Equal("Сертификат [] не найден в хранилище пользователя, подпись недоступна", shown);
+        }
+
         #region Помощники
 
         /// <summary>
