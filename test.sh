@@ -10,8 +10,11 @@ set +e
 # the runner runs from the tests' folder: plug-ins load from the start folder (SmartBudget.exe beside it)
 bin=tests/SmartBudget.Tests/bin/Debug/net48
 cp "$(dirname "$runner")"/* "$bin"/
-xvfb-run -a mono "$bin/xunit.console.exe" "$bin/SmartBudget.Tests.dll" -noshadow -parallel none 2>&1 | tee "$out"
+# a fresh home: Mono's file dialogs remember their last folder in ~/.mono, and a folder that is gone stops them
+home=$(mktemp -d)
+HOME="$home" xvfb-run -a mono "$bin/xunit.console.exe" "$bin/SmartBudget.Tests.dll" -noshadow -parallel none 2>&1 | tee "$out"
 rc=${PIPESTATUS[0]}
+rm -rf "$home"
 set -e
 summary=$(grep -E '=== TEST EXECUTION SUMMARY ===' -A 3 "$out" | grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' | tail -1)
 rm -f "$out"

@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
@@ -404,6 +404,14 @@ namespace SmartBudget.Tests
                 while (!Volatile.Read(ref done))
                 {
                     Thread.Sleep(50);
+                    if (watch.Elapsed > TimeSpan.FromSeconds(90))
+                    {
+                        // шаг не прошел: отменяются все окна, и пройденные тоже, чтобы тест упал, а не ждал
+                        foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.IsHandleCreated).ToArray())
+                            open.BeginInvoke((Action)(() => { open.DialogResult = DialogResult.Cancel; open.Close(); }));
+                        Thread.Sleep(1000);
+                        continue;
+                    }
                     Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.IsHandleCreated && !passed.Contains(f));
                     if (top == null)
                         continue;
