@@ -10,9 +10,9 @@ set +e
 # the runner runs from the tests' folder: plug-ins load from the start folder (SmartBudget.exe beside it)
 bin=tests/SmartBudget.Tests/bin/Debug/net48
 cp "$(dirname "$runner")"/* "$bin"/
-# a fresh home: Mono's file dialogs remember their last folder in ~/.mono, and a folder that is gone stops them
+# a fresh home: Mono's file dialogs remember their last folder in ~/.mono, and a folder that is gone stops them; a run that hangs is stopped after 30 minutes
 home=$(mktemp -d)
-HOME="$home" xvfb-run -a mono "$bin/xunit.console.exe" "$bin/SmartBudget.Tests.dll" -noshadow -parallel none 2>&1 | tee "$out"
+HOME="$home" xvfb-run -a timeout 1800 mono "$bin/xunit.console.exe" "$bin/SmartBudget.Tests.dll" -noshadow -parallel none 2>&1 | tee "$out"
 rc=${PIPESTATUS[0]}
 rm -rf "$home"
 set -e
