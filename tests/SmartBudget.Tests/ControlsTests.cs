@@ -14,7 +14,7 @@ using VALSANO.Web.SmartBudget.KSBase;
 using VALSANO.Web.SmartBudget.KSCommon;
 using KSCommon.Services;
 using Xunit;
-using ToolBase = Infragistics.Win.UltraWinToolbars.ToolBase;
+using static SmartBudget.Tests.ToolStrips;
 
 namespace SmartBudget.Tests
 {
@@ -420,31 +420,6 @@ namespace SmartBudget.Tests
         {
             item.PerformClick();
             Application.DoEvents();
-        }
-
-        private static ToolStripItem FindTool(Control control, string key)
-        {
-            foreach (Control child in control.Controls)
-            {
-                ToolStrip strip = child as ToolStrip;
-                ToolStripItem item = strip == null ? null : FindTool(strip.Items, key);
-                if ((item ?? (item = FindTool(child, key))) != null)
-                    return item;
-            }
-            return null;
-        }
-
-        private static ToolStripItem FindTool(ToolStripItemCollection items, string key)
-        {
-            foreach (ToolStripItem item in items)
-            {
-                ToolStripDropDownItem popup = item as ToolStripDropDownItem;
-                ToolStripItem found = item.Tag is ToolBase && ((ToolBase)item.Tag).Key == key ? item
-                    : popup == null ? null : FindTool(popup.DropDownItems, key);
-                if (found != null)
-                    return found;
-            }
-            return null;
         }
 
         #endregion

@@ -11,7 +11,7 @@ using VALSANO.Web.SmartBudget.Forms;
 using VALSANO.Web.SmartBudget.KSCommon;
 using VALSANO.Web.SmartBudget.KSPrimary;
 using Xunit;
-using ToolBase = Infragistics.Win.UltraWinToolbars.ToolBase;
+using static SmartBudget.Tests.ToolStrips;
 
 namespace SmartBudget.Tests
 {
@@ -210,31 +210,6 @@ namespace SmartBudget.Tests
             FormEdit edit = null;
             WaitFor(() => (edit = Application.OpenForms.OfType<FormEdit>().Except(opened).FirstOrDefault()) != null && FindTool(edit, "btClose") != null, "окно документа");
             return edit;
-        }
-
-        private static ToolStripItem FindTool(Control control, string key)
-        {
-            foreach (Control child in control.Controls)
-            {
-                ToolStrip strip = child as ToolStrip;
-                ToolStripItem item = strip == null ? null : FindTool(strip.Items, key);
-                if ((item ?? (item = FindTool(child, key))) != null)
-                    return item;
-            }
-            return null;
-        }
-
-        private static ToolStripItem FindTool(ToolStripItemCollection items, string key)
-        {
-            foreach (ToolStripItem item in items)
-            {
-                ToolStripDropDownItem popup = item as ToolStripDropDownItem;
-                ToolStripItem found = item.Tag is ToolBase && ((ToolBase)item.Tag).Key == key ? item
-                    : popup == null ? null : FindTool(popup.DropDownItems, key);
-                if (found != null)
-                    return found;
-            }
-            return null;
         }
 
         private void ActivateRow(string link)

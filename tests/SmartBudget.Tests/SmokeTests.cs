@@ -11,7 +11,7 @@ using VALSANO.Web.SmartBudget.Classes;
 using VALSANO.Web.SmartBudget.Forms;
 using VALSANO.Web.SmartBudget.KSCommon;
 using Xunit;
-using ToolBase = Infragistics.Win.UltraWinToolbars.ToolBase;
+using static SmartBudget.Tests.ToolStrips;
 
 namespace SmartBudget.Tests
 {
@@ -101,16 +101,5 @@ namespace SmartBudget.Tests
             Assert.Equal(note, server.Rows[0]["NOTE1"]);
         }
 
-        private static ToolStripItem FindTool(Control control, string key)
-        {
-            foreach (Control child in control.Controls)
-            {
-                ToolStrip strip = child as ToolStrip;
-                ToolStripItem item = strip == null ? null : strip.Items.Cast<ToolStripItem>().FirstOrDefault(i => i.Tag is ToolBase && ((ToolBase)i.Tag).Key == key);
-                if ((item ?? (item = FindTool(child, key))) != null)
-                    return item;
-            }
-            return null;
-        }
     }
 }
