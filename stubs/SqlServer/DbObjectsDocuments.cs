@@ -103,13 +103,13 @@ namespace SqlServerStandIn
             foreach (object[] row in hdr.Rows)
             {
                 Func<string, object> value = n => hdr.IndexOf(n) < 0 ? null : row[hdr.IndexOf(n)];
-                // Контроли: обязательные (дата, сумма) и мягкий (сумма расшифровки)
+                // Контроли: обязательные (дата, сумма) и мягкий (сумма расшифровки БК, TABLE_TYPE 11)
                 List<string> hard = new List<string>(), soft = new List<string>();
                 if (!skipControl)
                 {
                     if (hdr.IndexOf("DATE") >= 0 && value("DATE") == null) hard.Add("Не заполнена дата документа");
                     if (hdr.IndexOf("SUMMA") >= 0 && (value("SUMMA") == null || Engine.Compare(value("SUMMA"), 0) <= 0)) hard.Add("Сумма документа должна быть больше нуля");
-                    foreach (object[] t in tables.Rows.Skip(1))
+                    foreach (object[] t in tables.Rows.Skip(1).Where(t => Convert.ToInt32(t[5] ?? 0) == 11))
                     {
                         ResultSet lines = TempRows(e, "#" + t[0]);
                         if (lines == null || lines.IndexOf("SUMMA") < 0 || value("SUMMA") == null) continue;

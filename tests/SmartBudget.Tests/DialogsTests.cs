@@ -15,6 +15,7 @@ using VALSANO.Web.SmartBudget.Classes;
 using VALSANO.Web.SmartBudget.Forms;
 using VALSANO.Web.SmartBudget.KSCommon;
 using VALSANO.Web.SmartBudget.KSBase;
+using VALSANO.Web.SmartBudget.KSPrimary;
 using Xunit;
 
 namespace SmartBudget.Tests
@@ -192,6 +193,28 @@ namespace SmartBudget.Tests
         }
 
         [Fact]
+        public void AdditionalEntriesAreAddedInTheirDialogAndSavedWithTheDocument()
+        {
+            FormEdit edit = OpenDocument("1");
+            string[] shown = null;
+            UiSteps.Run(() => ClickTool(edit, "Дополнительные проводки"), UiSteps.On<FormAdditionalEntries>(f =>
+            {
+                shown = f.Grid.DisplayLayout.Bands[0].Columns.Cast<UltraGridColumn>().Where(c => !c.Hidden)
+                    .Select(c => c.Header.Caption + "=" + f.Grid.Rows.Single().Cells[c.Key].Value).ToArray();
+                Click(f, "Добавить");
+                UltraGridRow added = f.Grid.Rows.Last();
+                added.Cells["OPER"].Value = "104";
+                added.Cells["SUMMA"].Value = 500m;
+                Click(f, "ОК");
+            }));
+            Assert.Equal(new[] { "Операция=103", "Дебет=501.13", "Кредит=502.11", "Сумма=15000.00" }, shown);
+            UiSteps.Run(() => ClickTool(edit, "Сохранить"));
+            DataSet saved = ((DocumentData)ObjectSerializer.Deserialize(edit.Document.DocPath, typeof(DocumentData))).Values;
+            Assert.Equal(new[] { "1 103 15000.00", "1 104 500.00" }, saved.Tables["extra"].Rows.Cast<DataRow>()
+                .Select(r => string.Format(CultureInfo.InvariantCulture, "{0} {1} {2:0.00}", r["link"], r["OPER"], r["SUMMA"])));
+        }
+
+        [Fact]
         public void PrimaryDocumentFilesAreAttachedToTheList()
         {
             string file = Path.Combine(Path.GetTempPath(), "primary_" + Guid.NewGuid().ToString("N") + ".txt");
@@ -246,16 +269,19 @@ namespace SmartBudget.Tests
             FormDocumentList list = OpenList(PaymentOrders, "101");
             SmartClientSettings.Lan = true;
             ListGrid(list).ActiveRow = ListGrid(list).Rows.First(r => Convert.ToString(r.Cells["LINK"].Value) == link);
-            ClickTool(list, "Открыть");
             FormEdit edit = null;
-            Stopwatch watch = Stopwatch.StartNew();
-            while ((edit = Application.OpenForms.OfType<FormEdit>().FirstOrDefault()) == null || FindTool(edit, "Закрыть") == null
-                || edit.Document.Data.Values.Tables["bk"].Rows.Count == 0)
+            UiSteps.Run(() =>
             {
-                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "Документ не открылся");
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
+                ClickTool(list, "Открыть");
+                Stopwatch watch = Stopwatch.StartNew();
+                while ((edit = Application.OpenForms.OfType<FormEdit>().FirstOrDefault()) == null || FindTool(edit, "Закрыть") == null
+                    || edit.Document.Data.Values.Tables["bk"].Rows.Count == 0)
+                {
+                    Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "Документ не открылся");
+                    Application.DoEvents();
+                    Thread.Sleep(20);
+                }
+            });
             return edit;
         }
 
@@ -266,8 +292,12 @@ namespace SmartBudget.Tests
         {
             UiSteps.UseFormsContext();
             FormDocumentList list = new FormDocumentList(code, navigatorLink);
-            list.Show();
-            WaitLoaded(list);
+            // сообщение об ошибке загрузки закрывается наблюдателем шагов, и тест падает, а не ждет
+            UiSteps.Run(() =>
+            {
+                list.Show();
+                WaitLoaded(list);
+            });
             return list;
         }
 
