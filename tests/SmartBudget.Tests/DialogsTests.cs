@@ -215,6 +215,21 @@ namespace SmartBudget.Tests
         }
 
         [Fact]
+        public void ActiveCandidateIsMovedToMonitoringAndSavedWithTheJournal()
+        {
+            FormEdit edit = OpenDocument("60", "DOCUMENTS_PAY_JOURNAL", "105", "cand");
+            UltraGrid candidates = ((WGrid)edit.Document.Controls["grid_cand"]).ThisGrid;
+            candidates.ActiveRow = candidates.Rows.Single(r => (string)r.Cells["number"].Value == "2");
+            UiSteps.Run(() => ClickTool(edit, "Перенести в мониторинг"));
+            UiSteps.Run(() => ClickTool(edit, "Сохранить"));
+            DataSet saved = ((DocumentData)ObjectSerializer.Deserialize(edit.Document.DocPath, typeof(DocumentData))).Values;
+            Func<string, string[]> rows = table => saved.Tables[table].Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted)
+                .Select(r => string.Format(CultureInfo.InvariantCulture, "{0} {1} {2:0.00} {3}", r["number"], r["CORR_NAME"], r["SUMMA"], Convert.ToInt32(r["link"]) < 0)).ToArray();
+            Assert.Equal(new[] { "1 ООО \"Стройсервис\" 15000.00 False" }, rows("cand"));
+            Assert.Equal(new[] { "2 АО \"Энергосбыт\" 8420.50 True" }, rows("mon"));
+        }
+
+        [Fact]
         public void PrimaryDocumentFilesAreAttachedToTheList()
         {
             string file = Path.Combine(Path.GetTempPath(), "primary_" + Guid.NewGuid().ToString("N") + ".txt");
@@ -264,9 +279,9 @@ namespace SmartBudget.Tests
         /// <summary>
         /// Документ, открытый из списка кнопкой "Открыть" (в сети - без вопроса), со значениями с сервера
         /// </summary>
-        private static FormEdit OpenDocument(string link)
+        private static FormEdit OpenDocument(string link, string code = PaymentOrders, string navigatorLink = "101", string lines = "bk")
         {
-            FormDocumentList list = OpenList(PaymentOrders, "101");
+            FormDocumentList list = OpenList(code, navigatorLink);
             SmartClientSettings.Lan = true;
             ListGrid(list).ActiveRow = ListGrid(list).Rows.First(r => Convert.ToString(r.Cells["LINK"].Value) == link);
             FormEdit edit = null;
@@ -275,7 +290,7 @@ namespace SmartBudget.Tests
                 ClickTool(list, "Открыть");
                 Stopwatch watch = Stopwatch.StartNew();
                 while ((edit = Application.OpenForms.OfType<FormEdit>().FirstOrDefault()) == null || FindTool(edit, "Закрыть") == null
-                    || edit.Document.Data.Values.Tables["bk"].Rows.Count == 0)
+                    || edit.Document.Data.Values.Tables[lines].Rows.Count == 0)
                 {
                     Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "Документ не открылся");
                     Application.DoEvents();
