@@ -230,6 +230,16 @@ namespace SmartBudget.Tests
         }
 
         [Fact]
+        public void RecipientAttributesAreFilledFromTheChosenCorrespondent()
+        {
+            FormEdit edit = OpenDocument("1");
+            DataRow header = edit.Document.Data.Values.Tables["hdr"].Rows[0];
+            header["CINN"] = DBNull.Value;
+            UiSteps.Run(() => ClickTool(edit, "Реквизиты получателя"));
+            Assert.Equal("7701000001", header["CINN"]);
+        }
+
+        [Fact]
         public void PrimaryDocumentFilesAreAttachedToTheList()
         {
             string file = Path.Combine(Path.GetTempPath(), "primary_" + Guid.NewGuid().ToString("N") + ".txt");
