@@ -1,11 +1,13 @@
 ﻿using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -270,6 +272,32 @@ namespace SmartBudget.Tests
         }
 
         [Fact]
+        public void ChosenDocumentsAreSignedWithTheCertificateOfTheUsersSetting()
+        {
+            SetCertificateSetting(AddCertificate());
+            try
+            {
+                FormDocumentList list = OpenList(PaymentOrders, "101");
+                CheckRows(list, 1, 3);
+                string[] signers = null;
+                UiSteps.Run(() => ClickTool(list, "Подписать"),
+                    UiSteps.On<FormCrypto>(f => Click(f, "Подписать")),
+                    UiSteps.Message(DialogResult.OK),
+                    UiSteps.On<FormCrypto>(f =>
+                    {
+                        signers = f.Grid.Rows.Select(r => r.Cells["link"].Value + " " + r.Cells["user_name"].Value).ToArray();
+                        f.Close();
+                    }));
+                Assert.Equal(new[] { "Подписано документов: 2" }, UiSteps.Messages);
+                Assert.Equal(new[] { "1 budget", "3 budget" }, signers);
+            }
+            finally
+            {
+                SetCertificateSetting("");
+            }
+        }
+
+        [Fact]
         public void SigningFormOpensForChosenDocumentsWithoutCertificate()
         {
             FormDocumentList list = OpenList(PaymentOrders, "101");
@@ -406,6 +434,52 @@ namespace SmartBudget.Tests
         private static void Click(Control parent, string text)
         {
             UiSteps.Find<Button>(parent, b => b.Text == text).PerformClick();
+        }
+
+        /// <summary>
+        /// Сертификат с закрытым ключом в хранилище пользователя (средствами Mono); его отпечаток
+        /// </summary>
+        private static string AddCertificate()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "budget_" + Guid.NewGuid().ToString("N") + ".p12");
+            try
+            {
+                foreach (string[] command in new[]
+                {
+                    new[] { "makecert", "-r -n \"CN=budget\" -p12 \"" + file + "\" budget" },
+                    new[] { "certmgr", "-importKey -c -p budget My \"" + file + "\"" },
+                    new[] { "certmgr", "-add -c -p budget My \"" + file + "\"" },
+                })
+                {
+                    using (Process tool = Process.Start(new ProcessStartInfo(command[0], command[1]) { UseShellExecute = false, RedirectStandardOutput = true }))
+                    {
+                        tool.StandardOutput.ReadToEnd();
+                        tool.WaitForExit();
+                        Assert.True(tool.ExitCode == 0, command[0] + " " + command[1]);
+                    }
+                }
+                return new X509Certificate2(file, "budget").Thumbprint;
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        /// <summary>
+        /// Настройка пользователя CRYPTO_CERT_ID в базе
+        /// </summary>
+        private static void SetCertificateSetting(string certId)
+        {
+            using (SqlConnection connection = new SqlConnection("Data Source=" + SmartClientSettings.SqlServer + ";Initial Catalog=SmartBudget;User ID=budget;Password=budget"))
+            using (SqlCommand command = new SqlCommand("update user_settings set VALUE = @v where login = @u and CODE = @c", connection))
+            {
+                command.Parameters.AddWithValue("@v", certId);
+                command.Parameters.AddWithValue("@u", "budget");
+                command.Parameters.AddWithValue("@c", "CRYPTO_CERT_ID");
+                connection.Open();
+                command.ExecuteNonQuery();
+            }
         }
 
         /// <summary>
