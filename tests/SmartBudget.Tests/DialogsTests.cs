@@ -1,4 +1,4 @@
-﻿using System;
+using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
@@ -210,8 +210,7 @@ namespace SmartBudget.Tests
                 Click(f, "ОК");
             }));
             Assert.Equal(new[] { "Операция=103", "Дебет=501.13", "Кредит=502.11", "Сумма=15000.00" }, shown);
-            UiSteps.Run(() => ClickTool(edit, "Сохранить"));
-            DataSet saved = ((DocumentData)ObjectSerializer.Deserialize(edit.Document.DocPath, typeof(DocumentData))).Values;
+            DataSet saved = SaveLocally(edit);
             Assert.Equal(new[] { "1 103 15000.00", "1 104 500.00" }, saved.Tables["extra"].Rows.Cast<DataRow>()
                 .Select(r => string.Format(CultureInfo.InvariantCulture, "{0} {1} {2:0.00}", r["link"], r["OPER"], r["SUMMA"])));
         }
@@ -223,8 +222,7 @@ namespace SmartBudget.Tests
             UltraGrid candidates = ((WGrid)edit.Document.Controls["grid_cand"]).ThisGrid;
             candidates.ActiveRow = candidates.Rows.Single(r => (string)r.Cells["number"].Value == "2");
             UiSteps.Run(() => ClickTool(edit, "Перенести в мониторинг"));
-            UiSteps.Run(() => ClickTool(edit, "Сохранить"));
-            DataSet saved = ((DocumentData)ObjectSerializer.Deserialize(edit.Document.DocPath, typeof(DocumentData))).Values;
+            DataSet saved = SaveLocally(edit);
             Func<string, string[]> rows = table => saved.Tables[table].Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted)
                 .Select(r => string.Format(CultureInfo.InvariantCulture, "{0} {1} {2:0.00} {3}", r["number"], r["CORR_NAME"], r["SUMMA"], Convert.ToInt32(r["link"]) < 0)).ToArray();
             Assert.Equal(new[] { "1 ООО \"Стройсервис\" 15000.00 False" }, rows("cand"));
@@ -250,12 +248,15 @@ namespace SmartBudget.Tests
             {
                 UiSteps.UseFormsContext();
                 FormDocumentList list = new FormDocumentList("DOCUMENT_MODE_PRIMARY_IMAGE", "103");
-                list.Show();
-                for (Stopwatch watch = Stopwatch.StartNew(); ListGrid(list).DataSource == null || FindTool(list, "Добавить файлы") == null; Thread.Sleep(20))
+                UiSteps.Run(() =>
                 {
-                    Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "Список не загрузился");
-                    Application.DoEvents();
-                }
+                    list.Show();
+                    for (Stopwatch watch = Stopwatch.StartNew(); ListGrid(list).DataSource == null || FindTool(list, "Добавить файлы") == null; Thread.Sleep(20))
+                    {
+                        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "Список не загрузился");
+                        Application.DoEvents();
+                    }
+                });
                 UiSteps.Run(() => ClickTool(list, "Добавить файлы"), UiSteps.On<FormMultiPrimary>(f =>
                 {
                     f.AddFiles(new[] { file });
@@ -336,6 +337,15 @@ namespace SmartBudget.Tests
                 }
             });
             return edit;
+        }
+
+        /// <summary>
+        /// Значения документа, сохраненного кнопкой "Сохранить", из его локального файла
+        /// </summary>
+        private static DataSet SaveLocally(FormEdit edit)
+        {
+            UiSteps.Run(() => ClickTool(edit, "Сохранить"));
+            return ((DocumentData)ObjectSerializer.Deserialize(edit.Document.DocPath, typeof(DocumentData))).Values;
         }
 
         /// <summary>
@@ -471,11 +481,11 @@ namespace SmartBudget.Tests
         /// </summary>
         private static void SetCertificateSetting(string certId)
         {
-            using (SqlConnection connection = new SqlConnection("Data Source=" + SmartClientSettings.SqlServer + ";Initial Catalog=SmartBudget;User ID=budget;Password=budget"))
+            using (SqlConnection connection = new SqlConnection(SmartClientSettings.ConnectionString))
             using (SqlCommand command = new SqlCommand("update user_settings set VALUE = @v where login = @u and CODE = @c", connection))
             {
                 command.Parameters.AddWithValue("@v", certId);
-                command.Parameters.AddWithValue("@u", "budget");
+                command.Parameters.AddWithValue("@u", SmartClientSettings.UserName);
                 command.Parameters.AddWithValue("@c", "CRYPTO_CERT_ID");
                 connection.Open();
                 command.ExecuteNonQuery();
