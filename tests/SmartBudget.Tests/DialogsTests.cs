@@ -282,7 +282,13 @@ namespace SmartBudget.Tests
                 CheckRows(list, 1, 3);
                 string[] signers = null;
                 UiSteps.Run(() => ClickTool(list, "Подписать"),
-                    UiSteps.On<FormCrypto>(f => Click(f, "Подписать")),
+                    UiSteps.On<FormCrypto>(f =>
+                    {
+                        // без сертификата кнопка недоступна: текст формы попадет в сообщение об ошибке теста
+                        if (!UiSteps.Find<Button>(f, b => b.Text == "Подписать").Enabled)
+                            UiSteps.Messages.Add(UiSteps.Find<Label>(f, l => true).Text);
+                        Click(f, "Подписать");
+                    }),
                     UiSteps.Message(DialogResult.OK),
                     UiSteps.On<FormCrypto>(f =>
                     {
@@ -468,11 +474,26 @@ namespace SmartBudget.Tests
                         Assert.True(tool.ExitCode == 0, command[0] + " " + command[1]);
                     }
                 }
-                return new X509Certificate2(file, "budget").Thumbprint;
+                string thumbprint = new X509Certificate2(file, "budget").Thumbprint;
+                // форма подписи ищет сертификат с ключом в хранилище: он должен быть там до ее открытия
+                Stopwatch watch = Stopwatch.StartNew();
+                while (!InUserStore(thumbprint) && watch.Elapsed < TimeSpan.FromSeconds(10))
+                    Thread.Sleep(200);
+                Assert.True(InUserStore(thumbprint), "В хранилище пользователя нет сертификата с ключом " + thumbprint);
+                return thumbprint;
             }
             finally
             {
                 File.Delete(file);
+            }
+        }
+
+        private static bool InUserStore(string thumbprint)
+        {
+            using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadOnly);
+                return store.Certificates.Cast<X509Certificate2>().Any(c => c.Thumbprint == thumbprint && c.HasPrivateKey);
             }
         }
 
@@ -552,7 +573,8 @@ namespace SmartBudget.Tests
                         continue;
                     }
                     Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.IsHandleCreated && !passed.Contains(f));
-                    if (top == null)
+                    // окно видно уже во время своей загрузки (Load); шаг ждет его показа (Shown)
+                    if (top == null || !(bool)ShownRaised.GetValue(top))
                         continue;
                     lock (queue)
                     {
@@ -597,6 +619,8 @@ namespace SmartBudget.Tests
             Assert.True(QueueCount(queue) == 0, string.Format("Не пройдено шагов: {0}; сообщения: {1}; окна: {2}", QueueCount(queue), string.Join(" | ", Messages),
                 string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + (f.Visible ? "+" : "-")))));
         }
+
+        private static readonly FieldInfo ShownRaised = typeof(Form).GetField("shown_raised", BindingFlags.NonPublic | BindingFlags.Instance);
 
         private static int QueueCount(Queue<Step> queue)
         {
