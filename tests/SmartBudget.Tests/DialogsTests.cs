@@ -488,6 +488,9 @@ namespace SmartBudget.Tests
             }
         }
 
+        /// <summary>
+        /// Есть ли в хранилище пользователя сертификат с этим отпечатком и закрытым ключом
+        /// </summary>
         private static bool InUserStore(string thumbprint)
         {
             using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
