@@ -477,9 +477,11 @@ namespace SmartBudget.Tests
                 string thumbprint = new X509Certificate2(file, "budget").Thumbprint;
                 // форма подписи ищет сертификат с ключом в хранилище: он должен быть там до ее открытия
                 Stopwatch watch = Stopwatch.StartNew();
-                while (!InUserStore(thumbprint) && watch.Elapsed < TimeSpan.FromSeconds(10))
+                while (!InUserStore(thumbprint))
+                {
+                    Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "В хранилище пользователя нет сертификата с ключом " + thumbprint);
                     Thread.Sleep(200);
-                Assert.True(InUserStore(thumbprint), "В хранилище пользователя нет сертификата с ключом " + thumbprint);
+                }
                 return thumbprint;
             }
             finally
