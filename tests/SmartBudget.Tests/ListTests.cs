@@ -93,6 +93,11 @@ namespace SmartBudget.Tests
                 row.Cells[GridUtilities.CheckColumn].Value = links.Contains(row.Cells["link"].Value.ToString());
         }
 
+        private UltraGridRow GridRow(string link)
+        {
+            return m_form.DocList.Grid.Rows.Cast<UltraGridRow>().Single(row => row.Cells["link"].Value.ToString() == link);
+        }
+
         private static T Field<T>(object owner, string name)
         {
             return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
@@ -196,6 +201,13 @@ namespace SmartBudget.Tests
             Assert.All(Rows.Rows.Cast<DataRow>(), row => Assert.True((bool)row[GridUtilities.CheckColumn]));
             Run("SmartBudget.GridUnSelectAll()");
             Assert.All(Rows.Rows.Cast<DataRow>(), row => Assert.False((bool)row[GridUtilities.CheckColumn]));
+
+            // пользователь отмечает строку щелчком по флажку, другую - пробелом на её флажке
+            UltraGrid grid = m_form.DocList.Grid;
+            GridMouse.Click(grid, GridRow("1").Cells[GridUtilities.CheckColumn]);
+            grid.ActiveCell = GridRow("3").Cells[GridUtilities.CheckColumn];
+            GridMouse.Press(grid, Keys.Space);
+            Assert.Equal(new[] { "1", "3" }, GridUtilities.GetSelectedLinks(m_form.DocList, grid).Split(',').OrderBy(link => link));
 
             m_form.DocList.Grid.DisplayLayout.Bands[0].Columns["NOTE1"].Hidden = true;
             Run("SmartBudget.SaveGridSettings()");

@@ -50,7 +50,8 @@ namespace VALSANO.Web.SmartBudget.Classes
 
         /// <summary>
         /// Заголовки и видимость колонок всех полос грида по полям списка схемы:
-        /// колонки без поля списка скрываются, колонка отметки остается флажком
+        /// колонки без поля списка скрываются, колонка отметки остается флажком, который пользователь
+        /// отмечает щелчком или пробелом (щелчок по остальным колонкам выделяет строку)
         /// </summary>
         public static void SetColumnSettings(DocumentList documentList, UltraGrid grid)
         {
@@ -66,6 +67,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                         column.Header.Caption = "";
                         column.Hidden = false;
                         column.Style = ColumnStyle.CheckBox;
+                        column.CellClickAction = CellClickAction.Edit;
                         continue;
                     }
                     DataRow[] viewRows = viewFields == null

@@ -1,0 +1,48 @@
+using System;
+using System.Collections;
+using System.Drawing;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Infragistics.Win.UltraWinGrid;
+
+namespace SmartBudget.Tests
+{
+    /// <summary>
+    /// Щелчки и клавиши пользователя по гриду через обработку мыши и клавиш его таблицы
+    /// </summary>
+    internal static class GridMouse
+    {
+        /// <summary>Щелчок левой кнопкой в середине ячейки: нажатие, отпускание, щелчок</summary>
+        public static void Click(UltraGrid grid, UltraGridCell cell)
+        {
+            DataGridView view = View(grid);
+            Rectangle bounds = view.GetCellDisplayRectangle(view.Columns[cell.Column.Key].Index, RowIndex(grid, cell.Row), false);
+            MouseEventArgs args = new MouseEventArgs(MouseButtons.Left, 1, bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2, 0);
+            foreach (string handler in new[] { "OnMouseDown", "OnMouseUp", "OnMouseClick" })
+                Raise(view, handler, args);
+        }
+
+        /// <summary>Нажатие клавиши в таблице грида</summary>
+        public static void Press(UltraGrid grid, Keys key)
+        {
+            Raise(View(grid), "OnKeyDown", new KeyEventArgs(key));
+        }
+
+        private static DataGridView View(UltraGrid grid)
+        {
+            return grid.Controls.OfType<DataGridView>().Single();
+        }
+
+        /// <summary>Номер строки грида среди показанных его таблицей</summary>
+        private static int RowIndex(UltraGrid grid, UltraGridRow row)
+        {
+            return ((IList)typeof(UltraGrid).GetField("m_display", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(grid)).IndexOf(row);
+        }
+
+        private static void Raise(DataGridView view, string handler, EventArgs args)
+        {
+            typeof(DataGridView).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(view, new object[] { args });
+        }
+    }
+}
