@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Data;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Infragistics.Win.UltraWinGrid;
@@ -195,11 +196,11 @@ namespace SmartBudget.Tests
                     grid.ActiveRow = FindRow(grid, "NAME", "Ремонт зданий");
                     Press(picker, Keys.Return);
                 });
-                lines.ThisGrid.ActiveCell = row.Cells["dep"];
-                typeof(WGrid).GetMethod("grid_DoubleClickCell", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(lines, new object[] { lines.ThisGrid, new DoubleClickCellEventArgs(row.Cells["dep"]) });
+                GridMouse.DoubleClick(lines.ThisGrid, row.Cells["dep"]);
 
                 // роспись счета 1 по 901 0113 9900000000 244 225: 300000 + изменение 25000
-                Assert.Equal("225", row.Cells["item"].Text);
+                Assert.Equal(new[] { "901", "0113", "9900000000", "244", "225" },
+                    new[] { "dep", "div", "tgt", "exp", "item" }.Select(column => row.Cells[column].Text));
                 Assert.Equal(325000m, Convert.ToDecimal(row.Cells["ROSPIS"].Value));
                 Assert.Equal(324000m, Convert.ToDecimal(row.Cells["OSTATOK"].Value));
             }

@@ -23,6 +23,15 @@ namespace SmartBudget.Tests
                 Raise(view, handler, args);
         }
 
+        /// <summary>Двойной щелчок по ячейке: два щелчка, затем двойной щелчок таблицы по ней</summary>
+        public static void DoubleClick(UltraGrid grid, UltraGridCell cell)
+        {
+            Click(grid, cell);
+            Click(grid, cell);
+            DataGridView view = View(grid);
+            Raise(view, "OnCellDoubleClick", new DataGridViewCellEventArgs(view.Columns[cell.Column.Key].Index, RowIndex(grid, cell.Row)));
+        }
+
         /// <summary>Нажатие клавиши в таблице грида</summary>
         public static void Press(UltraGrid grid, Keys key)
         {

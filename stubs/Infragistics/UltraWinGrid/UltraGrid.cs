@@ -458,6 +458,21 @@ namespace Infragistics.Win.UltraWinGrid
             return column.Key == cell.Column.Key ? m_view.EditingControl : null;
         }
 
+        /// <summary>
+        /// Показывает новое значение ячейки в её редакторе, если она правится, чтобы конец правки
+        /// не записал поверх него прежний текст. Записи самого грида (текст редактора при конце
+        /// правки, построение строк) редактор не трогают; CellChange при этом не вызывается.
+        /// </summary>
+        internal void ShowInEditor(UltraGridCell cell)
+        {
+            Control editor = m_suspend == 0 ? EditorOf(cell) : null;
+            if (editor == null) return;
+            bool ready = m_editorReady;
+            m_editorReady = false;
+            editor.Text = cell.DisplayText;
+            m_editorReady = ready;
+        }
+
         internal Appearance CreateAppearance()
         {
             Appearance appearance = new Appearance();

@@ -30,8 +30,8 @@ namespace Infragistics.Win.UltraWinGrid
         }
 
         /// <summary>
-        /// Значение. Присвоение приводит значение к типу колонки, пишет его в строку данных и
-        /// вызывает AfterCellUpdate (если значение изменилось).
+        /// Значение. Присвоение приводит значение к типу колонки, пишет его в строку данных (и в
+        /// редактор, если ячейка правится) и вызывает AfterCellUpdate (если значение изменилось).
         /// </summary>
         public object Value
         {
@@ -60,6 +60,7 @@ namespace Infragistics.Win.UltraWinGrid
                 {
                     Row.ListObject.Row[dataColumn] = converted;
                 }
+                Row.Grid.ShowInEditor(this);
                 Row.Grid.FireAfterCellUpdate(this);
             }
         }
