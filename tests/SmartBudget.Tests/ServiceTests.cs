@@ -114,7 +114,7 @@ namespace SmartBudget.Tests
         {
             KSSmartService service = Service();
 
-            Assert.True(service.ExecuteNonQuery(ConnectionString(), "insert into s_note (LINK, NOTE, stamp) values (901, N'Возврат займа', 901)").Success);
+            Assert.True(service.ExecutePackedDataSet(ConnectionString(), "insert into s_note (LINK, NOTE, stamp) values (901, N'Возврат займа', 901)").Success);
             DataSet notes = Unpack<DataSet>(service.ExecutePackedDataSet(ConnectionString(), "select NOTE from s_note where LINK = 901"));
             DataSet state = Unpack<DataSet>(service.GetState(ConnectionString(), "select BANK_SNAME from s_bank where CBANK = '044525187'"));
 
@@ -335,13 +335,11 @@ namespace SmartBudget.Tests
 
             SignDocumentsResult signed = service.SetSignatures(ConnectionString(), PaymentOrder, new[] { "2" }, new[] { "MIIB-подпись-2" });
             DataSet info = Unpack<DataSet>(service.GetSignaturesInfo(ConnectionString(), PaymentOrder, new[] { "2" }));
-            ServerQueryResult useSigning = service.IsUseSigning(ConnectionString());
             ServerQueryResult settings = service.GetCryptoSettings(ConnectionString());
 
             Assert.True(signed.Success, signed.LogMessage);
             Assert.Equal(new[] { "2" }, signed.SignedLinks);
             Assert.Equal("MIIB-подпись-2", info.Tables[0].Select("user_name = 'budget'")[0]["signature"]);
-            Assert.Equal(true, useSigning.Data);
             Assert.Equal("$75", settings.Data);
         }
 
@@ -371,10 +369,8 @@ namespace SmartBudget.Tests
 
             DataSet tree = Unpack<DataSet>(service.GetDocumentSettings(ConnectionString(), PaymentOrder));
             Assert.True(service.SaveSimpleParamValue(ConnectionString(), property, "Оплата услуг связи").Success);
-            ServerQueryResult display = service.GetPropertyDisplayValue(ConnectionString(), property);
 
             Assert.Equal(m_servers.SqlData.Tables["set_props"].Select("DOC_CODE = 'DOCUMENTS_0401002'").Length, tree.Tables["settings"].Rows.Count);
-            Assert.Equal("Оплата услуг связи", display.Data);
         }
 
         #endregion

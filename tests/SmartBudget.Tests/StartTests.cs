@@ -92,7 +92,7 @@ namespace SmartBudget.Tests
                 closer.Stop();
                 Assert.Equal("Платёжные поручения", reportTitle);
 
-                Assert.True(service.ExecuteNonQuery(SmartClientSettings.ConnectionString,
+                Assert.True(service.ExecutePackedDataSet(SmartClientSettings.ConnectionString,
                     "insert into navigator (LINK, NAME, IMAGE_ID, SORT) values (130, 'Администрирование', 1, 30)").Success);
                 try
                 {
@@ -103,7 +103,7 @@ namespace SmartBudget.Tests
                 }
                 finally
                 {
-                    service.ExecuteNonQuery(SmartClientSettings.ConnectionString, "delete from navigator where LINK = 130");
+                    service.ExecutePackedDataSet(SmartClientSettings.ConnectionString, "delete from navigator where LINK = 130");
                 }
             }
         }

@@ -17,12 +17,6 @@ namespace KSCommon.Services
         /// </summary>
         public const string Ns = "http://services.smartbudget.example/";
 
-        [SoapDocumentMethod(Ns + "ExecuteNonQuery", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult ExecuteNonQuery(string connectionString, string command)
-        {
-            return (ServerQueryResult)Invoke("ExecuteNonQuery", new object[] { connectionString, command })[0];
-        }
-
         [SoapDocumentMethod(Ns + "ExecutePackedDataSet", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
         public ServerQueryResult ExecutePackedDataSet(string connectionString, string commanText)
         {
@@ -59,12 +53,6 @@ namespace KSCommon.Services
             return (ServerQueryResult)Invoke("DeleteDocuments", new object[] { connectionString, objLink, links, deleteMethod })[0];
         }
 
-        [SoapDocumentMethod(Ns + "GetPrimaryDocumentsList", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult GetPrimaryDocumentsList(string connectionString, string servicePath, string link)
-        {
-            return (ServerQueryResult)Invoke("GetPrimaryDocumentsList", new object[] { connectionString, servicePath, link })[0];
-        }
-
         [SoapDocumentMethod(Ns + "GetPrimaryDocument", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
         public ServerQueryResult GetPrimaryDocument(string connectionString, string docPath, bool useCompression)
         {
@@ -75,18 +63,6 @@ namespace KSCommon.Services
         public ServerQueryResult AddPrimaryDocument(string connectionString, byte[] bytes, string fileName, bool usedCompression)
         {
             return (ServerQueryResult)Invoke("AddPrimaryDocument", new object[] { connectionString, bytes, fileName, usedCompression })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "RemovePrimaryDocuments", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult RemovePrimaryDocuments(string connectionString, string servicePath, string docLink, string links)
-        {
-            return (ServerQueryResult)Invoke("RemovePrimaryDocuments", new object[] { connectionString, servicePath, docLink, links })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "GetUserSqueryAccess", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult GetUserSqueryAccess(string code, string connectionString, string userName)
-        {
-            return (ServerQueryResult)Invoke("GetUserSqueryAccess", new object[] { code, connectionString, userName })[0];
         }
 
         [SoapDocumentMethod(Ns + "TestConnection", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
@@ -135,12 +111,6 @@ namespace KSCommon.Services
         public ServerQueryResult GetNewReportSettings(string connectionString, string link, string variant, string user, string repCode)
         {
             return (ServerQueryResult)Invoke("GetNewReportSettings", new object[] { connectionString, link, variant, user, repCode })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "GetGroup", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult GetGroup(string connectionString, string link, string repNum, string parent)
-        {
-            return (ServerQueryResult)Invoke("GetGroup", new object[] { connectionString, link, repNum, parent })[0];
         }
 
         [SoapDocumentMethod(Ns + "GetNewReportVariant", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
@@ -299,12 +269,6 @@ namespace KSCommon.Services
             return (ServerQueryResult)Invoke("SaveRefers", new object[] { connectionString, parametres, dictName, strValues, checkedList, displayValue })[0];
         }
 
-        [SoapDocumentMethod(Ns + "GetPropertyDisplayValue", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult GetPropertyDisplayValue(string connectionString, string[] parameters)
-        {
-            return (ServerQueryResult)Invoke("GetPropertyDisplayValue", new object[] { connectionString, parameters })[0];
-        }
-
         [SoapDocumentMethod(Ns + "ResetPropertyValue", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
         public ServerQueryResult ResetPropertyValue(string connString, string[] parametres)
         {
@@ -323,100 +287,10 @@ namespace KSCommon.Services
             return (ServerQueryResult)Invoke("GetOperationData", new object[] { connectionString, docCode, propCode })[0];
         }
 
-        [SoapDocumentMethod(Ns + "GetOperationValue", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult GetOperationValue(string connectionString, string[] callParams, string[] condValue)
-        {
-            return (ServerQueryResult)Invoke("GetOperationValue", new object[] { connectionString, callParams, condValue })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "DeleteOperation", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult DeleteOperation(string connectionString, string automatName, string docCode, string[] opData)
-        {
-            return (ServerQueryResult)Invoke("DeleteOperation", new object[] { connectionString, automatName, docCode, opData })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "DeleteOperationItem", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult DeleteOperationItem(string connectionString, string iLink)
-        {
-            return (ServerQueryResult)Invoke("DeleteOperationItem", new object[] { connectionString, iLink })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "InsertOperation", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult InsertOperation(string connectionString, string autoId, string docId, string[] opParams)
-        {
-            return (ServerQueryResult)Invoke("InsertOperation", new object[] { connectionString, autoId, docId, opParams })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "GetConditionChecks", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult GetConditionChecks(string connectionString, string docCode, string automatName, string link)
-        {
-            return (ServerQueryResult)Invoke("GetConditionChecks", new object[] { connectionString, docCode, automatName, link })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "InsertFunction", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult InsertFunction(string connectionString, string funcType, string parentLink, string[] childObjects)
-        {
-            return (ServerQueryResult)Invoke("InsertFunction", new object[] { connectionString, funcType, parentLink, childObjects })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "UpdateFunction", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult UpdateFunction(string connectionString, string oid, string funcType, string parentLink)
-        {
-            return (ServerQueryResult)Invoke("UpdateFunction", new object[] { connectionString, oid, funcType, parentLink })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "InsertCondition", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult InsertCondition(string connectionString, string[] condValues, string[] checks, string parentLink)
-        {
-            return (ServerQueryResult)Invoke("InsertCondition", new object[] { connectionString, condValues, checks, parentLink })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "UpdateCondition", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult UpdateCondition(string connectionString, string oid, string[] condValues, string[] checks, string parentLink)
-        {
-            return (ServerQueryResult)Invoke("UpdateCondition", new object[] { connectionString, oid, condValues, checks, parentLink })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "GenerateAutomat", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult GenerateAutomat(string connectionString, string automatName, string documentCode)
-        {
-            return (ServerQueryResult)Invoke("GenerateAutomat", new object[] { connectionString, automatName, documentCode })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "ExportAutomat", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult ExportAutomat(string connectionString, string automatName, string documentCode, string[] operLinks, bool allExport)
-        {
-            return (ServerQueryResult)Invoke("ExportAutomat", new object[] { connectionString, automatName, documentCode, operLinks, allExport })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "ImportAutomat", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult ImportAutomat(string connectionString, string automatName, string documentCode, string importData, bool replace)
-        {
-            return (ServerQueryResult)Invoke("ImportAutomat", new object[] { connectionString, automatName, documentCode, importData, replace })[0];
-        }
-
         [SoapDocumentMethod(Ns + "GetFmtData", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
         public ServerQueryResult GetFmtData(string connectionString, string docCode, string propCode, string userId)
         {
             return (ServerQueryResult)Invoke("GetFmtData", new object[] { connectionString, docCode, propCode, userId })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "SaveFmtPrimQueryId", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult SaveFmtPrimQueryId(string connectionString, string docCode, string queryId, string userId)
-        {
-            return (ServerQueryResult)Invoke("SaveFmtPrimQueryId", new object[] { connectionString, docCode, queryId, userId })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "SetFmtData", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult SetFmtData(string connectionString, string docCode, string propCode, string[] fmtData, string userId)
-        {
-            return (ServerQueryResult)Invoke("SetFmtData", new object[] { connectionString, docCode, propCode, fmtData, userId })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "ExportFmtPrim", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult ExportFmtPrim(string connectionString, string[] exportParams)
-        {
-            return (ServerQueryResult)Invoke("ExportFmtPrim", new object[] { connectionString, exportParams })[0];
         }
 
         [SoapDocumentMethod(Ns + "GetDocsSigns", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
@@ -441,12 +315,6 @@ namespace KSCommon.Services
         public ServerQueryResult ResetDocsSigns(string connectionString, string[] links)
         {
             return (ServerQueryResult)Invoke("ResetDocsSigns", new object[] { connectionString, links })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "GetBreakReasons", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult GetBreakReasons(string connectionString, string[] links)
-        {
-            return (ServerQueryResult)Invoke("GetBreakReasons", new object[] { connectionString, links })[0];
         }
 
         [SoapDocumentMethod(Ns + "CreateReestrReport", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
@@ -485,12 +353,6 @@ namespace KSCommon.Services
             return (ServerQueryResult)Invoke("GetDictionaryUpdates", new object[] { connectionString, dictCode, dictVersion })[0];
         }
 
-        [SoapDocumentMethod(Ns + "IsUseSigning", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult IsUseSigning(string connectionString)
-        {
-            return (ServerQueryResult)Invoke("IsUseSigning", new object[] { connectionString })[0];
-        }
-
         [SoapDocumentMethod(Ns + "SetAddAttr", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
         public ServerQueryResult SetAddAttr(string connectionString, string corrLink)
         {
@@ -507,18 +369,6 @@ namespace KSCommon.Services
         public ServerQueryResult GetRospis(string connectionString, string account, string date, string[] bkValues)
         {
             return (ServerQueryResult)Invoke("GetRospis", new object[] { connectionString, account, date, bkValues })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "GetUserInfo", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult GetUserInfo(string connectionString)
-        {
-            return (ServerQueryResult)Invoke("GetUserInfo", new object[] { connectionString })[0];
-        }
-
-        [SoapDocumentMethod(Ns + "GetReplaceSetting", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public ServerQueryResult GetReplaceSetting(string connectionString, string nastrCode)
-        {
-            return (ServerQueryResult)Invoke("GetReplaceSetting", new object[] { connectionString, nastrCode })[0];
         }
     }
 }

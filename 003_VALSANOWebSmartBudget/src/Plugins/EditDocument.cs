@@ -4,6 +4,7 @@ using VALSANO.Web.SmartBudget.Forms;
 using VALSANO.Web.SmartBudget.Classes;
 using VALSANO.Web.SmartBudget.KSPrimary;
 using System.Windows.Forms;
+using VALSANO.Web.SmartBudget.Client;
 
 namespace VALSANO.Web.SmartBudget.Plugins
 {
