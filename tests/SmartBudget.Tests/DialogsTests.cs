@@ -56,7 +56,7 @@ namespace SmartBudget.Tests
             UiSteps.Run(() => ClickTool(list, "Проставить признаки"),
                 UiSteps.On<FormAnalitics>(f =>
                 {
-                    f.Grid.Rows.Single(r => (string)r.Cells["sign_code"].Value == "URGENT").Cells["value"].Value = "1";
+                    UiSteps.Find<UltraGrid>(f, g => true).Rows.Single(r => (string)r.Cells["sign_code"].Value == "URGENT").Cells["value"].Value = "1";
                     Click(f, "Сохранить");
                 }));
             Assert.Equal(new[] { "1 URGENT 1", "3 URGENT 1" }, Marks(1, 3));
@@ -109,7 +109,7 @@ namespace SmartBudget.Tests
                     UiSteps.ChooseFile(file),
                     UiSteps.On<FormEDE>(f =>
                     {
-                        states = f.Grid.Rows.Select(r => Convert.ToInt32(r.Cells["STATE"].Value)).ToArray();
+                        states = UiSteps.Find<UltraGrid>(f, g => true).Rows.Select(r => Convert.ToInt32(r.Cells["STATE"].Value)).ToArray();
                         Click(f, "Загрузить");
                     }),
                     UiSteps.Close<FormPrint>());
@@ -132,17 +132,19 @@ namespace SmartBudget.Tests
             UiSteps.Run(() => ClickTool(list, "Настройки документа"),
                 UiSteps.On<FormDocumentSettings>(f =>
                 {
-                    f.Tree.SelectedNode = ((TreeView)f.Tree).Nodes.Find("DEFAULT_NOTE", true).Single();
-                    f.ValueBox.Text = "Оплата по счёту";
+                    TreeView tree = UiSteps.Find<TreeView>(f, t => true);
+                    tree.SelectedNode = tree.Nodes.Find("DEFAULT_NOTE", true).Single();
+                    UiSteps.Find<TextBox>(f, t => true).Text = "Оплата по счёту";
                     Click(f, "Сохранить");
-                    f.UserCombo.SelectedIndex = f.UserCombo.Items.IndexOf("budget");
-                    shown[0] = f.ValueBox.Text;
+                    ComboBox users = UiSteps.Find<ComboBox>(f, c => true);
+                    users.SelectedIndex = users.Items.IndexOf("budget");
+                    shown[0] = UiSteps.Find<TextBox>(f, t => true).Text;
                     Click(f, "Сбросить для всех");
                 }),
                 UiSteps.Message(DialogResult.Yes),
                 UiSteps.On<FormDocumentSettings>(f =>
                 {
-                    shown[1] = f.ValueBox.Text;
+                    shown[1] = UiSteps.Find<TextBox>(f, t => true).Text;
                     f.Close();
                 }));
             Assert.Equal(new[] { "Оплата коммунальных услуг", "Оплата по счёту" }, shown);
@@ -167,7 +169,7 @@ namespace SmartBudget.Tests
             string[] tree = null;
             UiSteps.Run(() => ClickTool(edit, "Дерево операции"), UiSteps.On<FormOperationTree>(f =>
             {
-                tree = ((TreeView)f.Tree).Nodes.Cast<TreeNode>().Select(n => n.Text + ": " + n.Nodes[0].Text).ToArray();
+                tree = UiSteps.Find<TreeView>(f, t => true).Nodes.Cast<TreeNode>().Select(n => n.Text + ": " + n.Nodes[0].Text).ToArray();
                 f.Close();
             }));
             Assert.Equal(new[] { "101: 103 Принятие обязательства (Дт 501.13, Кт 502.11)" }, tree);
@@ -185,8 +187,9 @@ namespace SmartBudget.Tests
             string shown = null;
             UiSteps.Run(() => ClickTool(edit, "Бюджетная классификация"), UiSteps.On<FormBC>(f =>
             {
-                UltraGridRow row = f.Grid.Rows.Single();
-                shown = string.Join(" ", f.Grid.DisplayLayout.Bands[0].Columns.Cast<UltraGridColumn>().Where(c => !c.Hidden).Select(c => c.Key + "=" + row.Cells[c.Key].Value));
+                UltraGrid grid = UiSteps.Find<UltraGrid>(f, g => true);
+                UltraGridRow row = grid.Rows.Single();
+                shown = string.Join(" ", grid.DisplayLayout.Bands[0].Columns.Cast<UltraGridColumn>().Where(c => !c.Hidden).Select(c => c.Key + "=" + row.Cells[c.Key].Value));
                 row.Cells["item"].Value = "226";
                 Click(f, "ОК");
             }));
@@ -201,10 +204,11 @@ namespace SmartBudget.Tests
             string[] shown = null;
             UiSteps.Run(() => ClickTool(edit, "Дополнительные проводки"), UiSteps.On<FormAdditionalEntries>(f =>
             {
-                shown = f.Grid.DisplayLayout.Bands[0].Columns.Cast<UltraGridColumn>().Where(c => !c.Hidden)
-                    .Select(c => c.Header.Caption + "=" + f.Grid.Rows.Single().Cells[c.Key].Value).ToArray();
+                UltraGrid grid = UiSteps.Find<UltraGrid>(f, g => true);
+                shown = grid.DisplayLayout.Bands[0].Columns.Cast<UltraGridColumn>().Where(c => !c.Hidden)
+                    .Select(c => c.Header.Caption + "=" + grid.Rows.Single().Cells[c.Key].Value).ToArray();
                 Click(f, "Добавить");
-                UltraGridRow added = f.Grid.Rows.Last();
+                UltraGridRow added = grid.Rows.Last();
                 added.Cells["OPER"].Value = "104";
                 added.Cells["SUMMA"].Value = 500m;
                 Click(f, "ОК");
@@ -292,7 +296,7 @@ namespace SmartBudget.Tests
                     UiSteps.Message(DialogResult.OK),
                     UiSteps.On<FormCrypto>(f =>
                     {
-                        signers = f.Grid.Rows.Select(r => r.Cells["link"].Value + " " + r.Cells["user_name"].Value).ToArray();
+                        signers = UiSteps.Find<UltraGrid>(f, g => true).Rows.Select(r => r.Cells["link"].Value + " " + r.Cells["user_name"].Value).ToArray();
                         f.Close();
                     }));
                 Assert.Equal(new[] { "Подписано документов: 2" }, UiSteps.Messages);

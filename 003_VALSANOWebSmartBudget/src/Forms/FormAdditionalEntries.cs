@@ -45,15 +45,6 @@ namespace VALSANO.Web.SmartBudget.Forms
             FormClosed += FormAdditionalEntries_FormClosed;
         }
 
-        #region Свойства
-
-        /// <summary>
-        /// Сетка проводок
-        /// </summary>
-        public UltraGrid Grid { get { return m_grid; } }
-
-        #endregion
-
         #region Обработчики
 
         private void FormAdditionalEntries_Load(object sender, EventArgs e)

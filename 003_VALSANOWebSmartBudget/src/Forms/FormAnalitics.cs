@@ -56,15 +56,6 @@ namespace VALSANO.Web.SmartBudget.Forms
 
         #endregion
 
-        #region Свойства
-
-        /// <summary>
-        /// Сетка признаков
-        /// </summary>
-        public UltraGrid Grid { get { return m_grid; } }
-
-        #endregion
-
         #region Обработчики
 
         private void FormAnalitics_Load(object sender, EventArgs e)

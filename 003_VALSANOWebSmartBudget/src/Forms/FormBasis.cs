@@ -37,15 +37,6 @@ namespace VALSANO.Web.SmartBudget.Forms
             Load += FormBasis_Load;
         }
 
-        #region Свойства
-
-        /// <summary>
-        /// Основания: код и наименование документа, линк, номер, дата, сумма
-        /// </summary>
-        public UltraGrid Grid { get { return m_grid; } }
-
-        #endregion
-
         #region Обработчики
 
         private void FormBasis_Load(object sender, EventArgs e)

@@ -70,11 +70,6 @@ namespace VALSANO.Web.SmartBudget.Forms
         /// </summary>
         public bool HasSigned { get { return m_hasSigned; } }
 
-        /// <summary>
-        /// Сетка подписей выбранных документов
-        /// </summary>
-        public UltraGrid Grid { get { return m_grid; } }
-
         #endregion
 
         #region Обработчики

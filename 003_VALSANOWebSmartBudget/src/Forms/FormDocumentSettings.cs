@@ -52,19 +52,6 @@ namespace VALSANO.Web.SmartBudget.Forms
             Load += FormDocumentSettings_Load;
         }
 
-        #region Свойства
-
-        /// <summary>Дерево свойств (ключ узла - код свойства)</summary>
-        public UltraTree Tree { get { return m_tree; } }
-
-        /// <summary>Значение простого свойства</summary>
-        public TextBox ValueBox { get { return m_value; } }
-
-        /// <summary>Пользователи (первая строка - общие значения)</summary>
-        public ComboBox UserCombo { get { return m_userCombo; } }
-
-        #endregion
-
         #region Обработчики
 
         private void FormDocumentSettings_Load(object sender, EventArgs e)

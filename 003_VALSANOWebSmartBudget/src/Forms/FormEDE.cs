@@ -56,15 +56,6 @@ namespace VALSANO.Web.SmartBudget.Forms
             Load += FormEDE_Load;
         }
 
-        #region Свойства
-
-        /// <summary>
-        /// Документы файла с их состоянием (STATE: 0 - новый, 1 - уже есть, 2 - неверный)
-        /// </summary>
-        public UltraGrid Grid { get { return m_grid; } }
-
-        #endregion
-
         #region Обработчики
 
         private void FormEDE_Load(object sender, EventArgs e)

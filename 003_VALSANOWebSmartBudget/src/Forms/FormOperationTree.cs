@@ -30,15 +30,6 @@ namespace VALSANO.Web.SmartBudget.Forms
             Load += FormOperationTree_Load;
         }
 
-        #region Свойства
-
-        /// <summary>
-        /// Дерево операций (ключ узла - код операции)
-        /// </summary>
-        public UltraTree Tree { get { return m_tree; } }
-
-        #endregion
-
         #region Обработчики
 
         private void FormOperationTree_Load(object sender, EventArgs e)

@@ -46,15 +46,6 @@ namespace VALSANO.Web.SmartBudget.Forms
             };
         }
 
-        #region Свойства
-
-        /// <summary>
-        /// Поля считанного документа: имя и значение
-        /// </summary>
-        public ListView Fields { get { return m_fields; } }
-
-        #endregion
-
         #region Обработчики
 
         private void FormScannerInput_Load(object sender, EventArgs e)

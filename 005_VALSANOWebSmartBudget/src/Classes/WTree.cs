@@ -101,14 +101,6 @@ namespace VALSANO.Web.SmartBudget.Classes
             set { m_events = value; }
         }
 
-        /// <summary>
-        /// Дерево
-        /// </summary>
-        public UltraTree ThisTree
-        {
-            get { return m_tree; }
-        }
-
         #endregion
 
         #region Конструкторы

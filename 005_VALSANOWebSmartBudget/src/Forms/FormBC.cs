@@ -57,15 +57,6 @@ namespace VALSANO.Web.SmartBudget.Forms
             FormClosed += FormBC_FormClosed;
         }
 
-        #region Свойства
-
-        /// <summary>
-        /// Сетка записей БК
-        /// </summary>
-        public UltraGrid Grid { get { return m_grid; } }
-
-        #endregion
-
         #region Обработчики
 
         private void FormBC_Load(object sender, EventArgs e)
