@@ -20,11 +20,6 @@ namespace VALSANO.Web.SmartBudget.Forms
     {
         #region Fields
 
-        /// <summary>
-        /// Код главного меню в базе данных (GetToolbar)
-        /// </summary>
-        private const string MAIN_MENU_CODE = "MAIN_MENU";
-
         private UltraToolbarsManager m_utm;
         private UltraStatusBar m_statusBar;
         private StatusBarManager m_statusBarManager;
@@ -179,53 +174,21 @@ namespace VALSANO.Web.SmartBudget.Forms
         }
 
         /// <summary>
-        /// Описание меню: из базы данных (код MAIN_MENU), а если база его не задает или
-        /// связи с сервером нет - постоянное
+        /// Описание меню
         /// </summary>
-        private DataTable LoadMenuDefinition()
+        private static DataTable LoadMenuDefinition()
         {
             DataTable menu = CreateMenuTable();
-            if (ObjectManager.IsOnline)
-            {
-                try
-                {
-                    ServerGetResult service = ServiceWrapper.GetService(SmartClientSettings.ConnectionString);
-                    ServerQueryResult result = service.Success
-                        ? service.Service.GetToolbar(SmartClientSettings.ConnectionString, MAIN_MENU_CODE, "1", "16", null)
-                        : null;
-                    DataSet data = result != null && result.Success ? Utils.UnPackData<DataSet>(result.Data as byte[]) : null;
-                    if (data != null && data.Tables.Count > 1 && data.Tables[0].Rows.Count > 0)
-                    {
-                        foreach (DataRow row in data.Tables[0].Rows)
-                        {
-                            bool popup = row["style"].ToString() == "5";
-                            AddMenuRow(menu, row["button"].ToString(), null, row["title"].ToString(), row["execute_smart"].ToString(),
-                                       popup ? UToolbarType.MainMenu : UToolbarType.ToolBar, popup ? UToolsType.MenuPopup : UToolsType.Button);
-                        }
-                        foreach (DataRow row in data.Tables[1].Rows)
-                        {
-                            AddMenuRow(menu, row["button"].ToString(), row["parent_button"].ToString(), row["title"].ToString(),
-                                       row["execute_smart"].ToString(), UToolbarType.MainMenu, UToolsType.Button);
-                        }
-                        return menu;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    ClientLogger.Error("Ошибка получения главного меню с сервера, используется постоянное", ex);
-                }
-            }
-
-            AddMenuRow(menu, "m_file", null, "Файл", null, UToolbarType.MainMenu, UToolsType.MenuPopup);
-            AddMenuRow(menu, "settings", "m_file", "Настройки", "SmartBudget.Settings()", UToolbarType.MainMenu, UToolsType.Button);
-            AddMenuRow(menu, "acc_state", "m_file", "Состояние счетов", "SmartBudget.ExecLS()", UToolbarType.MainMenu, UToolsType.Button);
-            AddMenuRow(menu, "print_list", "m_file", "Печать списка", "SmartBudget.PrintList()", UToolbarType.MainMenu, UToolsType.Button);
-            AddMenuRow(menu, "m_view", null, "Вид", null, UToolbarType.MainMenu, UToolsType.MenuPopup);
-            AddMenuRow(menu, "v_navigator", "m_view", "Навигатор", "SmartBudget.FormMenuCommand()", UToolbarType.MainMenu, UToolsType.Button);
-            AddMenuRow(menu, "mds_tabbed", "m_view", "Окна вкладками", "SmartBudget.FormMenuCommand()", UToolbarType.MainMenu, UToolsType.Button);
-            AddMenuRow(menu, "mds_default", "m_view", "Обычные окна", "SmartBudget.FormMenuCommand()", UToolbarType.MainMenu, UToolsType.Button);
-            AddMenuRow(menu, "m_help", null, "Справка", null, UToolbarType.MainMenu, UToolsType.MenuPopup);
-            AddMenuRow(menu, "info", "m_help", "О программе", "SmartBudget.Info()", UToolbarType.MainMenu, UToolsType.Button);
+            AddMenuRow(menu, "m_file", null, "Файл", null, UToolsType.MenuPopup);
+            AddMenuRow(menu, "settings", "m_file", "Настройки", "SmartBudget.Settings()", UToolsType.Button);
+            AddMenuRow(menu, "acc_state", "m_file", "Состояние счетов", "SmartBudget.ExecLS()", UToolsType.Button);
+            AddMenuRow(menu, "print_list", "m_file", "Печать списка", "SmartBudget.PrintList()", UToolsType.Button);
+            AddMenuRow(menu, "m_view", null, "Вид", null, UToolsType.MenuPopup);
+            AddMenuRow(menu, "v_navigator", "m_view", "Навигатор", "SmartBudget.FormMenuCommand()", UToolsType.Button);
+            AddMenuRow(menu, "mds_tabbed", "m_view", "Окна вкладками", "SmartBudget.FormMenuCommand()", UToolsType.Button);
+            AddMenuRow(menu, "mds_default", "m_view", "Обычные окна", "SmartBudget.FormMenuCommand()", UToolsType.Button);
+            AddMenuRow(menu, "m_help", null, "Справка", null, UToolsType.MenuPopup);
+            AddMenuRow(menu, "info", "m_help", "О программе", "SmartBudget.Info()", UToolsType.Button);
             return menu;
         }
 
@@ -236,66 +199,34 @@ namespace VALSANO.Web.SmartBudget.Forms
             menu.Columns.Add("PARENT", typeof(string));
             menu.Columns.Add("TITLE", typeof(string));
             menu.Columns.Add("EXECUTE", typeof(string));
-            menu.Columns.Add("TOOLBAR", typeof(UToolbarType));
             menu.Columns.Add("TYPE", typeof(UToolsType));
             return menu;
         }
 
-        private static void AddMenuRow(DataTable menu, string key, string parent, string title, string execute, UToolbarType toolbar, UToolsType type)
+        private static void AddMenuRow(DataTable menu, string key, string parent, string title, string execute, UToolsType type)
         {
-            menu.Rows.Add(key, parent, title, execute, toolbar, type);
+            menu.Rows.Add(key, parent, title, execute, type);
         }
 
         /// <summary>
-        /// Строит главное меню и панель инструментов по описанию
+        /// Строит главное меню по описанию
         /// </summary>
         private void BuildMenu(DataTable menu)
         {
             UltraToolbar mainMenu = new UltraToolbar(UToolbarType.MainMenu.ToString());
-            UltraToolbar toolBar = new UltraToolbar(UToolbarType.ToolBar.ToString());
-            // панель инструментов - только если описание меню ее задает
-            bool hasToolBar = false;
-            foreach (DataRow row in menu.Rows)
-            {
-                hasToolBar |= (UToolbarType)row["TOOLBAR"] == UToolbarType.ToolBar;
-            }
-            m_utm.Toolbars.AddRange(hasToolBar ? new UltraToolbar[] { mainMenu, toolBar } : new UltraToolbar[] { mainMenu });
+            m_utm.Toolbars.AddRange(new UltraToolbar[] { mainMenu });
 
             Dictionary<string, PopupMenuTool> popups = new Dictionary<string, PopupMenuTool>();
-            bool firstInGroup = false;
             foreach (DataRow row in menu.Rows)
             {
                 string key = row["KEY"].ToString();
-                string title = row["TITLE"].ToString();
-                if (title == "-")
-                {
-                    firstInGroup = true;
-                    continue;
-                }
-                ToolBase tool;
-                switch ((UToolsType)row["TYPE"])
-                {
-                    case UToolsType.Button:
-                        tool = new ButtonTool(key);
-                        break;
-                    case UToolsType.StateButton:
-                        tool = new StateButtonTool(key, string.Empty);
-                        break;
-                    default:
-                        tool = popups[key] = new PopupMenuTool(key);
-                        break;
-                }
-                tool.SharedProps.Caption = title;
+                ToolBase tool = (UToolsType)row["TYPE"] == UToolsType.Button ? new ButtonTool(key) : (ToolBase)(popups[key] = new PopupMenuTool(key));
+                tool.SharedProps.Caption = row["TITLE"].ToString();
                 m_utm.Tools.Add(tool);
                 m_callStrings[key] = row["EXECUTE"] as string;
 
                 string parent = row["PARENT"] as string;
-                PopupMenuTool parentMenu;
-                ToolsCollection tools = !string.IsNullOrEmpty(parent) && popups.TryGetValue(parent, out parentMenu)
-                    ? parentMenu.Tools
-                    : (UToolbarType)row["TOOLBAR"] == UToolbarType.MainMenu ? mainMenu.Tools : toolBar.Tools;
-                tools.AddTool(key).InstanceProps.IsFirstInGroup = firstInGroup;
-                firstInGroup = false;
+                (string.IsNullOrEmpty(parent) ? mainMenu.Tools : popups[parent].Tools).AddTool(key);
             }
         }
 
