@@ -191,8 +191,8 @@ namespace VALSANO.Web.SmartBudget.Services
             try
             {
                 Logger.Debug(string.Format("Сохранение документа [{0}]", objCode));
-                DataSet saved = ExecuteAfterScript(connectionString, scripts,
-                    "exec SAVE_DOCUMENT @cObjCode = @cObjCode, @nPassSoftControl = @nPassSoftControl, @nSkipControl = @nSkipControl",
+                DataSet saved = ServiceQuery.ExecuteAfterScript(connectionString, scripts,
+                    "exec SAVE_DOCUMENT @cObjCode = @cObjCode, @nPassSoftControl = @nPassSoftControl, @nSkipControl = @nSkipControl", null,
                     new SqlParameter("@cObjCode", objCode),
                     new SqlParameter("@nPassSoftControl", passSoftControl ? 1 : 0),
                     new SqlParameter("@nSkipControl", skipControl ? 1 : 0));
@@ -221,8 +221,8 @@ namespace VALSANO.Web.SmartBudget.Services
             try
             {
                 Logger.Debug(string.Format("Сохранение и выполнение документа [{0}]", docCode));
-                DataSet executed = ExecuteAfterScript(connectionString, query,
-                    "exec SAVE_EXEC_DOC @cDocCode = @cDocCode", new SqlParameter("@cDocCode", docCode));
+                DataSet executed = ServiceQuery.ExecuteAfterScript(connectionString, query,
+                    "exec SAVE_EXEC_DOC @cDocCode = @cDocCode", null, new SqlParameter("@cDocCode", docCode));
                 return new ServerQueryResult(Utils.SerializeAndCompress(executed), true);
             }
             catch (Exception ex)
@@ -596,34 +596,6 @@ namespace VALSANO.Web.SmartBudget.Services
                 return alias.Rows[index - 1]["CHILD_TABLE"].ToString().Trim();
             }
             return index == 1 ? "hdr" : "Table" + index;
-        }
-
-        /// <summary>
-        /// Выполняет скрипт клиента (временные таблицы сессии), затем на том же соединении - команду с параметрами
-        /// </summary>
-        private static DataSet ExecuteAfterScript(string connectionString, string script, string commandText, params SqlParameter[] parameters)
-        {
-            using (SqlConnection connection = new SqlConnection(connectionString))
-            {
-                connection.Open();
-                if (!Misc.IsStringEmpty(script))
-                {
-                    using (SqlCommand scriptCommand = new SqlCommand(script, connection))
-                    {
-                        scriptCommand.CommandTimeout = SqlHelper.SqlCommandTimeout;
-                        scriptCommand.ExecuteNonQuery();
-                    }
-                }
-                using (SqlCommand command = new SqlCommand(commandText, connection))
-                using (SqlDataAdapter adapter = new SqlDataAdapter(command))
-                {
-                    command.CommandTimeout = SqlHelper.SqlCommandTimeout;
-                    command.Parameters.AddRange(parameters);
-                    DataSet result = new DataSet();
-                    adapter.Fill(result);
-                    return result;
-                }
-            }
         }
 
         /// <summary>

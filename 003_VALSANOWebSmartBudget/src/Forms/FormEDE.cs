@@ -125,9 +125,9 @@ namespace VALSANO.Web.SmartBudget.Forms
             StringBuilder script = new StringBuilder();
             script.AppendFormat("if object_id('tempdb..{0}') is not null drop table {0} ", TEMP_TABLE);
             script.AppendFormat("create table {0} ({1} varchar(4000))", TEMP_TABLE, string.Join(" varchar(4000), ", columns.ToArray()));
-            string insert = Literal(string.Format("insert into {0} ({1}) values ({2})", TEMP_TABLE,
-                                                  string.Join(", ", columns.ToArray()), string.Join(", ", parameters.ToArray())));
-            string declare = Literal(string.Join(", ", declarations.ToArray()));
+            string insert = DocumentData.ToLiteral(string.Format("insert into {0} ({1}) values ({2})", TEMP_TABLE,
+                                                               string.Join(", ", columns.ToArray()), string.Join(", ", parameters.ToArray())));
+            string declare = DocumentData.ToLiteral(string.Join(", ", declarations.ToArray()));
             foreach (string line in lines)
             {
                 if (line.Trim().Length == 0)
@@ -135,14 +135,9 @@ namespace VALSANO.Web.SmartBudget.Forms
                 string[] values = line.Split(SEPARATOR);
                 script.AppendFormat("\r\nexec sp_executesql {0}, {1}", insert, declare);
                 for (int i = 0; i < columns.Count; i++)
-                    script.AppendFormat(", @p{0} = {1}", i, Literal(i < values.Length ? values[i].Trim() : ""));
+                    script.AppendFormat(", @p{0} = {1}", i, DocumentData.ToLiteral(i < values.Length ? values[i].Trim() : ""));
             }
             return script.ToString();
-        }
-
-        private static string Literal(string text)
-        {
-            return "N'" + text.Replace("'", "''") + "'";
         }
 
         private void InitializeComponent()

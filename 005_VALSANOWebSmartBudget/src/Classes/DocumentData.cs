@@ -290,7 +290,7 @@ namespace VALSANO.Web.SmartBudget.Classes {
         /// <summary>
         /// Значение как литерал T-SQL
         /// </summary>
-        private static string ToLiteral(object value) {
+        internal static string ToLiteral(object value) {
             if (value == null || value == DBNull.Value) return "NULL";
             if (value is string) return "N'" + ((string)value).Replace("'", "''") + "'";
             if (value is bool) return (bool)value ? "1" : "0";

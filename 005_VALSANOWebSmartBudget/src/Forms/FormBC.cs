@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
-using System.Drawing;
 using System.Windows.Forms;
-using Infragistics.Win.UltraWinGrid;
 using VALSANO.Web.SmartBudget.Classes;
 using VALSANO.Web.SmartBudget.KSBase;
 using VALSANO.Web.SmartBudget.KSCommon;
@@ -15,7 +12,7 @@ namespace VALSANO.Web.SmartBudget.Forms
     /// первая запись переносится в строку документа. Уровни полей схемы БК показываются по маске
     /// (1 - первый, 2 - второй, 4 - третий)
     /// </summary>
-    public class FormBC : Form
+    public class FormBC : FormFieldsGrid
     {
         #region Поля
 
@@ -27,17 +24,6 @@ namespace VALSANO.Web.SmartBudget.Forms
         private readonly BudgetClassificationSchema m_schema = new BudgetClassificationSchema();
         private BudgetClassification m_bc;
 
-        /// <summary>
-        /// Поля схемы БК показываемых уровней
-        /// </summary>
-        private readonly List<DataRow> m_fields = new List<DataRow>();
-
-        private UltraGrid m_grid;
-        private Button m_add;
-        private Button m_delete;
-        private Button m_ok;
-        private Button m_cancel;
-
         #endregion
 
         /// <param name="document">документ</param>
@@ -46,13 +32,14 @@ namespace VALSANO.Web.SmartBudget.Forms
         /// <param name="canInsert">можно ли добавлять и удалять записи БК</param>
         /// <param name="hasGrid">есть ли у документа строки (иначе БК относится к заголовку)</param>
         public FormBC(Document document, int activeRowIndex, int mask, bool canInsert, bool hasGrid)
+            : base("Бюджетная классификация", 200)
         {
             m_document = document;
             m_activeRowIndex = activeRowIndex;
             m_mask = mask;
             m_canInsert = canInsert;
             m_hasGrid = hasGrid;
-            InitializeComponent();
+            m_add.Click += m_add_Click;
             Load += FormBC_Load;
             FormClosed += FormBC_FormClosed;
         }
@@ -92,14 +79,7 @@ namespace VALSANO.Web.SmartBudget.Forms
                 foreach (DataRow field in m_schema.Fields.Tables[level].Rows)
                     m_fields.Add(field);
             }
-            m_grid.DataSource = m_bc.FilteredBindableView;
-            foreach (UltraGridColumn column in m_grid.DisplayLayout.Bands[0].Columns)
-            {
-                DataRow field = FieldOf(column.Key);
-                column.Hidden = field == null;
-                if (field != null)
-                    column.Header.Caption = field["TITLE"].ToString();
-            }
+            ShowFields(m_bc.FilteredBindableView);
             m_add.Enabled = m_delete.Enabled = m_canInsert;
             if (m_canInsert && m_bc.FilteredBindableView.Count == 0)
                 m_bc.FilteredBindableView.AddNew().EndEdit();
@@ -116,101 +96,9 @@ namespace VALSANO.Web.SmartBudget.Forms
                 m_bc.Cancel();
         }
 
-        private void m_grid_DoubleClickCell(object sender, DoubleClickCellEventArgs e)
-        {
-            DataRow field = FieldOf(e.Cell.Column.Key);
-            if (field == null || field.IsNull("DICTIONARY") || e.Cell.Row.ListObject == null)
-                return;
-            string[] columns = field["DICTIONARY_FIELDS_LIST"].ToString().Split(',');
-            Dictionary dictionary = new Dictionary(field["DICTIONARY"].ToString());
-            dictionary.FieldList = field["DICTIONARY_COLUMNS_LIST"].ToString().Split(',');
-            if (!dictionary.GetDictionaryWithProgress())
-                return;
-            dictionary.MarkerEnabled = false;
-            dictionary.Show();
-            if (dictionary.Values == null)
-                return;
-            DataRow row = e.Cell.Row.ListObject.Row;
-            for (int i = 0; i < columns.Length && i < dictionary.Values.Length; i++)
-            {
-                string column = FieldColumn(columns[i].Trim());
-                if (column != null)
-                    row[column] = dictionary.Values[i];
-            }
-        }
-
         private void m_add_Click(object sender, EventArgs e)
         {
             m_bc.FilteredBindableView.AddNew().EndEdit();
-        }
-
-        private void m_delete_Click(object sender, EventArgs e)
-        {
-            if (m_grid.ActiveRow != null && m_grid.ActiveRow.ListObject != null)
-                m_grid.ActiveRow.ListObject.Row.Delete();
-        }
-
-        #endregion
-
-        #region Закрытые методы
-
-        private DataRow FieldOf(string columnName)
-        {
-            return m_fields.Find(f => string.Equals(f["FIELD_DATA"].ToString(), columnName, StringComparison.OrdinalIgnoreCase));
-        }
-
-        /// <summary>
-        /// Колонка таблицы БК с именем name без учета регистра; null - нет такой
-        /// </summary>
-        private string FieldColumn(string name)
-        {
-            foreach (DataColumn column in m_bc.BcTable.Columns)
-            {
-                if (string.Equals(column.ColumnName, name, StringComparison.OrdinalIgnoreCase))
-                    return column.ColumnName;
-            }
-            return null;
-        }
-
-        private void InitializeComponent()
-        {
-            m_grid = new UltraGrid();
-            m_add = new Button();
-            m_delete = new Button();
-            m_ok = new Button();
-            m_cancel = new Button();
-            SuspendLayout();
-
-            m_grid.SetBounds(8, 8, 584, 200);
-            m_grid.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-            m_grid.DoubleClickCell += m_grid_DoubleClickCell;
-
-            m_add.Text = "Добавить";
-            m_add.SetBounds(8, 216, 84, 24);
-            m_add.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            m_add.Click += m_add_Click;
-            m_delete.Text = "Удалить";
-            m_delete.SetBounds(100, 216, 84, 24);
-            m_delete.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            m_delete.Click += m_delete_Click;
-            m_ok.Text = "ОК";
-            m_ok.SetBounds(416, 216, 84, 24);
-            m_ok.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-            m_ok.DialogResult = DialogResult.OK;
-            m_cancel.Text = "Отмена";
-            m_cancel.SetBounds(508, 216, 84, 24);
-            m_cancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-            m_cancel.DialogResult = DialogResult.Cancel;
-
-            Text = "Бюджетная классификация";
-            ClientSize = new Size(600, 248);
-            Controls.AddRange(new Control[] { m_grid, m_add, m_delete, m_ok, m_cancel });
-            AcceptButton = m_ok;
-            CancelButton = m_cancel;
-            StartPosition = FormStartPosition.CenterParent;
-            MinimizeBox = false;
-            ShowInTaskbar = false;
-            ResumeLayout(false);
         }
 
         #endregion
