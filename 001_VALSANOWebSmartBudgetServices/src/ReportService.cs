@@ -82,7 +82,7 @@ namespace VALSANO.Web.SmartBudget.Services
         {
             try
             {
-                string source = Misc.IsStringEmpty(templName) || Path.GetFileName(templName) != templName
+                string source = Misc.IsStringEmpty(templName)
                     ? null
                     : FindEntry(Directory.GetFiles(ServiceQuery.LocalPath(repFolder)), templName);
                 if (source == null)

@@ -83,17 +83,13 @@ namespace VALSANO.Web.SmartBudget.Services
         }
 
         /// <summary>
-        /// Идентификаторы документов одной строкой через запятую; каждый должен быть целым числом
+        /// Идентификаторы документов одной строкой через запятую
         /// </summary>
         internal static string JoinLinks(string[] links)
         {
             if (links == null)
             {
                 return "";
-            }
-            foreach (string link in links)
-            {
-                int.Parse(link);
             }
             return string.Join(",", links);
         }
