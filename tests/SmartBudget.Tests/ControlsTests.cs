@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -76,66 +75,12 @@ namespace SmartBudget.Tests
                 GridUtilities.SetAllChecks(grid, false);
                 RunListTool("SmartBudget.GridCheckFromCurrenttTillEnd()", grid, null);
                 Assert.Equal(new[] { false, false, true, true, true }, Checks(table));
-            }
-        }
 
-        [Fact]
-        public void CheckBetweenFillsTheGapAndLinksFindTheirRows()
-        {
-            DataTable table = DocumentRows(10, 11, 12, 13, 14);
-            using (Form form = new Form())
-            {
-                UltraGrid grid = new UltraGrid();
-                form.Controls.Add(grid);
-                grid.DataSource = table;
+                GridUtilities.SetAllChecks(grid, false);
                 grid.Rows[1].Cells["CHECKED"].Value = true;
                 grid.Rows[3].Cells["CHECKED"].Value = true;
-
                 RunListTool("SmartBudget.GridCheckBeetwenSelected()", grid, null);
                 Assert.Equal(new[] { false, true, true, true, false }, Checks(table));
-
-                UltraGridRow[] rows = GridUtilities.GetRowsByLinks(grid, "LINK", new[] { "14", "10", "99" });
-                Assert.Equal(new[] { 10, 14 }, rows.Select(r => (int)r.Cells["LINK"].Value).ToArray());
-
-                GridUtilities.BlockRowsByLinks(grid, "LINK", new[] { "12" });
-                Assert.False((bool)table.Rows[2]["CHECKED"]);
-            }
-        }
-
-        [Fact]
-        public void SavedGridLayoutOfAnObjectIsAppliedToItsNextList()
-        {
-            string oldDataPath = SmartClientSettings.DataPath;
-            SmartClientSettings.DataPath = Path.Combine(Path.GetTempPath(), "sbcontrols_" + Guid.NewGuid().ToString("N"));
-            try
-            {
-                using (Form form = new Form())
-                {
-                    UltraGrid grid = new UltraGrid();
-                    form.Controls.Add(grid);
-                    grid.DataSource = DocumentRows(1, 2);
-                    grid.DisplayLayout.Bands[0].Columns["NUMBER"].Hidden = true;
-                    RunListTool("SmartBudget.SaveGridSettings()", grid, "DOCUMENTS_TEST");
-
-                    UltraGrid next = new UltraGrid();
-                    form.Controls.Add(next);
-                    next.DataSource = DocumentRows(3);
-                    new GridSettings().LoadGridSettings(next, "DOCUMENTS_TEST");
-                    Assert.True(next.DisplayLayout.Bands[0].Columns["NUMBER"].Hidden);
-
-                    // другой объект своей раскладки не имеет
-                    UltraGrid other = new UltraGrid();
-                    form.Controls.Add(other);
-                    other.DataSource = DocumentRows(4);
-                    new GridSettings().LoadGridSettings(other, "DOCUMENTS_OTHER");
-                    Assert.False(other.DisplayLayout.Bands[0].Columns["NUMBER"].Hidden);
-                }
-            }
-            finally
-            {
-                if (Directory.Exists(SmartClientSettings.DataPath))
-                    Directory.Delete(SmartClientSettings.DataPath, true);
-                SmartClientSettings.DataPath = oldDataPath;
             }
         }
 

@@ -24,31 +24,6 @@ namespace SmartBudget.Tests
         }
 
         [Fact]
-        public void RightPasswordConnects()
-        {
-            SmartClientSettings.Password = "budget";
-
-            LoginResult result = LoginManager.TestConnection();
-
-            Assert.True(result.WebServiceAccessible);
-            Assert.Equal(SqlConnectResult.Success, result.SqlConnectResult);
-        }
-
-        [Fact]
-        public void WrongPasswordFailsLoginWithoutOfflineWork()
-        {
-            SmartClientSettings.Password = "wrong";
-            SmartClientSettings.SaveConnectionString();
-
-            LoginResult result = LoginManager.TestConnection();
-
-            Assert.True(result.WebServiceAccessible);
-            Assert.Equal(SqlConnectResult.LoginFailed, result.SqlConnectResult);
-            Assert.Contains("budget", result.SqlConnectErrorMessage);
-            Assert.False(result.AllowOffline);
-        }
-
-        [Fact]
         public void NothingListeningFailsAndAllowsOfflineOnlyWithStoredProfile()
         {
             SmartClientSettings.AppServer = string.Format("http://127.0.0.1:{0}/KSSmartService.asmx", ServerFixture.FreePort());

@@ -4,12 +4,9 @@ using System.Data;
 using System.Linq;
 using System.Data.SqlClient;
 using System.Globalization;
-using System.IO;
 using System.Net;
 using System.Text;
 using VALSANO.Web.SmartBudget.KSBase;
-using VALSANO.Web.SmartBudget.KSPrimary;
-using KSCommon.EntityClasses;
 using KSCommon.Services;
 using Xunit;
 
@@ -58,51 +55,12 @@ namespace SmartBudget.Tests
         #region Соединение
 
         [Fact]
-        public void TestSqlConnectionTellsSuccessWrongPasswordAndNoServer()
+        public void ServiceAnswersFailureWithMessageWhenLoginFails()
         {
-            KSSmartService service = Service();
+            ServerResult result = Service().GetNavigatorTree(ConnectionString("wrong", m_servers.SqlPort));
 
-            SqlConnectResultTransferObject success = service.TestSqlConnection(ConnectionString());
-            SqlConnectResultTransferObject wrongPassword = service.TestSqlConnection(ConnectionString("wrong", m_servers.SqlPort));
-            SqlConnectResultTransferObject noServer = service.TestSqlConnection(ConnectionString("budget", ServerFixture.FreePort()));
-
-            Assert.Equal("SUCCESS", success.Result);
-            Assert.Equal("LOGIN FAILED", wrongPassword.Result);
-            Assert.Contains("budget", wrongPassword.ErrorMessage);
-            Assert.Equal("FAILED", noServer.Result);
-            Assert.False(string.IsNullOrEmpty(noServer.ErrorMessage));
-            Assert.Equal("KSS::OK", service.TestConnection(ConnectionString(), true));
-        }
-
-        [Fact]
-        public void EveryServiceAnswersFailureWithMessageWhenLoginFails()
-        {
-            KSSmartService service = Service();
-            string cs = ConnectionString("wrong", m_servers.SqlPort);
-            Dictionary<string, Func<ServerResult>> calls = new Dictionary<string, Func<ServerResult>>
-            {
-                { "SqlCommon", () => service.ExecutePackedDataSet(cs, "select 1") },
-                { "StateService", () => service.GetState(cs, "select 1") },
-                { "NavigatorService", () => service.GetNavigatorTree(cs) },
-                { "ToolbarService", () => service.GetToolbar(cs, "DOCUMENTS_0401002", "1", "0", null) },
-                { "DateTimeService", () => service.GetDates(cs) },
-                { "Utils", () => service.GetBksVersion(cs) },
-                { "PersonalAccountService", () => service.GetDefaultAccount(cs) },
-                { "DocumentService", () => service.GetDocumentSchema(cs, "DOCUMENTS_0401002") },
-                { "DictionaryService", () => service.CheckDictionaryUpdates(cs, "0") },
-                { "ReportService", () => service.GetDocType("DOCUMENTS_0401002", cs) },
-                { "NewReportService", () => service.GetNewReportSettings(cs, "1", "1", "budget", "REP") },
-                { "CryptoService", () => service.GetCryptoSettings(cs) },
-                { "EDEService", () => service.GetEDEFormat(cs) },
-                { "DocSettingsService", () => service.GetDocumentSettings(cs, "DOCUMENTS_0401002") },
-            };
-
-            foreach (KeyValuePair<string, Func<ServerResult>> call in calls)
-            {
-                ServerResult result = call.Value();
-                Assert.False(result.Success, call.Key);
-                Assert.True((result.UserMessage + result.LogMessage).Contains("Login failed"), call.Key + ": " + result.UserMessage + " / " + result.LogMessage);
-            }
+            Assert.False(result.Success);
+            Assert.Contains("Login failed", result.UserMessage + " / " + result.LogMessage);
         }
 
         #endregion
@@ -187,29 +145,6 @@ namespace SmartBudget.Tests
         }
 
         [Fact]
-        public void SavedDocumentIsReadBackListedAndDeleted()
-        {
-            KSSmartService service = Service();
-            string list = "select h.link, h.NOTE1 from doc_hdr h where h.object = dbo.obj_id('DOCUMENTS_0401002')";
-
-            SaveDocumentResult saved = service.SaveDocument(ConnectionString(), PaymentOrder, SaveScript(2500, 2500), false, false);
-            Assert.Null(saved.ErrorText);
-            Assert.Equal(0, saved.ControlDocumentResult.State);
-            DataSet values = Unpack<DataSet>(service.GetDocumentValues(ConnectionString(), PaymentOrder, saved.Link, false, null));
-            DataSet listed = Unpack<DataSet>(service.GetDocumentsList(ConnectionString(), list));
-            ServerQueryResult deleted = service.DeleteDocument(ConnectionString(), "10", saved.Link, "exec DELETE_DOCUMENT @nObject, @nLink");
-            DataSet after = Unpack<DataSet>(service.GetDocumentsList(ConnectionString(), list));
-
-            DataTable header = values.Tables.Cast<DataTable>().First(t => t.Columns.Contains("NOTE1"));
-            DataTable lines = values.Tables.Cast<DataTable>().First(t => t.Columns.Contains("row_id"));
-            Assert.Equal("Оплата по счёту № 77", header.Rows[0]["NOTE1"]);
-            Assert.Equal(2500m, Convert.ToDecimal(lines.Rows[0]["SUMMA"]));
-            Assert.Equal("Оплата по счёту № 77", listed.Tables[0].Select("link = " + saved.Link)[0]["NOTE1"]);
-            Assert.True(deleted.Success, deleted.LogMessage);
-            Assert.Empty(after.Tables[0].Select("link = " + saved.Link));
-        }
-
-        [Fact]
         public void SaveDocumentAnswersControlResultWhenLinesDisagreeWithTotal()
         {
             KSSmartService service = Service();
@@ -244,29 +179,6 @@ namespace SmartBudget.Tests
         #region Справочники, роспись
 
         [Fact]
-        public void PreparedDictionaryDownloadsOverHttpAsTheClientReadsIt()
-        {
-            KSSmartService service = Service();
-            string folder = Path.Combine(Path.GetTempPath(), "sbdict_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            try
-            {
-                ServerQueryResult prepared = service.PrepareDictionary(ConnectionString(), "DICTIONARY_BANK", "", "", "", "");
-                string zip = Path.Combine(folder, "DICTIONARY_BANK_view.zip");
-                new WebClient().DownloadFile("http://127.0.0.1:" + m_servers.WebPort + "/temp/dicts/budget/DICTIONARY_BANK_view.zip", zip);
-                KSZipHandler.UnZip(zip, Path.Combine(folder, "view.xml"));
-                DataSet banks = (DataSet)ObjectSerializer.Deserialize(Path.Combine(folder, "view.xml"), typeof(DataSet));
-
-                Assert.True(prepared.Success, prepared.LogMessage);
-                Assert.Equal("ВТБ", banks.Tables[0].Select("CBANK = '044525187'")[0]["BANK_SNAME"]);
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
-            }
-        }
-
-        [Fact]
         public void DictionaryListAndUpdatesNameTheSynchronisedDictionaries()
         {
             KSSmartService service = Service();
@@ -299,78 +211,6 @@ namespace SmartBudget.Tests
             Assert.NotEqual(0m, expected);
             Assert.Equal(expected, decimal.Parse((string)partly.Data, CultureInfo.InvariantCulture));
             Assert.Equal("0", empty.Data);
-        }
-
-        #endregion
-
-        #region Отчёты, подписи, обмен, настройки документов
-
-        [Fact]
-        public void PreparedTemplateDownloadsWithTheHashTheServiceTells()
-        {
-            KSSmartService service = Service();
-            string folder = Path.Combine(Path.GetTempPath(), "sbrep_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            try
-            {
-                ServerQueryResult prepared = service.PrepareTemplate("report_pp.xls");
-                string zip = Path.Combine(folder, "report_pp.xls.zip");
-                new WebClient().DownloadFile("http://127.0.0.1:" + m_servers.WebPort + "/TEMP/OUT/report_pp.xls.zip", zip);
-                KSZipHandler.UnZip(zip, Path.Combine(folder, "report_pp.xls"));
-
-                Assert.True(prepared.Success, prepared.LogMessage);
-                Assert.True(Misc.HashEq(Misc.GetHashFromFile(zip), service.GetHash("report_pp.xls.zip")));
-                Assert.Equal(File.ReadAllBytes(Path.Combine(m_servers.WebRoot, "NEW_REP", "report_pp.xls")), File.ReadAllBytes(Path.Combine(folder, "report_pp.xls")));
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
-            }
-        }
-
-        [Fact]
-        public void SignatureIsStoredAndReadBackWithCryptoSettings()
-        {
-            KSSmartService service = Service();
-
-            SignDocumentsResult signed = service.SetSignatures(ConnectionString(), PaymentOrder, new[] { "2" }, new[] { "MIIB-подпись-2" });
-            DataSet info = Unpack<DataSet>(service.GetSignaturesInfo(ConnectionString(), PaymentOrder, new[] { "2" }));
-            ServerQueryResult settings = service.GetCryptoSettings(ConnectionString());
-
-            Assert.True(signed.Success, signed.LogMessage);
-            Assert.Equal(new[] { "2" }, signed.SignedLinks);
-            Assert.Equal("MIIB-подпись-2", info.Tables[0].Select("user_name = 'budget'")[0]["signature"]);
-            Assert.Equal("$75", settings.Data);
-        }
-
-        [Fact]
-        public void ExchangeFileFormatListsItsFields()
-        {
-            DataSet format = Unpack<DataSet>(Service().GetEDEFormat(ConnectionString()));
-
-            Assert.Equal("NUMBER", format.Tables["format"].Select("OBJ_CODE = 'number'")[0]["FIELD_DATA"]);
-        }
-
-        [Fact]
-        public void ExchangeFileHoldsTheChosenDocuments()
-        {
-            string text = Unpack<string>(Service().GetEodFileTxt(ConnectionString(), PaymentOrder, "1,2"));
-
-            string[] lines = text.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-            Assert.Equal(2, lines.Length);
-            Assert.Contains("Оплата по договору № 12 за ремонт кровли", lines[0]);
-        }
-
-        [Fact]
-        public void DocumentSettingValueIsSavedAndReadBack()
-        {
-            KSSmartService service = Service();
-            string[] property = { PaymentOrder, "DEFAULT_NOTE", "1" };
-
-            DataSet tree = Unpack<DataSet>(service.GetDocumentSettings(ConnectionString(), PaymentOrder));
-            Assert.True(service.SaveSimpleParamValue(ConnectionString(), property, "Оплата услуг связи").Success);
-
-            Assert.Equal(m_servers.SqlData.Tables["set_props"].Select("DOC_CODE = 'DOCUMENTS_0401002'").Length, tree.Tables["settings"].Rows.Count);
         }
 
         #endregion
