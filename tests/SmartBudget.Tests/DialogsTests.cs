@@ -86,7 +86,13 @@ namespace SmartBudget.Tests
             Assert.Equal(new[] { "Отправлен", before }, Select("select STATE from doc_hdr where link in (1, 3) order by link").Rows.Cast<DataRow>().Select(r => r[0].ToString()));
 
             CheckRows(list, 3);
-            UiSteps.Run(() => ClickTool(list, "Причины отказа"), UiSteps.Close<FormPrint>());
+            string reasons = null;
+            UiSteps.Run(() => ClickTool(list, "Причины отказа"), UiSteps.On<FormPrint>(f =>
+            {
+                reasons = (string)typeof(FormPrint).GetField("m_htmlCode", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+                f.Close();
+            }));
+            Assert.Contains("<tr><td>3</td><td>05.12.2026</td><td>" + before + "</td><td>Неверно указан КБК получателя</td></tr>", reasons);
         }
 
         [Fact]
