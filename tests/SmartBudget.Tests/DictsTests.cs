@@ -1,10 +1,12 @@
 using System;
 using System.ComponentModel;
 using System.Data;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Infragistics.Win.UltraWinGrid;
 using Infragistics.Win.UltraWinToolTip;
+using KSCommon.Services;
 using VALSANO.Web.SmartBudget.Classes;
 using VALSANO.Web.SmartBudget.Forms;
 using VALSANO.Web.SmartBudget.KSCommon;
@@ -15,8 +17,9 @@ namespace SmartBudget.Tests
     /// <summary>
     /// Справочники, макросы и автовычисления: поле документа заполняется из справочника,
     /// загруженного с серверов (запись выбрана в окне или единственная подходящая), и макросом
-    /// вызова справочника по кнопке поля; локальные записи справочника банков сохраняются и
-    /// читаются снова; сумма платежного поручения считается по строкам бюджетной классификации.
+    /// вызова справочника по кнопке поля; локальные записи справочника банков переживают
+    /// обновление с сервера, сохраняются и читаются снова; сумма платежного поручения считается
+    /// по строкам бюджетной классификации.
     /// </summary>
     [Collection("Servers")]
     public class DictsTests : IDisposable
@@ -133,10 +136,12 @@ namespace SmartBudget.Tests
         }
 
         [Fact]
-        public void BankAddedInPickerIsSavedLocallyAndReadBack()
+        public void BankAddedInPickerOutlivesRefreshFromServerAndIsReadBack()
         {
+            KSSmartService service = new KSSmartService { Url = SmartClientSettings.AppServer };
             Dictionary dictionary = new Dictionary("DICTIONARY_BANK");
             Assert.True(dictionary.GetDictionary());
+            string[] shown = null;
             WhenShown<FormDictionaryContent>(form =>
             {
                 WhenShown<FormAddBank>(bank =>
@@ -146,13 +151,32 @@ namespace SmartBudget.Tests
                     ((Button)Field(bank, "ubOK")).PerformClick();
                 });
                 typeof(FormDictionaryContent).GetMethod("AddRecord", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
+
+                // в том же окне - "Обновить с сервера", где появился новый банк
+                service.ExecuteNonQuery(SmartClientSettings.ConnectionString, "insert into s_bank (LINK, CBANK, BANK_NAME, stamp) values (990, '049888888', N'Новый банк', 990)");
+                bool updated = false;
+                dictionary.Updated += (sender, result) => updated = true;
+                typeof(FormDictionaryContent).GetMethod("UpdateFromServer", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
+                for (DateTime deadline = DateTime.Now.AddSeconds(60); !updated && DateTime.Now < deadline; System.Threading.Thread.Sleep(20))
+                    Application.DoEvents();
+                UltraGrid grid = (UltraGrid)Field(form, "ultraGrid");
+                shown = new[] { "049888888", "049999999" }.Where(bic => FindRow(grid, "CBANK", bic) != null).ToArray();
                 Press(form, Keys.Return);
             });
-            Assert.True(dictionary.Show());
+            try
+            {
+                Assert.True(dictionary.Show());
+            }
+            finally
+            {
+                service.ExecuteNonQuery(SmartClientSettings.ConnectionString, "delete from s_bank where LINK = 990");
+            }
+            Assert.Equal(new[] { "049888888", "049999999" }, shown);
 
             Dictionary again = new Dictionary("DICTIONARY_BANK");
             Assert.True(again.GetDictionary());
             Assert.Equal(LoadedFrom.Cache, again.RecievedFrom);
+            Assert.Single(again.DictionaryViewData.Tables[0].Select("CBANK = '049888888'"));
             DataRow[] local = again.DictionaryViewData.Tables[0].Select("CBANK = '049999999'");
             Assert.Single(local);
             Assert.Equal("Местный банк", local[0]["BANK_NAME"]);

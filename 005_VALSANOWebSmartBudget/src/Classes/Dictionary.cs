@@ -1482,6 +1482,9 @@ namespace VALSANO.Web.SmartBudget.Classes
         /// </summary>
         public void UpdateFromServerAsync()
         {
+            // Local records are saved before the server's data replaces them; the rebuilt data
+            // loads them back from the local dictionary.
+            if (LocalDictionarySupported) SaveLocalDictionary();
             // An update always goes to the server, bypassing the cache. The flag is cleared again
             // in the completion handler.
             m_managerParams.isDownloadForced = true;
