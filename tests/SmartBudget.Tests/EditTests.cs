@@ -99,10 +99,14 @@ namespace SmartBudget.Tests
             Press(edit, (char)4);
             Assert.Same(edit.Document.Data.Values, ((DataGrid)Application.OpenForms.OfType<FormDebug>().Single().Controls[0]).DataSource);
 
+            // сумма документа следует за строками: добавленная строка 3000 и её удаление
             Click(edit, "btAddLine");
             Assert.Equal(2, lines.Rows.Count);
+            ((WGrid)edit.Document.Controls["grid_bk"]).ThisGrid.Rows[1].Cells["SUMMA"].Value = 3000m;
+            Assert.Equal(18000, double.Parse(edit.Document.Controls["doc_summa"].Text));
             Click(edit, "btDelLine");
             Assert.Equal(1, lines.Rows.Count);
+            Assert.Equal(15000, double.Parse(edit.Document.Controls["doc_summa"].Text));
 
             // Строка по своей форме (alias): новая форма строки пишет в грид, повторно открывается та же строка
             FormEdit line = OpenEdit(() => Click(edit, "btAddAlias"));

@@ -1071,6 +1071,8 @@ DictionaryColumnsList: [{12}]";
                     // one.
                     m_grid.ActiveRow = m_grid.Rows[m_grid.Rows.Count - 1];
                 }
+                // The columns report the change, so calculations over them (the document's sum) follow.
+                foreach (ControlTemplate column in m_columns.Values) column.OnChanged(column, null);
             }
             catch (Exception ex)
             {
