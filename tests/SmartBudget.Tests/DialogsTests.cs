@@ -159,7 +159,9 @@ namespace SmartBudget.Tests
                 UiSteps.On<FormDictionaryContent>(f =>
                 {
                     UltraGrid grid = UiSteps.Find<UltraGrid>(f, g => true);
-                    grid.ActiveRow = grid.Rows.Single(r => (string)r.Cells["OPER"].Value == "103");
+                    // справочник - дерево: операция 103 подчинена 101
+                    UltraGridRow parent = grid.Rows.Single(r => (string)r.Cells["OPER"].Value == "101");
+                    grid.ActiveRow = parent.ChildBands[0].Rows.Single(r => (string)r.Cells["OPER"].Value == "103");
                     typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, new object[] { new KeyEventArgs(Keys.Return) });
                 }));
             Assert.Equal("103", line["OPER"]);

@@ -3,12 +3,14 @@ using System.ComponentModel;
 using System.Data;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Infragistics.Win.UltraWinGrid;
 using Infragistics.Win.UltraWinToolTip;
 using KSCommon.Services;
 using VALSANO.Web.SmartBudget.Classes;
 using VALSANO.Web.SmartBudget.Forms;
+using VALSANO.Web.SmartBudget.KSBase;
 using VALSANO.Web.SmartBudget.KSCommon;
 using Xunit;
 
@@ -74,6 +76,23 @@ namespace SmartBudget.Tests
             foreach (UltraGridRow row in grid.Rows)
                 if (Convert.ToString(row.Cells[column].Value) == value) return row;
             return null;
+        }
+
+        /// <summary>
+        /// Операции, подчиненные строке дерева
+        /// </summary>
+        private static string[] Children(UltraGridRow row)
+        {
+            return row.ChildBands[0].Rows.Select(child => Convert.ToString(child.Cells["OPER"].Value)).ToArray();
+        }
+
+        private static void PumpUntil(Func<bool> done)
+        {
+            for (DateTime deadline = DateTime.Now.AddSeconds(60); !done(); Thread.Sleep(20))
+            {
+                Assert.True(DateTime.Now < deadline, "Истекло время ожидания");
+                Application.DoEvents();
+            }
         }
 
         /// <summary>
@@ -157,8 +176,7 @@ namespace SmartBudget.Tests
                 bool updated = false;
                 dictionary.Updated += (sender, result) => updated = true;
                 typeof(FormDictionaryContent).GetMethod("UpdateFromServer", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
-                for (DateTime deadline = DateTime.Now.AddSeconds(60); !updated && DateTime.Now < deadline; System.Threading.Thread.Sleep(20))
-                    Application.DoEvents();
+                PumpUntil(() => updated);
                 UltraGrid grid = (UltraGrid)Field(form, "ultraGrid");
                 shown = new[] { "049888888", "049999999" }.Where(bic => FindRow(grid, "CBANK", bic) != null).ToArray();
                 Press(form, Keys.Return);
@@ -183,6 +201,60 @@ namespace SmartBudget.Tests
             Assert.Equal(DataRowState.Added, local[0].RowState);
         }
     
+        [Fact]
+        public void ChildOperationIsCreatedUnderItsParentAndSentWithTheParentLink()
+        {
+            KSSmartService service = new KSSmartService { Url = SmartClientSettings.AppServer };
+            try
+            {
+                using (FormDocumentList list = new FormDocumentList("DICTIONARY_OPER_PROV", "116"))
+                {
+                    list.Show();
+                    PumpUntil(() => list.DocList != null && list.DocList.Grid.DataSource != null && ToolStrips.FindTool(list, "btNewChild") != null);
+                    UltraGridRow parent = FindRow(list.DocList.Grid, "OPER", "101");
+                    Assert.Equal(new[] { "102", "103" }, Children(parent));
+
+                    // "Создать подчинённую" на 101: операция 104, сохраненная и закрытая, - под 101
+                    list.DocList.Grid.ActiveRow = parent;
+                    ToolStrips.FindTool(list, "btNewChild").PerformClick();
+                    FormEdit edit = null;
+                    PumpUntil(() => (edit = Application.OpenForms.OfType<FormEdit>().FirstOrDefault()) != null && ToolStrips.FindTool(edit, "btSaveClose") != null);
+                    edit.Document.Controls["oper"].ThisControl.Text = "104";
+                    edit.Document.Controls["oper_sname"].ThisControl.Text = "Возврат подотчёта";
+                    ToolStrips.FindTool(edit, "btSaveClose").PerformClick();
+                    Assert.Equal(new[] { "102", "103", "104" }, Children(parent));
+
+                    // "Передать на сервер"
+                    list.DocList.Grid.ActiveRow = parent.ChildBands[0].Rows.Single(row => Convert.ToString(row.Cells["OPER"].Value) == "104");
+                    WhenShown<FormTransferDocumets>(transfer =>
+                    {
+                        ((Button)Field(transfer, "btnTransfer")).PerformClick();
+                        transfer.Close();
+                    });
+                    ToolStrips.FindTool(list, "btTransfer").PerformClick();
+                }
+                DataSet sent = Utils.UnPackData<DataSet>((byte[])service.ExecutePackedDataSet(SmartClientSettings.ConnectionString,
+                    "select p.OPER from s_oper c join s_oper p on p.LINK = c.LINK_SELF where c.OPER = '104'").Data);
+                Assert.Equal("101", Assert.Single(sent.Tables[0].Rows.Cast<DataRow>())["OPER"]);
+
+                // в окне справочника - дерево: 104 под 101
+                Dictionary operations = new Dictionary("DICTIONARY_OPER_PROV");
+                Assert.True(operations.GetDictionary());
+                string[] shown = null;
+                WhenShown<FormDictionaryContent>(picker =>
+                {
+                    shown = Children(FindRow((UltraGrid)Field(picker, "ultraGrid"), "OPER", "101"));
+                    picker.Close();
+                });
+                operations.Show();
+                Assert.Equal(new[] { "102", "103", "104" }, shown);
+            }
+            finally
+            {
+                service.ExecuteNonQuery(SmartClientSettings.ConnectionString, "delete from s_oper where OPER = '104'");
+            }
+        }
+
         [Fact]
         public void PaymentOrderSumFollowsItsBudgetLines()
         {

@@ -178,8 +178,11 @@ namespace VALSANO.Web.SmartBudget.Classes
             AddLocalDocuments(list);
             list.AcceptChanges();
 
-            DataSet dataSet = new DataSet();
-            dataSet.Tables.Add(list);
+            // записи дерева - по уровням (Level0, Level1, ...), подчиненные под своими родителями
+            DataSet dataSet = HierarchicalDictionary.IsTreeView(m_schema)
+                ? HierarchicalDictionary.PrepareHierarchicalDataset(list) : new DataSet();
+            if (dataSet.Tables.Count == 0)
+                dataSet.Tables.Add(list);
             m_grid.DataSource = dataSet;
 
             GridUtilities.SetColumnSettings(this, m_grid);

@@ -97,8 +97,11 @@ namespace VALSANO.Web.SmartBudget.Classes
         /// <returns></returns>
         public static bool IsTreeView(IDocumentSchema documentSchema)
         {
-            // Always false, whatever schema is passed.
-            return false;
+            // A dictionary is a tree when its records (the header table) carry LINK_SELF, the link
+            // to the parent record on which PrepareHierarchicalDataset joins the levels.
+            DataSet values = documentSchema.ValuesSchema;
+            return documentSchema.ObjectClass == "DICTIONARY" && values != null && values.Tables.Count > 1 &&
+                   values.Tables[1].Columns.Contains("LINK_SELF");
         }
 
         /// <summary>

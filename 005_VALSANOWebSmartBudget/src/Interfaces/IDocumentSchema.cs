@@ -13,6 +13,7 @@ namespace VALSANO.Web.SmartBudget.Interfaces {
         TableSchemaCollection TableSchemas { get; }
         SettingsCollection SettingsCollection { get; }
         string CloseCode { get; }
+        string ObjectClass { get; }
         DataTable EditFields { get; }
         DataSet ValuesSchema { get; }
         short ObjectAccess { get; }
