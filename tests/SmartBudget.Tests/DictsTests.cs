@@ -172,7 +172,7 @@ namespace SmartBudget.Tests
                 typeof(FormDictionaryContent).GetMethod("AddRecord", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
 
                 // в том же окне - "Обновить с сервера", где появился новый банк
-                service.ExecuteNonQuery(SmartClientSettings.ConnectionString, "insert into s_bank (LINK, CBANK, BANK_NAME, stamp) values (990, '049888888', N'Новый банк', 990)");
+                service.ExecutePackedDataSet(SmartClientSettings.ConnectionString, "insert into s_bank (LINK, CBANK, BANK_NAME, stamp) values (990, '049888888', N'Новый банк', 990)");
                 bool updated = false;
                 dictionary.Updated += (sender, result) => updated = true;
                 typeof(FormDictionaryContent).GetMethod("UpdateFromServer", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
@@ -187,7 +187,7 @@ namespace SmartBudget.Tests
             }
             finally
             {
-                service.ExecuteNonQuery(SmartClientSettings.ConnectionString, "delete from s_bank where LINK = 990");
+                service.ExecutePackedDataSet(SmartClientSettings.ConnectionString, "delete from s_bank where LINK = 990");
             }
             Assert.Equal(new[] { "049888888", "049999999" }, shown);
 
@@ -251,7 +251,7 @@ namespace SmartBudget.Tests
             }
             finally
             {
-                service.ExecuteNonQuery(SmartClientSettings.ConnectionString, "delete from s_oper where OPER = '104'");
+                service.ExecutePackedDataSet(SmartClientSettings.ConnectionString, "delete from s_oper where OPER = '104'");
             }
         }
 
