@@ -30,11 +30,13 @@ namespace SmartBudget.Tests
     public class DialogsTests : IDisposable
     {
         private const string PaymentOrders = "DOCUMENTS_0401002";
+        private readonly ServerFixture m_servers;
         private readonly ClientSettingsScope m_settings;
         private readonly bool m_lan = SmartClientSettings.Lan;
 
         public DialogsTests(ServerFixture servers)
         {
+            m_servers = servers;
             m_settings = new ClientSettingsScope(servers);
             SmartClientSettings.Password = "budget";
             ObjectManager.IsOnline = true;
@@ -265,6 +267,16 @@ namespace SmartBudget.Tests
                 }));
                 UltraGridRow row = ListGrid(list).Rows.Single();
                 Assert.Equal(file + " Счёт поставщика", row.Cells["filename"].Value + " " + row.Cells["note"].Value);
+
+                // отмеченный файл передается в uploads/ службы
+                GridUtilities.SetAllChecks(ListGrid(list), true);
+                UiSteps.Run(() => ClickTool(list, "Передать на сервер"), UiSteps.On<FormTransferDocumets>(f =>
+                {
+                    Click(f, "Передать на сервер");
+                    f.Close();
+                }));
+                string uploaded = Directory.GetFiles(Path.Combine(m_servers.WebRoot, "uploads"), "*_" + Path.GetFileName(file)).Single();
+                Assert.Equal("счёт", File.ReadAllText(uploaded));
             }
             finally
             {
