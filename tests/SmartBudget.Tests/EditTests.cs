@@ -92,6 +92,11 @@ namespace SmartBudget.Tests
 
             Assert.Equal("1", edit.Document.Link);
             Assert.Equal("Оплата по договору № 12 за ремонт кровли", edit.Document.Controls["note1"].ThisControl.Text);
+            // подпись поля - слева от него
+            ControlTemplate note = (ControlTemplate)edit.Document.Controls["note1"];
+            Assert.Equal("Назначение платежа", note.ControlLabel.Text);
+            Assert.Same(note.ThisControl.Parent, note.ControlLabel.Parent);
+            Assert.True(note.ControlLabel.Right <= note.ThisControl.Left);
             DataTable lines = edit.Document.Data.Values.Tables["bk"];
             Assert.Equal(1, lines.Rows.Count);
 
