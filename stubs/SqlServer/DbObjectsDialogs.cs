@@ -1,4 +1,4 @@
-// Stand-in for Microsoft SQL Server: the product's basis documents and correspondent attributes (dialogs of the document form).
+// Stand-in for Microsoft SQL Server: the product's basis documents (a dialog of the document form).
 namespace SqlServerStandIn
 {
     public static partial class DbObjects
@@ -10,10 +10,6 @@ namespace SqlServerStandIn
                 "select o.CODE as OBJ_CODE, o.NAME, h.link, h.number, h.DATE, h.SUMMA from doc_basis b " +
                 "join doc_hdr h on h.link = b.basis_link join objects o on o.LINK = h.object " +
                 "where b.link = @l and (@s = -1 or h.object = @s) order by h.DATE, h.link", "@l", a.Int("@nLink", 0), "@s", a.Int("@nSchema", 1) ?? -1));
-
-            // GET_CORR_ADD_ATTR @nCorrLink: реквизиты корреспондента @nCorrLink для заголовка документа
-            Procedures["get_corr_add_attr"] = (e, a) => e.Output.Add(e.Query(
-                "select CORR_NAME, CINN from s_corr where LINK = @l", "@l", a.Int("@nCorrLink", 0)));
         }
     }
 }

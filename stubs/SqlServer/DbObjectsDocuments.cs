@@ -30,6 +30,7 @@ namespace SqlServerStandIn
                 e.Output.Add(e.Query("select path" + filter, "@d", a.Int("@nDocLink", 0)));
                 e.Execute("delete" + filter, "@d", a.Int("@nDocLink", 0));
             };
+            // GET_CORR_ADD_ATTR @nCorrLink: реквизиты корреспондента @nCorrLink для заголовка документа (ИНН, КПП, счёт, банк)
             Procedures["get_corr_add_attr"] = (e, a) => e.Output.Add(e.Query(
                 "select top 1 c.CORR_NAME, c.CINN, c.CKPP, a.CACCOUNT as CORR_ACCOUNT, b.CBANK from s_corr c left join s_corr_account a on a.CORR = c.LINK " +
                 "left join s_bank b on b.LINK = a.BANK where c.LINK = @l", "@l", a.Int("@nCorrLink", 0)));

@@ -236,9 +236,10 @@ namespace SmartBudget.Tests
         {
             FormEdit edit = OpenDocument("1");
             DataRow header = edit.Document.Data.Values.Tables["hdr"].Rows[0];
-            header["CINN"] = DBNull.Value;
+            foreach (string column in new[] { "CINN", "CKPP", "CORR_ACCOUNT" })
+                header[column] = DBNull.Value;
             UiSteps.Run(() => ClickTool(edit, "Реквизиты получателя"));
-            Assert.Equal("7701000001", header["CINN"]);
+            Assert.Equal("7701000001 770101001 40702810900000000001", string.Join(" ", header["CINN"], header["CKPP"], header["CORR_ACCOUNT"]));
         }
 
         [Fact]
