@@ -243,6 +243,32 @@ namespace SmartBudget.Tests
         }
 
         [Fact]
+        public void BudgetAccountChosenInItsDialogIsWrittenToTheDocument()
+        {
+            FormEdit edit = OpenDocument("1");
+            UiSteps.Run(() => ClickTool(edit, "Счёт бюджета"), UiSteps.On<FormBudgetMode>(f =>
+            {
+                // документ формы строится в фоне: поля появляются на форме, когда он нарисован
+                for (Stopwatch watch = Stopwatch.StartNew(); UiSteps.Find<Control>(f, c => c.Name == "column_doc_budg_ccorr") == null; Thread.Sleep(20))
+                {
+                    Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "Форма счета бюджета не построена");
+                    Application.DoEvents();
+                }
+                Document budget = (Document)typeof(FormBudgetMode).GetField("m_formDocument", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f);
+                // счет и корреспондент выбираются по введенному тексту, как при уходе из поля
+                foreach (string[] typed in new[] { new[] { "column_doc_budg_account", "401" }, new[] { "column_doc_budg_ccorr", "ИФНС" } })
+                {
+                    ControlTemplate control = (ControlTemplate)budget.Controls[typed[0]];
+                    control.Text = typed[1];
+                    Assert.True(control.Validate(true));
+                }
+                ClickTool(f, "Сохранить");
+            }));
+            DataRow header = edit.Document.Data.Values.Tables["hdr"].Rows[0];
+            Assert.Equal("40101 4", string.Join(" ", header["baccount"], header["bcorr"]));
+        }
+
+        [Fact]
         public void PrimaryDocumentFilesAreAttachedToTheList()
         {
             string file = Path.Combine(Path.GetTempPath(), "primary_" + Guid.NewGuid().ToString("N") + ".txt");

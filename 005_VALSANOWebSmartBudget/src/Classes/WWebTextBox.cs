@@ -218,8 +218,8 @@ namespace VALSANO.Web.SmartBudget.Classes {
 
         /// <summary>
         /// Entries are "n.field" (n 0 for this table, otherwise the n-th data relation counting
-        /// from 1), "field_h" for a hidden value, or a plain control name; e.g. "2.code" targets
-        /// the second relation's child table.
+        /// from 1), "table.field", "field_h" for a hidden value, or a plain control name; e.g.
+        /// "2.code" targets the second relation's child table.
         /// </summary>
         private void ResetControls() {
             if( Misc.IsStringEmpty( DictionaryColumnList ) ) {
@@ -233,10 +233,13 @@ namespace VALSANO.Web.SmartBudget.Classes {
 
                 if( f.Contains( "." ) ) {
                     string[] ds = f.Split( '.' );
-                    int dn = int.Parse( ds[0] );
+                    int dn;
 
                     string tableName;
-                    if( dn > 0 ) {
+                    if( !int.TryParse( ds[0], out dn ) ) {
+                        tableName = ds[0];
+                    }
+                    else if( dn > 0 ) {
                         tableName = this.DocumentControls.Document.Data.Relations[dn - 1].ChildTable;
                     }
                     else {
