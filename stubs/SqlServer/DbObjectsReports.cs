@@ -49,7 +49,7 @@ namespace SqlServerStandIn
             };
             Procedures["get_report_data"] = GetReportData;
             Procedures["get_reestr_data"] = (e, a) => e.Output.Add(e.Query(
-                "select h.number, h.DATE as date, a.NAME as payer, h.CACCOUNT as payer_account, h.CORR_NAME as recipient, " +
+                "select h.link, o.CODE as obj_code, h.number, h.DATE as date, a.NAME as payer, h.CACCOUNT as payer_account, h.CORR_NAME as recipient, " +
                 "h.CORR_ACCOUNT as recipient_account, h.SUMMA as summa, h.NOTE1 as purpose from doc_hdr h " +
                 "join objects o on o.LINK = h.object left join s_pers_account a on a.ACCOUNT = h.ACCOUNT " +
                 "where o.CODE in ('DOCUMENTS_0401002', 'DOCUMENTS_T0401002') and h.link in " + InList(a.Links("@cLinks", 0)) +

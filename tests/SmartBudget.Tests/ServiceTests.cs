@@ -329,6 +329,16 @@ namespace SmartBudget.Tests
         }
 
         [Fact]
+        public void RegisterOfPaymentOrdersOpensEachDocumentFromItsNumber()
+        {
+            string html = Unpack<string>(Service().CreateReestrReport(ConnectionString(), new[] { "1", "3" }));
+
+            // FormPrint открывает документ строки по атрибутам VFPScriptParams (линк) и VFPScriptObjCode (код схемы)
+            Assert.Contains("<span VFPScriptParams=\"1\" VFPScriptObjCode=\"DOCUMENTS_0401002\">1</span>", html);
+            Assert.Contains("<span VFPScriptParams=\"3\" VFPScriptObjCode=\"DOCUMENTS_0401002\">3</span>", html);
+        }
+
+        [Fact]
         public void SignatureIsStoredAndReadBackWithCryptoSettings()
         {
             KSSmartService service = Service();

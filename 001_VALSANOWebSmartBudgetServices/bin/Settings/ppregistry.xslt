@@ -13,6 +13,7 @@
           table { border-collapse: collapse; font-family: Arial; font-size: 10pt; }
           th, td { border: 1px solid black; padding: 2px 4px; }
           td.sum { text-align: right; }
+          span { color: blue; text-decoration: underline; cursor: pointer; }
         </style>
       </head>
       <body>
@@ -25,7 +26,8 @@
           <xsl:for-each select="REESTR/DOC">
             <tr>
               <td><xsl:value-of select="position()"/></td>
-              <td><xsl:value-of select="number"/></td>
+              <!-- номер открывает документ: FormPrint читает атрибуты VFPScriptParams (линк) и VFPScriptObjCode (код схемы) -->
+              <td><span VFPScriptParams="{link}" VFPScriptObjCode="{obj_code}"><xsl:value-of select="number"/></span></td>
               <td><xsl:value-of select="concat(substring(date, 9, 2), '.', substring(date, 6, 2), '.', substring(date, 1, 4))"/></td>
               <td><xsl:value-of select="payer"/></td>
               <td><xsl:value-of select="payer_account"/></td>
