@@ -30,11 +30,13 @@ namespace SmartBudget.Tests
     public class DialogsTests : IDisposable
     {
         private const string PaymentOrders = "DOCUMENTS_0401002";
+        private readonly ServerFixture m_servers;
         private readonly ClientSettingsScope m_settings;
         private readonly bool m_lan = SmartClientSettings.Lan;
 
         public DialogsTests(ServerFixture servers)
         {
+            m_servers = servers;
             m_settings = new ClientSettingsScope(servers);
             SmartClientSettings.Password = "budget";
             ObjectManager.IsOnline = true;
@@ -246,9 +248,36 @@ namespace SmartBudget.Tests
         {
             FormEdit edit = OpenDocument("1");
             DataRow header = edit.Document.Data.Values.Tables["hdr"].Rows[0];
-            header["CINN"] = DBNull.Value;
+            foreach (string column in new[] { "CINN", "CKPP", "CORR_ACCOUNT" })
+                header[column] = DBNull.Value;
             UiSteps.Run(() => ClickTool(edit, "Реквизиты получателя"));
-            Assert.Equal("7701000001", header["CINN"]);
+            Assert.Equal("7701000001 770101001 40702810900000000001", string.Join(" ", header["CINN"], header["CKPP"], header["CORR_ACCOUNT"]));
+        }
+
+        [Fact]
+        public void BudgetAccountChosenInItsDialogIsWrittenToTheDocument()
+        {
+            FormEdit edit = OpenDocument("1");
+            UiSteps.Run(() => ClickTool(edit, "Счёт бюджета"), UiSteps.On<FormBudgetMode>(f =>
+            {
+                // документ формы строится в фоне: поля появляются на форме, когда он нарисован
+                for (Stopwatch watch = Stopwatch.StartNew(); UiSteps.Find<Control>(f, c => c.Name == "column_doc_budg_ccorr") == null; Thread.Sleep(20))
+                {
+                    Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "Форма счета бюджета не построена");
+                    Application.DoEvents();
+                }
+                Document budget = (Document)typeof(FormBudgetMode).GetField("m_formDocument", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f);
+                // счет и корреспондент выбираются по введенному тексту, как при уходе из поля
+                foreach (string[] typed in new[] { new[] { "column_doc_budg_account", "401" }, new[] { "column_doc_budg_ccorr", "ИФНС" } })
+                {
+                    ControlTemplate control = (ControlTemplate)budget.Controls[typed[0]];
+                    control.Text = typed[1];
+                    Assert.True(control.Validate(true));
+                }
+                ClickTool(f, "Сохранить");
+            }));
+            DataRow header = edit.Document.Data.Values.Tables["hdr"].Rows[0];
+            Assert.Equal("40101 4", string.Join(" ", header["baccount"], header["bcorr"]));
         }
 
         [Fact]
@@ -277,6 +306,16 @@ namespace SmartBudget.Tests
                 }));
                 UltraGridRow row = ListGrid(list).Rows.Single();
                 Assert.Equal(file + " Счёт поставщика", row.Cells["filename"].Value + " " + row.Cells["note"].Value);
+
+                // отмеченный файл передается в uploads/ службы
+                GridUtilities.SetAllChecks(ListGrid(list), true);
+                UiSteps.Run(() => ClickTool(list, "Передать на сервер"), UiSteps.On<FormTransferDocumets>(f =>
+                {
+                    Click(f, "Передать на сервер");
+                    f.Close();
+                }));
+                string uploaded = Directory.GetFiles(Path.Combine(m_servers.WebRoot, "uploads"), "*_" + Path.GetFileName(file)).Single();
+                Assert.Equal("счёт", File.ReadAllText(uploaded));
             }
             finally
             {
