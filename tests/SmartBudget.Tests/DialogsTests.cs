@@ -255,29 +255,46 @@ namespace SmartBudget.Tests
         }
 
         [Fact]
-        public void BudgetAccountChosenInItsDialogIsWrittenToTheDocument()
+        public void BudgetAccountChosenInItsDialogIsWrittenToTheDocumentAndShownAgain()
         {
             FormEdit edit = OpenDocument("1");
-            UiSteps.Run(() => ClickTool(edit, "Счёт бюджета"), UiSteps.On<FormBudgetMode>(f =>
+            string shown = null;
+            foreach (bool again in new[] { false, true })
             {
-                // документ формы строится в фоне: поля появляются на форме, когда он нарисован
-                for (Stopwatch watch = Stopwatch.StartNew(); UiSteps.Find<Control>(f, c => c.Name == "column_doc_budg_ccorr") == null; Thread.Sleep(20))
+                UiSteps.Run(() => ClickTool(edit, "Счёт бюджета"), UiSteps.On<FormBudgetMode>(f =>
                 {
-                    Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "Форма счета бюджета не построена");
-                    Application.DoEvents();
-                }
-                Document budget = (Document)typeof(FormBudgetMode).GetField("m_formDocument", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f);
-                // счет и корреспондент выбираются по введенному тексту, как при уходе из поля
-                foreach (string[] typed in new[] { new[] { "column_doc_budg_account", "401" }, new[] { "column_doc_budg_ccorr", "ИФНС" } })
-                {
-                    ControlTemplate control = (ControlTemplate)budget.Controls[typed[0]];
-                    control.Text = typed[1];
-                    Assert.True(control.Validate(true));
-                }
-                ClickTool(f, "Сохранить");
-            }));
+                    // документ формы строится в фоне: поля появляются на форме, когда он нарисован
+                    for (Stopwatch watch = Stopwatch.StartNew(); UiSteps.Find<Control>(f, c => c.Name == "column_doc_budg_ccorr") == null; Thread.Sleep(20))
+                    {
+                        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "Форма счета бюджета не построена");
+                        Application.DoEvents();
+                    }
+                    Document budget = (Document)typeof(FormBudgetMode).GetField("m_formDocument", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f);
+                    if (again)
+                    {
+                        // открытая снова форма находит сохраненный счет в справочнике, загружая его в своем окне
+                        // ожидания: счет ждет другой поток, не задерживая окна
+                        ThreadPool.QueueUserWorkItem(state =>
+                        {
+                            for (Stopwatch watch = Stopwatch.StartNew(); shown == null || shown == "" && watch.Elapsed < TimeSpan.FromSeconds(60); Thread.Sleep(50))
+                                shown = (string)f.Invoke((Func<string>)(() => budget.Controls["column_doc_budg_account"].Text));
+                            f.BeginInvoke((Action)(() => ClickTool(f, "Выход")));
+                        });
+                        return;
+                    }
+                    // счет и корреспондент выбираются по введенному тексту, как при уходе из поля
+                    foreach (string[] typed in new[] { new[] { "column_doc_budg_account", "407028101" }, new[] { "column_doc_budg_ccorr", "ИФНС" } })
+                    {
+                        ControlTemplate control = (ControlTemplate)budget.Controls[typed[0]];
+                        control.Text = typed[1];
+                        Assert.True(control.Validate(true));
+                    }
+                    ClickTool(f, "Сохранить");
+                }));
+            }
             DataRow header = edit.Document.Data.Values.Tables["hdr"].Rows[0];
-            Assert.Equal("40101 4", string.Join(" ", header["baccount"], header["bcorr"]));
+            Assert.Equal("2 4", string.Join(" ", header["baccount"], header["bcorr"]));
+            Assert.Equal("40702810100000000002", shown);
         }
 
         [Fact]
