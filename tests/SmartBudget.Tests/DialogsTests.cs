@@ -79,12 +79,33 @@ namespace SmartBudget.Tests
         [Fact]
         public void ServiceModeSendsChosenDocumentsAndRejectionReasonsAreShown()
         {
+            // список в главном окне, как его открывает программа; окно результата - отдельный диалог
+            new FormMain().Show();
             FormDocumentList list = OpenList(PaymentOrders, "101");
             string before = Select("select STATE from doc_hdr where link = 3").Rows[0][0].ToString();
             CheckRows(list, 1, 3);
-            UiSteps.Run(() => ClickTool(list, "Отправить на исполнение"),
-                UiSteps.Message(DialogResult.Yes),
-                UiSteps.Close<FormPrint>());
+            List<Exception> errors = new List<Exception>();
+            ThreadExceptionEventHandler onError = (sender, e) => errors.Add(e.Exception);
+            Application.ThreadException += onError;
+            bool inMain = true;
+            try
+            {
+                UiSteps.Run(() => ClickTool(list, "Отправить на исполнение"),
+                    UiSteps.Message(DialogResult.Yes),
+                    UiSteps.On<FormPrint>(f =>
+                    {
+                        f.Location = new System.Drawing.Point(f.Left + 20, f.Top + 20);
+                        Application.DoEvents();
+                        inMain = f.MdiParent != null;
+                        f.Close();
+                    }));
+            }
+            finally
+            {
+                Application.ThreadException -= onError;
+            }
+            Assert.False(inMain);
+            Assert.Empty(errors);
             Assert.Equal(new[] { "Отправлен", before }, Select("select STATE from doc_hdr where link in (1, 3) order by link").Rows.Cast<DataRow>().Select(r => r[0].ToString()));
 
             CheckRows(list, 3);
@@ -447,7 +468,7 @@ namespace SmartBudget.Tests
         {
             Stopwatch watch = Stopwatch.StartNew();
             Assert.False(list.IsDisposed, "Список закрыт; сообщения: " + string.Join(" | ", UiSteps.Messages));
-            while (!(ListGrid(list).DataSource != null && ListGrid(list).Rows.Count > 0 && FindTool(list, "Обновить") != null))
+            while (!(ListGrid(list)?.DataSource != null && ListGrid(list).Rows.Count > 0 && FindTool(list, "Обновить") != null))
             {
                 Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "Список не загрузился; сообщения: " + string.Join(" | ", UiSteps.Messages));
                 Application.DoEvents();
@@ -472,7 +493,8 @@ namespace SmartBudget.Tests
 
         private static ToolStripItem FindTool(Control form, string title)
         {
-            foreach (ToolStrip strip in AllControls(form).OfType<ToolStrip>())
+            // панели окна в главном окне слиты с его панелью
+            foreach (ToolStrip strip in AllControls(((Form)form).MdiParent ?? form).OfType<ToolStrip>())
             {
                 ToolStripItem item = FindItem(strip.Items, title);
                 if (item != null)

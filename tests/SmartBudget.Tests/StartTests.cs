@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -130,18 +131,33 @@ namespace SmartBudget.Tests
             using (FormMain main = new FormMain())
             {
                 main.Show();
-                Form child = new Form { MdiParent = main, Text = "Окно" };
-                child.Show();
                 TabControl tabs = main.Controls.OfType<TabControl>().Single();
-
                 ClickTool(main, "mds_tabbed");
                 Assert.True(tabs.Visible);
-                Assert.Equal(FormWindowState.Maximized, child.WindowState);
-                Assert.Equal("Окно", tabs.TabPages[0].Text);
+
+                // вкладки списков, открытых из навигатора, под заголовками списков; вкладка закрытого списка убирается
+                FormNavigator navigator = main.Controls.OfType<FormNavigator>().Single();
+                TreeView tree = Field<UltraTree>(navigator, "m_tree");
+                foreach (TreeNode node in tree.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).Where(n => n.Text == "Платёжные поручения" || n.Text == "Банки").ToArray())
+                {
+                    tree.SelectedNode = node;
+                    typeof(FormNavigator).GetMethod("TreeDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(navigator, new object[] { tree, EventArgs.Empty });
+                }
+                Form[] lists = main.MdiChildren;
+                Stopwatch watch = Stopwatch.StartNew();
+                while (lists.Any(l => l.Text.StartsWith("Загрузка")) && watch.Elapsed < TimeSpan.FromSeconds(60))
+                    Application.DoEvents();
+                Assert.Equal(new[] { "Платёжное поручение", "Банки" }, tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
+                Assert.All(lists, l => Assert.Equal(FormWindowState.Maximized, l.WindowState));
+                lists[1].Close();
+                Assert.Equal(new[] { "Платёжное поручение" }, tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
 
                 ClickTool(main, "mds_default");
                 Assert.False(tabs.Visible);
-                Assert.Equal(FormWindowState.Normal, child.WindowState);
+                Assert.Equal(FormWindowState.Normal, lists[0].WindowState);
+                ClickTool(main, "mds_tabbed");
+                lists[0].Close();
+                Assert.Empty(tabs.TabPages);
 
                 bool infoShown = false;
                 Timer closer = new Timer { Interval = 100 };

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using System.Windows.Forms;
 using Infragistics.Win.UltraWinStatusBar;
 using Infragistics.Win.UltraWinToolbars;
@@ -115,6 +116,10 @@ namespace VALSANO.Web.SmartBudget.Forms
             Controls.Add(top);
 
             MdiChildActivate += delegate { RefreshMdiTabs(); };
+            // вкладки следуют заголовкам дочерних окон и их закрытию (закрытие последнего MdiChildActivate не вызывает)
+            MdiClient client = Controls.OfType<MdiClient>().Single();
+            client.ControlAdded += delegate(object sender, ControlEventArgs e) { e.Control.TextChanged += delegate { RefreshMdiTabs(); }; };
+            client.ControlRemoved += delegate { RefreshMdiTabs(); };
         }
 
         private void FormMainLoad(object sender, EventArgs e)

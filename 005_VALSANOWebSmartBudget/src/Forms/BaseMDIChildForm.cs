@@ -5,7 +5,7 @@ namespace VALSANO.Web.SmartBudget.Forms
 {
     /// <summary>
     /// Базовая форма дочерних окон главного окна (списки, документы, отчеты):
-    /// становится дочерней для открытого главного окна, если не открывается как диалог
+    /// становится дочерней для открытого главного окна при показе, если не открывается как диалог
     /// </summary>
     public class BaseMDIChildForm : BoundsStorableForm
     {
@@ -13,6 +13,11 @@ namespace VALSANO.Web.SmartBudget.Forms
         /// Имя главного окна приложения
         /// </summary>
         private const string MAIN_FORM_NAME = "FormMain";
+
+        /// <summary>
+        /// Главное окно, дочерним которого форма станет при первом показе
+        /// </summary>
+        private Form m_mainForm;
 
         /// <summary>
         /// Дочернее окно главного окна
@@ -27,12 +32,23 @@ namespace VALSANO.Web.SmartBudget.Forms
         /// </summary>
         public BaseMDIChildForm(bool isDialogForm)
         {
-            if (isDialogForm)
-                return;
+            if (!isDialogForm)
+                m_mainForm = Application.OpenForms[MAIN_FORM_NAME];
+        }
 
-            Form mainForm = Application.OpenForms[MAIN_FORM_NAME];
-            if (mainForm != null && mainForm.IsMdiContainer)
-                MdiParent = mainForm;
+        /// <summary>
+        /// Форма входит в главное окно только при показе не диалогом: Mono не снимает обработчики MDI
+        /// с формы, которая вышла из главного окна до показа (окно HTML-печати)
+        /// </summary>
+        protected override void SetVisibleCore(bool value)
+        {
+            if (value && m_mainForm != null)
+            {
+                if (m_mainForm.IsMdiContainer && !Modal)
+                    MdiParent = m_mainForm;
+                m_mainForm = null;
+            }
+            base.SetVisibleCore(value);
         }
     }
 }
