@@ -223,6 +223,12 @@ namespace SmartBudget.Tests
                     edit.Document.Controls["oper_sname"].ThisControl.Text = "Возврат подотчёта";
                     ToolStrips.FindTool(edit, "btSaveClose").PerformClick();
                     Assert.Equal(new[] { "102", "103", "104" }, Children(parent));
+                    // "Обновить": неотправленная 104 остается под 101
+                    object shownData = list.DocList.Grid.DataSource;
+                    ToolStrips.FindTool(list, "btRefresh").PerformClick();
+                    PumpUntil(() => list.DocList.Grid.DataSource != shownData && list.DocList.Grid.DataSource != null);
+                    parent = FindRow(list.DocList.Grid, "OPER", "101");
+                    Assert.Equal(new[] { "102", "103", "104" }, Children(parent));
 
                     // "Передать на сервер"
                     list.DocList.Grid.ActiveRow = parent.ChildBands[0].Rows.Single(row => Convert.ToString(row.Cells["OPER"].Value) == "104");

@@ -232,6 +232,11 @@ namespace SmartBudget.Tests
         public void TransferSendsLocalDocumentAndReplacesItsLink()
         {
             OpenList();
+            // ничего не отмечено и нет текущей строки: сообщение, а не форма передачи
+            m_form.DocList.Grid.ActiveRow = null;
+            UiSteps.Run(() => Run("SmartBudget.TransferToServer()"), UiSteps.Message(DialogResult.OK));
+            Assert.Equal(new[] { "Выберите документы для сохранения" }, UiSteps.Messages);
+
             Document local = SaveLocal("Передаваемое поручение");
             Check(local.Link);
 

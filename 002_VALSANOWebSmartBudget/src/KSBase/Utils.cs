@@ -144,7 +144,7 @@ namespace VALSANO.Web.SmartBudget.KSBase
         #region Links
 
         /// <summary>
-        /// Документы для операции: отмеченные, а если отмеченных нет - текущий
+        /// Документы для операции: отмеченные, а если отмеченных нет - текущий; null, если нет ни тех, ни другого
         /// </summary>
         public static string[] EvalLinks(string[] selectedLinks, string currentLink)
         {
@@ -163,7 +163,7 @@ namespace VALSANO.Web.SmartBudget.KSBase
             {
                 links.Add(currentLink.Trim());
             }
-            return links.ToArray();
+            return links.Count == 0 ? null : links.ToArray();
         }
 
         /// <summary>

@@ -438,6 +438,9 @@ namespace VALSANO.Web.SmartBudget.Classes
                     row[value.Key] = value.Value ?? DBNull.Value;
             }
             row[m_schema.CloseCode] = document.Link;
+            // запись дерева стоит под родителем: ссылка на него (LINK_SELF) - в записи документа, а не в полях списка
+            if (HierarchicalDictionary.IsTreeView(m_schema))
+                row["LINK_SELF"] = document.Data.Values.Tables[1].Rows[0]["LINK_SELF"];
 
             if (isNew)
                 list.Rows.Add(row);

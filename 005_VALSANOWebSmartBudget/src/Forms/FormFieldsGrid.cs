@@ -57,7 +57,7 @@ namespace VALSANO.Web.SmartBudget.Forms
             for (int i = 0; i < columns.Length && i < dictionary.Values.Length; i++)
             {
                 if (row.Table.Columns.Contains(columns[i].Trim()))
-                    row[columns[i].Trim()] = dictionary.Values[i];
+                    e.Cell.Row.Cells[columns[i].Trim()].Value = dictionary.Values[i];
             }
         }
 
