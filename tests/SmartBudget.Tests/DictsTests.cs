@@ -211,11 +211,22 @@ namespace SmartBudget.Tests
                 {
                     list.Show();
                     PumpUntil(() => list.DocList != null && list.DocList.Grid.DataSource != null && ToolStrips.FindTool(list, "btNewChild") != null);
-                    UltraGridRow parent = FindRow(list.DocList.Grid, "OPER", "101");
+                    UltraGrid grid = list.DocList.Grid;
+                    UltraGridRow parent = FindRow(grid, "OPER", "101");
                     Assert.Equal(new[] { "102", "103" }, Children(parent));
 
-                    // "Создать подчинённую" на 101: операция 104, сохраненная и закрытая, - под 101
-                    list.DocList.Grid.ActiveRow = parent;
+                    // мышью по заголовкам строк: "+" раскрывает уровень 101, селектор выбирает 103, "-" закрывает уровень
+                    GridMouse.ClickRowHeader(grid, parent, true);
+                    Assert.True(parent.Expanded);
+                    UltraGridRow child = parent.ChildBands[0].Rows[1];
+                    GridMouse.ClickRowHeader(grid, child, false);
+                    Assert.True(child.Selected);
+                    Assert.Same(child, grid.ActiveRow);
+                    GridMouse.ClickRowHeader(grid, parent, true);
+                    Assert.False(parent.Expanded);
+
+                    // "Создать подчинённую" на 101, выбранной по селектору: операция 104, сохраненная и закрытая, - под 101
+                    GridMouse.ClickRowHeader(grid, parent, false);
                     ToolStrips.FindTool(list, "btNewChild").PerformClick();
                     FormEdit edit = null;
                     PumpUntil(() => (edit = Application.OpenForms.OfType<FormEdit>().FirstOrDefault()) != null && ToolStrips.FindTool(edit, "btSaveClose") != null);

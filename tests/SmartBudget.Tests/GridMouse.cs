@@ -18,7 +18,20 @@ namespace SmartBudget.Tests
         {
             DataGridView view = View(grid);
             Rectangle bounds = view.GetCellDisplayRectangle(view.Columns[cell.Column.Key].Index, RowIndex(grid, cell.Row), false);
-            MouseEventArgs args = new MouseEventArgs(MouseButtons.Left, 1, bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2, 0);
+            Click(view, bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2);
+        }
+
+        /// <summary>Щелчок по заголовку строки: по знаку раскрытия у его правого края или по селектору слева</summary>
+        public static void ClickRowHeader(UltraGrid grid, UltraGridRow row, bool expander)
+        {
+            DataGridView view = View(grid);
+            Rectangle bounds = view.GetRowDisplayRectangle(RowIndex(grid, row), false);
+            Click(view, expander ? view.RowHeadersWidth - 9 : 4, bounds.Y + bounds.Height / 2);
+        }
+
+        private static void Click(DataGridView view, int x, int y)
+        {
+            MouseEventArgs args = new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);
             foreach (string handler in new[] { "OnMouseDown", "OnMouseUp", "OnMouseClick" })
                 Raise(view, handler, args);
         }

@@ -5,7 +5,8 @@ namespace Infragistics.Win.UltraWinGrid
 {
     /// <summary>
     /// Таблица Windows Forms, показывающая строки UltraGrid в виртуальном режиме. Сообщает
-    /// гриду о смене текущей ячейки до и после неё и отдаёт ему Enter, Delete, + и -.
+    /// гриду о смене текущей ячейки до и после неё, о щелчках по заголовкам строк и отдаёт ему
+    /// Enter, Delete, + и -.
     /// </summary>
     internal class GridView : DataGridView
     {
@@ -32,6 +33,15 @@ namespace Infragistics.Win.UltraWinGrid
             bool result = base.SetCurrentCellAddressCore(columnIndex, rowIndex, setAnchorCellAddress, validateCurrentCell, throughMouseClick);
             if (result) m_owner.AfterViewCurrentChange();
             return result;
+        }
+
+        protected override void OnMouseClick(MouseEventArgs e)
+        {
+            base.OnMouseClick(e);
+            // Щелчок по заголовку строки (знак раскрытия, селектор) таблица Mono не передаёт в RowHeaderMouseClick.
+            HitTestInfo hit = HitTest(e.X, e.Y);
+            if (hit.Type == DataGridViewHitTestType.RowHeader)
+                OnRowHeaderMouseClick(new DataGridViewCellMouseEventArgs(-1, hit.RowIndex, e.X, e.Y - GetRowDisplayRectangle(hit.RowIndex, false).Y, e));
         }
 
         protected override bool IsInputKey(Keys keyData)

@@ -65,6 +65,7 @@ namespace Infragistics.Win.UltraWinGrid
             m_view.CellMouseClick += View_CellMouseClick;
             m_view.CellDoubleClick += View_CellDoubleClick;
             m_view.CellMouseDown += View_CellMouseDown;
+            m_view.RowHeaderMouseClick += View_CellMouseDown;
             m_view.ColumnHeaderMouseClick += View_ColumnHeaderMouseClick;
             m_view.ColumnWidthChanged += View_ColumnWidthChanged;
             m_view.ColumnDisplayIndexChanged += View_ColumnDisplayIndexChanged;
@@ -1056,6 +1057,7 @@ namespace Infragistics.Win.UltraWinGrid
                     row.Expanded = !row.Expanded;
                     return;
                 }
+                ActiveRow = row;
             }
             else if (ClickAction((UltraGridColumn)m_view.Columns[e.ColumnIndex].Tag) != CellClickAction.RowSelect)
             {
