@@ -171,11 +171,15 @@ namespace SmartBudget.Tests
                 });
                 typeof(FormDictionaryContent).GetMethod("AddRecord", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
 
-                // в том же окне - "Обновить с сервера", где появился новый банк
+                // в том же окне - "»" -> "Обновить с сервера", где появился новый банк; меню закрыто до конца обновления
                 service.ExecutePackedDataSet(SmartClientSettings.ConnectionString, "insert into s_bank (LINK, CBANK, BANK_NAME, stamp) values (990, '049888888', N'Новый банк', 990)");
                 bool updated = false;
                 dictionary.Updated += (sender, result) => updated = true;
-                typeof(FormDictionaryContent).GetMethod("UpdateFromServer", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
+                ToolStripItem refresh = ToolStrips.FindTool(form, "refreshTool");
+                Assert.True(refresh.IsOnOverflow);
+                refresh.Owner.OverflowButton.ShowDropDown();
+                refresh.PerformClick();
+                Assert.False(refresh.Owner.OverflowButton.DropDown.Visible);
                 PumpUntil(() => updated);
                 UltraGrid grid = (UltraGrid)Field(form, "ultraGrid");
                 shown = new[] { "049888888", "049999999" }.Where(bic => FindRow(grid, "CBANK", bic) != null).ToArray();

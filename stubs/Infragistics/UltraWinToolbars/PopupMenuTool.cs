@@ -40,7 +40,7 @@ namespace Infragistics.Win.UltraWinToolbars
             else if (root.DropDownArrowStyle == DropDownArrowStyle.Segmented)
             {
                 ToolStripSplitButton split = new ToolStripSplitButton();
-                split.ButtonClick += delegate { PerformClick(); };
+                split.ButtonClick += delegate { PerformClick(split); };
                 item = split;
             }
             else

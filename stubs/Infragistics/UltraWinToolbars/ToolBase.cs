@@ -89,7 +89,7 @@ namespace Infragistics.Win.UltraWinToolbars
         internal virtual ToolStripItem CreateItem(bool inMenu)
         {
             ToolStripItem item = inMenu ? (ToolStripItem)new ToolStripMenuItem() : new ToolStripButton();
-            item.Click += delegate { PerformClick(); };
+            item.Click += delegate { PerformClick(item); };
             return Attach(item);
         }
 
@@ -99,6 +99,18 @@ namespace Infragistics.Win.UltraWinToolbars
             item.Tag = this;
             SharedProps.Attach(item);
             return item;
+        }
+
+        /// <summary>
+        /// Нажатие элемента: меню («»), из которого он нажат, закрывается до того, как инструмент выполнится
+        /// (инструмент может выключить этот элемент или открыть окно, и тогда Mono меню уже не закрывает)
+        /// </summary>
+        internal void PerformClick(ToolStripItem item)
+        {
+            ToolStripDropDown menu = item.GetCurrentParent() as ToolStripDropDown;
+            if (menu != null)
+                menu.Close(ToolStripDropDownCloseReason.ItemClicked);
+            PerformClick();
         }
 
         /// <summary>Нажатие экземпляра: событие ToolClick его менеджера</summary>
