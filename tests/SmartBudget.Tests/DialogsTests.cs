@@ -219,13 +219,21 @@ namespace SmartBudget.Tests
                     .Select(c => c.Header.Caption + "=" + grid.Rows.Single().Cells[c.Key].Value).ToArray();
                 Click(f, "Добавить");
                 UltraGridRow added = grid.Rows.Last();
-                added.Cells["OPER"].Value = "104";
+                // операция - из справочника, открытого двойным щелчком по уже активной ячейке
+                GridMouse.Click(grid, added.Cells["OPER"]);
+                GridMouse.DoubleClickActive(grid, added.Cells["OPER"]);
+                GridMouse.Click(grid, added.Cells["SUMMA"]);
                 added.Cells["SUMMA"].Value = 500m;
                 Click(f, "ОК");
+            }), UiSteps.On<FormDictionaryContent>(f =>
+            {
+                UltraGrid grid = UiSteps.Find<UltraGrid>(f, g => true);
+                grid.ActiveRow = grid.Rows.Single().ChildBands[0].Rows.Single(r => (string)r.Cells["OPER"].Value == "102");
+                typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, new object[] { new KeyEventArgs(Keys.Return) });
             }));
             Assert.Equal(new[] { "Операция=103", "Дебет=501.13", "Кредит=502.11", "Сумма=15000.00" }, shown);
             DataSet saved = SaveLocally(edit);
-            Assert.Equal(new[] { "1 103 15000.00", "1 104 500.00" }, saved.Tables["extra"].Rows.Cast<DataRow>()
+            Assert.Equal(new[] { "1 103 15000.00", "1 102 500.00" }, saved.Tables["extra"].Rows.Cast<DataRow>()
                 .Select(r => string.Format(CultureInfo.InvariantCulture, "{0} {1} {2:0.00}", r["link"], r["OPER"], r["SUMMA"])));
         }
 

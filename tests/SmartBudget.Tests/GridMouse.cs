@@ -29,11 +29,11 @@ namespace SmartBudget.Tests
             Click(view, expander ? view.RowHeadersWidth - 9 : 4, bounds.Y + bounds.Height / 2);
         }
 
-        private static void Click(DataGridView view, int x, int y)
+        private static void Click(Control control, int x, int y)
         {
             MouseEventArgs args = new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);
             foreach (string handler in new[] { "OnMouseDown", "OnMouseUp", "OnMouseClick" })
-                Raise(view, handler, args);
+                Raise(control, handler, args);
         }
 
         /// <summary>Двойной щелчок по ячейке: два щелчка, затем двойной щелчок таблицы по ней</summary>
@@ -43,6 +43,13 @@ namespace SmartBudget.Tests
             Click(grid, cell);
             DataGridView view = View(grid);
             Raise(view, "OnCellDoubleClick", new DataGridViewCellEventArgs(view.Columns[cell.Column.Key].Index, RowIndex(grid, cell.Row)));
+        }
+
+        /// <summary>Двойной щелчок по активной ячейке: первый щелчок открывает её редактор, второй приходит уже в него</summary>
+        public static void DoubleClickActive(UltraGrid grid, UltraGridCell cell)
+        {
+            Click(grid, cell);
+            Click(View(grid).EditingControl, 2, 2);
         }
 
         /// <summary>Нажатие клавиши в таблице грида</summary>
@@ -62,9 +69,9 @@ namespace SmartBudget.Tests
             return ((IList)typeof(UltraGrid).GetField("m_display", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(grid)).IndexOf(row);
         }
 
-        private static void Raise(DataGridView view, string handler, EventArgs args)
+        private static void Raise(Control control, string handler, EventArgs args)
         {
-            typeof(DataGridView).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(view, new object[] { args });
+            control.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { args });
         }
     }
 }

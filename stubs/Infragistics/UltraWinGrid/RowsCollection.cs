@@ -148,6 +148,8 @@ namespace Infragistics.Win.UltraWinGrid
                     UltraGridRow row = e.NewIndex >= 0 && e.NewIndex < m_view.Count ? Find(m_view[e.NewIndex].Row) : null;
                     if (row != null)
                     {
+                        // Значение, записанное в строку данных мимо ячейки, показывается и в редакторе её активной ячейки.
+                        if (m_grid.ActiveCell != null && m_grid.ActiveCell.Row == row) m_grid.ShowInEditor(m_grid.ActiveCell);
                         m_grid.FireInitializeRow(row, true);
                         m_grid.InvalidateView();
                         return;

@@ -41,6 +41,7 @@ namespace Infragistics.Win.UltraWinGrid
         private bool m_refreshPending;
         private int m_initRowDepth;
         private bool m_syncingColumns;
+        private int m_viewPressed;
 
         #endregion
 
@@ -66,6 +67,7 @@ namespace Infragistics.Win.UltraWinGrid
             m_view.CellDoubleClick += View_CellDoubleClick;
             m_view.CellMouseDown += View_CellMouseDown;
             m_view.RowHeaderMouseClick += View_CellMouseDown;
+            m_view.MouseDown += (s, e) => m_viewPressed = Environment.TickCount;
             m_view.ColumnHeaderMouseClick += View_ColumnHeaderMouseClick;
             m_view.ColumnWidthChanged += View_ColumnWidthChanged;
             m_view.ColumnDisplayIndexChanged += View_ColumnDisplayIndexChanged;
@@ -1014,6 +1016,12 @@ namespace Infragistics.Win.UltraWinGrid
                 e.Control.TextChanged += delegate
                 {
                     if (m_editorReady && m_view.IsCurrentCellInEditMode && m_activeCell != null) CellChange?.Invoke(this, new CellEventArgs(m_activeCell));
+                };
+                // Нажатие на активную ячейку открывает редактор, и второй щелчок двойного щелчка приходит уже в него.
+                e.Control.MouseClick += delegate
+                {
+                    Point cell = m_view.CurrentCellAddress;
+                    if (Environment.TickCount - m_viewPressed < SystemInformation.DoubleClickTime) View_CellDoubleClick(m_view, new DataGridViewCellEventArgs(cell.X, cell.Y));
                 };
             }
             TextBox box = e.Control as TextBox;
