@@ -240,8 +240,9 @@ namespace SmartBudget.Tests
                     .Select(c => c.Header.Caption + "=" + grid.Rows.Single().Cells[c.Key].Value).ToArray();
                 Click(f, "Добавить");
                 UltraGridRow added = grid.Rows.Last();
-                // операция выбирается двойным щелчком по ее ячейке
-                GridMouse.DoubleClick(grid, added.Cells["OPER"]);
+                // операция - из справочника, открытого двойным щелчком по уже активной ячейке
+                GridMouse.Click(grid, added.Cells["OPER"]);
+                GridMouse.DoubleClickActive(grid, added.Cells["OPER"]);
                 GridMouse.Click(grid, added.Cells["SUMMA"]);
                 added.Cells["SUMMA"].Value = 500m;
                 Click(f, "ОК");

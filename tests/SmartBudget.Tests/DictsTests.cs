@@ -171,11 +171,15 @@ namespace SmartBudget.Tests
                 });
                 typeof(FormDictionaryContent).GetMethod("AddRecord", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
 
-                // в том же окне - "Обновить с сервера", где появился новый банк
+                // в том же окне - "»" -> "Обновить с сервера", где появился новый банк; меню закрыто до конца обновления
                 service.ExecutePackedDataSet(SmartClientSettings.ConnectionString, "insert into s_bank (LINK, CBANK, BANK_NAME, stamp) values (990, '049888888', N'Новый банк', 990)");
                 bool updated = false;
                 dictionary.Updated += (sender, result) => updated = true;
-                typeof(FormDictionaryContent).GetMethod("UpdateFromServer", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
+                ToolStripItem refresh = ToolStrips.FindTool(form, "refreshTool");
+                Assert.True(refresh.IsOnOverflow);
+                refresh.Owner.OverflowButton.ShowDropDown();
+                refresh.PerformClick();
+                Assert.False(refresh.Owner.OverflowButton.DropDown.Visible);
                 PumpUntil(() => updated);
                 UltraGrid grid = (UltraGrid)Field(form, "ultraGrid");
                 shown = new[] { "049888888", "049999999" }.Where(bic => FindRow(grid, "CBANK", bic) != null).ToArray();
@@ -211,11 +215,22 @@ namespace SmartBudget.Tests
                 {
                     list.Show();
                     PumpUntil(() => list.DocList != null && list.DocList.Grid.DataSource != null && ToolStrips.FindTool(list, "btNewChild") != null);
-                    UltraGridRow parent = FindRow(list.DocList.Grid, "OPER", "101");
+                    UltraGrid grid = list.DocList.Grid;
+                    UltraGridRow parent = FindRow(grid, "OPER", "101");
                     Assert.Equal(new[] { "102", "103" }, Children(parent));
 
-                    // "Создать подчинённую" на 101: операция 104, сохраненная и закрытая, - под 101
-                    list.DocList.Grid.ActiveRow = parent;
+                    // мышью по заголовкам строк: "+" раскрывает уровень 101, селектор выбирает 103, "-" закрывает уровень
+                    GridMouse.ClickRowHeader(grid, parent, true);
+                    Assert.True(parent.Expanded);
+                    UltraGridRow child = parent.ChildBands[0].Rows[1];
+                    GridMouse.ClickRowHeader(grid, child, false);
+                    Assert.True(child.Selected);
+                    Assert.Same(child, grid.ActiveRow);
+                    GridMouse.ClickRowHeader(grid, parent, true);
+                    Assert.False(parent.Expanded);
+
+                    // "Создать подчинённую" на 101, выбранной по селектору: операция 104, сохраненная и закрытая, - под 101
+                    GridMouse.ClickRowHeader(grid, parent, false);
                     ToolStrips.FindTool(list, "btNewChild").PerformClick();
                     FormEdit edit = null;
                     PumpUntil(() => (edit = Application.OpenForms.OfType<FormEdit>().FirstOrDefault()) != null && ToolStrips.FindTool(edit, "btSaveClose") != null);
