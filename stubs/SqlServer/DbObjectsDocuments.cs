@@ -130,10 +130,11 @@ namespace SqlServerStandIn
                 }
                 if (soft.Count > 0) state = Math.Max(state, 1);
 
-                // Заголовок: новый документ или изменение существующего
+                // Заголовок: новый документ (состояние и владелец остаются, если клиент их не передал) или изменение существующего
                 object link = value(key);
                 DataRow target_row;
-                if (link == null || Engine.Compare(link, 0) <= 0)
+                bool created = link == null || Engine.Compare(link, 0) <= 0;
+                if (created)
                 {
                     target_row = target.NewRow();
                     target_row[key] = Database.NextLink(target, key);
@@ -150,7 +151,7 @@ namespace SqlServerStandIn
                 for (int i = 0; i < hdr.Names.Count; i++)
                 {
                     string n = hdr.Names[i];
-                    if (target.Columns.Contains(n) && !n.Equals(key, StringComparison.OrdinalIgnoreCase) && !n.Equals("object", StringComparison.OrdinalIgnoreCase)) SetValue(target_row, n, row[i]);
+                    if (target.Columns.Contains(n) && !n.Equals(key, StringComparison.OrdinalIgnoreCase) && !n.Equals("object", StringComparison.OrdinalIgnoreCase) && !(created && row[i] == null)) SetValue(target_row, n, row[i]);
                 }
                 if (target.Columns.Contains("upd")) target_row["upd"] = 1;
                 if (target.Columns.Contains("stamp")) target_row["stamp"] = NextStamp(e);

@@ -246,6 +246,10 @@ namespace SmartBudget.Tests
             Assert.Single(sent);
             int serverLink = int.Parse(sent[0]["link"].ToString());
             Assert.True(serverLink > 0);
+            // новый документ на сервере - в состоянии "Новый", его владелец - пользователь
+            DataSet server = (DataSet)((ServerQueryResult)CommonUtils.GetDataSet(SmartClientSettings.ConnectionString,
+                "select STATE, OWNER from doc_hdr where link = " + serverLink)).Data;
+            Assert.Equal(new object[] { "Новый", "budget" }, server.Tables[0].Rows[0].ItemArray);
 
             DeleteOnServer(serverLink.ToString());
         }
