@@ -258,7 +258,7 @@ namespace SmartBudget.Tests
         public void BudgetAccountChosenInItsDialogIsWrittenToTheDocumentAndShownAgain()
         {
             FormEdit edit = OpenDocument("1");
-            string shown = null;
+            List<string> shown = new List<string>();
             foreach (bool again in new[] { false, true })
             {
                 UiSteps.Run(() => ClickTool(edit, "Счёт бюджета"), UiSteps.On<FormBudgetMode>(f =>
@@ -270,31 +270,36 @@ namespace SmartBudget.Tests
                         Application.DoEvents();
                     }
                     Document budget = (Document)typeof(FormBudgetMode).GetField("m_formDocument", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f);
-                    if (again)
+                    // форма заполняется из справочника счетов (пустой документ - счетом своего лицевого счета, открытая
+                    // снова - сохраненным счетом), загружая его в своем окне ожидания: поля ждет другой поток, не задерживая окна
+                    ThreadPool.QueueUserWorkItem(state =>
                     {
-                        // открытая снова форма находит сохраненный счет в справочнике, загружая его в своем окне
-                        // ожидания: счет ждет другой поток, не задерживая окна
-                        ThreadPool.QueueUserWorkItem(state =>
+                        string text = null;
+                        for (Stopwatch watch = Stopwatch.StartNew(); (text == null || text.StartsWith(" ") || text.EndsWith(" ")) && watch.Elapsed < TimeSpan.FromSeconds(30); Thread.Sleep(50))
+                            text = (string)f.Invoke((Func<string>)(() => budget.Controls["column_doc_budg_account"].Text + " " + budget.Controls["column_doc_budg_ccorr"].Text));
+                        shown.Add(text);
+                        f.BeginInvoke((Action)(() =>
                         {
-                            for (Stopwatch watch = Stopwatch.StartNew(); shown == null || shown == "" && watch.Elapsed < TimeSpan.FromSeconds(60); Thread.Sleep(50))
-                                shown = (string)f.Invoke((Func<string>)(() => budget.Controls["column_doc_budg_account"].Text));
-                            f.BeginInvoke((Action)(() => ClickTool(f, "Выход")));
-                        });
-                        return;
-                    }
-                    // счет и корреспондент выбираются по введенному тексту, как при уходе из поля
-                    foreach (string[] typed in new[] { new[] { "column_doc_budg_account", "407028101" }, new[] { "column_doc_budg_ccorr", "ИФНС" } })
-                    {
-                        ControlTemplate control = (ControlTemplate)budget.Controls[typed[0]];
-                        control.Text = typed[1];
-                        Assert.True(control.Validate(true));
-                    }
-                    ClickTool(f, "Сохранить");
+                            if (again)
+                            {
+                                ClickTool(f, "Выход");
+                                return;
+                            }
+                            // счет и корреспондент выбираются по введенному тексту, как при уходе из поля
+                            foreach (string[] typed in new[] { new[] { "column_doc_budg_account", "407028101" }, new[] { "column_doc_budg_ccorr", "ИФНС" } })
+                            {
+                                ControlTemplate control = (ControlTemplate)budget.Controls[typed[0]];
+                                control.Text = typed[1];
+                                Assert.True(control.Validate(true));
+                            }
+                            ClickTool(f, "Сохранить");
+                        }));
+                    });
                 }));
             }
             DataRow header = edit.Document.Data.Values.Tables["hdr"].Rows[0];
             Assert.Equal("2 4", string.Join(" ", header["baccount"], header["bcorr"]));
-            Assert.Equal("40702810100000000002", shown);
+            Assert.Equal(new[] { "40204810400000000005 УФК по г. Москве", "40702810100000000002 ИФНС России № 1 по г. Москве" }, shown);
         }
 
         [Fact]
