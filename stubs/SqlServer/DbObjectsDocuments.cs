@@ -96,7 +96,8 @@ namespace SqlServerStandIn
             DataTable target = e.Store.Table((string)hdrDef[6]);
             if (target == null) throw Fail(string.Format("Записи объекта {0} только для чтения", code));
             string key = (string)hdrDef[4];
-            object objectId = ObjectId(e, code);
+            // Форма (быстрый платёж) сохраняет документы объекта SAVE_OBJECT
+            object objectId = ObjectId(e, Prop(e, code, "SAVE_OBJECT") ?? code);
             object lastLink = null;
             int state = 0;
             List<string> remarks = new List<string>();

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using KSCommon.Services;
 using VALSANO.Web.SmartBudget.Classes;
 using VALSANO.Web.SmartBudget.Forms;
 using VALSANO.Web.SmartBudget.KSCommon;
@@ -154,7 +155,7 @@ namespace SmartBudget.Tests
         }
 
         [Fact]
-        public void QuickPaymentIsControlledOnServerAndItsFormCloses()
+        public void QuickPaymentIsSavedAndExecutedOnServerAndItsFormCloses()
         {
             // Форма быстрого платежа модальна: пользователь действует в её цикле сообщений
             FormEdit quick = null;
@@ -169,6 +170,7 @@ namespace SmartBudget.Tests
                 else if (quick == null && save != null)
                 {
                     quick = form;
+                    form.Document.Controls["doc_summa"].ThisControl.Text = "500";
                     form.Document.Controls["note1"].ThisControl.Text = "Быстрый платёж";
                     save.PerformClick();
                 }
@@ -177,11 +179,19 @@ namespace SmartBudget.Tests
             Click(m_list, "btQuick");
             user.Dispose();
 
-            // Сумма платёжного поручения - сумма строк расшифровки, которых в быстрой форме нет:
-            // сервер отказывает, форма закрывается после сообщения
-            Assert.Contains("Сумма документа должна быть больше нуля", Assert.Single(m_dialogs));
-            Assert.False(quick.Visible);
-            m_dialogs.Clear();
+            // Сервер сохраняет платёжное поручение и исполняет его, форма закрывается
+            try
+            {
+                DataTable saved = ((DataSet)((ServerQueryResult)CommonUtils.GetDataSet(SmartClientSettings.ConnectionString,
+                    "select SUMMA, STATE from doc_hdr where object = dbo.obj_id('DOCUMENTS_0401002') and NOTE1 = 'Быстрый платёж'")).Data).Tables[0];
+                Assert.Equal(new object[] { 500m, "Исполнен" }, Assert.Single(saved.Rows.Cast<DataRow>()).ItemArray);
+                Assert.False(quick.Visible);
+                m_dialogs.Clear();
+            }
+            finally
+            {
+                CommonUtils.GetDataSet(SmartClientSettings.ConnectionString, "delete from doc_hdr where NOTE1 = 'Быстрый платёж'");
+            }
         }
 
         #region Helpers
