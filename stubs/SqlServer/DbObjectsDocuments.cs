@@ -243,6 +243,7 @@ namespace SqlServerStandIn
 
         /// <summary>
         /// DELETE_DOCUMENT @nObject, @nLink: удаляет документ со строками, признаками, подписями и первичными документами
+        /// (запись справочника - с отметкой об удалении для синхронизации)
         /// </summary>
         private static void DeleteDocument(Engine e, ProcArgs a)
         {
@@ -267,6 +268,7 @@ namespace SqlServerStandIn
             if (hdr.Columns.Contains("stamp"))
             {
                 e.Execute("insert into sys_deleted (DICT_CODE, record, stamp) values (@c, @l, @s)", "@c", code, "@l", link, "@s", stamp);
+                return;
             }
             e.Execute("delete from doc_signs where link = @l delete from doc_signatures where link = @l", "@l", link);
             if (hdr.TableName != "doc_primary") e.Execute("delete from doc_primary where doc_link = @l", "@l", link);

@@ -202,7 +202,7 @@ namespace SmartBudget.Tests
         }
     
         [Fact]
-        public void ChildOperationIsCreatedUnderItsParentAndSentWithTheParentLink()
+        public void ChildOperationIsCreatedUnderItsParentSentWithTheParentLinkAndDeletedWhileItsParentIsNot()
         {
             KSSmartService service = new KSSmartService { Url = SmartClientSettings.AppServer };
             try
@@ -232,22 +232,37 @@ namespace SmartBudget.Tests
                         transfer.Close();
                     });
                     ToolStrips.FindTool(list, "btTransfer").PerformClick();
-                }
-                DataSet sent = Utils.UnPackData<DataSet>((byte[])service.ExecutePackedDataSet(SmartClientSettings.ConnectionString,
-                    "select p.OPER from s_oper c join s_oper p on p.LINK = c.LINK_SELF where c.OPER = '104'").Data);
-                Assert.Equal("101", Assert.Single(sent.Tables[0].Rows.Cast<DataRow>())["OPER"]);
+                    DataSet sent = Utils.UnPackData<DataSet>((byte[])service.ExecutePackedDataSet(SmartClientSettings.ConnectionString,
+                        "select p.OPER from s_oper c join s_oper p on p.LINK = c.LINK_SELF where c.OPER = '104'").Data);
+                    Assert.Equal("101", Assert.Single(sent.Tables[0].Rows.Cast<DataRow>())["OPER"]);
 
-                // в окне справочника - дерево: 104 под 101
-                Dictionary operations = new Dictionary("DICTIONARY_OPER_PROV");
-                Assert.True(operations.GetDictionary());
-                string[] shown = null;
-                WhenShown<FormDictionaryContent>(picker =>
-                {
-                    shown = Children(FindRow((UltraGrid)Field(picker, "ultraGrid"), "OPER", "101"));
-                    picker.Close();
-                });
-                operations.Show();
-                Assert.Equal(new[] { "102", "103", "104" }, shown);
+                    // в окне справочника - дерево: 104 под 101
+                    Dictionary operations = new Dictionary("DICTIONARY_OPER_PROV");
+                    Assert.True(operations.GetDictionary());
+                    string[] shown = null;
+                    WhenShown<FormDictionaryContent>(picker =>
+                    {
+                        shown = Children(FindRow((UltraGrid)Field(picker, "ultraGrid"), "OPER", "101"));
+                        picker.Close();
+                    });
+                    operations.Show();
+                    Assert.Equal(new[] { "102", "103", "104" }, shown);
+
+                    // "Удалить" в обновленном списке: запись нижнего уровня (104) удаляется и с сервера, 101 с подчиненными - нет
+                    ToolStrips.FindTool(list, "btRefresh").PerformClick();
+                    UltraGridRow sent104 = null;
+                    PumpUntil(() => (parent = FindRow(list.DocList.Grid, "OPER", "101")) != null
+                                    && (sent104 = parent.ChildBands[0].Rows.SingleOrDefault(row => Convert.ToString(row.Cells["LINK"].Value) == "104")) != null);
+                    list.DocList.Grid.ActiveRow = sent104;
+                    UiSteps.Run(() => ToolStrips.FindTool(list, "btDelete").PerformClick(), UiSteps.Message(DialogResult.Yes));
+                    Assert.Equal(new[] { "102", "103" }, Children(parent));
+                    list.DocList.Grid.ActiveRow = parent;
+                    UiSteps.Run(() => ToolStrips.FindTool(list, "btDelete").PerformClick(), UiSteps.Message(DialogResult.OK));
+                    Assert.Equal("Нельзя удалить запись 101\r\n Есть подчиненные записи", Assert.Single(UiSteps.Messages));
+                    DataSet left = Utils.UnPackData<DataSet>((byte[])service.ExecutePackedDataSet(SmartClientSettings.ConnectionString,
+                        "select OPER from s_oper where OPER in ('101', '104')").Data);
+                    Assert.Equal("101", Assert.Single(left.Tables[0].Rows.Cast<DataRow>())["OPER"]);
+                }
             }
             finally
             {

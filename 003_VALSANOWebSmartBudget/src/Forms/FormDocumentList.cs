@@ -587,6 +587,14 @@ namespace VALSANO.Web.SmartBudget.Forms
       if (links.Length == 0)
         throw new ArgumentException("Не указаны документы для удаления links.length равно 0", "links");
 
+      // Записи дерева удаляются по одной (Document.Delete): запись с подчиненными записями не удаляется
+      if (HierarchicalDictionary.IsTreeView(m_documentList.Schema))
+      {
+        foreach (string link in links)
+          if (new Document(m_documentList.Schema, link, m_documentList).Delete())
+            HierarchicalDictionary.DeleteRowByLink(m_documentList, m_documentList.Schema.CloseCode, link);
+        return;
+      }
 
       // выбираем список линков с сообщением о том, сколько записей отобрано для удаления. В данном месте
       // Используем жесткое склонение, без переводов

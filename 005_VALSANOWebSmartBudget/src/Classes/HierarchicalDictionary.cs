@@ -233,7 +233,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             if (selectedRow != null)
             {
                 // Takes the digits after "Level" and adds one, e.g. Level2 looks for children
-                // through relation Level3; a missing relation makes GetChildRows throw.
+                // through relation Level3; the deepest level has no such relation and gets no rows.
                 if (selectedRow.GetChildRows(string.Format("Level{0}",(Convert.ToInt32(selectedRow.Table.TableName.Substring(5, selectedRow.Table.TableName.Length - 5)) + 1))).Length>0)
                 {
                     MessageBox.Show(string.Format("Нельзя удалить запись {0}\r\n Есть подчиненные записи",link), "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
