@@ -96,7 +96,8 @@ namespace SqlServerStandIn
             DataTable target = e.Store.Table((string)hdrDef[6]);
             if (target == null) throw Fail(string.Format("Записи объекта {0} только для чтения", code));
             string key = (string)hdrDef[4];
-            object objectId = ObjectId(e, code);
+            // Форма (быстрый платёж) сохраняет документы объекта SAVE_OBJECT
+            object objectId = ObjectId(e, Prop(e, code, "SAVE_OBJECT") ?? code);
             object lastLink = null;
             int state = 0;
             List<string> remarks = new List<string>();
@@ -130,10 +131,11 @@ namespace SqlServerStandIn
                 }
                 if (soft.Count > 0) state = Math.Max(state, 1);
 
-                // Заголовок: новый документ или изменение существующего
+                // Заголовок: новый документ (состояние и владелец остаются, если клиент их не передал) или изменение существующего
                 object link = value(key);
                 DataRow target_row;
-                if (link == null || Engine.Compare(link, 0) <= 0)
+                bool created = link == null || Engine.Compare(link, 0) <= 0;
+                if (created)
                 {
                     target_row = target.NewRow();
                     target_row[key] = Database.NextLink(target, key);
@@ -150,7 +152,7 @@ namespace SqlServerStandIn
                 for (int i = 0; i < hdr.Names.Count; i++)
                 {
                     string n = hdr.Names[i];
-                    if (target.Columns.Contains(n) && !n.Equals(key, StringComparison.OrdinalIgnoreCase) && !n.Equals("object", StringComparison.OrdinalIgnoreCase)) SetValue(target_row, n, row[i]);
+                    if (target.Columns.Contains(n) && !n.Equals(key, StringComparison.OrdinalIgnoreCase) && !n.Equals("object", StringComparison.OrdinalIgnoreCase) && !(created && row[i] == null)) SetValue(target_row, n, row[i]);
                 }
                 if (target.Columns.Contains("upd")) target_row["upd"] = 1;
                 if (target.Columns.Contains("stamp")) target_row["stamp"] = NextStamp(e);
@@ -241,6 +243,7 @@ namespace SqlServerStandIn
 
         /// <summary>
         /// DELETE_DOCUMENT @nObject, @nLink: удаляет документ со строками, признаками, подписями и первичными документами
+        /// (запись справочника - с отметкой об удалении для синхронизации)
         /// </summary>
         private static void DeleteDocument(Engine e, ProcArgs a)
         {
@@ -265,6 +268,7 @@ namespace SqlServerStandIn
             if (hdr.Columns.Contains("stamp"))
             {
                 e.Execute("insert into sys_deleted (DICT_CODE, record, stamp) values (@c, @l, @s)", "@c", code, "@l", link, "@s", stamp);
+                return;
             }
             e.Execute("delete from doc_signs where link = @l delete from doc_signatures where link = @l", "@l", link);
             if (hdr.TableName != "doc_primary") e.Execute("delete from doc_primary where doc_link = @l", "@l", link);
