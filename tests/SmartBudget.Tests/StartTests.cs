@@ -70,8 +70,7 @@ namespace SmartBudget.Tests
                 TreeView tree = Field<UltraTree>(navigator, "m_tree");
                 Assert.Equal(new[] { "Документы", "Справочники", "Отчёты" }, tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
 
-                tree.SelectedNode = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "Платёжные поручения");
-                typeof(FormNavigator).GetMethod("TreeDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(navigator, new object[] { tree, EventArgs.Empty });
+                DoubleClickNode(navigator, tree, tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "Платёжные поручения"));
                 FormDocumentList list = Assert.IsType<FormDocumentList>(Assert.Single(main.MdiChildren));
                 Assert.Equal("DOCUMENTS_0401002", Field<string>(list, "m_objectCode"));
                 Assert.Equal("101", Field<string>(list, "m_link"));
@@ -88,8 +87,7 @@ namespace SmartBudget.Tests
                     }
                 };
                 closer.Start();
-                tree.SelectedNode = tree.Nodes[2].Nodes[0];
-                typeof(FormNavigator).GetMethod("TreeDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(navigator, new object[] { tree, EventArgs.Empty });
+                DoubleClickNode(navigator, tree, tree.Nodes[2].Nodes[0]);
                 closer.Stop();
                 Assert.Equal("Платёжные поручения", reportTitle);
 
@@ -139,10 +137,7 @@ namespace SmartBudget.Tests
                 FormNavigator navigator = main.Controls.OfType<FormNavigator>().Single();
                 TreeView tree = Field<UltraTree>(navigator, "m_tree");
                 foreach (TreeNode node in tree.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).Where(n => n.Text == "Платёжные поручения" || n.Text == "Банки").ToArray())
-                {
-                    tree.SelectedNode = node;
-                    typeof(FormNavigator).GetMethod("TreeDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(navigator, new object[] { tree, EventArgs.Empty });
-                }
+                    DoubleClickNode(navigator, tree, node);
                 Form[] lists = main.MdiChildren;
                 Stopwatch watch = Stopwatch.StartNew();
                 while (lists.Any(l => l.Text.StartsWith("Загрузка")) && watch.Elapsed < TimeSpan.FromSeconds(60))
@@ -221,6 +216,15 @@ namespace SmartBudget.Tests
         private static void ClickOk(FormLogin login)
         {
             typeof(FormLogin).GetMethod("OkClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(login, new object[] { null, EventArgs.Empty });
+        }
+
+        /// <summary>
+        /// Двойной щелчок по узлу навигатора через обработчик навигатора
+        /// </summary>
+        private static void DoubleClickNode(FormNavigator navigator, TreeView tree, TreeNode node)
+        {
+            tree.SelectedNode = node;
+            typeof(FormNavigator).GetMethod("TreeDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(navigator, new object[] { tree, EventArgs.Empty });
         }
 
         /// <summary>
