@@ -143,9 +143,15 @@ namespace SmartBudget.Tests
                 while (lists.Any(l => l.Text.StartsWith("Загрузка")) && watch.Elapsed < TimeSpan.FromSeconds(60))
                     Application.DoEvents();
                 Assert.Equal(new[] { "Платёжное поручение", "Банки" }, tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
-                Assert.All(lists, l => Assert.Equal(FormWindowState.Maximized, l.WindowState));
+                // открытый последним список впереди, его вкладка выбрана, его инструменты в панели главного окна
+                Control top = main.Controls.OfType<UltraToolbarsDockArea>().Single();
+                Func<string, bool> merged = key => ToolStrips.FindTool(top, key) != null;
+                Assert.True(main.ActiveMdiChild == lists[1] && lists[1].WindowState == FormWindowState.Maximized);
+                Assert.Equal("Банки", tabs.SelectedTab.Text);
+                Assert.True(merged("btNew") && !merged("btQuick"));
                 lists[1].Close();
                 Assert.Equal(new[] { "Платёжное поручение" }, tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
+                Assert.True(main.ActiveMdiChild == lists[0] && merged("btQuick"));
 
                 ClickTool(main, "mds_default");
                 Assert.False(tabs.Visible);

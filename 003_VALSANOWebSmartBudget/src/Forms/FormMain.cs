@@ -116,9 +116,14 @@ namespace VALSANO.Web.SmartBudget.Forms
             Controls.Add(top);
 
             MdiChildActivate += delegate { RefreshMdiTabs(); };
-            // вкладки следуют заголовкам дочерних окон и их закрытию (закрытие последнего MdiChildActivate не вызывает)
+            // вкладки следуют заголовкам дочерних окон и их закрытию (закрытие последнего MdiChildActivate не вызывает);
+            // Mono сам не перерисовывает заголовок дочернего окна при смене текста, а переустановка рамки перерисовывает
             MdiClient client = Controls.OfType<MdiClient>().Single();
-            client.ControlAdded += delegate(object sender, ControlEventArgs e) { e.Control.TextChanged += delegate { RefreshMdiTabs(); }; };
+            client.ControlAdded += delegate(object sender, ControlEventArgs e)
+            {
+                Form child = (Form)e.Control;
+                child.TextChanged += delegate { child.FormBorderStyle = child.FormBorderStyle; RefreshMdiTabs(); };
+            };
             client.ControlRemoved += delegate { RefreshMdiTabs(); };
         }
 
@@ -281,7 +286,8 @@ namespace VALSANO.Web.SmartBudget.Forms
             m_mdiTabs.TabPages.Clear();
             foreach (Form child in MdiChildren)
             {
-                if (child.WindowState != FormWindowState.Maximized)
+                // развёрнуто только активное окно: развёртывание другого активировало бы его снова
+                if (child == ActiveMdiChild && child.WindowState != FormWindowState.Maximized)
                 {
                     child.WindowState = FormWindowState.Maximized;
                 }

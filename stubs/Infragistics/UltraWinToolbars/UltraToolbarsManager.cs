@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace Infragistics.Win.UltraWinToolbars
@@ -76,6 +77,9 @@ namespace Infragistics.Win.UltraWinToolbars
                 if (form != null)
                 {
                     form.MdiChildActivate += delegate { MergeActiveChild(); };
+                    // Mono не вызывает MdiChildActivate, когда после закрытия дочерней формы активна оставшаяся
+                    foreach (MdiClient client in ControlsOf(form).OfType<MdiClient>())
+                        client.ControlRemoved += delegate { MergeActiveChild(); };
                     form.FormClosed += delegate { Unmerge(); };
                 }
             }
