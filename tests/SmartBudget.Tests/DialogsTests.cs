@@ -63,8 +63,18 @@ namespace SmartBudget.Tests
                 }));
             Assert.Equal(new[] { "1 URGENT 1", "3 URGENT 1" }, Marks(1, 3));
 
+            // «Автоматически» щелчками из меню «Признаки» в меню «» списка, который уже своих инструментов
             CheckRows(list, 1, 3);
-            UiSteps.Run(() => ClickTool(list, "Автоматически"), UiSteps.Message(DialogResult.Yes), UiSteps.Message(DialogResult.OK));
+            list.Width = 400;
+            ToolStripItem signs = FindTool(list, "Признаки");
+            Assert.True(signs.IsOnOverflow);
+            UiSteps.Run(() =>
+            {
+                ToolStrips.Click(signs.Owner.OverflowButton);
+                ToolStrips.Click(signs);
+                ToolStrips.Click(FindTool(list, "Автоматически"));
+            }, UiSteps.Message(DialogResult.Yes), UiSteps.Message(DialogResult.OK));
+            Assert.False(signs.Owner.OverflowButton.DropDown.Visible);
             Assert.Equal(new[] { "1 CHECKED 1", "1 URGENT 1", "3 CHECKED 1", "3 URGENT 1" }, Marks(1, 3));
 
             CheckRows(list, 1, 3);

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Windows.Forms;
 using ToolBase = Infragistics.Win.UltraWinToolbars.ToolBase;
 
@@ -19,6 +20,15 @@ namespace SmartBudget.Tests
                     return item;
             }
             return null;
+        }
+
+        /// <summary>Щелчок мышью по показанному элементу: наведение, нажатие и отпускание на полосе, где он показан</summary>
+        public static void Click(ToolStripItem item)
+        {
+            ToolStrip strip = item.GetCurrentParent();
+            MouseEventArgs args = new MouseEventArgs(MouseButtons.Left, 1, item.Bounds.X + item.Bounds.Width / 2, item.Bounds.Y + item.Bounds.Height / 2, 0);
+            foreach (string handler in new[] { "OnMouseMove", "OnMouseDown", "OnMouseUp" })
+                typeof(ToolStrip).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(strip, new object[] { args });
         }
 
         /// <summary>Кнопка с ключом key среди элементов и их подменю</summary>

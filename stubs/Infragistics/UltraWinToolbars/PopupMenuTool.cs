@@ -40,11 +40,14 @@ namespace Infragistics.Win.UltraWinToolbars
             else if (root.DropDownArrowStyle == DropDownArrowStyle.Segmented)
             {
                 ToolStripSplitButton split = new ToolStripSplitButton();
-                split.ButtonClick += delegate { PerformClick(split); };
+                split.ButtonClick += delegate { if (!split.IsOnOverflow) PerformClick(split); };
                 item = split;
             }
             else
                 item = new ToolStripDropDownButton();
+            // в меню «» Mono раскрывает кнопку-меню только по стрелке и с задержкой: там она раскрывается щелчком
+            if (!inMenu)
+                item.Click += delegate { if (item.IsOnOverflow) item.ShowDropDown(); };
             root.Tools.FillItems(item.DropDownItems, true);
             return Attach(item);
         }

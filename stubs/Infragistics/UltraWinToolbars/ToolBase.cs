@@ -102,13 +102,13 @@ namespace Infragistics.Win.UltraWinToolbars
         }
 
         /// <summary>
-        /// Нажатие элемента: меню («»), из которого он нажат, закрывается до того, как инструмент выполнится
+        /// Нажатие элемента: меню («») и подменю, из которых он нажат, закрываются до того, как инструмент выполнится
         /// (инструмент может выключить этот элемент или открыть окно, и тогда Mono меню уже не закрывает)
         /// </summary>
         internal void PerformClick(ToolStripItem item)
         {
-            ToolStripDropDown menu = item.GetCurrentParent() as ToolStripDropDown;
-            if (menu != null)
+            for (ToolStripDropDown menu = item.GetCurrentParent() as ToolStripDropDown; menu != null;
+                 menu = menu.OwnerItem == null ? null : menu.OwnerItem.GetCurrentParent() as ToolStripDropDown)
                 menu.Close(ToolStripDropDownCloseReason.ItemClicked);
             PerformClick();
         }
