@@ -86,6 +86,19 @@ namespace SmartBudget.Tests
             return row.ChildBands[0].Rows.Select(child => Convert.ToString(child.Cells["OPER"].Value)).ToArray();
         }
 
+        /// <summary>
+        /// "Создать подчинённую" на выбранной строке: операция, сохраненная и закрытая
+        /// </summary>
+        private static void NewChild(FormDocumentList list, string oper, string name)
+        {
+            ToolStrips.FindTool(list, "btNewChild").PerformClick();
+            FormEdit edit = null;
+            PumpUntil(() => (edit = Application.OpenForms.OfType<FormEdit>().FirstOrDefault(form => form.Visible)) != null && ToolStrips.FindTool(edit, "btSaveClose") != null);
+            edit.Document.Controls["oper"].ThisControl.Text = oper;
+            edit.Document.Controls["oper_sname"].ThisControl.Text = name;
+            ToolStrips.FindTool(edit, "btSaveClose").PerformClick();
+        }
+
         private static void PumpUntil(Func<bool> done)
         {
             for (DateTime deadline = DateTime.Now.AddSeconds(60); !done(); Thread.Sleep(20))
@@ -206,7 +219,7 @@ namespace SmartBudget.Tests
         }
     
         [Fact]
-        public void ChildOperationIsCreatedUnderItsParentSentWithTheParentLinkAndDeletedWhileItsParentIsNot()
+        public void ChildOperationsAreCreatedUnderTheirParentsSentTickedAndDeletedWhileTheParentIsNot()
         {
             KSSmartService service = new KSSmartService { Url = SmartClientSettings.AppServer };
             try
@@ -231,12 +244,7 @@ namespace SmartBudget.Tests
 
                     // "Создать подчинённую" на 101, выбранной по селектору: операция 104, сохраненная и закрытая, - под 101
                     GridMouse.ClickRowHeader(grid, parent, false);
-                    ToolStrips.FindTool(list, "btNewChild").PerformClick();
-                    FormEdit edit = null;
-                    PumpUntil(() => (edit = Application.OpenForms.OfType<FormEdit>().FirstOrDefault()) != null && ToolStrips.FindTool(edit, "btSaveClose") != null);
-                    edit.Document.Controls["oper"].ThisControl.Text = "104";
-                    edit.Document.Controls["oper_sname"].ThisControl.Text = "Возврат подотчёта";
-                    ToolStrips.FindTool(edit, "btSaveClose").PerformClick();
+                    NewChild(list, "104", "Возврат подотчёта");
                     Assert.Equal(new[] { "102", "103", "104" }, Children(parent));
                     // "Обновить": неотправленная 104 остается под 101
                     object shownData = list.DocList.Grid.DataSource;
@@ -245,17 +253,24 @@ namespace SmartBudget.Tests
                     parent = FindRow(list.DocList.Grid, "OPER", "101");
                     Assert.Equal(new[] { "102", "103", "104" }, Children(parent));
 
-                    // "Передать на сервер"
-                    list.DocList.Grid.ActiveRow = parent.ChildBands[0].Rows.Single(row => Convert.ToString(row.Cells["OPER"].Value) == "104");
-                    WhenShown<FormTransferDocumets>(transfer =>
+                    // на 103 - 105; "Передать на сервер" отмеченных 104 и 105 (список после передачи не перечитывается)
+                    list.DocList.Grid.ActiveRow = parent.ChildBands[0].Rows[1];
+                    NewChild(list, "105", "Возврат займа");
+                    foreach (UltraGridRow row in GridUtilities.GetRowsByLinks(list.DocList.Grid, "OPER", new[] { "104", "105" }))
+                        row.Cells[GridUtilities.CheckColumn].Value = true;
+                    SmartClientSettings.RefreshDocumentList = false;
+                    UiSteps.Run(() => ToolStrips.FindTool(list, "btTransfer").PerformClick(), UiSteps.On<FormTransferDocumets>(transfer =>
                     {
                         ((Button)Field(transfer, "btnTransfer")).PerformClick();
                         transfer.Close();
-                    });
-                    ToolStrips.FindTool(list, "btTransfer").PerformClick();
+                    }));
                     DataSet sent = Utils.UnPackData<DataSet>((byte[])service.ExecutePackedDataSet(SmartClientSettings.ConnectionString,
-                        "select p.OPER from s_oper c join s_oper p on p.LINK = c.LINK_SELF where c.OPER = '104'").Data);
-                    Assert.Equal("101", Assert.Single(sent.Tables[0].Rows.Cast<DataRow>())["OPER"]);
+                        "select c.OPER, p.OPER from s_oper c join s_oper p on p.LINK = c.LINK_SELF where c.OPER in ('104', '105')").Data);
+                    Assert.Equal(new[] { "104 101", "105 103" }, sent.Tables[0].Rows.Cast<DataRow>().Select(row => row[0] + " " + row[1]).OrderBy(pair => pair));
+
+                    // "Удалить" до "Обновить": отправленная 105 удаляется и с сервера
+                    list.DocList.Grid.ActiveRow = GridUtilities.GetRowsByLinks(list.DocList.Grid, "OPER", new[] { "105" }).Single();
+                    UiSteps.Run(() => ToolStrips.FindTool(list, "btDelete").PerformClick(), UiSteps.Message(DialogResult.Yes));
 
                     // в окне справочника - дерево: 104 под 101
                     Dictionary operations = new Dictionary("DICTIONARY_OPER_PROV");
@@ -281,13 +296,13 @@ namespace SmartBudget.Tests
                     UiSteps.Run(() => ToolStrips.FindTool(list, "btDelete").PerformClick(), UiSteps.Message(DialogResult.OK));
                     Assert.Equal("Нельзя удалить запись 101\r\n Есть подчиненные записи", Assert.Single(UiSteps.Messages));
                     DataSet left = Utils.UnPackData<DataSet>((byte[])service.ExecutePackedDataSet(SmartClientSettings.ConnectionString,
-                        "select OPER from s_oper where OPER in ('101', '104')").Data);
+                        "select OPER from s_oper where OPER in ('101', '104', '105')").Data);
                     Assert.Equal("101", Assert.Single(left.Tables[0].Rows.Cast<DataRow>())["OPER"]);
                 }
             }
             finally
             {
-                service.ExecutePackedDataSet(SmartClientSettings.ConnectionString, "delete from s_oper where OPER = '104'");
+                service.ExecutePackedDataSet(SmartClientSettings.ConnectionString, "delete from s_oper where OPER in ('104', '105')");
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using Infragistics.Win;
 using Infragistics.Win.UltraWinGrid;
 using KSCommon.Services;
@@ -324,7 +325,8 @@ namespace VALSANO.Web.SmartBudget.Classes
             foreach (string replace in replaceLinks)
             {
                 string[] pair = replace.Split('=');
-                DataRow row = FindRow(list, pair[0]);
+                // запись дерева - в таблице своего уровня (Level0, Level1, ...)
+                DataRow row = list.DataSet.Tables.Cast<DataTable>().Select(table => FindRow(table, pair[0])).FirstOrDefault(found => found != null);
                 if (row == null)
                     continue;
                 row[m_schema.CloseCode] = pair[1];

@@ -141,8 +141,13 @@ namespace VALSANO.Web.SmartBudget.Classes
                 return "";
             string closeCode = documentList.Schema.CloseCode;
             List<string> links = new List<string>();
-            foreach (UltraGridRow row in grid.Rows)
+            // строки всех уровней: подчиненные строки дерева идут в обход за своими родителями
+            List<UltraGridRow> rows = new List<UltraGridRow>(grid.Rows);
+            for (int r = 0; r < rows.Count; r++)
             {
+                UltraGridRow row = rows[r];
+                for (int i = 0; i < row.ChildBands.Count; i++)
+                    rows.AddRange(row.ChildBands[i].Rows);
                 if (row.Cells.IndexOf(closeCode) < 0 || (checkedOnly && !IsChecked(row)))
                     continue;
                 object value = row.Cells[closeCode].Value;

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace Infragistics.Win.UltraWinGrid
@@ -963,12 +964,6 @@ namespace Infragistics.Win.UltraWinGrid
             }
             e.CellStyle.SelectionBackColor = e.CellStyle.BackColor;
             e.CellStyle.SelectionForeColor = e.CellStyle.ForeColor;
-            if (row.Level > 0 && e.Value is string && m_view.Columns.GetFirstColumn(DataGridViewElementStates.Visible) == m_view.Columns[e.ColumnIndex])
-            {
-                // Дочерние строки показываются с отступом в первой видимой колонке.
-                e.Value = new string(' ', row.Level * 4) + e.Value;
-                e.FormattingApplied = true;
-            }
         }
 
         private void View_CellPainting(object sender, DataGridViewCellPaintingEventArgs e)
@@ -988,6 +983,20 @@ namespace Infragistics.Win.UltraWinGrid
                     e.Graphics.DrawLine(Pens.Black, box.Left + 2, box.Top + 4, box.Right - 2, box.Top + 4);
                     if (!row.Expanded) e.Graphics.DrawLine(Pens.Black, box.Left + 4, box.Top + 2, box.Left + 4, box.Bottom - 2);
                 }
+                e.Handled = true;
+                return;
+            }
+            // Дочерние строки показываются с отступом по уровню: содержимое первой видимой колонки (текст или флажок) сдвинуто вправо;
+            // первая видимая колонка - по порядку показа (GetFirstColumn под Mono видимых колонок не находит).
+            int displayIndex = m_view.Columns[e.ColumnIndex].DisplayIndex;
+            if (row.Level > 0 && !m_view.Columns.Cast<DataGridViewColumn>().Any(other => other.Visible && other.DisplayIndex < displayIndex))
+            {
+                e.PaintBackground(e.ClipBounds, false);
+                var state = e.Graphics.Save();
+                e.Graphics.IntersectClip(e.CellBounds);
+                e.Graphics.TranslateTransform(row.Level * 16, 0);
+                e.Paint(e.CellBounds, DataGridViewPaintParts.ContentForeground);
+                e.Graphics.Restore(state);
                 e.Handled = true;
                 return;
             }
