@@ -69,7 +69,8 @@ namespace SmartBudget.Tests
             return ((IList)typeof(UltraGrid).GetField("m_display", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(grid)).IndexOf(row);
         }
 
-        private static void Raise(Control control, string handler, EventArgs args)
+        /// <summary>Защищённый обработчик событий контрола (OnMouseDown, OnKeyDown...)</summary>
+        internal static void Raise(Control control, string handler, EventArgs args)
         {
             control.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { args });
         }

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Windows.Forms;
 using ToolBase = Infragistics.Win.UltraWinToolbars.ToolBase;
 
@@ -28,7 +27,7 @@ namespace SmartBudget.Tests
             ToolStrip strip = item.GetCurrentParent();
             MouseEventArgs args = new MouseEventArgs(MouseButtons.Left, 1, item.Bounds.X + item.Bounds.Width / 2, item.Bounds.Y + item.Bounds.Height / 2, 0);
             foreach (string handler in new[] { "OnMouseMove", "OnMouseDown", "OnMouseUp" })
-                typeof(ToolStrip).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(strip, new object[] { args });
+                GridMouse.Raise(strip, handler, args);
         }
 
         /// <summary>Кнопка с ключом key среди элементов и их подменю</summary>
