@@ -570,36 +570,37 @@ namespace SmartBudget.Tests
         /// </summary>
         private static string AddCertificate()
         {
-            string file = Path.Combine(Path.GetTempPath(), "budget_" + Guid.NewGuid().ToString("N") + ".p12");
-            try
+            // Mono не прикрепляет к сертификату хранилища закрытый ключ, одно из чисел которого начинается с нулевого байта
+            // (примерно каждый шестидесятый ключ makecert): такой сертификат заменяется новым
+            for (int attempt = 1; ; attempt++)
             {
-                foreach (string[] command in new[]
+                string file = Path.Combine(Path.GetTempPath(), "budget_" + Guid.NewGuid().ToString("N") + ".p12");
+                try
                 {
-                    new[] { "makecert", "-r -n \"CN=budget\" -p12 \"" + file + "\" budget" },
-                    new[] { "certmgr", "-importKey -c -p budget My \"" + file + "\"" },
-                    new[] { "certmgr", "-add -c -p budget My \"" + file + "\"" },
-                })
-                {
-                    using (Process tool = Process.Start(new ProcessStartInfo(command[0], command[1]) { UseShellExecute = false, RedirectStandardOutput = true }))
+                    foreach (string[] command in new[]
                     {
-                        tool.StandardOutput.ReadToEnd();
-                        tool.WaitForExit();
-                        Assert.True(tool.ExitCode == 0, command[0] + " " + command[1]);
+                        new[] { "makecert", "-r -n \"CN=budget\" -p12 \"" + file + "\" budget" },
+                        new[] { "certmgr", "-importKey -c -p budget My \"" + file + "\"" },
+                        new[] { "certmgr", "-add -c -p budget My \"" + file + "\"" },
+                    })
+                    {
+                        using (Process tool = Process.Start(new ProcessStartInfo(command[0], command[1]) { UseShellExecute = false, RedirectStandardOutput = true }))
+                        {
+                            tool.StandardOutput.ReadToEnd();
+                            tool.WaitForExit();
+                            Assert.True(tool.ExitCode == 0, command[0] + " " + command[1]);
+                        }
                     }
+                    string thumbprint = new X509Certificate2(file, "budget").Thumbprint;
+                    // форма подписи ищет сертификат с ключом в хранилище: он должен быть там до ее открытия
+                    if (InUserStore(thumbprint))
+                        return thumbprint;
+                    Assert.True(attempt < 5, "В хранилище пользователя нет сертификата с ключом " + thumbprint);
                 }
-                string thumbprint = new X509Certificate2(file, "budget").Thumbprint;
-                // форма подписи ищет сертификат с ключом в хранилище: он должен быть там до ее открытия
-                Stopwatch watch = Stopwatch.StartNew();
-                while (!InUserStore(thumbprint))
+                finally
                 {
-                    Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "В хранилище пользователя нет сертификата с ключом " + thumbprint);
-                    Thread.Sleep(200);
+                    File.Delete(file);
                 }
-                return thumbprint;
-            }
-            finally
-            {
-                File.Delete(file);
             }
         }
 
