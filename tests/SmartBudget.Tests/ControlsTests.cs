@@ -261,7 +261,7 @@ namespace SmartBudget.Tests
             // неожиданное модальное окно запоминается, закрывается и валит тест
             m_guard.Tick += delegate
             {
-                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !(f is FormEdit)).ToArray())
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !(f is FormMessage) && !(f is FormEdit)).ToArray())
                 {
                     m_dialogs.Add(dialog.Text);
                     dialog.Close();

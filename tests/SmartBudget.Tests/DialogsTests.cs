@@ -678,6 +678,8 @@ namespace SmartBudget.Tests
             bool done = false;
             // окна проверяет отдельный поток: модальные циклы, открытые из завершения фоновых операций, таймеры окон не обслуживают
             HashSet<Form> passed = new HashSet<Form>();
+            // окна, на которые ответил шаг
+            HashSet<Form> acted = new HashSet<Form>();
             Thread watcher = new Thread(() =>
             {
                 while (!Volatile.Read(ref done))
@@ -691,6 +693,10 @@ namespace SmartBudget.Tests
                         Thread.Sleep(1000);
                         continue;
                     }
+                    // отвеченное модальное окно (скрытое или пройденное) закрывается в своем цикле сообщений: пока его
+                    // ShowDialog не вернулся (Modal), этот цикл выполнил бы и следующий шаг раньше кода после ShowDialog
+                    if (acted.Any(f => f.Modal && (!f.Visible || passed.Contains(f))))
+                        continue;
                     Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.IsHandleCreated && !passed.Contains(f));
                     // окно видно уже во время своей загрузки (Load); шаг ждет его показа (Shown)
                     if (top == null || !(bool)ShownRaised.GetValue(top))
@@ -701,6 +707,7 @@ namespace SmartBudget.Tests
                         if (IsBrowserError(top))
                         {
                             passed.Add(top);
+                            acted.Add(top);
                             top.BeginInvoke((Action)(() => top.DialogResult = DialogResult.OK));
                         }
                         else if (step != null && step.Match(top))
@@ -709,6 +716,7 @@ namespace SmartBudget.Tests
                             if (top.GetType().Assembly == typeof(Form).Assembly)
                                 passed.Add(top);
                             queue.Dequeue();
+                            acted.Add(top);
                             top.BeginInvoke(step.Act, top);
                         }
                         else if (watch.Elapsed > TimeSpan.FromSeconds(60))

@@ -112,7 +112,7 @@ namespace SmartBudget.Tests
             System.Windows.Forms.Timer driver = new System.Windows.Forms.Timer { Interval = 100 };
             driver.Tick += delegate
             {
-                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToArray())
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && !(f is FormMessage)).ToArray())
                 {
                     if (dialog.GetType().Name == "MessageBoxForm")
                         dialog.DialogResult = DialogResult.Yes;

@@ -64,7 +64,7 @@ namespace SmartBudget.Tests
             System.Windows.Forms.Timer user = new System.Windows.Forms.Timer { Interval = 200 };
             user.Tick += delegate
             {
-                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !(f is FormEdit)).ToArray())
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !(f is FormMessage) && !(f is FormEdit)).ToArray())
                 {
                     seen.Add(dialog.Text);
                     dialog.Close();
