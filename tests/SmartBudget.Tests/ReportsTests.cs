@@ -60,6 +60,24 @@ namespace SmartBudget.Tests
                        .SelectMany(s => s.Items.Cast<ToolStripItem>());
         }
 
+        /// <summary>Поле отбора "Лицевые счета" формы отчета (линки через запятую, рядом кнопка "...")</summary>
+        private static TextBox Accounts(Form form)
+        {
+            Label label = UiSteps.Find<Label>(form, l => l.Text == "Лицевые счета");
+            return label.Parent.Controls[label.Parent.Controls.GetChildIndex(label) + 1].Controls.OfType<TextBox>().Single();
+        }
+
+        /// <summary>Кнопка "..." поля отбора: выбор записей справочника</summary>
+        private static void Pick(TextBox field)
+        {
+            field.Parent.Controls.OfType<Button>().Single().PerformClick();
+        }
+
+        private static UltraGrid DictionaryGrid(FormDictionaryContent dictionary)
+        {
+            return (UltraGrid)typeof(FormDictionaryContent).GetField("ultraGrid", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(dictionary);
+        }
+
         private static string[] Texts(ISheet sheet, int row)
         {
             return sheet.GetRow(row).Cells.Select(c => c.StringCellValue).ToArray();
@@ -108,49 +126,62 @@ namespace SmartBudget.Tests
 
         /// <summary>
         /// Платежное поручение, выбранное в списке, печатается кнопкой "Печать" отчетом "Платёжные
-        /// поручения" по активному варианту пользователя "Исполненные за декабрь": кнопка
-        /// "Сформировать" формы отчета строит книгу с одной строкой - исполненным поручением № 2
+        /// поручения" по активному варианту пользователя "Исполненные за декабрь": в отборе "Лицевые
+        /// счета" две записи, отмеченные щелчком в справочнике, дают линки "1,2", при повторном выборе
+        /// они отмечены; кнопка "Сформировать" формы отчета строит книгу с одной строкой -
+        /// исполненным поручением № 2
         /// </summary>
         [Fact]
         public void PrintedDocumentReportBuildsWorkbookFromActiveVariant()
         {
-            string result = null;
+            string result = null, picked = null, kept = null;
+            string[] ticked = null;
             bool hasButton = false;
-            FormNewReport form = null;
-            DateTime deadline = DateTime.Now.AddSeconds(90);
-            Timer timer = new Timer { Interval = 300 };
-            timer.Tick += delegate
-            {
-                if (form == null)
-                {
-                    form = Application.OpenForms.OfType<FormNewReport>().FirstOrDefault();
-                    if (form == null)
-                        return;
-                    // кнопка панели отчета вызывает плагин PrintReport с параметром FORM = форма
-                    ToolStripItem build = Tools(form).FirstOrDefault(i => i.Text == "Сформировать");
-                    hasButton = build != null;
-                    if (hasButton)
-                        build.PerformClick();
-                    return;
-                }
-                result = Directory.GetFiles(ExportDBF.pathDbf, "report_pp_*.xls").FirstOrDefault();
-                bool finished = result != null && !Application.OpenForms.OfType<FormMessage>().Any();
-                if (finished || DateTime.Now > deadline)
-                {
-                    timer.Stop();
-                    foreach (Form open in Application.OpenForms.OfType<Form>().Where(f => f.Modal).ToArray())
-                        open.Close();
-                }
-            };
             using (FormDocumentList list = new FormDocumentList("DOCUMENTS_0401002", "101"))
             {
                 list.Show();
                 PumpUntil(() => list.DocList != null && list.DocList.Grid.DataSource != null);
                 list.DocList.Grid.ActiveRow = list.DocList.Grid.Rows.First(r => Convert.ToString(r.Cells["link"].Value) == "2");
-                timer.Start();
-                ClickTool(list, "Печать");
+                UiSteps.Run(() => ClickTool(list, "Печать"),
+                    UiSteps.On<FormNewReport>(form => Pick(Accounts(form))),
+                    UiSteps.On<FormDictionaryContent>(dictionary =>
+                    {
+                        UltraGrid grid = DictionaryGrid(dictionary);
+                        // справочник - два лицевых счета пользователя
+                        foreach (UltraGridRow row in grid.Rows.ToArray())
+                            GridMouse.Click(grid, row.Cells["CHECKED"]);
+                        UiSteps.Find<Button>(dictionary, b => b.Name == "ubOK").PerformClick();
+                    }),
+                    UiSteps.On<FormNewReport>(form =>
+                    {
+                        picked = Accounts(form).Text;
+                        Pick(Accounts(form));
+                    }),
+                    UiSteps.On<FormDictionaryContent>(dictionary =>
+                    {
+                        ticked = DictionaryGrid(dictionary).Rows.Where(r => Convert.ToString(r.Cells["CHECKED"].Value) == "1")
+                                                           .Select(r => r.Cells["ACCOUNT"].Text).ToArray();
+                        UiSteps.Find<Button>(dictionary, b => b.Name == "ubOK").PerformClick();
+                    }),
+                    UiSteps.On<FormNewReport>(form =>
+                    {
+                        kept = Accounts(form).Text;
+                        // кнопка панели отчета вызывает плагин PrintReport с параметром FORM = форма
+                        ToolStripItem build = Tools(form).FirstOrDefault(i => i.Text == "Сформировать");
+                        hasButton = build != null;
+                        if (hasButton)
+                        {
+                            build.PerformClick();
+                            PumpUntil(() => (result = Directory.GetFiles(ExportDBF.pathDbf, "report_pp_*.xls").FirstOrDefault()) != null
+                                            && !Application.OpenForms.OfType<FormMessage>().Any());
+                        }
+                        form.Close();
+                    }));
             }
 
+            Assert.Equal("1,2", picked);
+            Assert.Equal(new[] { "1", "2" }, ticked);
+            Assert.Equal("1,2", kept);
             Assert.True(hasButton);
             Assert.NotNull(result);
             ISheet sheet;

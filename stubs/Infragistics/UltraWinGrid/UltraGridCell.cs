@@ -152,6 +152,8 @@ namespace Infragistics.Win.UltraWinGrid
         {
             Type type = Column.DataColumn != null ? Column.DataColumn.DataType : null;
             if (value == null) return Column.DataColumn != null ? (object)DBNull.Value : null;
+            // флажок несвязанной колонки-флажка хранится числом 1/0: его читают по тексту "1"
+            if (type == null && value is bool && Column.Style == ColumnStyle.CheckBox) return (bool)value ? 1 : 0;
             if (value == DBNull.Value || type == null || type.IsInstanceOfType(value)) return value;
             string text = value as string;
             if (text != null)
