@@ -140,7 +140,8 @@ namespace SmartBudget.Tests
                     DoubleClickNode(navigator, tree, node);
                 Form[] lists = main.MdiChildren;
                 Stopwatch watch = Stopwatch.StartNew();
-                while (lists.Any(l => l.Text.StartsWith("Загрузка")) && watch.Elapsed < TimeSpan.FromSeconds(60))
+                // список грузится в фоне: заголовок, затем панель инструментов, затем документы в гриде
+                while (lists.Cast<FormDocumentList>().Any(l => l.DocList == null || l.DocList.Grid.DataSource == null) && watch.Elapsed < TimeSpan.FromSeconds(60))
                     Application.DoEvents();
                 Assert.Equal(new[] { "Платёжное поручение", "Банки" }, tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
                 // открытый последним список впереди, его вкладка выбрана, его инструменты в панели главного окна
