@@ -73,11 +73,6 @@ namespace SmartBudget.Tests
             field.Parent.Controls.OfType<Button>().Single().PerformClick();
         }
 
-        private static UltraGrid DictionaryGrid(FormDictionaryContent dictionary)
-        {
-            return (UltraGrid)typeof(FormDictionaryContent).GetField("ultraGrid", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(dictionary);
-        }
-
         private static string[] Texts(ISheet sheet, int row)
         {
             return sheet.GetRow(row).Cells.Select(c => c.StringCellValue).ToArray();
@@ -146,7 +141,7 @@ namespace SmartBudget.Tests
                     UiSteps.On<FormNewReport>(form => Pick(Accounts(form))),
                     UiSteps.On<FormDictionaryContent>(dictionary =>
                     {
-                        UltraGrid grid = DictionaryGrid(dictionary);
+                        UltraGrid grid = UiSteps.Find<UltraGrid>(dictionary, g => true);
                         // справочник - два лицевых счета пользователя
                         foreach (UltraGridRow row in grid.Rows.ToArray())
                             GridMouse.Click(grid, row.Cells["CHECKED"]);
@@ -154,12 +149,13 @@ namespace SmartBudget.Tests
                     }),
                     UiSteps.On<FormNewReport>(form =>
                     {
-                        picked = Accounts(form).Text;
-                        Pick(Accounts(form));
+                        TextBox accounts = Accounts(form);
+                        picked = accounts.Text;
+                        Pick(accounts);
                     }),
                     UiSteps.On<FormDictionaryContent>(dictionary =>
                     {
-                        ticked = DictionaryGrid(dictionary).Rows.Where(r => Convert.ToString(r.Cells["CHECKED"].Value) == "1")
+                        ticked = UiSteps.Find<UltraGrid>(dictionary, g => true).Rows.Where(r => Convert.ToString(r.Cells["CHECKED"].Value) == "1")
                                                            .Select(r => r.Cells["ACCOUNT"].Text).ToArray();
                         UiSteps.Find<Button>(dictionary, b => b.Name == "ubOK").PerformClick();
                     }),
