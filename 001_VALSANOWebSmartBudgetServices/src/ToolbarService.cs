@@ -36,7 +36,7 @@ namespace VALSANO.Web.SmartBudget.Services
             parameters.Add(new SqlParameter("@visibility2", (object)visibility2 ?? DBNull.Value));
             if (!Misc.IsStringEmpty(nLink))
             {
-                command = string.Format("DECLARE @nLinkObjVar varchar SELECT @nLinkObjVar = object_var " +
+                command = string.Format("DECLARE @nLinkObjVar varchar(255) SELECT @nLinkObjVar = object_var " +
                                         " FROM gate WHERE link = @nLink exec {0}, @nLinkObjVar", command);
                 parameters.Add(new SqlParameter("@nLink", (object)nLink));
             }

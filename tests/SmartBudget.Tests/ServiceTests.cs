@@ -111,6 +111,13 @@ namespace SmartBudget.Tests
             Assert.DoesNotContain("Передать на сервер", Titles(plain));
             Assert.Contains("Передать на сервер", Titles(linked));
             Assert.True(linked.Tables[0].Rows.Count > plain.Tables[0].Rows.Count);
+
+            // вариант шлюза длиннее одной буквы доходит до процедуры целиком
+            Assert.True(service.ExecutePackedDataSet(ConnectionString(), "insert into gate (link, object_var) values (199, 'PX') " +
+                "insert into doc_menu (OBJ_CODE, VISIBILITY, MASK, VARIANT, SORT, title, button) values ('DOCUMENTS_0401002', 1, 16, 'PX', 99, N'Вариант PX', 'btPX')").Success);
+            List<string> longVariant = Titles(Unpack<DataSet>(service.GetToolbar(ConnectionString(), "DOCUMENTS_0401002", "1", "16", "199")));
+            Assert.Contains("Вариант PX", longVariant);
+            Assert.DoesNotContain("Передать на сервер", longVariant);
         }
 
         private static List<string> Titles(DataSet toolbar)

@@ -20,9 +20,10 @@ namespace SmartBudget.Tests
         [Fact]
         public void TempTableScriptKeepsLengthsAndFixesDecimalScale()
         {
-            TableSchema schema = new TableSchema(SchemaTable("DOC", "LINK", SqlDbType.Int, 4, "Name", SqlDbType.VarChar, 50, "SUMMA", SqlDbType.Decimal, 18));
+            TableSchema schema = new TableSchema(SchemaTable("DOC", "LINK", SqlDbType.Int, 4, "Name", SqlDbType.VarChar, 50, "SUMMA", SqlDbType.Decimal, 18,
+                                                               "NOTE", SqlDbType.NVarChar, 210, "SIGN", SqlDbType.VarBinary, 64));
 
-            Assert.Equal("CREATE TABLE #DOC ([link] Int,[name] VarChar(50),[summa] Decimal(18,2))", schema.SqlScriptCreate);
+            Assert.Equal("CREATE TABLE #DOC ([link] Int,[name] VarChar(50),[summa] Decimal(18,2),[note] NVarChar(210),[sign] VarBinary(64))", schema.SqlScriptCreate);
             Assert.True(schema.Contains("NAME"));
             Assert.Equal("VarChar(50)", schema["Name"]);
         }

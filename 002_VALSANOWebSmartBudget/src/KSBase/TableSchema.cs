@@ -50,9 +50,10 @@ namespace VALSANO.Web.SmartBudget.KSBase
                 colType = (SqlDbType)dr["ProviderType"];
                 length = (int)dr["ColumnSize"];
 
-                if (colType == SqlDbType.VarChar || colType == SqlDbType.Char)
+                if (colType == SqlDbType.VarChar || colType == SqlDbType.Char || colType == SqlDbType.NVarChar ||
+                    colType == SqlDbType.NChar || colType == SqlDbType.VarBinary || colType == SqlDbType.Binary)
                 {
-                    // Only character types keep their length, e.g. VarChar with ColumnSize 50
+                    // Character and binary types keep their length, e.g. VarChar with ColumnSize 50
                     // becomes "VarChar(50)".
                     m_columnTypes.Add(colName, string.Format("{0}({1})", colType, length));
                 }
