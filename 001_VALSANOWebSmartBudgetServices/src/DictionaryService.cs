@@ -203,7 +203,7 @@ namespace VALSANO.Web.SmartBudget.Services
                     preTable = new DataTable();
                     preTable.Load(reader);
                     Dict.Tables.Add(preTable);
-                } while (!(reader.IsClosed) && reader.Read());
+                } while (!(reader.IsClosed));
 
                 if (schemaTable != null)
                 {

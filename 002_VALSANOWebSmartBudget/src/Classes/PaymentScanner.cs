@@ -81,7 +81,7 @@ namespace VALSANO.Web.SmartBudget.Classes
         /// <returns>0 - Ошибка отсутствует, иначе код ошибки</returns>
         public static long LoadScannerLibrary(string path)
         {
-            // Loading runs only once; later calls return 0 without reinitialising until
+            // Loading runs until it succeeds; later calls return 0 without reinitialising until
             // CloseLibrary clears the flag.
             if (!m_delegatesInitialized)
             {
@@ -105,9 +105,9 @@ namespace VALSANO.Web.SmartBudget.Classes
                     HardwareBeep(3);
                 }
 
-                // The flag is set even when ApiInit fails, so a failed load is not retried until
-                // CloseLibrary is called.
-                m_delegatesInitialized = true;
+                // The flag is set only when ApiInit succeeds, so a failed load is tried again on the
+                // next call.
+                m_delegatesInitialized = (result == 0);
                 return result;
             }
 
@@ -166,13 +166,16 @@ namespace VALSANO.Web.SmartBudget.Classes
             int bufferSize = 512;
             StringBuilder buffer = new StringBuilder(bufferSize);
             int retCode;
-            // Return code 9 means the buffer is too small; the loop retries until the library
-            // reports something other than 9.
+            // Return code 9 means the buffer is too small; the loop retries with a buffer twice the
+            // reported length until the library reports something other than 9.
             do
             {
                 retCode = GetVersion(bufferSize, buffer, ref bufferSize);
                 if (retCode == 9)
-                    buffer.Length = buffer.Length * 2;
+                {
+                    bufferSize *= 2;
+                    buffer = new StringBuilder(bufferSize);
+                }
 
             } while (retCode == 9);
 
