@@ -897,13 +897,14 @@ namespace VALSANO.Web.SmartBudget.Classes {
     {
       int m_borderSize = 1;
       System.Windows.Forms.Control placeholder = sender as System.Windows.Forms.Control;
-      // A new pen is created on every paint and is not disposed.
+      // A new pen is created on every paint and disposed after drawing.
       Pen borderPen = new Pen(Color.FromArgb(255, 0, 190, 0));
       borderPen.Width = m_borderSize;
       // The rectangle is inset by 1 pixel on each side: a 100×20 control gets a frame at (1,1)
       // that is 98×18.
       e.Graphics.DrawRectangle(borderPen, m_borderSize, m_borderSize, placeholder.Size.Width - (2 * m_borderSize), 
           placeholder.Size.Height - (2 * m_borderSize));
+      borderPen.Dispose();
     }
 
     /// <summary>
@@ -944,6 +945,10 @@ namespace VALSANO.Web.SmartBudget.Classes {
                 labelFont = new Font(m_label.Font, FontStyle.Bold);
             }
             SizeF realLabelSize = g.MeasureString(m_label.Text, labelFont);
+            // The bold font made only for measuring is released; the label's own font stays.
+            if (!AllowEmpty) {
+                labelFont.Dispose();
+            }
             // Since WrapText is false, the label is always resized to fit its text, plus one
             // pixel. For example, a measured 73.6 becomes 74.
             if (m_label.Width > realLabelSize.Width ||
