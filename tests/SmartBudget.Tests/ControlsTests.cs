@@ -98,7 +98,7 @@ namespace SmartBudget.Tests
                     t.Rows.Add("1", code, field, alias, "", asp, cls, attrs, title, dict, "", "", "", labelAttrs);
             add("grp", "", "", "groupbox", "", "style=\"left:5px;top:5px;width:400px;height:120px\"", "Реквизиты", "", "");
             add("number", "number", "hdr", "webtextbox", "", "style=\"left:110px;top:20px;width:100px;height:20px\"\nAllowEmpty=false\nparentControl=grp", "Номер", "", "style=\"left:10px;top:20px;width:90px;height:20px\"");
-            add("summa", "summa", "hdr", "webnumericedit", "", "style=\"left:110px;top:50px;width:100px;height:20px\"\nparentControl=grp", "Сумма", "", "");
+            add("summa", "summa", "hdr", "webnumericedit", "", "style=\"left:110px;top:50px;width:100px;height:20px\"\n\nparentControl=grp", "Сумма", "", "");
             add("kind", "kind", "hdr", "dropdownlist", "", "style=\"left:110px;top:80px;width:100px;height:20px\"\nparentControl=grp", "Вид", "Приход#1@Расход#0", "");
             add("urgent", "urgent", "hdr", "checkbox", "", "style=\"left:5px;top:140px;width:100px;height:20px\"", "Срочно", "", "");
             add("nodes", "name", "tree", "", "treeview_class", "style=\"left:5px;top:170px;width:200px;height:100px\"\nEventTable=events", "Дерево", "", "");

@@ -53,9 +53,12 @@ namespace VALSANO.Web.SmartBudget.Classes {
             string styleString = "";
             StringDictionary dict = new StringDictionary();
             foreach (string attribute in allAttributes) {
-                // Splitting on '=' keeps only the part before a second '='; a line with no '=' has
-                // no second part and indexing it throws.
+                // Splitting on '=' keeps only the part before a second '='; a line with no '=', such
+                // as a blank line, has no second part and is skipped.
                 string[] attribParts = attribute.Split('=');
+                if (attribParts.Length < 2) {
+                    continue;
+                }
                 // The style attribute is held back and split into its own entries below, so every
                 // style setting becomes a plain key.
                 if (Misc.IsStringsEqual(attribParts[0], "style")) {
