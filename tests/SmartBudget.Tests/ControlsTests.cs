@@ -9,6 +9,7 @@ using Infragistics.Win.UltraWinGrid;
 using Infragistics.Win.UltraWinToolTip;
 using VALSANO.Web.SmartBudget.Classes;
 using VALSANO.Web.SmartBudget.Forms;
+using VALSANO.Web.SmartBudget.Interfaces;
 using VALSANO.Web.SmartBudget.KSBase;
 using VALSANO.Web.SmartBudget.KSCommon;
 using KSCommon.Services;
@@ -141,6 +142,11 @@ namespace SmartBudget.Tests
                 Assert.Same(box, controls["summa"].ThisControl.Parent);
                 Assert.Same(form, controls["urgent"].ThisControl.Parent);
                 Assert.Null(controls["unknown"]);
+                // члены IEnumerator самой коллекции проходят ее элементы по одному разу
+                System.Collections.IEnumerator items = controls;
+                var codes = new System.Collections.Generic.List<string>();
+                while (items.MoveNext()) codes.Add(((IControl)items.Current).ObjCode);
+                Assert.Equal(controls.Cast<IControl>().Select(c => c.ObjCode), codes);
 
                 controls["number"].Text = "15";
                 controls["summa"].Value = 1234.5m;

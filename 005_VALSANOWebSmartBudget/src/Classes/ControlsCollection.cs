@@ -50,6 +50,11 @@ namespace VALSANO.Web.SmartBudget.Classes
 		/// </summary>
 		private readonly Dictionary<string,ControlTemplate> m_allGridColumns = new Dictionary<string, ControlTemplate>();
 
+		/// <summary>
+		/// Перечислитель списка контролов для членов IEnumerator
+		/// </summary>
+		private IEnumerator m_enumerator;
+
 		#endregion
 
 		#region Свойства
@@ -264,8 +269,7 @@ namespace VALSANO.Web.SmartBudget.Classes
 				if (maxRight < tab.Parent.Right) maxRight = tab.Parent.Right;
 				if (minLeft > tab.Parent.Left) minLeft = tab.Parent.Left;
 
-				// The test reads tab.Top but the assignment takes tab.Parent.Top.
-				if (minTop > tab.Top) minTop = tab.Parent.Top;
+				if (minTop > tab.Parent.Top) minTop = tab.Parent.Top;
 				if (maxBottom < tab.Parent.Bottom) maxBottom = tab.Parent.Bottom;
 			}
 
@@ -735,9 +739,10 @@ namespace VALSANO.Web.SmartBudget.Classes
 		/// <returns></returns>
 		public bool MoveNext()
 		{
-			// Each call gets a fresh list enumerator, so MoveNext and Current do not advance
-			// through the collection; foreach goes through GetEnumerator instead.
-			return m_controlsList.GetEnumerator().MoveNext();
+			// One list enumerator is kept for MoveNext and Current, so they advance through the
+			// collection; foreach goes through GetEnumerator instead.
+			if (m_enumerator == null) m_enumerator = m_controlsList.GetEnumerator();
+			return m_enumerator.MoveNext();
 		}
 
 		public void Reset()
@@ -751,7 +756,7 @@ namespace VALSANO.Web.SmartBudget.Classes
 		/// </summary>
 		public object Current
 		{
-			get { return m_controlsList.GetEnumerator().Current; }
+			get { return m_enumerator != null ? m_enumerator.Current : null; }
 		}
 
 		#endregion
