@@ -159,14 +159,14 @@ namespace VALSANO.Web.SmartBudget.KSCommon
             ClientLogger.Debug(string.Format("Получение выборки [{0}]", commandText));
             try
             {
-                ServerGetResult result = ServiceWrapper.GetService(SmartClientSettings.ConnectionString);
+                ServerGetResult result = ServiceWrapper.GetService(connectionString);
                 if (!result.Success)
                 {
                     return result;
                 }
 
                 // ложим данные о выборке в объект результата
-                ServerQueryResult queryResult = result.Service.ExecutePackedDataSet(SmartClientSettings.ConnectionString,
+                ServerQueryResult queryResult = result.Service.ExecutePackedDataSet(connectionString,
                                                                                     commandText);
                 if (queryResult.Success)
                 {
