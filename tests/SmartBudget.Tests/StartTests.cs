@@ -189,6 +189,7 @@ namespace SmartBudget.Tests
             SmartClientSettings.Password = "budget";
             KSSmartService service = ServiceWrapper.GetService(SmartClientSettings.ConnectionString).Service;
             string period = Encoding.Unicode.GetString(Zipper.Decompress((byte[])service.GetDates(SmartClientSettings.ConnectionString).Data));
+            string[] kinds = null;
             using (FormMain main = new FormMain())
             {
                 main.Show();
@@ -201,6 +202,7 @@ namespace SmartBudget.Tests
                         return;
                     }
                     timer.Stop();
+                    kinds = Field<ComboBox>(settings, "m_showFor").Items.Cast<string>().ToArray();
                     Field<CheckBox>(settings, "m_changeDateEveryDay").Checked = false;
                     Field<DateTimePicker>(settings, "m_current").Value = new DateTime(2026, 11, 20);
                     settings.GetType().GetMethod("OkClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(settings, new object[] { null, EventArgs.Empty });
@@ -213,6 +215,8 @@ namespace SmartBudget.Tests
             service.SetDateTime(SmartClientSettings.ConnectionString, period);
             Assert.StartsWith("current_20261120$", saved);
             Assert.Contains("$cded_0$", saved);
+            // виды периода показываются так, как они записаны
+            Assert.Equal(period.TrimEnd('\0').Substring(period.IndexOf('#') + 1).Split('#'), kinds);
         }
 
         private static T Field<T>(object target, string name)

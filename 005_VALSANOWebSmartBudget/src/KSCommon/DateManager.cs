@@ -144,10 +144,11 @@ namespace VALSANO.Web.SmartBudget.KSCommon {
             }
 
             foreach( string str in dateArr ) {
-                // The whole token is lower-cased before matching, so keys are case-insensitive; a
-                // token with no "_" leaves sArr[1] out of range and throws.
-                string[] sArr = str.ToLower().Split( '_' );
-                switch( sArr[0] ) {
+                // Only the key is lower-cased before matching, so keys are case-insensitive and the
+                // values, such as the period-kind labels, keep their case; a token with no "_"
+                // leaves sArr[1] out of range and throws.
+                string[] sArr = str.Split( '_' );
+                switch( sArr[0].ToLower() ) {
                     case "current":
                         try {
                             m_current = DateTimeConverter.ConvertDT( sArr[1] );
