@@ -187,9 +187,10 @@ namespace VALSANO.Web.SmartBudget.KSCommon {
             }
 
             // With daily auto-advance the current date is always moved to today and the period is
-            // rebuilt around it; the server is only updated when the day actually changed.
+            // rebuilt around it; the server is updated when the day actually changed, or when the
+            // current date was read in the fallback format above.
             if( m_changeDateEveryDay ) {
-                m_updateAtServer = (m_current.ToString( "ddMMyyyy" ) != DateTime.Now.ToString( "ddMMyyyy" ));
+                m_updateAtServer |= (m_current.ToString( "ddMMyyyy" ) != DateTime.Now.ToString( "ddMMyyyy" ));
                 m_current = DateTime.Now;
                 UpdatePeriodParams( BaseDate.bdCurrent );
             }
