@@ -78,11 +78,13 @@ namespace VALSANO.Web.SmartBudget.Classes
 
         private void ButtonClicked(object obj, EventArgs args)
         {
-            OpenFileDialog fileDialog = new OpenFileDialog();
-            // On cancel the previous text is kept.
-            if (fileDialog.ShowDialog() == DialogResult.OK)
+            using (OpenFileDialog fileDialog = new OpenFileDialog())
             {
-                Text = fileDialog.FileName;
+                // On cancel the previous text is kept.
+                if (fileDialog.ShowDialog() == DialogResult.OK)
+                {
+                    Text = fileDialog.FileName;
+                }
             }
         }
 
