@@ -60,7 +60,12 @@ namespace VALSANO.Web.SmartBudget.KSCommon
         private void OnTickHandler(object sender, EventArgs e)
         {
             if (m_statusBar == null || m_statusBar.IsDisposed)
+            {
+                // The form that owns the status bar has closed: the timer is stopped and released.
+                StopProgress();
+                m_timer.Dispose();
                 return;
+            }
             // Progress keeps running while ShowProgress is set or the delegate reports true;
             // otherwise the next tick stops it.
             if (m_showProgress || isContinueDelegate != null && isContinueDelegate.Invoke())
@@ -94,9 +99,9 @@ namespace VALSANO.Web.SmartBudget.KSCommon
 
         public void StopProgress()
         {
-            if (m_statusBar.IsDisposed)
-                return;
-            m_statusBar.Panels[PROGRESS_KEY].Visible = false;
+            // The timer is stopped even when the status bar is already disposed.
+            if (!m_statusBar.IsDisposed)
+                m_statusBar.Panels[PROGRESS_KEY].Visible = false;
             // Unsubscribing pairs with the subscription in StartProgress, so the handler count
             // stays at one across restarts.
             m_timer.Tick -= OnTickHandler;
