@@ -46,8 +46,8 @@ namespace VALSANO.Web.SmartBudget.Plugins
 			Document car = new Document(docSchema, "1", docList);
 			car.SetInitialMode(initialDoc);
 
-			FormEdit frmEdit = new FormEdit(car, true);
-			frmEdit.ShowDialog();
+			using (FormEdit frmEdit = new FormEdit(car, true))
+				frmEdit.ShowDialog();
 
 			// After the modal editor closes, all grid checks are cleared so the old selection does
 			// not carry into the next command.

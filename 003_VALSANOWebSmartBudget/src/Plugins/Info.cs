@@ -11,8 +11,8 @@ namespace VALSANO.Web.SmartBudget.Plugins
 
 		public object Execute(object[] callParameters)
 		{
-			FormInfo inf = new FormInfo();
-			inf.ShowDialog();
+			using (FormInfo inf = new FormInfo())
+				inf.ShowDialog();
 			return null;
 		}
 

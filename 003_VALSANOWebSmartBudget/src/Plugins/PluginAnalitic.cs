@@ -51,12 +51,14 @@ namespace VALSANO.Web.SmartBudget.Plugins
 
             string documentSchemaCode = callParameters[3] as string;
 
-            FormAnalitics formAnalitics = new FormAnalitics(documentSchemaCode, links);
-            // Only a Yes result means the signs were saved; any other result leaves the list
-            // untouched and skips the reload.
-            if (formAnalitics.ShowDialog() != DialogResult.Yes)
+            using (FormAnalitics formAnalitics = new FormAnalitics(documentSchemaCode, links))
             {
-                return null;
+                // Only a Yes result means the signs were saved; any other result leaves the list
+                // untouched and skips the reload.
+                if (formAnalitics.ShowDialog() != DialogResult.Yes)
+                {
+                    return null;
+                }
             }
 
             FormDocumentList formList = callParameters[2] as FormDocumentList;

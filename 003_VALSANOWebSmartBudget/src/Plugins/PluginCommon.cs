@@ -141,7 +141,8 @@ namespace VALSANO.Web.SmartBudget.Plugins
             }
             else
                 crypto = new FormCrypto(links, docSchema.ObjectProperties.Code);
-            crypto.ShowDialog();
+            using (crypto)
+                crypto.ShowDialog();
 
             // в случае подписи данных обновляем список
             if (crypto.HasSigned)
