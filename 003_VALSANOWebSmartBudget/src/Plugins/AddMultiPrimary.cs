@@ -23,45 +23,51 @@ namespace VALSANO.Web.SmartBudget.Plugins
 			{
 				PluginUtils.CheckCallParameters(callParameters, 1);
 
-				FormMultiPrimary frm = new FormMultiPrimary();
-				if(frm.ShowDialog() != DialogResult.OK)
-					return null;
+				using (FormMultiPrimary frm = new FormMultiPrimary())
+				{
+					if(frm.ShowDialog() != DialogResult.OK)
+						return null;
 
-				DocumentList docList = callParameters[0] as DocumentList;
-				DocumentSchema docScheme;
-				// A list that is not primary-based gets the primary image schema, loaded from the
-				// server with progress.
-				if (docList.Schema.IsPrimaryDocumentSchema)
-				{
-					docScheme = docList.Schema;
-				}
-				else
-				{
-					docScheme = DocumentSchema.PrepareSchema("DOCUMENT_MODE_PRIMARY_IMAGE");
-					KSCommon.ObjectManager im = KSCommon.ObjectManager.PrepareManager(docScheme);
-					if(im != null)
+					DocumentList docList = callParameters[0] as DocumentList;
+					DocumentSchema docScheme;
+					// A list that is not primary-based gets the primary image schema, loaded from the
+					// server with progress.
+					if (docList.Schema.IsPrimaryDocumentSchema)
 					{
-						im.ManagedObject.ManagerParams.ProgressMessage = "Получение схемы документа";
-						im.GetManagedWithProgress();
+						docScheme = docList.Schema;
 					}
-				}
-				foreach(string fileName in frm.FileNames)
-				{
-					// Each file gets its own document with link "0"; SaveToLocal must come before
-					// AddDocumentToList so the list entry refers to the saved copy.
-					Document doc = new Document(docScheme, "0", docList); 
-					doc.SetValueToHdrTable("filename", fileName);
-					doc.SetValueToHdrTable("note", frm.Comment);
-					doc.SetValueToHdrTable("date", DateTime.Now);
-					doc.SaveToLocal(false);
-					doc.AddDocumentToList();
+					else
+					{
+						docScheme = DocumentSchema.PrepareSchema("DOCUMENT_MODE_PRIMARY_IMAGE");
+						KSCommon.ObjectManager im = KSCommon.ObjectManager.PrepareManager(docScheme);
+						if(im != null)
+						{
+							im.ManagedObject.ManagerParams.ProgressMessage = "Получение схемы документа";
+							im.GetManagedWithProgress();
+						}
+					}
+					foreach(string fileName in frm.FileNames)
+					{
+						// Each file gets its own document with link "0"; SaveToLocal must come before
+						// AddDocumentToList so the list entry refers to the saved copy.
+						Document doc = new Document(docScheme, "0", docList); 
+						doc.SetValueToHdrTable("filename", fileName);
+						doc.SetValueToHdrTable("note", frm.Comment);
+						doc.SetValueToHdrTable("date", DateTime.Now);
+						if (!doc.SaveToLocal(false))
+						{
+							MessageBox.Show(string.Format("Не удалось сохранить первичный документ {0}", fileName), "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+							continue;
+						}
+						doc.AddDocumentToList();
+					}
 				}
 
 			}
 			catch(Exception ex)
 			{
 				ClientLogger.Error("Ошибка добавления первичных документов", ex);
-
+				MessageBox.Show("Ошибка добавления первичных документов: " + ex.Message, "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}
 
 			return null;
