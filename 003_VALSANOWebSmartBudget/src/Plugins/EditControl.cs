@@ -48,11 +48,12 @@ namespace VALSANO.Web.SmartBudget.Plugins
 						break;
 					UltraTreeNode nnode;
 					// With a selection the new node becomes a child of the first selected node,
-					// otherwise a root node.
+					// otherwise a root node. The node has no key: a key must be unique within the
+					// tree, and the node gets its key when the tree is saved.
 					if (ctrl.SelectedNodes != null && ctrl.SelectedNodes.Count > 0)
-						nnode = ctrl.SelectedNodes[0].Nodes.Add("NewNode", "");
+						nnode = ctrl.SelectedNodes[0].Nodes.Add(null, "");
 					else
-						nnode = ctrl.Nodes.Add("NewNode", "");
+						nnode = ctrl.Nodes.Add(null, "");
 					// Selecting before BeginEdit puts the new node straight into label editing.
 					nnode.Selected = true;
 					nnode.BeginEdit();
