@@ -27,6 +27,12 @@ namespace VALSANO.Web.SmartBudget.Plugins
 				MessageBox.Show(string.Format("Формы {0} не существует!", callParameters[0]), "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				return null;
 			}
+			// The lookup answers null, not an exception, when no open form has that name.
+			if (frm == null)
+			{
+				MessageBox.Show(string.Format("Формы {0} не существует!", callParameters[0]), "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				return null;
+			}
 		
 			string key = callParameters[1] as string;
 
