@@ -39,8 +39,8 @@ namespace VALSANO.Web.SmartBudget.Plugins
 
 			// Negative links are local documents; they are dropped from the set rather than
 			// blocking the print, and an empty remainder stops it.
-			printDocsLinks = Utils.FilterNegativeLinks(printDocsLinks);
-			if (printDocsLinks == null || printDocsLinks.Length == 0)
+			string[] serverLinks = Utils.FilterNegativeLinks(printDocsLinks);
+			if (serverLinks == null || serverLinks.Length == 0)
 			{
 				MessageBox.Show("Предварительно сохраните документы на сервер.", "Внимание", MessageBoxButtons.OK, MessageBoxIcon.Information);
 				return null;
@@ -48,8 +48,8 @@ namespace VALSANO.Web.SmartBudget.Plugins
 
 			DocumentSchema docSchema = callParameters[2] as DocumentSchema;
 
-			// The user may cancel when local documents are present; with Yes only the filtered
-			// server links are printed.
+			// The user may cancel when local documents are present (the whole selection is checked);
+			// with Yes only the filtered server links are printed.
 			if(CommonUtils.HasLocalDocuments(docSchema, printDocsLinks))
 			{
 				System.Windows.Forms.DialogResult dr = System.Windows.Forms.MessageBox.Show("Документы не сохраненные на сервер напечатаны не будут.\r\n"+
@@ -59,7 +59,7 @@ namespace VALSANO.Web.SmartBudget.Plugins
 					return null;
 			}
 			
-			FormPrint frm = new FormPrint(printDocsLinks);
+			FormPrint frm = new FormPrint(serverLinks);
 			frm.Show();
 
 			return null;
