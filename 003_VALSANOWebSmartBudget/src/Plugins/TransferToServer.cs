@@ -83,18 +83,16 @@ namespace VALSANO.Web.SmartBudget.Plugins
             if ( transDlg.HasSavedDocuments )
             {
                 FormDocumentList fdocl = callParameters[4] as FormDocumentList;
-                // Either the whole list is reloaded from the server, or only the saved links are
-                // replaced in place; the second path does not check fdocl for null.
-                if ( SmartClientSettings.RefreshDocumentList )
+                if ( fdocl == null )
                 {
-                    if ( fdocl == null )
-                    {
-                        MessageBox.Show( "Ошибка обновления списка документов", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Hand );
-                        return null;
-                    }
-
-                    fdocl.LoadDocumentListFromServer();
+                    MessageBox.Show( "Ошибка обновления списка документов", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Hand );
+                    return null;
                 }
+
+                // Either the whole list is reloaded from the server, or only the saved links are
+                // replaced in place.
+                if ( SmartClientSettings.RefreshDocumentList )
+                    fdocl.LoadDocumentListFromServer();
                 else
                     fdocl.DocList.UpdateSavedLinks( transDlg.ReplaceLinks.ToArray());
             }
