@@ -300,9 +300,9 @@ namespace VALSANO.Web.SmartBudget.Plugins
             // one element.
             PluginUtils.CheckCallParameters(arguments, 1);
 
-            // The argument must parse as an integer; the empty string mentioned in the summary
-            // would throw here, and -1 is the value that asks for automatic lookup.
-            int docSchemaID = int.Parse(arguments[0].ToString());
+            // The empty string mentioned in the summary asks for automatic lookup, as -1 does;
+            // any other argument must parse as an integer.
+            int docSchemaID = Misc.IsStringEmpty(arguments[0] as string) ? -1 : int.Parse(arguments[0].ToString());
 
             // если docSchemaID == -1, то определить основания по Document и DocSchema на сервере
             FormBasis basis = new FormBasis(document, docSchemaID);
