@@ -125,6 +125,7 @@ namespace VALSANO.Web.SmartBudget.Forms
         MessageBox.Show("Код списка не определен.", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
         ClientLogger.Debug("Код списка не определен, закрываю форму списка.");
         Close();
+        return;
       }
 
       // Переносим проверку линка и связанные вопросы сюда. Теперь форма при отсутствии линка
@@ -134,6 +135,7 @@ namespace VALSANO.Web.SmartBudget.Forms
         MessageBox.Show("Указатель списка не определен.", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
         ClientLogger.Debug("LINK списка не определен, закрываю форму списка.");
         Close();
+        return;
       }
 
       // The parent is looked up by form name; if no open form has that name, MdiParent is set to
@@ -441,7 +443,7 @@ namespace VALSANO.Web.SmartBudget.Forms
       if (e.KeyChar == 4)
       {
         var ds = new DataSet();
-        ds.Tables.Add(m_documentList.ServerDocList);
+        ds.Tables.Add(m_documentList.ServerDocList.Copy());
         
         var fdbg = new FormDebug(ds);
         fdbg.Show();
@@ -753,7 +755,7 @@ namespace VALSANO.Web.SmartBudget.Forms
       // проверим, есть ли ошибки удаления, записанные в лог-контроллер
       // если есть, то обновляем список документов даже по ошибке (т.е. 
       // обработка success: false в данном случае невозможна)
-      if (!serverResult.Success
+      if (serverResult != null && !serverResult.Success
           && (!Misc.IsStringEmpty(executeReport) 
               || Misc.IsStringEmpty(serverResult.LogMessage))
           || CommonUtils.ShowErrMsg(serverResult, "Ошибка удаления. "))
@@ -1228,9 +1230,9 @@ namespace VALSANO.Web.SmartBudget.Forms
         // primary.html in the startup folder is a template. %%IMAGE_PATH%% and %%SERVER_URL%% are
         // replaced before the page is written to a new file.
         string primaryPage = Application.StartupPath + "\\primary.html";
-        var sr = new StreamReader(primaryPage);
-
-        string content = sr.ReadToEnd();
+        string content;
+        using (var sr = new StreamReader(primaryPage))
+          content = sr.ReadToEnd();
         content = content.Replace("%%IMAGE_PATH%%", "file:///" + primaryPath);
 
         // [Hook]: Для отображения графических файлов используется специальный каталог (uploads), 
