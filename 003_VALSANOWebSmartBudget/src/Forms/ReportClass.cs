@@ -106,6 +106,8 @@ namespace VALSANO.Web.SmartBudget.Forms
 
         public void Draw()
         {
+            if (rc == null)
+                return; //настройки отчета не получены
             fnr.Draw(rc);
             fnr.ShowDialog();
         }
@@ -114,6 +116,8 @@ namespace VALSANO.Web.SmartBudget.Forms
         {
             string variant = m_variant;
             myDS = getReportSettingsList(m_link, variant,m_squeryCode); //Получение подготовленного XML отчета
+            if (myDS == null)
+                return; //настройки не получены, сообщение выведено
             DateManager dmClient = DateManager.GetDateManager();
             dmClient.GetData();
             string user = myDS.Tables["user"].Rows[0]["link"].ToString();
@@ -194,10 +198,10 @@ namespace VALSANO.Web.SmartBudget.Forms
             if (objManager != null)
             {
                 ds = objManager.GetManagedObject() as DataSet;
-                if (ds == null)
-                {
-                    MessageBox.Show("Печать возможна только при установленной связи с сервером!");
-                }
+            }
+            if (ds == null)
+            {
+                MessageBox.Show("Печать возможна только при установленной связи с сервером!");
             }
             return ds;
         }
@@ -468,6 +472,11 @@ namespace VALSANO.Web.SmartBudget.Forms
         private void bwCallExcl_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             fmProgress.Close();
+            if (e.Error != null)
+            {
+                ClientLogger.Error("Ошибка запуска генератора отчета в Excel", e.Error);
+                MessageBox.Show("Не удалось запустить генератор отчета в Excel", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
             
 
         }
@@ -518,7 +527,7 @@ namespace VALSANO.Web.SmartBudget.Forms
                     {
                         if (fnr.groupTable1 != null)
                         {
-                            ds.Tables.Add(fnr.groupTable1);
+                            ds.Tables.Add(fnr.groupTable1.Copy());
                             ds.Tables[1].TableName = "data1";
                         }
                     }
