@@ -187,6 +187,25 @@ namespace SmartBudget.Tests
             PumpUntil(() => m_form.DocList.Grid.DataSource != null && Rows.Select("link = " + added).Length == 1);
             DeleteOnServer(added);
 
+            // Ctrl+D дважды: два окна отладочного просмотра списка с сервера
+            for (int i = 0; i < 2; i++)
+                typeof(Control).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(m_form, new object[] { new KeyPressEventArgs((char)4) });
+            FormDebug[] debug = Application.OpenForms.OfType<FormDebug>().ToArray();
+            Assert.Equal(2, debug.Length);
+            foreach (FormDebug form in debug)
+                form.Dispose();
+
+            // без указателя списка форма сообщает об этом и закрывается, список не загружается
+            using (FormDocumentList unnamed = new FormDocumentList(PaymentOrders, ""))
+            {
+                UiSteps.Run(unnamed.Show, UiSteps.Message(DialogResult.OK));
+                Assert.Equal(new[] { "Указатель списка не определен." }, UiSteps.Messages);
+                // закрытая форма не загружает список (ждем столько, сколько хватает открытой)
+                for (DateTime until = DateTime.Now.AddSeconds(5); unnamed.DocList == null && DateTime.Now < until; Thread.Sleep(20))
+                    Application.DoEvents();
+                Assert.Null(unnamed.DocList);
+            }
+
             // справочник открывается той же формой списка
             OpenList("DICTIONARY_BANK", "111");
             Assert.Equal("Банки", m_form.Text);
@@ -257,6 +276,18 @@ namespace SmartBudget.Tests
             Assert.Equal(new object[] { "Новый", "budget" }, server.Tables[0].Rows[0].ItemArray);
 
             DeleteOnServer(serverLink.ToString());
+        }
+
+        [Fact]
+        public void RegisterAsksBeforeLeavingOutLocalDocuments()
+        {
+            OpenList();
+            Document local = SaveLocal("Не на сервере");
+            Check("1", local.Link);
+            UiSteps.Run(() => Run("SmartBudget.PrintReestr()"), UiSteps.Message(DialogResult.No));
+            Assert.Equal(new[] { "Документы не сохраненные на сервер напечатаны не будут.\r\nПродолжить?" }, UiSteps.Messages);
+            Assert.Empty(Application.OpenForms.OfType<FormPrint>());
+            local.DeleteFromCache();
         }
 
         [Fact]
