@@ -283,6 +283,16 @@ namespace SmartBudget.Tests
         }
 
         [Fact]
+        public void BasisWithEmptyArgumentIsLookedUpAutomatically()
+        {
+            FormEdit edit = OpenDocument("1");
+            bool shown = false;
+            UiSteps.Run(() => typeof(FormEdit).GetMethod("ExecutePlugin", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(edit, new object[] { "SmartBudget.ViewBasis('')" }),
+                UiSteps.On<FormBasis>(f => { shown = true; f.Close(); }));
+            Assert.True(shown);
+        }
+
+        [Fact]
         public void RecipientAttributesAreFilledFromTheChosenCorrespondent()
         {
             FormEdit edit = OpenDocument("1");

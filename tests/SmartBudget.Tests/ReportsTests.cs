@@ -137,6 +137,11 @@ namespace SmartBudget.Tests
                 list.Show();
                 PumpUntil(() => list.DocList != null && list.DocList.Grid.DataSource != null);
                 list.DocList.Grid.ActiveRow = list.DocList.Grid.Rows.First(r => Convert.ToString(r.Cells["link"].Value) == "2");
+                // в автономной работе настроек отчета нет в кэше: сообщение вместо формы отчета
+                ObjectManager.IsOnline = false;
+                UiSteps.Run(() => ClickTool(list, "Печать"), UiSteps.Message(DialogResult.OK));
+                ObjectManager.IsOnline = true;
+                Assert.Equal(new[] { "Печать возможна только при установленной связи с сервером!" }, UiSteps.Messages);
                 UiSteps.Run(() => ClickTool(list, "Печать"),
                     UiSteps.On<FormNewReport>(form => Pick(Accounts(form))),
                     UiSteps.On<FormDictionaryContent>(dictionary =>

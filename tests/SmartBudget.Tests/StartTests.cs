@@ -132,6 +132,11 @@ namespace SmartBudget.Tests
                 TabControl tabs = main.Controls.OfType<TabControl>().Single();
                 ClickTool(main, "mds_tabbed");
                 Assert.True(tabs.Visible);
+                // команда для формы, которая не открыта: сообщение, вид окон не меняется
+                UiSteps.Run(() => Utils.ExecutePlugin("SmartBudget.FormMenuCommand()", (arg, key, args) => arg == "FORM" ? (object)"FormReport" : arg == "KEY" ? "mds_default" : null, ""),
+                    UiSteps.Message(DialogResult.OK));
+                Assert.Equal(new[] { "Формы FormReport не существует!" }, UiSteps.Messages);
+                Assert.True(tabs.Visible);
 
                 // вкладки списков, открытых из навигатора, под заголовками списков; вкладка закрытого списка убирается
                 FormNavigator navigator = main.Controls.OfType<FormNavigator>().Single();
