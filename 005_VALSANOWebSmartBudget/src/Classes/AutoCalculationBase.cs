@@ -85,16 +85,20 @@ namespace VALSANO.Web.SmartBudget.Classes
                 // so IsConstant treats them as text.
                 if (item.Trim().StartsWith("'") && item.Trim().EndsWith("'"))
                 {
-                    m_formula.Add(item.Trim('\''));
+                    m_formula.Add(item.Trim().Trim('\''));
                 }
                 else
                 {
                     string formulaNode = item.Trim();
 
                     m_formula.Add(formulaNode);
+                    // An operand that appears again is evaluated from its first parse.
+                    if (m_cachedExpressions.ContainsKey(formulaNode))
+                    {
+                        continue;
+                    }
                     bool handled;
                     var ed = ParseEvaluationParametr(formulaNode, out handled);
-                    // Dictionary.Add throws if the same operand appears twice in one formula.
                     m_cachedExpressions.Add(formulaNode, ed);
 
                     // Only the first unresolved grid reference subscribes a named grid; an empty
@@ -460,9 +464,9 @@ namespace VALSANO.Web.SmartBudget.Classes
                     string[] curED = ed.Value;
                     if (curED.Length == 3)
                     {
-                        if ((curED[1].Equals(column.ColumnName, StringComparison.InvariantCultureIgnoreCase) &&
-                                Misc.IsStringEmpty(curED[2])) ||
-                            curED[2].Equals(column.Table.TableName, StringComparison.InvariantCultureIgnoreCase))
+                        if (curED[1].Equals(column.ColumnName, StringComparison.InvariantCultureIgnoreCase) &&
+                            (Misc.IsStringEmpty(curED[2]) ||
+                             curED[2].Equals(column.Table.TableName, StringComparison.InvariantCultureIgnoreCase)))
                         {
                             return true;
                         }
