@@ -69,6 +69,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                         // dictionary empty.
                         if (constantIndex <= -1)
                             break;
+                        expression = expression.Substring(constantIndex + item.Length);
                     }
                     else
                     {
@@ -76,11 +77,10 @@ namespace VALSANO.Web.SmartBudget.Classes
                             ? expression.Substring(0, constantIndex)
                             : expression;
 
-                        sd.Add(varName, variable);
+                        sd[varName] = variable;
                         if (constantIndex < 0) break;
-                        // Skips exactly one character, which is right only for single-character
-                        // constants; e.g. "12-34" with separator "-" leaves "34".
-                        expression = expression.Substring(constantIndex + 1);
+                        // Skips the whole constant; e.g. "12 - 34" with separator " - " leaves "34".
+                        expression = expression.Substring(constantIndex + item.Length);
 		                
                         varName = "";
                     }
@@ -90,7 +90,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             // A formula ending in a variable takes the remaining text as its value.
             if (!Misc.IsStringEmpty(lastPart) && !IsConstant(lastPart))
             {
-                sd.Add(varName, expression);	
+                sd[varName] = expression;	
             }
 
             return sd;
