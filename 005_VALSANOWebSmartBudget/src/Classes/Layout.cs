@@ -49,9 +49,9 @@ namespace VALSANO.Web.SmartBudget.Classes
                 {
                     if ((wgrid.ThisGrid != null) && (wgrid.ThisGrid.DisplayLayout != null))
                     {
-                        // Only the scroll-region categories of the layout are written to the file,
-                        // so other grid settings are not saved here.
-                        wgrid.ThisGrid.DisplayLayout.SaveAsXml(xmlFilePath, PropertyCategories.ColScrollRegions | PropertyCategories.RowScrollRegions);
+                        // All categories of the layout are written to the file: column widths,
+                        // order, sorting and the other display settings.
+                        wgrid.ThisGrid.DisplayLayout.SaveAsXml(xmlFilePath, PropertyCategories.All);
                         // делаем дату последней модификации у этих двух файлов одинаковой -
                         // это позволит нам определять, насколько актуальны текущие
                         // пользовательские параметры отображения
@@ -91,7 +91,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                     {
                         // The same categories as in Save are read back, so the write and read
                         // sides must change together.
-                        wgrid.ThisGrid.DisplayLayout.LoadFromXml(xmlFilePath, PropertyCategories.ColScrollRegions | PropertyCategories.RowScrollRegions);
+                        wgrid.ThisGrid.DisplayLayout.LoadFromXml(xmlFilePath, PropertyCategories.All);
                     }
                     catch (Exception ex)
                     {
