@@ -104,10 +104,14 @@ namespace VALSANO.Web.SmartBudget.Classes
                     return null;
                 }
                 // Set before InitData, which sets it again or clears it if the title cannot be
-                // read.
+                // read; then the cache counts as missing and the data is taken from the service.
                 m_loaded = true;
                 // Заполняем переменные
                 InitData(ds);
+                if (!m_loaded)
+                {
+                    return null;
+                }
                 ClientLogger.Debug("Данные комплекса загружены из кэша.");
                 return ds;
             }
@@ -141,9 +145,8 @@ namespace VALSANO.Web.SmartBudget.Classes
 					ClientLogger.Error("Ошибка загрузки данных о комплексе");
 					return null;
 				}
-				// The returned set is not passed through InitData here, so title and settings stay
-				// as they were until it is.
-				m_loaded = true;
+				// InitData fills the title and settings and sets the load flag.
+				InitData(ds);
                 return ds;
             }
             catch (Exception ex)
