@@ -23,6 +23,10 @@ namespace VALSANO.Web.SmartBudget.Classes
         private readonly Relation m_relation;
         private readonly DataTable m_parentTable;
         private readonly int m_calledRow;
+        /// <summary>
+        /// Values of the parent row before the dialog, given back on Cancel.
+        /// </summary>
+        private readonly object[] m_parentValues;
         private DataRow CalledParentRow { get { return m_parentTable.Rows[m_calledRow]; } }
         /// <summary>
         /// One control list per schema field level; the constructor reads exactly three tables from
@@ -75,6 +79,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                     BcTable = m_document.Data.Values.Tables[r.ChildTable];
                     m_parentTable = m_document.Data.Values.Tables[r.ParentTable];
                     m_relation = r;
+                    m_parentValues = CalledParentRow.ItemArray;
                     // Reading the link value may write a new negative value into the parent row,
                     // so a parent row without a key gets one here.
                     linkValue = GetRelationFieldValue(m_relation.ParentField, CalledParentRow);
@@ -206,10 +211,14 @@ namespace VALSANO.Web.SmartBudget.Classes
         {
             foreach (List<IControl> listControl in m_columns)
             {
-                // The foreach casts every entry to WGridColumn, so a null or other control type in
-                // the lists throws here.
+                // The foreach casts every entry to WGridColumn, so another control type in the
+                // lists throws here; null entries of unknown types are skipped.
                 foreach (WGridColumn control in listControl)
                 {
+                    if (control == null)
+                    {
+                        continue;
+                    }
                     // проверим, а может быть мы уже подключали автовычисления?
 
                     if (!Misc.IsStringEmpty(control.DictionaryAddParameter) &&
@@ -285,9 +294,16 @@ namespace VALSANO.Web.SmartBudget.Classes
             BcTable.RowChanged -= bcTable_OnRowChanged;
             BcTable.RowDeleted -= bcTable_OnRowDeleted;
             BcTable.TableNewRow -= bcTable_OnTableNewRow;
-            // Only the child table is rolled back; parent-row changes made by the sync handlers
-            // remain.
+            // The child table is rolled back, and the parent row gets back the values that the
+            // sync handlers and the generated key changed.
             BcTable.RejectChanges();
+            for (int i = 0; i < m_parentValues.Length; i++)
+            {
+                if (!Equals(CalledParentRow[i], m_parentValues[i]))
+                {
+                    CalledParentRow[i] = m_parentValues[i];
+                }
+            }
         }
     }
 }
