@@ -83,9 +83,11 @@ namespace VALSANO.Web.SmartBudget.Classes
                 // Если есть файл, и он не устарел - подгружаем пользовательские 
                 // настройки из этого файла.
                 // Если такого файла нет - то останутся настройки по умолчанию.
+                // The times are compared to the millisecond: the file system may keep the time
+                // copied in Save less precisely than it was read (Mono keeps microseconds).
                 if (System.IO.File.Exists(xmlFilePath) &&
-                    System.IO.File.GetLastWriteTime(xmlFilePath) == 
-                    System.IO.File.GetLastWriteTime(schemaFileName))
+                    (System.IO.File.GetLastWriteTime(xmlFilePath) -
+                     System.IO.File.GetLastWriteTime(schemaFileName)).Duration() < TimeSpan.FromMilliseconds(1))
                 {
                     try
                     {
