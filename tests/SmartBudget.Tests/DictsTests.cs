@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Data;
 using System.Linq;
@@ -319,6 +320,17 @@ namespace SmartBudget.Tests
                 grid.Rows[0].Cells["SUMMA"].Value = 100m;
                 grid.Rows[1].Cells["SUMMA"].Value = 50.5m;
                 Assert.Equal(150.5, double.Parse(document.Controls["doc_summa"].Text));
+
+                // строка из констант в кавычках (с пробелами у "+") и полей, одно поле дважды,
+                // разбирается обратно по константам
+                ControlTemplate note = (ControlTemplate)document.Controls["note1"];
+                typeof(ControlTemplate).GetField("m_autoStrCalculation", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .SetValue(note, "'№ ' + NOMER + ' от ' + DATA + ' (' + DATA + ')'");
+                object text = Activator.CreateInstance(typeof(AutoCalculationBase).Assembly.GetType("VALSANO.Web.SmartBudget.Classes.AutoStrCalculation"), document, note);
+                StringDictionary parsed = (StringDictionary)text.GetType().GetMethod("ParseValue").Invoke(text, new object[] { "№ 15 от 01.02.2026 (01.02.2026)" });
+                Assert.Equal(new[] { "15", "01.02.2026" }, new[] { parsed["NOMER"], parsed["DATA"] });
+                // поле таблицы строк, названное через её псевдоним, не отзывается на другие её столбцы
+                Assert.False(new AutoCalculationBase(document, note, "bk.NOTHING").Contains(lines.Columns["SUMMA"]));
             }
         }
 

@@ -77,11 +77,15 @@ namespace SmartBudget.Tests
             DataSet saved = ((DocumentData)ObjectSerializer.Deserialize(edit.Document.DocPath, typeof(DocumentData))).Values;
             Assert.Equal("Оплата услуг связи", saved.Tables["hdr"].Rows[0]["NOTE1"]);
             Assert.Single(m_list.DocList.Grid.Rows, r => Convert.ToString(r.Cells["link"].Value) == edit.Document.Link);
+            // столбец строк, скрытый пользователем, остаётся скрытым: раскладка документа сохраняется при закрытии
+            ((WGrid)edit.Document.Controls["grid_bk"]).ThisGrid.DisplayLayout.Bands[0].Columns["add_bk"].Hidden = true;
 
             // Сохранённый документ закрывается по Esc без вопроса
             Press(edit, (char)27);
             WaitFor(() => edit.IsDisposed, "закрытие документа");
             Assert.Empty(m_dialogs);
+            FormEdit next = OpenEdit(() => Click(m_list, "btNew"));
+            WaitFor(() => ((WGrid)next.Document.Controls["grid_bk"]).ThisGrid.DisplayLayout.Bands[0].Columns["add_bk"].Hidden, "сохранённая раскладка строк");
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
@@ -8,10 +9,12 @@ using Infragistics.Win.UltraWinStatusBar;
 using Infragistics.Win.UltraWinToolbars;
 using Infragistics.Win.UltraWinTree;
 using KSCommon.Services;
+using VALSANO.Web.SmartBudget.Classes;
 using VALSANO.Web.SmartBudget.Client;
 using VALSANO.Web.SmartBudget.Forms;
 using VALSANO.Web.SmartBudget.KSBase;
 using VALSANO.Web.SmartBudget.KSCommon;
+using VALSANO.Web.SmartBudget.KSPrimary;
 using Xunit;
 
 namespace SmartBudget.Tests
@@ -111,6 +114,11 @@ namespace SmartBudget.Tests
         public void SessionStartPutsComplexTitleInCaptionAndWorkingPeriodInStatusBar()
         {
             SmartClientSettings.Password = "budget";
+            // кэш данных комплекса без заголовка: данные комплекса берутся с сервиса
+            DataSet cached = new DataSet();
+            cached.Tables.Add("props").Columns.AddRange(new[] { new DataColumn("PROP_CODE"), new DataColumn("VALUE") });
+            cached.Tables[0].Rows.Add("VERSION", "2.4.1");
+            ObjectSerializer.Serialize(Mapper.FilePath("complexdata.xml"), cached);
             using (FormMain main = new FormMain())
             {
                 main.Show();
@@ -119,7 +127,11 @@ namespace SmartBudget.Tests
                 Assert.Matches(@"^\S+  \[\S+-\S+\]$", statusBar.Panels["period"].Text);
                 Assert.Equal("Версия БКС 2.4.1", statusBar.Panels["status"].Text);
                 Assert.Equal("Смарт-Бюджет: учреждения муниципального образования - budget", main.Text);
+                Assert.True(ComplexData.Loaded);
             }
+            // данные комплекса с сервиса разбираются сразу
+            DataSet fromService = (DataSet)new ComplexData().GetFromWebService(ServiceWrapper.GetService(SmartClientSettings.ConnectionString).Service);
+            Assert.Same(fromService.Tables[0], ComplexData.SettingsTable);
         }
 
         [Fact]
