@@ -222,6 +222,9 @@ namespace SmartBudget.Tests
         [Fact]
         public void BudgetClassificationOfTheLineIsEditedInItsDialog()
         {
+            // поле схемы БК неизвестного типа (элемент управления для него не строится) окну не мешает
+            KSSmartService service = ServiceWrapper.GetService(SmartClientSettings.ConnectionString).Service;
+            service.ExecutePackedDataSet(SmartClientSettings.ConnectionString, "insert into object_fields (OWNER, FIELD_SET, ORDER_NUMBER, OBJ_CODE, FIELD_DATA, TITLE, visible, FIELD_ALIAS) values ('BUDGET_CLASSIFICATION', 2, 3, 'bk_memo', 'bk_memo', N'Примечание', 1, 'bk')");
             FormEdit edit = OpenDocument("1");
             UltraGrid lines = ((WGrid)edit.Document.Controls.DocumentGridsList[0]).ThisGrid;
             lines.ActiveRow = lines.Rows[0];
@@ -234,6 +237,7 @@ namespace SmartBudget.Tests
                 row.Cells["item"].Value = "226";
                 Click(f, "ОК");
             }));
+            service.ExecutePackedDataSet(SmartClientSettings.ConnectionString, "delete from object_fields where OBJ_CODE = 'bk_memo'");
             Assert.Equal("dep=901 div=0113 tgt=9900000000 exp=244 item=225 add_bk=", shown);
             Assert.Equal("226", edit.Document.Data.Values.Tables["bk"].Rows[0]["item"]);
         }
