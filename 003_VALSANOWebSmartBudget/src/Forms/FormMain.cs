@@ -150,7 +150,7 @@ namespace VALSANO.Web.SmartBudget.Forms
             }
             else if (!ComplexData.Loaded || string.IsNullOrEmpty(ComplexData.Title))
             {
-                // данные с сервиса разбираются при чтении из кэша, куда их записал менеджер
+                // данные без заголовка: перечитываем их из кэша, куда их записал менеджер
                 complexData.GetFromFileCache();
             }
 
