@@ -178,7 +178,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             {
                 foreach (DataRow row in table.Rows)
                 {
-                    if (row[closeCode].ToString() == link)
+                    if (row.RowState != DataRowState.Deleted && row[closeCode].ToString() == link)
                     {
                         selectedRow = row;
                         break;
@@ -188,9 +188,9 @@ namespace VALSANO.Web.SmartBudget.Classes
             if (selectedRow != null)
             {
                 selectedRow.Delete();
-                // Rows.Count still includes the row marked Deleted until changes are accepted, so
-                // this is zero only if the table was already empty.
-                if (selectedRow.Table.Rows.Count == 0)
+                // Select() leaves out the row marked Deleted, so the band is hidden once its last
+                // record is gone.
+                if (selectedRow.Table.Select().Length == 0)
                 {
                     documentlist.Grid.DisplayLayout.Bands[selectedRow.Table.TableName].Hidden = true;
                 }
@@ -223,7 +223,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             {
                 foreach (DataRow row in table.Rows)
                 {
-                    if (row[closeCode].ToString() == link)
+                    if (row.RowState != DataRowState.Deleted && row[closeCode].ToString() == link)
                     {
                         selectedRow = row;
                         break;
@@ -267,7 +267,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             {
                 foreach (DataRow row in dataTable.Rows)
                 {
-                    if (row[document.Schema.CloseCode].ToString() == document.GetValueFromHdrTable(document.Schema.CloseCode).ToString())
+                    if (row.RowState != DataRowState.Deleted && row[document.Schema.CloseCode].ToString() == document.GetValueFromHdrTable(document.Schema.CloseCode).ToString())
                     {
                         newRow = row;
                         break;
@@ -297,7 +297,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             {
                 foreach (DataRow row in dataTable.Rows)
                 {
-                    if (row[document.Schema.CloseCode].ToString() == document.GetValueFromHdrTable("link_self").ToString())
+                    if (row.RowState != DataRowState.Deleted && row[document.Schema.CloseCode].ToString() == document.GetValueFromHdrTable("link_self").ToString())
                     {
                         parrentRow = row;
                         break;
