@@ -811,6 +811,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 //убиваем созданную запись
                 if (m_cachedValueRow != null)
                     m_cachedValueRow.Delete();
+                m_cachedValueRow = null;
                 return;
             }
 
@@ -867,9 +868,10 @@ namespace VALSANO.Web.SmartBudget.Classes
         {
             // Without call parameters the bound control's field list is used. It succeeds only when
             // the filtered view holds exactly one row, and the values follow the order of
-            // DictionaryFields. A missing or empty column yields an empty string. "###" marks a
-            // field whose read threw.
-            var arrNewFiels = (m_callParams != null ? m_callParams.DictionaryFields : m_control.DictionaryFieldsList).Split(',');
+            // DictionaryFields, each name trimmed. A missing or empty column yields an empty string.
+            // "###" marks a field whose read threw.
+            var arrNewFiels = new List<string>((m_callParams != null ? m_callParams.DictionaryFields : m_control.DictionaryFieldsList).Split(','))
+                .ConvertAll(s => s.Trim()).ToArray();
             if (BindableView.Count == 0)
             {
                 ClientLogger.Debug(String.Format("Не возможно получить значения из справочника {0} т.к. он не содержит записей.", DictionaryCode));
@@ -1085,7 +1087,8 @@ namespace VALSANO.Web.SmartBudget.Classes
                     {
                         controlParametres = GetFilterStringByControlValue(fieldName, sign, fieldValue);
                         m_cachedTemplate.Add(fieldName, controlParametres[1]);
-                        s = s.Replace(condition.Trim(), controlParametres[0]);
+                        // An unfilled referenced control becomes "0=0", as in the "{c,X}" form.
+                        s = s.Replace(condition.Trim(), controlParametres[0] ?? "0=0");
                         continue;
                     }
 
@@ -1277,11 +1280,10 @@ namespace VALSANO.Web.SmartBudget.Classes
                 if (Array.BinarySearch(m_filterOperators, condition.ToLower()) >= 0)
                 {
                     // A condition whose value came out empty is dropped together with the operator
-                    // that follows it. Later conditions then join without it.
+                    // that follows it. The next condition joins with the operator before it.
                     if (Misc.IsStringEmpty(r))
                     {
                         //если по данному условию ничего не получилось, не обрабатываем дальше
-                        ors = "";
                     }
                     else
                     {
@@ -1364,8 +1366,9 @@ namespace VALSANO.Web.SmartBudget.Classes
             if (m_filtered && !Misc.IsStringEmpty(sText))
             {
                 var fieldKeyName = "";
-                var fieldNames = m_control.DictionaryFieldsList.Split(new[] { ',' });
-                var refs = m_control.DictionaryColumnList.Split(new[] { ',' });
+                // Without a bound control there is no column list, and the open code is searched.
+                var fieldNames = m_control != null ? m_control.DictionaryFieldsList.Split(new[] { ',' }) : null;
+                var refs = m_control != null ? m_control.DictionaryColumnList.Split(new[] { ',' }) : new string[0];
                 for (int i = 0; i < refs.Length; i++)
                 {
                     if (refs[i].Contains(@"."))
