@@ -71,9 +71,10 @@ namespace VALSANO.Web.SmartBudget.Classes {
                 m_editor.MaxLength = MaxLength;
             }
 
-            // The "..." button and Enter key lookup are added only once per control, keyed by
-            // ObjCode plus "b", so repeated Draw calls do not stack handlers.
-            if( !Misc.IsStringEmpty( ControlDictMethod ) ) {
+            // The "..." button and Enter key lookup (the custom method or the built-in directory
+            // lookup) are added only once per control, keyed by ObjCode plus "b", so repeated Draw
+            // calls do not stack handlers.
+            if( !Misc.IsStringEmpty( ControlDictMethod ) || !Misc.IsStringEmpty( DictionaryCode ) ) {
                 string buttonKey = string.Format( "{0}b", ObjCode );
                 if( m_editor.ButtonsRight.IndexOf( buttonKey ) < 0 ) {
                     EditorButton eb = new EditorButton( buttonKey );
@@ -260,9 +261,8 @@ namespace VALSANO.Web.SmartBudget.Classes {
                 }
 
                 else if( f.EndsWith( "_h" ) ) {
-                    // TrimEnd removes any trailing "_" and "h" characters, not only the suffix, so
-                    // a name ending in "h" loses that letter too.
-                    this.DocumentControls[f.TrimEnd( "_h".ToCharArray() )].Value = null;
+                    // Only the "_h" suffix is cut, so a name ending in "h" keeps that letter.
+                    this.DocumentControls[f.Substring( 0, f.Length - 2 )].Value = null;
                 }
                 else {
                     this.DocumentControls[f].Text = string.Empty;
@@ -288,7 +288,7 @@ namespace VALSANO.Web.SmartBudget.Classes {
             }
 
             for( int i = 0; i < dictionaryFieldList.Length; i++ ) {
-                string field = dictionaryFieldList[i].ToLower();
+                string field = dictionaryFieldList[i].ToLower().Trim();
                 string value = dictionary.Values[i];
                 if( value == string.Empty ) {
                     value = null;
@@ -298,7 +298,11 @@ namespace VALSANO.Web.SmartBudget.Classes {
                 IControl h = null;
                 if( field.Contains( "." ) ) {
                     string[] ds = field.Trim().Split( '.' );
-                    IControl tableControl = this.DocumentControls.GetControl( ds[0], ds[1] );
+                    // A number names the table as in ResetControls: 0 this table, n the n-th relation.
+                    int dn;
+                    string tableName = !int.TryParse( ds[0], out dn ) ? ds[0]
+                        : dn > 0 ? this.DocumentControls.Document.Data.Relations[dn - 1].ChildTable : this.Alias;
+                    IControl tableControl = this.DocumentControls.GetControl( tableName, ds[1] );
                     if( tableControl != null ) {
                         // A control bound to this column gets the text; one bound to another field
                         // receives the value instead.
@@ -334,8 +338,8 @@ namespace VALSANO.Web.SmartBudget.Classes {
                             MessageBox.Show( "Длина вставляемой строки превышает максимально допустимую. Строка будет обрезана", "Внимание", MessageBoxButtons.OK, MessageBoxIcon.Warning );
                             value = value.Substring( 0, mlValue );
                         }
-                        c.Text = value;
                     }
+                    c.Text = value;
                 }
             }
         }
