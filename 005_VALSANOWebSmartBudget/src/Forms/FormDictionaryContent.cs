@@ -227,7 +227,7 @@ namespace VALSANO.Web.SmartBudget.Forms
             // 
             this.ubOK.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
             this.ubOK.ButtonStyle = Infragistics.Win.UIElementButtonStyle.VisualStudio2005Button;
-            this.ubOK.DialogResult = System.Windows.Forms.DialogResult.OK;
+            this.ubOK.DialogResult = System.Windows.Forms.DialogResult.None;
             this.ubOK.Location = new System.Drawing.Point(493, 329);
             this.ubOK.Name = "ubOK";
             this.ubOK.Size = new System.Drawing.Size(75, 23);
@@ -535,12 +535,12 @@ namespace VALSANO.Web.SmartBudget.Forms
 		#region Обработка событий от контролов
 		private void FormDictionaryContent_Load(object sender, EventArgs e)
 		{
-			// With no dictionary or no data, the rest of Load is skipped: there is no status
-			// manager, no layout and no filter row.
-			if(m_dictionary==null||m_dictionary.Status==DictionaryStatus.NotInitialized) 
-				return;
+			// The status manager is made first, as the refresh from the server needs it. With no
+			// dictionary or no data, the rest of Load is skipped: no layout and no filter row.
             m_statusmanager = new StatusBarManager(statusBar, null);
 			m_statusmanager.SetStatusBarInfo(statusBar,true,false);
+			if(m_dictionary==null||m_dictionary.Status==DictionaryStatus.NotInitialized) 
+				return;
 			GridUtilities.LocalizeUltraGridStrings();
 
 			m_tabsMode=m_dictionary.CallParams!=null&&m_dictionary.CallParams.ShowAdditionalTab;
@@ -676,7 +676,7 @@ namespace VALSANO.Web.SmartBudget.Forms
             catch (Exception ex)
             {
                 ClientLogger.Error("Ошибка подсчетов максимумов колонок", ex);
-                m_columnWidths.Clear();
+                m_columnWidths = new Dictionary<string, int>();
             }
         }
 
@@ -869,9 +869,8 @@ namespace VALSANO.Web.SmartBudget.Forms
 		private void ultraGrid_DoubleClickRow(object sender, DoubleClickRowEventArgs e)
 		{
 			if((e.Row is UltraGridGroupByRow)||(e.Row is UltraGridFilterRow)) return;
-			// ubOK_Click already closes the form. DialogResult is set so the caller sees OK.
+			// ubOK_Click closes the form with OK, or leaves it open when it fails.
 			ubOK_Click(null,e);
-			DialogResult=DialogResult.OK;
 		}
 
 		/// <summary>
@@ -1125,7 +1124,7 @@ namespace VALSANO.Web.SmartBudget.Forms
 					if(m_dictionary.SelectedLinks.Length==0)// ничего не выбрано
 						m_displayString=m_dictionary.SelectFormat[0].Trim(trimBrackets);
 					if (m_dictionary.SelectedLinks.Length==1) // По сообщению одного выбранного значения
-						m_displayString=GetByMsgSelOne(ultraGrid.ActiveRow,m_dictionary.SelectFormat[1].Trim(trimBrackets));
+						m_displayString=GetByMsgSelOne(GetCheckedRows(ultraGrid.Rows)[0],m_dictionary.SelectFormat[1].Trim(trimBrackets));
 					if(m_dictionary.SelectedLinks.Length>1&&m_dictionary.SelectedLinks.Length<ultraGrid.Rows.Count)
 						m_displayString=m_dictionary.SelectFormat[2].Trim(trimBrackets)+m_dictionary.SelectedLinks.Length;
 					if(m_dictionary.SelectedLinks.Length==ultraGrid.Rows.Count)
@@ -1138,6 +1137,7 @@ namespace VALSANO.Web.SmartBudget.Forms
 					if(!m_dictionary.MarkerEnabled)// По сообщению одного выбранного значения
 						m_displayString=GetByMsgSelOne(ultraGrid.ActiveRow,m_dictionary.SelectFormat[1].Trim(trimBrackets));
 				}
+				DialogResult=DialogResult.OK;
 				Close();
 			}
 			catch(Exception ex) 
@@ -1533,7 +1533,6 @@ namespace VALSANO.Web.SmartBudget.Forms
 				if(!m_tabsMode||(m_tabsMode&&tabsControl.ActiveTab.Index==0))
 				{
 					ubOK_Click(null,null);
-					DialogResult=DialogResult.OK;
 				}
 		}
         #endregion
