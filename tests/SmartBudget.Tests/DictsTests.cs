@@ -129,7 +129,8 @@ namespace SmartBudget.Tests
         {
             using (Form form = new Form())
             {
-                ControlTemplate account = (ControlTemplate)DrawPaymentOrder(form).Controls["caccount"];
+                Document document = DrawPaymentOrder(form);
+                ControlTemplate account = (ControlTemplate)document.Controls["caccount"];
 
                 // два счета пользователя подходят: выбор в окне справочника
                 WhenShown<FormDictionaryContent>(picker =>
@@ -148,6 +149,35 @@ namespace SmartBudget.Tests
                 Assert.True(account.Validate(true));
                 Assert.Equal("03123001001", account.Text);
                 Assert.Equal("1", account.Value);
+
+                // Enter в поле без своего метода справочника открывает справочник, отобранный по тексту
+                WhenShown<FormDictionaryContent>(picker =>
+                {
+                    UltraGrid grid = (UltraGrid)Field(picker, "ultraGrid");
+                    grid.ActiveRow = FindRow(grid, "CACCOUNT", "03123001002");
+                    Press(picker, Keys.Return);
+                });
+                account.Text = "0312300100";
+                typeof(Control).GetMethod("OnKeyPress", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(account.ThisControl, new object[] { new KeyPressEventArgs('\r') });
+                Assert.Equal("03123001002", account.Text);
+
+                // условие на пустое поле ({cinn}) не сужает список, остальные условия действуют
+                account.DictionaryAddParameter = "CACCOUNT = {cinn} AND ACCOUNT = 1";
+                account.Text = "0312300";
+                Dictionary byParameter = new Dictionary(account, account.Text);
+                Assert.True(byParameter.GetDictionary());
+                byParameter.Filtered = true;
+                Assert.Equal(DictionaryState.ONE_RECORD, byParameter.State);
+
+                // условие клиента с пустым значением связи в середине и поля через ", "
+                Dictionary byCondition = new Dictionary(account, new DictionaryCallParametres
+                {
+                    DictionaryCode = "DICTIONARY_PERSONAL_ACCOUNT", Doc = document, DictionaryFields = "ACCOUNT, CACCOUNT",
+                    ConditionClient = new ParamRecord { Value = "ACCOUNT = 1 or ACCOUNT = {1} or ACCOUNT = 3", Rel = "1.dep" }
+                });
+                Assert.True(byCondition.GetDictionary());
+                Assert.True(byCondition.Prepare());
+                Assert.Equal(new[] { "1", "03123001001" }, byCondition.Values);
             }
         }
 
@@ -217,6 +247,43 @@ namespace SmartBudget.Tests
             Assert.Single(local);
             Assert.Equal("Местный банк", local[0]["BANK_NAME"]);
             Assert.Equal(DataRowState.Added, local[0].RowState);
+
+            // отмечен один банк, активен другой: строка отображения - по отмеченному
+            WhenShown<FormDictionaryContent>(form =>
+            {
+                UltraGrid grid = (UltraGrid)Field(form, "ultraGrid");
+                GridMouse.Click(grid, FindRow(grid, "CBANK", "044525187").Cells["CHECKED"]);
+                grid.ActiveRow = FindRow(grid, "CBANK", "044525225");
+                Press(form, Keys.Return);
+            });
+            Assert.True(again.Show());
+            Assert.Equal("044525187 - ВТБ", again.DisplayString);
+
+            // запомненное значение снято и задано снова: в справочнике его запись
+            again.CachedValue = new StringDictionary { { "CBANK", "049777777" } };
+            again.CachedValue = null;
+            again.CachedValue = new StringDictionary { { "CBANK", "049777776" } };
+            Assert.Single(again.DictionaryViewData.Tables[0].Select("CBANK = '049777776'"));
+
+            // справочник без поля документа, отобранный по тексту, ищется по коду открытия
+            Dictionary accounts = new Dictionary("DICTIONARY_ACCOUNT");
+            Assert.True(accounts.GetDictionary());
+            accounts.Filtered = true;
+            accounts.UpdateControlText("40702810100000000002");
+            Assert.Equal(DictionaryState.ONE_RECORD, accounts.State);
+
+            // окно справочника без данных: "Обновить с сервера" его загружает
+            Dictionary empty = new Dictionary("DICTIONARY_BANK");
+            bool loaded = false;
+            empty.Updated += (sender, result) => loaded = result == OperationResult.Success;
+            WhenShown<FormDictionaryContent>(form =>
+            {
+                ToolStrips.FindTool(form, "refreshTool").PerformClick();
+                PumpUntil(() => loaded);
+                form.Close();
+            });
+            empty.Show();
+            Assert.True(loaded);
         }
     
         [Fact]
@@ -269,9 +336,15 @@ namespace SmartBudget.Tests
                         "select c.OPER, p.OPER from s_oper c join s_oper p on p.LINK = c.LINK_SELF where c.OPER in ('104', '105')").Data);
                     Assert.Equal(new[] { "104 101", "105 103" }, sent.Tables[0].Rows.Cast<DataRow>().Select(row => row[0] + " " + row[1]).OrderBy(pair => pair));
 
-                    // "Удалить" до "Обновить": отправленная 105 удаляется и с сервера
+                    // "Удалить" до "Обновить": отправленная 105 удаляется и с сервера; уровни приняты, как после
+                    // сохранения открытой записи (AddDocument): уровень 105 скрыт, проверка удаления 101 ее пропускает
+                    ((DataSet)list.DocList.Grid.DataSource).AcceptChanges();
                     list.DocList.Grid.ActiveRow = GridUtilities.GetRowsByLinks(list.DocList.Grid, "OPER", new[] { "105" }).Single();
                     UiSteps.Run(() => ToolStrips.FindTool(list, "btDelete").PerformClick(), UiSteps.Message(DialogResult.Yes));
+                    Assert.True(list.DocList.Grid.DisplayLayout.Bands["Level2"].Hidden);
+                    list.DocList.Grid.ActiveRow = parent;
+                    UiSteps.Run(() => ToolStrips.FindTool(list, "btDelete").PerformClick(), UiSteps.Message(DialogResult.OK));
+                    Assert.Equal("Нельзя удалить запись 101\r\n Есть подчиненные записи", Assert.Single(UiSteps.Messages));
 
                     // в окне справочника - дерево: 104 под 101
                     Dictionary operations = new Dictionary("DICTIONARY_OPER_PROV");
