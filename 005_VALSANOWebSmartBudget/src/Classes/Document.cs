@@ -1046,13 +1046,12 @@ namespace VALSANO.Web.SmartBudget.Classes
         /// </summary>
         public bool SaveToLocal(bool refreshDataFromControls)
         {
-            // An initial document is never cached. It is saved straight to the server, the server
-            // result is ignored, and true is returned.
+            // An initial document is never cached. It is saved straight to the server, and true is
+            // returned only when the server reports no error.
             if (IsInitialDocument)
             {
                 SaveFormContent();
-                SaveToServer();
-                return true;
+                return Misc.IsStringEmpty(SaveToServer().ErrorText);
             }
 
             try
@@ -1471,8 +1470,8 @@ namespace VALSANO.Web.SmartBudget.Classes
             if (!IsCached)
             {
                 m_cachedBeforeCopy = false;
-                // The handler stays subscribed after it runs, so a later server load of this
-                // document runs the copy steps again.
+                // The handler unsubscribes itself when it runs, so a later server load of this
+                // document does not run the copy steps again.
                 Loaded += DocumentCopyLoaded;
                 LoadFromServerAsync();
             }
@@ -1487,6 +1486,7 @@ namespace VALSANO.Web.SmartBudget.Classes
 
         private void DocumentCopyLoaded(object sender, OperationResult result)
         {
+            Loaded -= DocumentCopyLoaded;
 
             if (result != OperationResult.Success)
             {
@@ -1513,8 +1513,12 @@ namespace VALSANO.Web.SmartBudget.Classes
             }
 
             // A new link is needed before InitNewDocument, which only initialises headers for
-            // links containing "-".
-            Link = GetPseudoLink(m_schema.IsPrimaryDocumentSchema); // Генерируем псевдолинк
+            // links containing "-". As in the constructor, it is regenerated until no cached
+            // draft has the same link.
+            do
+            {
+                Link = GetPseudoLink(m_schema.IsPrimaryDocumentSchema); // Генерируем псевдолинк
+            } while (IsDocCached(m_schema.ObjectProperties.Code, Link));
 
             // инициализируем новый документ
             InitNewDocument();
@@ -2170,14 +2174,14 @@ namespace VALSANO.Web.SmartBudget.Classes
 
                         for (int tableNum = 0; tableNum < sourceTableNames.Length; tableNum++)
                         {
-                            // These lookups read the alias document's own tables for both source
-                            // and target, not this document's.
+                            // The source table is the alias document's own; the target table, whose
+                            // row the grid shows, is this document's.
                             DataTable sourceTable = doc.Data.Values.Tables[sourceTableNames[tableNum]];
 
                             if (sourceTable.Rows.Count == 0)
                                 continue;
 
-                            DataTable targetTable = doc.Data.Values.Tables[targetTableNames[tableNum]];
+                            DataTable targetTable = Data.Values.Tables[targetTableNames[tableNum]];
                             DataRow row1;
                             bool isTableContained = (obj.Row.Table.TableName == targetTable.TableName);
                             if (isTableContained)
@@ -2261,7 +2265,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 DocumentSchema schema = DocumentSchema.PrepareSchema(sch[0]);
                 ObjectManager documentLoader = ObjectManager.PrepareManager(schema);
 
-                if (documentLoader.GetManagedObject() != null)
+                if (documentLoader != null && documentLoader.GetManagedObject() != null)
                 {
                     // Each cached document is opened without a form, to run the dictionary checks.
                     // Every entry is an array: the first item is {code, link}, and the rest are
