@@ -297,9 +297,9 @@ namespace VALSANO.Web.SmartBudget.Classes
         /// <param name="value">Исходное значение контрола</param>
         private bool ExecuteMacros(IControl control, string macrosKey, string value)
         {
-            // A control with no parsed macros for this handler reports false, which stops the
-            // caller's processing.
-            if (!m_functionList.ContainsKey(macrosKey))
+            // A control with no parsed macros for this handler (none bound, or a text that did not
+            // parse) reports false, which stops the caller's processing.
+            if (!m_functionList.ContainsKey(macrosKey) || m_functionList[macrosKey] == null)
             {
                 ClientLogger.Error(string.Format("Не найден обработчик {0}", macrosKey));
                 return false;
@@ -1497,14 +1497,13 @@ namespace VALSANO.Web.SmartBudget.Classes
             arguments["cColFields"] = new ParamRecord("string", columnsFields);
             // Types 2 and 3 use the single-value lookup with BK filtering turned on.
             bool r2 = GetDict(control, arguments, value, true);
-            if (!Misc.IsStringEmpty(dictFieldsString) && !Misc.IsStringEmpty(colFieldsString))
-            {
-                // Восстанавливаем существующие значения: было обнаружено, что отсутствует перенос
-                // значений между функциями при их множественном вызове в макросах. И данное контрол значение
-                // не ведёт себя как переменное - фиксировалось начальное значение при вызове данной функции.
-                arguments["cDictFields"] = new ParamRecord("string", dictFieldsString);
-                arguments["cColFields"] = new ParamRecord("string", colFieldsString);
-            }
+            // Восстанавливаем существующие значения: было обнаружено, что отсутствует перенос
+            // значений между функциями при их множественном вызове в макросах. И данное контрол значение
+            // не ведёт себя как переменное - фиксировалось начальное значение при вызове данной функции.
+            // The stored lists are always put back (empty when the macro had none of its own), so
+            // this type's defaults are not taken for the macro's own lists on the next call.
+            arguments["cDictFields"] = new ParamRecord("string", dictFieldsString);
+            arguments["cColFields"] = new ParamRecord("string", colFieldsString);
             return r2;
         }
 
@@ -1611,9 +1610,15 @@ namespace VALSANO.Web.SmartBudget.Classes
                 if (cps[0].Length > 1)
                 {
                     object val = control.DocumentControls.Document.GetCurrentValue(cps[0][0], cps[0][1]);
-                    // The first parameter is sent as a number. A non-numeric value becomes NULL,
-                    // and an empty one becomes an empty string.
+                    // The first parameter is sent as a number. A non-numeric or empty value
+                    // becomes NULL.
                     param1 = Misc.IsStringEmpty(val) ? "" : ToSqlNumber(val);
+                }
+
+                if (Misc.IsStringEmpty(param1))
+                {
+                    // An empty first parameter is sent as NULL.
+                    param1 = "NULL";
                 }
 
                 if (cps[1].Length > 1)
@@ -1682,7 +1687,8 @@ namespace VALSANO.Web.SmartBudget.Classes
 
                 var _cnd = condRefresh.Split(',');
 
-                foreach (DataRow row in dt.Rows)
+                // The rows are walked over a copy, since rows without a match are added to dt.
+                foreach (DataRow row in dt.Select())
                 {
                     string conditional = "";
                                                             
@@ -1695,14 +1701,14 @@ namespace VALSANO.Web.SmartBudget.Classes
                             _where = string.Format(" = '{0}'", SqlQuote(row[c].ToString()));
                         }
 
-                        // Each condition column adds a clause, for example "A  = 'x' AND" or "B IS
-                        // NULL AND".
-                        conditional += string.Format("{0} {1} AND", c, _where);
+                        // Each condition column adds a clause, for example "A  = 'x' AND " or "B IS
+                        // NULL AND ".
+                        conditional += string.Format("{0} {1} AND ", c, _where);
                     }
 
-                    // The last four characters, " AND", are removed. For example, "A  = 'x' AND B
-                    // IS NULL AND" becomes "A  = 'x' AND B IS NULL".
-                    conditional = conditional.Substring(0, conditional.Length - 4);
+                    // The last five characters, " AND ", are removed. For example, "A  = 'x' AND B
+                    // IS NULL AND " becomes "A  = 'x' AND B IS NULL".
+                    conditional = conditional.Substring(0, conditional.Length - 5);
                     var selectedRows = dsNew.Select(conditional);
 
                     if (selectedRows.Length > 0)
