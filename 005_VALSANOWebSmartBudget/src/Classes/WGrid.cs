@@ -942,11 +942,11 @@ namespace VALSANO.Web.SmartBudget.Classes
                 var nextRow = activeCell.Row.GetSibling(SiblingRow.Next);
                 if (nextRow == null)
                 {
-                    AddRow();
-                    nextRow = activeCell.Row.GetSibling(SiblingRow.Next);
+                    nextRow = AddRow();
                 }
                 nextColumn = activeCell.Column.GetRelatedVisibleColumn(VisibleRelation.First);
-                if (nextColumn == null)
+                // A failed add leaves no row to move to.
+                if (nextColumn == null || nextRow == null)
                 {
                     return;
                 }
@@ -984,9 +984,12 @@ namespace VALSANO.Web.SmartBudget.Classes
                 // AcceptChanges marks the new row and every pending edit in the table as
                 // Unchanged.
                 DataSource.AcceptChanges();
-                // The new row is taken to be the last grid row, which depends on the grid not
-                // being sorted.
-                var result = m_grid.Rows[m_grid.Rows.Count - 1];
+                // The new row is found by its data row, wherever the grid's sorting has put it.
+                UltraGridRow result = null;
+                foreach (UltraGridRow gridRow in m_grid.Rows)
+                {
+                    if (((DataRowView)gridRow.ListObject).Row == newRow) result = gridRow;
+                }
                 m_grid.ActiveRow = result;
                 return result;
             }
@@ -1060,10 +1063,9 @@ DictionaryColumnsList: [{12}]";
                     return;
                 }
 
-                // The row is removed by grid index, which matches the table only while grid order
-                // follows table order. Rows.RemoveAt drops the row from the table completely,
-                // without leaving it marked Deleted.
-                DataSource.Rows.RemoveAt(m_grid.ActiveRow.Index);
+                // The row is removed by its data row, whatever the grid's order. Rows.Remove drops
+                // the row from the table completely, without leaving it marked Deleted.
+                DataSource.Rows.Remove(((DataRowView)m_grid.ActiveRow.ListObject).Row);
 
                 if (m_grid.Rows.Count > 0)
                 {
