@@ -437,7 +437,11 @@ namespace VALSANO.Web.SmartBudget.Forms
 				{
 					if (m_basicButtons)
 					{
+						// The save runs in the background; the form stays open until it ends, and
+						// Save_Completed closes it once the document is saved.
 						HandleSave();
+						e.Cancel = true;
+						return;
 					}
 					else
 					{
@@ -816,8 +820,10 @@ namespace VALSANO.Web.SmartBudget.Forms
 			schemaLoader.GetManagedWithProgress();
 
 			Document doc = new Document(schema, link, null);
-			FormEdit formWork = new FormEdit(doc, true);
-			formWork.ShowDialog();
+			using (FormEdit formWork = new FormEdit(doc, true))
+			{
+				formWork.ShowDialog();
+			}
 		}
 	}
 }
