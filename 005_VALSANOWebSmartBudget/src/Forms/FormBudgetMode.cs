@@ -387,8 +387,8 @@ namespace VALSANO.Web.SmartBudget.Forms
                 // unchanged.
                 return;
             }
-            // The account value is inserted into the filter expression without quotes.
-            DataRow[] rows = dic.BindableView.Table.Select(string.Format("account={0}", account));
+            // The account value is compared as text, so leading zeros, letters and separators stay.
+            DataRow[] rows = dic.BindableView.Table.Select(string.Format("account='{0}'", account.Replace("'", "''")));
             try
             {
                 // With no matching row, the alias values stay. With several matching rows, the
