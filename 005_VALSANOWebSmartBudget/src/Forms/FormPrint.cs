@@ -360,10 +360,6 @@ namespace VALSANO.Web.SmartBudget.Forms
         {
           webBrowser.DocumentText = html;
         }
-
-        // The click handler is attached to the document that exists right after navigation starts;
-        // links in the register depend on it being attached.
-        webBrowser.Document.Click += DocumentClick;
         // Printing stays disabled from Load until content has been handed to the browser, so an
         // empty page is never sent to the printer.
         utm.Tools["printTool"].SharedProps.Enabled = true;
@@ -471,6 +467,9 @@ namespace VALSANO.Web.SmartBudget.Forms
     /// </summary>
     private void webBrowser_Navigated(object sender, WebBrowserNavigatedEventArgs e)
     {
+      // The click handler is attached to the page just navigated to; links in the register
+      // depend on it being attached.
+      webBrowser.Document.Click += DocumentClick;
       //получаем параметры ширины и высоты полученной страницы
       int docWidthTemp = base.Width + (webBrowser.Document.Body.ScrollRectangle.Width -
                                       webBrowser.Document.Body.ClientRectangle.Width);
@@ -484,7 +483,7 @@ namespace VALSANO.Web.SmartBudget.Forms
 
       int docMdiWidth = parentFrm.ClientSize.Width;
       int docMdiHieght = parentFrm.ClientSize.Height;
-      if (parentFrm.Menu != null)
+      if (parentFrm.MainMenuStrip != null)
       {
         docMdiHieght -= parentFrm.MainMenuStrip.Height;
       }
@@ -492,8 +491,8 @@ namespace VALSANO.Web.SmartBudget.Forms
       // высота
       if (docHeightTemp > docMdiHieght)
       {
-        // A page taller than the parent window is capped at the parent's client height.
-        base.Height = parentFrm.ClientRectangle.Height;
+        // A page taller than the parent window is capped at the parent's client height less its menu.
+        base.Height = docMdiHieght;
       }
       else
       {
