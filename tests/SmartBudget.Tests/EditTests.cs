@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Infragistics.Win.UltraWinGrid;
 using KSCommon.Services;
 using VALSANO.Web.SmartBudget.Classes;
 using VALSANO.Web.SmartBudget.Forms;
@@ -130,6 +131,21 @@ namespace SmartBudget.Tests
             Press(line, (char)27);
             Click(edit, "btDelAlias");
             Assert.Equal(1, lines.Rows.Count);
+            Assert.Empty(m_dialogs);
+
+            // Строка с сервера (без своего документа) открывается в своей форме со значениями строки
+            UltraGrid bk = ((WGrid)edit.Document.Controls["grid_bk"]).ThisGrid;
+            bk.ActiveRow = bk.Rows.Single();
+            line = OpenEdit(() => Click(edit, "btEditAlias"));
+            Assert.Equal("901", line.Document.Controls["dep"].ThisControl.Text);
+            Press(line, (char)27);
+
+            // В гриде, отсортированном по сумме, добавленная строка (пустая сумма - первая) становится активной и удаляется она же
+            bk.DisplayLayout.Bands[0].SortedColumns.Add("SUMMA", false);
+            Click(edit, "btAddLine");
+            Assert.Same(lines.Rows[1], bk.ActiveRow.ListObject.Row);
+            Click(edit, "btDelLine");
+            Assert.Equal(15000m, Convert.ToDecimal(Assert.Single(lines.Rows.Cast<DataRow>())["SUMMA"]));
             Assert.Empty(m_dialogs);
 
             // Изменённый документ при закрытии спрашивает о сохранении; отказ (Cancel) оставляет его открытым
