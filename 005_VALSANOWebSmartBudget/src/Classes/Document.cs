@@ -1735,6 +1735,7 @@ namespace VALSANO.Web.SmartBudget.Classes
         /// </summary>
         private void CopyToDraftDocumentLoaded(object sender, OperationResult result)
         {
+            Loaded -= CopyToDraftDocumentLoaded;
             if (result != OperationResult.Success)
             {
                 OnCopied(result);
