@@ -120,12 +120,17 @@ namespace SmartBudget.Tests
 
             CheckRows(list, 3);
             string reasons = null;
+            bool printable = false;
             UiSteps.Run(() => ClickTool(list, "Причины отказа"), UiSteps.On<FormPrint>(f =>
             {
                 reasons = (string)typeof(FormPrint).GetField("m_htmlCode", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+                // страница передана браузеру - печать доступна
+                printable = ((Infragistics.Win.UltraWinToolbars.UltraToolbarsManager)typeof(FormPrint).GetField("utm", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .GetValue(f)).Tools["printTool"].SharedProps.Enabled;
                 f.Close();
             }));
             Assert.Contains("<tr><td>3</td><td>05.12.2026</td><td>" + before + "</td><td>Неверно указан КБК получателя</td></tr>", reasons);
+            Assert.True(printable);
         }
 
         [Fact]
