@@ -177,40 +177,63 @@ namespace SmartBudget.Tests
         [Fact]
         public void QuickPaymentIsSavedAndExecutedOnServerAndItsFormCloses()
         {
-            // Форма быстрого платежа модальна: пользователь действует в её цикле сообщений
-            FormEdit quick = null;
-            int ticks = 0;
-            System.Windows.Forms.Timer user = new System.Windows.Forms.Timer { Interval = 300 };
-            user.Tick += delegate
+            // Форма быстрого платежа модальна: пользователь действует в её цикле сообщений.
+            // Второй платёж сохраняется ответом "Да" на вопрос при закрытии: форма ждёт конца сохранения
+            foreach (bool byClose in new[] { false, true })
             {
-                FormEdit form = Application.OpenForms.OfType<FormEdit>().FirstOrDefault();
-                ToolStripItem save = form == null ? null : FindTool(form, "saveButton");
-                if (++ticks > 200 && form != null)
-                    form.Close();
-                else if (quick == null && save != null)
+                FormEdit quick = null;
+                bool openWhileSaving = false;
+                int ticks = 0;
+                System.Windows.Forms.Timer user = new System.Windows.Forms.Timer { Interval = 300 };
+                user.Tick += delegate
                 {
-                    quick = form;
-                    form.Document.Controls["doc_summa"].ThisControl.Text = "500";
-                    form.Document.Controls["note1"].ThisControl.Text = "Быстрый платёж";
-                    save.PerformClick();
-                }
-            };
-            user.Start();
-            Click(m_list, "btQuick");
-            user.Dispose();
+                    Form question = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
+                    FormEdit form = Application.OpenForms.OfType<FormEdit>().FirstOrDefault();
+                    ToolStripItem save = form == null ? null : FindTool(form, "saveButton");
+                    if (question != null)
+                    {
+                        question.DialogResult = DialogResult.Yes;
+                        m_guard.Start();
+                    }
+                    else if (++ticks > 200 && form != null)
+                        form.Close();
+                    else if (quick == null && save != null)
+                    {
+                        quick = form;
+                        form.Document.Controls["doc_summa"].ThisControl.Text = "500";
+                        form.Document.Controls["note1"].ThisControl.Text = "Быстрый платёж";
+                        if (!byClose)
+                            save.PerformClick();
+                        else
+                        {
+                            // на вопрос о сохранении отвечает пользователь, не сторож окон
+                            m_guard.Stop();
+                            form.BeginInvoke((Action)(() =>
+                            {
+                                form.Close();
+                                openWhileSaving = form.Visible;
+                            }));
+                        }
+                    }
+                };
+                user.Start();
+                Click(m_list, "btQuick");
+                user.Dispose();
 
-            // Сервер сохраняет платёжное поручение и исполняет его, форма закрывается
-            try
-            {
-                DataTable saved = ((DataSet)((ServerQueryResult)CommonUtils.GetDataSet(SmartClientSettings.ConnectionString,
-                    "select SUMMA, STATE from doc_hdr where object = dbo.obj_id('DOCUMENTS_0401002') and NOTE1 = 'Быстрый платёж'")).Data).Tables[0];
-                Assert.Equal(new object[] { 500m, "Исполнен" }, Assert.Single(saved.Rows.Cast<DataRow>()).ItemArray);
-                Assert.False(quick.Visible);
-                m_dialogs.Clear();
-            }
-            finally
-            {
-                CommonUtils.GetDataSet(SmartClientSettings.ConnectionString, "delete from doc_hdr where NOTE1 = 'Быстрый платёж'");
+                // Сервер сохраняет платёжное поручение и исполняет его, форма закрывается
+                try
+                {
+                    DataTable saved = ((DataSet)((ServerQueryResult)CommonUtils.GetDataSet(SmartClientSettings.ConnectionString,
+                        "select SUMMA, STATE from doc_hdr where object = dbo.obj_id('DOCUMENTS_0401002') and NOTE1 = 'Быстрый платёж'")).Data).Tables[0];
+                    Assert.Equal(new object[] { 500m, "Исполнен" }, Assert.Single(saved.Rows.Cast<DataRow>()).ItemArray);
+                    Assert.False(quick.Visible);
+                    Assert.Equal(byClose, openWhileSaving);
+                    m_dialogs.Clear();
+                }
+                finally
+                {
+                    CommonUtils.GetDataSet(SmartClientSettings.ConnectionString, "delete from doc_hdr where NOTE1 = 'Быстрый платёж'");
+                }
             }
         }
 
