@@ -146,6 +146,13 @@ namespace SmartBudget.Tests
             Assert.Same(lines.Rows[1], bk.ActiveRow.ListObject.Row);
             Click(edit, "btDelLine");
             Assert.Equal(15000m, Convert.ToDecimal(Assert.Single(lines.Rows.Cast<DataRow>())["SUMMA"]));
+            // Enter в последней ячейке последней строки добавляет строку и переходит в её первую ячейку
+            bk.ActiveCell = bk.Rows.Single().Cells[bk.DisplayLayout.Bands[0].Columns["SUMMA"].GetRelatedVisibleColumn(VisibleRelation.Last)];
+            bk.PerformAction(UltraGridAction.EnterEditMode);
+            typeof(Control).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bk, new object[] { new KeyPressEventArgs('\r') });
+            Assert.Same(lines.Rows[1], bk.ActiveCell.Row.ListObject.Row);
+            Click(edit, "btDelLine");
+            Assert.Equal(1, lines.Rows.Count);
             Assert.Empty(m_dialogs);
 
             // Изменённый документ при закрытии спрашивает о сохранении; отказ (Cancel) оставляет его открытым
