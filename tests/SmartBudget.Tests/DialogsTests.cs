@@ -723,13 +723,7 @@ namespace SmartBudget.Tests
                     lock (queue)
                     {
                         Step step = queue.Count > 0 ? queue.Peek() : null;
-                        if (IsBrowserError(top))
-                        {
-                            passed.Add(top);
-                            acted.Add(top);
-                            top.BeginInvoke((Action)(() => top.DialogResult = DialogResult.OK));
-                        }
-                        else if (step != null && step.Match(top))
+                        if (step != null && step.Match(top))
                         {
                             // сообщения и диалоги выбора файла Mono оставляет в списке окон и после ответа
                             if (top.GetType().Assembly == typeof(Form).Assembly)
@@ -821,15 +815,6 @@ namespace SmartBudget.Tests
                     f.DialogResult = answer;
                 }
             };
-        }
-
-        /// <summary>
-        /// Сообщение окна печати о том, что браузер не показал страницу: под Mono у WebBrowser нет
-        /// движка; такие сообщения закрываются на любом шаге
-        /// </summary>
-        private static bool IsBrowserError(Form form)
-        {
-            return form.GetType().Name == "MessageBoxForm" && MessageText(form) == "Ошибка просмотра документа";
         }
 
         private static string MessageText(Form messageBox)
