@@ -149,7 +149,7 @@ namespace SmartBudget.Tests
             // Enter в последней ячейке последней строки добавляет строку и переходит в её первую ячейку
             bk.ActiveCell = bk.Rows.Single().Cells[bk.DisplayLayout.Bands[0].Columns["SUMMA"].GetRelatedVisibleColumn(VisibleRelation.Last)];
             bk.PerformAction(UltraGridAction.EnterEditMode);
-            typeof(Control).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bk, new object[] { new KeyPressEventArgs('\r') });
+            Press(bk, '\r');
             Assert.Same(lines.Rows[1], bk.ActiveCell.Row.ListObject.Row);
             Click(edit, "btDelLine");
             Assert.Equal(1, lines.Rows.Count);
@@ -296,11 +296,11 @@ namespace SmartBudget.Tests
         }
 
         /// <summary>
-        /// Нажатие клавиши в форме (форма видит клавиши раньше контролов)
+        /// Нажатие клавиши в форме (форма видит клавиши раньше контролов) или в контроле
         /// </summary>
-        private static void Press(Form form, char key)
+        private static void Press(Control control, char key)
         {
-            typeof(Control).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { new KeyPressEventArgs(key) });
+            typeof(Control).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { new KeyPressEventArgs(key) });
             Application.DoEvents();
         }
 

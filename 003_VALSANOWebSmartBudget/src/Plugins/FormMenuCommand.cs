@@ -24,10 +24,9 @@ namespace VALSANO.Web.SmartBudget.Plugins
 			}
 			catch
 			{
-				MessageBox.Show(string.Format("Формы {0} не существует!", callParameters[0]), "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-				return null;
+				frm = null;
 			}
-			// The lookup answers null, not an exception, when no open form has that name.
+			// A lookup that fails, or answers null because no open form has that name, finds no form.
 			if (frm == null)
 			{
 				MessageBox.Show(string.Format("Формы {0} не существует!", callParameters[0]), "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Warning);

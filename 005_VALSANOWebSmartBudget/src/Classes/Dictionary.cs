@@ -870,8 +870,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             // the filtered view holds exactly one row, and the values follow the order of
             // DictionaryFields, each name trimmed. A missing or empty column yields an empty string.
             // "###" marks a field whose read threw.
-            var arrNewFiels = new List<string>((m_callParams != null ? m_callParams.DictionaryFields : m_control.DictionaryFieldsList).Split(','))
-                .ConvertAll(s => s.Trim()).ToArray();
+            var arrNewFiels = Array.ConvertAll((m_callParams != null ? m_callParams.DictionaryFields : m_control.DictionaryFieldsList).Split(','), s => s.Trim());
             if (BindableView.Count == 0)
             {
                 ClientLogger.Debug(String.Format("Не возможно получить значения из справочника {0} т.к. он не содержит записей.", DictionaryCode));
