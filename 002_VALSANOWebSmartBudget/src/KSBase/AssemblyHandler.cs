@@ -44,24 +44,24 @@ namespace VALSANO.Web.SmartBudget.KSBase
             }
 
             // Only the first two parts are used; any further dot-separated parts are ignored.
-            string[] CodeArray = callString.Split(new char[] { '.' });
+            string[] callParts = callString.Split(new char[] { '.' });
 
-            IPluginInterface myReturn = null;
+            IPluginInterface plugin = null;
 
             try
             {
-                if (File.Exists(Application.StartupPath + @"\" + CodeArray[0] + ".dll"))
+                if (File.Exists(Application.StartupPath + @"\" + callParts[0] + ".dll"))
                 {
-                    myReturn = GetPluginInterface(Application.StartupPath + @"\" + CodeArray[0] + ".dll",
-                                                   CodeArray[1]);
+                    plugin = GetPluginInterface(Application.StartupPath + @"\" + callParts[0] + ".dll",
+                                                   callParts[1]);
 
                 }
                 // When both File.dll and File.exe exist, the .exe is loaded as well, and its
                 // result replaces the one from the .dll.
-                if (File.Exists(Application.StartupPath + @"\" + CodeArray[0] + ".exe"))
+                if (File.Exists(Application.StartupPath + @"\" + callParts[0] + ".exe"))
                 {
-                    myReturn = GetPluginInterface(Application.StartupPath + @"\" + CodeArray[0] + ".exe",
-                                                   CodeArray[1]);
+                    plugin = GetPluginInterface(Application.StartupPath + @"\" + callParts[0] + ".exe",
+                                                   callParts[1]);
                 }
             }
             catch (Exception ex)
@@ -71,7 +71,7 @@ namespace VALSANO.Web.SmartBudget.KSBase
                 ClientLogger.Error("Ошибка при загрузки плагина", ex);
             }
 
-            return myReturn;
+            return plugin;
         }
 
         private const string SPLITTER = "-----------------------------------------------";
