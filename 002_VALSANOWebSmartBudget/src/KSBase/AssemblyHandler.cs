@@ -175,27 +175,27 @@ namespace VALSANO.Web.SmartBudget.KSBase
                 return GetDefaultImage();
             }
 
-            string[] arrStr = scriptForAssembly.Split(new char[] { '.' });
+            string[] scriptParts = scriptForAssembly.Split(new char[] { '.' });
 
             // A name without a dot is looked up in the assembly that called this method, so the
             // result depends on which assembly makes the call.
-            if (arrStr.Length == 1) //текущая сборка
+            if (scriptParts.Length == 1) //текущая сборка
             {
-                Image curAssIcon = KSBase.AssemblyHandler.GetIconFromAssembly(Assembly.GetCallingAssembly(), toolIcon);
+                Image callingAssemblyIcon = KSBase.AssemblyHandler.GetIconFromAssembly(Assembly.GetCallingAssembly(), toolIcon);
 
-                if (curAssIcon == null)
+                if (callingAssemblyIcon == null)
                     return GetDefaultImage();
                     
-                return curAssIcon;
+                return callingAssemblyIcon;
             }
 
-            if (arrStr.Length != 2) //формат полного имени сборки
+            if (scriptParts.Length != 2) //формат полного имени сборки
             {
                 ClientLogger.Error(string.Format("Неверный формат строки вызова плагина {0}", scriptForAssembly));
                 return GetDefaultImage();
             }
 
-            string assemblyName = arrStr[0];
+            string assemblyName = scriptParts[0];
 
             //Общие ресурсы
             Image resourcesImage = GetIconFromAssembly(string.Format(@"{0}\KSResources.dll", Application.StartupPath), toolIcon);
