@@ -268,8 +268,7 @@ namespace VALSANO.Web.SmartBudget.KSBase
                 // matches wins.
                 if (curName.EndsWith(String.Format(@".{0}", iconFileName)))
                 {
-                    Image ret = Image.FromStream(assembly.GetManifestResourceStream(curName));
-                    return ret;
+                    return Image.FromStream(assembly.GetManifestResourceStream(curName));
                 }
             }
 
@@ -296,8 +295,7 @@ namespace VALSANO.Web.SmartBudget.KSBase
             {
                 if (curName.EndsWith(String.Format(@".{0}", imageName)))
                 {
-                    Image ret = Image.FromStream(assembly.GetManifestResourceStream(curName));
-                    return ret;
+                    return Image.FromStream(assembly.GetManifestResourceStream(curName));
                 }
             }
             ClientLogger.Debug(string.Format("Запрашиваемая картинка [{0}] в сборке [{1}] не найдена", imageName, assembly.FullName));
