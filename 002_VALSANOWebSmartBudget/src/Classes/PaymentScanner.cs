@@ -118,11 +118,11 @@ namespace VALSANO.Web.SmartBudget.Classes
         {
             // GetProcAddress returns zero for a missing export, and the delegate is then built
             // over a null pointer.
-            int AddressOfAppFile = GetProcAddress(hLib, functionName);
+            int procAddress = GetProcAddress(hLib, functionName);
 
-            object reserved = Marshal.GetDelegateForFunctionPointer(new IntPtr(AddressOfAppFile), typeof(T));
+            object procDelegate = Marshal.GetDelegateForFunctionPointer(new IntPtr(procAddress), typeof(T));
 
-            return ((T)reserved);
+            return ((T)procDelegate);
         }
 
         /// <summary>
