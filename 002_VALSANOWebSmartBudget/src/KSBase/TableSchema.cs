@@ -40,15 +40,15 @@ namespace VALSANO.Web.SmartBudget.KSBase
             SqlDbType colType;
             int length;
 
-            foreach (DataRow dr in schemaTable.Rows)
+            foreach (DataRow columnRow in schemaTable.Rows)
             {
                 // Column names are lower-cased here, and the dictionary also ignores case, so "Id"
                 // and "ID" would collide and Add would throw on the duplicate.
-                colName = dr["ColumnName"].ToString().ToLower();
+                colName = columnRow["ColumnName"].ToString().ToLower();
                 // ProviderType is cast directly to SqlDbType, so the schema table must come from a
                 // SQL Server provider, or the cast gives a wrong or invalid type name.
-                colType = (SqlDbType)dr["ProviderType"];
-                length = (int)dr["ColumnSize"];
+                colType = (SqlDbType)columnRow["ProviderType"];
+                length = (int)columnRow["ColumnSize"];
 
                 if (colType == SqlDbType.VarChar || colType == SqlDbType.Char || colType == SqlDbType.NVarChar ||
                     colType == SqlDbType.NChar || colType == SqlDbType.VarBinary || colType == SqlDbType.Binary)
@@ -100,10 +100,10 @@ namespace VALSANO.Web.SmartBudget.KSBase
                 sb.AppendFormat("CREATE TABLE #{0} (", TableName);
 
                 string colType;
-                foreach (string colN in m_columnTypes.Keys)
+                foreach (string columnName in m_columnTypes.Keys)
                 {
-                    colType = m_columnTypes[colN];
-                    sb.AppendFormat("[{0}] {1},", colN, colType);
+                    colType = m_columnTypes[columnName];
+                    sb.AppendFormat("[{0}] {1},", columnName, colType);
                 }
 
                 // The trailing comma left by the loop is trimmed before the closing parenthesis;

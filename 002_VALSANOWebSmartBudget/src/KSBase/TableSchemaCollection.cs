@@ -28,12 +28,12 @@ namespace VALSANO.Web.SmartBudget.KSBase
 
             TableSchema schema;
 
-            foreach (DataTable dt in schemaDataSet.Tables)
+            foreach (DataTable table in schemaDataSet.Tables)
             {
-                schema = new TableSchema(dt);
+                schema = new TableSchema(table);
                 // Table names are compared ignoring case, so two tables whose names differ only in
                 // case make Add throw and abort construction.
-                m_tableSchemas.Add(dt.TableName, schema);
+                m_tableSchemas.Add(table.TableName, schema);
             }
         }
 
