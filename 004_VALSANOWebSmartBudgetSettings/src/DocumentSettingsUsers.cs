@@ -97,9 +97,9 @@ namespace VALSANO.Web.SmartBudget.Settings
 		{
 			string[] result = new string[m_usersList.Count];
 			int i = 0;
-			foreach (KeyValuePair<string, string> strings in m_usersList)
+			foreach (KeyValuePair<string, string> user in m_usersList)
 			{
-				result[i] = strings.Value;
+				result[i] = user.Value;
 				i++;
 			}
 			return result;
@@ -132,8 +132,8 @@ namespace VALSANO.Web.SmartBudget.Settings
 					ClientLogger.Error(string.Format("Ошибка на сервисе при получении списка пользователей. {0}",queryResult.LogMessage));
 					return queryResult;
 				}
-				string[][] tmp = Utils.UnPackData<string[][]>(queryResult.Data as byte[]);
-				if (tmp == null)
+				string[][] userRows = Utils.UnPackData<string[][]>(queryResult.Data as byte[]);
+				if (userRows == null)
 				{
 					ClientLogger.Error("Список пользователей == null.");
 					queryResult.Success = false;
@@ -144,10 +144,10 @@ namespace VALSANO.Web.SmartBudget.Settings
 				}
 				// Cleared only after unpacking succeeds, so a failed load keeps the previous list.
 				m_usersList.Clear();
-				foreach (string[] strings in tmp)
+				foreach (string[] userRow in userRows)
 				{
 					// Each row needs at least two elements: name, then id.
-					m_usersList.Add(strings[0],strings[1]);
+					m_usersList.Add(userRow[0],userRow[1]);
 				}
 				// A failed or thrown load never resets the flag, so it stays true from an earlier
 				// success.
