@@ -71,10 +71,10 @@ namespace VALSANO.Web.SmartBudget.KSBase
             string[] pair;
             string paramName,
                    paramValue;
-            int param;
-            foreach (string p in paramList)
+            int dimension;
+            foreach (string paramText in paramList)
             {
-                pair = p.Split(new char[] { '=' });
+                pair = paramText.Split(new char[] { '=' });
 
                 if (pair.Length >= 2)
                 {
@@ -85,38 +85,38 @@ namespace VALSANO.Web.SmartBudget.KSBase
                     {
                         // A value that does not parse sets the dimension to 0 rather than leaving
                         // the old value.
-                        int.TryParse(paramValue, out param);
-                        m_Size.Height = param;
+                        int.TryParse(paramValue, out dimension);
+                        m_Size.Height = dimension;
                     }
 
                     if (paramName.Equals("width", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        int.TryParse(paramValue, out param);
-                        m_Size.Width = param;
+                        int.TryParse(paramValue, out dimension);
+                        m_Size.Width = dimension;
                     }
 
                     if (paramName.Equals("minheight", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        int.TryParse(paramValue, out param);
-                        m_minSize.Height = param;
+                        int.TryParse(paramValue, out dimension);
+                        m_minSize.Height = dimension;
                     }
 
                     if (paramName.Equals("minwidth", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        int.TryParse(paramValue, out param);
-                        m_minSize.Width = param;
+                        int.TryParse(paramValue, out dimension);
+                        m_minSize.Width = dimension;
                     }
 
                     if (paramName.Equals("maxheight", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        int.TryParse(paramValue, out param);
-                        m_maxSize.Height = param;
+                        int.TryParse(paramValue, out dimension);
+                        m_maxSize.Height = dimension;
                     }
 
                     if (paramName.Equals("maxwidth", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        int.TryParse(paramValue, out param);
-                        m_maxSize.Width = param;
+                        int.TryParse(paramValue, out dimension);
+                        m_maxSize.Width = dimension;
                     }
                 }
             }
