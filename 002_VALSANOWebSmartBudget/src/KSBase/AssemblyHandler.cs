@@ -262,13 +262,13 @@ namespace VALSANO.Web.SmartBudget.KSBase
             if (!iconName.Contains("."))
                 iconFileName = string.Format("{0}.gif", iconName.ToLower(new CultureInfo("ru-RU")));
 
-            foreach (string curName in resources)
+            foreach (string resourceName in resources)
             {
                 // Matching is by suffix and case-sensitive, and the first manifest resource that
                 // matches wins.
-                if (curName.EndsWith(String.Format(@".{0}", iconFileName)))
+                if (resourceName.EndsWith(String.Format(@".{0}", iconFileName)))
                 {
-                    return Image.FromStream(assembly.GetManifestResourceStream(curName));
+                    return Image.FromStream(assembly.GetManifestResourceStream(resourceName));
                 }
             }
 
@@ -291,11 +291,11 @@ namespace VALSANO.Web.SmartBudget.KSBase
                 return GetDefaultImage();
             }
             
-            foreach (string curName in assembly.GetManifestResourceNames())
+            foreach (string resourceName in assembly.GetManifestResourceNames())
             {
-                if (curName.EndsWith(String.Format(@".{0}", imageName)))
+                if (resourceName.EndsWith(String.Format(@".{0}", imageName)))
                 {
-                    return Image.FromStream(assembly.GetManifestResourceStream(curName));
+                    return Image.FromStream(assembly.GetManifestResourceStream(resourceName));
                 }
             }
             ClientLogger.Debug(string.Format("Запрашиваемая картинка [{0}] в сборке [{1}] не найдена", imageName, assembly.FullName));
