@@ -20,7 +20,7 @@ namespace VALSANO.Web.SmartBudget.Settings
 		/// Maps user name to user id; names must be unique or loading throws on Add.
 		/// </summary>
 		private readonly Dictionary<string,string> m_usersList;
-		private readonly SettingsManagerParams m_setParams;
+		private readonly SettingsManagerParams m_managerParams;
 
 		private ComboBox m_usersCombo;
 		private bool m_getSelects;
@@ -30,7 +30,7 @@ namespace VALSANO.Web.SmartBudget.Settings
 		public DocumentSettingsUsers()
 		{
 			m_usersList=new Dictionary<string, string>();
-			m_setParams = DocumentSettingsCommon.CreateSettingsManagerParams();
+			m_managerParams = DocumentSettingsCommon.CreateSettingsManagerParams();
 		}
 
 		/// <summary>
@@ -161,6 +161,6 @@ namespace VALSANO.Web.SmartBudget.Settings
 			}
 		}
 
-		public SettingsManagerParams ManagerParams { get { return m_setParams; } }
+		public SettingsManagerParams ManagerParams { get { return m_managerParams; } }
 	}
 }
