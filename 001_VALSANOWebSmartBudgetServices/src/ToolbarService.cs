@@ -38,7 +38,7 @@ namespace VALSANO.Web.SmartBudget.Services
             {
                 command = string.Format("DECLARE @nLinkObjVar varchar(255) SELECT @nLinkObjVar = object_var " +
                                         " FROM gate WHERE link = @nLink exec {0}, @nLinkObjVar", command);
-                parameters.Add(new SqlParameter("@nLink", (object)nLink));
+                parameters.Add(new SqlParameter("@nLink", nLink));
             }
             Logger.Debug(string.Format("Запрос тулбара [{0}]", command));
             // выполнение
@@ -46,8 +46,7 @@ namespace VALSANO.Web.SmartBudget.Services
             {
                 DataSet tree = SqlHelper.ExecuteDataset(connectionString, CommandType.Text, command, parameters.ToArray());
                 // конвертирование результата выполнения процедуры GET_DOC_MENU
-                ServerQueryResult result = new ServerQueryResult(Utils.SerializeAndCompress(tree), true);
-                return result;
+                return new ServerQueryResult(Utils.SerializeAndCompress(tree), true);
             }
             catch (SqlException e)
             {
