@@ -74,7 +74,7 @@ namespace  VALSANO.Web.SmartBudget.Services
                     else
                     {
                         command += String.Format(" AND {0} = @bk{1}", columns[i], i);
-                        parameters.Add(new SqlParameter("@bk" + i, (object)bkValues[i]));
+                        parameters.Add(new SqlParameter("@bk" + i, bkValues[i]));
                     }
                 }
 
