@@ -79,16 +79,16 @@ namespace  VALSANO.Web.SmartBudget.Services
                 }
 
                 // выполняем запрос
-                DataSet res = SqlHelper.ExecuteDataset(connectionString, CommandType.Text, command, parameters.ToArray());
+                DataSet sumData = SqlHelper.ExecuteDataset(connectionString, CommandType.Text, command, parameters.ToArray());
 
                 // 0 показывает, что росписи нет
-                string resVal = "0";
-                if (res.Tables[0].Rows.Count > 0 && res.Tables[0].Rows[0][0] != DBNull.Value)
+                string sum = "0";
+                if (sumData.Tables[0].Rows.Count > 0 && sumData.Tables[0].Rows[0][0] != DBNull.Value)
                 {
-                    resVal = res.Tables[0].Rows[0][0].ToString();
+                    sum = sumData.Tables[0].Rows[0][0].ToString();
                 }
 
-                return new KSPrimary.ServerQueryResult(resVal, true);
+                return new KSPrimary.ServerQueryResult(sum, true);
             }
             catch (Exception ex)
             {
@@ -111,14 +111,14 @@ namespace  VALSANO.Web.SmartBudget.Services
                 // ищем повторы
                 if (userData.Tables[0].Rows.Count > 0)
                 {
-                    DataRow[] rowsToDel = userData.Tables[0].Select("", "caccount ASC");
+                    DataRow[] sortedRows = userData.Tables[0].Select("", "caccount ASC");
                     string prevAccount = "";
-                    for (int i = 0; i < rowsToDel.Length; i++)
+                    for (int i = 0; i < sortedRows.Length; i++)
                     {
-                        string account = rowsToDel[i]["caccount"].ToString();
+                        string account = sortedRows[i]["caccount"].ToString();
                         if (account == prevAccount)
                         {
-                            rowsToDel[i].Delete();
+                            sortedRows[i].Delete();
                         }
                         prevAccount = account;
                     }
