@@ -179,7 +179,7 @@ namespace VALSANO.Web.SmartBudget.Services
         {
             Logger.Debug(String.Format("Получаем справочник [{0}].", commandString));
 
-            DataSet Dict;
+            DataSet dictionary;
             SqlConnection conn = null;
 
             try
@@ -194,21 +194,21 @@ namespace VALSANO.Web.SmartBudget.Services
                     Logger.Error(String.Format("Не удалось получить справочник по запросу [{0}]. reader == null", commandString));
                     return null;
                 }
-                Dict = new DataSet();
+                dictionary = new DataSet();
                 DataTable schemaTable = reader.GetSchemaTable();
 
-                DataTable preTable;
+                DataTable table;
                 do
                 {
-                    preTable = new DataTable();
-                    preTable.Load(reader);
-                    Dict.Tables.Add(preTable);
+                    table = new DataTable();
+                    table.Load(reader);
+                    dictionary.Tables.Add(table);
                 } while (!(reader.IsClosed));
 
                 if (schemaTable != null)
                 {
                     schemaTable.TableName = "schemaTable";
-                    Dict.Tables.Add(schemaTable);
+                    dictionary.Tables.Add(schemaTable);
                 }
 
                 conn.Close();
@@ -236,7 +236,7 @@ namespace VALSANO.Web.SmartBudget.Services
             }
 
                     
-            if (Dict != null && Dict.Tables.Count != 0)
+            if (dictionary != null && dictionary.Tables.Count != 0)
             {
                 Logger.Debug("Справочник получен.");
             }
@@ -245,7 +245,7 @@ namespace VALSANO.Web.SmartBudget.Services
                 Logger.Debug("Справочник получен но пуст.");
                 return null;
             }
-            return Dict;
+            return dictionary;
         }
 
         private static DataTable GetSelectsTable(string connectionString, string objectCode)
