@@ -97,21 +97,21 @@ namespace VALSANO.Web.SmartBudget.Services
             else Logger.Debug(String.Format("Получили список из {0} справочников для обновления, добавим колонку CRC.", dictsList.Rows.Count));
 
             //продолжаем заполнение таблицы
-            DataTable dictionary = new DataTable();
-            dictionary.TableName = "Dictionaries";
+            DataTable dictionaries = new DataTable();
+            dictionaries.TableName = "Dictionaries";
 
-            dictionary.Columns.Add("CODE");
-            dictionary.Columns.Add("NAME");
-            dictionary.Columns.Add("CRC");
+            dictionaries.Columns.Add("CODE");
+            dictionaries.Columns.Add("NAME");
+            dictionaries.Columns.Add("CRC");
 
-            foreach (DataRow drDict in dictsList.Rows)
+            foreach (DataRow dictRow in dictsList.Rows)
             {
-                string code = drDict["DICT_CODE"] as string;
-                string name = drDict["DICT_TITLE"] as string;
+                string code = dictRow["DICT_CODE"] as string;
+                string name = dictRow["DICT_TITLE"] as string;
 
-                DataRow drow = dictionary.NewRow();
-                drow["CODE"] = code;
-                drow["NAME"] = name;
+                DataRow row = dictionaries.NewRow();
+                row["CODE"] = code;
+                row["NAME"] = name;
 
                 try
                 {
@@ -132,13 +132,13 @@ namespace VALSANO.Web.SmartBudget.Services
                         String.Format("{0}\\{1}_view.zip", dictPath, code));
                     //подсчитаем контрольную сумму
                     long crc32 = KSZipHandler.GetUnZippedCRC32(String.Format("{0}\\{1}_view.xml", dictPath, code));
-                    drow["CRC"] = crc32;
+                    row["CRC"] = crc32;
 
                     // добавляем и crc 
                     crcList.AppendFormat("{0}${1}${2}#", code, name, crc32);
 
                     // добавим эту строку и в выборку 
-                    dictionary.Rows.Add(drow);
+                    dictionaries.Rows.Add(row);
                 }
                 catch (SqlException sqlExc)
                 {
@@ -155,15 +155,15 @@ namespace VALSANO.Web.SmartBudget.Services
             try
             {
                 Logger.Debug("Упаковываем список справочников");
-                dictionary.AcceptChanges();
-                dictionary.WriteXml(@dictPath+@"\test.xml");
+                dictionaries.AcceptChanges();
+                dictionaries.WriteXml(@dictPath+@"\test.xml");
 
-                MemoryStream stream = ObjectSerializer.Serialize(dictionary);
+                MemoryStream stream = ObjectSerializer.Serialize(dictionaries);
 
                 byte[] compressedDictionaries = KSZipHandler.Compress(stream.ToArray());
                 byte[] decompressedDictionaries = KSZipHandler.Decompress(compressedDictionaries);
                 ObjectSerializer.Deserialize(decompressedDictionaries,typeof(DataTable));
-                return new ServerQueryResult(Utils.SerializeAndCompress(dictionary), true);
+                return new ServerQueryResult(Utils.SerializeAndCompress(dictionaries), true);
             }
             catch (Exception exc)
             {
