@@ -256,19 +256,19 @@ namespace VALSANO.Web.SmartBudget.Services
                                 "MSG_SEL_SOME",
                                 "MSG_SEL_ALL"
                                 };
-            DataTable dtSelects = new DataTable("selects");
-            dtSelects.Columns.Add("code", typeof(string));
-            dtSelects.Columns.Add("value", typeof(string));
+            DataTable selects = new DataTable("selects");
+            selects.Columns.Add("code", typeof(string));
+            selects.Columns.Add("value", typeof(string));
 
             foreach (string code in codes)
             {
-                DataRow drow = dtSelects.Rows.Add(new Object[] { });
+                DataRow row = selects.Rows.Add(new Object[] { });
                 try
                 {
-                    drow["code"] = code;
-                    DataSet ds = SqlHelper.ExecuteDataset(connectionString, CommandType.Text,
+                    row["code"] = code;
+                    DataSet setting = SqlHelper.ExecuteDataset(connectionString, CommandType.Text,
                         String.Format("execute get_val_1 '{0}', '{1}',null ", EscapeSqlLiteral(objectCode), EscapeSqlLiteral(code)));
-                    drow["value"] = ds.Tables[0].Rows[0]["value"];
+                    row["value"] = setting.Tables[0].Rows[0]["value"];
 
                 }
                 catch (Exception exc)
@@ -277,7 +277,7 @@ namespace VALSANO.Web.SmartBudget.Services
                 }
             }
 
-            return dtSelects;
+            return selects;
         }
 
         public static ServerQueryResult PrepareDictionary(string connectionString, string dictionaryCode, string sFields, string sFrom, string sWhere, string refDocCode)
