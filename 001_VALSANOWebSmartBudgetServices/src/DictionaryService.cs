@@ -292,10 +292,10 @@ namespace VALSANO.Web.SmartBudget.Services
                     Directory.CreateDirectory(dictPath);
                 }
             }
-            catch (UnauthorizedAccessException uaacExc)
+            catch (UnauthorizedAccessException accessExc)
             {
-                Logger.Error("Ошибка при создании временной папки для хранения справочников.", uaacExc);
-                return new ServerQueryResult(null, false, "Не заданы права доступа к временной папке.", "Не заданы права доступа к временной папке." + uaacExc.Message);
+                Logger.Error("Ошибка при создании временной папки для хранения справочников.", accessExc);
+                return new ServerQueryResult(null, false, "Не заданы права доступа к временной папке.", "Не заданы права доступа к временной папке." + accessExc.Message);
             }
             catch (Exception exc)
             {
@@ -304,13 +304,13 @@ namespace VALSANO.Web.SmartBudget.Services
             }
 
             //удаляем старый справочник*_view.*
-            var oldViewFiles = new[]
+            var viewFiles = new[]
                 {
                     String.Format("{0}\\{1}_view.xml", dictPath, dictionaryCode),
                     String.Format("{0}\\{1}_view.zip", dictPath, dictionaryCode)
                 };
 
-            foreach (var oldViewFile in oldViewFiles)
+            foreach (var oldViewFile in viewFiles)
             {
                 try
                 {
@@ -339,21 +339,21 @@ namespace VALSANO.Web.SmartBudget.Services
                 if (viewDictionary != null)
                 {
                     // запишем  это в файл
-                    ObjectSerializer.Serialize(oldViewFiles[0], viewDictionary);
+                    ObjectSerializer.Serialize(viewFiles[0], viewDictionary);
                     // запакуем
-                    KSZipHandler.Zip(oldViewFiles[0],
-                        oldViewFiles[1]);
+                    KSZipHandler.Zip(viewFiles[0],
+                        viewFiles[1]);
                 }
                 // запросим справочник расширенный для редактирования
                 // удаляем его
 
-                var oldEditFiles = new string[]
+                var editFiles = new string[]
                         {
                             String.Format("{0}\\{1}_edit.xml", dictPath, dictionaryCode),
                             String.Format("{0}\\{1}_edit.zip", dictPath, dictionaryCode),
                         };
 
-                foreach (var oldEditFile in oldEditFiles)
+                foreach (var oldEditFile in editFiles)
                 {
                     try
                     {
@@ -373,16 +373,16 @@ namespace VALSANO.Web.SmartBudget.Services
                 if (editDictionary != null)
                 {
                     // запишем и его в файл
-                    ObjectSerializer.Serialize(oldEditFiles[0], editDictionary);
+                    ObjectSerializer.Serialize(editFiles[0], editDictionary);
                     // упаковываем
-                    KSZipHandler.Zip(oldEditFiles[0], oldEditFiles[1]);
+                    KSZipHandler.Zip(editFiles[0], editFiles[1]);
                 }
                 
                 return new VALSANO.Web.SmartBudget.KSPrimary.ServerQueryResult(null, true);
             }
-            catch (Exception exp)
+            catch (Exception exc)
             {
-                return new ServerQueryResult(null, false, "", exp.Message);
+                return new ServerQueryResult(null, false, "", exc.Message);
             }
         }
 
