@@ -7,15 +7,15 @@ namespace VALSANO.Web.SmartBudget.Services
 	/// </summary>
 	public class ControlDocumentResult
 	{
-		private int? m_State;
+		private int? m_state;
 
 		/// <summary>
 		/// Режимное окно, из которого вызвали окно документа
 		/// </summary>
 		public int? State
 		{
-			get { return m_State; }
-			set { m_State = value; }
+			get { return m_state; }
+			set { m_state = value; }
 		}
 
 		private String m_errorMessage;
