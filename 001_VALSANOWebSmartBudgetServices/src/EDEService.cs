@@ -17,12 +17,12 @@ namespace VALSANO.Web.SmartBudget.Services
         /// <summary>
         /// Формат файла: текст
         /// </summary>
-        private const int FormatTxt = 1;
+        internal const int FormatTxt = 1;
 
         /// <summary>
         /// Формат файла: DBF
         /// </summary>
-        private const int FormatDbf = 2;
+        internal const int FormatDbf = 2;
 
         /// <summary>
         /// Разделитель полей текстового файла

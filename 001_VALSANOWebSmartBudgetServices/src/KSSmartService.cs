@@ -222,13 +222,13 @@ namespace VALSANO.Web.SmartBudget.Services
         [WebMethod]
         public ServerQueryResult GetEodFileTxt(string connectionString, string docCode, string stringLinks)
         {
-            return EDEService.GetFile(connectionString, docCode, stringLinks, 1);
+            return EDEService.GetFile(connectionString, docCode, stringLinks, EDEService.FormatTxt);
         }
 
         [WebMethod]
         public ServerQueryResult GetEodFileDbf(string connectionString, string docCode, string stringLinks)
         {
-            return EDEService.GetFile(connectionString, docCode, stringLinks, 2);
+            return EDEService.GetFile(connectionString, docCode, stringLinks, EDEService.FormatDbf);
         }
 
         [WebMethod]
