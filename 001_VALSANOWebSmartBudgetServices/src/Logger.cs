@@ -106,14 +106,14 @@ namespace VALSANO.Web.SmartBudget.Services
 
         private static string ExtractInfo(string message)
         {
-            StackFrame sf = new StackFrame(2, true);
-            String callingClass = sf.GetMethod().ToString();
-            String callingFile = System.IO.Path.GetFileName(sf.GetFileName());
+            StackFrame frame = new StackFrame(2, true);
+            String callingMethod = frame.GetMethod().ToString();
+            String callingFile = System.IO.Path.GetFileName(frame.GetFileName());
             return String.Format("[{0}@{1}] [{2} - {3}] {4}",
                                  HttpContext.Current.Request.UserHostAddress,
                                  HttpContext.Current.Request.UserHostName,
                                  callingFile,
-                                 callingClass,
+                                 callingMethod,
                                  message);
         }
     }
