@@ -28,8 +28,8 @@ namespace VALSANO.Web.SmartBudget.Plugins
 
 			string link = callParameters[1] as string;
 
-			string[] initialDoc = Utils.EvalLinks(lnks, link); 
-			if(initialDoc == null || initialDoc.Length == 0)
+			string[] initialDocLinks = Utils.EvalLinks(lnks, link); 
+			if(initialDocLinks == null || initialDocLinks.Length == 0)
 			{
 				MessageBox.Show("Выберите документы для редактирования", "Внимание", MessageBoxButtons.OK,
 					MessageBoxIcon.Information);
@@ -38,15 +38,15 @@ namespace VALSANO.Web.SmartBudget.Plugins
 			
 			DocumentList docList = callParameters[0] as DocumentList;
 			DocumentSchema docSchema = DocumentSchema.PrepareSchema("DOCUMENTS_X401002_SHOW");
-			ObjectManager im = ObjectManager.PrepareManager(docSchema);
+			ObjectManager manager = ObjectManager.PrepareManager(docSchema);
 			// The schema must be loaded before the document is built from it.
-			im.GetManagedWithProgress();
+			manager.GetManagedWithProgress();
 			// Link "1" is passed to the document constructor, unlike "0" for the new documents in
 			// other plugins.
-			Document car = new Document(docSchema, "1", docList);
-			car.SetInitialMode(initialDoc);
+			Document doc = new Document(docSchema, "1", docList);
+			doc.SetInitialMode(initialDocLinks);
 
-			using (FormEdit frmEdit = new FormEdit(car, true))
+			using (FormEdit frmEdit = new FormEdit(doc, true))
 				frmEdit.ShowDialog();
 
 			// After the modal editor closes, all grid checks are cleared so the old selection does
