@@ -20,15 +20,15 @@ namespace VALSANO.Web.SmartBudget.Plugins
 		{
 			PluginUtils.CheckCallParameters(callParameters, 3);
 
-			string links = callParameters[1] as string;
+			string strLinks = callParameters[1] as string;
 
-			string[] lnks = null;
-			if (!Misc.IsStringEmpty(links))
-				lnks = links.Split(',');
+			string[] selectedLinks = null;
+			if (!Misc.IsStringEmpty(strLinks))
+				selectedLinks = strLinks.Split(',');
 
 			string link = callParameters[0] as string;
 
-			string[] copyDocLinks = Utils.EvalLinks(lnks, link); 
+			string[] copyDocLinks = Utils.EvalLinks(selectedLinks, link); 
 			// Only a null result is rejected here; an empty array is still passed on to
 			// CopyToDraft.
 			if(copyDocLinks == null)

@@ -20,15 +20,15 @@ namespace VALSANO.Web.SmartBudget.Plugins
 		{
 			PluginUtils.CheckCallParameters(callParameters, 4);
 
-			string links = callParameters[1] as string;
+			string strLinks = callParameters[1] as string;
 
-			string[] lnks = null;
-			if (!Misc.IsStringEmpty(links))
-				lnks = links.Split(',');
+			string[] selectedLinks = null;
+			if (!Misc.IsStringEmpty(strLinks))
+				selectedLinks = strLinks.Split(',');
 
 			string link = callParameters[0] as string;
 
-			string[] deleteDocLinks = Utils.EvalLinks(lnks, link); 
+			string[] deleteDocLinks = Utils.EvalLinks(selectedLinks, link); 
 			if(deleteDocLinks == null)
 			{
 				MessageBox.Show("Выберите документы для удаления", "Внимание", MessageBoxButtons.OK,

@@ -20,15 +20,15 @@ namespace VALSANO.Web.SmartBudget.Plugins
 		{
 			PluginUtils.CheckCallParameters(callParameters, 3);
 
-			string links = callParameters[2] as string;
+			string strLinks = callParameters[2] as string;
 
-			string[] lnks = null;
-			if (!Misc.IsStringEmpty(links))
-				lnks = links.Split(',');
+			string[] selectedLinks = null;
+			if (!Misc.IsStringEmpty(strLinks))
+				selectedLinks = strLinks.Split(',');
 
 			string link = callParameters[1] as string;
 
-			string[] initialDocLinks = Utils.EvalLinks(lnks, link); 
+			string[] initialDocLinks = Utils.EvalLinks(selectedLinks, link); 
 			if(initialDocLinks == null || initialDocLinks.Length == 0)
 			{
 				MessageBox.Show("Выберите документы для редактирования", "Внимание", MessageBoxButtons.OK,

@@ -23,14 +23,14 @@ namespace VALSANO.Web.SmartBudget.Plugins
 
 			string link = callParameters[0] as string;
 
-			string links = callParameters[1] as string;
+			string strLinks = callParameters[1] as string;
 
-			string[] lnks = null;
+			string[] selectedLinks = null;
 			// Only null is tested here, not emptiness as in the sibling plugins.
-			if (links != null)
-				lnks = links.Split(',');
+			if (strLinks != null)
+				selectedLinks = strLinks.Split(',');
 
-			string [] printDocsLinks = Utils.EvalLinks(lnks, link);
+			string [] printDocsLinks = Utils.EvalLinks(selectedLinks, link);
 			if (printDocsLinks == null || printDocsLinks.Length == 0)
 			{
 				MessageBox.Show("Выберите документы для печати.", "Внимание", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -21,15 +21,15 @@ namespace VALSANO.Web.SmartBudget.Plugins
 		{
 			PluginUtils.CheckCallParameters(callParameters, 4);
 
-			string links = callParameters[1] as string;
+			string strLinks = callParameters[1] as string;
 
-			string[] lnks = null;
-			if (!Misc.IsStringEmpty(links))
-				lnks = links.Split(',');
+			string[] selectedLinks = null;
+			if (!Misc.IsStringEmpty(strLinks))
+				selectedLinks = strLinks.Split(',');
 
 			string link = callParameters[0] as string;
 
-			string[] resetDocLinks = Utils.EvalLinks(lnks, link);
+			string[] resetDocLinks = Utils.EvalLinks(selectedLinks, link);
 
 			// Any local document among the selection blocks the whole reset, so nothing is sent to
 			// the server.

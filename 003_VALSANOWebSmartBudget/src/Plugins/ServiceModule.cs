@@ -32,15 +32,15 @@ namespace VALSANO.Web.SmartBudget.Plugins
 
 			string toolCode = callParameters[1] as string;
 
-			string links = callParameters[3] as string;
+			string strLinks = callParameters[3] as string;
 
-			string[] lnks = null;
-			if (!Misc.IsStringEmpty(links))
-				lnks = links.Split(',');
+			string[] selectedLinks = null;
+			if (!Misc.IsStringEmpty(strLinks))
+				selectedLinks = strLinks.Split(',');
 
 			string link = callParameters[2] as string;
 
-			string[] serviceParamDocs = Utils.EvalLinks(lnks, link); 
+			string[] serviceParamDocs = Utils.EvalLinks(selectedLinks, link); 
 			if(serviceParamDocs == null)
 			{
 				MessageBox.Show("Выберите документы", "Внимание", MessageBoxButtons.OK,

@@ -21,16 +21,16 @@ namespace VALSANO.Web.SmartBudget.Plugins
 		{
 			PluginUtils.CheckCallParameters(callParameters, 4);
 
-			string links = callParameters[1] as string;
+			string strLinks = callParameters[1] as string;
 
-			string[] lnks = null;
-			// An empty LINKS leaves lnks null, so the link set comes from LINK alone.
-			if (!Misc.IsStringEmpty(links))
-				lnks = links.Split(',');
+			string[] selectedLinks = null;
+			// An empty LINKS leaves selectedLinks null, so the link set comes from LINK alone.
+			if (!Misc.IsStringEmpty(strLinks))
+				selectedLinks = strLinks.Split(',');
 
 			string link = callParameters[0] as string;
 
-			string[] undoDocLinks = Utils.EvalLinks(lnks, link);
+			string[] undoDocLinks = Utils.EvalLinks(selectedLinks, link);
 
 			// Local documents carry negative links and are rejected as a whole before anything
 			// reaches the server.
