@@ -19,47 +19,47 @@ namespace VALSANO.Web.SmartBudget.Plugins
 		{
 			PluginUtils.CheckCallParameters(callParameters, 2);
 
-			UltraTree ctrl = callParameters[0] as UltraTree;
-			if (ctrl == null)
+			UltraTree tree = callParameters[0] as UltraTree;
+			if (tree == null)
 			{
 				return null;
 			}
 
 			// ARGS must be a non-empty string array, otherwise this line throws.
-			string argument = (callParameters[1] as string[])[0];
+			string command = (callParameters[1] as string[])[0];
 			
-			switch (argument)
+			switch (command)
 			{
 				case "cut":
-					ctrl.CutSelectedNodes();
+					tree.CutSelectedNodes();
 					break;
 				case "copy":
-					ctrl.CopySelectedNodes();
+					tree.CopySelectedNodes();
 					break;
 				case "paste":
-					ctrl.PasteNodes();
+					tree.PasteNodes();
 					break;
 				case "delete":
-					ctrl.PerformAction(UltraTreeAction.DeleteNodes, false, false);
+					tree.PerformAction(UltraTreeAction.DeleteNodes, false, false);
 					break;
 				case "new":
 					// New nodes are only created when the tree allows pasting.
-					if(ctrl.Override.AllowPaste != Infragistics.Win.DefaultableBoolean.True)
+					if(tree.Override.AllowPaste != Infragistics.Win.DefaultableBoolean.True)
 						break;
-					UltraTreeNode nnode;
+					UltraTreeNode newNode;
 					// With a selection the new node becomes a child of the first selected node,
 					// otherwise a root node. The node has no key: a key must be unique within the
 					// tree, and the node gets its key when the tree is saved.
-					if (ctrl.SelectedNodes != null && ctrl.SelectedNodes.Count > 0)
-						nnode = ctrl.SelectedNodes[0].Nodes.Add(null, "");
+					if (tree.SelectedNodes != null && tree.SelectedNodes.Count > 0)
+						newNode = tree.SelectedNodes[0].Nodes.Add(null, "");
 					else
-						nnode = ctrl.Nodes.Add(null, "");
+						newNode = tree.Nodes.Add(null, "");
 					// Selecting before BeginEdit puts the new node straight into label editing.
-					nnode.Selected = true;
-					nnode.BeginEdit();
+					newNode.Selected = true;
+					newNode.BeginEdit();
 					break;
 				case "edit":
-					ctrl.PerformAction(UltraTreeAction.EditNode, false, false);
+					tree.PerformAction(UltraTreeAction.EditNode, false, false);
 					break;
 			}
 
