@@ -39,11 +39,11 @@ namespace VALSANO.Web.SmartBudget.Plugins
 					else
 					{
 						docScheme = DocumentSchema.PrepareSchema("DOCUMENT_MODE_PRIMARY_IMAGE");
-						KSCommon.ObjectManager im = KSCommon.ObjectManager.PrepareManager(docScheme);
-						if(im != null)
+						KSCommon.ObjectManager manager = KSCommon.ObjectManager.PrepareManager(docScheme);
+						if(manager != null)
 						{
-							im.ManagedObject.ManagerParams.ProgressMessage = "Получение схемы документа";
-							im.GetManagedWithProgress();
+							manager.ManagedObject.ManagerParams.ProgressMessage = "Получение схемы документа";
+							manager.GetManagedWithProgress();
 						}
 					}
 					foreach(string fileName in frm.FileNames)

@@ -21,9 +21,9 @@ namespace VALSANO.Web.SmartBudget.Plugins
 
 			string[] args = callParameters[0] as string[];
 			DocumentSchema docSchema = DocumentSchema.PrepareSchema(args[0]);
-			ObjectManager im = ObjectManager.PrepareManager(docSchema);
+			ObjectManager manager = ObjectManager.PrepareManager(docSchema);
 			// The schema has to be fetched before the document is built from it.
-			im.GetManagedWithProgress();
+			manager.GetManagedWithProgress();
 			DocumentList noList = null;
 			// The document is created with no owning list, so it is not added to any list.
 			Document doc = new Document(docSchema, "0", noList);
