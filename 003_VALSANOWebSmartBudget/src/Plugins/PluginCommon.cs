@@ -211,10 +211,10 @@ namespace VALSANO.Web.SmartBudget.Plugins
                 return null;
             }
          
-            PluginEod obj = new PluginEod();
+            PluginEod eodExport = new PluginEod();
             // Links are joined back into one comma-separated string for PluginEod; the final
             // argument 1 is passed through unchanged.
-            obj.SaveFile(docSchema.ObjectProperties.Code, string.Join(",", links), 1);
+            eodExport.SaveFile(docSchema.ObjectProperties.Code, string.Join(",", links), 1);
 
            
             return null;
