@@ -301,9 +301,8 @@ namespace VALSANO.Web.SmartBudget.Plugins
             //выбор файла
             OpenFileDialog openFileDialog = new OpenFileDialog();
             openFileDialog.Multiselect = false;
-            DialogResult dialogResult = openFileDialog.ShowDialog();
             // Cancelling the file dialog simply ends the call without showing a message.
-            if (dialogResult == DialogResult.OK)
+            if (openFileDialog.ShowDialog() == DialogResult.OK)
             {
                 string fileName = openFileDialog.FileName;
 
