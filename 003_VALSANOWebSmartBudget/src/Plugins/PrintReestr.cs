@@ -52,10 +52,10 @@ namespace VALSANO.Web.SmartBudget.Plugins
 			// with Yes only the filtered server links are printed.
 			if(CommonUtils.HasLocalDocuments(docSchema, printDocsLinks))
 			{
-				System.Windows.Forms.DialogResult dr = System.Windows.Forms.MessageBox.Show("Документы не сохраненные на сервер напечатаны не будут.\r\n"+
+				System.Windows.Forms.DialogResult answer = System.Windows.Forms.MessageBox.Show("Документы не сохраненные на сервер напечатаны не будут.\r\n"+
 					"Продолжить?", "Внимание", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Warning);
 
-				if(dr != System.Windows.Forms.DialogResult.Yes)
+				if(answer != System.Windows.Forms.DialogResult.Yes)
 					return null;
 			}
 			
