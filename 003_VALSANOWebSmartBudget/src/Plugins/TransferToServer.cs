@@ -82,8 +82,8 @@ namespace VALSANO.Web.SmartBudget.Plugins
 
             if ( transDlg.HasSavedDocuments )
             {
-                FormDocumentList fdocl = callParameters[4] as FormDocumentList;
-                if ( fdocl == null )
+                FormDocumentList formDocList = callParameters[4] as FormDocumentList;
+                if ( formDocList == null )
                 {
                     MessageBox.Show( "Ошибка обновления списка документов", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Hand );
                     return null;
@@ -92,9 +92,9 @@ namespace VALSANO.Web.SmartBudget.Plugins
                 // Either the whole list is reloaded from the server, or only the saved links are
                 // replaced in place.
                 if ( SmartClientSettings.RefreshDocumentList )
-                    fdocl.LoadDocumentListFromServer();
+                    formDocList.LoadDocumentListFromServer();
                 else
-                    fdocl.DocList.UpdateSavedLinks( transDlg.ReplaceLinks.ToArray());
+                    formDocList.DocList.UpdateSavedLinks( transDlg.ReplaceLinks.ToArray());
             }
 
             // Row checks are cleared even when nothing was saved or the user cancelled the dialog.
