@@ -91,12 +91,12 @@ namespace VALSANO.Web.SmartBudget.Plugins
                     return null;
                 }
 
-                ServerGetResult res = ServiceWrapper.GetService(SmartClientSettings.ConnectionString);
+                ServerGetResult service = ServiceWrapper.GetService(SmartClientSettings.ConnectionString);
                 // ShowErrMsg returns true when it reported an error, hence the negation to
                 // continue only on success.
-                if ( !CommonUtils.ShowErrMsg( res, "Ошибка печати документа. " ) )
+                if ( !CommonUtils.ShowErrMsg( service, "Ошибка печати документа. " ) )
                 {
-                    ServerResult serverResult = res.Service.GetDocType( code ,SmartClientSettings.ConnectionString);
+                    ServerResult serverResult = service.Service.GetDocType( code ,SmartClientSettings.ConnectionString);
 
                     if ( CommonUtils.ShowErrMsg( serverResult, "Ошибка печати документа. " ) )
                     {
