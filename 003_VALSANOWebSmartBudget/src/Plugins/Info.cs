@@ -11,8 +11,8 @@ namespace VALSANO.Web.SmartBudget.Plugins
 
 		public object Execute(object[] callParameters)
 		{
-			using (FormInfo inf = new FormInfo())
-				inf.ShowDialog();
+			using (FormInfo infoForm = new FormInfo())
+				infoForm.ShowDialog();
 			return null;
 		}
 

@@ -23,8 +23,8 @@ namespace VALSANO.Web.SmartBudget.Plugins
 
             // ShowDialog blocks until the settings form closes, unlike the modeless forms opened
             // by other plugins.
-            FormSettings fs = new FormSettings();
-            fs.ShowDialog();
+            FormSettings settingsForm = new FormSettings();
+            settingsForm.ShowDialog();
             return null;
         }
         #endregion
