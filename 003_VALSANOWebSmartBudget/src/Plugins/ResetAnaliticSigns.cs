@@ -51,9 +51,9 @@ namespace VALSANO.Web.SmartBudget.Plugins
 				return null;
 			}
 
-			ServerResult sr = Classes.AnaliticSigns.ResetSigns(docList, resetDocLinks);
+			ServerResult result = Classes.AnaliticSigns.ResetSigns(docList, resetDocLinks);
 
-			if (CommonUtils.ShowErrMsg(sr, "Ошибка сброса аналитических признаков. "))
+			if (CommonUtils.ShowErrMsg(result, "Ошибка сброса аналитических признаков. "))
 			{
 				return null;
 			}

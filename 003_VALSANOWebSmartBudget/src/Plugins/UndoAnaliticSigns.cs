@@ -43,9 +43,9 @@ namespace VALSANO.Web.SmartBudget.Plugins
 
 			// The true flag selects the undo mode of RunSigns, which this plugin shares with the
 			// mark-setting path.
-			ServerResult sr = Classes.AnaliticSigns.RunSigns(callParameters[3] as DocumentList, undoDocLinks, true);
+			ServerResult result = Classes.AnaliticSigns.RunSigns(callParameters[3] as DocumentList, undoDocLinks, true);
 
-			if (CommonUtils.ShowErrMsg(sr, "Ошибка отмены последнего аналитического признака. "))
+			if (CommonUtils.ShowErrMsg(result, "Ошибка отмены последнего аналитического признака. "))
 			{
 				return null;
 			}
