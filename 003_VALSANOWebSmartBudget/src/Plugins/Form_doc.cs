@@ -24,9 +24,8 @@ namespace VALSANO.Web.SmartBudget.Plugins
 			ObjectManager manager = ObjectManager.PrepareManager(docSchema);
 			// The schema has to be fetched before the document is built from it.
 			manager.GetManagedWithProgress();
-			DocumentList noList = null;
 			// The document is created with no owning list, so it is not added to any list.
-			Document doc = new Document(docSchema, "0", noList);
+			Document doc = new Document(docSchema, "0", null);
 			FormEdit frm = new FormEdit(doc, true, true);
 			frm.Size = new System.Drawing.Size(320, 250);
 			frm.MaximizeBox = false;
