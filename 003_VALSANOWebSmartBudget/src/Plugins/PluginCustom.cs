@@ -229,13 +229,13 @@ namespace VALSANO.Web.SmartBudget.Plugins
             // earlier call starts with an empty table.
             string sql = "IF object_id('tempdb..#iia_temp_link_table') is not null DROP TABLE #iia_temp_link_table " +
                 "CREATE TABLE #iia_temp_link_table (LINK int) ";
-            foreach (string l in links)
+            foreach (string linkText in links)
             {
                 int linkId;
                 // Only values that parse as int are inlined into the batch; anything else is
                 // skipped, so non-numeric text never becomes SQL. For example, "12,ab,7" gives
                 // INSERTs for 12 and 7 only.
-                if (!int.TryParse(l, out linkId))
+                if (!int.TryParse(linkText, out linkId))
                     continue;
                 sql += string.Format("INSERT INTO #iia_temp_link_table (LINK) VALUES ({0}) ", linkId);
             }
