@@ -575,7 +575,7 @@ namespace VALSANO.Web.SmartBudget.Classes
         {
             // Получаем текущую строку документа
             // Получаем первый контрол из коллекции гридов типа IControl
-            UltraGridRow activeRow = ((WGrid)this.Controls.DocumentGridsList[0] as WGrid).GetActiveRow();
+            UltraGridRow activeRow = ((WGrid)this.Controls.DocumentGridsList[0]).GetActiveRow();
             string gridKeyFieldName = m_data.Relations[0].KeyField;
 
             if (activeRow == null || activeRow.Cells.IndexOf(gridKeyFieldName) < 0) return;
@@ -689,7 +689,7 @@ namespace VALSANO.Web.SmartBudget.Classes
         {
             if (!IsInitialDocument) return;
             // Получаем текущую строку документа
-            UltraGridRow activeRow = ((WGrid)this.m_controls.DocumentGridsList[0] as WGrid).GetActiveRow();
+            UltraGridRow activeRow = ((WGrid)this.m_controls.DocumentGridsList[0]).GetActiveRow();
             string gridKeyFieldName = m_data.Relations[0].KeyField;
 
             if (activeRow == null || activeRow.Cells.IndexOf(gridKeyFieldName) < 0) return;
@@ -782,7 +782,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             foreach (DataTable table in m_data.Values.Tables)
             {
                 if ((!m_data.Relations.Contains(table.TableName))
-                    || (m_data.Relations[table.TableName].TableType == 11)
+                    || (m_data.Relations[table.TableName].TableType == TableType.BudgetClassification)
                     || (m_data.Relations[table.TableName].IsEmpty)
                     || (m_data.Relations[table.TableName].TableType == 22)
                     )
@@ -1106,7 +1106,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             if (IsInitialDocument)
             {
                 // Получаем текущую строку документа
-                UltraGridRow activeRow = ((WGrid)this.m_controls.DocumentGridsList[0] as WGrid).GetActiveRow();
+                UltraGridRow activeRow = ((WGrid)this.m_controls.DocumentGridsList[0]).GetActiveRow();
                 string gridKeyFieldName = m_data.Relations[0].KeyField;
 
                 if (activeRow == null || activeRow.Cells.IndexOf(gridKeyFieldName) < 0) return "";
@@ -2308,7 +2308,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                         Dictionary dict = new Dictionary(r, r.Text);
                         if (!dict.GetDictionary())
                         {
-                            result.Add(new string[] { (string)r.Title, r.DictionaryCode });
+                            result.Add(new string[] { r.Title, r.DictionaryCode });
                         }
                         else
                         {
@@ -2316,7 +2316,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                             dict.Filtered = true;
                             if (dict.BindableView.Count == 0)
                             {
-                                result.Add(new string[] { (string)r.Title, r.DictionaryCode });
+                                result.Add(new string[] { r.Title, r.DictionaryCode });
                             }
                         }
                     }
