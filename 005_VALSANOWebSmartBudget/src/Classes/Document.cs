@@ -1298,9 +1298,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 ServerGetResult serviceResult = ServiceWrapper.GetService(m_objectManagerParams.connectionString);
                 if (!serviceResult.Success) return serviceResult;
 
-                ServerResult result = serviceResult.Service.DeleteDocument(m_objectManagerParams.connectionString, m_schema.ObjectProperties.Link, m_link, m_schema.RemoveObjectMethodSQL);
-
-                return result;
+                return serviceResult.Service.DeleteDocument(m_objectManagerParams.connectionString, m_schema.ObjectProperties.Link, m_link, m_schema.RemoveObjectMethodSQL);
             }
             catch (Exception ex)
             {
@@ -1428,15 +1426,12 @@ namespace VALSANO.Web.SmartBudget.Classes
             // what IsNewDocument tests. Two calls within the same tick, or whose tick counts
             // differ by a multiple of the bound, produce the same link.
             DateTime now = DateTime.Now;
-            string link;
             if (shortLink)
             {
-                link = String.Format("-{0}", now.Ticks % 32000);
-                return link;
+                return String.Format("-{0}", now.Ticks % 32000);
             }
 
-            link = String.Format("-{0}", now.Ticks % 1000000000);
-            return link;
+            return String.Format("-{0}", now.Ticks % 1000000000);
         }
 
         private void OnCopied(OperationResult result)
