@@ -379,17 +379,17 @@ namespace VALSANO.Web.SmartBudget.Classes
 
         private void RebuildAliases()
         {
-            int num;
+            int tableNumber;
 
             foreach (ControlTemplate control in m_controls)
             {
                 // ранее в альясы писались номера таблиц. Сопоставляем номера из альяса с именами таблиц из схемы
-                if (Int32.TryParse(control.Alias, out num) && num != 0 && m_data.Relations != null)
-                    control.Alias = m_data.Relations[num - 1].ChildTable;
+                if (Int32.TryParse(control.Alias, out tableNumber) && tableNumber != 0 && m_data.Relations != null)
+                    control.Alias = m_data.Relations[tableNumber - 1].ChildTable;
             }
         }
 
-        public void Draw(Control container, UltraToolTipManager uttm, bool resizeContainer)
+        public void Draw(Control container, UltraToolTipManager toolTipManager, bool resizeContainer)
         {
             // The collection may be built here without InitControlsCollection. In that case
             // DocumentControls is not assigned on each control.
@@ -403,10 +403,10 @@ namespace VALSANO.Web.SmartBudget.Classes
                 {
                     m_controls.ResizeContainer(container);
                 }
-                if (uttm == null)
+                if (toolTipManager == null)
                     ((IDrawable)m_controls).Draw(container);
                 else
-                    ((IDrawable)m_controls).Draw(container, uttm);
+                    ((IDrawable)m_controls).Draw(container, toolTipManager);
 
                 m_macroProcessor = new MacroProcessor();
                 m_controls.Document = this;
@@ -434,8 +434,8 @@ namespace VALSANO.Web.SmartBudget.Classes
             // does not, the cast gives null.
             if (m_schema.IsPrimaryDocumentSchema && !IsNewDocument)
             {
-                ControlTemplate wfs = m_controls["COLUMN_DOC_PRIM_IMAGE_FILE"] as ControlTemplate;
-                wfs.Enabled = false;
+                ControlTemplate imageFileControl = m_controls["COLUMN_DOC_PRIM_IMAGE_FILE"] as ControlTemplate;
+                imageFileControl.Enabled = false;
             }
 
             m_macroProcessor.Bind(this);
@@ -443,14 +443,14 @@ namespace VALSANO.Web.SmartBudget.Classes
         private void SetControlsLimits()
         {
             string fieldType;
-            foreach (ControlTemplate c in m_controls)
+            foreach (ControlTemplate control in m_controls)
             {
-                if (!Misc.IsStringEmpty(c.Alias) && !Misc.IsStringEmpty(c.FieldData)
-                && (Schema.TableSchemas != null) && Schema.TableSchemas.Contains(c.Alias) && Schema.TableSchemas[c.Alias].Contains(c.FieldData))
+                if (!Misc.IsStringEmpty(control.Alias) && !Misc.IsStringEmpty(control.FieldData)
+                && (Schema.TableSchemas != null) && Schema.TableSchemas.Contains(control.Alias) && Schema.TableSchemas[control.Alias].Contains(control.FieldData))
                 {
                     try
                     {
-                        fieldType = Schema.TableSchemas[c.Alias][c.FieldData];
+                        fieldType = Schema.TableSchemas[control.Alias][control.FieldData];
                         // An empty type string ends the whole loop with return, not continue, so
                         // the controls after it get no MaxLength.
                         if (Misc.IsStringEmpty(fieldType)) return;
@@ -461,10 +461,10 @@ namespace VALSANO.Web.SmartBudget.Classes
                             // Takes the text after "varchar" and strips the brackets and spaces:
                             // "varchar(50)" gives 50. A bare "varchar" or an unparsable length
                             // gives 0.
-                            string l = fieldType.Substring(7).Trim(delimiterChars);
-                            int len;
-                            if (!Int32.TryParse(l, out len)) len = 0;
-                            c.MaxLength = len;
+                            string lengthText = fieldType.Substring(7).Trim(delimiterChars);
+                            int maxLength;
+                            if (!Int32.TryParse(lengthText, out maxLength)) maxLength = 0;
+                            control.MaxLength = maxLength;
                         }
 
                     }
@@ -509,11 +509,11 @@ namespace VALSANO.Web.SmartBudget.Classes
         }
 
         /// <summary>
-        /// cond is a DataTable filter for multi-row documents. An empty string takes the default
+        /// condition is a DataTable filter for multi-row documents. An empty string takes the default
         /// content. Every control handled here is marked unchanged, so filling the form does not
         /// count as an edit.
         /// </summary>
-        private void LoadFormContent(string cond)
+        private void LoadFormContent(string condition)
         {
             // Перебираем все элементы управления
             foreach (ControlTemplate control in this.Controls)
@@ -527,7 +527,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 else
                 {
                     // Получаем связанный с ним контент
-                    ControlContent content = m_data.GetContent(control, cond);
+                    ControlContent content = m_data.GetContent(control, condition);
                     if (content != null)
                     {
                         // Заполняем контрол значением из бд
@@ -558,11 +558,11 @@ namespace VALSANO.Web.SmartBudget.Classes
                 noteText.Readonly = false;
             }
 
-            WWebTextBox NoteNumberText = m_controls.GetControl(m_data.Relations[0].ChildTable, "CORR_N_1") as WWebTextBox;
-            if (NoteNumberText != null)
+            WWebTextBox noteNumberText = m_controls.GetControl(m_data.Relations[0].ChildTable, "CORR_N_1") as WWebTextBox;
+            if (noteNumberText != null)
             {
-                NoteNumberText.Enabled = true;
-                NoteNumberText.Readonly = false;
+                noteNumberText.Enabled = true;
+                noteNumberText.Readonly = false;
             }
         }
 
@@ -583,14 +583,14 @@ namespace VALSANO.Web.SmartBudget.Classes
             if (!IsInitialDocument) return;
 
             // Получаем фильтр для текущего контрола
-            string srtCondition = string.Format("{0} = {1}", gridKeyFieldName, activeRow.Cells[gridKeyFieldName].Text);
+            string condition = string.Format("{0} = {1}", gridKeyFieldName, activeRow.Cells[gridKeyFieldName].Text);
 
             // Перебираем все элементы управления
             foreach (IControl control in Controls)
             {
                 if (control.IsChanged)
                 {
-                    DataRow[] filteredRows = m_data.Values.Tables[control.Alias].Select(srtCondition);
+                    DataRow[] filteredRows = m_data.Values.Tables[control.Alias].Select(condition);
                     if (filteredRows.Length > 0)
                     {
                         if (!Misc.IsStringEmpty(control.FieldKey))
@@ -1894,7 +1894,7 @@ namespace VALSANO.Web.SmartBudget.Classes
 
         public void BuildTabOrder()
         {
-            TabOrderComparer toc = new TabOrderComparer();
+            TabOrderComparer comparer = new TabOrderComparer();
             List<System.Windows.Forms.Control> sortedControlsList = new List<Control>();
 
             // перебираем все ControlTemplate.
@@ -1925,12 +1925,12 @@ namespace VALSANO.Web.SmartBudget.Classes
             }
 
             // сортируем
-            sortedControlsList.Sort(toc);
+            sortedControlsList.Sort(comparer);
 
             // вычисляем порядок
-            for (int num = 0; num < sortedControlsList.Count; num++)
+            for (int tabIndex = 0; tabIndex < sortedControlsList.Count; tabIndex++)
             {
-                sortedControlsList[num].TabIndex = num;
+                sortedControlsList[tabIndex].TabIndex = tabIndex;
             }
         }
 
@@ -1942,8 +1942,8 @@ namespace VALSANO.Web.SmartBudget.Classes
             if (m_controls == null)
                 return;
 
-            foreach (ControlTemplate c in m_controls)
-                c.Release();
+            foreach (ControlTemplate control in m_controls)
+                control.Release();
         }
 
         #region Alias
