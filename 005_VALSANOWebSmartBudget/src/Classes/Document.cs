@@ -1131,20 +1131,20 @@ namespace VALSANO.Web.SmartBudget.Classes
                         return "";
                     }
 
-                    FileInfo fi = new FileInfo(localPath);
+                    FileInfo fileInfo = new FileInfo(localPath);
 
                     byte[] content;
-                    using (FileStream fs = new FileStream(fi.FullName, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    using (FileStream stream = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
-                        content = new byte[fs.Length];
+                        content = new byte[stream.Length];
                         // A single Read call is assumed to fill the buffer with the whole file.
-                        fs.Read(content, 0, content.Length);
+                        stream.Read(content, 0, content.Length);
                     }
                     // The upload call gets twice the usual timeout because it carries the whole
                     // file.
                     service.Timeout = 2 * SmartClientSettings.ServiceTimeout;
                     ClientLogger.Debug(String.Format("Сохраняем файл на сервер [л линк: {0}, р линк: {1}, путь: {2}, размер: {3}]",
-                                                     Link, baseLink, fi.FullName, content.Length));
+                                                     Link, baseLink, fileInfo.FullName, content.Length));
                     byte[] packsContent = content;
                     // The compression setting is sent to the service as well, so both sides read
                     // the bytes the same way.
@@ -1152,7 +1152,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                     {
                         packsContent = Zipper.Compress(content);
                     }
-                    ServerQueryResult addResult = service.AddPrimaryDocument(SmartClientSettings.ConnectionString, packsContent, fi.Name, SmartClientSettings.CompressPrimary);
+                    ServerQueryResult addResult = service.AddPrimaryDocument(SmartClientSettings.ConnectionString, packsContent, fileInfo.Name, SmartClientSettings.CompressPrimary);
 
                     if (!addResult.Success)
                     {
@@ -1163,7 +1163,7 @@ namespace VALSANO.Web.SmartBudget.Classes
 
                     string serverPath = addResult.Data as string;
 
-                    m_data.Values.Tables[1].Rows[0]["filename"] = fi.Name;
+                    m_data.Values.Tables[1].Rows[0]["filename"] = fileInfo.Name;
                     m_data.Values.Tables[1].Rows[0]["path"] = serverPath;
                     // Связка серверного документа с документом в схеме
 
@@ -1195,12 +1195,12 @@ namespace VALSANO.Web.SmartBudget.Classes
                 {
                     // An empty script means PrepareSaveQuery failed, and it has already set
                     // result.ErrorText.
-                    string gqlScript = PrepareSaveQuery(serviceResult.Service, result);
-                    if (Misc.IsStringEmpty(gqlScript)) return result;
+                    string saveScript = PrepareSaveQuery(serviceResult.Service, result);
+                    if (Misc.IsStringEmpty(saveScript)) return result;
 
                     result = serviceResult.Service.SaveDocument(SmartClientSettings.ConnectionString,
                         m_schema.ObjectProperties.Code,
-                        gqlScript,
+                        saveScript,
                         true,
                         m_schema.IsPrimaryDocumentSchema || IsInitialDocument
                     );
@@ -1630,11 +1630,11 @@ namespace VALSANO.Web.SmartBudget.Classes
                     DataTable dtChild = Data.Values.Tables[m_data.Relations[counter].ChildTable];
                     DataRow[] childRows = dtChild.Select(String.Format("{0} = '{1}'", m_data.Relations[counter].ChildField, oldValue));
 
-                    foreach (DataRow dr in childRows)
+                    foreach (DataRow childRow in childRows)
                     {
                         // Для каждой найденной строки рекурсивно обрабатывам, что может на нее ссылаться
                         NegativizeRelatedFields(m_data.Relations[counter].ChildTable, m_data.Relations[counter].ChildField, oldValue, newValue);
-                        dr[m_data.Relations[counter].ChildField] = newValue;
+                        childRow[m_data.Relations[counter].ChildField] = newValue;
                     }
                 }
             }
@@ -1748,8 +1748,8 @@ namespace VALSANO.Web.SmartBudget.Classes
             try
             {
                 char[] delims = { '_' };
-                string[] arr = Schema.ObjectProperties.Code.Split(delims);
-                if (arr.Length < 2)
+                string[] codeParts = Schema.ObjectProperties.Code.Split(delims);
+                if (codeParts.Length < 2)
                 {
                     OnCopied(OperationResult.Error);
                     return;
@@ -1757,8 +1757,8 @@ namespace VALSANO.Web.SmartBudget.Classes
 
                 // The draft schema code is formed by prefixing the second "_" part with "T": A_B_C
                 // becomes A_TB_C. Codes with fewer than two parts cannot be copied to a draft.
-                arr[1] = String.Concat('T', arr[1]);
-                string schemaCode = String.Join("_", arr);
+                codeParts[1] = String.Concat('T', codeParts[1]);
+                string schemaCode = String.Join("_", codeParts);
 
                 ObjectManager schemaManager = ObjectManager.PrepareManager(DocumentSchema.PrepareSchema(schemaCode));
 
@@ -2427,11 +2427,11 @@ namespace VALSANO.Web.SmartBudget.Classes
                 ServerGetResult serviceResult = ServiceWrapper.GetService(SmartClientSettings.ConnectionString);
                 if (!serviceResult.Success) return serviceResult;
 
-                string gqlScript = m_data.GetSQLSaveScript();
+                string saveScript = m_data.GetSQLSaveScript();
 
                 ServerQueryResult saveExDocResult = serviceResult.Service.SaveExecDoc(SmartClientSettings.ConnectionString,
                     m_schema.ObjectProperties.Code,
-                    gqlScript
+                    saveScript
                 );
 
                 if (!saveExDocResult.Success)
