@@ -1982,9 +1982,9 @@ namespace VALSANO.Web.SmartBudget.Classes
                     // Each target is "table.field", and entries in any other form are skipped.
                     // Source and target lists pair up by position, so different lengths copy
                     // nothing.
-                    string[] sourceNames = outFields[num].Split('.');
-                    if (sourceNames.Length == 2)
-                        doc.Data.SetValueAsObject(sourceNames[1], sourceNames[0],
+                    string[] targetParts = outFields[num].Split('.');
+                    if (targetParts.Length == 2)
+                        doc.Data.SetValueAsObject(targetParts[1], targetParts[0],
                                                     Controls.GetControlValueByObjCode(sourceFields[num]));
                 }
             }
@@ -2010,25 +2010,25 @@ namespace VALSANO.Web.SmartBudget.Classes
         {
             try
             {
-                Document alDoc = savedDoc as Document;
+                Document aliasDocument = savedDoc as Document;
 
-                if (alDoc == null)
+                if (aliasDocument == null)
                 {
                     ClientLogger.Error("Ошибка сохранения alias. Doc == null");
                     return;
                 }
 
-                UltraGridRow row = alDoc.Parent as UltraGridRow;//по идее родителем может быть только строка грида, в которую нужно писать результат  
+                UltraGridRow row = aliasDocument.Parent as UltraGridRow;//по идее родителем может быть только строка грида, в которую нужно писать результат  
                 if (row == null)
                 {
-                    WGrid gr = Controls[m_aliasCallParams[0]] as WGrid;
+                    WGrid grid = Controls[m_aliasCallParams[0]] as WGrid;
 
-                    if (gr == null)
+                    if (grid == null)
                     {
                         ClientLogger.Error(string.Format("Не найден грид {0} для сохранения alias'a", m_aliasCallParams[0]));
                         return;
                     }
-                    row = gr.AddRow();//создаем строку в гриде
+                    row = grid.AddRow();//создаем строку в гриде
                 }
 
                 //m_aliasCallParams [2] - может содержать несколько таблиц разделенных запятыми
@@ -2045,18 +2045,18 @@ namespace VALSANO.Web.SmartBudget.Classes
 
                 if (rowView != null)
                 {
-                    for (int table = 0; table < outTables.Length; table++)
+                    for (int tableIndex = 0; tableIndex < outTables.Length; tableIndex++)
                     {
-                        DataTable sou = alDoc.Data.Values.Tables[sourceTables[table]];
+                        DataTable sourceTable = aliasDocument.Data.Values.Tables[sourceTables[tableIndex]];
 
-                        if (sou.Rows.Count == 0)
+                        if (sourceTable.Rows.Count == 0)
                             continue;
 
-                        DataTable outt = Data.Values.Tables[outTables[table]];
+                        DataTable outTable = Data.Values.Tables[outTables[tableIndex]];
 
                         DataRow outRow;
                         // если строка грида принадлежит таблице приемнику, пишем в нее, иначе в первую строку таблицы приемника
-                        bool isOurTable = (rowView.Row.Table == outt);
+                        bool isOurTable = (rowView.Row.Table == outTable);
 
                         if (isOurTable)
                         {
@@ -2066,15 +2066,15 @@ namespace VALSANO.Web.SmartBudget.Classes
                         {
                             // When the grid row belongs to another table, the target table's first
                             // row is used, so that table must already have a row.
-                            outRow = outt.Rows[0];
+                            outRow = outTable.Rows[0];
                         }
 
                         // переносим значения из сохраненного документа в строку приемника
                         foreach (DataColumn column in outRow.Table.Columns)
                         {
-                            if (sou.Columns.Contains(column.ColumnName))
+                            if (sourceTable.Columns.Contains(column.ColumnName))
                             {
-                                outRow[column] = sou.Rows[0][column.ColumnName];
+                                outRow[column] = sourceTable.Rows[0][column.ColumnName];
                             }
                         }
                     }
@@ -2082,8 +2082,8 @@ namespace VALSANO.Web.SmartBudget.Classes
 
                 // Tagging the row lets EditDocAlias reopen this same document object and not build
                 // a new one.
-                alDoc.Parent = row;
-                row.Tag = alDoc; //теперь документ будет связан конкретной строкой в гриде
+                aliasDocument.Parent = row;
+                row.Tag = aliasDocument; //теперь документ будет связан конкретной строкой в гриде
             }
             catch (Exception ex)
             {
@@ -2107,8 +2107,8 @@ namespace VALSANO.Web.SmartBudget.Classes
                     return;
                 }
 
-                FormEdit fe = new FormEdit(doc);
-                fe.Show();
+                FormEdit form = new FormEdit(doc);
+                form.Show();
             }
             catch (Exception ex)
             {
@@ -2161,9 +2161,9 @@ namespace VALSANO.Web.SmartBudget.Classes
 
                     doc.Parent = row;
 
-                    DataRowView obj = row.ListObject as DataRowView;
+                    DataRowView rowView = row.ListObject as DataRowView;
 
-                    if (obj != null)
+                    if (rowView != null)
                     {
                         string[] targetTableNames = m_aliasCallParams[3].Split(',');
                         string[] sourceTableNames = m_aliasCallParams[2].Split(',');
@@ -2178,35 +2178,35 @@ namespace VALSANO.Web.SmartBudget.Classes
                                 continue;
 
                             DataTable targetTable = Data.Values.Tables[targetTableNames[tableNum]];
-                            DataRow row1;
-                            bool isTableContained = (obj.Row.Table.TableName == targetTable.TableName);
+                            DataRow targetRow;
+                            bool isTableContained = (rowView.Row.Table.TableName == targetTable.TableName);
                             if (isTableContained)
                             {
-                                row1 = obj.Row;
+                                targetRow = rowView.Row;
                             }
                             else
                             {
-                                row1 = targetTable.Rows[0];
+                                targetRow = targetTable.Rows[0];
                             }
 
                             // перебираем все колонки из полученной строки и присваиваем им значения
                             foreach (DataColumn column in sourceTable.Columns)
                             {
-                                if (isTableContained && obj.Row.Table.Columns.Contains(column.ColumnName))
+                                if (isTableContained && rowView.Row.Table.Columns.Contains(column.ColumnName))
                                 {
-                                    sourceTable.Rows[0][column.ColumnName] = obj[column.ColumnName];
+                                    sourceTable.Rows[0][column.ColumnName] = rowView[column.ColumnName];
                                 }
-                                else if (row1.Table.Columns.Contains(column.ColumnName))
+                                else if (targetRow.Table.Columns.Contains(column.ColumnName))
                                 {
-                                    sourceTable.Rows[0][column.ColumnName] = row1[column.ColumnName];
+                                    sourceTable.Rows[0][column.ColumnName] = targetRow[column.ColumnName];
                                 }
                             }
                         }
                     }
                 }
 
-                FormEdit fe = new FormEdit(doc);
-                fe.Show();
+                FormEdit form = new FormEdit(doc);
+                form.Show();
             }
             catch (Exception ex)
             {
