@@ -2231,7 +2231,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 return result.ToArray();
 
             // перебираем все файлы / возможно links будет содержать весь интересующий набор, не нужно повторно открывать документы
-            List<string[]> schForLocal = new List<string[]>();
+            List<string[]> localDocs = new List<string[]>();
 
             if ((links == null) || (links.Length == 0))
             {
@@ -2240,11 +2240,11 @@ namespace VALSANO.Web.SmartBudget.Classes
                 {
                     string fileName = Path.GetFileName(file);
                     // получаем код схемы
-                    string[] col = fileName.Split('#', '.');
-                    if (col.Length < 2)
+                    string[] nameParts = fileName.Split('#', '.');
+                    if (nameParts.Length < 2)
                         continue;
 
-                    schForLocal.Add(col);
+                    localDocs.Add(nameParts);
                 }
             }
             else
@@ -2252,13 +2252,13 @@ namespace VALSANO.Web.SmartBudget.Classes
                 foreach (string link in links)
                 {
                     if (IsDocCached(mask, link))
-                        schForLocal.Add(new string[]{mask, link});
+                        localDocs.Add(new string[]{mask, link});
                 }
             }
 
-            foreach (string[] sch in schForLocal)
+            foreach (string[] codeAndLink in localDocs)
             {
-                DocumentSchema schema = DocumentSchema.PrepareSchema(sch[0]);
+                DocumentSchema schema = DocumentSchema.PrepareSchema(codeAndLink[0]);
                 ObjectManager documentLoader = ObjectManager.PrepareManager(schema);
 
                 if (documentLoader != null && documentLoader.GetManagedObject() != null)
@@ -2266,7 +2266,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                     // Each cached document is opened without a form, to run the dictionary checks.
                     // Every entry is an array: the first item is {code, link}, and the rest are
                     // {title, dictionary} pairs for values that fail the check.
-                    Document doc = new Document(schema, sch[1], null);
+                    Document doc = new Document(schema, codeAndLink[1], null);
                     doc.LoadFromCache();
                     doc.InitControlsCollection();
                     doc.FillForm();
@@ -2275,7 +2275,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                     // проверяем, если все ок - не пишем
                     if (emptyFields.Count > 0)
                     {
-                        emptyFields.Insert(0, sch);
+                        emptyFields.Insert(0, codeAndLink);
                         result.Add(emptyFields.ToArray());
                     }
                 }
@@ -2285,33 +2285,33 @@ namespace VALSANO.Web.SmartBudget.Classes
         }
 
         /// <summary>
-        /// вернет неправильные поля по справочникам, в парах r.title, r.DictionaryCode
+        /// вернет неправильные поля по справочникам, в парах control.Title, control.DictionaryCode
         /// </summary>
         private List<string[]> IsCorrectData()
         {
             List<string[]> result = new List<string[]>();
 
-            foreach (ControlTemplate r in m_controls)
+            foreach (ControlTemplate control in m_controls)
             {
-                if (!Misc.IsStringEmpty(r.DictionaryCode) && !(r is WGridColumn))
+                if (!Misc.IsStringEmpty(control.DictionaryCode) && !(control is WGridColumn))
                 {
                     // Only filled controls are checked, and only against dictionaries already
                     // cached. Missing dictionaries are not downloaded here.
-                    if ((!Misc.IsStringEmpty(r.Value)) || (!Misc.IsStringEmpty(r.Text)))
-                    if (Dictionary.IsCached(r.DictionaryCode))
+                    if ((!Misc.IsStringEmpty(control.Value)) || (!Misc.IsStringEmpty(control.Text)))
+                    if (Dictionary.IsCached(control.DictionaryCode))
                     {
-                        Dictionary dict = new Dictionary(r, r.Text);
-                        if (!dict.GetDictionary())
+                        Dictionary dictionary = new Dictionary(control, control.Text);
+                        if (!dictionary.GetDictionary())
                         {
-                            result.Add(new string[] { r.Title, r.DictionaryCode });
+                            result.Add(new string[] { control.Title, control.DictionaryCode });
                         }
                         else
                         {
                             // если словарь найден, проверим был ли в нем найден текст контрола
-                            dict.Filtered = true;
-                            if (dict.BindableView.Count == 0)
+                            dictionary.Filtered = true;
+                            if (dictionary.BindableView.Count == 0)
                             {
-                                result.Add(new string[] { r.Title, r.DictionaryCode });
+                                result.Add(new string[] { control.Title, control.DictionaryCode });
                             }
                         }
                     }
@@ -2493,7 +2493,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             }
 
             int activeRowIndex = 0;
-            FormBC formbc;
+            FormBC form;
             if (m_controls.DocumentGridsList.Count > 0)
             {
                 if (((this.Controls.DocumentGridsList[0] as WGrid).ThisGrid).ActiveRow == null)
@@ -2504,22 +2504,22 @@ namespace VALSANO.Web.SmartBudget.Classes
 
                 activeRowIndex = (this.Controls.DocumentGridsList[0] as WGrid).ThisGrid.ActiveRow.Index;
 
-                foreach (WGrid gr in Controls.DocumentGridsList)
+                foreach (WGrid grid in Controls.DocumentGridsList)
                 {
                     // Pending grid edits are committed, and cells taken out of edit mode, before
                     // the dialog works on the data.
-                    gr.ThisGrid.UpdateData();
-                    gr.ThisGrid.ActiveCell = null;
+                    grid.ThisGrid.UpdateData();
+                    grid.ThisGrid.ActiveCell = null;
                 }
 
-                formbc = new FormBC(this, activeRowIndex, mask, canInsert, true);
+                form = new FormBC(this, activeRowIndex, mask, canInsert, true);
             }
             else
             {
-                formbc = new FormBC(this, activeRowIndex, mask, canInsert, false);
+                form = new FormBC(this, activeRowIndex, mask, canInsert, false);
             }
 
-            formbc.ShowDialog();
+            form.ShowDialog();
         }
 
         /// <summary>
@@ -2564,8 +2564,8 @@ namespace VALSANO.Web.SmartBudget.Classes
 
             }
 
-            FormBudgetMode fbm = new FormBudgetMode(this, col, mode);
-            fbm.ShowDialog();
+            FormBudgetMode form = new FormBudgetMode(this, col, mode);
+            form.ShowDialog();
         }
 
         /// <summary>
@@ -2654,56 +2654,56 @@ namespace VALSANO.Web.SmartBudget.Classes
             // args[3] the separator. For example, with mask "{NUM} от {DATE}" and separator "; ",
             // two rows give "1 от 01.02.2020; 2 от 03.02.2020".
             string[] arguments = args[0].Split('.');
-            int num = Int32.Parse(arguments[0]);
-            num--;
-            arguments[0] = m_data.Relations[num].ChildTable;
+            int tableIndex = Int32.Parse(arguments[0]);
+            tableIndex--;
+            arguments[0] = m_data.Relations[tableIndex].ChildTable;
 
-            num = Int32.Parse(args[1]);
-            DataTable dt = m_data.Values.Tables[num];
+            tableIndex = Int32.Parse(args[1]);
+            DataTable table = m_data.Values.Tables[tableIndex];
 
             string mask = args[2];
             string joinString = args[3];
-            Regex r = new System.Text.RegularExpressions.Regex(@"{([\w|\d]+)}", RegexOptions.IgnoreCase);
+            Regex placeholderRegex = new System.Text.RegularExpressions.Regex(@"{([\w|\d]+)}", RegexOptions.IgnoreCase);
             // Splitting with a capture group puts the placeholder names at the odd indexes, which
             // the loop below walks through.
-            string[] res = r.Split(mask);
-            string val = "";
+            string[] maskParts = placeholderRegex.Split(mask);
+            string text = "";
 
-            foreach (DataRow row in dt.Rows)
+            foreach (DataRow row in table.Rows)
             {
-                string valRow = mask;
-                for (int cur = 1; cur < res.Length; cur += 2)
+                string rowText = mask;
+                for (int cur = 1; cur < maskParts.Length; cur += 2)
                 {
-                    object obj = row[res[cur].Trim()];
-                    if (obj == null || obj == System.DBNull.Value)
-                        obj = "";
+                    object value = row[maskParts[cur].Trim()];
+                    if (value == null || value == System.DBNull.Value)
+                        value = "";
 
-                    if (obj is DateTime)
-                        obj = ((DateTime)obj).ToString("dd.MM.yyyy");
+                    if (value is DateTime)
+                        value = ((DateTime)value).ToString("dd.MM.yyyy");
 
-                    valRow = valRow.Replace("{" + res[cur] + "}", obj.ToString());
+                    rowText = rowText.Replace("{" + maskParts[cur] + "}", value.ToString());
                 }
-                val += valRow + joinString;
+                text += rowText + joinString;
             }
             // Removes the trailing separator, which is added after every row including the last.
-            if (!Misc.IsStringEmpty(val))
-                val = val.Substring(0, val.Length - joinString.Length);
+            if (!Misc.IsStringEmpty(text))
+                text = text.Substring(0, text.Length - joinString.Length);
 
             ControlTemplate control = m_controls.GetControl(arguments[0], arguments[1]) as ControlTemplate;
             if (control == null)
             {
-                m_controls.SetValueToTable(arguments[0], arguments[1], val);
+                m_controls.SetValueToTable(arguments[0], arguments[1], text);
             }
             else
             {
                 // если поле по справочнику то значением может быть только id, текст необходимо перечитать
                 if (control.FieldData.Equals(arguments[1], StringComparison.InvariantCultureIgnoreCase))
                 {
-                    control.Text = val;
+                    control.Text = text;
                 }
                 else
                 {
-                    control.Value = val;
+                    control.Value = text;
                 }
             }
         }
