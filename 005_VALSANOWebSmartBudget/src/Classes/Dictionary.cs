@@ -823,7 +823,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 if (BindableView.Table.Columns.Contains(item.Key.ToString()))
                 {
                     m_cachedValueRow[item.Key.ToString()] = Misc.IsStringEmpty(item.Value)
-                        ? (object)DBNull.Value : item.Value;
+                        ? DBNull.Value : item.Value;
                 }
             }
 
@@ -1376,9 +1376,9 @@ namespace VALSANO.Web.SmartBudget.Classes
                         // Only the first dotted column-list entry is examined. It sets the key
                         // field only if it points at this control's alias and its data or key
                         // field. Either way the search stops there.
-                        if (!fieldCode[0].Equals(((IDataCoordinates)m_control).Alias, StringComparison.InvariantCultureIgnoreCase)
-                            || (!fieldCode[1].Equals(((IDataCoordinates)m_control).FieldData, StringComparison.InvariantCultureIgnoreCase)
-                            && !fieldCode[1].Equals(((IDataCoordinates)m_control).FieldKey, StringComparison.InvariantCultureIgnoreCase)))
+                        if (!fieldCode[0].Equals(m_control.Alias, StringComparison.InvariantCultureIgnoreCase)
+                            || (!fieldCode[1].Equals(m_control.FieldData, StringComparison.InvariantCultureIgnoreCase)
+                            && !fieldCode[1].Equals(m_control.FieldKey, StringComparison.InvariantCultureIgnoreCase)))
                         {
                             break;
                         }
