@@ -1058,10 +1058,10 @@ namespace VALSANO.Web.SmartBudget.Classes
                         continue;
                     }
 
-                    var matches = r.Match(condition);
-                    var fieldName = matches.Groups[1].Value.Trim();
-                    var sign = matches.Groups[2].Value.Trim();
-                    var fieldValue = matches.Groups[3].Value.Trim();
+                    var match = r.Match(condition);
+                    var fieldName = match.Groups[1].Value.Trim();
+                    var sign = match.Groups[2].Value.Trim();
+                    var fieldValue = match.Groups[3].Value.Trim();
 
                     // A value not in braces is a literal. The condition is kept as written, and
                     // the value is remembered for the cached-row template.
@@ -1960,9 +1960,9 @@ namespace VALSANO.Web.SmartBudget.Classes
                 ClientLogger.Error("Ошибка получения списка кэшированных справочников", ex);
                 codes = new List<string>();
             }
-            var browser = ServiceWrapper.GetService(SmartClientSettings.ConnectionString);
-            e.Result = browser;
-            if (!browser.Success)
+            var serviceResult = ServiceWrapper.GetService(SmartClientSettings.ConnectionString);
+            e.Result = serviceResult;
+            if (!serviceResult.Success)
             {
                 ClientLogger.Error("Не удалось проверить наличие обновленных справочников. Не удалось подключиться к сервису");
                 return;
@@ -1972,7 +1972,7 @@ namespace VALSANO.Web.SmartBudget.Classes
 
 
                 // получение данных обновления со стороны сервера
-                var result = browser.Service.CheckDictionaryUpdates(SmartClientSettings.ConnectionString,
+                var result = serviceResult.Service.CheckDictionaryUpdates(SmartClientSettings.ConnectionString,
                                                                     SmartClientSettings.DictionariesStamp.ToString());
                 e.Result = result;
                 if (!result.Success)
@@ -2109,31 +2109,31 @@ namespace VALSANO.Web.SmartBudget.Classes
                     int i = 0;
                     while (i < rows.Length)
                     {
-                        var dictionary = rows[i]["dict_code"].ToString();
+                        var dictionaryCode = rows[i]["dict_code"].ToString();
                         var list = new List<string>();
-                        while (i < rows.Length && rows[i]["dict_code"].ToString().Equals(dictionary))
+                        while (i < rows.Length && rows[i]["dict_code"].ToString().Equals(dictionaryCode))
                         {
                             list.Add(rows[i]["record"].ToString());
                             i++;
                         }
                         if (list.Count > 0)
                         {
-                            var d = new Dictionary(dictionary);
-                            if (d.GetFromFileCache() == null)
+                            var dictionary = new Dictionary(dictionaryCode);
+                            if (dictionary.GetFromFileCache() == null)
                             {
                                 ClientLogger.Error(
-                                    String.Format("Ошибка загрузки кэшированного справочника {0}", dictionary));
+                                    String.Format("Ошибка загрузки кэшированного справочника {0}", dictionaryCode));
                                 // Any failure here returns with e.Result still false. The rest of
                                 // the synchronization is abandoned and the completion handler
                                 // reports an error.
                                 return;
                             }
-                            if (!d.InitDictionary())
+                            if (!dictionary.InitDictionary())
                             {
                                 ClientLogger.Error(
-                                    String.Format("Ошибка инициализации справочника {0} для удаления.", dictionary));
+                                    String.Format("Ошибка инициализации справочника {0} для удаления.", dictionaryCode));
                             }
-                            if (!d.RemoveItems(list.ToArray()) || !d.SaveToCache())
+                            if (!dictionary.RemoveItems(list.ToArray()) || !dictionary.SaveToCache())
                                 return;
                         }
                     }
@@ -2144,49 +2144,49 @@ namespace VALSANO.Web.SmartBudget.Classes
                 // обновление данных кэшированных справочников
                 if (data.Tables.Count > 0 && data.Tables[0].Rows.Count > 0)
                 {
-                    var browser = ServiceWrapper.GetService(SmartClientSettings.ConnectionString);
-                    if (!browser.Success)
+                    var serviceResult = ServiceWrapper.GetService(SmartClientSettings.ConnectionString);
+                    if (!serviceResult.Success)
                     {
                         ClientLogger.Error("Не удалось синхронизировать справочники. Ошибка подключения к сервису");
                         return;
                     }
                     foreach (DataRow row in data.Tables[0].Rows)
                     {
-                        var dictionary = row["DICT_CODE"].ToString();
+                        var dictionaryCode = row["DICT_CODE"].ToString();
                         // Every dictionary is asked for changes since the same global stamp. The
                         // stamp is not advanced inside this loop.
                         var currStamp = SmartClientSettings.DictionariesStamp.ToString();
-                        var result = browser.Service.GetDictionaryUpdates(SmartClientSettings.ConnectionString,
-                                                                          dictionary, currStamp);
+                        var result = serviceResult.Service.GetDictionaryUpdates(SmartClientSettings.ConnectionString,
+                                                                          dictionaryCode, currStamp);
 
                         if (!result.Success)
                         {
                             ClientLogger.Error(
                                 String.Format(
                                     "Не удалось синхронизировать справочники. Ошибка на сервисе для[{0}, {1}] [{2}]",
-                                    dictionary, currStamp, (result).LogMessage));
+                                    dictionaryCode, currStamp, (result).LogMessage));
                             return;
                         }
-                        var d = new Dictionary(dictionary);
-                        if (d.GetFromFileCache() == null)
+                        var dictionary = new Dictionary(dictionaryCode);
+                        if (dictionary.GetFromFileCache() == null)
                         {
                             ClientLogger.Error(
-                                String.Format("Не удалось загрузить справочник {0} из кэша.", dictionary));
+                                String.Format("Не удалось загрузить справочник {0} из кэша.", dictionaryCode));
                             return;
                         }
-                        if (!d.InitDictionary())
+                        if (!dictionary.InitDictionary())
                         {
                             ClientLogger.Error(
-                                String.Format("Ошибка инициализации справочника {0} для обновления.", dictionary));
+                                String.Format("Ошибка инициализации справочника {0} для обновления.", dictionaryCode));
                         }
                         var deltaData = Utils.UnPackData<DataSet>(((ServerQueryResult)result).Data as byte[]);
 
                         // The cache file is rewritten only when the delta table carries the link
                         // column. Otherwise the cached file is left untouched and the loop goes
                         // on.
-                        if (d.UpdateData(deltaData.Tables[0]))
+                        if (dictionary.UpdateData(deltaData.Tables[0]))
                         {
-                            d.SaveToCache();
+                            dictionary.SaveToCache();
                         }
                     }
                 }
@@ -2370,11 +2370,11 @@ namespace VALSANO.Web.SmartBudget.Classes
                 // Lower-casing before hashing makes calls that differ only in letter case share
                 // one cache file. The hash keeps the key a fixed length whatever the size of the
                 // query text.
-                string s = string.Format("[{0}][{1}][{2}]", m_callParams.sField.ToLower(), m_callParams.sFrom.ToLower(), m_callParams.sWhere.ToLower());
-                allFields += s;
-                Byte[] b = System.Text.Encoding.Default.GetBytes(s);
-                var hider = MD5.Create();
-                m_saveCode += string.Format("#{0}", Convert.ToBase64String(hider.ComputeHash(b)));
+                string selection = string.Format("[{0}][{1}][{2}]", m_callParams.sField.ToLower(), m_callParams.sFrom.ToLower(), m_callParams.sWhere.ToLower());
+                allFields += selection;
+                Byte[] selectionBytes = System.Text.Encoding.Default.GetBytes(selection);
+                var md5 = MD5.Create();
+                m_saveCode += string.Format("#{0}", Convert.ToBase64String(md5.ComputeHash(selectionBytes)));
             }
             ClientLogger.Debug(string.Format("Для справочника [{0}] строка сохранения: [{1}]", allFields, m_saveCode));
         }
