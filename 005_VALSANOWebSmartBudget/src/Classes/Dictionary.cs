@@ -909,7 +909,7 @@ namespace VALSANO.Web.SmartBudget.Classes
         /// <returns></returns>
         private string GetSettingsFilter(bool showWarnings)
         {
-            var r = ""; //результирующая строка
+            var filter = ""; //результирующая строка
             // Each entry holds a setting code, the filtered column, and a flag. A non-empty flag
             // means the column holds a comma-wrapped list and is matched with like. An empty flag
             // means a plain IN list.
@@ -952,37 +952,37 @@ namespace VALSANO.Web.SmartBudget.Classes
             long mask = 1;
             var n = 1; //порядковый номер, для вывода в предупреждении
             string names = "";
-            foreach (var r1 in refs)
+            foreach (var reference in refs)
             {
                 try
                 {
                     if ((m_callParams.RefNastrMask & mask) > 0)
                     {
-                        var set = m_callParams.Doc.Schema.SettingsCollection[r1[0]];
-                        string rs;
+                        var set = m_callParams.Doc.Schema.SettingsCollection[reference[0]];
+                        string condition;
                         if (Misc.IsStringEmpty(set.Value))
                         {
                             names += string.Format("\r\n{0}. {1}", n, set.Name);
                             // An unset setting filters by the value -1, so only rows marked -1
                             // pass. Its name is gathered for the warning.
-                            rs = string.Format("[{0}] IN (-1)", r1[1]);
+                            condition = string.Format("[{0}] IN (-1)", reference[1]);
                             n++;
                         }
-                        else if (Misc.IsStringEmpty(r1[2]))
+                        else if (Misc.IsStringEmpty(reference[2]))
                         {
-                            rs = string.Format("[{0}] IN ({1})", r1[1], set.Value);
+                            condition = string.Format("[{0}] IN ({1})", reference[1], set.Value);
                         }
                         else
                         {
-                            rs = GetLikeFilterString(r1[1], set.Value);
+                            condition = GetLikeFilterString(reference[1], set.Value);
                         }
-                        if (!Misc.IsStringEmpty(r)) r += " AND ";
-                        r += rs;
+                        if (!Misc.IsStringEmpty(filter)) filter += " AND ";
+                        filter += condition;
                     }
                 }
                 catch (Exception e)
                 {
-                    ClientLogger.Error(string.Format("Ошибка получения настройки {0}", r1[0]), e);
+                    ClientLogger.Error(string.Format("Ошибка получения настройки {0}", reference[0]), e);
                 }
                 // The mask advances even when the setting lookup throws, so bit positions stay
                 // aligned with refs.
@@ -1010,7 +1010,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                         MessageBoxIcon.Exclamation);
                 }
             }
-            return r;
+            return filter;
         }
 
         /// <summary>
@@ -1268,9 +1268,9 @@ namespace VALSANO.Web.SmartBudget.Classes
         private string MakeFilterString(IEnumerable<string> conditions, string[] relations)
         {
             var doc = m_control.DocumentControls.Document as Document;
-            var r = "";
-            var ors = "";
-            var rStr = "";
+            var conditionFilter = "";
+            var pendingOperator = "";
+            var filter = "";
             foreach (var cond in conditions)
             {
                 var condition = cond.Trim();
@@ -1280,60 +1280,60 @@ namespace VALSANO.Web.SmartBudget.Classes
                 {
                     // A condition whose value came out empty is dropped together with the operator
                     // that follows it. The next condition joins with the operator before it.
-                    if (Misc.IsStringEmpty(r))
+                    if (Misc.IsStringEmpty(conditionFilter))
                     {
                         //если по данному условию ничего не получилось, не обрабатываем дальше
                     }
                     else
                     {
-                        if (!Misc.IsStringEmpty(ors))
+                        if (!Misc.IsStringEmpty(pendingOperator))
                         {
-                            rStr += string.Format(" {0} ", ors);
+                            filter += string.Format(" {0} ", pendingOperator);
                         }
-                        rStr += r;
-                        ors = condition;
+                        filter += conditionFilter;
+                        pendingOperator = condition;
                     }
                     continue;
                 }
                 // Each condition must be exactly "field=value". Any other shape discards the whole
                 // client filter.
-                var t = condition.Split('=');
-                if (t.Length != 2)
+                var parts = condition.Split('=');
+                if (parts.Length != 2)
                 {
                     ClientLogger.Error(string.Format("Неверно указано условие фильтрации [{0}]", condition));
                     return "";
                 }
-                var fieldName = t[0].Trim();
-                object fieldValue = t[1].Trim();
-                if (t[1].Contains("{"))//данные из документа, указанного с помощью связи с документом, открытым для редактирования
+                var fieldName = parts[0].Trim();
+                object fieldValue = parts[1].Trim();
+                if (parts[1].Contains("{"))//данные из документа, указанного с помощью связи с документом, открытым для редактирования
                 {
-                    var s = t[1].Trim();
+                    var reference = parts[1].Trim();
                     // The braces hold a 1-based index into relations. Each relation, such as
                     // "2.FIELD", names a 1-based data relation of the document and a column of its
                     // child table. The current value of that column becomes the value.
-                    var relNum = int.Parse(s.Trim('{', '}'));//номер связи
-                    var ss = relations[relNum - 1];
-                    var sss = ss.Split('.');
-                    var childTable = doc.Data.Relations[int.Parse(sss[0]) - 1].ChildTable;
-                    fieldValue = doc.GetCurrentValue(childTable, sss[1]);
+                    var relNum = int.Parse(reference.Trim('{', '}'));//номер связи
+                    var relation = relations[relNum - 1];
+                    var relationParts = relation.Split('.');
+                    var childTable = doc.Data.Relations[int.Parse(relationParts[0]) - 1].ChildTable;
+                    fieldValue = doc.GetCurrentValue(childTable, relationParts[1]);
                 }
 
                 if (fieldValue == DBNull.Value || Misc.IsStringEmpty(fieldValue))
                 {
-                    r = "";
+                    conditionFilter = "";
                 }
                 else
                 {
-                    r = string.Format("{0} = {1}", fieldName, fieldValue);
+                    conditionFilter = string.Format("{0} = {1}", fieldName, fieldValue);
                 }
             }
             // The last pending condition is appended here, because the loop adds a condition only
             // when the next operator arrives.
-            if (!Misc.IsStringEmpty(r))
+            if (!Misc.IsStringEmpty(conditionFilter))
             {
-                rStr = string.Format("{0} {1} {2}", rStr, ors, r);
+                filter = string.Format("{0} {1} {2}", filter, pendingOperator, conditionFilter);
             }
-            return rStr;
+            return filter;
         }
 
         /// <summary>
