@@ -556,28 +556,28 @@ namespace VALSANO.Web.SmartBudget.Classes
         {
             ClientLogger.Debug(String.Format("Кешируем словарь [dictionaryCode: {0}",
                                              m_dictionaryCode));
-            ServerGetResult r;
-            ServerResult r2;
+            ServerGetResult serviceResult;
+            ServerResult prepareResult;
             // подготовка данных на сервере  
             try
             {
-                r = ServiceWrapper.GetService(SmartClientSettings.ConnectionString);
-                if (!r.Success)
+                serviceResult = ServiceWrapper.GetService(SmartClientSettings.ConnectionString);
+                if (!serviceResult.Success)
                 {
-                    return r;
+                    return serviceResult;
                 }
                 if (m_callParams == null)
                 {
-                    r2 = r.Service.PrepareDictionary(SmartClientSettings.ConnectionString, m_dictionaryCode, "", "", "", "");
+                    prepareResult = serviceResult.Service.PrepareDictionary(SmartClientSettings.ConnectionString, m_dictionaryCode, "", "", "", "");
                 }
                 else
                 {
-                    r2 = r.Service.PrepareDictionary(SmartClientSettings.ConnectionString, m_dictionaryCode, m_callParams.sField, m_callParams.sFrom, m_callParams.sWhere, m_callParams.ReferenceDocCode);
+                    prepareResult = serviceResult.Service.PrepareDictionary(SmartClientSettings.ConnectionString, m_dictionaryCode, m_callParams.sField, m_callParams.sFrom, m_callParams.sWhere, m_callParams.ReferenceDocCode);
                 }
-                if (!r2.Success)
+                if (!prepareResult.Success)
                 {
-                    ClientLogger.Error(string.Format("Ошибка на сервисе при подготовке справочника.{0}", r2.LogMessage));
-                    return r2;
+                    ClientLogger.Error(string.Format("Ошибка на сервисе при подготовке справочника.{0}", prepareResult.LogMessage));
+                    return prepareResult;
                 }
             }
             catch (Exception e)
@@ -870,7 +870,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             // the filtered view holds exactly one row, and the values follow the order of
             // DictionaryFields, each name trimmed. A missing or empty column yields an empty string.
             // "###" marks a field whose read threw.
-            var arrNewFiels = Array.ConvertAll((m_callParams != null ? m_callParams.DictionaryFields : m_control.DictionaryFieldsList).Split(','), s => s.Trim());
+            var fieldNames = Array.ConvertAll((m_callParams != null ? m_callParams.DictionaryFields : m_control.DictionaryFieldsList).Split(','), s => s.Trim());
             if (BindableView.Count == 0)
             {
                 ClientLogger.Debug(String.Format("Не возможно получить значения из справочника {0} т.к. он не содержит записей.", DictionaryCode));
@@ -881,21 +881,21 @@ namespace VALSANO.Web.SmartBudget.Classes
                 ClientLogger.Debug(String.Format("Не возможно получить значения из справочника {0} т.к. он содержит больше 1-й записи.", DictionaryCode));
                 return false;
             }
-            Array.Resize(ref m_values, arrNewFiels.Length);
+            Array.Resize(ref m_values, fieldNames.Length);
             var i = 0;
-            foreach (var sName in arrNewFiels)
+            foreach (var fieldName in fieldNames)
             {
                 try
                 {
                     m_values[i] =
-                        BindableView[0].Row.Table.Columns.Contains(sName) &&
-                        !Misc.IsStringEmpty(BindableView[0][sName].ToString())
-                            ? BindableView[0][sName].ToString()
+                        BindableView[0].Row.Table.Columns.Contains(fieldName) &&
+                        !Misc.IsStringEmpty(BindableView[0][fieldName].ToString())
+                            ? BindableView[0][fieldName].ToString()
                             : String.Empty;
                 }
                 catch
                 {
-                    MessageBox.Show(String.Format("Справочник: {0}отсутствует поле: {1}", DictionaryCode, sName));
+                    MessageBox.Show(String.Format("Справочник: {0}отсутствует поле: {1}", DictionaryCode, fieldName));
                     m_values[i] = "###";
                 }
                 i++;
@@ -1343,26 +1343,26 @@ namespace VALSANO.Web.SmartBudget.Classes
         private string GetTextFilter()
         {
             ClientLogger.Debug(String.Format("Формируем строку фильтрации справочника [{0}]", m_controlText));
-            String sText;
+            String searchText;
             if (m_callParams == null)
             {
                 if (m_control == null)
                 {
-                    sText = m_controlText;
+                    searchText = m_controlText;
                 }
                 else
                 {
-                    sText = m_control.Text;
+                    searchText = m_control.Text;
                 }
             }
             else
             {
                 // With call parameters the search text comes from them, not from the control.
-                sText = m_callParams.Value;
+                searchText = m_callParams.Value;
             }
 
             String txtFilter = null;
-            if (m_filtered && !Misc.IsStringEmpty(sText))
+            if (m_filtered && !Misc.IsStringEmpty(searchText))
             {
                 var fieldKeyName = "";
                 // Without a bound control there is no column list, and the open code is searched.
@@ -1399,7 +1399,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 }
                 // Single quotes in the typed text are doubled so the like pattern stays a valid
                 // DataView string literal. The match is a substring match anywhere in the field.
-                txtFilter = string.Format("[{0}] like '%{1}%'", fieldKeyName, sText.Replace("'", "''"));
+                txtFilter = string.Format("[{0}] like '%{1}%'", fieldKeyName, searchText.Replace("'", "''"));
             }
 
             return txtFilter;
@@ -2232,13 +2232,13 @@ namespace VALSANO.Web.SmartBudget.Classes
             // The links are joined as given into an IN list on the close code. For example, links
             // "5","7" give "CLOSE IN (5,7)".
             string filter = string.Format("{0} IN ({1})", m_schema.CloseCode, string.Join(",", links));
-            var str = "";
+            var removedLinks = "";
 
             var rows = m_dictionaryViewData.Tables[0].Select(filter);
-            foreach (var t in rows)
+            foreach (var row in rows)
             {
-                str += t[m_schema.CloseCode] + ",";
-                t.Delete();
+                removedLinks += row[m_schema.CloseCode] + ",";
+                row.Delete();
             }
 
             // A count mismatch is only logged. Links that were not found locally still count as
@@ -2246,7 +2246,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             if (rows.Length != links.Length)
             {
                 ClientLogger.Warn(string.Format("Для удаления были указаны линки [{0}] реально удалены [{1}]",
-                                                string.Join(",", links), str.TrimEnd(new[] { ',' })));
+                                                string.Join(",", links), removedLinks.TrimEnd(new[] { ',' })));
             }
 
             return true;
