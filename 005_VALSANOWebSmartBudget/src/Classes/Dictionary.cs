@@ -532,9 +532,9 @@ namespace VALSANO.Web.SmartBudget.Classes
         public static ServerResult Cache(DictionaryCallParametres callParams)
         {
             // A static call always forces a fresh download, with no control attached.
-            Dictionary d = new Dictionary(null, callParams);
-            d.ManagerParams.isDownloadForced = true;
-            return d.Cache();
+            Dictionary dictionary = new Dictionary(null, callParams);
+            dictionary.ManagerParams.isDownloadForced = true;
+            return dictionary.Cache();
         }
         /// <summary>
         /// Кеширует справочник для работы в оффлайне
@@ -543,9 +543,9 @@ namespace VALSANO.Web.SmartBudget.Classes
         /// <returns>Результат выполнения</returns>
         public static ServerResult Cache(string dictionaryCode)
         {
-            Dictionary d = new Dictionary(dictionaryCode);
-            d.ManagerParams.isDownloadForced = true;
-            return d.Cache();
+            Dictionary dictionary = new Dictionary(dictionaryCode);
+            dictionary.ManagerParams.isDownloadForced = true;
+            return dictionary.Cache();
         }
 
         /// <summary>
@@ -598,10 +598,10 @@ namespace VALSANO.Web.SmartBudget.Classes
                 Directory.CreateDirectory(Path.GetDirectoryName(viewLocalFileName));
 
             // закачиваем справочник
-            WebClient wc = new WebClient();
+            WebClient webClient = new WebClient();
             try
             {
-                wc.DownloadFile(viewUrl, viewLocalZipName);
+                webClient.DownloadFile(viewUrl, viewLocalZipName);
                 // The archive is unpacked into the save-code path and then deleted. A failure here
                 // fails the whole cache operation.
                 KSZipHandler.UnZip(viewLocalZipName, viewLocalFileName);
@@ -625,7 +625,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             // as the view model was obtained.
             try
             {
-                wc.DownloadFile(editUrl, editLocalZipName);
+                webClient.DownloadFile(editUrl, editLocalZipName);
                 KSZipHandler.UnZip(editLocalZipName, editLocalFileName);
                 //удалим, чтобы не мешал (уже распакованным)
                 File.Delete(editLocalZipName);
@@ -849,12 +849,12 @@ namespace VALSANO.Web.SmartBudget.Classes
             // before it is shown.
             if (m_controlChanged)
                 Filter(true);
-            var frm = new FormDictionaryContent(this);
-            if (frm.ShowDialog() != DialogResult.OK)
+            var form = new FormDictionaryContent(this);
+            if (form.ShowDialog() != DialogResult.OK)
                 return false;
-            m_values = frm.Values;
-            m_displayString = frm.DisplayString;
-            m_multivalues = frm.MultiValues;
+            m_values = form.Values;
+            m_displayString = form.DisplayString;
+            m_multivalues = form.MultiValues;
             return true;
         }
 
@@ -1718,13 +1718,13 @@ namespace VALSANO.Web.SmartBudget.Classes
 
         public static DataTable GetDictionaryListView(string dictionaryCode, bool fromChache)
         {
-            var d = new Dictionary(dictionaryCode);
+            var dictionary = new Dictionary(dictionaryCode);
             // The flag name is inverted. fromChache true means no forced download.
-            d.ManagerParams.isDownloadForced = !fromChache;
-            var manager = ObjectManager.PrepareManager(d);
+            dictionary.ManagerParams.isDownloadForced = !fromChache;
+            var manager = ObjectManager.PrepareManager(dictionary);
             if (manager != null && manager.GetManagedObject() != null)
             {
-                var ds = d.DictionaryViewData;
+                var ds = dictionary.DictionaryViewData;
                 if (ds == null || ds.Tables.Count == 0)
                 {
                     return null;
@@ -1950,9 +1950,9 @@ namespace VALSANO.Web.SmartBudget.Classes
                     return;
                 }
                 var dirs = Directory.GetDirectories(Mapper.DirPath(DICTIONARIES_PATH));
-                foreach (string t in dirs)
+                foreach (string dir in dirs)
                 {
-                    codes.Add(Path.GetFileName(t));
+                    codes.Add(Path.GetFileName(dir));
                 }
             }
             catch (Exception ex)
@@ -2023,7 +2023,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 // Deletions for dictionaries that are not cached locally are dropped here. Only
                 // deletions that touch a local cache file survive.
                 var rows = data.Tables[1].Select(filter);
-                foreach (var t in rows) t.Delete();
+                foreach (var row in rows) row.Delete();
                 data.AcceptChanges();
 
                 //из списка закэшированных справочников убираем пришедшие обновлением модифицированные справочники
@@ -2052,7 +2052,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 // 'B' OR count = 0) AND DICT_CODE NOT IN ('B')".
                 filter = string.Format("({0} OR count = 0) {1}", filter, modFilter);
                 rows = data.Tables[0].Select(filter);
-                foreach (var t in rows) t.Delete();
+                foreach (var row in rows) row.Delete();
                 data.AcceptChanges();
 
                 result.Data = data;
