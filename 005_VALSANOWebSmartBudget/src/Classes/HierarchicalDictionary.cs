@@ -29,8 +29,8 @@ namespace VALSANO.Web.SmartBudget.Classes
             DataRow[] selectedRows = lineTable.Select("LINK_SELF IS NULL");
             // Depth counter; it also forms the LevelN table names that later code parses back with
             // Substring(5).
-            int row_level = 0;
-            Collection<DataRow> al = new Collection<DataRow>();
+            int level = 0;
+            Collection<DataRow> childRows = new Collection<DataRow>();
             // Breadth-first: each pass takes the children of the previous pass, so a cycle in
             // LINK_SELF would never end the loop.
             while (selectedRows.Length > 0)
@@ -39,13 +39,13 @@ namespace VALSANO.Web.SmartBudget.Classes
                 DataTable selectTable = lineTable.Clone();
                 // The relation is also named after the child level, e.g. table Level2 and relation
                 // Level2 joining Level1.LINK to Level2.LINK_SELF.
-                selectTable.TableName = string.Format("Level{0}", row_level);
-                foreach (DataRow cRow in selectedRows)
+                selectTable.TableName = string.Format("Level{0}", level);
+                foreach (DataRow selectedRow in selectedRows)
                 {
                     DataRow newRow = selectTable.NewRow();
-                    foreach (DataColumn cell in lineTable.Columns)
+                    foreach (DataColumn column in lineTable.Columns)
                     {
-                        newRow[cell.ColumnName] = cRow[cell.ColumnName];
+                        newRow[column.ColumnName] = selectedRow[column.ColumnName];
                     }
                     selectTable.Rows.Add(newRow);
                 }
@@ -56,21 +56,21 @@ namespace VALSANO.Web.SmartBudget.Classes
                 ds.Tables.Add(selectTable);
 
                 // Связываем таблицы
-                if (row_level > 0)
+                if (level > 0)
                 {
-                    int i_prelevel = row_level - 1;
+                    int previousLevel = level - 1;
 
-                    string table_name = string.Format("Level{0}", row_level);
-                    string pretable_name = string.Format("Level{0}", i_prelevel);
+                    string tableName = string.Format("Level{0}", level);
+                    string previousTableName = string.Format("Level{0}", previousLevel);
 
                     // Constraints are off, so a LINK_SELF with no parent in the previous level
                     // does not throw.
-                    DataRelation dsRelation = new DataRelation(table_name, ds.Tables[pretable_name].Columns["LINK"], ds.Tables[table_name].Columns["LINK_SELF"], false);
+                    DataRelation dsRelation = new DataRelation(tableName, ds.Tables[previousTableName].Columns["LINK"], ds.Tables[tableName].Columns["LINK_SELF"], false);
                     ds.Relations.Add(dsRelation);
                 }
 
                 // Переформируем массив для выборки 
-                al.Clear();
+                childRows.Clear();
 
                 for (int i = 0; i < selectedRows.Length; i++)
                 {
@@ -80,12 +80,12 @@ namespace VALSANO.Web.SmartBudget.Classes
                     criteria += string.Format("LINK_SELF={0}", selectedRows[i]["LINK"]);
                     foreach (DataRow row in lineTable.Select(criteria))
                     {
-                        al.Add(row);
+                        childRows.Add(row);
                     }
                 }
-                selectedRows = new DataRow[al.Count];
-                al.CopyTo(selectedRows, 0);
-                row_level++;
+                selectedRows = new DataRow[childRows.Count];
+                childRows.CopyTo(selectedRows, 0);
+                level++;
             }
             return ds;
         }
@@ -211,7 +211,7 @@ namespace VALSANO.Web.SmartBudget.Classes
         /// <returns></returns>
         public static bool PrepareDelete(DocumentList documentlist, string closeCode, string link)
         {
-            bool b_result = false;
+            bool result = false;
              DataSet dataset = documentlist.Grid.DataSource as DataSet;
             if (dataset == null)
             {
@@ -241,9 +241,9 @@ namespace VALSANO.Web.SmartBudget.Classes
                 }
                 
                 // Returns false when no row has the link, the same as when deletion is refused.
-                b_result = true;
+                result = true;
             }
-            return b_result;
+            return result;
         }
 
 
