@@ -485,8 +485,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 // tables up by name.
                 schemaTransferObject.SchemaTables.Tables[i].TableName = schemaTransferObject.DocumentValues.Tables[i].TableName;
             }
-            TableSchemaCollection tableSchemas = new TableSchemaCollection(schemaTransferObject.SchemaTables);
-            return tableSchemas;
+            return new TableSchemaCollection(schemaTransferObject.SchemaTables);
         }
         #endregion
 

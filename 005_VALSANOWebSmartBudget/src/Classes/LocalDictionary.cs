@@ -40,8 +40,7 @@ namespace VALSANO.Web.SmartBudget.Classes
         /// </summary>
         public static LocalDictionary GetEmptyDictionary(string dictionaryCode)
         {
-            LocalDictionary dict = new LocalDictionary(dictionaryCode);
-            return dict;
+            return new LocalDictionary(dictionaryCode);
         }
 
         /// <summary>
