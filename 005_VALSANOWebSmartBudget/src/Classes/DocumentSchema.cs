@@ -582,21 +582,21 @@ namespace VALSANO.Web.SmartBudget.Classes
             try
             {
                 // пытаемся получить с сервера
-                ServerResult results =
+                ServerResult result =
                     service.GetDocumentSchema(m_managerParams.connectionString, m_managerParams.operationArguments[0]);
 
                 // On failure the server result is kept in ManagerParams so that
                 // ShowErrMsg(IManagableObject, ...) can show its user message.
-                if (!results.Success)
+                if (!result.Success)
                 {
                     // если не получилось сообщаем об этом
-                    ClientLogger.Error("Ошибка на сервисе при получении схемы документа." + results.LogMessage);
-                    m_managerParams.Result = results;
+                    ClientLogger.Error("Ошибка на сервисе при получении схемы документа." + result.LogMessage);
+                    m_managerParams.Result = result;
                     return null;
                 }
 
                 SchemaTransferObject schema =
-                    Utils.UnPackData<SchemaTransferObject>((results as ServerQueryResult).Data as byte[]);
+                    Utils.UnPackData<SchemaTransferObject>((result as ServerQueryResult).Data as byte[]);
 
                 // Восстанавливаем объект схемы
                 RestoreDocumentSchema(schema);
