@@ -1050,15 +1050,15 @@ namespace VALSANO.Web.SmartBudget.Classes
 
                     // The greedy first group makes the last "=" or "<>" in a condition the
                     // operator.
-                    var r = new Regex(@"^(.*)(<>|=)(.*)$");
+                    var conditionRegex = new Regex(@"^(.*)(<>|=)(.*)$");
 
-                    if (!r.IsMatch(condition))
+                    if (!conditionRegex.IsMatch(condition))
                     {
                         ClientLogger.Error(string.Format("Неверная структура условия {0}", condition));
                         continue;
                     }
 
-                    var match = r.Match(condition);
+                    var match = conditionRegex.Match(condition);
                     var fieldName = match.Groups[1].Value.Trim();
                     var sign = match.Groups[2].Value.Trim();
                     var fieldValue = match.Groups[3].Value.Trim();
