@@ -1034,15 +1034,15 @@ namespace VALSANO.Web.SmartBudget.Classes
             {
                 return "";
             }
-            string s = m_control.DictionaryAddParameter;
+            string filter = m_control.DictionaryAddParameter;
             string[] controlParametres;
-            if (!Misc.IsStringEmpty(s))
+            if (!Misc.IsStringEmpty(filter))
             {
-                ClientLogger.Debug(String.Format("Парсинг DictionaryAddParameters [{0}]", s));
+                ClientLogger.Debug(String.Format("Парсинг DictionaryAddParameters [{0}]", filter));
 
                 // The split recognises only all-lower or all-upper operators surrounded by single
                 // spaces. Mixed case stays inside one condition.
-                string[] conditions = s.Split(new[] { @" AND ", @" and ", @" OR ", @" or " }, StringSplitOptions.None);
+                string[] conditions = filter.Split(new[] { @" AND ", @" and ", @" OR ", @" or " }, StringSplitOptions.None);
 
                 m_cachedTemplate = new StringDictionary();
                 foreach (var condition in conditions)
@@ -1072,7 +1072,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                         m_cachedTemplate.Add(fieldName, fieldValue);
                         // String.Replace swaps every occurrence of the condition text in the whole
                         // expression, not just this one.
-                        s = s.Replace(condition.Trim(), newFilterString);
+                        filter = filter.Replace(condition.Trim(), newFilterString);
                         continue;
                     }
 
@@ -1087,7 +1087,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                         controlParametres = GetFilterStringByControlValue(fieldName, sign, fieldValue);
                         m_cachedTemplate.Add(fieldName, controlParametres[1]);
                         // An unfilled referenced control becomes "0=0", as in the "{c,X}" form.
-                        s = s.Replace(condition.Trim(), controlParametres[0] ?? "0=0");
+                        filter = filter.Replace(condition.Trim(), controlParametres[0] ?? "0=0");
                         continue;
                     }
 
@@ -1104,21 +1104,21 @@ namespace VALSANO.Web.SmartBudget.Classes
                         }
 
                         m_cachedTemplate.Add(fieldName, controlParametres[1]);
-                        s = s.Replace(condition.Trim(), controlParametres[0]);
+                        filter = filter.Replace(condition.Trim(), controlParametres[0]);
                     }
                     else if (parameters[0].Equals("s", StringComparison.InvariantCultureIgnoreCase))
                     {
                         var settingValue = GetFilterStringBySettingValue(fieldName, parameters[1], showWarnings);
-                        s = s.Replace(condition.Trim(), settingValue);
+                        filter = filter.Replace(condition.Trim(), settingValue);
                     }
                     else if (parameters[0].Equals("g", StringComparison.InvariantCultureIgnoreCase))
                     {
                         String gridFilter = GetFilterStringByGridValue(fieldName, sign, parameters[1]);
-                        s = s.Replace(condition.Trim(), gridFilter);
+                        filter = filter.Replace(condition.Trim(), gridFilter);
                     }
                 }
 
-                controlFilterString = s;
+                controlFilterString = filter;
             }
 
             #endregion
