@@ -102,7 +102,7 @@ namespace VALSANO.Web.SmartBudget.Forms
     public FormDocumentList(string objectCode, string link)
     {
       InitializeComponent();
-      m_statusManager = new StatusBarManager(statusBar, (StatusBarManager.checkDelegate) null);
+      m_statusManager = new StatusBarManager(statusBar, null);
       GridUtilities.LocalizeUltraGridStrings();
       
       m_objectCode = objectCode;
