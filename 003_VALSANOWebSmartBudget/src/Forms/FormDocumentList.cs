@@ -1010,7 +1010,7 @@ namespace VALSANO.Web.SmartBudget.Forms
         var wb = new Workbook();
         var ws = wb.Worksheets.Add(@"Лист");
 
-        var excelRow = 0;
+        var excelColumn = 0;
 
         // устанавливаем для ячейки со справкой стиль "стиль справки"
         // 1. жирный шрифт 2. размер шрифта - 10 пунктов
@@ -1021,38 +1021,38 @@ namespace VALSANO.Web.SmartBudget.Forms
         ws.Rows[0].Cells[0].Value = m_documentList.Schema.ObjectProperties.Name;
 
         // инициализируем колонку как null.
-        UltraGridColumn firstColumn = null;
+        UltraGridColumn column = null;
         // Columns are walked in visible order starting from band 0. Checkbox and hidden columns
         // produce no sheet column.
         if (ugDocumentsList.DisplayLayout.Bands[0].Columns.Count > 0)
         {
           // выбираем первую видимую колонку
-          firstColumn = ugDocumentsList.DisplayLayout.Bands[0].Columns[0].GetRelatedVisibleColumn(VisibleRelation.First);
+          column = ugDocumentsList.DisplayLayout.Bands[0].Columns[0].GetRelatedVisibleColumn(VisibleRelation.First);
         }
         
-        while (firstColumn != null)
+        while (column != null)
         {
           // колонки-флажки и скрытые колонки не выводим
-          if (firstColumn.Style == ColumnStyle.CheckBox || firstColumn.Hidden)
+          if (column.Style == ColumnStyle.CheckBox || column.Hidden)
           {
-            firstColumn = firstColumn.GetRelatedVisibleColumn(VisibleRelation.Next);
+            column = column.GetRelatedVisibleColumn(VisibleRelation.Next);
             continue;
           }
 
           // выводим заголовок первой видимой колонки (первой строка вывода)
           var currentRow = 3; 
 
-          ws.Rows[currentRow].Cells[excelRow].CellFormat.BottomBorderStyle = CellBorderLineStyle.Thin;
-          ws.Rows[currentRow].Cells[excelRow].CellFormat.LeftBorderStyle = CellBorderLineStyle.Thin;
-          ws.Rows[currentRow].Cells[excelRow].CellFormat.RightBorderStyle = CellBorderLineStyle.Thin;
-          ws.Rows[currentRow].Cells[excelRow].CellFormat.TopBorderStyle = CellBorderLineStyle.Thin;
+          ws.Rows[currentRow].Cells[excelColumn].CellFormat.BottomBorderStyle = CellBorderLineStyle.Thin;
+          ws.Rows[currentRow].Cells[excelColumn].CellFormat.LeftBorderStyle = CellBorderLineStyle.Thin;
+          ws.Rows[currentRow].Cells[excelColumn].CellFormat.RightBorderStyle = CellBorderLineStyle.Thin;
+          ws.Rows[currentRow].Cells[excelColumn].CellFormat.TopBorderStyle = CellBorderLineStyle.Thin;
 
-          ws.Rows[currentRow].Cells[excelRow].CellFormat.FillPattern = FillPatternStyle.Solid;
-          ws.Rows[currentRow].Cells[excelRow].CellFormat.FillPatternForegroundColor = Color.LightGray;
+          ws.Rows[currentRow].Cells[excelColumn].CellFormat.FillPattern = FillPatternStyle.Solid;
+          ws.Rows[currentRow].Cells[excelColumn].CellFormat.FillPatternForegroundColor = Color.LightGray;
 
-          ws.Rows[currentRow].Cells[excelRow].Value = firstColumn.Header.Caption;
+          ws.Rows[currentRow].Cells[excelColumn].Value = column.Header.Caption;
 
-          int maxColumnLength = firstColumn.Header.Caption.Length;
+          int maxColumnLength = column.Header.Caption.Length;
 
           currentRow++;
 
@@ -1062,27 +1062,27 @@ namespace VALSANO.Web.SmartBudget.Forms
               // are skipped without leaving a gap, because currentRow advances only on a match.
               if (Array.IndexOf(links, row.Cells[m_documentList.Schema.CloseCode].Text) > -1)
               {
-                  ws.Rows[currentRow].Cells[excelRow].Value = row.Cells[firstColumn].Text;
+                  ws.Rows[currentRow].Cells[excelColumn].Value = row.Cells[column].Text;
 
-                  if (!Misc.IsStringEmpty(row.Cells[firstColumn].Text) && row.Cells[firstColumn].Text.Length > maxColumnLength)
+                  if (!Misc.IsStringEmpty(row.Cells[column].Text) && row.Cells[column].Text.Length > maxColumnLength)
                   {
-                      maxColumnLength = row.Cells[firstColumn].Text.Length;
+                      maxColumnLength = row.Cells[column].Text.Length;
                   }
 
-                  ws.Rows[currentRow].Cells[excelRow].CellFormat.BottomBorderStyle = CellBorderLineStyle.Thin;
-                  ws.Rows[currentRow].Cells[excelRow].CellFormat.LeftBorderStyle = CellBorderLineStyle.Thin;
-                  ws.Rows[currentRow].Cells[excelRow].CellFormat.RightBorderStyle = CellBorderLineStyle.Thin;
-                  ws.Rows[currentRow].Cells[excelRow].CellFormat.TopBorderStyle = CellBorderLineStyle.Thin;
+                  ws.Rows[currentRow].Cells[excelColumn].CellFormat.BottomBorderStyle = CellBorderLineStyle.Thin;
+                  ws.Rows[currentRow].Cells[excelColumn].CellFormat.LeftBorderStyle = CellBorderLineStyle.Thin;
+                  ws.Rows[currentRow].Cells[excelColumn].CellFormat.RightBorderStyle = CellBorderLineStyle.Thin;
+                  ws.Rows[currentRow].Cells[excelColumn].CellFormat.TopBorderStyle = CellBorderLineStyle.Thin;
 
                   currentRow++;
               }
           }
 
           // увеличим длину колонки
-          ws.Columns[excelRow].Width = (maxColumnLength + 1) * 256;
+          ws.Columns[excelColumn].Width = (maxColumnLength + 1) * 256;
           // с концом колонки - переместимся далее
-          firstColumn = firstColumn.GetRelatedVisibleColumn(VisibleRelation.Next);
-          excelRow++;
+          column = column.GetRelatedVisibleColumn(VisibleRelation.Next);
+          excelColumn++;
         }
 
         // получен некоторый файло, теперь его нужно записать
