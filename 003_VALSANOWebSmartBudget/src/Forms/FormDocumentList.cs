@@ -445,8 +445,8 @@ namespace VALSANO.Web.SmartBudget.Forms
         var ds = new DataSet();
         ds.Tables.Add(m_documentList.ServerDocList.Copy());
         
-        var fdbg = new FormDebug(ds);
-        fdbg.Show();
+        var debugForm = new FormDebug(ds);
+        debugForm.Show();
       }
     }
     
@@ -747,9 +747,9 @@ namespace VALSANO.Web.SmartBudget.Forms
       if (!Misc.IsStringEmpty(executeReport))
       {
         ClientLogger.Debug(@"Выводим отчет о результатах удаления документов с сервера");
-        var fp = new FormPrint(executeReport);
-        fp.Text = @"Отчет";
-        fp.ShowDialog();
+        var reportForm = new FormPrint(executeReport);
+        reportForm.Text = @"Отчет";
+        reportForm.ShowDialog();
       }
 
       // проверим, есть ли ошибки удаления, записанные в лог-контроллер
@@ -968,12 +968,12 @@ namespace VALSANO.Web.SmartBudget.Forms
         return;
       }
 
-      var document1 = new Document(m_documentList.Schema, m_linksToCopy[0], m_documentList);
+      var nextDocument = new Document(m_documentList.Schema, m_linksToCopy[0], m_documentList);
       // The link is removed before the async copy starts, so the re-entrant completion handler
       // always takes the next link and never repeats one.
       m_linksToCopy.RemoveAt(0);
-      document1.Copied += CopyToDraftCompleted;
-      document1.CopyToDraftAsync(m_linkPrevDocumentCopy);
+      nextDocument.Copied += CopyToDraftCompleted;
+      nextDocument.CopyToDraftAsync(m_linkPrevDocumentCopy);
       // Only the first document in the batch is copied with the link to the previous document;
       // every later draft is copied without it.
       m_linkPrevDocumentCopy = false;
@@ -1125,10 +1125,10 @@ namespace VALSANO.Web.SmartBudget.Forms
         return;
 
       // находим строку с данным линком
-      var editedRow = GridUtilities.GetRowsByLinks(ugDocumentsList, m_documentList.Schema.CloseCode, new[] { link });
+      var rows = GridUtilities.GetRowsByLinks(ugDocumentsList, m_documentList.Schema.CloseCode, new[] { link });
 
       // проверяем, найдена ли строка
-      if (editedRow == null || editedRow.Length == 0)
+      if (rows == null || rows.Length == 0)
       {
         ClientLogger.Error("Не возможно отобразить первичный документ, найденных рядов == 0");
         return;
@@ -1137,14 +1137,14 @@ namespace VALSANO.Web.SmartBudget.Forms
       // теперь вытаскиваем значение ячейки с filename
       var primaryPath = new string[2];
 
-      if (editedRow[0].Cells.IndexOf("filename") >= 0)
-        primaryPath[1] = editedRow[0].Cells["filename"].Text;
+      if (rows[0].Cells.IndexOf("filename") >= 0)
+        primaryPath[1] = rows[0].Cells["filename"].Text;
       else 
         ClientLogger.Error("Отсутствует колонка filename в списке первичных документов");
         
 
-      if (editedRow[0].Cells.IndexOf("path") >= 0)
-        primaryPath[0] = editedRow[0].Cells["path"].Text;
+      if (rows[0].Cells.IndexOf("path") >= 0)
+        primaryPath[0] = rows[0].Cells["path"].Text;
       else
         ClientLogger.Error("Отсутствует колонка path в списке первичных документов");
 
@@ -1248,8 +1248,8 @@ namespace VALSANO.Web.SmartBudget.Forms
         string filename = Utils.GetUniqueFileName(primaryPage);
 
         fs = new FileStream(filename, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
-        byte[] array = Encoding.Default.GetBytes(content);
-        fs.Write(array, 0, array.Length);
+        byte[] bytes = Encoding.Default.GetBytes(content);
+        fs.Write(bytes, 0, bytes.Length);
         fs.Close();
 
         return filename;
