@@ -70,7 +70,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             {
                 return null;
             }
-            return (DataSet) VALSANO.Web.SmartBudget.KSBase.Utils.UnPackData<DataSet>(objData);
+            return VALSANO.Web.SmartBudget.KSBase.Utils.UnPackData<DataSet>(objData);
             
         }
 
@@ -92,7 +92,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             {
                 return null;
             }
-            return (DataSet)VALSANO.Web.SmartBudget.KSBase.Utils.UnPackData<DataSet>(objData);
+            return VALSANO.Web.SmartBudget.KSBase.Utils.UnPackData<DataSet>(objData);
             
            
         }
