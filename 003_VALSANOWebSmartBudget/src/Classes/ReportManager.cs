@@ -26,9 +26,9 @@ namespace VALSANO.Web.SmartBudget.Classes
         public static ReportManager GetReportManager(ObjectManagerParams objectManagerParams)
         {
              
-            ReportManager report = new ReportManager();
-            report.m_objectManagerParams = objectManagerParams;
-            return report;
+            ReportManager manager = new ReportManager();
+            manager.m_objectManagerParams = objectManagerParams;
+            return manager;
 
 
         }
