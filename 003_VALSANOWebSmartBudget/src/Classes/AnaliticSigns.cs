@@ -29,7 +29,7 @@ namespace VALSANO.Web.SmartBudget.Classes
         static string m_docCode = "";
         static string[] m_docLinks = null;
         static string[][] m_checksArr = null;
-        static bool m_operMode = false;
+        static bool m_undoMode = false;
 
 
         private static ServerResult LoadSignsDirect()
@@ -167,7 +167,7 @@ namespace VALSANO.Web.SmartBudget.Classes
         {
             try
             {
-                if (m_operMode)
+                if (m_undoMode)
                     ClientLogger.Debug("Откат автоматической простановки значений аналитических признаков через Web-сервис");
                 else
                     ClientLogger.Debug("Автоматически проставляем значения аналитических признаков через Web-сервис");
@@ -178,9 +178,9 @@ namespace VALSANO.Web.SmartBudget.Classes
                 if (!srvResult.Success)
                     return srvResult;
 
-                // m_operMode selects between applying and undoing the automatic assignment on the
+                // m_undoMode selects between applying and undoing the automatic assignment on the
                 // service side.
-                ServerQueryResult qryResult = srvResult.Service.AutoSetDocsSigns(settParams.connectionString, m_docLinks, m_operMode);
+                ServerQueryResult qryResult = srvResult.Service.AutoSetDocsSigns(settParams.connectionString, m_docLinks, m_undoMode);
                 if (!qryResult.Success)
                     ClientLogger.Error(string.Format("Ошибка на сервисе при автоматической простановке аналитических признаков{0}", qryResult.LogMessage));
                 return qryResult;
@@ -233,7 +233,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 m_docLinks = links;
                 // Both fields must be set before the layer runs, because RunSignsByWebService
                 // reads them.
-                m_operMode = undoMode;
+                m_undoMode = undoMode;
 
                 FunctionCallLayer layer = new FunctionCallLayer(RunSignsDirect, RunSignsByWebService);
                 return SettingsManager.LoadSettingsObject(layer);
