@@ -201,9 +201,9 @@ namespace VALSANO.Web.SmartBudget.Classes
         {
             if (links == null)
             {
-                DialogResult dr = MessageBox.Show("Документы не выбраны. Проставить аналитические признаки для всех документов", "Ошибка", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
+                DialogResult answer = MessageBox.Show("Документы не выбраны. Проставить аналитические признаки для всех документов", "Ошибка", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
                 // Any answer other than Yes, including closing the box, cancels.
-                if (dr != DialogResult.Yes)
+                if (answer != DialogResult.Yes)
                     return null;
 
                 // The links come as one comma-separated string, so "12,15,20" becomes three links.
@@ -217,9 +217,9 @@ namespace VALSANO.Web.SmartBudget.Classes
             }
             else
             {
-                DialogResult dr = MessageBox.Show("Проставить аналитические признаки для выбранных документов", "Внимание", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
+                DialogResult answer = MessageBox.Show("Проставить аналитические признаки для выбранных документов", "Внимание", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
                 // Unlike the all-documents branch, only an explicit No cancels here.
-                if (dr == DialogResult.No)
+                if (answer == DialogResult.No)
                     return null;
             }
 
@@ -285,8 +285,8 @@ namespace VALSANO.Web.SmartBudget.Classes
         {
             if (links == null)
             {
-                DialogResult dr = MessageBox.Show("Документы не выбраны. Сбросить аналитические признаки для всех документов?", "Ошибка", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
-                if (dr != DialogResult.Yes)
+                DialogResult answer = MessageBox.Show("Документы не выбраны. Сбросить аналитические признаки для всех документов?", "Ошибка", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
+                if (answer != DialogResult.Yes)
                     return null;
 
                 string allLinks = GridUtilities.GetAllLinks(docList, docList.Grid) as string;
@@ -299,8 +299,8 @@ namespace VALSANO.Web.SmartBudget.Classes
             }
             else
             {
-                DialogResult dr = MessageBox.Show("Сбросить аналитические признаки для выбранных документов?", "Внимание", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
-                if (dr == DialogResult.No)
+                DialogResult answer = MessageBox.Show("Сбросить аналитические признаки для выбранных документов?", "Внимание", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
+                if (answer == DialogResult.No)
                     return null;
             }
 
