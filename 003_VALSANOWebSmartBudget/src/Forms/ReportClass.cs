@@ -36,7 +36,7 @@ namespace VALSANO.Web.SmartBudget.Forms
         private string m_generator; //переменная для ген
 
 
-        private DataSet myDS;
+        private DataSet m_reportSettings;
         private FormNewReport fnr;
         private ReportControls rc;
 
@@ -55,10 +55,10 @@ namespace VALSANO.Web.SmartBudget.Forms
 
 #region CONSTRUCTOR
 
-        public ReportClass(FormNewReport fnr1, string variant, string link, string squeryCode, string generator)
+        public ReportClass(FormNewReport reportForm, string variant, string link, string squeryCode, string generator)
         {
 
-            fnr = fnr1;
+            fnr = reportForm;
 
             if (fnr.gateLink == null)
                 fnr.gateLink = link;
@@ -115,15 +115,15 @@ namespace VALSANO.Web.SmartBudget.Forms
         public void getReportControls()
         {
             string variant = m_variant;
-            myDS = getReportSettingsList(m_link, variant,m_squeryCode); //Получение подготовленного XML отчета
-            if (myDS == null)
+            m_reportSettings = getReportSettingsList(m_link, variant,m_squeryCode); //Получение подготовленного XML отчета
+            if (m_reportSettings == null)
                 return; //настройки не получены, сообщение выведено
             DateManager dmClient = DateManager.GetDateManager();
             dmClient.GetData();
-            string user = myDS.Tables["user"].Rows[0]["link"].ToString();
+            string user = m_reportSettings.Tables["user"].Rows[0]["link"].ToString();
             fnr.user = user;
-            rc = new ReportControls(myDS, user, dmClient.Begin.ToShortDateString(), dmClient.End.ToShortDateString(), dmClient.Current.ToShortDateString());
-            rc.SetUserValue(myDS);
+            rc = new ReportControls(m_reportSettings, user, dmClient.Begin.ToShortDateString(), dmClient.End.ToShortDateString(), dmClient.Current.ToShortDateString());
+            rc.SetUserValue(m_reportSettings);
             if (rc.UseVariant())
             {
                 //выбираем нужный вариант отчета
