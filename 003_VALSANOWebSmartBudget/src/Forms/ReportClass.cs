@@ -86,11 +86,11 @@ namespace VALSANO.Web.SmartBudget.Forms
 
         public void getToolBar()
         {
-            ObjectManagerParams managerParams1 = new ObjectManagerParams();
-            managerParams1.connectionString = SmartClientSettings.ConnectionString;
-            managerParams1.fileName = Mapper.DirPath("TOOLBARS\\") + string.Format("toolbar_{0}.xml", m_squeryCode);
-            managerParams1.isDownloadForced = SmartClientSettings.ForceToolbar;
-            managerParams1.operationArguments = new string[] { 
+            ObjectManagerParams managerParams = new ObjectManagerParams();
+            managerParams.connectionString = SmartClientSettings.ConnectionString;
+            managerParams.fileName = Mapper.DirPath("TOOLBARS\\") + string.Format("toolbar_{0}.xml", m_squeryCode);
+            managerParams.isDownloadForced = SmartClientSettings.ForceToolbar;
+            managerParams.operationArguments = new string[] { 
                 m_squeryCode, "1", "16"
             };
             m_toolBarManager = ToolBarManager.PrepareToolBarManager(m_squeryCode, false,"");
@@ -133,13 +133,13 @@ namespace VALSANO.Web.SmartBudget.Forms
                 }
                 if (rc.getActiveVariant() == "")
                 { //если активный вариант еще не выбран
-                    Array vs = rc.Variants();
-                    if (vs.Length > 0) //если есть варианты отчета
+                    Array variants = rc.Variants();
+                    if (variants.Length > 0) //если есть варианты отчета
                     {
-                        ReportVariant rv = vs.GetValue(0) as ReportVariant; //берем первый вариант
-                        if (rv != null)
+                        ReportVariant firstVariant = variants.GetValue(0) as ReportVariant; //берем первый вариант
+                        if (firstVariant != null)
                         {
-                            rc.setActiveVariant(rv.Link()); //ставим активным вариантом первый в списке
+                            rc.setActiveVariant(firstVariant.Link()); //ставим активным вариантом первый в списке
                         }
                         else
                         {
@@ -211,9 +211,9 @@ namespace VALSANO.Web.SmartBudget.Forms
         public void ExecuteReport()
         {
 
-            string nc = fnr.getFirstRequiredNotChecked();
+            string notChecked = fnr.getFirstRequiredNotChecked();
 
-            if (nc == "")
+            if (notChecked == "")
             {
                 fnr.saveControlValues();
 
@@ -228,7 +228,7 @@ namespace VALSANO.Web.SmartBudget.Forms
             }//if check not complete
             else
             {
-                MessageBox.Show(string.Format("Для формирования отчета необходимо выбрать элементы в отборе:\r\n {0}", nc));
+                MessageBox.Show(string.Format("Для формирования отчета необходимо выбрать элементы в отборе:\r\n {0}", notChecked));
             }
         }
 
