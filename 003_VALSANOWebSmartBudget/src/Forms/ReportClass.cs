@@ -269,16 +269,16 @@ namespace VALSANO.Web.SmartBudget.Forms
 
 
             string args = "";
-            string args2 = "";
+            string selectionArgs = "";
             foreach (ReportCommonControl ctrl in rc.CommonControls())
             {
                 switch (ctrl.ControlType().ToLower())
                 {
                     case "combobox":
-                        string[] arr = ctrl.Source().Split(new char[] { ',' });
-                        for (int i = 0; i < arr.Length; i++)
+                        string[] comboItems = ctrl.Source().Split(new char[] { ',' });
+                        for (int i = 0; i < comboItems.Length; i++)
                         {
-                            if (arr[i] == ctrl.Value)
+                            if (comboItems[i] == ctrl.Value)
                             {
                                 args += ctrl.Code() + "=" + (i + 1).ToString() + ";";
                             }
@@ -296,10 +296,10 @@ namespace VALSANO.Web.SmartBudget.Forms
                         }
                         break;
                     case "optiongroup":
-                        string[] arr2 = ctrl.Source().Split(new char[] { ',' });
-                        for (int i = 0; i < arr2.Length; i++)
+                        string[] optionItems = ctrl.Source().Split(new char[] { ',' });
+                        for (int i = 0; i < optionItems.Length; i++)
                         {
-                            if (arr2[i] == ctrl.Value)
+                            if (optionItems[i] == ctrl.Value)
                             {
                                 args += ctrl.Code() + "=" + (i + 1).ToString() + ";";
                             }
@@ -317,7 +317,7 @@ namespace VALSANO.Web.SmartBudget.Forms
 
             foreach (ReportOtbor otbor in rc.Otbors())
             {
-                args2 += otbor.Code() + "=" + otbor.SelectedLinks + ";";
+                selectionArgs += otbor.Code() + "=" + otbor.SelectedLinks + ";";
             }
             string TreeList = "";
             foreach (ReportTree tree in rc.Trees())
@@ -345,7 +345,7 @@ namespace VALSANO.Web.SmartBudget.Forms
             managerParams.operationArguments[4] = Mapper.RepPath();
             managerParams.operationArguments[5] = "";
             managerParams.operationArguments[6] = args;
-            managerParams.operationArguments[7] = args2;
+            managerParams.operationArguments[7] = selectionArgs;
             managerParams.operationArguments[8] = rc.Title();
             managerParams.operationArguments[9] = null;
             managerParams.operationArguments[10] = TreeList;
@@ -531,10 +531,10 @@ namespace VALSANO.Web.SmartBudget.Forms
                             ds.Tables[1].TableName = "data1";
                         }
                     }
-                    DataSet dsX = splitReportData(2, reportData);
+                    DataSet settings = splitReportData(2, reportData);
 
                     ExportDBF expDBF = new ExportDBF("",
-                    "", "", ds, dsX, "");
+                    "", "", ds, settings, "");
                     ClientLogger.Warn("Выгрузка ДБФ");
                     expDBF.export(); //выгружаем ДБФ 
                     ExportDBF.pathTempl = Mapper.RepPath();
