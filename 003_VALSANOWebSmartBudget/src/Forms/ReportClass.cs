@@ -702,7 +702,7 @@ namespace VALSANO.Web.SmartBudget.Forms
             return result;
         }
 
-        private static void DownLoadRepFile(String templName, ServerGetResult serverObject, String error1, String error2, String error3, Int32 mode)
+        private static void DownLoadRepFile(String templName, ServerGetResult serverObject, String prepareError, String prepareLogError, String downloadError, Int32 mode)
         {
             ServerResult serverResult;
             if (mode == 1)
@@ -723,8 +723,8 @@ namespace VALSANO.Web.SmartBudget.Forms
 
                     catch (Exception ex)
                     {
-                        String error = String.Format(error3 + "Локальный путь:{0}.URL:{1}", localPath, downloadPath);
-                        MessageBox.Show(error3 + serverResult.UserMessage, "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        String error = String.Format(downloadError + "Локальный путь:{0}.URL:{1}", localPath, downloadPath);
+                        MessageBox.Show(downloadError + serverResult.UserMessage, "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         ClientLogger.Error(String.Format("{0} {1}", error, serverResult.LogMessage), ex);
 
                     }
@@ -732,9 +732,9 @@ namespace VALSANO.Web.SmartBudget.Forms
                 }
                  else
                  {
-                     MessageBox.Show(error1, "Ошибка", MessageBoxButtons.OK,
+                     MessageBox.Show(prepareError, "Ошибка", MessageBoxButtons.OK,
                          MessageBoxIcon.Error);
-                     ClientLogger.Error(error2);
+                     ClientLogger.Error(prepareLogError);
                  }
                
 
