@@ -39,7 +39,7 @@ namespace VALSANO.Web.SmartBudget.Forms
         /// <summary>
         /// Таблица группировок отчета (null - без группировок)
         /// </summary>
-        public DataTable groupTable1;
+        public DataTable groupTable;
 
         private const string DATE_FORMAT = "dd.MM.yyyy";
 

@@ -239,10 +239,10 @@ namespace VALSANO.Web.SmartBudget.Forms
 
             byte[] btData = null;
 
-            if (fnr.groupTable1 != null)
+            if (fnr.groupTable != null)
             {
 
-                MemoryStream ms = ObjectSerializer.Serialize(fnr.groupTable1);
+                MemoryStream ms = ObjectSerializer.Serialize(fnr.groupTable);
 
                 btData = Zipper.Compress(ms);
             }
@@ -525,9 +525,9 @@ namespace VALSANO.Web.SmartBudget.Forms
 
                     if (ds.Tables["data1"] == null)
                     {
-                        if (fnr.groupTable1 != null)
+                        if (fnr.groupTable != null)
                         {
-                            ds.Tables.Add(fnr.groupTable1.Copy());
+                            ds.Tables.Add(fnr.groupTable.Copy());
                             ds.Tables[1].TableName = "data1";
                         }
                     }
