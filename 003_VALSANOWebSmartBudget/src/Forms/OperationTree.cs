@@ -54,11 +54,11 @@ namespace VALSANO.Web.SmartBudget.Forms
 
         private static DataTable SelectAlias(IDocument doc, string[] args)
         {
-            int iAlias;
-            if (!int.TryParse(args[0], out iAlias))
+            int tableIndex;
+            if (!int.TryParse(args[0], out tableIndex))
                 return null;
             // An index past the table count throws; callers catch this and log it.
-            return doc.Data.Values.Tables[iAlias];
+            return doc.Data.Values.Tables[tableIndex];
         }
 
         public static string GetOperationNum(Document doc, string[] args)
@@ -106,12 +106,12 @@ namespace VALSANO.Web.SmartBudget.Forms
                 // Single quotes are doubled so an operation number holding a quote stays inside
                 // the SQL string literal.
                 string procedureCall = string.Format("exec SELECT_OPER_RELATION '{0}', 0", (m_operationNum ?? "").Replace("'", "''"));
-                ServerResult ressult = CommonUtils.GetDataSet(settParams.connectionString, procedureCall);
+                ServerResult result = CommonUtils.GetDataSet(settParams.connectionString, procedureCall);
 
-                if (!ressult.Success)
-                    return ressult;
+                if (!result.Success)
+                    return result;
 
-                DataSet dataSet = ((ServerQueryResult)ressult).Data as DataSet;
+                DataSet dataSet = ((ServerQueryResult)result).Data as DataSet;
 
                 return ServiceWrapper.GetResultObject(dataSet, true);
             }
@@ -240,9 +240,9 @@ namespace VALSANO.Web.SmartBudget.Forms
                     DataRow row = table.Rows[0];
                     if (wgrid != null && wgrid.ThisGrid != null && wgrid.ThisGrid.ActiveRow != null)
                     {
-                        DataRowView dv = wgrid.ThisGrid.ActiveRow.ListObject as DataRowView;
-                        if (dv != null)
-                            row = dv.Row;
+                        DataRowView rowView = wgrid.ThisGrid.ActiveRow.ListObject as DataRowView;
+                        if (rowView != null)
+                            row = rowView.Row;
                     }
                     SetOperationValues(row, selectParams, opData);
                 }
