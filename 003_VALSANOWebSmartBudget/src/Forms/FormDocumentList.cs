@@ -227,7 +227,7 @@ namespace VALSANO.Web.SmartBudget.Forms
     /// Закончилась загрузка панели инструментов, теперь грузим
     /// сам список документов
     /// </summary>
-    private void getToolbar_Completed(IManagableObject managable, object sender)
+    private void getToolbar_Completed(IManagableObject managable, object data)
     {
       m_statusManager.ShowProgress = false;
       // преобразовываем полученный объект в тулбар-менеджер
@@ -278,7 +278,7 @@ namespace VALSANO.Web.SmartBudget.Forms
     /// <summary>
     /// Закончилась загрузка списка документов, привязываем его к grid'у
     /// </summary>
-    private void getDocumentList_Completed(IManagableObject managable, object sender)
+    private void getDocumentList_Completed(IManagableObject managable, object data)
     {
       m_statusManager.ShowProgress = false;
       // The forced flag applies to one load only. Later loads use the cache unless
