@@ -372,7 +372,7 @@ namespace VALSANO.Web.SmartBudget.KSCommon
                 if (ds == null || ds.Tables.Count == 0)
                 {
                     ClientLogger.Error(string.Format("Тулбар загружен, но формат некорректен, возвращаем null."));
-                    m_objectManagerParams.Result = (ServerResult)ServiceWrapper.GetResultObject(null, false, "Неверный формат панели инструментов", string.Empty);
+                    m_objectManagerParams.Result = ServiceWrapper.GetResultObject(null, false, "Неверный формат панели инструментов", string.Empty);
                     return null;
                 }
 
@@ -424,7 +424,7 @@ namespace VALSANO.Web.SmartBudget.KSCommon
                     return null;
                 }
 
-                DataSet toolbar = (DataSet)Utils.UnPackData<DataSet>(data);
+                DataSet toolbar = Utils.UnPackData<DataSet>(data);
                 
                 ClientLogger.Debug(string.Format("Тулбар загружен."));
                 if (toolbar == null || toolbar.Tables.Count == 0)
