@@ -127,22 +127,21 @@ namespace VALSANO.Web.SmartBudget.KSCommon
 
 
                 //Описание кнопок и меню в панели инструментов
-                ToolBase bt = null;
+                ToolBase tool = null;
                 ToolBase toolBase = null;
                 switch (style)
                 {
                     case "0":
-                        ButtonTool btn = new ButtonTool(button);
-                        bt = btn;
-                        toolsCollection.ToolbarsManager.Tools.Add(bt);
+                        tool = new ButtonTool(button);
+                        toolsCollection.ToolbarsManager.Tools.Add(tool);
                         toolBase = toolsCollection.AddTool(button);
                         toolsCollection[button].Tag = executeSmart;
-                        bt.SharedProps.ToolTipText = title;
-                        bt.SharedProps.Caption = title;
-                        bt.SharedProps.AppearancesSmall.Appearance.Image = toolImage;
-                        bt.SharedProps.AppearancesLarge.Appearance.Image = toolImage;
-                        bt.Tag = executeSmart;
-                        SetShortcut(bt.SharedProps, hotkey);
+                        tool.SharedProps.ToolTipText = title;
+                        tool.SharedProps.Caption = title;
+                        tool.SharedProps.AppearancesSmall.Appearance.Image = toolImage;
+                        tool.SharedProps.AppearancesLarge.Appearance.Image = toolImage;
+                        tool.Tag = executeSmart;
+                        SetShortcut(tool.SharedProps, hotkey);
                         break;
                     case "5":
                         // The button key is put into a DataTable.Select filter, so quotes are
@@ -153,33 +152,32 @@ namespace VALSANO.Web.SmartBudget.KSCommon
                         // button, so a drop-down menu is never created empty.
                         if (subButtons.Length == 0)
                         {
-                            ButtonTool btn2 = new ButtonTool(button);
-                            bt = btn2;
-                            toolsCollection.ToolbarsManager.Tools.Add(bt);
+                            tool = new ButtonTool(button);
+                            toolsCollection.ToolbarsManager.Tools.Add(tool);
                             toolBase = toolsCollection.AddTool(button);
                             toolsCollection[button].Tag = executeSmart;
-                            bt.SharedProps.ToolTipText = title;
-                            bt.SharedProps.Caption = title;
-                            bt.SharedProps.AppearancesSmall.Appearance.Image = toolImage;
-                            bt.SharedProps.AppearancesLarge.Appearance.Image = toolImage;
-                            bt.Tag = executeSmart;
-                            SetShortcut(bt.SharedProps, hotkey);
+                            tool.SharedProps.ToolTipText = title;
+                            tool.SharedProps.Caption = title;
+                            tool.SharedProps.AppearancesSmall.Appearance.Image = toolImage;
+                            tool.SharedProps.AppearancesLarge.Appearance.Image = toolImage;
+                            tool.Tag = executeSmart;
+                            SetShortcut(tool.SharedProps, hotkey);
                             break;
                         }
-                        PopupMenuTool pt = new PopupMenuTool(button);
-                        bt = pt;
-                        toolsCollection.ToolbarsManager.Tools.Add(bt);
+                        PopupMenuTool popupMenu = new PopupMenuTool(button);
+                        tool = popupMenu;
+                        toolsCollection.ToolbarsManager.Tools.Add(tool);
 
                         toolBase = toolsCollection.AddTool(button);
                         toolsCollection[button].Tag = executeSmart;
-                        pt.SharedProps.ToolTipText = title;
-                        pt.SharedProps.Caption = title;
-                        pt.SharedProps.AppearancesSmall.Appearance.Image = toolImage;
-                        pt.SharedProps.AppearancesLarge.Appearance.Image = toolImage;
-                        pt.DropDownArrowStyle = DropDownArrowStyle.Segmented;
-                        pt.Tag = executeSmart;
-                        SetShortcut(pt.SharedProps, hotkey);
-                        CreateSubButtons(button, this.m_toolbar, toolsCollection.ToolbarsManager, bt, objectAccess);
+                        popupMenu.SharedProps.ToolTipText = title;
+                        popupMenu.SharedProps.Caption = title;
+                        popupMenu.SharedProps.AppearancesSmall.Appearance.Image = toolImage;
+                        popupMenu.SharedProps.AppearancesLarge.Appearance.Image = toolImage;
+                        popupMenu.DropDownArrowStyle = DropDownArrowStyle.Segmented;
+                        popupMenu.Tag = executeSmart;
+                        SetShortcut(popupMenu.SharedProps, hotkey);
+                        CreateSubButtons(button, this.m_toolbar, toolsCollection.ToolbarsManager, tool, objectAccess);
                         break;
 
                 }
@@ -207,11 +205,11 @@ namespace VALSANO.Web.SmartBudget.KSCommon
                     isNewSeparator = true;
 
                 //Установка прав
-                if (!string.IsNullOrEmpty(accessMask) && bt != null)
+                if (!string.IsNullOrEmpty(accessMask) && tool != null)
                 {
                     short mask;
                     short.TryParse(accessMask, out mask);
-                    bt.SharedProps.Enabled = ((mask & objectAccess) > 0) ? true : false;
+                    tool.SharedProps.Enabled = ((mask & objectAccess) > 0) ? true : false;
                 }
             }
         }
@@ -324,10 +322,10 @@ namespace VALSANO.Web.SmartBudget.KSCommon
                 // Both '+' and '-' split the text, so "Ctrl+Ins" and "Ctrl-Ins" are read alike;
                 // Ins and Del are mapped by hand because Enum.Parse accepts only the Keys member
                 // names.
-                string[] arr = shortcutString.Split('+', '-');
-                foreach (string str in arr)
+                string[] parts = shortcutString.Split('+', '-');
+                foreach (string part in parts)
                 {
-                    switch (str.ToLower())
+                    switch (part.ToLower())
                     {
                         case "ctrl":
                             key |= Keys.Control;
@@ -342,15 +340,14 @@ namespace VALSANO.Web.SmartBudget.KSCommon
                             break;
 
                         default:
-                            key |= (Keys)Enum.Parse(typeof(Keys), str);
+                            key |= (Keys)Enum.Parse(typeof(Keys), part);
                             break;
                     }
                 }
                 // The combined Keys value is cast straight to Shortcut, which matches only when
                 // the combination exists in that enum; any unknown token makes Enum.Parse throw,
                 // and the error is logged and no shortcut is set.
-                Shortcut shortcut = (Shortcut)(int)key;
-                props.Shortcut = shortcut;
+                props.Shortcut = (Shortcut)(int)key;
             }
             catch (Exception ex)
             {
@@ -363,21 +360,21 @@ namespace VALSANO.Web.SmartBudget.KSCommon
             ClientLogger.Debug(string.Format("Пытаемся загрузить тулбар из кэша [{0}].", this.m_objectManagerParams.fileName));
             try
             {
-                DataSet ds = ObjectSerializer.Deserialize(this.m_objectManagerParams.fileName, typeof(DataSet)) as DataSet;
+                DataSet toolbar = ObjectSerializer.Deserialize(this.m_objectManagerParams.fileName, typeof(DataSet)) as DataSet;
                 ClientLogger.Debug(string.Format("Тулбар загружен."));
 
                 // A file that deserializes to nothing or to a DataSet with no tables is treated as
                 // a bad cache: the result is set to a failure and m_toolbar keeps its previous
                 // value.
-                if (ds == null || ds.Tables.Count == 0)
+                if (toolbar == null || toolbar.Tables.Count == 0)
                 {
                     ClientLogger.Error(string.Format("Тулбар загружен, но формат некорректен, возвращаем null."));
                     m_objectManagerParams.Result = ServiceWrapper.GetResultObject(null, false, "Неверный формат панели инструментов", string.Empty);
                     return null;
                 }
 
-                this.m_toolbar = ds;
-                return ds;
+                this.m_toolbar = toolbar;
+                return toolbar;
             }
             catch (Exception ex)
             {
