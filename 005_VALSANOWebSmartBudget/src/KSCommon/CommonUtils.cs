@@ -120,7 +120,7 @@ namespace VALSANO.Web.SmartBudget.KSCommon
         /// <returns>Версия БКС</returns>
         public static string GetBksVersion()
         {
-            string res = "";
+            string version = "";
             try
             {
                 ServerGetResult result = ServiceWrapper.GetService(SmartClientSettings.ConnectionString);
@@ -129,7 +129,7 @@ namespace VALSANO.Web.SmartBudget.KSCommon
                     ServerQueryResult queryResult = result.Service.GetBksVersion(SmartClientSettings.ConnectionString);
                     if (queryResult.Success)
                     {
-                        res = queryResult.Data as string;
+                        version = queryResult.Data as string;
                     }
                 }
             }
@@ -137,9 +137,9 @@ namespace VALSANO.Web.SmartBudget.KSCommon
             {
                 ClientLogger.Error("Не удалось получить версию БКС", e);
                 // Any failure yields an empty string rather than an exception.
-                res = "";
+                version = "";
             }
-            return res;
+            return version;
         }
 
         /// <summary>
@@ -195,7 +195,7 @@ namespace VALSANO.Web.SmartBudget.KSCommon
 
             // The batch drops any leftover temp table of that name and then recreates it, so
             // repeated runs on one connection start empty.
-            string commTxt = string.Format("if object_id('tempdb..{0}') is not null drop table {0} create table {0} (link int)", tableName);
+            string commandText = string.Format("if object_id('tempdb..{0}') is not null drop table {0} create table {0} (link int)", tableName);
 
             if (links != null)
                 foreach (string link in links)
@@ -204,16 +204,16 @@ namespace VALSANO.Web.SmartBudget.KSCommon
                     // Only links that parse as integers are inserted; others are skipped without
                     // notice.
                     if (int.TryParse(link, out linkValue))
-                        commTxt += string.Format(" insert into {0} (link) values({1}) ", tableName, linkValue);
+                        commandText += string.Format(" insert into {0} (link) values({1}) ", tableName, linkValue);
                 }
 
-            commTxt += string.Format("exec EXECUTE_SERVICE_MODES @cDocCode='{0}', @cModeCode='{1}', @cTable={2}",
+            commandText += string.Format("exec EXECUTE_SERVICE_MODES @cDocCode='{0}', @cModeCode='{1}', @cTable={2}",
                 (docCode ?? "").Replace("'", "''"), (mode ?? "").Replace("'", "''"), tableName);
 
             m_progressForm = new FormMessage("Выполнение", "Выполнение операции");
             // Work is started before the modal dialog opens; the completion handler closes that
             // dialog.
-            Utils.StartToWork(ServiceModule_DoWork, ServiceModule_WorkCompleted, commTxt);
+            Utils.StartToWork(ServiceModule_DoWork, ServiceModule_WorkCompleted, commandText);
             m_progressForm.ShowDialog();
         }
 
@@ -261,8 +261,8 @@ namespace VALSANO.Web.SmartBudget.KSCommon
             }
             else
             {
-                FormPrint prn = new FormPrint(message);
-                prn.ShowDialog();
+                FormPrint printForm = new FormPrint(message);
+                printForm.ShowDialog();
             }
         }
 
@@ -278,13 +278,13 @@ namespace VALSANO.Web.SmartBudget.KSCommon
             for(int i = 0; i < parts.Length; i++)
             {
                 resParts[i] = parts[i].Split('.');
-                int partInd;
-                if (int.TryParse(resParts[i][0], out partInd))
+                int relationNumber;
+                if (int.TryParse(resParts[i][0], out relationNumber))
                 {
-                    if (partInd > 0 && control.DocumentControls.Document.Data.Relations != null
-                            && control.DocumentControls.Document.Data.Relations.Count >= partInd)
+                    if (relationNumber > 0 && control.DocumentControls.Document.Data.Relations != null
+                            && control.DocumentControls.Document.Data.Relations.Count >= relationNumber)
                     {
-                        resParts[i][0] = control.DocumentControls.Document.Data.Relations[partInd-1].ChildTable;
+                        resParts[i][0] = control.DocumentControls.Document.Data.Relations[relationNumber-1].ChildTable;
                     }
                     else
                     {
