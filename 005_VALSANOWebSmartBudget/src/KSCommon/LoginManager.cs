@@ -35,16 +35,16 @@ namespace VALSANO.Web.SmartBudget.KSCommon
             {
                 // The web service is probed first; the database is reached only through it, so the
                 // SQL check cannot run when this fails.
-                ServerGetResult services = ServiceWrapper.GetService(SmartClientSettings.ConnectionString, false);
+                ServerGetResult serviceResult = ServiceWrapper.GetService(SmartClientSettings.ConnectionString, false);
 
                 // Проверяем соединение с Web-сервисом
-                if (services.Success)
+                if (serviceResult.Success)
                 {
                     ClientLogger.Debug("Web-сервис, соединение ОК");
                     result.WebServiceAccessible = true;
 
                     // И с соединением с SQL-сервером
-                    SqlConnectResultTransferObject sqlConnectResult = services.Service.TestSqlConnection(SmartClientSettings.ConnectionString);
+                    SqlConnectResultTransferObject sqlConnectResult = serviceResult.Service.TestSqlConnection(SmartClientSettings.ConnectionString);
 
                     // The service reports the outcome as a string; any value other than the three
                     // listed is treated as Failed with no error message kept.
@@ -76,8 +76,8 @@ namespace VALSANO.Web.SmartBudget.KSCommon
                 }
                 else
                 {
-                    ClientLogger.Error(string.Format("Не удалось установить соединение с web-сервисом. {0}", services.UserMessage));
-                    result.WebServiceAccessErrorMessage = services.UserMessage;
+                    ClientLogger.Error(string.Format("Не удалось установить соединение с web-сервисом. {0}", serviceResult.UserMessage));
+                    result.WebServiceAccessErrorMessage = serviceResult.UserMessage;
 
                     result.WebServiceAccessible = false;
                     result.SqlConnectResult = SqlConnectResult.Failed;
