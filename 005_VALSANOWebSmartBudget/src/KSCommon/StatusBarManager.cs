@@ -184,43 +184,43 @@ namespace VALSANO.Web.SmartBudget.KSCommon
             ServerResult toReturn;
             try
             {
-                var s = ServiceWrapper.GetService(SmartClientSettings.ConnectionString);
-                if (!s.Success)
+                var serviceResult = ServiceWrapper.GetService(SmartClientSettings.ConnectionString);
+                if (!serviceResult.Success)
                 {
-                    return s;
+                    return serviceResult;
                 }
                 //получим и выполним запрос на сервере
-                ServerResult rs = s.Service.GetCryptoSettings(SmartClientSettings.ConnectionString);
+                ServerResult result = serviceResult.Service.GetCryptoSettings(SmartClientSettings.ConnectionString);
                 //если получилась ошибка...
-                if (rs.Success == false)
+                if (result.Success == false)
                 {
-                    ClientLogger.Error("Ошибка на сервисе при получении крипто-настроек." + rs.LogMessage);
-                    return rs;
+                    ClientLogger.Error("Ошибка на сервисе при получении крипто-настроек." + result.LogMessage);
+                    return result;
                 }
                 //извлечём данные из выходного буфера
-                var serverRs = rs as ServerQueryResult;
-                var buff = serverRs.Data as string;
-                if (VALSANO.Web.SmartBudget.KSPrimary.Misc.IsStringEmpty(buff))
+                var queryResult = result as ServerQueryResult;
+                var settingsText = queryResult.Data as string;
+                if (VALSANO.Web.SmartBudget.KSPrimary.Misc.IsStringEmpty(settingsText))
                 {
-                    ClientLogger.Error(string.Format("Получена пустая строка с крипто-настройками [{0}]", buff));
+                    ClientLogger.Error(string.Format("Получена пустая строка с крипто-настройками [{0}]", settingsText));
                     // An empty string fails the whole call, and the service-wrapper result is
                     // reused to report it.
-                    s.Success = false;
-                    s.UserMessage = "Получена пустая строка с крипто-настройками.";
-                    return s;
+                    serviceResult.Success = false;
+                    serviceResult.UserMessage = "Получена пустая строка с крипто-настройками.";
+                    return serviceResult;
                 }
-                string[] parts = buff.Split('$');
-                var cs = new CryptoSettings();
-                cs.m_certID = parts[0];
+                string[] parts = settingsText.Split('$');
+                var settings = new CryptoSettings();
+                settings.m_certID = parts[0];
                 // With no '$' in the string, parts[1] throws and the catch turns it into an error
                 // result. A non-numeric provider leaves Provider at 0.
-                int.TryParse(parts[1], out cs.m_provider);
-                toReturn = (ServiceWrapper.GetResultObject(cs, true));
+                int.TryParse(parts[1], out settings.m_provider);
+                toReturn = ServiceWrapper.GetResultObject(settings, true);
             }
             catch (Exception ex)
             {
                 ClientLogger.Error("Ошибка при получении крипто настроек.", ex);
-                toReturn = (ServiceWrapper.GetResultObject(null, ex));
+                toReturn = ServiceWrapper.GetResultObject(null, ex);
             }
             return toReturn;
         }
