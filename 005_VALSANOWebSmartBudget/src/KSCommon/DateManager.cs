@@ -135,53 +135,53 @@ namespace VALSANO.Web.SmartBudget.KSCommon {
                 return;
             }
 
-            string[] dateArr = m_dateString.Split( '$' );
-            if( dateArr.Length != 5 ) {
+            string[] parts = m_dateString.Split( '$' );
+            if( parts.Length != 5 ) {
                 m_current = DateTime.Now;
                 m_end = DateTime.Now;
                 m_begin = DateTime.Now;
                 return;
             }
 
-            foreach( string str in dateArr ) {
+            foreach( string part in parts ) {
                 // Only the key is lower-cased before matching, so keys are case-insensitive and the
                 // values, such as the period-kind labels, keep their case; a token with no "_"
-                // leaves sArr[1] out of range and throws.
-                string[] sArr = str.Split( '_' );
-                switch( sArr[0].ToLower() ) {
+                // leaves keyValue[1] out of range and throws.
+                string[] keyValue = part.Split( '_' );
+                switch( keyValue[0].ToLower() ) {
                     case "current":
                         try {
-                            m_current = DateTimeConverter.ConvertDT( sArr[1] );
+                            m_current = DateTimeConverter.ConvertDT( keyValue[1] );
                         }
                         catch {
                             // Fallback for a current date stored as year-day-month, e.g.
                             // "20241503" is 15 March 2024; a date read this way is marked for
                             // resaving to the server.
-                            m_current = DateTime.ParseExact( sArr[1], "yyyyddMM", System.Globalization.CultureInfo.CurrentCulture );
+                            m_current = DateTime.ParseExact( keyValue[1], "yyyyddMM", System.Globalization.CultureInfo.CurrentCulture );
                             m_updateAtServer = true;
                         }
                         break;
 
                     case "begin":
-                        m_begin = DateTimeConverter.ConvertDT( sArr[1] );
+                        m_begin = DateTimeConverter.ConvertDT( keyValue[1] );
                         break;
 
                     case "end":
-                        m_end = DateTimeConverter.ConvertDT( sArr[1] );
+                        m_end = DateTimeConverter.ConvertDT( keyValue[1] );
                         break;
 
                     case "cded":
-                        m_changeDateEveryDay = (sArr[1] == "1");
+                        m_changeDateEveryDay = (keyValue[1] == "1");
                         break;
 
                     case "list":
                         // Only the first character is read, so period kinds above 9 cannot be
                         // stored; e.g. "4#За месяц#За неделю" gives ShowFor 4.
-                        m_showFor = Convert.ToInt32( sArr[1][0].ToString() );
+                        m_showFor = Convert.ToInt32( keyValue[1][0].ToString() );
                         // Drops the digit and the "#" after it, so "4#a#b" leaves "a#b" and the
                         // list becomes {"a","b"}.
-                        sArr[1] = sArr[1].Remove( 0, 2 );
-                        m_showForList = sArr[1].Split( '#' );
+                        keyValue[1] = keyValue[1].Remove( 0, 2 );
+                        m_showForList = keyValue[1].Split( '#' );
                         break;
                 }
             }
@@ -242,12 +242,12 @@ namespace VALSANO.Web.SmartBudget.KSCommon {
         public bool GetData()
         {
             ClientLogger.Debug( "Получаем расчетный период" );
-            ObjectManager om = ObjectManager.PrepareManager( this );
-            if( om == null ) {
+            ObjectManager manager = ObjectManager.PrepareManager( this );
+            if( manager == null ) {
                 return false;
             }
 
-            m_dateString = om.GetManagedObject() as string;
+            m_dateString = manager.GetManagedObject() as string;
             return (!Misc.IsStringEmpty( m_dateString ));
         }
 
@@ -361,8 +361,8 @@ namespace VALSANO.Web.SmartBudget.KSCommon {
         public object GetFromFileCache()
         {
             try {
-                object o = ObjectSerializer.Deserialize( m_objectManagerParams.fileName, typeof( string ) );
-                m_dateString = Misc.IsStringEmpty( o ) ? "" : o.ToString();
+                object cached = ObjectSerializer.Deserialize( m_objectManagerParams.fileName, typeof( string ) );
+                m_dateString = Misc.IsStringEmpty( cached ) ? "" : cached.ToString();
                 ProcessData();
                 return m_dateString;
             }
