@@ -277,10 +277,10 @@ namespace VALSANO.Web.SmartBudget.Forms
 				throw new Exception("Ошибка создания документа [m_document.Data.Values == null]");
 			// The header table must have a link_self column. The given link is written into header
 			// row 0 only for tree-view schemas.
-			if (!m_document.Data.Values.Tables[(int)m_document.HeaderIndex].Columns.Contains("link_self"))
+			if (!m_document.Data.Values.Tables[m_document.HeaderIndex].Columns.Contains("link_self"))
 				throw new Exception("Ошибка создания документа [Нет поля link_self]");
 			if (HierarchicalDictionary.IsTreeView(m_document.Schema))
-				m_document.Data.Values.Tables[(int)m_document.HeaderIndex].Rows[0]["link_self"] = link;
+				m_document.Data.Values.Tables[m_document.HeaderIndex].Rows[0]["link_self"] = link;
 		}
 
 		/// <summary>
