@@ -548,7 +548,7 @@ namespace VALSANO.Web.SmartBudget.Forms
 			m_statusmanager.StartProgress("Загрузка панели инструментов.", true);
 		}
 
-		private void getToolBar_Completed(IManagableObject managable, object sender)
+		private void getToolBar_Completed(IManagableObject managable, object data)
 		{
 			ToolBarManager manager = managable as ToolBarManager;
 			m_statusmanager.ShowProgress = false;
@@ -592,9 +592,9 @@ namespace VALSANO.Web.SmartBudget.Forms
 			bool loadDocument = SmartClientSettings.Lan || m_document.IsInitialDocument;
 			if (!loadDocument)
 			{
-				DialogResult dr = MessageBox.Show("Данный документ находится на сервере, загрузить документ с сервера для редактирования?\r\n",
+				DialogResult answer = MessageBox.Show("Данный документ находится на сервере, загрузить документ с сервера для редактирования?\r\n",
 					"Сообщение", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-				loadDocument = dr == System.Windows.Forms.DialogResult.Yes;
+				loadDocument = answer == System.Windows.Forms.DialogResult.Yes;
 			}
 
 			if (loadDocument)
@@ -771,8 +771,8 @@ namespace VALSANO.Web.SmartBudget.Forms
 			}
 			if (e.KeyChar == 4)
 			{
-				FormDebug f = new FormDebug(m_document.Data.Values);
-				f.Show();
+				FormDebug debugForm = new FormDebug(m_document.Data.Values);
+				debugForm.Show();
 			}
 		}
 		#endregion
