@@ -10,7 +10,7 @@ namespace VALSANO.Web.SmartBudget.Forms {
     public class FormAddBank : BoundsStorableForm {
         private System.ComponentModel.IContainer components;
         private UltraTextEditor bicText;
-        private UltraLabel ulAppServer;
+        private UltraLabel ulBic;
         private UltraButton ubOK;
         private UltraTextEditor bankText;
         private UltraLabel ultraLabel1;
@@ -39,7 +39,7 @@ namespace VALSANO.Web.SmartBudget.Forms {
             Infragistics.Win.Appearance appearance4 = new Infragistics.Win.Appearance();
             Infragistics.Win.Appearance appearance5 = new Infragistics.Win.Appearance();
             this.bicText = new Infragistics.Win.UltraWinEditors.UltraTextEditor();
-            this.ulAppServer = new Infragistics.Win.Misc.UltraLabel();
+            this.ulBic = new Infragistics.Win.Misc.UltraLabel();
             this.ubOK = new Infragistics.Win.Misc.UltraButton();
             this.bankText = new Infragistics.Win.UltraWinEditors.UltraTextEditor();
             this.ultraLabel1 = new Infragistics.Win.Misc.UltraLabel();
@@ -71,13 +71,13 @@ namespace VALSANO.Web.SmartBudget.Forms {
             this.bicText.Size = new System.Drawing.Size(105, 21);
             this.bicText.TabIndex = 0;
             // 
-            // ulAppServer
+            // ulBic
             // 
-            this.ulAppServer.Location = new System.Drawing.Point(12, 13);
-            this.ulAppServer.Name = "ulAppServer";
-            this.ulAppServer.Size = new System.Drawing.Size(82, 23);
-            this.ulAppServer.TabIndex = 7;
-            this.ulAppServer.Text = "БИК";
+            this.ulBic.Location = new System.Drawing.Point(12, 13);
+            this.ulBic.Name = "ulBic";
+            this.ulBic.Size = new System.Drawing.Size(82, 23);
+            this.ulBic.TabIndex = 7;
+            this.ulBic.Text = "БИК";
             // 
             // ubOK
             // 
@@ -210,7 +210,7 @@ namespace VALSANO.Web.SmartBudget.Forms {
             this.Controls.Add(this.ultraLabel1);
             this.Controls.Add(this.ubOK);
             this.Controls.Add(this.bicText);
-            this.Controls.Add(this.ulAppServer);
+            this.Controls.Add(this.ulBic);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
             this.KeyPreview = true;
             this.Name = "FormAddBank";

@@ -18,7 +18,7 @@ namespace VALSANO.Web.SmartBudget.Forms
         private System.ComponentModel.IContainer components;
         private Infragistics.Win.Misc.UltraButton ubOK;
         private Infragistics.Win.UltraWinEditors.UltraTextEditor ute_caccount;
-        private Infragistics.Win.Misc.UltraLabel ulAppServer;
+        private Infragistics.Win.Misc.UltraLabel ulAccount;
         private Infragistics.Win.UltraWinEditors.UltraTextEditor ute_ccorr;
         private Infragistics.Win.Misc.UltraLabel ultraLabel1;
         private Infragistics.Win.UltraWinEditors.UltraTextEditor ute_corr_name;
@@ -319,7 +319,7 @@ namespace VALSANO.Web.SmartBudget.Forms
             Infragistics.Win.Appearance appearance9 = new Infragistics.Win.Appearance();
             this.ubOK = new Infragistics.Win.Misc.UltraButton();
             this.ute_caccount = new Infragistics.Win.UltraWinEditors.UltraTextEditor();
-            this.ulAppServer = new Infragistics.Win.Misc.UltraLabel();
+            this.ulAccount = new Infragistics.Win.Misc.UltraLabel();
             this.ute_ccorr = new Infragistics.Win.UltraWinEditors.UltraTextEditor();
             this.ultraLabel1 = new Infragistics.Win.Misc.UltraLabel();
             this.ute_corr_name = new Infragistics.Win.UltraWinEditors.UltraTextEditor();
@@ -378,13 +378,13 @@ namespace VALSANO.Web.SmartBudget.Forms
             this.ute_caccount.Size = new System.Drawing.Size(156, 21);
             this.ute_caccount.TabIndex = 0;
             // 
-            // ulAppServer
+            // ulAccount
             // 
-            this.ulAppServer.Location = new System.Drawing.Point(12, 17);
-            this.ulAppServer.Name = "ulAppServer";
-            this.ulAppServer.Size = new System.Drawing.Size(100, 23);
-            this.ulAppServer.TabIndex = 5;
-            this.ulAppServer.Text = "Номер счета";
+            this.ulAccount.Location = new System.Drawing.Point(12, 17);
+            this.ulAccount.Name = "ulAccount";
+            this.ulAccount.Size = new System.Drawing.Size(100, 23);
+            this.ulAccount.TabIndex = 5;
+            this.ulAccount.Text = "Номер счета";
             // 
             // ute_ccorr
             // 
@@ -626,7 +626,7 @@ namespace VALSANO.Web.SmartBudget.Forms
             this.Controls.Add(this.ute_ccorr);
             this.Controls.Add(this.ultraLabel1);
             this.Controls.Add(this.ute_caccount);
-            this.Controls.Add(this.ulAppServer);
+            this.Controls.Add(this.ulAccount);
             this.Controls.Add(this.ubOK);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
             this.KeyPreview = true;
