@@ -261,9 +261,8 @@ namespace VALSANO.Web.SmartBudget.Forms
         {
             Dictionary banks = new Dictionary("DICTIONARY_BANK");
             banks.FieldList = new string[]{"BANK_NAME", "CBANK", "VALSANO", "BANK_SNAME", "CITY"};
-            bool res = banks.GetDictionaryWithProgress();
             // When loading the directory fails, the picker is not shown and no field changes.
-            if (res)
+            if (banks.GetDictionaryWithProgress())
             {
                 banks.MarkerEnabled = false;
                 banks.Show();
