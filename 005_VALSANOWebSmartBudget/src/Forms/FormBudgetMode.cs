@@ -298,13 +298,13 @@ namespace VALSANO.Web.SmartBudget.Forms
         private void FormBudgetMode_Load(object sender, EventArgs e)
         {
             ClientLogger.Debug("Открытие формы счета бюджета");
-            bool hasPrefix = false;
+            bool aliasHoldsValue = false;
             // A code ending in "_h" means the alias holds the plain value rather than a key. The
             // two-character suffix is cut off, so "acc_h" looks up control "acc", and later the
             // control's Value is used instead of its Text.
             if (m_code.ToLower().EndsWith("_h")) //если парам. Счет бюджета содержит в алиасе лишь значение, а не ключ (как например форму "Ручная проводка")
             {
-                hasPrefix = true;
+                aliasHoldsValue = true;
                 m_code = m_code.Substring(0, m_code.Length - 2);
             }
             IControl control = m_budgetDocument.Controls[m_code];
@@ -324,21 +324,21 @@ namespace VALSANO.Web.SmartBudget.Forms
             if (Misc.IsStringEmpty(m_baccount)
                || Misc.IsStringEmpty(m_bcorr))
             {
-                string val = "";
+                string account = "";
                 if (control != null && control.Value != null)
                 {
-                    if (hasPrefix)
+                    if (aliasHoldsValue)
                     {
-                        val = control.Value.ToString();
+                        account = control.Value.ToString();
                     }
                     else
                     {
-                        val = control.Text;
+                        account = control.Text;
                     }
                 }
                 // With no source value or no control code there is nothing to look up by, so the
                 // form is shown without prefill.
-                m_displayEmpty = Misc.IsStringEmpty(val)
+                m_displayEmpty = Misc.IsStringEmpty(account)
                     || Misc.IsStringEmpty(m_code);
                 if (!m_displayEmpty)
                 {
@@ -348,7 +348,7 @@ namespace VALSANO.Web.SmartBudget.Forms
                     // both DoWork handlers would run on the next start.
                     bwGetData.DoWork += new DoWorkEventHandler(GetBaccountBcorr);
                     bwGetData.RunWorkerCompleted += new RunWorkerCompletedEventHandler(GetBaccountBcorr_complete);
-                    bwGetData.RunWorkerAsync(val);
+                    bwGetData.RunWorkerAsync(account);
                     m_statusmanager.StartProgress("Подготовка запроса счета бюджета",false);
                     // GetDataAsync is called from the completion handler instead, so it must not
                     // run here as well.
@@ -619,10 +619,10 @@ namespace VALSANO.Web.SmartBudget.Forms
                 for (int jj = 0; jj < cols.Length; jj++)
                 {
                     string value = cols[jj];
-                    string[] vals = value.Split(new[] { '.' });
+                    string[] parts = value.Split(new[] { '.' });
                     string alias;
                     int aliasNum;
-                    if (int.TryParse(vals[0].Trim(), out aliasNum))
+                    if (int.TryParse(parts[0].Trim(), out aliasNum))
                     {
                         if (aliasNum > 0)
                         {
@@ -636,21 +636,21 @@ namespace VALSANO.Web.SmartBudget.Forms
                     }
                     else
                     {
-                        alias = vals[0].Trim();
+                        alias = parts[0].Trim();
                     }
-                    string fieldData = vals[1].Trim();
-                    IControl cur = m_formDocument.Controls.GetControl(alias, fieldData);
-                    if (cur != null)
+                    string fieldData = parts[1].Trim();
+                    IControl target = m_formDocument.Controls.GetControl(alias, fieldData);
+                    if (target != null)
                     {
                         // If the target was matched by its data field, the value goes to Text.
                         // Otherwise it was matched by its key, and the value goes to Value.
-                        if (cur.FieldData.Equals(fieldData, StringComparison.InvariantCultureIgnoreCase))
+                        if (target.FieldData.Equals(fieldData, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            cur.Text = dic.Values[jj];
+                            target.Text = dic.Values[jj];
                         }
                         else
                         {
-                            cur.Value = dic.Values[jj];
+                            target.Value = dic.Values[jj];
                         }
                     }
                 }
