@@ -747,7 +747,7 @@ namespace VALSANO.Web.SmartBudget.Forms
 						{
 							if((cell.Column.Hidden==true)&&(cell.Column.Style==ColumnStyle.CheckBox))
 								continue;
-							if((cell.Value!=null) && ((((object) cell.Value).ToString().ToLower()).IndexOf(link)>=0))
+							if((cell.Value!=null) && ((cell.Value.ToString().ToLower()).IndexOf(link)>=0))
 							{
 								row.Selected=true;
 								ultraGrid.ActiveRow=row;
