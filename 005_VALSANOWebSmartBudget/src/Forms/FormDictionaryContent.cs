@@ -665,12 +665,12 @@ namespace VALSANO.Web.SmartBudget.Forms
                         }
 
                 m_columnWidths = new Dictionary<string, int>();
-                Graphics gr = ultraGrid.DisplayLayout.GetCachedGraphics();
-                if (gr == null) return;
+                Graphics graphics = ultraGrid.DisplayLayout.GetCachedGraphics();
+                if (graphics == null) return;
                 foreach (KeyValuePair<string, string> column in columns)
                 {
-                    SizeF Size = gr.MeasureString(column.Value, ultraGrid.Font);
-                    m_columnWidths.Add(column.Key, (int)Size.Width);
+                    SizeF size = graphics.MeasureString(column.Value, ultraGrid.Font);
+                    m_columnWidths.Add(column.Key, (int)size.Width);
                 }
             }
             catch (Exception ex)
@@ -800,12 +800,10 @@ namespace VALSANO.Web.SmartBudget.Forms
 		/// </summary>
 		private void AdjustGridColumns(UltraGridBand curBand)
 		{
-			UltraGridColumn column;
 			string caption;
 			//Видимость и описание
-			foreach (UltraGridColumn col in curBand.Columns)
+			foreach (UltraGridColumn column in curBand.Columns)
 			{
-				column=col;
 				caption=GetColumnCaption(column.Key);
 				column.CellClickAction=CellClickAction.RowSelect;
                 // The marker column is found by trimmed, case-insensitive key, and m_checkedKey
@@ -910,11 +908,11 @@ namespace VALSANO.Web.SmartBudget.Forms
 				// literal with its brackets stripped, anything else is a column key. "F(CODE + [ -
 				// ] + NAME, x)" gives the code value, then " - ", then the name value. On any
 				// error the format string itself is returned.
-				Regex ws=new Regex(@"^\w+\((.*)\)$");
-				if (ws.IsMatch(formatString))
+				Regex wrapper=new Regex(@"^\w+\((.*)\)$");
+				if (wrapper.IsMatch(formatString))
 				{
-					Match m_matcher=ws.Match(formatString);
-					formatString=m_matcher.Groups[1].Value;
+					Match match=wrapper.Match(formatString);
+					formatString=match.Groups[1].Value;
 					formatString=formatString.Split(',')[0];
 				}
 				// разобъем формат отображения на атомарные строки
@@ -944,7 +942,7 @@ namespace VALSANO.Web.SmartBudget.Forms
 		{
 			string[] fields=GetFields();
 			if(fields==null)return null;
-			string[] Values=new string[fields.Length];
+			string[] values=new string[fields.Length];
 			int index=0;
 			// по именам полей извлечь значения
 			foreach(string field in fields)
@@ -955,10 +953,10 @@ namespace VALSANO.Web.SmartBudget.Forms
 					// result matches the same position in the fields.
 					if(row.Band.Columns.Exists(field)&&(row.Cells[field].Value.ToString().Trim()!=string.Empty))
 					{
-						Values[index]=row.Cells[field].Value.ToString();
+						values[index]=row.Cells[field].Value.ToString();
 					}
 					else
-						Values[index]=string.Empty;
+						values[index]=string.Empty;
 					index++;
 				}
 				catch
@@ -966,7 +964,7 @@ namespace VALSANO.Web.SmartBudget.Forms
 					MessageBox.Show("Справочник: "+m_dictionary.DictionaryCode+"отсутствует поле: "+field);
 				}
 			}
-			return Values;
+			return values;
 		}
 
 		private void FillSelectedValues()
@@ -1066,7 +1064,7 @@ namespace VALSANO.Web.SmartBudget.Forms
 
 			string[] fields=GetFields();
 			if(fields==null)return null;
-			string[] Values=new string[fields.Length];
+			string[] values=new string[fields.Length];
 			string[] copyFields=fields.Clone() as string[];
 			// BinarySearch needs a sorted array, so a sorted copy is searched and the result keeps
 			// the caller's field order.
@@ -1092,9 +1090,9 @@ namespace VALSANO.Web.SmartBudget.Forms
 				try
 				{
 					if(m_cachedResult.ContainsKey(field)&&!Misc.IsStringEmpty(m_cachedResult[field]))									
-						Values[index]=m_cachedResult[field];
+						values[index]=m_cachedResult[field];
 					else
-						Values[index]=string.Empty;
+						values[index]=string.Empty;
 					
 					index++;
 				}
@@ -1103,7 +1101,7 @@ namespace VALSANO.Web.SmartBudget.Forms
 					MessageBox.Show(String.Format("Справочник: {0} отсутствует поле: {1}",m_dictionary.DictionaryCode,field));
 				}
 			}
-			return Values;
+			return values;
 			
 		}
 		private void ubOK_Click(object sender, EventArgs e)
@@ -1155,9 +1153,9 @@ namespace VALSANO.Web.SmartBudget.Forms
 			return EditLocalCorrespondent(rowData,"Добавление корреспондента");
 		}
 
-		private Hashtable AddLocalNote(Hashtable ultraGridRow)
+		private Hashtable AddLocalNote(Hashtable rowData)
 		{
-			return EditLocalNote(ultraGridRow,"Добавление примечания");
+			return EditLocalNote(rowData,"Добавление примечания");
 		}
 
 		private Hashtable AddLocalBank(Hashtable rowData)
@@ -1472,11 +1470,11 @@ namespace VALSANO.Web.SmartBudget.Forms
 
 		#region Обработка управляющих кнопок
 
-		private void DriveColumns(bool driveIt)
+		private void DriveColumns(bool autoFit)
 		{
 			try
 			{
-				if(driveIt)
+				if(autoFit)
 				{
 					ultraGrid.DisplayLayout.AutoFitStyle = AutoFitStyle.ResizeAllColumns;
 				}
