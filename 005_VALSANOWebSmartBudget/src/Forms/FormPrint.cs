@@ -292,28 +292,28 @@ namespace VALSANO.Web.SmartBudget.Forms
       {
         ClientLogger.Debug("Получаем реестр через web-сервис");
         
-        ServerGetResult sgr = ServiceWrapper.GetService(SmartClientSettings.ConnectionString);
-        if (!sgr.Success)
+        ServerGetResult serviceResult = ServiceWrapper.GetService(SmartClientSettings.ConnectionString);
+        if (!serviceResult.Success)
         {
           // The connection failure result is passed on unchanged so the completion handler reports
           // it the same way as a service error.
-          e.Result = sgr;
+          e.Result = serviceResult;
           return;
         }
 
         // A successful result is expected to be a ServerQueryResult whose Data is a packed byte
         // array; it is unpacked here, off the UI thread, into the HTML string.
-        ServerResult rslt = sgr.Service.CreateReestrReport(SmartClientSettings.ConnectionString, m_docLinks);
-        if (rslt.Success)
+        ServerResult result = serviceResult.Service.CreateReestrReport(SmartClientSettings.ConnectionString, m_docLinks);
+        if (result.Success)
         {
-          ServerQueryResult qrslt = rslt as ServerQueryResult;
-          qrslt.Data = Utils.UnPackData<string>(qrslt.Data as byte[]);
+          ServerQueryResult queryResult = result as ServerQueryResult;
+          queryResult.Data = Utils.UnPackData<string>(queryResult.Data as byte[]);
         }
         else
         {
-          ClientLogger.Error(string.Format("Ошибка на сервисе при печати реестра платежных поручений. {0}", rslt.LogMessage));
+          ClientLogger.Error(string.Format("Ошибка на сервисе при печати реестра платежных поручений. {0}", result.LogMessage));
         }
-        e.Result = rslt;
+        e.Result = result;
       }
       catch (Exception ex)
       {
@@ -329,14 +329,14 @@ namespace VALSANO.Web.SmartBudget.Forms
     /// </summary>
     private void bwGetReport_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
-      ServerResult sr = e.Result as ServerResult;
+      ServerResult result = e.Result as ServerResult;
       // ShowErrMsg returns true when it has shown an error, and then nothing is displayed.
-      if (CommonUtils.ShowErrMsg(sr, "Ошибка получения документов в виде реестра. "))
+      if (CommonUtils.ShowErrMsg(result, "Ошибка получения документов в виде реестра. "))
         return;
 
       ClientLogger.Debug("Выводим полученный отчет");
 
-      ShowHtml((sr as ServerQueryResult).Data as string);
+      ShowHtml((result as ServerQueryResult).Data as string);
     }
 
     /// <summary>
@@ -399,20 +399,20 @@ namespace VALSANO.Web.SmartBudget.Forms
 
         // Everything from the first occurrence of the attribute name onward is kept, so the later
         // Split('=')[1] reads the value of that attribute, not of some earlier one in the span.
-        string sparams = element.OuterHtml.Substring(element.OuterHtml.IndexOf("VFPScriptParams"));
-        string scode = element.OuterHtml.Substring(element.OuterHtml.IndexOf("VFPScriptObjCode"));
+        string link = element.OuterHtml.Substring(element.OuterHtml.IndexOf("VFPScriptParams"));
+        string objectCode = element.OuterHtml.Substring(element.OuterHtml.IndexOf("VFPScriptObjCode"));
 
         // Double quotes become single quotes so one delimiter search works whichever quote style
         // the markup uses; the value between the first and second quote is then cut out.
-        sparams = sparams.Split('=')[1].Replace("\"", "'");
-        scode = scode.Split('=')[1].Replace("\"", "'");
-        sparams = sparams.Substring(sparams.IndexOf("'") + 1);
-        sparams = sparams.Substring(0, sparams.IndexOf("'"));
+        link = link.Split('=')[1].Replace("\"", "'");
+        objectCode = objectCode.Split('=')[1].Replace("\"", "'");
+        link = link.Substring(link.IndexOf("'") + 1);
+        link = link.Substring(0, link.IndexOf("'"));
 
-        scode = scode.Substring(scode.IndexOf("'") + 1);
-        scode = scode.Substring(0, scode.IndexOf("'"));
+        objectCode = objectCode.Substring(objectCode.IndexOf("'") + 1);
+        objectCode = objectCode.Substring(0, objectCode.IndexOf("'"));
 
-        FormEdit.ShowDocument(scode, sparams);
+        FormEdit.ShowDocument(objectCode, link);
       }
       catch (Exception ex)
       {
