@@ -1165,15 +1165,15 @@ namespace VALSANO.Web.SmartBudget.Forms
 		
 		private Hashtable GetRowData(UltraGridRow row)
 		{
-			Hashtable res=new Hashtable();
+			Hashtable rowData=new Hashtable();
 			foreach(UltraGridColumn column in ultraGrid.DisplayLayout.Bands[0].Columns)
 			{
 				if(row==null)
-					res.Add(column.Key,"");
+					rowData.Add(column.Key,"");
 				else
-					res.Add(column.Key,row.Cells[column].Text);
+					rowData.Add(column.Key,row.Cells[column].Text);
 			}
-			return res;
+			return rowData;
 		}
 
 		private static void SetRowData(UltraGridRow row, IDictionary data)
@@ -1190,25 +1190,25 @@ namespace VALSANO.Web.SmartBudget.Forms
 
 		private void AddRecord()
 		{
-			Hashtable RowValues=GetRowData(null);
+			Hashtable rowValues=GetRowData(null);
 			switch(m_dictionary.LocalDictionaryType)
 			{
 				case LocalDictionaryDataType.Correspondent:
-					RowValues=AddLocalCorrespondent(RowValues);
+					rowValues=AddLocalCorrespondent(rowValues);
 					break;
 				case LocalDictionaryDataType.Bank:
-					RowValues=AddLocalBank(RowValues);
+					rowValues=AddLocalBank(rowValues);
 					break;
 				case LocalDictionaryDataType.Note:
-					RowValues=AddLocalNote(RowValues);
+					rowValues=AddLocalNote(rowValues);
 					break;
 			}				
-			if(RowValues==null) return;
+			if(rowValues==null) return;
 			// A new row has an empty close code and RowState Added. That state is what marks a row
 			// as local for colouring, editing and deleting.
 			UltraGridRow row=ultraGrid.Rows.Band.AddNew();
 			ultraGrid.ActiveCell=row.Cells[0];
-			SetRowData(row,RowValues);
+			SetRowData(row,rowValues);
 			
 			DataRowView data=row.ListObject as DataRowView;
 			if(data!=null)
