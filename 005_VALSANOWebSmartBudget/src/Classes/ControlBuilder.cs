@@ -11,7 +11,7 @@ namespace VALSANO.Web.SmartBudget.Classes
         public static IControl CreateControl(DataRow dataRow)
         {
             IControl control = null;
-            string str2;
+            string objCode;
             try
             {
                 // ASPTYPE is trimmed and lower-cased, so the case labels below must stay
@@ -83,8 +83,8 @@ namespace VALSANO.Web.SmartBudget.Classes
                 {
                     if (dataRow.Table.Columns.Contains("obj_code"))
                     {
-                        str2 = dataRow["obj_code"].ToString();
-                        ClientLogger.Warn(string.Format("ЭУ не создан. code={0} asptype = {1}", str2, source));
+                        objCode = dataRow["obj_code"].ToString();
+                        ClientLogger.Warn(string.Format("ЭУ не создан. code={0} asptype = {1}", objCode, source));
                     }
                     else
                     {
