@@ -1045,19 +1045,19 @@ namespace VALSANO.Web.SmartBudget.Classes
                 }
 
                 // Строки соответствуют, т.е. поле cColFields[0] в документе соответствует коду cDictFields[0] в справочнике.
-                string[] dictFields = args.ColumnsFields.Split(',');
-                string[] colFields = args.DictionaryFields.Split(',');
+                string[] columnFields = args.ColumnsFields.Split(',');
+                string[] dictionaryFields = args.DictionaryFields.Split(',');
 
                 // Если поле доступно, то запоминаем в CachedValue для дальнейшего отображения при возвращении из справочника.
                 control.CachedValue = new StringDictionary();
 
                 // The cache key is the name at the same index in the other list. The value is read
                 // from the current row of the control's alias.
-                for (int i = 0; i < dictFields.Length; i++)
+                for (int i = 0; i < columnFields.Length; i++)
                 {
                     // По индексу извлекается значение из документа
-                    object tableValue = control.DocumentControls.Document.GetCurrentValue(((IDataCoordinates)control).Alias, dictFields[i].Trim());
-                    string key = colFields[i].Trim();
+                    object tableValue = control.DocumentControls.Document.GetCurrentValue(((IDataCoordinates)control).Alias, columnFields[i].Trim());
+                    string key = dictionaryFields[i].Trim();
 
                     // Empty values are not cached. For a repeated key, the first value found is
                     // kept.
