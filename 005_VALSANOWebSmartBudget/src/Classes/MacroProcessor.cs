@@ -715,18 +715,18 @@ namespace VALSANO.Web.SmartBudget.Classes
             {
                 // The condition coordinates are matched by position against the column bindings.
                 // The matched index selects the returned dictionary value to compare with.
-                var numerator = CommonUtils.GetCallAliases(control, arg.ColumnsFields);
+                var columnCoordinates = CommonUtils.GetCallAliases(control, arg.ColumnsFields);
                 string[][] alias = CommonUtils.GetCallAliases(control, condition);
 
                 bool valid = true;
                 foreach (var item in alias)
                 {
                     int found = -1;
-                    for (int i = 0; i < numerator.Length; i++)
+                    for (int i = 0; i < columnCoordinates.Length; i++)
                     {
                         // Coordinates of different lengths cannot match. The comparison ignores
                         // letter case on every part.
-                        if (item.Length != numerator[i].Length)
+                        if (item.Length != columnCoordinates[i].Length)
                         {
                             continue;
                         }
@@ -734,7 +734,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                         bool equals = true;
                         for (int j = 0; j < item.Length; j++)
                         {
-                            if (!item[j].Equals(numerator[i][j], StringComparison.InvariantCultureIgnoreCase))
+                            if (!item[j].Equals(columnCoordinates[i][j], StringComparison.InvariantCultureIgnoreCase))
                             {
                                 equals = false;
                                 break;
@@ -892,7 +892,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 return false;
             }
 
-            var numerator = new string[fields.Length][];
+            var coordinates = new string[fields.Length][];
             for (int i = 0; i < fields.Length; i++)
             {
                 string field = fields[i].Trim();
@@ -901,37 +901,37 @@ namespace VALSANO.Web.SmartBudget.Classes
                 if (field.Contains("."))
                 {
                     string[][] alias = CommonUtils.GetCallAliases(control, field);
-                    numerator[i] = alias == null ? null : alias[0];
+                    coordinates[i] = alias == null ? null : alias[0];
                 }
                 else
                 {
-                    numerator[i] = new[] { ((IDataCoordinates)control).Alias, field };
+                    coordinates[i] = new[] { ((IDataCoordinates)control).Alias, field };
                 }
             }
 
-            for (int i = 0; i < numerator.Length; i++)
+            for (int i = 0; i < coordinates.Length; i++)
             {
-                string alias0 = numerator[i][0];
-                string alias1 = numerator[i][1];
+                string tableAlias = coordinates[i][0];
+                string fieldName = coordinates[i][1];
 
-                var control2 = control.DocumentControls.GetControl(alias0, alias1);
+                var boundControl = control.DocumentControls.GetControl(tableAlias, fieldName);
 
                 // When no control is bound to the coordinate, the value is written straight into
                 // the data table.
-                if (control2 == null)
+                if (boundControl == null)
                 {
-                    if (!control.DocumentControls.SetValueToTable(alias0, alias1, calledDictionary.Values[i]))
+                    if (!control.DocumentControls.SetValueToTable(tableAlias, fieldName, calledDictionary.Values[i]))
                     {
                         ClientLogger.Error(string.Format("Не найдены координаты {0}", fields[i]));
                     }
                 }
-                else if (((IDataCoordinates)control2).FieldData.Equals(alias1, StringComparison.InvariantCultureIgnoreCase))
+                else if (((IDataCoordinates)boundControl).FieldData.Equals(fieldName, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    control2.Text = calledDictionary.Values[i];
+                    boundControl.Text = calledDictionary.Values[i];
                 }
                 else if (control is WGridColumn)
                 {
-                    if (!control.DocumentControls.SetValueToTable(alias0, alias1, calledDictionary.Values[i]))
+                    if (!control.DocumentControls.SetValueToTable(tableAlias, fieldName, calledDictionary.Values[i]))
                     {
                         ClientLogger.Error(string.Format("Не удалось записать значение колонки {0}", fields[i]));
                     }
@@ -940,7 +940,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 {
                     // Any other control bound to these coordinates receives the raw value through
                     // Value.
-                    control2.Value = calledDictionary.Values[i];
+                    boundControl.Value = calledDictionary.Values[i];
                 }
             }
 
@@ -1272,20 +1272,20 @@ namespace VALSANO.Web.SmartBudget.Classes
                 for (int i = 0; i < dictFields.Length; i++)
                 {
                     // Для динамических контролов
-                    var control2 = control.DocumentControls.GetControl(colFields[i][0], colFields[i][1]) as ControlTemplate;
+                    var boundControl = control.DocumentControls.GetControl(colFields[i][0], colFields[i][1]) as ControlTemplate;
                     // Branches as in InsertSelectedValues: no control means a table write, a bound
                     // field gets Text, and anything else gets Value.
-                    if (control2 == null)
+                    if (boundControl == null)
                     {
                         control.DocumentControls.SetValueToTable(colFields[i][0], colFields[i][1], result.Tables[0].Rows[0][dictFields[i]]);
                     }
-                    else if (control2.FieldData.Equals(colFields[i][1], StringComparison.InvariantCultureIgnoreCase))
+                    else if (boundControl.FieldData.Equals(colFields[i][1], StringComparison.InvariantCultureIgnoreCase))
                     {
-                        control2.Text = result.Tables[0].Rows[0][dictFields[i]].ToString();
+                        boundControl.Text = result.Tables[0].Rows[0][dictFields[i]].ToString();
                     }
                     else
                     {
-                        control2.Value = result.Tables[0].Rows[0][dictFields[i]];
+                        boundControl.Value = result.Tables[0].Rows[0][dictFields[i]];
                     }
                 }
 
@@ -1325,8 +1325,8 @@ namespace VALSANO.Web.SmartBudget.Classes
             }
 
             // Получаем значение типа справочника
-            string[][] nomerator = CommonUtils.GetCallAliases(control, arguments[key].Value);
-            var currentValue = control.DocumentControls.Document.GetCurrentValue(nomerator[0][0], nomerator[0][1]);
+            string[][] typeCoordinates = CommonUtils.GetCallAliases(control, arguments[key].Value);
+            var currentValue = control.DocumentControls.Document.GetCurrentValue(typeCoordinates[0][0], typeCoordinates[0][1]);
             // An empty type value skips the lookup and lets processing continue.
             if (Misc.IsStringEmpty(currentValue))
             {
