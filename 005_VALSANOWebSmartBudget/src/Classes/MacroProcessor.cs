@@ -457,12 +457,12 @@ namespace VALSANO.Web.SmartBudget.Classes
             }
             if (arguments.ContainsKey("bUseRefNastr"))
             {
-                int p;
+                int mask;
                 // A mask that is not an integer is logged and replaced with 0 instead of failing
                 // the call.
-                if (int.TryParse(arguments["bUseRefNastr"].Value, out p))
+                if (int.TryParse(arguments["bUseRefNastr"].Value, out mask))
                 {
-                    result.RefNastrMask = p;
+                    result.RefNastrMask = mask;
                 }
                 else
                 {
@@ -761,8 +761,8 @@ namespace VALSANO.Web.SmartBudget.Classes
                         continue;
                     }
 
-                    object directory = dict.Values[found];
-                    if (Misc.IsStringEmpty(directory))
+                    object dictionaryValue = dict.Values[found];
+                    if (Misc.IsStringEmpty(dictionaryValue))
                     {
                         // A filled document field facing an empty dictionary value counts as a
                         // conflict.
@@ -771,7 +771,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                     }
 
                     // Values are compared as exact, case-sensitive strings.
-                    if (!current.ToString().Equals(directory.ToString()))
+                    if (!current.ToString().Equals(dictionaryValue.ToString()))
                     {
                         valid = false;
                         break;
@@ -1461,7 +1461,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 arguments["cField"] = new ParamRecord("string", dictFieldsValues);
                 arguments["cCol"] = new ParamRecord("string", columnsFields);
 
-                var r3 = GetDictBk(control, arguments, value);
+                var dictBkResult = GetDictBk(control, arguments, value);
 
                 // The stored lists are put back after the call so the next invocation splits the
                 // original ';' lists again.
@@ -1474,7 +1474,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                     arguments["cColFields"] = new ParamRecord("string", colFieldsString);
                 }
 
-                return r3;
+                return dictBkResult;
             }
 
             // The filter is added only once. Later calls keep whatever cConditionCl already holds.
@@ -1496,7 +1496,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             arguments["cDictFields"] = new ParamRecord("string", dictFieldsValues);
             arguments["cColFields"] = new ParamRecord("string", columnsFields);
             // Types 2 and 3 use the single-value lookup with BK filtering turned on.
-            bool r2 = GetDict(control, arguments, value, true);
+            bool dictResult = GetDict(control, arguments, value, true);
             // Восстанавливаем существующие значения: было обнаружено, что отсутствует перенос
             // значений между функциями при их множественном вызове в макросах. И данное контрол значение
             // не ведёт себя как переменное - фиксировалось начальное значение при вызове данной функции.
@@ -1504,7 +1504,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             // this type's defaults are not taken for the macro's own lists on the next call.
             arguments["cDictFields"] = new ParamRecord("string", dictFieldsString);
             arguments["cColFields"] = new ParamRecord("string", colFieldsString);
-            return r2;
+            return dictResult;
         }
 
         /// <summary>
@@ -1524,8 +1524,8 @@ namespace VALSANO.Web.SmartBudget.Classes
                 ClientLogger.Error("Не найден аргумент вызова SetFieldsToEmpty");
                 return false;
             }
-            UltraGridRow r = (control as WGridColumn).Grid.GetActiveRow();
-            if (null == r)
+            UltraGridRow activeRow = (control as WGridColumn).Grid.GetActiveRow();
+            if (null == activeRow)
             {
                 return false;
             }
@@ -1536,9 +1536,9 @@ namespace VALSANO.Web.SmartBudget.Classes
             {
                 field = col.Trim();
                 // Names without a matching cell in the active row are skipped silently.
-                if (r.Cells.IndexOf(field) > -1)
+                if (activeRow.Cells.IndexOf(field) > -1)
                 {
-                    r.Cells[field].Value = DBNull.Value;
+                    activeRow.Cells[field].Value = DBNull.Value;
                 }
             }
             return true;
