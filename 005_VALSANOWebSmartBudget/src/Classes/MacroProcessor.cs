@@ -1605,11 +1605,11 @@ namespace VALSANO.Web.SmartBudget.Classes
 
                 // The two parameters become two coordinates. Only those written as "alias.field"
                 // are replaced by document values.
-                var cps = CommonUtils.GetCallAliases(control, param1 + "," + param2);
+                var coordinates = CommonUtils.GetCallAliases(control, param1 + "," + param2);
 
-                if (cps[0].Length > 1)
+                if (coordinates[0].Length > 1)
                 {
-                    object val = control.DocumentControls.Document.GetCurrentValue(cps[0][0], cps[0][1]);
+                    object val = control.DocumentControls.Document.GetCurrentValue(coordinates[0][0], coordinates[0][1]);
                     // The first parameter is sent as a number. A non-numeric or empty value
                     // becomes NULL.
                     param1 = Misc.IsStringEmpty(val) ? "" : ToSqlNumber(val);
@@ -1621,9 +1621,9 @@ namespace VALSANO.Web.SmartBudget.Classes
                     param1 = "NULL";
                 }
 
-                if (cps[1].Length > 1)
+                if (coordinates[1].Length > 1)
                 {
-                    object val = control.DocumentControls.Document.GetCurrentValue(cps[1][0], cps[1][1]);
+                    object val = control.DocumentControls.Document.GetCurrentValue(coordinates[1][0], coordinates[1][1]);
                     param2 = Misc.IsStringEmpty(val) ? "" : SqlQuote(val.ToString());
                     // Quotes are added only without a template, because a template supplies its
                     // own quoting.
@@ -1654,30 +1654,30 @@ namespace VALSANO.Web.SmartBudget.Classes
                     return false;
                 }
 
-                var dsNew = (((ServerQueryResult)sResult).Data as DataSet).Tables[0];
+                var resultTable = (((ServerQueryResult)sResult).Data as DataSet).Tables[0];
 
-                int ds = int.Parse(dsId);
+                int tableIndex = int.Parse(dsId);
                 
-                DataTable dt = control.DocumentControls.Document.Data.Values.Tables[ds];
+                DataTable table = control.DocumentControls.Document.Data.Values.Tables[tableIndex];
 
                 // Without cCondRefresh the table is replaced. It gets as many rows as the result,
                 // and same-named columns are copied row by row.
                 if (Misc.IsStringEmpty(condRefresh))
                 {
-                    dt.Rows.Clear();
-                    for (int i = 0; i < dsNew.Rows.Count; i++)
+                    table.Rows.Clear();
+                    for (int i = 0; i < resultTable.Rows.Count; i++)
                     {
-                        dt.Rows.Add(dt.NewRow());
+                        table.Rows.Add(table.NewRow());
                     }
 
-                    foreach (DataColumn dsColumn in dt.Columns)
+                    foreach (DataColumn dsColumn in table.Columns)
                     {
                         // Columns missing from the result stay DBNull in the new rows.
-                        if (dsNew.Columns.Contains(dsColumn.ColumnName))
+                        if (resultTable.Columns.Contains(dsColumn.ColumnName))
                         {
-                            for (int i = 0; i < dt.Rows.Count; i++)
+                            for (int i = 0; i < table.Rows.Count; i++)
                             {
-                                dt.Rows[i][dsColumn.ColumnName] = dsNew.Rows[i][dsColumn.ColumnName]; 
+                                table.Rows[i][dsColumn.ColumnName] = resultTable.Rows[i][dsColumn.ColumnName]; 
                             }
                         }
                     }
@@ -1685,37 +1685,37 @@ namespace VALSANO.Web.SmartBudget.Classes
                     return true;
                 }
 
-                var _cnd = condRefresh.Split(',');
+                var conditionColumns = condRefresh.Split(',');
 
-                // The rows are walked over a copy, since rows without a match are added to dt.
-                foreach (DataRow row in dt.Select())
+                // The rows are walked over a copy, since rows without a match are added to the table.
+                foreach (DataRow row in table.Select())
                 {
                     string conditional = "";
                                                             
-                    foreach (string c in _cnd)
+                    foreach (string c in conditionColumns)
                     {
-                        string _where = "IS NULL";
+                        string comparison = "IS NULL";
 
                         if (!Misc.IsStringEmpty(row[c]) && row[c]!= DBNull.Value)
                         {
-                            _where = string.Format(" = '{0}'", SqlQuote(row[c].ToString()));
+                            comparison = string.Format(" = '{0}'", SqlQuote(row[c].ToString()));
                         }
 
                         // Each condition column adds a clause, for example "A  = 'x' AND " or "B IS
                         // NULL AND ".
-                        conditional += string.Format("{0} {1} AND ", c, _where);
+                        conditional += string.Format("{0} {1} AND ", c, comparison);
                     }
 
                     // The last five characters, " AND ", are removed. For example, "A  = 'x' AND B
                     // IS NULL AND " becomes "A  = 'x' AND B IS NULL".
                     conditional = conditional.Substring(0, conditional.Length - 5);
-                    var selectedRows = dsNew.Select(conditional);
+                    var selectedRows = resultTable.Select(conditional);
 
                     if (selectedRows.Length > 0)
                     {
                         foreach(var selectedRow in selectedRows)
                         {
-                            foreach (string c in _cnd)
+                            foreach (string c in conditionColumns)
                             {
                                 selectedRow[c] = row[c];   
                             }
@@ -1725,19 +1725,19 @@ namespace VALSANO.Web.SmartBudget.Classes
                     {                     
                         // A row with no match in the result gets a new row that carries only the
                         // condition columns.
-                        var sRow = dt.NewRow();
+                        var newRow = table.NewRow();
 
-                        foreach (string c in _cnd)
+                        foreach (string c in conditionColumns)
                         {
-                            sRow[c] = row[c];
+                            newRow[c] = row[c];
                         }
 
-                        dt.Rows.Add(sRow);
+                        table.Rows.Add(newRow);
                     }                    
                 }
 
                 // All changes are accepted so the refreshed data does not show up as user edits.
-                dt.AcceptChanges();
+                table.AcceptChanges();
 
                 return true;
             }
