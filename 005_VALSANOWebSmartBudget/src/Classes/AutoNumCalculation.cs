@@ -38,31 +38,31 @@ namespace VALSANO.Web.SmartBudget.Classes {
 			paramList.Add(method[0]);   //добавляем имя функции
 			string[] pars = method[1].Split(new char[] { ',' });
 			WGrid grid = null;
-			List<string> wf = new List<string>();
+			List<string> unboundFields = new List<string>();
 			for (int i = 0; i < 8; i++)
 			{
 				string par = pars[i].Trim();
 				paramList.Add(par);
 				// Arguments with no matching control are kept in m_rospisFields, so a change to a
 				// grid column with that key still triggers the rospis handler.
-				IControl cont = m_control.DocumentControls.GetControl(m_control.Alias, par);
-				if (cont != null)
+				IControl argumentControl = m_control.DocumentControls.GetControl(m_control.Alias, par);
+				if (argumentControl != null)
 				{
-					cont.Changed += new ControlHandler(this.RospisChangedHandler);
+					argumentControl.Changed += new ControlHandler(this.RospisChangedHandler);
 
-					if (grid == null && cont is WGridColumn) grid = (cont as WGridColumn).Grid;
+					if (grid == null && argumentControl is WGridColumn) grid = (argumentControl as WGridColumn).Grid;
 				}
-				else wf.Add(par);
+				else unboundFields.Add(par);
 			}
 			for (int i = 8; i < pars.Length; i++)
 			{
 				string par = pars[i].Trim();
 				paramList.Add(par);
-				IControl cont = m_control.DocumentControls.GetControl(m_control.Alias, par);
-				if (cont != null)
+				IControl argumentControl = m_control.DocumentControls.GetControl(m_control.Alias, par);
+				if (argumentControl != null)
 				{
-					cont.Changed += new ControlHandler(this.ControlChangedHandler);
-					if (grid == null && cont is WGridColumn) grid = (cont as WGridColumn).Grid;
+					argumentControl.Changed += new ControlHandler(this.ControlChangedHandler);
+					if (grid == null && argumentControl is WGridColumn) grid = (argumentControl as WGridColumn).Grid;
 				}
 			}
 			if (grid != null) 
@@ -72,7 +72,7 @@ namespace VALSANO.Web.SmartBudget.Classes {
 			}
 			//для заполнения параметра даты
 			m_cachedControls.Add("", null);
-			m_rospisFields = wf.ToArray();
+			m_rospisFields = unboundFields.ToArray();
 			// Sorted so the checker handler can use Array.BinarySearch.
 			Array.Sort(m_rospisFields);
 			return paramList.ToArray();
@@ -81,9 +81,9 @@ namespace VALSANO.Web.SmartBudget.Classes {
 
 		protected void RospisCheckerHandler(IControl sender, ControlHandlerArgs args)
 		{
-			WGridEventArgs wge = args.Argument as WGridEventArgs;
-			if (wge == null || m_rospisFields.Length == 0 || Misc.IsStringEmpty(wge.ColumnKey)) return;
-			if (Array.BinarySearch(m_rospisFields, wge.ColumnKey) > -1) this.RospisChangedHandler(sender, args);
+			WGridEventArgs gridArgs = args.Argument as WGridEventArgs;
+			if (gridArgs == null || m_rospisFields.Length == 0 || Misc.IsStringEmpty(gridArgs.ColumnKey)) return;
+			if (Array.BinarySearch(m_rospisFields, gridArgs.ColumnKey) > -1) this.RospisChangedHandler(sender, args);
 		}
 
 		protected void RospisChangedHandler(IControl sender, ControlHandlerArgs args)
@@ -91,8 +91,8 @@ namespace VALSANO.Web.SmartBudget.Classes {
 			// Writing cells below raises Changed again, so this flag stops re-entry while the rows
 			// are being filled.
 			if (m_resultEvaluating) return;   //не рекурсируем, однако все равно будем повторно проходить по циклу
-			WGridEventArgs wge = args.Argument as WGridEventArgs;
-			if (wge == null) return;
+			WGridEventArgs gridArgs = args.Argument as WGridEventArgs;
+			if (gridArgs == null) return;
 			
 			string[] data = m_cachedExpressions[m_calculationString];
 			//сразу же рассчитаем росписи
@@ -100,10 +100,10 @@ namespace VALSANO.Web.SmartBudget.Classes {
 			if (Misc.IsStringEmpty(res)) res = "0";
 			// Arguments 1 to 7 of the parsed call are the grouping fields that pick which rows get
 			// the result.
-			string[] groupather = new string[7];
-			Array.Copy(data, 1, groupather, 0, groupather.Length);
+			string[] groupFields = new string[7];
+			Array.Copy(data, 1, groupFields, 0, groupFields.Length);
 
-			UltraGridRow[] rows = GetRepeatingRows(wge.Row, groupather);
+			UltraGridRow[] rows = GetRepeatingRows(gridArgs.Row, groupFields);
 			m_resultEvaluating = true;
 			foreach (UltraGridRow row in rows)
 			{
@@ -140,13 +140,13 @@ namespace VALSANO.Web.SmartBudget.Classes {
 				MessageBox.Show(serviceResult.UserMessage, "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return "";
 			}
-			ServerQueryResult roar = serviceResult.Service.GetRospis(SmartClientSettings.ConnectionString, script_id, analysys_date, tbl_groupers);
-			if (!roar.Success)
+			ServerQueryResult rospisResult = serviceResult.Service.GetRospis(SmartClientSettings.ConnectionString, script_id, analysys_date, tbl_groupers);
+			if (!rospisResult.Success)
 			{
-				ClientLogger.Error(String.Format("Ошибка на сервисе при расчете росписи. {0}", roar.LogMessage));				
+				ClientLogger.Error(String.Format("Ошибка на сервисе при расчете росписи. {0}", rospisResult.LogMessage));				
 				return "";
 			}
-			return roar.Data as string;
+			return rospisResult.Data as string;
 		}
 
 		protected override string[] ParseEvaluationParametr(string parametr, out bool handled)
@@ -168,16 +168,16 @@ namespace VALSANO.Web.SmartBudget.Classes {
 
 			if (m_cachedControls.Count == 0) return;
 			
-			foreach (string str in m_formula)
+			foreach (string item in m_formula)
 			{
-				string strso = this.EvaluateParameter(str);
-				if (m_cachedControls.ContainsKey(str))
+				string itemValue = this.EvaluateParameter(item);
+				if (m_cachedControls.ContainsKey(item))
 				{
 					double localVal;
 					
 					// Text that does not parse counts as 0, so under "*" one empty field makes the
 					// result 0.
-					if (!double.TryParse(strso, out localVal))
+					if (!double.TryParse(itemValue, out localVal))
 					{
 						localVal = 0;
 					}
