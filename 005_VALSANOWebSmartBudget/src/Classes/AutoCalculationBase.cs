@@ -98,14 +98,14 @@ namespace VALSANO.Web.SmartBudget.Classes
                         continue;
                     }
                     bool handled;
-                    var ed = ParseEvaluationParametr(formulaNode, out handled);
-                    m_cachedExpressions.Add(formulaNode, ed);
+                    var parsedData = ParseEvaluationParametr(formulaNode, out handled);
+                    m_cachedExpressions.Add(formulaNode, parsedData);
 
                     // Only the first unresolved grid reference subscribes a named grid; an empty
                     // grid alias subscribes the owner's grid each time.
                     if (!gridSuscribed && !handled)
                     {
-                        if (Misc.IsStringEmpty(ed[2]))
+                        if (Misc.IsStringEmpty(parsedData[2]))
                         {
                             if (m_control is WGridColumn)
                             {
@@ -116,7 +116,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                         {
                             foreach (WGrid grid in m_control.DocumentControls.DocumentGridsList)
                             {
-                                if (grid.Alias.Equals(ed[2], StringComparison.InvariantCultureIgnoreCase))
+                                if (grid.Alias.Equals(parsedData[2], StringComparison.InvariantCultureIgnoreCase))
                                 {
                                     gridSuscribed = true;
                                     grid.Changed += GridChangingHandler;
