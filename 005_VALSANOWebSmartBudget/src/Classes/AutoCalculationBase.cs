@@ -156,7 +156,7 @@ namespace VALSANO.Web.SmartBudget.Classes
         protected string GetEvalValue(string funcType, string alias, string field)
         {
             ControlTemplate control = GetControl("", alias, field);
-            string s = "";
+            string value = "";
             if (control != null)
             {
                 // A FieldKey match reads the stored value; a FieldData match reads the displayed
@@ -166,28 +166,28 @@ namespace VALSANO.Web.SmartBudget.Classes
                     if (control is WGridColumn)
                     {
                         var objCode = (control as WGridColumn).Grid.ObjCode;
-                        s = control.DocumentControls.GetValueFromGrid(objCode, control.FieldKey);
+                        value = control.DocumentControls.GetValueFromGrid(objCode, control.FieldKey);
 
                     }
                     else if (control.Value != null)
                     {
-                        s = control.Value.ToString();
+                        value = control.Value.ToString();
                     }
                 }
                 else //по полю FieldData
                 {
-                    s = control.Text;
+                    value = control.Text;
                 }
             }
             else
             {
-                var o = m_control.DocumentControls.Document.Data.GetValueAsObject(field, alias);
-                if (o != null)
+                var dataValue = m_control.DocumentControls.Document.Data.GetValueAsObject(field, alias);
+                if (dataValue != null)
                 {
-                    s = o.ToString();
+                    value = dataValue.ToString();
                 }
             }
-            return s;
+            return value;
         }
 
         
