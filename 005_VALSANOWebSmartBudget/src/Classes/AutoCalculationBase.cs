@@ -239,27 +239,27 @@ namespace VALSANO.Web.SmartBudget.Classes
             //если не нашли, то начинаем активно усложнять
             if (EvalOperationData[1].Contains("."))
             {
-                string[] fA = EvalOperationData[1].Split('.');
+                string[] tableAndField = EvalOperationData[1].Split('.');
 
                 //#256464 - учим обходить по номеру отношения
                 int relationNumber;
                 // A numeric prefix selects a table: 0 is this control's alias, n is the child
                 // table of relation n-1; for example "2.SUM" reads SUM from relation 1's child
                 // table.
-                if (int.TryParse(fA[0], out relationNumber))
+                if (int.TryParse(tableAndField[0], out relationNumber))
                 {
                     if (relationNumber == 0) // главная таблица
                     {
-                        fA[0] = m_control.Alias;
+                        tableAndField[0] = m_control.Alias;
                     }
                     else
                     {
-                        fA[0] = m_document.Data.Relations[relationNumber - 1].ChildTable;
+                        tableAndField[0] = m_document.Data.Relations[relationNumber - 1].ChildTable;
                     }
                 }
 
-                EvalOperationData[2] = fA[0];
-                EvalOperationData[1] = fA[1];
+                EvalOperationData[2] = tableAndField[0];
+                EvalOperationData[1] = tableAndField[1];
             }
             IControl control = GetControl(EvalOperationData[0], EvalOperationData[2], EvalOperationData[1]);
 
