@@ -286,14 +286,14 @@ namespace VALSANO.Web.SmartBudget.Classes
                 return parameter;
             }
             string[] parsedData = m_cachedExpressions[parameter];
-            string o = "";
+            string value = "";
             switch (parsedData[0])
             {
                 case "column":
                 case "gridrow": //Приганяем к полю || Выбранная сетка
                     if (m_cachedControls.ContainsKey(parameter))
                     {
-                        o = m_cachedControls[parameter].Text;
+                        value = m_cachedControls[parameter].Text;
                     }
                     else if (Misc.IsStringEmpty(parsedData[2])) //Первая в коллекции сетка
                     {
@@ -301,14 +301,14 @@ namespace VALSANO.Web.SmartBudget.Classes
                         if (m_control.DocumentControls.DocumentGridsList.Count > 0)
                         {
                             string alias = m_control.DocumentControls.DocumentGridsList[0].Alias;
-                            object txt = m_control.DocumentControls.Document.GetCurrentValue(alias, parsedData[1]);
-                            if (txt != null)
-                                o = txt.ToString();
+                            object currentValue = m_control.DocumentControls.Document.GetCurrentValue(alias, parsedData[1]);
+                            if (currentValue != null)
+                                value = currentValue.ToString();
                         }
                     }
                     else
                     {
-                        o = m_control.DocumentControls.GetValueFromGrid(parsedData[2], parsedData[1]);
+                        value = m_control.DocumentControls.GetValueFromGrid(parsedData[2], parsedData[1]);
                     }
                     break;
 
@@ -320,16 +320,16 @@ namespace VALSANO.Web.SmartBudget.Classes
                         {
                             try
                             {
-                                double res = 0;
+                                double sum = 0;
                                 foreach (UltraGridRow row in grid.Rows)
                                 {
                                     double val;
                                     // Cells that do not parse as numbers are skipped rather than
                                     // failing the sum.
                                     if (double.TryParse(row.Cells[parsedData[1]].Text, out val))
-                                        res += val;
+                                        sum += val;
                                 }
-                                o = res.ToString();
+                                value = sum.ToString();
                             }
                             catch (Exception e)
                             {
@@ -339,14 +339,14 @@ namespace VALSANO.Web.SmartBudget.Classes
                     }
                     break;
                 case ROSPIS_FUNC:
-                    o = CountRospisRest(parsedData);
+                    value = CountRospisRest(parsedData);
                     break;
                 default:
                     // Unrecognised functions yield their first argument as a literal.
-                    o = parsedData[1];
+                    value = parsedData[1];
                     break;
             }
-            return o;
+            return value;
         }
 
         /// <summary>
