@@ -644,19 +644,19 @@ namespace VALSANO.Web.SmartBudget.Classes
 		{
 			// The list starts with a line break so the numbered items begin on their own line
 			// after the heading.
-			string str = "\r\n";
+			string missingTitles = "\r\n";
 			message = "";
-			bool res = true;
+			bool allFilled = true;
 			int i = 0;
 			foreach (ControlTemplate control in m_controlsList)
 				if (!control.AllowEmpty && control.IsEmpty)
 				{
 					i++;
-					str += string.Format("{0}. {1}\r\n",i, control.Title);
-					res = false;
+					missingTitles += string.Format("{0}. {1}\r\n",i, control.Title);
+					allFilled = false;
 				}
-			if (!res) message = string.Format("Не заполнены следующие обязательные реквизиты:\r\n{0}", str);
-			return res;
+			if (!allFilled) message = string.Format("Не заполнены следующие обязательные реквизиты:\r\n{0}", missingTitles);
+			return allFilled;
 		}
 
 		#region События
