@@ -571,14 +571,14 @@ namespace VALSANO.Web.SmartBudget.Classes
 				if (grid.Alias.Equals(tableCode, StringComparison.InvariantCultureIgnoreCase))
 					if(SetValueToGrid(grid.ObjCode, fieldName, value)) return true;
 			
-			foreach (DataTable dt in m_document.Data.Values.Tables)
-				if (dt.TableName.Equals(tableCode, StringComparison.InvariantCultureIgnoreCase))
-					if (dt.Columns.Contains(fieldName))
-						if (dt.Rows.Count != 0)
+			foreach (DataTable table in m_document.Data.Values.Tables)
+				if (table.TableName.Equals(tableCode, StringComparison.InvariantCultureIgnoreCase))
+					if (table.Columns.Contains(fieldName))
+						if (table.Rows.Count != 0)
 						{
 							// Only the first row is written; an empty value is stored as DBNull,
 							// and an empty table makes this branch return false.
-							if (value.IsStringEmpty()) dt.Rows[0][fieldName] = DBNull.Value; else dt.Rows[0][fieldName] = value;
+							if (value.IsStringEmpty()) table.Rows[0][fieldName] = DBNull.Value; else table.Rows[0][fieldName] = value;
 							return true;
 						}
 			
