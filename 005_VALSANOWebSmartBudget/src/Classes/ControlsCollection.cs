@@ -529,8 +529,7 @@ namespace VALSANO.Web.SmartBudget.Classes
 								// The active row is preferred; without one the first row is read.
 								UltraGridRow row = grid.ThisGrid.ActiveRow;
 								if (row == null) row = grid.ThisGrid.Rows[0];
-								string str=row.Cells[fieldName].Text;
-								return str;
+								return row.Cells[fieldName].Text;
 							}
 			return null;
 		}
@@ -546,13 +545,13 @@ namespace VALSANO.Web.SmartBudget.Classes
 				return null;
 
 			// "First grid" means first in definition order, not first on screen.
-			var ug = m_documentGridsList[0].ThisControl as UltraGrid;
-			if (ug == null) return null;
-			if (ug.DisplayLayout.Bands[0].Columns.IndexOf(fieldName) == -1) return null;
-			if (ug.Rows.Count < 1) return null;
+			var grid = m_documentGridsList[0].ThisControl as UltraGrid;
+			if (grid == null) return null;
+			if (grid.DisplayLayout.Bands[0].Columns.IndexOf(fieldName) == -1) return null;
+			if (grid.Rows.Count < 1) return null;
 				
-			UltraGridRow row = ug.ActiveRow;
-			if (row == null) row = ug.Rows[0];
+			UltraGridRow row = grid.ActiveRow;
+			if (row == null) row = grid.Rows[0];
 			return row.Cells[fieldName].Text;
 		}
 
