@@ -143,18 +143,18 @@ namespace VALSANO.Web.SmartBudget.Classes
 					// An Alias that parses as an integer picks the table by position, e.g. "2"
 					// binds the third table of documentValues; any other Alias picks the table by
 					// name.
-					int t; 
-					if (int.TryParse(control.Alias, out t))
-						(control as WGrid).DataSource = documentValues.Tables[t];
+					int tableIndex; 
+					if (int.TryParse(control.Alias, out tableIndex))
+						(control as WGrid).DataSource = documentValues.Tables[tableIndex];
 					else
 						(control as WGrid).DataSource = documentValues.Tables[control.Alias];
 					m_documentGridsList.Add((WGrid) control);
 				}
 				if (control is WTree)
 				{
-					int t; 
-					if (int.TryParse(control.Alias, out t))
-						(control as WTree).DataSource = documentValues.Tables[t];
+					int tableIndex; 
+					if (int.TryParse(control.Alias, out tableIndex))
+						(control as WTree).DataSource = documentValues.Tables[tableIndex];
 					else
 						(control as WTree).DataSource = documentValues.Tables[control.Alias];
 					m_documentTreeList.Add((WTree)control);
@@ -221,8 +221,8 @@ namespace VALSANO.Web.SmartBudget.Classes
 
 			// A parent code with no matching control yields null, and Draw then skips the child
 			// entirely instead of placing it on the default container.
-			IControl t = this[parentCode];
-			return t != null ? t.ThisControl : null;
+			IControl parent = this[parentCode];
+			return parent != null ? parent.ThisControl : null;
 		}
 
 		/// <summary>
@@ -252,15 +252,15 @@ namespace VALSANO.Web.SmartBudget.Classes
 			// spanning x 50..300 give Left 0 and Width 300, not Left 50.
 			int maxRight = 0, minLeft = 0, minTop = 0, maxBottom = 0;
 
-			foreach (ControlTemplate t in this) 
+			foreach (ControlTemplate control in this) 
 			{
 				//Колонки сеток и сами таб-контролы не учитываем
-				if (t is WGridColumn || t is WTab) continue;
-				if (minLeft > t.ThisControl.Left) minLeft = t.ThisControl.Left;
-				if (maxRight < t.ThisControl.Right) maxRight = t.ThisControl.Right;
+				if (control is WGridColumn || control is WTab) continue;
+				if (minLeft > control.ThisControl.Left) minLeft = control.ThisControl.Left;
+				if (maxRight < control.ThisControl.Right) maxRight = control.ThisControl.Right;
 
-				if (minTop > t.ThisControl.Top) minTop = t.ThisControl.Top;
-				if (maxBottom < t.ThisControl.Bottom) maxBottom = t.ThisControl.Bottom;
+				if (minTop > control.ThisControl.Top) minTop = control.ThisControl.Top;
+				if (maxBottom < control.ThisControl.Bottom) maxBottom = control.ThisControl.Bottom;
 			}
 
 			if (DocumentTabsList.Count > 0)
