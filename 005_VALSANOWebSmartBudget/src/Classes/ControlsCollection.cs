@@ -148,7 +148,7 @@ namespace VALSANO.Web.SmartBudget.Classes
 						(control as WGrid).DataSource = documentValues.Tables[tableIndex];
 					else
 						(control as WGrid).DataSource = documentValues.Tables[control.Alias];
-					m_documentGridsList.Add((WGrid) control);
+					m_documentGridsList.Add(control);
 				}
 				if (control is WTree)
 				{
@@ -157,7 +157,7 @@ namespace VALSANO.Web.SmartBudget.Classes
 						(control as WTree).DataSource = documentValues.Tables[tableIndex];
 					else
 						(control as WTree).DataSource = documentValues.Tables[control.Alias];
-					m_documentTreeList.Add((WTree)control);
+					m_documentTreeList.Add(control);
 				}
 				if (control is WTab)
 				{
