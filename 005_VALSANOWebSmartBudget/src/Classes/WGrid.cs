@@ -757,11 +757,10 @@ namespace VALSANO.Web.SmartBudget.Classes
         public static List<UltraGridColumn> GetColumnsList(IControl column)
         {
             List<UltraGridColumn> resultList = new List<UltraGridColumn>();
-            var tmpStrList = column.DictionaryColumnList;
             // Spaces are removed, so "A, B" matches columns A and B. Each field matches a column
             // by Key or by Tag, where Tag holds the ObjCode set in AdjustColumns. Only the first
             // match is taken.
-            var fieldsStr = tmpStrList.Replace(" ", "");
+            var fieldsStr = column.DictionaryColumnList.Replace(" ", "");
             var fields = fieldsStr.Split(',');
             var grid = column.ThisControl as UltraGrid;
             foreach (var field in fields)
