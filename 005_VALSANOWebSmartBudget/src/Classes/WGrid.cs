@@ -686,9 +686,9 @@ namespace VALSANO.Web.SmartBudget.Classes
             {
                 //Фиксированные значения
                 var valuesList = control.DictionaryCode.Split('@');
-                foreach (var str in valuesList)
+                foreach (var pair in valuesList)
                 {
-                    var values = str.Split('#');
+                    var values = pair.Split('#');
                     valueList.ValueListItems.Add(values[1], values[0]);
                 }
             }
@@ -702,7 +702,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                     control.DictionaryCode, control.ObjCode));
                     return;
                 }
-                DataSet retData = dictionary.DictionaryViewData;
+                DataSet dictionaryData = dictionary.DictionaryViewData;
 
                 // The ',' added here makes a single field name split into two parts. For example,
                 // "NAME" gives ["NAME", ""], and the second part is then set to NAME, so one field
@@ -714,9 +714,9 @@ namespace VALSANO.Web.SmartBudget.Classes
                     aliases[1] = aliases[0];
                 }
 
-                if (retData != null && retData.Tables.Count > 0)
+                if (dictionaryData != null && dictionaryData.Tables.Count > 0)
                 {
-                    foreach (DataRow row in retData.Tables[0].Rows)
+                    foreach (DataRow row in dictionaryData.Tables[0].Rows)
                     {
                         valueList.ValueListItems.Add(row[aliases[1]], row[aliases[0]].ToString());
                     }
