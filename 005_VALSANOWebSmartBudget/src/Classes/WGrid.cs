@@ -287,20 +287,20 @@ namespace VALSANO.Web.SmartBudget.Classes
             //Скрыть все колонки и установить параметры
             foreach (UltraGridColumn gc in m_grid.DisplayLayout.Bands[0].Columns)
             {
-                string tag = gc.Key;
+                string columnKey = gc.Key;
 
                 //Скрываем колонуку
                 gc.Hidden = true;
 
                 //Код сделать только для ввода сквозь выбор
-                if (tag.Equals("code", StringComparison.InvariantCultureIgnoreCase))
+                if (columnKey.Equals("code", StringComparison.InvariantCultureIgnoreCase))
                 {
                     gc.CellClickAction = CellClickAction.RowSelect;
                 }
                 foreach (ControlTemplate gridColumn in m_columns.Values)
                 {
                     //Устанавливаем параметры колонок как в конфиге
-                    if (gridColumn.FieldData.Equals(tag, StringComparison.InvariantCultureIgnoreCase))
+                    if (gridColumn.FieldData.Equals(columnKey, StringComparison.InvariantCultureIgnoreCase))
                     {
                         var ctrl = gridColumn as WGridColumn;
                         gc.Header.Caption = gridColumn.Title;
