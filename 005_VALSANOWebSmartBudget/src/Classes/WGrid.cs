@@ -227,26 +227,26 @@ namespace VALSANO.Web.SmartBudget.Classes
         {
             // Groups columns by Order. Columns that share an Order keep the order in which the
             // dictionary lists them, and columns with a negative Order are left where they are.
-            SortedList<int, List<ControlTemplate>> tmpList = new SortedList<int, List<ControlTemplate>>();
+            SortedList<int, List<ControlTemplate>> columnsByOrder = new SortedList<int, List<ControlTemplate>>();
             foreach (WGridColumn control in m_columns.Values)
             {
                 if (control.Order >= 0)
                 {
-                    if (tmpList.ContainsKey(control.Order))
+                    if (columnsByOrder.ContainsKey(control.Order))
                     {
-                        tmpList[control.Order].Add(control);
+                        columnsByOrder[control.Order].Add(control);
                     }
                     else
                     {
                         List<ControlTemplate> controlTemplates = new List<ControlTemplate>();
                         controlTemplates.Add(control);
-                        tmpList.Add(control.Order, controlTemplates);
+                        columnsByOrder.Add(control.Order, controlTemplates);
                     }
                 }
             }
 
             int index = 0;
-            foreach (KeyValuePair<int, List<ControlTemplate>> keyValue in tmpList)
+            foreach (KeyValuePair<int, List<ControlTemplate>> keyValue in columnsByOrder)
             {
                 foreach (ControlTemplate fieldTemplate in keyValue.Value)
                 {
