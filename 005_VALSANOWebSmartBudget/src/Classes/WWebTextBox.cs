@@ -411,10 +411,10 @@ namespace VALSANO.Web.SmartBudget.Classes {
         /// the linked fields.
         /// </summary>
         public override bool Validate( bool neeedCall ) {
-            CancelEventArgs eee = new CancelEventArgs( false );
+            CancelEventArgs cancelArgs = new CancelEventArgs( false );
             m_needDictionaryCall = neeedCall;
-            this.WWebTextBox_Validating( null, eee );
-            m_validateResult = (!eee.Cancel && m_validateResult);
+            this.WWebTextBox_Validating( null, cancelArgs );
+            m_validateResult = (!cancelArgs.Cancel && m_validateResult);
             if( !m_validateResult ) {
                 this.ResetControls();
             }
