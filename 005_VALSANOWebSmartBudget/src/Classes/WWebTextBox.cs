@@ -294,52 +294,52 @@ namespace VALSANO.Web.SmartBudget.Classes {
                     value = null;
                 }
 
-                IControl c = null;
-                IControl h = null;
+                IControl textControl = null;
+                IControl valueControl = null;
                 if( field.Contains( "." ) ) {
-                    string[] ds = field.Trim().Split( '.' );
+                    string[] tableAndField = field.Trim().Split( '.' );
                     // A number names the table as in ResetControls: 0 this table, n the n-th relation.
-                    int dn;
-                    string tableName = !int.TryParse( ds[0], out dn ) ? ds[0]
-                        : dn > 0 ? this.DocumentControls.Document.Data.Relations[dn - 1].ChildTable : this.Alias;
-                    IControl tableControl = this.DocumentControls.GetControl( tableName, ds[1] );
+                    int relationNumber;
+                    string tableName = !int.TryParse( tableAndField[0], out relationNumber ) ? tableAndField[0]
+                        : relationNumber > 0 ? this.DocumentControls.Document.Data.Relations[relationNumber - 1].ChildTable : this.Alias;
+                    IControl tableControl = this.DocumentControls.GetControl( tableName, tableAndField[1] );
                     if( tableControl != null ) {
                         // A control bound to this column gets the text; one bound to another field
                         // receives the value instead.
-                        if( tableControl.FieldData.Equals( ds[1], StringComparison.InvariantCultureIgnoreCase ) ) {
-                            c = tableControl;
+                        if( tableControl.FieldData.Equals( tableAndField[1], StringComparison.InvariantCultureIgnoreCase ) ) {
+                            textControl = tableControl;
                         }
                         else {
-                            h = tableControl;
+                            valueControl = tableControl;
                         }
                     }
 
                 }
 
                 else if( field.EndsWith( "_h" ) ) {
-                    h = this.DocumentControls[field.Substring( 0, field.Length - 2 )];
+                    valueControl = this.DocumentControls[field.Substring( 0, field.Length - 2 )];
                 }
                 else {
-                    c = this.DocumentControls[field];
+                    textControl = this.DocumentControls[field];
                 }
 
-                if( c == null ) {
-                    if( h != null ) {
-                        h.Value = value;
+                if( textControl == null ) {
+                    if( valueControl != null ) {
+                        valueControl.Value = value;
                     }
                 }
                 else {
-                    TextEditorControlBase tecb = c.ThisControl as TextEditorControlBase;
-                    if( tecb != null ) {
-                        int mlValue = tecb.MaxLength;
+                    TextEditorControlBase editor = textControl.ThisControl as TextEditorControlBase;
+                    if( editor != null ) {
+                        int maxLength = editor.MaxLength;
                         // Text longer than the editor's MaxLength is cut after a warning, e.g. a
                         // 60-character value with MaxLength 50 keeps the first 50.
-                        if( value != null && mlValue > 0 && value.Length > mlValue ) {
+                        if( value != null && maxLength > 0 && value.Length > maxLength ) {
                             MessageBox.Show( "Длина вставляемой строки превышает максимально допустимую. Строка будет обрезана", "Внимание", MessageBoxButtons.OK, MessageBoxIcon.Warning );
-                            value = value.Substring( 0, mlValue );
+                            value = value.Substring( 0, maxLength );
                         }
                     }
-                    c.Text = value;
+                    textControl.Text = value;
                 }
             }
         }
