@@ -228,44 +228,44 @@ namespace VALSANO.Web.SmartBudget.Classes {
                 return;
             }
 
-            string[] fList = DictionaryColumnList.ToLower().Split( ',' );
-            foreach( string field in fList ) {
-                string f = field.ToLower().Trim();
+            string[] fields = DictionaryColumnList.ToLower().Split( ',' );
+            foreach( string field in fields ) {
+                string fieldName = field.ToLower().Trim();
 
-                if( f.Contains( "." ) ) {
-                    string[] ds = f.Split( '.' );
-                    int dn;
+                if( fieldName.Contains( "." ) ) {
+                    string[] tableAndField = fieldName.Split( '.' );
+                    int relationNumber;
 
                     string tableName;
-                    if( !int.TryParse( ds[0], out dn ) ) {
-                        tableName = ds[0];
+                    if( !int.TryParse( tableAndField[0], out relationNumber ) ) {
+                        tableName = tableAndField[0];
                     }
-                    else if( dn > 0 ) {
-                        tableName = this.DocumentControls.Document.Data.Relations[dn - 1].ChildTable;
+                    else if( relationNumber > 0 ) {
+                        tableName = this.DocumentControls.Document.Data.Relations[relationNumber - 1].ChildTable;
                     }
                     else {
                         tableName = this.Alias;
                     }
 
-                    IControl c = this.DocumentControls.GetControl( tableName, ds[1] );
-                    if( c == null ) {
+                    IControl control = this.DocumentControls.GetControl( tableName, tableAndField[1] );
+                    if( control == null ) {
                         // With no control for the column, the value is cleared straight in the
                         // table data.
-                        this.DocumentControls.SetValueToTable( tableName, ds[1], DBNull.Value );
+                        this.DocumentControls.SetValueToTable( tableName, tableAndField[1], DBNull.Value );
                     }
                     else {
-                        c.Text = "";
-                        c.Value = "";
+                        control.Text = "";
+                        control.Value = "";
                     }
 
                 }
 
-                else if( f.EndsWith( "_h" ) ) {
+                else if( fieldName.EndsWith( "_h" ) ) {
                     // Only the "_h" suffix is cut, so a name ending in "h" keeps that letter.
-                    this.DocumentControls[f.Substring( 0, f.Length - 2 )].Value = null;
+                    this.DocumentControls[fieldName.Substring( 0, fieldName.Length - 2 )].Value = null;
                 }
                 else {
-                    this.DocumentControls[f].Text = string.Empty;
+                    this.DocumentControls[fieldName].Text = string.Empty;
                 }
             }
         }
