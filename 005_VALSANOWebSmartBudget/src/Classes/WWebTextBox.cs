@@ -168,8 +168,8 @@ namespace VALSANO.Web.SmartBudget.Classes {
                 return;
             }
 
-            Dictionary d = new Dictionary( this, m_editor.Text );
-            if( !d.GetDictionaryWithProgress() ) {
+            Dictionary dictionary = new Dictionary( this, m_editor.Text );
+            if( !dictionary.GetDictionaryWithProgress() ) {
                 ClientLogger.Error( string.Format( "Не инициализированный справочник при валидации контрола {0}", ObjCode ) );
                 e.Cancel = true;
                 return;
@@ -179,14 +179,14 @@ namespace VALSANO.Web.SmartBudget.Classes {
 
             // A filtered lookup with no marking: no match shows the directory, one match is taken
             // silently, several matches ask the user to choose.
-            d.MarkerEnabled = false;
-            d.Filtered = true;
-            switch( d.State ) {
+            dictionary.MarkerEnabled = false;
+            dictionary.Filtered = true;
+            switch( dictionary.State ) {
                 case DictionaryState.NO_RECORDS:
                     m_validateResult = false;
                     // With no match, a confirmed directory window clears the linked fields;
                     // closing it without choice keeps focus in the field.
-                    if( d.Show() ) {
+                    if( dictionary.Show() ) {
                         ResetControls();
                     }
                     else {
@@ -196,15 +196,15 @@ namespace VALSANO.Web.SmartBudget.Classes {
 
                 case DictionaryState.ONE_RECORD:
                     m_needDictionaryCall = false;
-                    d.Prepare();
-                    SetDictionaryValue( d );
-                    m_validateResult = (d.Values != null);
+                    dictionary.Prepare();
+                    SetDictionaryValue( dictionary );
+                    m_validateResult = (dictionary.Values != null);
                     break;
 
                 case DictionaryState.MULTI_RECORDS:
                     m_needDictionaryCall = false;
-                    if( d.Show() && d.Values != null ) {
-                        SetDictionaryValue( d );
+                    if( dictionary.Show() && dictionary.Values != null ) {
+                        SetDictionaryValue( dictionary );
                         m_validateResult = true;
                     }
                     else {
