@@ -116,7 +116,7 @@ namespace VALSANO.Web.SmartBudget.Classes {
         }
 
         private void WWebTextBox_KeyPress( object sender, KeyPressEventArgs e ) {
-            if( e.KeyChar == (char)13 ) {
+            if( e.KeyChar == '\r' ) {
                 m_editor.TextChanged -= new EventHandler( WWebTextBox_TextChanged );
                 if( Misc.IsStringEmpty( ControlDictMethod ) ) {
                     CallDict( true );
