@@ -77,10 +77,10 @@ namespace VALSANO.Web.SmartBudget.Classes {
             if( !Misc.IsStringEmpty( ControlDictMethod ) || !Misc.IsStringEmpty( DictionaryCode ) ) {
                 string buttonKey = string.Format( "{0}b", ObjCode );
                 if( m_editor.ButtonsRight.IndexOf( buttonKey ) < 0 ) {
-                    EditorButton eb = new EditorButton( buttonKey );
-                    eb.Text = "...";
-                    eb.Click += new EditorButtonEventHandler( button_Click );
-                    m_editor.ButtonsRight.Add( eb );
+                    EditorButton button = new EditorButton( buttonKey );
+                    button.Text = "...";
+                    button.Click += new EditorButtonEventHandler( button_Click );
+                    m_editor.ButtonsRight.Add( button );
                     m_editor.KeyPress += new KeyPressEventHandler( WWebTextBox_KeyPress );
                 }
             }
