@@ -220,7 +220,7 @@ namespace VALSANO.Web.SmartBudget.Classes
 
                 ClientLogger.Debug(string.Format("Дерево загружено из кэша."));
 
-                m_objectManagerParams.Result = (global::KSCommon.Services.ServerResult)
+                m_objectManagerParams.Result =
                     global::KSCommon.Services.ServiceWrapper.GetResultObject(null, true);
 
                 if (m_navigatorNodes == null)
@@ -249,14 +249,13 @@ namespace VALSANO.Web.SmartBudget.Classes
                 // callers can read failures as well.
                 var rs = service.GetNavigatorTree(m_objectManagerParams.connectionString);
                 //сохраняем результат оперции
-                m_objectManagerParams.Result = (global::KSCommon.Services.ServerResult)rs;
+                m_objectManagerParams.Result = rs;
                 if (!rs.Success)
                 {
                     ClientLogger.Error("Ошибка на сервисе при получении навигатора." + rs.LogMessage);
                     return null;
                 }
-                var serverRs = rs as global::KSCommon.Services.ServerQueryResult;
-                var buff = serverRs.Data as byte[];
+                var buff = rs.Data as byte[];
 
                 // An empty or missing buffer is treated as no data, not as an error.
                 if (buff == null || buff.Length == 0)
