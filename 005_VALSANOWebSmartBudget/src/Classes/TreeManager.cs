@@ -79,10 +79,10 @@ namespace VALSANO.Web.SmartBudget.Classes
         /// </summary>
         public void BuildTree(UltraTreeNode currentNode, string sortColumn, UltraTree utNavigator)
         {
-            var cond = "LINK_SELF is null";
+            var filter = "LINK_SELF is null";
             if (sortColumn != null)
-                cond = string.Format("LINK_SELF = '{0}'", sortColumn);
-            var nodes = m_navigatorNodes.Select(cond);
+                filter = string.Format("LINK_SELF = '{0}'", sortColumn);
+            var nodes = m_navigatorNodes.Select(filter);
             foreach (var node in nodes)
             {
                 if (currentNode == null)
@@ -117,12 +117,12 @@ namespace VALSANO.Web.SmartBudget.Classes
         /// Maps an IMAGE_ID to a collapsed and an expanded image; unknown ids fall back to
         /// document.png for both.
         /// </summary>
-        private static void SetNodeImage(UltraTreeNode tn, string Image_id)
+        private static void SetNodeImage(UltraTreeNode tn, string imageId)
         {
             string first; //картинка отображаемая для нода(свёрнут)
             string second; //отображаемая для нода(развёрнут)
 
-            switch (Image_id)
+            switch (imageId)
             {
                 case "1":
                     first = "folder.png";
