@@ -90,8 +90,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                     VALSANO.Web.SmartBudget.KSBase.ClientLogger.Error("Ошибка на сервисе при получении схемы БК." + rs.LogMessage);
                     return null;
                 }
-                var serverRs = rs as global::KSCommon.Services.ServerQueryResult;
-                m_fields = Utils.UnPackData<DataSet>(serverRs.Data as byte[]);
+                m_fields = Utils.UnPackData<DataSet>(rs.Data as byte[]);
                 if (m_fields == null || m_fields.Tables.Count == 0)
                 {
                     ClientLogger.Debug("Схема пуста, возвращаем null.");
