@@ -58,9 +58,9 @@ namespace VALSANO.Web.SmartBudget.Classes
                 // Пробегаемся по 1ому, 2ому и 3ему уровню полей схемы.
                 // Продолжается ли таблица да 2ого уровня - решаем на этапе рендеринга.
                 DataTable dataTable = m_schema.Fields.Tables[i];
-                foreach (DataRow dr in dataTable.Rows)
+                foreach (DataRow fieldRow in dataTable.Rows)
                 {
-                    IControl result = ControlBuilder.CreateControl(dr);
+                    IControl result = ControlBuilder.CreateControl(fieldRow);
                     m_columns[i].Add(result);
                 }
             }
@@ -72,13 +72,13 @@ namespace VALSANO.Web.SmartBudget.Classes
             string linkValue = null;
 
             // If several relations are marked BudgetClassification, the last one wins.
-            foreach (Relation r in m_document.Data.Relations)
+            foreach (Relation relation in m_document.Data.Relations)
             {
-                if (r.TableType == TableType.BudgetClassification)
+                if (relation.TableType == TableType.BudgetClassification)
                 {
-                    BcTable = m_document.Data.Values.Tables[r.ChildTable];
-                    m_parentTable = m_document.Data.Values.Tables[r.ParentTable];
-                    m_relation = r;
+                    BcTable = m_document.Data.Values.Tables[relation.ChildTable];
+                    m_parentTable = m_document.Data.Values.Tables[relation.ParentTable];
+                    m_relation = relation;
                     m_parentValues = CalledParentRow.ItemArray;
                     // Reading the link value may write a new negative value into the parent row,
                     // so a parent row without a key gets one here.
@@ -257,16 +257,16 @@ namespace VALSANO.Web.SmartBudget.Classes
 
         private string GetControlNameFromSchema(string fieldAlias, string fieldKey)
         {
-            DataView tmp = new DataView(m_document.Schema.EditFields);
+            DataView schemaView = new DataView(m_document.Schema.EditFields);
             // Values are inserted inside quotes unescaped, so a quote in the alias or key makes
             // the filter invalid; that error is caught and null returned.
             string filter = string.Format("FIELD_ALIAS = '{0}' AND FIELD_KEY = '{1}'", fieldAlias, fieldKey);
             try
             {
-                tmp.RowFilter = filter;
-                if (tmp.Count > 0)
+                schemaView.RowFilter = filter;
+                if (schemaView.Count > 0)
                 {
-                    return tmp[0]["obj_code"].ToString();
+                    return schemaView[0]["obj_code"].ToString();
                 }
             }
             catch (Exception e)
