@@ -77,7 +77,7 @@ namespace VALSANO.Web.SmartBudget.Classes
 
         protected override void SetText(string text)
         {
-            m_check.Checked = (text == "1" ? true : false);
+            m_check.Checked = (text == "1");
         }
         #endregion
     }    
