@@ -47,12 +47,11 @@ namespace VALSANO.Web.SmartBudget.Classes
         /// </summary>
         public override ControlContent GetContent()
         {
-            var content = new ControlContent
+            return new ControlContent
                               {
                                   Text = m_check.Checked ? "1" : "0",
                                   Value = m_check.Checked ? "1" : "0"
                               };
-            return content;
         }
 
         protected override object GetValue()
@@ -66,8 +65,7 @@ namespace VALSANO.Web.SmartBudget.Classes
         /// </summary>
         protected override void SetValue(object value)
         {
-            var val = value != null ? value.ToString() : null;
-            SetText(val);
+            SetText(value != null ? value.ToString() : null);
         }
 
         protected override string GetText()
