@@ -898,15 +898,15 @@ namespace VALSANO.Web.SmartBudget.Classes {
     /// </summary>
     private void ThisControl_OnPaint(object sender, PaintEventArgs e)
     {
-      int m_borderSize = 1;
+      int borderSize = 1;
       System.Windows.Forms.Control placeholder = sender as System.Windows.Forms.Control;
       // A new pen is created on every paint and disposed after drawing.
       Pen borderPen = new Pen(Color.FromArgb(255, 0, 190, 0));
-      borderPen.Width = m_borderSize;
+      borderPen.Width = borderSize;
       // The rectangle is inset by 1 pixel on each side: a 100×20 control gets a frame at (1,1)
       // that is 98×18.
-      e.Graphics.DrawRectangle(borderPen, m_borderSize, m_borderSize, placeholder.Size.Width - (2 * m_borderSize), 
-          placeholder.Size.Height - (2 * m_borderSize));
+      e.Graphics.DrawRectangle(borderPen, borderSize, borderSize, placeholder.Size.Width - (2 * borderSize), 
+          placeholder.Size.Height - (2 * borderSize));
       borderPen.Dispose();
     }
 
