@@ -808,7 +808,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 }
                 else
                 {
-                    value = control.DocumentControls.Document.Data.GetValueAsObject(code, ((IDataCoordinates)control).Alias);
+                    value = control.DocumentControls.Document.Data.GetValueAsObject(code, control.Alias);
                 }
 
                 // A missing value turns the code into null, and the empty check below stops the
@@ -905,7 +905,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 }
                 else
                 {
-                    coordinates[i] = new[] { ((IDataCoordinates)control).Alias, field };
+                    coordinates[i] = new[] { control.Alias, field };
                 }
             }
 
@@ -925,7 +925,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                         ClientLogger.Error(string.Format("Не найдены координаты {0}", fields[i]));
                     }
                 }
-                else if (((IDataCoordinates)boundControl).FieldData.Equals(fieldName, StringComparison.InvariantCultureIgnoreCase))
+                else if (boundControl.FieldData.Equals(fieldName, StringComparison.InvariantCultureIgnoreCase))
                 {
                     boundControl.Text = calledDictionary.Values[i];
                 }
@@ -1056,7 +1056,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 for (int i = 0; i < columnFields.Length; i++)
                 {
                     // По индексу извлекается значение из документа
-                    object tableValue = control.DocumentControls.Document.GetCurrentValue(((IDataCoordinates)control).Alias, columnFields[i].Trim());
+                    object tableValue = control.DocumentControls.Document.GetCurrentValue(control.Alias, columnFields[i].Trim());
                     string key = dictionaryFields[i].Trim();
 
                     // Empty values are not cached. For a repeated key, the first value found is
@@ -1101,7 +1101,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 return false;
             }
 
-            string dataAlias = ((IDataCoordinates)control).Alias;
+            string dataAlias = control.Alias;
             if (!control.DocumentControls.Document.Data.Values.Tables.Contains(dataAlias))
             {
                 ClientLogger.Error(string.Format("Таблица {0} не найдена в документе", dataAlias));
