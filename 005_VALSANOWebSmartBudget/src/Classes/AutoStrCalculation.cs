@@ -47,7 +47,7 @@ namespace VALSANO.Web.SmartBudget.Classes
 
             string varName = "";
             string expression = value;
-            System.Collections.Specialized.StringDictionary sd =
+            System.Collections.Specialized.StringDictionary values =
                 new System.Collections.Specialized.StringDictionary();
             string lastPart = "";
 
@@ -77,7 +77,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                             ? expression.Substring(0, constantIndex)
                             : expression;
 
-                        sd[varName] = variable;
+                        values[varName] = variable;
                         if (constantIndex < 0) break;
                         // Skips the whole constant; e.g. "12 - 34" with separator " - " leaves "34".
                         expression = expression.Substring(constantIndex + item.Length);
@@ -90,10 +90,10 @@ namespace VALSANO.Web.SmartBudget.Classes
             // A formula ending in a variable takes the remaining text as its value.
             if (!Misc.IsStringEmpty(lastPart) && !IsConstant(lastPart))
             {
-                sd[varName] = expression;	
+                values[varName] = expression;	
             }
 
-            return sd;
+            return values;
         }
     }
 }
