@@ -87,28 +87,28 @@ namespace VALSANO.Web.SmartBudget.Classes
             {
                 if (currentNode == null)
                 {
-                    var tn = new UltraTreeNode(node["LINK"].ToString(), node["NAME"].ToString());
+                    var treeNode = new UltraTreeNode(node["LINK"].ToString(), node["NAME"].ToString());
                     
-                    tn.Tag = new TreeLeaf(node["OBJ_CODE"].ToString(), node["PARENT"].ToString().Trim());
-                    SetNodeImage(tn, node["IMAGE_ID"].ToString());
+                    treeNode.Tag = new TreeLeaf(node["OBJ_CODE"].ToString(), node["PARENT"].ToString().Trim());
+                    SetNodeImage(treeNode, node["IMAGE_ID"].ToString());
 
                     // Root rows always recurse, whatever their PARENT flag says, and the node is
                     // attached to the tree only after its children are built.
-                    BuildTree(tn, node["SORT"].ToString(), utNavigator);
-                    utNavigator.Nodes.Add(tn);
+                    BuildTree(treeNode, node["SORT"].ToString(), utNavigator);
+                    utNavigator.Nodes.Add(treeNode);
                 }
                 else
                 {
-                    var tn = new UltraTreeNode(node["LINK"].ToString(), node["NAME"].ToString());
-                    tn.Tag = new TreeLeaf(node["OBJ_CODE"].ToString(), node["PARENT"].ToString().Trim());
+                    var treeNode = new UltraTreeNode(node["LINK"].ToString(), node["NAME"].ToString());
+                    treeNode.Tag = new TreeLeaf(node["OBJ_CODE"].ToString(), node["PARENT"].ToString().Trim());
 
-                    SetNodeImage(tn, node["IMAGE_ID"].ToString());
+                    SetNodeImage(treeNode, node["IMAGE_ID"].ToString());
 
                     // Below the root level, only rows with PARENT equal to "1" get children; for
                     // any other row its children are never looked up.
                     if (node["PARENT"].ToString().Trim() == "1")
-                        BuildTree(tn, node["SORT"].ToString(), utNavigator);
-                    currentNode.Nodes.Add(tn);
+                        BuildTree(treeNode, node["SORT"].ToString(), utNavigator);
+                    currentNode.Nodes.Add(treeNode);
                 }
             }
         }
@@ -117,7 +117,7 @@ namespace VALSANO.Web.SmartBudget.Classes
         /// Maps an IMAGE_ID to a collapsed and an expanded image; unknown ids fall back to
         /// document.png for both.
         /// </summary>
-        private static void SetNodeImage(UltraTreeNode tn, string imageId)
+        private static void SetNodeImage(UltraTreeNode treeNode, string imageId)
         {
             string first; //картинка отображаемая для нода(свёрнут)
             string second; //отображаемая для нода(развёрнут)
@@ -183,10 +183,10 @@ namespace VALSANO.Web.SmartBudget.Classes
             try
             {
                 Image image = AssemblyHandler.GetImageFromAssembly(Assembly.GetExecutingAssembly(), first);
-                tn.Override.NodeAppearance.Image = image;
+                treeNode.Override.NodeAppearance.Image = image;
 
                 image = AssemblyHandler.GetImageFromAssembly(Assembly.GetExecutingAssembly(), second);
-                tn.Override.ExpandedNodeAppearance.Image = image;
+                treeNode.Override.ExpandedNodeAppearance.Image = image;
             }
             catch (Exception ex)
             {
