@@ -456,26 +456,26 @@ namespace VALSANO.Web.SmartBudget.Classes
         /// <returns>true - есть</returns>
         public bool Contains(DataColumn column)
         {
-            foreach (KeyValuePair<string, string[]> ed in m_cachedExpressions)
+            foreach (KeyValuePair<string, string[]> expression in m_cachedExpressions)
             {
                 //автовычисления, котрое не найдено в коллекции не будет обновлено
-                if (!m_cachedControls.ContainsKey(ed.Key))
+                if (!m_cachedControls.ContainsKey(expression.Key))
                 {
-                    string[] curED = ed.Value;
-                    if (curED.Length == 3)
+                    string[] parsedData = expression.Value;
+                    if (parsedData.Length == 3)
                     {
-                        if (curED[1].Equals(column.ColumnName, StringComparison.InvariantCultureIgnoreCase) &&
-                            (Misc.IsStringEmpty(curED[2]) ||
-                             curED[2].Equals(column.Table.TableName, StringComparison.InvariantCultureIgnoreCase)))
+                        if (parsedData[1].Equals(column.ColumnName, StringComparison.InvariantCultureIgnoreCase) &&
+                            (Misc.IsStringEmpty(parsedData[2]) ||
+                             parsedData[2].Equals(column.Table.TableName, StringComparison.InvariantCultureIgnoreCase)))
                         {
                             return true;
                         }
                     }
                     else
                     {
-                        for (int i = 1; i < curED.Length; i++)
+                        for (int i = 1; i < parsedData.Length; i++)
                         {
-                            if (curED[i].Equals(column.ColumnName, StringComparison.InvariantCultureIgnoreCase))
+                            if (parsedData[i].Equals(column.ColumnName, StringComparison.InvariantCultureIgnoreCase))
                             {
                                 return true;
                             }
