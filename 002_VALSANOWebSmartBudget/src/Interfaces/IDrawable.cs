@@ -7,6 +7,6 @@ namespace VALSANO.Web.SmartBudget.Interfaces {
     /// </summary>
     public interface IDrawable {
         void Draw(Control container);
-        void Draw(Control container, UltraToolTipManager uttm);
+        void Draw(Control container, UltraToolTipManager toolTipManager);
     }
 }

@@ -740,8 +740,8 @@ namespace VALSANO.Web.SmartBudget.Classes {
     /// Отрисовать контрол на форме
     /// </summary>
     /// <param name="container"></param>
-    /// <param name="uttm"></param>
-    public virtual void Draw(System.Windows.Forms.Control container, UltraToolTipManager uttm) {
+    /// <param name="toolTipManager"></param>
+    public virtual void Draw(System.Windows.Forms.Control container, UltraToolTipManager toolTipManager) {
         // The control is named by its object code so it can be found in the container by name.
         ThisControl.Name = m_objCode;
         // The label is added before the control, so it comes earlier in the container's child
@@ -751,8 +751,8 @@ namespace VALSANO.Web.SmartBudget.Classes {
 
         // The tooltip shows the title only when a tooltip manager is passed and already has an
         // entry for the control.
-        if (uttm != null) {
-            UltraToolTipInfo ttInfo = uttm.GetUltraToolTip(ThisControl);
+        if (toolTipManager != null) {
+            UltraToolTipInfo ttInfo = toolTipManager.GetUltraToolTip(ThisControl);
             if (ttInfo != null) {
                 ttInfo.ToolTipText = m_title;
             }

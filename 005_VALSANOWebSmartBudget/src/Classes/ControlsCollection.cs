@@ -295,9 +295,9 @@ namespace VALSANO.Web.SmartBudget.Classes
 		/// Отрисовка всех контролов документа
 		/// </summary>
 		/// <param name="defaultContainer">Контейнер по умолчанию</param>
-		/// <param name="uttm">Контработка всплывающих подсказок для Infragoistics UI-кнопок. 
+		/// <param name="toolTipManager">Контработка всплывающих подсказок для Infragoistics UI-кнопок. 
 		/// Использоваться будет для кнопок <see cref="WButton"/></param>
-		public void Draw(Control defaultContainer, Infragistics.Win.UltraWinToolTip.UltraToolTipManager uttm)
+		public void Draw(Control defaultContainer, Infragistics.Win.UltraWinToolTip.UltraToolTipManager toolTipManager)
 		{
 			//Откладка для UltraToolBar под Office 2007 Black
 			Infragistics.Win.Office2007ColorTable.ColorScheme =
@@ -314,7 +314,7 @@ namespace VALSANO.Web.SmartBudget.Classes
 				Control parentControl = DetermineContainer(defaultContainer, control.ParentCode);
 				if (parentControl == null) continue;
 
-				control.Draw(parentControl, uttm);
+				control.Draw(parentControl, toolTipManager);
 				control.DocumentControls = this;
 			}
 		}

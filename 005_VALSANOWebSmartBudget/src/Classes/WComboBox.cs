@@ -58,9 +58,9 @@ namespace VALSANO.Web.SmartBudget.Classes
                 m_combo.SelectedIndexChanged -= OnChanged;
         }
 
-        public override void Draw(Control container, UltraToolTipManager uttm)
+        public override void Draw(Control container, UltraToolTipManager toolTipManager)
         {
-            base.Draw(container, uttm);
+            base.Draw(container, toolTipManager);
             FillItems();
         }
 

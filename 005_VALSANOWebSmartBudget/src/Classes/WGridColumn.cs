@@ -107,7 +107,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             }
         }
 
-        public override void Draw(Control placeHolder, Infragistics.Win.UltraWinToolTip.UltraToolTipManager uttm)
+        public override void Draw(Control placeHolder, Infragistics.Win.UltraWinToolTip.UltraToolTipManager toolTipManager)
         {
 
         }

@@ -64,8 +64,8 @@ namespace VALSANO.Web.SmartBudget.Classes {
             }
         }
 
-        public override void Draw( Control placeHolder, UltraToolTipManager uttm ) {
-            base.Draw( placeHolder, uttm );
+        public override void Draw( Control placeHolder, UltraToolTipManager toolTipManager ) {
+            base.Draw( placeHolder, toolTipManager );
 
             if( MaxLength > 0 ) {
                 m_editor.MaxLength = MaxLength;
