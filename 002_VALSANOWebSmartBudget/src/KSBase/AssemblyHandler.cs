@@ -222,22 +222,22 @@ namespace VALSANO.Web.SmartBudget.KSBase
         /// <summary>
         /// Возвращает иконку из файла сборки, по коду иконки
         /// </summary>
-        /// <param name="assemlyPath">Путь к сборке, из которой нужно получить иконку</param>
+        /// <param name="assemblyPath">Путь к сборке, из которой нужно получить иконку</param>
         /// <param name="toolIcon">Код иконки</param>
         /// <returns>объект Image</returns>
-        private static Image GetIconFromAssembly(string assemlyPath, string toolIcon)
+        private static Image GetIconFromAssembly(string assemblyPath, string toolIcon)
         {
-            if (!File.Exists(assemlyPath))
+            if (!File.Exists(assemblyPath))
                 return null;
 
             try
             {
-                Assembly assembly = Assembly.LoadFrom(assemlyPath);
+                Assembly assembly = Assembly.LoadFrom(assemblyPath);
                 return GetIconFromAssembly(assembly, toolIcon);
             }
             catch (Exception ex)
             {
-                ClientLogger.Error(string.Format("Ошибка при получении иконки {0} из {1}", toolIcon, assemlyPath), ex);
+                ClientLogger.Error(string.Format("Ошибка при получении иконки {0} из {1}", toolIcon, assemblyPath), ex);
                 return null;
             }
         }

@@ -618,36 +618,36 @@ namespace VALSANO.Web.SmartBudget.Forms
 
                     }
 
-                    string repMekerName = "repmaker_h.xls";
-                    if (!File.Exists(Mapper.RepPath() + "\\" + repMekerName + ".zip"))
+                    string repMakerName = "repmaker_h.xls";
+                    if (!File.Exists(Mapper.RepPath() + "\\" + repMakerName + ".zip"))
                     {
-                        DownLoadRepFile(repMekerName, result, "Ошибка при архивации репмейкера на сервере",
-                            String.Format("Ошибка при архивации репмейкера({0}) на сервере", repMekerName), "Ошибка при загрузке репмейкера. ", 1);
+                        DownLoadRepFile(repMakerName, result, "Ошибка при архивации репмейкера на сервере",
+                            String.Format("Ошибка при архивации репмейкера({0}) на сервере", repMakerName), "Ошибка при загрузке репмейкера. ", 1);
                     }
                     else
                     {
-                        byte[] hashLocaleRep = Misc.GetHashFromFile(Mapper.RepPath() + "\\" + repMekerName + ".zip");
-                        byte[] hashServerRep = result.Service.GetHash(repMekerName + ".zip");
+                        byte[] hashLocaleRep = Misc.GetHashFromFile(Mapper.RepPath() + "\\" + repMakerName + ".zip");
+                        byte[] hashServerRep = result.Service.GetHash(repMakerName + ".zip");
                         if (!Misc.HashEq(hashLocaleRep, hashServerRep))
                         {
-                            DownLoadRepFile(repMekerName, result, "Ошибка при архивации репмейкера на сервере",
-                            String.Format("Ошибка при архивации репмейкера({0}) на сервере", repMekerName), "Ошибка при загрузке репмейкера. ", 1);
+                            DownLoadRepFile(repMakerName, result, "Ошибка при архивации репмейкера на сервере",
+                            String.Format("Ошибка при архивации репмейкера({0}) на сервере", repMakerName), "Ошибка при загрузке репмейкера. ", 1);
                         }
                     }
 
                     //получение repmaker
                     try
                     {
-                        if (File.Exists(Mapper.RepPath() + "\\" + repMekerName))
+                        if (File.Exists(Mapper.RepPath() + "\\" + repMakerName))
                         {
-                            File.Delete(Mapper.RepPath() + "\\" + repMekerName);
+                            File.Delete(Mapper.RepPath() + "\\" + repMakerName);
                         }
 
-                        KSZipHandler.UnZip(Mapper.RepPath() + "\\" + repMekerName + ".zip", Mapper.RepPath() + "\\" + repMekerName);
+                        KSZipHandler.UnZip(Mapper.RepPath() + "\\" + repMakerName + ".zip", Mapper.RepPath() + "\\" + repMakerName);
                     }
                     catch (Exception ex)
                     {
-                        ClientLogger.Error(String.Format("Ошибка при распаковке файла {0}", repMekerName + ".zip"), ex);
+                        ClientLogger.Error(String.Format("Ошибка при распаковке файла {0}", repMakerName + ".zip"), ex);
                     }
                 }
                 else

@@ -294,8 +294,8 @@ namespace VALSANO.Web.SmartBudget.Classes {
         /// </summary>
         public AutoCalculationBase CalculationObject
         {
-            get { return m_calculatyionObject; }
-            set { m_calculatyionObject = value; }
+            get { return m_calculationObject; }
+            set { m_calculationObject = value; }
         }
 
         /// <summary>
@@ -557,7 +557,7 @@ namespace VALSANO.Web.SmartBudget.Classes {
         /// <summary>
         /// Ссылка на объект расчета формулы
         /// </summary>
-        private AutoCalculationBase m_calculatyionObject;
+        private AutoCalculationBase m_calculationObject;
 
         /// <summary>
         /// Сохраненные значение
@@ -1097,7 +1097,7 @@ namespace VALSANO.Web.SmartBudget.Classes {
     /// <summary>
     /// Проверить значение контрола
     /// </summary>
-    public virtual bool Validate(bool neeedCall) {
+    public virtual bool Validate(bool needCall) {
         return true;
     }
 

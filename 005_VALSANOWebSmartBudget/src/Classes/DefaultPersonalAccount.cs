@@ -179,7 +179,7 @@ namespace VALSANO.Web.SmartBudget.Classes
         public void SaveToServer()
         {
             global::KSCommon.Services.ServiceWrapper wrapper = new global::KSCommon.Services.ServiceWrapper();
-            wrapper.ServiceReceived += new global::KSCommon.Services.ServiceResivedHandler(Recieved);
+            wrapper.ServiceReceived += new global::KSCommon.Services.ServiceResivedHandler(Received);
             // The message form is created only if the service request started. ShowDialog blocks
             // until the callback or the completion handler closes it.
             if (wrapper.GetServiceAsync(SmartClientSettings.ConnectionString))
@@ -189,7 +189,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             }
         }
 
-        void Recieved(global::KSCommon.Services.ServerGetResult result)
+        void Received(global::KSCommon.Services.ServerGetResult result)
         {
             if (!result.Success || result.Service == null)
             {

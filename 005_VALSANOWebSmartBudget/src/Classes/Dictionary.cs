@@ -1250,16 +1250,16 @@ namespace VALSANO.Web.SmartBudget.Classes
                 {
                     return m_callParams.ConditionClient.Value;
                 }
-                var patern = "";
+                var pattern = "";
                 foreach (var item in m_filterOperators)
                 {
-                    patern += string.Format(@"(\s+{0}\s+)|", item);
+                    pattern += string.Format(@"(\s+{0}\s+)|", item);
                 }
-                patern = patern.Trim('|');
+                pattern = pattern.Trim('|');
                 // The groups in the pattern make Regex.Split return the " and "/" or " separators
                 // as elements. MakeFilterString relies on receiving them in sequence.
-                var spliter = new Regex(patern, RegexOptions.IgnoreCase);
-                var conditions = spliter.Split(m_callParams.ConditionClient.Value);
+                var splitter = new Regex(pattern, RegexOptions.IgnoreCase);
+                var conditions = splitter.Split(m_callParams.ConditionClient.Value);
                 return MakeFilterString(conditions, m_callParams.ConditionClient.Rel.Split(','));
             }
             return "";

@@ -291,7 +291,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             }
 
             // Captured before the data change so this row can be expanded to show the new child.
-            UltraGridRow parrent = grid.ActiveRow;
+            UltraGridRow parentRow = grid.ActiveRow;
 
 	        foreach (DataTable dataTable in dataset.Tables)
             {
@@ -350,7 +350,7 @@ namespace VALSANO.Web.SmartBudget.Classes
                 }
             }
             table.Rows.Add(newRow);
-            GridUtilities.ExpandRow(parrent);
+            GridUtilities.ExpandRow(parentRow);
         }
 
 

@@ -410,9 +410,9 @@ namespace VALSANO.Web.SmartBudget.Classes {
         /// Runs the same checks as leaving the field; any failure, cancelled or not, also clears
         /// the linked fields.
         /// </summary>
-        public override bool Validate( bool neeedCall ) {
+        public override bool Validate( bool needCall ) {
             CancelEventArgs cancelArgs = new CancelEventArgs( false );
-            m_needDictionaryCall = neeedCall;
+            m_needDictionaryCall = needCall;
             this.WWebTextBox_Validating( null, cancelArgs );
             m_validateResult = (!cancelArgs.Cancel && m_validateResult);
             if( !m_validateResult ) {

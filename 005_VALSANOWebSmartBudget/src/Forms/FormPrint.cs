@@ -482,17 +482,17 @@ namespace VALSANO.Web.SmartBudget.Forms
       Form parentFrm = MdiParent ?? Application.OpenForms["FormMain"];
 
       int docMdiWidth = parentFrm.ClientSize.Width;
-      int docMdiHieght = parentFrm.ClientSize.Height;
+      int docMdiHeight = parentFrm.ClientSize.Height;
       if (parentFrm.MainMenuStrip != null)
       {
-        docMdiHieght -= parentFrm.MainMenuStrip.Height;
+        docMdiHeight -= parentFrm.MainMenuStrip.Height;
       }
 
       // высота
-      if (docHeightTemp > docMdiHieght)
+      if (docHeightTemp > docMdiHeight)
       {
         // A page taller than the parent window is capped at the parent's client height less its menu.
-        base.Height = docMdiHieght;
+        base.Height = docMdiHeight;
       }
       else
       {

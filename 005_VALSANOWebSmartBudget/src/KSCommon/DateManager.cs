@@ -272,7 +272,7 @@ namespace VALSANO.Web.SmartBudget.KSCommon {
             SetLocalUserDate();
 
             ServiceWrapper sw = new ServiceWrapper();
-            sw.ServiceReceived += new global::KSCommon.Services.ServiceResivedHandler( Recieved );
+            sw.ServiceReceived += new global::KSCommon.Services.ServiceResivedHandler( Received );
             if( sw.GetServiceAsync( SmartClientSettings.ConnectionString ) ) {
                 m_form = new Forms.FormMessage( "Сохранение", "Сохранение расчетного периода" );
                 m_form.ShowDialog();
@@ -283,7 +283,7 @@ namespace VALSANO.Web.SmartBudget.KSCommon {
         /// On failure the waiting form is closed here, since SavingPeriodCompleted will not run; on
         /// success the server write runs on a background worker.
         /// </summary>
-        void Recieved( global::KSCommon.Services.ServerGetResult result )
+        void Received( global::KSCommon.Services.ServerGetResult result )
         {
             if( !result.Success || result.Service == null ) {
                 m_objectManagerParams.Result = result;
