@@ -295,7 +295,7 @@ namespace VALSANO.Web.SmartBudget.Classes
 		/// Отрисовка всех контролов документа
 		/// </summary>
 		/// <param name="defaultContainer">Контейнер по умолчанию</param>
-		/// <param name="toolTipManager">Контработка всплывающих подсказок для Infragoistics UI-кнопок. 
+		/// <param name="toolTipManager">Менеджер всплывающих подсказок для Infragistics UI-кнопок. 
 		/// Использоваться будет для кнопок <see cref="WButton"/></param>
 		public void Draw(Control defaultContainer, Infragistics.Win.UltraWinToolTip.UltraToolTipManager toolTipManager)
 		{
