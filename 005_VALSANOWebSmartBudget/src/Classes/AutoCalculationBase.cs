@@ -202,7 +202,7 @@ namespace VALSANO.Web.SmartBudget.Classes
             // slots. The trailing comma guarantees at least two elements, so "f(x)" gives
             // {"f","x",""}.
             var regEval = new Regex("^(\\w+)\\((.*)\\)$");
-            string[] EvalOperationData;
+            string[] evalOperationData;
             if (regEval.IsMatch(parametr))
             {
                 var evalOperationMatches = regEval.Match(parametr);
@@ -216,14 +216,14 @@ namespace VALSANO.Web.SmartBudget.Classes
                         funcParameters[i] = funcParameters[i].Trim().Trim(charTrim);
                     }
                 }
-                EvalOperationData = new[] { funcName, funcParameters[0], funcParameters[1] };
+                evalOperationData = new[] { funcName, funcParameters[0], funcParameters[1] };
             }
             else
             {
                 // A bare name is treated as a grid-row field with no grid alias.
-                EvalOperationData = new[] { "gridrow", parametr, "" };
+                evalOperationData = new[] { "gridrow", parametr, "" };
             }
-            IControl currentControl = m_control.DocumentControls[EvalOperationData[1]];
+            IControl currentControl = m_control.DocumentControls[evalOperationData[1]];
 
             //ищем контрол по имени изолированно расположенный в форме
             if (currentControl != null)
@@ -231,15 +231,15 @@ namespace VALSANO.Web.SmartBudget.Classes
                 // A control found by name is subscribed directly and reported as handled, so no
                 // grid subscription is made for it.
                 m_cachedControls.Add(parametr, currentControl);
-                EvalOperationData[2] = currentControl.Alias;
+                evalOperationData[2] = currentControl.Alias;
                 currentControl.Changed += ControlChangedHandler;
                 handled = true;
-                return EvalOperationData;
+                return evalOperationData;
             }
             //если не нашли, то начинаем активно усложнять
-            if (EvalOperationData[1].Contains("."))
+            if (evalOperationData[1].Contains("."))
             {
-                string[] tableAndField = EvalOperationData[1].Split('.');
+                string[] tableAndField = evalOperationData[1].Split('.');
 
                 //#256464 - учим обходить по номеру отношения
                 int relationNumber;
@@ -258,19 +258,19 @@ namespace VALSANO.Web.SmartBudget.Classes
                     }
                 }
 
-                EvalOperationData[2] = tableAndField[0];
-                EvalOperationData[1] = tableAndField[1];
+                evalOperationData[2] = tableAndField[0];
+                evalOperationData[1] = tableAndField[1];
             }
-            IControl control = GetControl(EvalOperationData[0], EvalOperationData[2], EvalOperationData[1]);
+            IControl control = GetControl(evalOperationData[0], evalOperationData[2], evalOperationData[1]);
 
             if (control != null)
             {
                 m_cachedControls.Add(parametr, control);
-                EvalOperationData[2] = control.Alias;
+                evalOperationData[2] = control.Alias;
                 control.Changed += ControlChangedHandler;
                 handled = true;
             }
-            return EvalOperationData;
+            return evalOperationData;
         }
 
         protected bool IsConstant(string parameter)
