@@ -319,16 +319,16 @@ namespace VALSANO.Web.SmartBudget.Forms
             {
                 selectionArgs += otbor.Code() + "=" + otbor.SelectedLinks + ";";
             }
-            string TreeList = "";
+            string treeList = "";
             foreach (ReportTree tree in rc.Trees())
             {
                 if (tree.SelectedName == tree.Name())
                 {
-                    TreeList += tree.Code() + "=" + tree.LinkState + ";";
+                    treeList += tree.Code() + "=" + tree.LinkState + ";";
                 }
                 else
                 {
-                    TreeList += tree.Code() + "=" + tree.SelectedLink + ";";
+                    treeList += tree.Code() + "=" + tree.SelectedLink + ";";
                 }
             }
            
@@ -348,7 +348,7 @@ namespace VALSANO.Web.SmartBudget.Forms
             managerParams.operationArguments[7] = selectionArgs;
             managerParams.operationArguments[8] = rc.Title();
             managerParams.operationArguments[9] = null;
-            managerParams.operationArguments[10] = TreeList;
+            managerParams.operationArguments[10] = treeList;
             managerParams.operationArguments[11] = userGridData;
             managerParams.operationArguments[12] = fnr.gateLink;
             if (rc.UseVariant())

@@ -32,7 +32,7 @@ namespace VALSANO.Web.SmartBudget.Plugins
 			if (doc.Controls.DocumentGridsList.Count == 0)
 				return null;
 
-			WGrid FocusedGrid = null;
+			WGrid focusedGrid = null;
 
 			// Every entry is cast to WGrid, so a non-grid control in DocumentGridsList throws
 			// here.
@@ -41,21 +41,21 @@ namespace VALSANO.Web.SmartBudget.Plugins
 				WGrid grid = (WGrid) iCtrl;
 				if (grid.ThisControl.Focused || grid.ThisControl.ContainsFocus)
 				{
-					FocusedGrid = grid;
+					focusedGrid = grid;
 					break;
 				}
 			}
 
 			// With no focused grid a row is deleted only when there is exactly one grid, so
 			// several grids never guess a target.
-			if (FocusedGrid == null)
+			if (focusedGrid == null)
 			{
 				if (doc.Controls.DocumentGridsList.Count > 1 || doc.Controls.DocumentGridsList.Count == 0)
 					return null;
-				FocusedGrid = doc.Controls.DocumentGridsList[0] as WGrid;
+				focusedGrid = doc.Controls.DocumentGridsList[0] as WGrid;
 			}
 
-			FocusedGrid.DelRow();
+			focusedGrid.DelRow();
 
 			return null;
 		}
