@@ -131,7 +131,7 @@ namespace SqlServerStandIn
                 }
                 if (soft.Count > 0) state = Math.Max(state, 1);
 
-                // Заголовок: новый документ (состояние и владелец остаются, если клиент их не передал) или изменение существующего
+                // Заголовок: новый документ (состояние и владелец - сервера, не документа, с которого он скопирован) или изменение существующего
                 object link = value(key);
                 DataRow target_row;
                 bool created = link == null || Engine.Compare(link, 0) <= 0;
@@ -152,7 +152,7 @@ namespace SqlServerStandIn
                 for (int i = 0; i < hdr.Names.Count; i++)
                 {
                     string n = hdr.Names[i];
-                    if (target.Columns.Contains(n) && !n.Equals(key, StringComparison.OrdinalIgnoreCase) && !n.Equals("object", StringComparison.OrdinalIgnoreCase) && !(created && row[i] == null)) SetValue(target_row, n, row[i]);
+                    if (target.Columns.Contains(n) && !n.Equals(key, StringComparison.OrdinalIgnoreCase) && !n.Equals("object", StringComparison.OrdinalIgnoreCase) && !(created && (row[i] == null || n.Equals("STATE", StringComparison.OrdinalIgnoreCase) || n.Equals("OWNER", StringComparison.OrdinalIgnoreCase)))) SetValue(target_row, n, row[i]);
                 }
                 if (target.Columns.Contains("upd")) target_row["upd"] = 1;
                 if (target.Columns.Contains("stamp")) target_row["stamp"] = NextStamp(e);

@@ -172,6 +172,24 @@ namespace SmartBudget.Tests
             Assert.StartsWith("-", copy.Document.Link);
             Assert.Equal(note, copy.Document.Controls["note1"].ThisControl.Text);
 
+            // Копия исполненного документа, переданная на сервер, - новый документ пользователя, и он удаляется
+            Click(copy, "btSave");
+            foreach (UltraGridRow row in m_list.DocList.Grid.Rows)
+                row.Cells[GridUtilities.CheckColumn].Value = Convert.ToString(row.Cells["link"].Value) == copy.Document.Link;
+            string sent = null;
+            m_guard.Stop();
+            UiSteps.Run(() => Click(m_list, "btTransfer"), UiSteps.On<FormTransferDocumets>(transfer =>
+            {
+                ((Button)transfer.GetType().GetField("btnTransfer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(transfer)).PerformClick();
+                sent = transfer.ReplaceLinks.Single().Split('=')[1];
+                transfer.Close();
+            }));
+            m_guard.Start();
+            DataTable server = ((DataSet)((ServerQueryResult)CommonUtils.GetDataSet(SmartClientSettings.ConnectionString,
+                "select STATE, OWNER from doc_hdr where link = " + sent)).Data).Tables[0];
+            Assert.Equal(new object[] { "Новый", "budget" }, server.Rows[0].ItemArray);
+            Assert.True(new Document(m_list.DocList.Schema, sent, null).DeleteFromServer().Success);
+
             // Черновик (схема DOCUMENTS_T0401002) сохраняется локально, без окна
             Click(m_list, "btToDraftbtCopyMenu");
             string draft = null;
