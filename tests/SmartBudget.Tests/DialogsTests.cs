@@ -836,6 +836,12 @@ namespace SmartBudget.Tests
             };
         }
 
+        /// <summary>Закрытое поле окна (элемент формы, которого нет в её открытых членах)</summary>
+        public static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
         public static T Find<T>(Control parent, Func<T, bool> match) where T : Control
         {
             foreach (Control control in parent.Controls)

@@ -62,11 +62,6 @@ namespace SmartBudget.Tests
             Application.Idle += idle;
         }
 
-        private static object Field(object owner, string name)
-        {
-            return owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-        }
-
         private static void Press(Control control, Keys key)
         {
             typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { new KeyEventArgs(key) });
@@ -135,7 +130,7 @@ namespace SmartBudget.Tests
                 // два счета пользователя подходят: выбор в окне справочника
                 WhenShown<FormDictionaryContent>(picker =>
                 {
-                    UltraGrid grid = (UltraGrid)Field(picker, "ultraGrid");
+                    UltraGrid grid = UiSteps.Field<UltraGrid>(picker, "ultraGrid");
                     grid.ActiveRow = FindRow(grid, "CACCOUNT", "03123001002");
                     Press(picker, Keys.Return);
                 });
@@ -153,7 +148,7 @@ namespace SmartBudget.Tests
                 // Enter в поле без своего метода справочника открывает справочник, отобранный по тексту
                 WhenShown<FormDictionaryContent>(picker =>
                 {
-                    UltraGrid grid = (UltraGrid)Field(picker, "ultraGrid");
+                    UltraGrid grid = UiSteps.Field<UltraGrid>(picker, "ultraGrid");
                     grid.ActiveRow = FindRow(grid, "CACCOUNT", "03123001002");
                     Press(picker, Keys.Return);
                 });
@@ -189,7 +184,7 @@ namespace SmartBudget.Tests
                 ControlTemplate note = (ControlTemplate)DrawPaymentOrder(form).Controls["note1"];
                 WhenShown<FormDictionaryContent>(picker =>
                 {
-                    UltraGrid grid = (UltraGrid)Field(picker, "ultraGrid");
+                    UltraGrid grid = UiSteps.Field<UltraGrid>(picker, "ultraGrid");
                     grid.ActiveRow = FindRow(grid, "NOTE", "Оплата коммунальных услуг");
                     Press(picker, Keys.Return);
                 });
@@ -209,9 +204,9 @@ namespace SmartBudget.Tests
             {
                 WhenShown<FormAddBank>(bank =>
                 {
-                    ((Control)Field(bank, "bicText")).Text = "049999999";
-                    ((Control)Field(bank, "bankText")).Text = "Местный банк";
-                    ((Button)Field(bank, "ubOK")).PerformClick();
+                    UiSteps.Field<Control>(bank, "bicText").Text = "049999999";
+                    UiSteps.Field<Control>(bank, "bankText").Text = "Местный банк";
+                    UiSteps.Field<Button>(bank, "ubOK").PerformClick();
                 });
                 typeof(FormDictionaryContent).GetMethod("AddRecord", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
 
@@ -225,7 +220,7 @@ namespace SmartBudget.Tests
                 refresh.PerformClick();
                 Assert.False(refresh.Owner.OverflowButton.DropDown.Visible);
                 PumpUntil(() => updated);
-                UltraGrid grid = (UltraGrid)Field(form, "ultraGrid");
+                UltraGrid grid = UiSteps.Field<UltraGrid>(form, "ultraGrid");
                 shown = new[] { "049888888", "049999999" }.Where(bic => FindRow(grid, "CBANK", bic) != null).ToArray();
                 Press(form, Keys.Return);
             });
@@ -251,7 +246,7 @@ namespace SmartBudget.Tests
             // отмечен один банк, активен другой: строка отображения - по отмеченному
             WhenShown<FormDictionaryContent>(form =>
             {
-                UltraGrid grid = (UltraGrid)Field(form, "ultraGrid");
+                UltraGrid grid = UiSteps.Field<UltraGrid>(form, "ultraGrid");
                 GridMouse.Click(grid, FindRow(grid, "CBANK", "044525187").Cells["CHECKED"]);
                 grid.ActiveRow = FindRow(grid, "CBANK", "044525225");
                 Press(form, Keys.Return);
@@ -329,7 +324,7 @@ namespace SmartBudget.Tests
                     SmartClientSettings.RefreshDocumentList = false;
                     UiSteps.Run(() => ToolStrips.FindTool(list, "btTransfer").PerformClick(), UiSteps.On<FormTransferDocumets>(transfer =>
                     {
-                        ((Button)Field(transfer, "btnTransfer")).PerformClick();
+                        UiSteps.Field<Button>(transfer, "btnTransfer").PerformClick();
                         transfer.Close();
                     }));
                     DataSet sent = Utils.UnPackData<DataSet>((byte[])service.ExecutePackedDataSet(SmartClientSettings.ConnectionString,
@@ -352,7 +347,7 @@ namespace SmartBudget.Tests
                     string[] shown = null;
                     WhenShown<FormDictionaryContent>(picker =>
                     {
-                        shown = Children(FindRow((UltraGrid)Field(picker, "ultraGrid"), "OPER", "101"));
+                        shown = Children(FindRow(UiSteps.Field<UltraGrid>(picker, "ultraGrid"), "OPER", "101"));
                         picker.Close();
                     });
                     operations.Show();
@@ -423,7 +418,7 @@ namespace SmartBudget.Tests
                 // строка бюджетной классификации выбрана в справочнике двойным щелчком по ячейке
                 WhenShown<FormDictionaryContent>(picker =>
                 {
-                    UltraGrid grid = (UltraGrid)Field(picker, "ultraGrid");
+                    UltraGrid grid = UiSteps.Field<UltraGrid>(picker, "ultraGrid");
                     grid.ActiveRow = FindRow(grid, "NAME", "Ремонт зданий");
                     Press(picker, Keys.Return);
                 });

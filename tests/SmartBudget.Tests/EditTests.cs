@@ -180,7 +180,7 @@ namespace SmartBudget.Tests
             m_guard.Stop();
             UiSteps.Run(() => Click(m_list, "btTransfer"), UiSteps.On<FormTransferDocumets>(transfer =>
             {
-                ((Button)transfer.GetType().GetField("btnTransfer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(transfer)).PerformClick();
+                UiSteps.Field<Button>(transfer, "btnTransfer").PerformClick();
                 sent = transfer.ReplaceLinks.Single().Split('=')[1];
                 transfer.Close();
             }));

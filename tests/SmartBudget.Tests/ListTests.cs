@@ -98,11 +98,6 @@ namespace SmartBudget.Tests
             return m_form.DocList.Grid.Rows.Cast<UltraGridRow>().Single(row => row.Cells["link"].Value.ToString() == link);
         }
 
-        private static T Field<T>(object owner, string name)
-        {
-            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
-        }
-
         /// <summary>
         /// Вызывает плагин, отвечая на его модальные окна: answer получает каждое открытое окно
         /// (подтверждения MessageBox получают "Да")
@@ -174,7 +169,7 @@ namespace SmartBudget.Tests
         {
             OpenList();
 
-            UltraToolbarsManager toolbars = Field<UltraToolbarsManager>(m_form, "utm");
+            UltraToolbarsManager toolbars = UiSteps.Field<UltraToolbarsManager>(m_form, "utm");
             Assert.Equal("Платёжное поручение", m_form.Text);
             Assert.Equal("SmartBudget.GetServerDocumentsList()", toolbars.Tools["btRefresh"].Tag);
             Assert.Equal("Оплата электроэнергии за ноябрь 2026 г.", Rows.Select("link = '2'")[0]["NOTE1"]);
@@ -261,7 +256,7 @@ namespace SmartBudget.Tests
 
             RunAnswering("SmartBudget.TransferToServer()", dialog =>
             {
-                Field<Button>(dialog, "btnTransfer").PerformClick();
+                UiSteps.Field<Button>(dialog, "btnTransfer").PerformClick();
                 dialog.Close();
             });
 
@@ -300,8 +295,8 @@ namespace SmartBudget.Tests
             Check(serverLink, other.Link);
             RunAnswering("SmartBudget.DeleteDocuments()", dialog =>
             {
-                Field<RadioButton>(dialog, "rbAll").Checked = true;
-                Field<Button>(dialog, "btnOK").PerformClick();
+                UiSteps.Field<RadioButton>(dialog, "rbAll").Checked = true;
+                UiSteps.Field<Button>(dialog, "btnOK").PerformClick();
             });
             PumpUntil(() => m_form.DocList.Grid.DataSource != null && Rows.Select("link = " + serverLink).Length == 0);
 

@@ -43,13 +43,13 @@ namespace SmartBudget.Tests
         {
             using (FormLogin login = new FormLogin())
             {
-                TextBox password = Field<TextBox>(login, "m_password");
+                TextBox password = UiSteps.Field<TextBox>(login, "m_password");
                 password.Text = "wrong";
-                Field<TextBox>(login, "m_userName").Text = "budget";
+                UiSteps.Field<TextBox>(login, "m_userName").Text = "budget";
                 ClickOk(login);
                 Assert.Equal(DialogResult.None, login.DialogResult);
                 Assert.Equal(string.Empty, password.Text);
-                Assert.Contains("Неверное имя пользователя или пароль", Field<Label>(login, "m_message").Text);
+                Assert.Contains("Неверное имя пользователя или пароль", UiSteps.Field<Label>(login, "m_message").Text);
 
                 ObjectManager.IsOnline = false;
                 password.Text = "budget";
@@ -70,13 +70,13 @@ namespace SmartBudget.Tests
                 main.Show();
 
                 FormNavigator navigator = main.Controls.OfType<FormNavigator>().Single();
-                TreeView tree = Field<UltraTree>(navigator, "m_tree");
+                TreeView tree = UiSteps.Field<UltraTree>(navigator, "m_tree");
                 Assert.Equal(new[] { "Документы", "Справочники", "Отчёты" }, tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
 
                 DoubleClickNode(navigator, tree, tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "Платёжные поручения"));
                 FormDocumentList list = Assert.IsType<FormDocumentList>(Assert.Single(main.MdiChildren));
-                Assert.Equal("DOCUMENTS_0401002", Field<string>(list, "m_objectCode"));
-                Assert.Equal("101", Field<string>(list, "m_link"));
+                Assert.Equal("DOCUMENTS_0401002", UiSteps.Field<string>(list, "m_objectCode"));
+                Assert.Equal("101", UiSteps.Field<string>(list, "m_link"));
 
                 string reportTitle = null;
                 Timer closer = new Timer { Interval = 100 };
@@ -123,7 +123,7 @@ namespace SmartBudget.Tests
             {
                 main.Show();
 
-                UltraStatusBar statusBar = Field<UltraStatusBar>(main, "m_statusBar");
+                UltraStatusBar statusBar = UiSteps.Field<UltraStatusBar>(main, "m_statusBar");
                 Assert.Matches(@"^\S+  \[\S+-\S+\]$", statusBar.Panels["period"].Text);
                 Assert.Equal("Версия БКС 2.4.1", statusBar.Panels["status"].Text);
                 Assert.Equal("Смарт-Бюджет: учреждения муниципального образования - budget", main.Text);
@@ -152,7 +152,7 @@ namespace SmartBudget.Tests
 
                 // вкладки списков, открытых из навигатора, под заголовками списков; вкладка закрытого списка убирается
                 FormNavigator navigator = main.Controls.OfType<FormNavigator>().Single();
-                TreeView tree = Field<UltraTree>(navigator, "m_tree");
+                TreeView tree = UiSteps.Field<UltraTree>(navigator, "m_tree");
                 foreach (TreeNode node in tree.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).Where(n => n.Text == "Платёжные поручения" || n.Text == "Банки").ToArray())
                     DoubleClickNode(navigator, tree, node);
                 Form[] lists = main.MdiChildren;
@@ -219,9 +219,9 @@ namespace SmartBudget.Tests
                         return;
                     }
                     timer.Stop();
-                    kinds = Field<ComboBox>(settings, "m_showFor").Items.Cast<string>().ToArray();
-                    Field<CheckBox>(settings, "m_changeDateEveryDay").Checked = false;
-                    Field<DateTimePicker>(settings, "m_current").Value = new DateTime(2026, 11, 20);
+                    kinds = UiSteps.Field<ComboBox>(settings, "m_showFor").Items.Cast<string>().ToArray();
+                    UiSteps.Field<CheckBox>(settings, "m_changeDateEveryDay").Checked = false;
+                    UiSteps.Field<DateTimePicker>(settings, "m_current").Value = new DateTime(2026, 11, 20);
                     settings.GetType().GetMethod("OkClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(settings, new object[] { null, EventArgs.Empty });
                 };
                 timer.Start();
@@ -234,11 +234,6 @@ namespace SmartBudget.Tests
             Assert.Contains("$cded_0$", saved);
             // виды периода показываются так, как они записаны
             Assert.Equal(period.TrimEnd('\0').Substring(period.IndexOf('#') + 1).Split('#'), kinds);
-        }
-
-        private static T Field<T>(object target, string name)
-        {
-            return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
         }
 
         private static void ClickOk(FormLogin login)
@@ -260,7 +255,7 @@ namespace SmartBudget.Tests
         /// </summary>
         private static void ClickTool(FormMain main, string key)
         {
-            ToolBase tool = Field<UltraToolbarsManager>(main, "m_utm").Tools[key];
+            ToolBase tool = UiSteps.Field<UltraToolbarsManager>(main, "m_utm").Tools[key];
             typeof(FormMain).GetMethod("ToolClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(main, new object[] { null, new ToolClickEventArgs(tool) });
         }
     }
